@@ -1,0 +1,408 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.IO;
+using System.IO.Compression;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+using System.Text;
+using System.Diagnostics;
+using System.Timers;
+
+partial class App : Form
+{
+    bool ShowTradeReview(TradeReview review, bool offline)
+    {
+        var preview = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
+        using var dialog = new Form { Text = offline ? "Yerel kuyruk işlemini kontrol edin" : "Ticari işlemi kontrol edin",
+            Size = new(1120, 800), MinimumSize = new(900, 620), StartPosition = FormStartPosition.CenterParent,
+            Font = Font, BackColor = bg };
+        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, Padding = new(14) };
+        dialog.Controls.Add(layout);
+        layout.RowStyles.Add(new(SizeType.Absolute, 45));
+        layout.RowStyles.Add(new(SizeType.Absolute, offline ? 105 : 80));
+        layout.RowStyles.Add(new(SizeType.Percent, 100));
+        layout.RowStyles.Add(new(SizeType.Absolute, 110));
+        layout.Controls.Add(new Label { Name = "tradeReviewTitle", Text = review.Title, Dock = DockStyle.Fill, Font = new(Font.FontFamily, 15) }, 0, 0);
+        layout.Controls.Add(new Label { Name = "tradeReviewSummary", Text = (offline ? "YALNIZ YEREL KUYRUK — SUNUCUYA KAYIT YAPILMAZ.\r\n" : "") +
+            "Yeni satış toplamı: " + review.Sales.ToString("N2", preview) + " ₺ · Yeni ürün iadesi toplamı: " +
+            review.Returns.ToString("N2", preview) + " ₺\r\n" + (review.Retail ? "Nakit ödeme payı: " + review.CashShare.ToString("N2", preview) +
+            " ₺ · Alınan nakit: " + review.Tender.ToString("N2", preview) + " ₺ · Para üstü: " + review.Change.ToString("N2", preview) + " ₺\r\n" : "") +
+            "Hareket, stok, cari, kasa/banka ve eşleştirme sekmelerini kontrol edin. Kart kaydı banka/POS çekimi veya iadesi yapmaz.", Dock = DockStyle.Fill },
+            0, 1);
+        var sections = new TabControl { Dock = DockStyle.Fill, Multiline = true };
+        layout.Controls.Add(sections, 0, 2);
+        Func<string, string, string[], DataGridView> grid = (title, name, headers) =>
+        {
+            sections.TabPages.Add(title); var value = Table(headers, 100); value.Name = name;
+            value.Dock = DockStyle.Fill; value.AllowUserToAddRows = false; value.AllowUserToDeleteRows = false;
+            value.ReadOnly = true; sections.TabPages[sections.TabPages.Count - 1].Controls.Add(value); return value;
+        };
+        var events = grid("Hareketler", "tradeReviewEvents", new[] { "Durum", "Tür", "Cari", "Ürün", "Miktar",
+            "Birim", "Matrah", "KDV", "Tutar", "Çıkış", "Giriş", "Seri / lot", "Kaynak" });
+        foreach (var i in new[] { 4, 6, 7, 8 }) events.Columns[i].DefaultCellStyle.Format = i == 4 ? "0.##" : "N2";
+        foreach (var value in review.Events) events.Rows.Add(value.Change, value.Type, value.Party, value.Name,
+            value.Qty, value.Unit, value.Net, value.Vat, value.Amount, value.From, value.To, value.Trace, value.Source);
+        var stocks = grid("Depo stokları", "tradeReviewStocks", new[]
+        { "Ürün kodu", "Ürün", "Depo", "Birim", "Şimdi", "Kayıttan sonra", "Değişim" });
+        foreach (var i in new[] { 4, 5, 6 }) stocks.Columns[i].DefaultCellStyle.Format = i == 6 ? "+0.##;-0.##;0" : "0.##";
+        foreach (var value in review.Stocks) stocks.Rows.Add(value.Item, value.Name, value.Depot, value.Unit, value.Before, value.After, value.Delta);
+        var parties = grid("Cari hesaplar (+ alacak / − borç)", "tradeReviewParties", new[]
+        { "Cari kodu", "Cari", "Şimdi", "Kayıttan sonra", "Değişim" });
+        var accounts = grid("Kasa / banka / POS kayıtları", "tradeReviewAccounts", new[]
+        { "Hesap kodu", "Hesap", "Şimdi", "Kayıttan sonra", "Değişim" });
+        var balances = new[] { parties, accounts };
+        foreach (var table in balances) foreach (var i in new[] { 2, 3, 4 })
+            table.Columns[i].DefaultCellStyle.Format = i == 4 ? "+0.00;-0.00;0.00" : "N2";
+        foreach (var value in review.Parties) parties.Rows.Add(value.Id, value.Name, value.Before, value.After, value.Delta);
+        foreach (var value in review.Accounts) accounts.Rows.Add(value.Id, value.Name, value.Before, value.After, value.Delta);
+        var documents = grid("Belge açığı (+ açık / − alacak)", "tradeReviewDocuments", new[]
+        { "Belge kimliği", "Belge no", "Şimdi", "Kayıttan sonra", "Değişim" });
+        var advances = grid("Kullanılmamış avanslar", "tradeReviewAdvances", new[]
+        { "Avans kimliği", "Avans", "Şimdi", "Kayıttan sonra", "Değişim" });
+        var checkpoints = new[] { documents, advances };
+        foreach (var table in checkpoints) foreach (var i in new[] { 2, 3, 4 })
+            table.Columns[i].DefaultCellStyle.Format = i == 4 ? "+0.00;-0.00;0.00" : "N2";
+        foreach (var value in review.Documents) documents.Rows.Add(value.Id, value.Name, value.Before, value.After, value.Delta);
+        foreach (var value in review.Advances) advances.Rows.Add(value.Id, value.Name, value.Before, value.After, value.Delta);
+        var rewards = grid("Belgeye eşleştirme · yeni para değildir", "tradeReviewAllocations", new[] { "Durum", "Ödeme kimliği", "Belge kimliği", "Tutar" });
+        rewards.Columns[3].DefaultCellStyle.Format = "N2";
+        foreach (var value in review.Allocations) rewards.Rows.Add(value.Change, value.Payment, value.Document, value.Amount);
+        var footer = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+        var notice = new Label { Name = "tradeReviewNotice", AutoSize = true, MaximumSize = new(1050, 0),
+            Text = offline
+                ? "Bu yalnız şifreli yerel satış niyetidir. Stok, cari ve kasa sekmeleri son alınan verilere göre OLASI eşitleme etkisini gösterir; şimdi uygulanmaz ve stok rezerve edilmez. Diğer bekleyen sepetler bu tahmine dahil değildir. Sunucu eşitlemede fiyat, vergi, stok, dönem, vardiya, yetki ve lisansı tekrar denetler. Çakışma tutarı değiştirmez; kayıt inceleme için kalır."
+                : "Henüz kaydedilmedi. Satış ve bağlı tahsilat ayrı satırlardır; satır tutarlarını birbirine eklemeyin. Boş sekmede o alana etki yoktur. İptal yalnız programdaki kaydı geri alır; gerçek nakit/POS/banka işlemini geri çevirmez. Sunucu kayıt anında yetki, stok, dönem ve veri sürümünü yeniden kontrol eder." };
+        footer.Controls.Add(notice);
+        var actions = new FlowLayoutPanel { Width = 1050, Height = 40 };
+        footer.Controls.Add(actions);
+        var back = new Button { Text = "Düzenlemeye dön", AutoSize = true, DialogResult = DialogResult.Cancel };
+        var ok = new Button { Text = offline ? "Onayla ve yerel kuyruğa al" : "Onayla ve kaydet", AutoSize = true, DialogResult = DialogResult.OK };
+        actions.Controls.Add(back); actions.Controls.Add(ok); footer.SizeChanged += (_, _) => { actions.Width = footer.ClientSize.Width; notice.MaximumSize = new(footer.ClientSize.Width, 0); }; layout.Controls.Add(footer, 0, 3);
+        dialog.CancelButton = back; dialog.Shown += (_, _) => back.Focus();
+        return dialog.ShowDialog(this) == DialogResult.OK;
+    }
+    bool TradePending()
+    {
+        if (remote == null || !File.Exists(pendingFile)) return false;
+        ShowOperationProblem("Bekleyen işlem korunuyor. Yeni satış/ödeme göndermeden önce İşlemi doğrula kullanın.",
+            "Bekleyen işlem", true);
+        return true;
+    }
+    bool CommitTradeReview(TradeReview review)
+    {
+        if (TradePending()) return false;
+        if (review == null || review.Role != CurrentTradeRole || !review.Matches(data))
+        { ShowOperationProblem("Ticari önizleme sonrasında kayıtlar veya yetki değişti. Güncel verilerle özeti yeniden hazırlayın.",
+            "Ticari özet değişti"); return false; }
+        if (!ReviewTrade(review)) return false;
+        if (review.Role != CurrentTradeRole || !review.Matches(data))
+        { ShowOperationProblem("Ticari önizleme sonrasında kayıtlar veya yetki değişti. Güncel verilerle özeti yeniden hazırlayın.",
+            "Ticari özet değişti"); return false; }
+        return Commit(() => data = review.Commit(data));
+    }
+    bool CommitTrade(string title, Action<BusinessData> action)
+    {
+        try { if (TradePending()) return false; return CommitTradeReview(TradeReview.Prepare(data, CurrentTradeRole, title, action)); }
+        catch (Exception problem) { ShowOperationProblem(problem.Message, "Ticari işlem kontrolü"); return false; }
+    }
+    bool CommitTradeSale(string batch, string party, List<CartLine> lines, decimal discountValue,
+        decimal cash, decimal card, decimal tender, bool credit)
+    {
+        try { if (TradePending()) return false; return CommitTradeReview(
+            TradeReview.Sale(data, CurrentTradeRole, batch, party, lines, discountValue, cash, card, tender, credit)); }
+        catch (Exception problem) { ShowOperationProblem(problem.Message, "Satış kontrolü"); return false; }
+    }
+
+    void UblPreparationEditor(EDocumentRecord doc)
+    {
+        if (doc == null || doc.State != "Hazır") { MessageBox.Show("Önce temel kontrolleri tamamlayıp taslağı Hazır yapın."); return; }
+        using var dialog = Editor("İmzasız UBL hazırlığı");
+        var panel = Flow(dialog, true);
+        panel.Controls.Add(L("", 10));
+        var serie = Field(panel, "Yerel seri (3 karakter)", remote == null ? "TST" : doc.Kind == "e-İrsaliye" ? "YTI" : doc.Kind == "e-Arşiv" ? "YTA" : "YTF");
+        var groupOptions = UblDraftFields.Options(doc, "");
+        var fieldDate = new DateTimePicker { Value = groupOptions.IssueDate == default ? DateTime.Today : groupOptions.IssueDate, Enabled = false,
+            Format = DateTimePickerFormat.Custom, CustomFormat = "dd.MM.yyyy HH:mm", Width = 220 };
+        panel.Controls.Add(L("", 10)); panel.Controls.Add(fieldDate);
+        var number = Field(panel, "Belge numarası", remote == null ? "TST" + fieldDate.Value.Year + "000000001" : "");
+        number.ReadOnly = remote != null;
+        var reserve = Btn("Sunucuda seri/sıra ayır", () => { }); reserve.Enabled = remote != null;
+        panel.Controls.Add(reserve);
+        panel.Controls.Add(L("", 10));
+        var type = Select(panel, "Fatura türü — uygunluğunu doğrulayın", "SATIS", "ISTISNA", "IADE"); type.SelectedItem = groupOptions.InvoiceType; type.Enabled = false;
+        var profile = Select(panel, "Belge profili", doc.Kind == "e-Fatura" ? new[] { "TEMELFATURA", "TICARIFATURA" } : new[] { doc.Kind == "e-Arşiv" ? "EARSIVFATURA" : "TEMELIRSALIYE" });
+        if (profile.Items.Contains(groupOptions.Profile)) profile.SelectedItem = groupOptions.Profile; profile.Enabled = false;
+        var reference = Field(panel, "İadede asıl fatura / diğerlerinde irsaliye-sipariş numarası", groupOptions.ReferenceNumber); reference.ReadOnly = true;
+        var referenceDate = Field(panel, "Referans tarihi (yyyy-MM-dd, varsa)", groupOptions.ReferenceDate); referenceDate.ReadOnly = true;
+        var driverFirst = Field(panel, "Sürücü adı (e-İrsaliye)", groupOptions.DriverFirstName); driverFirst.ReadOnly = true;
+        var driverLast = Field(panel, "Sürücü soyadı (e-İrsaliye)", groupOptions.DriverLastName); driverLast.ReadOnly = true;
+        var driverId = Field(panel, "Sürücü kimlik alanı (e-İrsaliye)", groupOptions.DriverIdentity); driverId.ReadOnly = true;
+        panel.Controls.Add(Btn("XSD kontrol et ve imzasız XML kaydet", () =>
+        {
+            if (remote == null) { MessageBox.Show("Geçici kopya düğümü numara içermez. Bir sorumlu riayetli sunucuyu açsın; düğüm USB anahtarına dokunmaz."); return; }
+            if (TradePending()) return;
+            int before = data.EDocuments.Count;
+            DateTime date = fieldDate.Value;
+            bool batchCreate = doc.Id.EndsWith("-ISTEK", StringComparison.Ordinal);
+            string batchDocId = batchCreate ? doc.Id.Substring(0, doc.Id.Length - 6) : doc.Id;
+            string docKind = doc.Kind, docNumber = number.Text.Trim(), batchSerie = serie.Text.Trim(),
+                refNo = reference.Text.Trim(), refDate = referenceDate.Text.Trim(), first = driverFirst.Text.Trim(),
+                last = driverLast.Text.Trim(), tck = driverId.Text.Trim(), chosenProfile = (string)profile.SelectedItem,
+                chosenType = docKind == "e-Fatura" ? (string)type.SelectedItem : "SATIS";
+            EDocumentRecord originalBeforePreview = batchCreate ? null : doc;
+            void restore(bool completed)
+            {
+                if (remote != null && !completed) data.UnreserveInvoiceNumber(batchSerie + date.ToString("yyyy") + docNumber);
+                if (!completed && !batchCreate)
+                {
+                    data.Revert(before);
+                    doc.Prepared = originalBeforePreview.Prepared;
+                    doc.PreparedAt = originalBeforePreview.PreparedAt;
+                    doc.PreparedBy = originalBeforePreview.PreparedBy;
+                    doc.UblKind = originalBeforePreview.UblKind;
+                    doc.UblPath = originalBeforePreview.UblPath;
+                    doc.UblInvoiceType = originalBeforePreview.UblInvoiceType;
+                    doc.UblProfile = originalBeforePreview.UblProfile;
+                    doc.UblIssueDate = originalBeforePreview.UblIssueDate;
+                    doc.UblReferenceNumber = originalBeforePreview.UblReferenceNumber;
+                    doc.UblReferenceDate = originalBeforePreview.UblReferenceDate;
+                    doc.UblDriverFirstName = originalBeforePreview.UblDriverFirstName;
+                    doc.UblDriverLastName = originalBeforePreview.UblDriverLastName;
+                    doc.UblDriverIdentity = originalBeforePreview.UblDriverIdentity;
+                }
+            }
+            try
+            {
+                if (string.IsNullOrWhiteSpace(docNumber) || docNumber.Length != 13 || !long.TryParse(docNumber, out _))
+                    throw new InvalidOperationException("Fatura/irsaliye numarası 3 karakter seri + yıl + 9 haneli aynı sıra olmalıdır.");
+                if (batchSerie != "TST" && (batchSerie.Length != 3 || !batchSerie.All(c => c >= 'A' && c <= 'Z')))
+                    throw new InvalidOperationException("Üretim seri öneki 3 büyük İngiliz harfi olmalıdır.");
+                if (!UblDraftFields.Valid(docKind, chosenProfile, out string reason, chosenType,
+                    out DateTime parsedRef, out DateTime parsedReferenceDate, refNo, refDate, first, last))
+                    throw new InvalidOperationException(reason + " Sorumlu ile belge profilini ayrıca teyit edin; gerekirse kaydı İptal edip doğru bilgiyle yeniden hazırlayın.");
+                data.ArchivedTax(date.Year);
+                if (make == null || !make.Validate(docKind == "e-Fatura" ? "Invoice" : "DespatchAdvice")) throw new InvalidOperationException("Seçili sürüme ait SHA-256 şema paketi doğrulanmadı.");
+                if (batchCreate) doc.Id = doc.SaleId + "-" + docKind + "-" + docNumber;
+                if (data.InvoiceNumbers.Contains(docNumber)) throw new InvalidOperationException("Bu fatura/irsaliye numarası daha önce ayrılmış veya kayda geçmiş. Farklı numara kullanın.");
+                string actor = remote.Name, tenant = remote.Profile.BusinessTaxId + "-" + remote.Profile.DepotId, device = remote.Profile.Fingerprint, dataVersion = data.Version, nonce = remote.CurrentSession?.Id ?? Guid.NewGuid().ToString("N");
+                string batchDoc = batchDocId, batchTenant = tenant;
+                var outcome = ReserveInvoiceNumber(batchStateDir, tenant, device, actor, date, serie.Text.Trim(),
+                    batchCreate ? new[] { doc } : batchGroup.ToArray(),
+                    batchCreate ? 1 : batchGroup.Count, remote.Name, nonce, dataVersion,
+                    BatchReservationEntryInfo(), batchCreate ? doc.SaleId : batchDoc,
+                    batchCreate ? docKind : doc.Kind, number.Text.Trim(), date.Year);
+                if (outcome.Message == "LOCAL") { remote.CurrentSession?.Authenticate(true); data.ReserveInvoiceNumber(serie.Text.Trim()+date.Year+number.Text.Trim()); }
+                else if (outcome.Message == "REMOTE") { remote.MarkBatchReserved(batchDoc, batchTenant, date.Year); remote.CurrentSession?.Authenticate(true); DataJson = (string)outcome.Data1; AfterMutation(); return; }
+                else throw new InvalidOperationException((string)outcome.Data1);
+                if (batchCreate) data.EDocuments.Add(doc); data.Log("E-belge üretimi", doc.SaleId + "/" + docKind +
+                        "/örüntü:seri-" + (docKind == "e-Fatura" ? "asilFatura-iade" : "irsaliyeFaturaSiparis-gerekirse") +
+                        "/" + adapter.Rules.MinimumSerie + "-" + number.Text.Trim() +
+                        "/fatura:" + type.SelectedItem + "/profil:" + profile.SelectedItem + '/' + adapter.Rules.SchemaManifestSha256 + "/tarih:" + date.ToString("yyyy-MM-dd") +
+                        '/' + (batchCreate ? batchDocId + "-" + adapter.Rules.MinimumSerie + "-" + number.Text.Trim() : batchDocId) + '/' + chosenType + '/' + chosenProfile + '/' + refNo + '/' + refDate + '/' + first + '/' + last + '/' + tck + "/imzasız XML|500 MB/süresiz/e-posta yok");
+                string file = Path.Combine(remote.Profile.LayoutDirectory, "SatisEBelgeleri", adapter.Rules.SchemaVersion + "-" + (batchCreate ? batchDocId : doc.Id) + ".xml");
+                remote.SaveUsb(() => File.WriteAllText(file, make.Xml(doc.Kind == "e-Fatura" ? "Invoice" : "DespatchAdvice", remote.Profile.BusinessTaxId, doc, data, date, date.Year + doc.Id, adapter.Rules.SchemaVersion, type.SelectedItem as string, profile.SelectedItem as string,
+                    refNo, refDate, first, last, tck), System.Text.Encoding.UTF8));
+                if (doc.Kind == "e-Fatura") data.Group(data.SaleDocuments(doc.SaleId)).ForEach(d => d.MarkExported(doc.Kind + " için sunucu tarafından atanan seri/sıra ile imzasız UBL/XML hazırlandı; imza, API ve gönderim yapılmadı", date.ToString("yyyyMMdd") + doc.Id));
+                else doc.MarkExported(doc.Kind + " için sunucu tarafından atanan seri/sıra ile imzasız UBL/XML hazırlandı; imza, API ve gönderim yapılmadı", date.ToString("yyyyMMdd") + doc.Id);
+                if (!remote.CommitWithSnapshot(() => remote.Save(data), () => restore(true))) { restore(false); if (batchCreate) data.EDocuments.Remove(doc); throw new InvalidOperationException("XML yazıldı fakat sunucudaki ayrılmış numara hareketi/durumu doğrulanamadı; otomatik tarama sürüyor, aynı numarayla yeniden denemeyin."); }
+                DataJson = data.Export();
+                AfterMutation();
+            }
+            catch (Exception exception)
+            {
+                restore(false);
+                ShowOperationProblem(exception.Message, "Fatura hazırlığı tamamlanmadı");
+            }
+        }, true));
+        FitElectronicEditor(panel);
+        dialog.ShowDialog(this);
+    }
+    string PreferenceIdentity()
+    {
+        return remote == null ? "demo|" + Path.GetFullPath(dataFile) : remote.Profile.Fingerprint + "|" + remote.Profile.Tenant + "|" + remote.Name.ToUpperInvariant();
+    }
+
+    PreferenceStore Preferences
+    {
+        get
+        {
+            string scope = PreferenceIdentity();
+            if (preferenceStore == null || preferenceScope != scope)
+            {
+                preferenceScope = scope;
+                printProfiles.Clear();
+                string directory = sandbox ? Path.Combine(Path.GetDirectoryName(dataFile), "Tercihler")
+                    : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SysaNix", "Client012", "Tercihler");
+                string file = HashPreference(scope);
+                preferenceStore = new PreferenceStore(Path.Combine(directory, file + ".bin"));
+            }
+            return preferenceStore;
+        }
+    }
+
+    static string HashPreference(string value)
+    {
+        using var sha = System.Security.Cryptography.SHA256.Create();
+        return string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(value)).Select(x => x.ToString("x2")));
+    }
+
+    void RememberText(string key, TextBox box)
+    {
+        WorkspacePage.Ignore(box);
+        var store = Preferences; var saved = store.Get<string>("filter:" + key); if (saved != null && saved.Length <= 200) box.Text = saved; box.MaxLength = 200;
+        var timer = new System.Windows.Forms.Timer { Interval = 300 }; object pending = null;
+        box.TextChanged += (_, _) => { pending = new object(); timer.Stop(); timer.Start(); };
+        timer.Tick += (_, _) => { timer.Stop(); if (pending != null && box.Text.Length <= 200) store.Set("filter:" + key, box.Text); };
+        box.Disposed += (_, _) =>
+        {
+            if (pending != null && box.Text.Length <= 200) store.Set("filter:" + key, box.Text);
+        };
+    }
+
+    void RememberChoice(string key, ComboBox box)
+    {
+        WorkspacePage.Ignore(box); var store = Preferences; var saved = store.Get<string>("choice:" + key);
+        if (saved != null && box.Items.Contains(saved)) box.SelectedItem = saved;
+        box.SelectedIndexChanged += (_, _) => store.Set("choice:" + key, box.SelectedItem as string);
+    }
+
+    void RememberRange(string key, DateTimePicker from, DateTimePicker to)
+    {
+        WorkspacePage.Ignore(from); WorkspacePage.Ignore(to); var store = Preferences; var saved = store.Get<RangePreference>("range:" + key);
+        if (saved != null && saved.From >= from.MinDate && saved.From <= from.MaxDate &&
+            saved.To >= to.MinDate && saved.To <= to.MaxDate && saved.From <= saved.To)
+        { from.Value = BusinessData.BusinessDay(saved.From); to.Value = BusinessData.BusinessDay(saved.To); }
+        from.ValueChanged += (_, _) => store.Set("range:" + key, new RangePreference { From = from.Value, To = to.Value });
+        to.ValueChanged += (_, _) => store.Set("range:" + key, new RangePreference { From = from.Value, To = to.Value });
+    }
+
+    void InstallGridPreferences(DataGridView grid, string[] columns)
+    {
+        var store = Preferences;
+        string page = tabs != null && tabs.SelectedTab != null ? tabs.SelectedTab.Text : "Başlangıç";
+        string key = "grid:" + HashPreference(page + "|" + string.Join("|", columns));
+        var timer = new System.Windows.Forms.Timer { Interval = 300 }; object pending = null; bool applying = false;
+        grid.AllowUserToOrderColumns = true;
+        Action capture = () => store.Set(key, new GridPreference { Columns = columns.Select(name =>
+        { var column = grid.Columns[name]; return new GridColumnState { Name = name, Visible = column.Visible, DisplayIndex = column.DisplayIndex, Width = column.Width }; }).ToArray() });
+        Action restore = () =>
+        {
+            var saved = store.Get<GridPreference>(key);
+            if (saved == null || saved.Columns == null || saved.Columns.Length != columns.Length) return;
+            if (!saved.Columns.Select(x => x.Name).OrderBy(x => x).SequenceEqual(columns.OrderBy(x => x))) return;
+            applying = true; try
+            {
+                int visible = saved.Columns.Where(x => x.Visible).Count();
+                var order = saved.Columns.Select((x, i) => new { x.Name, i }).ToDictionary(x => x.Name, x => x.i);
+                foreach (var column in grid.Columns.Cast<DataGridViewColumn>().OrderBy(c => order[c.Name]))
+                { if (column.Visible && visible == 1) continue; column.Visible = saved.Columns.First(x => x.Name == column.Name).Visible; if (column.Visible) visible--; }
+                foreach (var state in saved.Columns.OrderBy(x => x.DisplayIndex))
+                { var column = grid.Columns[state.Name]; if (state.Width >= 40) column.Width = state.Width; column.DisplayIndex = Math.Min(state.DisplayIndex, grid.Columns.Count - 1); }
+            }
+            catch { }
+            finally { applying = false; }
+        };
+        grid.HandleCreated += (_, _) => restore();
+        grid.ParentChanged += (_, _) => { if (grid.Parent != null) restore(); };
+        void report() { if (applying) return; if (grid.Columns.GetColumnCount(DataGridViewElementStates.Visible) == 0) { applying = true; foreach (var restoreColumn in grid.Columns.Cast<DataGridViewColumn>()) restoreColumn.Visible = true; applying = false; } pending = new object(); timer.Stop(); timer.Start(); }
+        grid.ColumnDisplayIndexChanged += (_, _) => report(); grid.ColumnWidthChanged += (_, _) => report();
+        grid.ColumnStateChanged += (_, _) => report();
+        timer.Tick += (_, _) => { timer.Stop(); if (pending != null && !grid.IsDisposed) capture(); };
+        var menu = new ContextMenuStrip();
+        menu.Opening += (_, e) =>
+        {
+            menu.Items.Clear();
+            var visible = grid.Columns.GetColumnCount(DataGridViewElementStates.Visible);
+            foreach (var item in grid.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex))
+            {
+                var editable = item;
+                var choice = new ToolStripMenuItem(editable.HeaderText); menu.Items.Add(choice);
+                choice.Checked = editable.Visible; choice.Enabled = !(editable.Visible && visible == 1);
+                choice.CheckOnClick = false;
+                choice.Click += (_, _) =>
+                {
+                    if (editable.Visible && visible == 1) return;
+                    editable.Visible = !editable.Visible; capture();
+                };
+            }
+            e.Cancel = menu.Items.Count == 0;
+        };
+        grid.ContextMenuStrip = menu;
+        grid.Disposed += (_, _) => { if (pending != null && !grid.IsDisposed) capture(); };
+    }
+
+    void InstallCategoryVatSuggestion(TableLayoutPanel prices, TextBox category, NumericUpDown rate, bool existing)
+    {
+        category.AutoCompleteMode = AutoCompleteMode.SuggestAppend;
+        category.AutoCompleteSource = AutoCompleteSource.CustomSource;
+        category.AutoCompleteCustomSource.AddRange(data.VatCategoryDefaults.Select(x => x.Category)
+            .Concat(data.Items.Select(x => x.Category)).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct().ToArray());
+        bool manual = false, applying = false;
+        var status = new Label { Name = "categoryVatStatus", AutoSize = true, MaximumSize = new(400, 0) };
+        var apply = Btn("Kategori önerisini uygula", () => { });
+        apply.Name = "applyCategoryVat"; apply.MinimumSize = Size.Empty; apply.Height = 30; apply.AutoSize = false;
+        Cell(prices, "Kategori KDV önerisi", status);
+        Cell(prices, "Elle seçilen oranı değiştirme", apply);
+        Action<bool> suggest = changed =>
+        {
+            if (changed) apply.Visible = false;
+            string selected = (category.Text ?? "").Trim();
+            var match = data.SuggestedVatRate(selected);
+            status.Text = manual && changed ? "Elle seçilen oran korunuyor."
+                : match == null ? "Yerleşik kategori eşleşmedi." : "Güvenilir önerilen oran: %" + match.Value.ToString("0.##") + ".";
+            apply.Visible = false;
+            if (!changed && match != null && rate.Value != match.Value) { applying = true; try { rate.Value = match.Value; } finally { applying = false; } }
+        };
+        rate.ValueChanged += (_, _) => { if (!applying) manual = true; suggest(true); };
+        category.Leave += (_, _) => suggest(false);
+        category.TextChanged += (_, _) => { manual = false; suggest(true); };
+        apply.Click += (_, _) => suggest(false);
+        suggest(false);
+    }
+
+    void VatCategoryPage()
+    {
+        var page = Page("Kategori KDV ayarları");
+        page.Controls.Add(L("", 11));
+        var table = Table(new[] { "Kategori", "Önerilen KDV %" }, 320);
+        foreach (var row in data.VatCategoryDefaults.OrderBy(x => x.Category)) table.Rows.Add(row.Category, row.Rate);
+        page.Controls.Add(table);
+        Action<bool> edit = add =>
+        {
+            var dialog = Editor(add ? "Kategori ekle" : "Kategori KDV değiştir");
+            var fields = Flow(dialog);
+            var category = Field(fields, "Kategori", add ? "" : table.CurrentRow?.Cells["Kategori"].Value as string);
+            if (!add) category.ReadOnly = true;
+            var rate = Number(fields, "KDV %", add ? 20 : Convert.ToDecimal(table.CurrentRow?.Cells["Önerilen KDV %"].Value ?? 20));
+            fields.Controls.Add(Btn("Kaydet", () =>
+            {
+                Commit(() => data.SetVatCategoryDefault(category.Text, rate.Value));
+                dialog.Close();
+            }));
+            dialog.ShowDialog(this);
+        };
+        page.Controls.Add(Btn("Kategori ekle", () => edit(true), true));
+        page.Controls.Add(Btn("Seçili oranı düzenle", () => edit(false)));
+        page.Controls.Add(Btn("Seçili varsayılanı kaldır", () =>
+        {
+            if (table.CurrentRow == null || ConfirmProductDelete((string)table.CurrentRow.Cells["Kategori"].Value,
+                "KDV kategori varsayılanı", out _) != DialogResult.Yes) return;
+            Commit(() => data.RemoveVatCategoryDefault((string)table.CurrentRow.Cells["Kategori"].Value));
+        }));
+        page.Controls.Add(Btn("KDV değişiklik geçmişi", VatHistoryPage));
+    }
+
+    void VatHistoryPage()
+    {
+        var page = Page("KDV değişiklik geçmişi");
+        page.Controls.Add(L("", 11));
+        var table = Table(new[] { "Zaman", "Kullanıcı", "Tür", "Ürün / kategori", "Önce", "Sonra" }, 450);
+        foreach (var value in data.VatChanges.OrderByDescending(x => x.Utc)) table.Rows.Add(value.Utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), value.Actor, value.Kind, value.Target, value.Before, value.After);
+        page.Controls.Add(table);
+        page.Controls.Add(Btn("CSV dışa aktar", () => Export(D(data.VatChanges, value => table.Rows.Add(value.Utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), value.Actor, value.Kind, value.Target, value.Before, value.After)),
+            "Kategori KDV değişiklik geçmişi", $"Demo-{data.Version}-{data.DataId}-vat-changes.csv")));
+    }
+}

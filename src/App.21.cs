@@ -1,0 +1,756 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing.Printing;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.ServiceProcess;
+using System.Threading;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using System.Xml.Linq;
+
+internal partial class App : Form {
+    private sealed partial class eg {
+        /// <summary>
+        /// Opens a read-only view of the selected voucher's lines with native and TL amounts, which
+        /// can be exported to CSV.
+        /// </summary>
+        public void cyd() {
+            if (vouchers.CurrentRow == null) return;
+            var voucher = cyc.data.Journals.First(x => x.Id == (string)vouchers.CurrentRow.Cells[0].Value);
+            var panel = cyc.Page("Fiş / " + voucher.Number);
+            var lines = cyc.Table(new[] { "Hesap", "Cari", "Merkez", "Döviz", "Kur", "Borç", "Alacak", "TL borç", "TL alacak" }, 320);
+            foreach (var x in voucher.Lines) lines.Rows.Add(x.Account, x.Party, x.Center, x.Currency, x.Rate, x.Debit, x.Credit, x.TryDebit, x.TryCredit);
+            panel.Controls.Add(lines);
+            panel.Controls.Add(cyc.L(voucher.Note ?? "", 11));
+            panel.Controls.Add(cyc.Btn("CSV dışa aktar", () => cyc.ExportGrid(lines, "muhasebe-fisi"), false));
+        }
+
+        /// <summary>
+        /// Cancelling reverses the voucher's ledger, party and cash effect but keeps its history.
+        /// The accounting page is rebuilt only when the commit succeeds.
+        /// </summary>
+        public void cye() {
+            if (vouchers.CurrentRow == null) return;
+            if (MessageBox.Show("Fişin defter/cari/kasa etkisi geri alınacak; geçmiş korunacak. Devam?", "Fiş iptali", MessageBoxButtons.YesNo) == DialogResult.Yes) {
+                if (cyc.Commit(() => cyc.data.CancelJournal((string)vouchers.CurrentRow.Cells[0].Value))) cyc.AccountingPage();
+            }
+        }
+
+        public void cyf() { cyc.data.CancelJournal((string)vouchers.CurrentRow.Cells[0].Value); }
+    }
+
+    private sealed class ei {
+        public Form d;
+
+        public ei() {
+        }
+    }
+
+    private sealed class ej {
+        public ei cyj;
+
+        public TextBox name;
+
+        public App cyk;
+
+        public ej() {
+        }
+
+        public void cyl() {
+            if (cyk.Commit(() => cyk.data.AddCostCenter(name.Text.Trim()))) {
+                cyj.d.Close();
+                cyk.AccountingPage();
+            }
+        }
+
+        public void cym() { cyk.data.AddCostCenter(name.Text.Trim()); }
+    }
+
+    private sealed class ek {
+        public Form d;
+        public ek() { }
+    }
+    private sealed class el {
+        public ek cyn;
+        public TextBox code;
+        public TextBox name;
+        public ComboBox classification;
+        public App cyo;
+        public el() { }
+        public void cyp() { if (cyo.Commit(() => cyo.data.AddLedgerAccount(code.Text.Trim(), name.Text.Trim(), classification.Text))) { cyn.d.Close(); cyo.AccountingPage(); } }
+        public void cyq() { cyo.data.AddLedgerAccount(code.Text.Trim(), name.Text.Trim(), classification.Text); }
+    }
+
+    private sealed class em {
+        public Form d;
+        public em() {
+        }
+    }
+
+    private sealed class en {
+        public em cyr;
+
+        public TextBox number;
+
+        public TurkishDateTimePicker date;
+
+        public ComboBox account;
+
+        public ComboBox party;
+
+        public ComboBox center;
+
+        public DataGridView g;
+
+        public Label total;
+
+        public Action update;
+
+        public bool updating;
+
+        public TextBox note;
+
+        public App cys;
+
+        private static Func<JournalLine, decimal> cyt;
+
+        private static Func<JournalLine, decimal> cyu;
+
+        private static Func<JournalLine, decimal> cyv;
+
+        private static Func<JournalLine, decimal> cyw;
+
+        public en() {
+        }
+
+        /// <summary>
+        /// A row that cannot be parsed shows its error text in the total label instead of throwing.
+        /// </summary>
+        public void cyx() {
+            try {
+                var lines = cys.ReadJournalRows(g);
+                total.Text = "TL borç: " + lines.Sum(x => x.TryDebit).ToString("N2") + " / TL alacak: " + lines.Sum(x => x.TryCredit).ToString("N2") + " / Fark: " + (lines.Sum(x => x.TryDebit) - lines.Sum(x => x.TryCredit)).ToString("N2");
+            } catch (Exception ex) { total.Text = ex.Message; }
+        }
+
+        /// <summary>
+        /// Recomputes totals only when a column from Currency through Credit (indexes 3 to 6)
+        /// changes. The updating flag stops the recalculation from re-entering itself through the
+        /// cell-change events it raises.
+        /// </summary>
+        public void cyy(object s, DataGridViewCellEventArgs e) {
+            if (updating || e.ColumnIndex < 3 || e.ColumnIndex > 6) return;
+            updating = true;
+            try {
+                update();
+            } finally {
+                updating = false;
+            }
+        }
+
+        /// <summary>
+        /// A party key is attached only for the 120 and 320 accounts; other lines carry no party.
+        /// New lines start in TRY at rate 1 with zero amounts.
+        /// </summary>
+        public void cyz() {
+            var label = account.Text;
+            g.Rows.Add(label, label == "120 Cari" || label == "320 Tedarikçi" ? cys.Key(party) : null, cys.Key(center), "TRY", 1m, 0m, 0m, 0m, 0m);
+            update();
+        }
+
+        public void cza() {
+            if (g.CurrentRow != null) g.Rows.Remove(g.CurrentRow);
+            update();
+        }
+
+        /// <summary>
+        /// EndEdit commits the cell still being edited, so the values typed last are included when
+        /// the rows are read and posted.
+        /// </summary>
+        public void czb() {
+            try {
+                g.EndEdit();
+                var lines = cys.ReadJournalRows(g);
+                if (cys.Commit(() => cys.data.PostJournal(number.Text.Trim(), date.Value.Date, note.Text, lines))) {
+                    cyr.d.Close();
+                    cys.AccountingPage();
+                }
+            } catch (Exception ex) { MessageBox.Show(ex.Message); }
+        }
+
+        private static decimal czc(JournalLine x) {
+            return x.TryDebit;
+        }
+
+        private static decimal czd(JournalLine x) {
+            return x.TryCredit;
+        }
+
+        private static decimal cze(JournalLine x) {
+            return x.TryDebit;
+        }
+
+        private static decimal czf(JournalLine x) {
+            return x.TryCredit;
+        }
+    }
+
+    private sealed class ep {
+        public ComboBox account;
+
+        public ComboBox center;
+
+        public TurkishDateTimePicker from;
+
+        public TurkishDateTimePicker to;
+
+        public DataGridView g;
+
+        public Label summary;
+
+        public Action fill;
+
+        public App czj;
+
+        private static Func<BookRow, decimal> czk;
+
+        private static Func<BookRow, DateTime> czl;
+
+        private static Func<BookRow, decimal> czm;
+
+        private static Func<BookRow, decimal> czn;
+
+        private static Func<BookRow, decimal> czo;
+
+        public ep() {
+        }
+
+        /// <summary>
+        /// Rebuilds the sub-ledger grid from all book rows. An empty account or centre key turns
+        /// that filter off. The opening balance is the debit minus credit sum of every matching row
+        /// whose business day falls before the start date. For example, 500 debit and 200 credit
+        /// before the period give a carry-over of 300. Closing is that carry-over plus the period's
+        /// net movement.
+        /// </summary>
+        public void czp() {
+            g.Rows.Clear();
+            var rows = czj.data.BookRows().Where(x => czj.Key(account) == "" || x.Account == czj.Key(account)).Where(x => czj.Key(center) == "" || x.Center == czj.Key(center)).ToList();
+            // Dates are compared through BusinessDay rather than the raw timestamp, so the opening
+            // and period windows must use the same mapping or rows would be counted twice or
+            // dropped.
+            var opening = rows.Where(x => BusinessData.BusinessDay(x.Date) < from.Value.Date).Sum(x => x.Debit - x.Credit);
+            var period = rows.Where(x => BusinessData.BusinessDay(x.Date) >= from.Value.Date && BusinessData.BusinessDay(x.Date) <= to.Value.Date).OrderBy(x => x.Date).ToList();
+            foreach (var x in period) g.Rows.Add(BusinessData.BusinessDay(x.Date).ToString("dd.MM.yyyy"), x.Number, x.Account, x.Party, x.Center, x.Currency, x.Rate, x.NativeDebit, x.NativeCredit, x.Debit, x.Credit);
+            summary.Text = "TL devir: " + opening.ToString("N2") + " / Borç: " + period.Sum(x => x.Debit).ToString("N2") + " / Alacak: " + period.Sum(x => x.Credit).ToString("N2") + " / Kapanış: " + (opening + period.Sum(x => x.Debit - x.Credit)).ToString("N2");
+        }
+
+        public void czq(object s, EventArgs e) { fill(); }
+
+        public void czr(object s, EventArgs e) { fill(); }
+
+        public void czs(object s, EventArgs e) { fill(); }
+
+        public void czt(object s, EventArgs e) { fill(); }
+
+        public void czu() { czj.ExportGrid(g, "muavin"); }
+
+        public bool czv(BookRow x) { return (czj.Key(account) == "" || x.Account == czj.Key(account)) && (czj.Key(center) == "" || x.Center == czj.Key(center)); }
+    }
+
+    private sealed class eq {
+        public DataGridView g;
+
+        public App dad;
+
+        public eq() {
+        }
+
+        public void dae() { dad.ExportGrid(g, "hesap-siniflari"); }
+    }
+
+    private sealed class er {
+        public eq daf;
+
+        public string kind;
+
+        public er() {
+        }
+
+        /// <summary>
+        /// Finance card accounts always count as assets. Other accounts are matched by their chart
+        /// class.
+        /// </summary>
+        public bool dag(BookRow row) {
+            return daf.dad.data.FinanceCards.Any(x => x.Id == row.Account) ? kind == "Varlık" : daf.dad.data.Chart.Any(x => x.Id == row.Account && x.Class == kind);
+        }
+    }
+
+    private sealed class et {
+        public CartDraft draft;
+
+        public App dal;
+
+        public et() {
+        }
+
+        /// <summary>
+        /// The draft is validated before it is added, so a rejected draft never enters the list.
+        /// </summary>
+        public void dam() {
+            dal.data.ValidateDraft(draft, false);
+            dal.data.Drafts.Add(draft);
+        }
+    }
+
+    private sealed class eu {
+        public App dan;
+
+        public string id;
+
+        public eu() {
+        }
+
+        public bool dao(CartDraft x) {
+            return x.Id == id;
+        }
+
+        public void dap() { dan.data.Drafts.RemoveAll(x => x.Id == id); }
+    }
+
+    private sealed class ev {
+        public eu dar;
+
+        public CartLine line;
+
+        public ev() {
+        }
+
+        public bool das(ItemCard x) {
+            return x.Id == line.Item;
+        }
+    }
+
+    private sealed class ew {
+        public Form d;
+
+        public ew() {
+        }
+    }
+
+    private sealed class ex {
+        public ew dat;
+
+        public DataGridView g;
+
+        public App dau;
+
+        public ex() {
+        }
+
+        /// <summary>
+        /// The dialog closes only when the cart is restored; any failure is shown and the dialog
+        /// stays open.
+        /// </summary>
+        public void dav() {
+            if (g.CurrentRow == null) return;
+            try {
+                dau.RestoreCart((string)g.CurrentRow.Cells[0].Value);
+                dat.d.Close();
+            } catch (Exception ex) { MessageBox.Show(ex.Message); }
+        }
+    }
+
+    private sealed class ey {
+        public Button back;
+
+        public ey() {
+        }
+
+        public void daw(object s, EventArgs e) {
+            back.Focus();
+        }
+    }
+
+    private sealed class fa {
+        public Form dialog;
+
+        public fa() {
+        }
+    }
+
+    private sealed class fb {
+        public fa dbf;
+
+        public TextBox password;
+
+        public App dbg;
+
+        public fb() {
+        }
+
+        /// <summary>
+        /// The backup password must be at least 12 characters. The snapshot comes from the remote
+        /// service and is encrypted locally with this password.
+        /// </summary>
+        public void dbh() {
+            if (password.Text.Length < 12) {
+                MessageBox.Show("Yedek parolası en az 12 karakter olmalı.");
+                return;
+            }
+            using (var save = new SaveFileDialog { Filter = "Şifreli işletme yedeği|*.ytbackup", FileName = "SysaNix-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".ytbackup" }) {
+                if (save.ShowDialog(dbf.dialog) != DialogResult.OK) return;
+                try {
+                    var snapshot = dbg.remote.Require(new ApiRequest { Op = "backup" }).Snapshot;
+                    BackupCrypto.Write(save.FileName, new BackupEnvelope { Tenant = snapshot.Tenant, Data = snapshot.Data, CreatedUtc = DateTime.UtcNow }, password.Text);
+                    MessageBox.Show("Şifreli yedek oluşturuldu.");
+                    dbf.dialog.Close();
+                } catch (Exception ex) { MessageBox.Show(ex.Message); }
+            }
+        }
+    }
+
+    private sealed class fc {
+        public Form dialog;
+
+        public fc() {
+        }
+    }
+
+    private sealed class fd {
+        public fc dbi;
+
+        public TextBox current;
+
+        public TextBox password;
+
+        public TextBox again;
+
+        public TextBox mfa;
+
+        public App dbj;
+
+        public fd() {
+        }
+
+        /// <summary>
+        /// The migration blob is decrypted once with the new archive password before it is written.
+        /// A blob that the password cannot open is therefore never saved to disk.
+        /// </summary>
+        public void dbk() {
+            if (password.Text.Length < 12 || password.Text != again.Text) {
+                MessageBox.Show("Yedek parolası en az 12 karakter olmalı ve tekrarı eşleşmeli.");
+                return;
+            }
+            using (var save = new SaveFileDialog { Filter = "Şifreli tam taşıma yedeği|*.ytmove", FileName = "SysaNix-Tam-Tasima-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".ytmove" }) {
+                if (save.ShowDialog(dbi.dialog) != DialogResult.OK) return;
+                try {
+                    var response = dbj.remote.Require(new ApiRequest { Op = "migration-export", Password = current.Text, ArchivePassword = password.Text, MfaCode = mfa.Text.Trim() });
+                    var blob = Convert.FromBase64String(response.MigrationBlob);
+                    // Read is called only for its check; an exception here skips the write and is
+                    // reported to the user.
+                    MigrationCrypto.Read(blob, password.Text);
+                    ArchiveCrypto.AtomicWrite(save.FileName, blob);
+                    MessageBox.Show("Tam taşıma yedeği oluşturulup doğrulandı.");
+                    dbi.dialog.Close();
+                } catch (Exception ex) { MessageBox.Show(ex.Message); }
+            }
+        }
+    }
+
+    private sealed class fe {
+        public Form d;
+
+        public LiveScaleSettings cfg;
+
+        public ComboBox transport;
+
+        public ComboBox ports;
+
+        public Action refresh;
+
+        public TextBox ip;
+
+        public NumericUpDown tcp;
+
+        public ComboBox baud;
+
+        public ComboBox bits;
+
+        public ComboBox parity;
+
+        public ComboBox stops;
+
+        public ComboBox profile;
+
+        public CheckBox auto;
+
+        public Label weight;
+
+        public Label status;
+
+        public Label raw;
+
+        public LiveScaleConnection connection;
+
+        public LiveScaleReading last;
+
+        public string message;
+
+        public bool scanning;
+
+        public string[] candidates;
+
+        public int scanIndex;
+
+        public DateTime scanStarted;
+
+        public System.Windows.Forms.Timer poll;
+
+        public System.Windows.Forms.Timer discover;
+
+        public Func<LiveScaleSettings> read;
+
+        public Action stop;
+
+        public Action<LiveScaleSettings> start;
+
+        public App dbl;
+
+        public Action<decimal> apply;
+
+        public string unit;
+
+        private static Func<string, string> dbm;
+
+        private static Func<string, string> dbn;
+
+        private static Func<string, string> dbo;
+
+        public fe() {
+        }
+
+        /// <summary>
+        /// Repopulates the port list while keeping the user's choice if the port still exists.
+        /// Otherwise it falls back to the saved port, then to the first port.
+        /// </summary>
+        public void dbp() {
+            var current = ports.Text;
+            var names = System.IO.Ports.SerialPort.GetPortNames().OrderBy(x => x).ToArray();
+            ports.Items.Clear();
+            ports.Items.AddRange(names);
+            if (names.Contains(current)) ports.SelectedItem = current;
+            else if (names.Contains(cfg.Port)) ports.SelectedItem = cfg.Port;
+            else if (names.Length > 0) ports.SelectedIndex = 0;
+        }
+
+        /// <summary>
+        /// Building the settings throws when a number field does not parse or Validate rejects the
+        /// values. Callers catch this and show the message.
+        /// </summary>
+        public LiveScaleSettings dbq() {
+            var next = new LiveScaleSettings {
+                Transport = transport.Text,
+                Port = ports.Text,
+                Address = ip.Text.Trim(),
+                TcpPort = (int)tcp.Value,
+                Baud = int.Parse(baud.Text),
+                DataBits = int.Parse(bits.Text),
+                Parity = parity.Text,
+                StopBits = stops.Text,
+                Profile = profile.Text,
+                AutoConnect = auto.Checked
+            };
+            next.Validate();
+            return next;
+        }
+
+        /// <summary>
+        /// Clearing the last reading together with the connection keeps a stale weight from being
+        /// shown or applied after a disconnect.
+        /// </summary>
+        public void dbr() {
+            scanning = false;
+            if (connection != null) { connection.Dispose(); connection = null; }
+            last = null;
+            weight.Text = "Bağlantı kapalı";
+            message = "Bağlantı kapalı; önceki ölçüm kullanılamaz.";
+        }
+
+        /// <summary>
+        /// Each connection handler checks that its connection is still the current one. Events that
+        /// arrive late from a disposed connection therefore cannot overwrite the message or the
+        /// last reading of the new one.
+        /// </summary>
+        public void dbs(LiveScaleSettings c) {
+            if (connection != null) connection.Dispose();
+            // The last reading is cleared so nothing measured on the previous connection survives
+            // a reconnect.
+            last = null;
+            var own = new LiveScaleConnection();
+            connection = own;
+            own.Status += s => { if (ReferenceEquals(connection, own)) message = s; };
+            own.Reading += r => { if (ReferenceEquals(connection, own)) { last = r; message = "Veri alınıyor; terazi ekranıyla karşılaştırın."; } };
+            own.Start(c);
+            message = "Bağlanıyor: " + (c.Transport == "COM" ? c.Port : c.Address + ":" + c.TcpPort);
+        }
+
+        public void dbt() {
+            try { scanning = false; start(read()); }
+            catch (Exception ex) { stop(); message = ex.Message; }
+        }
+
+        /// <summary>
+        /// Settings are stored per terminal and user. A failed save is reported through the
+        /// preferences' last error.
+        /// </summary>
+        public void dbu() {
+            try {
+                var c = read();
+                if (!dbl.Preferences.Set("live-scale:v1", c)) throw new Exception(dbl.Preferences.LastError);
+                message = "Bu terminal / kullanıcı için kaydedildi.";
+            } catch (Exception ex) { message = ex.Message; }
+        }
+
+        /// <summary>
+        /// Passive discovery only opens COM ports one after another, using the selected baud and
+        /// profile. Ethernet is refused because no network scan is made.
+        /// </summary>
+        public void dbv() {
+            try {
+                var c = read();
+                if (c.Transport != "COM") throw new ArgumentException("Ethernet’te IP/portu girip Bağlan seçin; ağ taraması yapılmaz.");
+                if (MessageBox.Show(d, "COM portları seçili baud ve profille sırayla yalnız okunacak. Diğer cihazlar portu kullanıyor olabilir; kullanılan cihazı kapatmayın. Devam?", "Pasif terazi bulma", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+                // The port list is sorted, and at most 32 ports are tried.
+                candidates = System.IO.Ports.SerialPort.GetPortNames().OrderBy(x => x).Take(32).ToArray();
+                if (candidates.Length == 0) throw new Exception("COM portu yok. USB sanal COM sürücüsünü kontrol edin.");
+                scanning = true; scanIndex = 0; c.Port = candidates[scanIndex++]; ports.SelectedItem = c.Port; start(c); scanStarted = DateTime.UtcNow;
+            } catch (Exception ex) { stop(); message = ex.Message; }
+        }
+
+        /// <summary>
+        /// Applies the scale weight only after a second stable reading taken after the confirmation
+        /// dialog matches the one shown in it. A load change while the dialog is open aborts the
+        /// apply instead of writing a weight the user never saw.
+        /// </summary>
+        public void dbw() {
+            try {
+                // A weight found during a port scan cannot be applied until scanning has ended and
+                // the connection is the chosen one.
+                if (scanning || connection == null) throw new Exception("Önce bağlantı ve kararlı tartımı doğrulayın.");
+                var v = connection.Current();
+                var q = v.Quantity(unit);
+                if (MessageBox.Show(d, q.ToString("0.##") + " " + unit + " seçili satış satırına uygulanacak. Terazi ekranıyla karşılaştırdınız mı?", "Ağırlığı onayla", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+                var current = connection.Current();
+                if (current.Value != v.Value || current.Unit != v.Unit) throw new Exception("Ağırlık değişti; tekrar onaylayın.");
+                apply(q); d.Close();
+            } catch (Exception ex) { message = ex.Message; }
+        }
+
+        /// <summary>
+        /// Timer tick that mirrors the connection state into the labels. When Current throws, the
+        /// catch shows the latest unstable reading, or states that there is no stable reading.
+        /// </summary>
+        public void dbx(object s, EventArgs e) {
+            status.Text = message;
+            var r = last;
+            raw.Text = r == null ? "" : "Ham veri: " + r.Raw;
+            try {
+                if (connection == null) throw new Exception();
+                var c = connection.Current();
+                weight.Text = c.Value.ToString("0.######") + " " + c.Unit + " · KARARLI";
+                // The first stable reading during a scan ends the scan on the port that produced
+                // it.
+                if (scanning) { scanning = false; message = "Terazi verisi bulundu: " + ports.Text + ". Cihaz ekranıyla doğrulayın."; }
+            } catch {
+                weight.Text = r != null && !r.Stable ? r.Value.ToString("0.######") + " " + r.Unit + " · KARARSIZ" : "Geçerli / güncel kararlı ölçüm yok";
+            }
+            // During a scan, each port gets about three seconds to produce a stable reading before
+            // the next candidate is tried.
+            if (!scanning || (DateTime.UtcNow - scanStarted).TotalSeconds <= 3) return;
+            try {
+                // When every candidate has been tried without a stable reading, the connection is
+                // stopped and the scan gives up.
+                if (scanIndex >= candidates.Length) { stop(); message = "Uyumlu kararlı veri bulunamadı. Baud/profil/terazinin sürekli çıkış ayarını kontrol edin."; return; }
+                var c = read(); c.Port = candidates[scanIndex++]; ports.SelectedItem = c.Port; start(c); scanStarted = DateTime.UtcNow;
+            } catch (Exception ex) { stop(); message = ex.Message; }
+        }
+
+        /// <summary>
+        /// The list is refreshed only when the set of ports has actually changed, so the selection
+        /// is not reset on every tick.
+        /// </summary>
+        public void dby(object s, EventArgs e) {
+            var names = System.IO.Ports.SerialPort.GetPortNames().OrderBy(x => x).ToArray();
+            if (!names.SequenceEqual(ports.Items.Cast<string>())) refresh();
+        }
+
+        /// <summary>
+        /// Timers start with the form. An auto-connect failure is shown as a message rather than
+        /// closing the dialog.
+        /// </summary>
+        public void dbz(object s, EventArgs e) {
+            poll.Start(); discover.Start();
+            if (cfg.AutoConnect) { try { start(read()); } catch (Exception ex) { message = ex.Message; } }
+        }
+
+        /// <summary>
+        /// Timers are stopped before the connection is closed and the timers disposed, so no tick
+        /// runs against a stopped connection.
+        /// </summary>
+        public void dca(object s, FormClosedEventArgs e) {
+            poll.Stop(); discover.Stop(); stop(); poll.Dispose(); discover.Dispose();
+        }
+    }
+
+    private sealed class fg {
+        public BasketRow line;
+
+        public App dch;
+
+        public fg() {
+        }
+
+        public bool dci(ItemCard x) {
+            return x.Id == line.Product.Id;
+        }
+
+        public void dcj(decimal q) { dch.ApplyScaleQuantity(line, q); }
+    }
+
+    private sealed partial class fh {
+        public TextBox search;
+
+        public DataGridView g;
+
+        public Action fill;
+
+        public Func<PartyCard> selected;
+
+        public App dck;
+
+        public fh() {
+        }
+
+        /// <summary>
+        /// The search matches name and phone together, case-insensitively in the current culture.
+        /// An empty search lists every party.
+        /// </summary>
+        public void dcl() {
+            g.Rows.Clear();
+            foreach (var x in dck.data.Parties.Where(x => (x.Name + " " + x.Phone).IndexOf(search.Text, StringComparison.CurrentCultureIgnoreCase) >= 0)) g.Rows.Add(x.Id, x.Name, x.Type, x.Phone, dck.data.PartyBalance(x.Id).ToString("N2"));
+        }
+
+        public void dcm(object s, EventArgs e) { fill(); }
+
+        public void dcn() { dck.ExportGrid(g, "Tablo"); }
+
+        /// <summary>
+        /// Returns null when no row is selected.
+        /// </summary>
+        public PartyCard dco() {
+            return g.CurrentRow == null ? null : dck.data.Parties.First(x => x.Id == (string)g.CurrentRow.Cells[0].Value);
+        }
+    }
+}

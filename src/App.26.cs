@@ -1,0 +1,350 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+partial class App : Form
+{
+ internal App()
+ {
+  Text="Valvitor Ticarî v0.23"; Width=450;Height=640;StartPosition=FormStartPosition.CenterScreen;MinimumSize=new Size(420,600);
+  var title=new Label{Text="Valvitor Ticarî",Font=new Font("Segoe UI",20F,FontStyle.Bold),Location=new Point(28,18),Size=new Size(370,40)};
+  var sub=new Label{Text="Sunucu / istemci olun; ardından hesabınızla giriş yapın.",Location=new Point(30,64),Size=new Size(378,34)};
+  var server=new Button{Text="Bu bilgisayarda sunucu kur",Bounds=new Rectangle(30,104,378,44),BackColor=Color.FromArgb(37,99,235),ForeColor=Color.White,FlatStyle=FlatStyle.Flat};server.Click+=delegate{Server();};
+  TextBox host=new TextBox{Text=Load("host"),Size=new Size(260,27)},tenant=new TextBox{Text=Load("tenant"),Size=new Size(260,27)},pin=new TextBox{Text=Load("fp"),Size=new Size(260,27)};
+  // A saved port of "" falls back to 22311; any other saved text must parse as an integer within
+  // 1–65535, or the form constructor throws.
+  var port=new NumericUpDown{Minimum=1,Maximum=65535,Value=Convert.ToInt32(Load("port")==""?"22311":Load("port")),Size=new Size(80,27)};
+  var advanced=new FlowLayoutPanel{Bounds=new Rectangle(30,196,378,136),Visible=false};
+  advanced.Controls.AddRange(new Control[]{new Label{Text="Sunucu",Size=new Size(100,24)},host,new Label{Text="Kapı",Size=new Size(100,24)},port,new Label{Text="Kod",Size=new Size(100,24)},tenant,new Label{Text="Doğrulama",Size=new Size(100,24)},pin});
+  var details=new Button{Text="Bağlantı ayrıntıları",Bounds=new Rectangle(30,156,378,34)};details.Click+=delegate{advanced.Visible=!advanced.Visible;};
+  var user=new TextBox{Text=Load("user"),Bounds=new Rectangle(142,340,266,27)};var password=new TextBox{Bounds=new Rectangle(142,375,266,27),PasswordChar='●'};var status=new Label{Bounds=new Rectangle(30,562,378,32),ForeColor=Color.FromArgb(185,28,28)};
+  var mfaToggle=new CheckBox{Text="İki adımlı doğrulama kodu",Bounds=new Rectangle(142,408,266,24)};
+  var mfaLabel=new Label{Text="Kod",Bounds=new Rectangle(30,440,105,24),Visible=false};
+  var mfa=new TextBox{Bounds=new Rectangle(142,436,266,27),Visible=false};
+  mfaToggle.CheckedChanged+=delegate{mfa.Visible=mfaLabel.Visible=mfaToggle.Checked;if(!mfaToggle.Checked)mfa.Clear();};
+  var more=new Button{Text="Onarım bilgisi yükle",Bounds=new Rectangle(30,472,150,34)};
+  var recover=new Button{Text="Parolamı unuttum",Bounds=new Rectangle(202,472,140,34)};
+  more.Click+=delegate{using(var d=new OpenFileDialog{Filter="Bağlantı profili|*.json"}){
+   // Constructing a BusinessClient from the decoded profile is done before any field is filled, so
+   // a profile it rejects throws and leaves the fields untouched.
+   if(d.ShowDialog(this)==DialogResult.OK)try{var p=WireJson.Decode<ConnectionProfile>(File.ReadAllText(d.FileName));new BusinessClient(p);host.Text=p.Host;port.Value=p.Port;tenant.Text=p.Tenant;pin.Text=p.Fingerprint;}catch(Exception ex){MessageBox.Show(ex.Message);}}};
+  recover.Click+=delegate{try{AccountRecoveryDialog(new ConnectionProfile{Host=host.Text.Trim(),Port=(int)port.Value,Tenant=tenant.Text.Trim(),Fingerprint=pin.Text.Trim()},user.Text.Trim());}catch(Exception ex){MessageBox.Show(ex.Message);}};
+  var login=new Button{Text="Giriş",Bounds=new Rectangle(30,512,378,45),BackColor=Color.FromArgb(37,99,235),ForeColor=Color.White,FlatStyle=FlatStyle.Flat};
+  login.Click+=async delegate{
+   // Re-entry guard: a second click while a login is in flight is ignored; the finally block
+   // always clears the flag and re-enables the button.
+   if(networkBusy)return;
+   networkBusy=true;login.Enabled=false;status.Text="Sunucuya bağlanılıyor…";
+   try{
+    var p=new ConnectionProfile{Host=host.Text.Trim(),Port=(int)port.Value,Tenant=tenant.Text.Trim(),Fingerprint=pin.Text.Trim()};
+    // Field values are read on the UI thread before Task.Run, because the background login must
+    // not touch controls.
+    var c=new BusinessClient(p);var username=user.Text.Trim();var secret=password.Text;var second=mfa.Text.Trim();
+    await Task.Run(()=>c.Login(username,secret,second));
+    // The password box is cleared and the profile is written only after Login returns without
+    // throwing, so a failed attempt leaves the saved profile unchanged.
+    password.Clear();Directory.CreateDirectory(Path.GetDirectoryName(profileFile));File.WriteAllText(profileFile,WireJson.Encode(p),Encoding.UTF8);
+    remote=c;role="Sunucu bağlantısı";
+    // A licence that exists but cannot be used stops here, before the business data and shell
+    // load; a null licence is let through.
+    if(c.License!=null&&!c.License.CanUse){LicenseLockedPage(c.License);return;}
+    // The basket and retained discount are reset so nothing from a previous session carries into
+    // this one.
+    data=c.Current.Data;business=data.Business;basket.Clear();retainedDiscount=0;SyncItems();Shell();ArmLicenseTimer();
+    // A leftover pending file means an earlier sale's server outcome is unknown; new records stay
+    // blocked until it is verified.
+    if(File.Exists(pendingFile))MessageBox.Show("Önceki oturumdan doğrulanacak işlem var. 'İşlemi doğrula' ile sunucu sonucunu alın. Yeni kayıt bu doğrulama tamamlanana kadar açılmaz.","İşlem doğrulaması");
+   }catch(Exception ex){status.Text="Bağlantı kurulamadı: "+ex.Message;}
+   finally{networkBusy=false;if(!login.IsDisposed)login.Enabled=true;}
+  };
+  Controls.AddRange(new Control[]{title,sub,server,details,advanced,new Label{Text="Kullanıcı",Location=new Point(30,344),Size=new Size(105,24)},user,new Label{Text="Şifre",Location=new Point(30,379),Size=new Size(105,24)},password,mfaToggle,mfaLabel,mfa,more,recover,login,status});
+ }
+ // Özel ağ: ilk kurulumu yapan kişi seçilen klasördeki işletme veritabanından Windows hizmeti oluşturur.
+ void Server()
+ {
+  using(var d=new Form{Text="İşletme sunucusunu kur",Width=620,Height=555,StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,BackColor=Color.FromArgb(248,250,252)}){
+   var name=T(216,20,350,27);var tenant=T(216,58,350,27);var user=T(216,96,350,27);var pass=T(216,134,350,28,'●');var again=T(216,172,350,28,'●');var root=T(216,210,350,27,Path.Combine(Application.StartupPath,AppName+" verisi"));
+   // The setup dialog allows only ports 1024–65535, narrower than the sign-in form's 1–65535.
+   var port=new NumericUpDown{Minimum=1024,Maximum=65535,Value=Convert.ToInt32(Load("port")=="" ? "22311" : Load("port")),Bounds=new Rectangle(216,248,80,27)};
+   var lan=new CheckBox{Text="Özel ağda paylaş (ayrıca Windows Güvenlik Duvarı izni gerekir)",Bounds=new Rectangle(216,285,350,25)};
+   var info=new Label{Bounds=new Rectangle(216,311,350,34),ForeColor=Color.FromArgb(71,85,105)};
+   var create=new Button{Text="Kurulumu oluştur ve başlat",Bounds=new Rectangle(216,357,350,38),BackColor=Color.FromArgb(37,99,235),ForeColor=Color.White,FlatStyle=FlatStyle.Flat};
+   create.Click+=async delegate{
+    // The mismatch check runs before the button is disabled, so the user can correct the fields
+    // and retry.
+    if(pass.Text!=again.Text){info.Text="Parola tekrarı eşleşmiyor.";return;}create.Enabled=false;
+    // All inputs are copied to locals before Task.Run so the provisioning work never reads
+    // controls off the UI thread.
+    try{var folder=Path.GetFullPath(root.Text);var t=tenant.Text.Trim();var b=name.Text.Trim();var u=user.Text.Trim();var p=pass.Text;var n=(int)port.Value;var network=lan.Checked;var profile=await Task.Run(()=>ServiceProvision.Create(folder,t,b,u,p,n,network));
+     Directory.CreateDirectory(Path.GetDirectoryName(profileFile));File.WriteAllText(profileFile,WireJson.Encode(profile),Encoding.UTF8);
+     var start=new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"SysaNix-Sunucu.exe"),"--root \""+folder+"\""){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden};
+     // The process is started only when no service named "SysaNix" is installed, so an installed
+     // service and a second server are never both launched.
+     bool installed=System.ServiceProcess.ServiceController.GetServices().Any(delegate(System.ServiceProcess.ServiceController x){return x.ServiceName=="SysaNix";});
+     if(!installed)Process.Start(start);
+     pass.Text="";again.Text="";MessageBox.Show("Kurulum oluşturuldu. Belirlediğiniz kullanıcıyla giriş yapın.\n\nWindows hizmeti kuruluysa sunucu otomatik başlar; kurulu değilse bu oturum için arka planda başlatılır.\n\nDiğer bilgisayarlara verilecek profil: "+Path.Combine(folder,"connection.json"));
+     // The dialog is closed before SecureLogin is called.
+     d.Close();SecureLogin();
+    }catch(Exception ex){info.Text=ex.Message;}finally{if(!create.IsDisposed)create.Enabled=true;}
+   };
+   var browse=new Button{Text="Konum seç",Bounds=new Rectangle(575,209,26,28),Font=new Font("Segoe UI",8.5F)};
+   d.Controls.AddRange(new Control[]{
+    new Label{Text="Özel ağ sunucusu", Font=new Font("Segoe UI",17,FontStyle.Bold),Bounds=new Rectangle(28,16,350,38)},
+    new Label{Text="İlk kurulum doğrudan Windows hizmeti olarak oluşturulur. Sonraki girişler ayrı bilgisayarlardan olur.",Bounds=new Rectangle(28,55,350,48),ForeColor=Color.FromArgb(71,85,105)},
+    Row("Firma / defter",20),name,Row("Sunucu kodu",58),tenant,Row("İlk kullanıcı",96),user,Row("İlk parola",134),pass,Row("Tekrar",172),again,Row("Veri klasörü",210),root,
+    browse,Row("Kapı",248),port,new Label{Text="8080/TCP",Bounds=new Rectangle(308,250,80,24)},lan,info,create
+   });
+   browse.Click+=delegate{var f=new FolderBrowserDialog{SelectedPath=root.Text,Description="Valvitor Ticarî sunucu verileri için klasör seçin"};if(f.ShowDialog(d)==DialogResult.OK)root.Text=f.SelectedPath;};d.ShowDialog(this);
+  }
+ }
+ private sealed partial class mi
+ {
+  public void Queue()
+  {
+   try{
+    // A false return means the basket was not queued, so the basket is kept as it is.
+    if(!dxr.dxp.QueueRetailBasket(batch,dxr.dxp.Key(party),cash.Value,card.Value,tender.Value,credit.Checked))return;
+    dxr.dxp.basket.Clear();dxr.dxp.retainedDiscount=0;dxr.dxp.discount.Value=0;dxr.dxp.RefreshBasket();
+    dxq.d.Close();
+    MessageBox.Show("Sepet bu bilgisayardaki şifreli kuyruğa alındı. Sunucuya satış/tahsilat kaydedilmedi. Bağlantı gelince Çevrimdışı satış kuyruğu bölümünden eşitleyin.","Bekleyen yerel kayıt");
+   }catch(Exception ex){MessageBox.Show(ex.Message,"Kuyruğa alınmadı");}
+  }
+  public void Commit()
+  {
+   // Tracking is cloned so each cart line holds its own copy, apart from the basket row.
+   var lines=dxr.dxp.basket.Select(r=>new CartLine{Tracking=WireJson.Clone<TraceSelection>(r.Tracking),Item=r.Product.Id,Qty=r.Qty,Price=r.Product.Price,VatRate=r.Product.VatRate,TaxIncluded=r.Product.TaxIncluded}).ToList();
+   // The basket is cleared only after a successful commit; a false return leaves it intact for
+   // another attempt.
+   if(!dxr.dxp.CommitTradeSale(batch,dxr.dxp.Key(party),lines,dxr.dxp.retainedDiscount,cash.Value,card.Value,tender.Value,credit.Checked))return;
+   // Change is the amount tendered minus the cash part; for example 200 tendered against 150 cash
+   // gives 50.00.
+   decimal change=tender.Value-cash.Value;
+   dxr.dxp.basket.Clear();dxr.dxp.retainedDiscount=0;dxr.dxp.discount.Value=0;dxr.dxp.RefreshBasket();
+   dxq.d.Close();
+   MessageBox.Show("Satış kaydedildi. Para üstü: "+change.ToString("N2")+" ₺");
+  }
+ }
+ private sealed class CompactLayout
+ {
+  public Action adjust;
+  public EventHandler resized;
+  public App owner;
+  public TabPage page;
+  public void Adjust()
+  {
+   if(owner.frame==null||owner.frame.IsDisposed)return;
+   // Compact mode applies only when this page is selected and the client area is under 1100 px
+   // wide.
+   bool compact=owner.tabs.SelectedTab==page&&owner.ClientSize.Width<1100;
+   owner.frame.RowStyles[0].Height=compact?60:72;
+   owner.frame.RowStyles[1].Height=compact?44:54;
+   // Compact mode stops the navigation animation and pins the column to 64 px, so a running
+   // animation cannot resize it back.
+   if(compact){owner.navAnimation.Stop();owner.frame.ColumnStyles[0].Width=64;owner.moduleTree.Visible=false;owner.rail.Visible=true;owner.navPanel.Visible=true;}
+   else{owner.frame.ColumnStyles[0].Width=owner.navOpen?224:64;owner.moduleTree.Visible=owner.navOpen;owner.rail.Visible=!owner.navOpen;owner.navPanel.Visible=true;}
+  }
+  public void OnResized(object s,EventArgs e){adjust();}
+  /// <summary>
+  /// Both handlers are removed so the form and tab control no longer keep this object alive after
+  /// teardown.
+  /// </summary>
+  public void Detach(object s,EventArgs e)
+  {
+   owner.SizeChanged-=resized;
+   if(owner.tabs!=null&&!owner.tabs.IsDisposed)owner.tabs.SelectedIndexChanged-=resized;
+  }
+ }
+ private sealed class ToolButtons
+ {
+  public List<Button> buttons;
+  public Control catalog;
+  public TableLayoutPanel table;
+  public TableLayoutPanel filters;
+  public App owner;
+  public FlowLayoutPanel bottom;
+  public void ShowCatalog()
+  {
+   using(var dialog=new Form{Text="Ürün seçimi",Size=new Size(740,450),StartPosition=FormStartPosition.CenterParent,MinimizeBox=false,MaximizeBox=false}){
+    catalog.Visible=true;catalog.Dock=DockStyle.Fill;dialog.Controls.Add(catalog);
+    // When the dialog closes, the catalog is taken off it and put back in the bottom panel,
+    // because disposing the dialog would otherwise dispose the catalog too.
+    dialog.FormClosing+=delegate{dialog.Controls.Remove(catalog);catalog.Dock=DockStyle.None;catalog.Visible=false;bottom.Controls.Add(catalog);};
+    dialog.ShowDialog(owner);
+   }
+  }
+  public void FitTools()
+  {
+   int width=Math.Max(1,bottom.ClientSize.Width);
+   // One column per 125 px, limited to 2–6; for example 500 px gives 4 columns, and 10 buttons
+   // then need 3 rows.
+   int columns=Math.Max(2,Math.Min(6,width/125));
+   // Ceiling division, so a partly filled last row still counts as a row.
+   int rows=(buttons.Count+columns-1)/columns;
+   table.SuspendLayout();table.Controls.Clear();table.ColumnStyles.Clear();table.RowStyles.Clear();
+   table.ColumnCount=columns;table.RowCount=rows;
+   for(int i=0;i<columns;i++)table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100f/columns));
+   for(int i=0;i<rows;i++)table.RowStyles.Add(new RowStyle(SizeType.Absolute,40f));
+   table.Size=new Size(width,rows*40);
+   for(int i=0;i<buttons.Count;i++)table.Controls.Add(buttons[i],i%columns,i/columns);
+   // The tool height plus 34 px is stored in Tag; Fit reads it back to size the bottom row.
+   filters.Width=width;bottom.Tag=rows*40+34;
+   table.ResumeLayout();
+  }
+ }
+ private sealed class SalePage
+ {
+  public Control page;
+  public TableLayoutPanel layout;
+  public BarcodeInput barcode;
+  public Action scan;
+  public TableLayoutPanel payment;
+  public TableLayoutPanel actions;
+  public Button cardSale;
+  public Button pay;
+  public FlowLayoutPanel bottom;
+  public Action fitTools;
+  public bool fitting;
+  public Action fit;
+  public EventHandler ready;
+  public App owner;
+  public void Scan()
+  {
+   try{
+    var decoded=owner.data.DecodeBarcode(barcode.Text);
+    // First throws when no product has the decoded id, and the catch reports that as an unreadable
+    // barcode.
+    var product=owner.products.First(x=>x.Id==decoded.Item);
+    owner.AddQuantity(product,decoded.Qty);
+    barcode.Clear();
+   }catch(Exception ex){MessageBox.Show(ex.Message,"Barkod okunamadı");}
+   // Focus goes back to the barcode box whether or not the scan worked, so scanning can continue.
+   barcode.Focus();
+  }
+  public void OnScan(object s,EventArgs e){scan();}
+  public void Submit(){barcode.Submit();}
+  public void FocusBarcode(object s,EventArgs e){if(!barcode.IsDisposed)barcode.Focus();}
+  public void RefocusBarcode(object s,EventArgs e){if(!barcode.IsDisposed)barcode.Focus();}
+  public void Fit()
+  {
+   // Fit changes row and column sizes, which raise resize events that call Fit again; the fitting
+   // flag stops that recursion.
+   if(fitting||layout.IsDisposed)return;
+   fitting=true;
+   try{
+    bool compact=layout.ClientSize.Height<520;
+    layout.RowStyles[0].Height=64;
+    layout.RowStyles[3].Height=compact?170:166;
+    layout.RowStyles[1].Height=compact?38:58;
+    layout.Padding=new Padding(compact?8:16);
+    // The side column is 32% of the width, kept between 290 and 340; for example 1000 px gives
+    // 320.
+    float side=Math.Max(290f,Math.Min(340f,layout.ClientSize.Width*0.32f));
+    // The width is assigned only when it changes, which avoids a needless layout pass.
+    if(layout.ColumnStyles[1].Width!=side)layout.ColumnStyles[1].Width=side;
+    // Half of the side column minus padding, at least 110; 320 gives 144.
+    int half=Math.Max(110,(int)(side-32f)/2);
+    int cardHeight=Math.Max(64,TextRenderer.MeasureText(cardSale.Text,cardSale.Font,new Size(half-10,int.MaxValue),TextFormatFlags.WordBreak).Height+22);
+    int sumHeight=Math.Max(compact?44:64,TextRenderer.MeasureText(owner.sum.Text,owner.sum.Font,new Size(Math.Max(180,(int)side-24),int.MaxValue),TextFormatFlags.WordBreak).Height+10);
+    int payHeight=Math.Max(compact?36:44,TextRenderer.MeasureText(pay.Text,pay.Font,new Size(Math.Max(180,(int)side-32),int.MaxValue),TextFormatFlags.WordBreak).Height+16);
+    actions.RowStyles[0].Height=sumHeight;actions.RowStyles[1].Height=cardHeight;actions.RowStyles[2].Height=payHeight;
+    // The payment row is the sum of the three action rows, so they fit with no clipping.
+    payment.RowStyles[1].Height=sumHeight+cardHeight+payHeight;
+    owner.discount.Width=Math.Max(140,(int)side-42);
+    // The bottom row height comes from the Tag that fitTools sets, plus 6 px.
+    if(fitTools!=null){fitTools();layout.RowStyles[3].Height=Convert.ToInt32(bottom.Tag)+6;}
+   }finally{fitting=false;}
+  }
+  public void OnLayoutResized(object s,EventArgs e){fit();}
+  public void OnPageResized(object s,EventArgs e){fit();}
+  public void OnBottomResized(object s,EventArgs e){fit();}
+  public void OnReady(object s,EventArgs e){if(!barcode.IsDisposed&&barcode.CanFocus)barcode.Focus();}
+  public void Detach(object s,EventArgs e){page.Enter-=ready;}
+ }
+ private sealed class CallbackRelay
+ {
+  public Action callback;
+  public void OnEvent(object s,EventArgs e){callback();}
+ }
+ private sealed class PasswordChange
+ {
+  public Form dialog;
+  public TextBox old;
+  public TextBox next;
+  public TextBox again;
+  public App owner;
+  public void Save()
+  {
+   if(next.Text!=again.Text){MessageBox.Show("Parola tekrarı eşleşmiyor.");return;}
+   try{
+    owner.remote.Require(new ApiRequest{Op="password",Name=old.Text,Password=next.Text});
+    // After a password change, sign-out is forced, because the message tells the user that all
+    // older sessions were revoked.
+    dialog.Close();owner.LogoutRemote();
+    MessageBox.Show("Parola değişti. Tüm eski oturumlar iptal edildi; yeni parolanızla giriş yapın.");
+   }catch(Exception ex){MessageBox.Show(ex.Message);}
+  }
+ }
+ private sealed class UserList
+ {
+  public List<UserInfo> users;
+  public DataGridView g;
+  public App owner;
+  public void EditSelected()
+  {
+   // The first grid cell must hold the user id; First throws if that id is missing from the list.
+   if(g.CurrentRow!=null)owner.UserEditor(users.First(x=>x.Id==(string)g.CurrentRow.Cells[0].Value));
+  }
+ }
+ private sealed class UserEditorSave
+ {
+  public App owner;
+  public UserInfo target;
+  public Form dialog;
+  public TextBox name;
+  public ComboBox type;
+  public TextBox password;
+  public CheckBox active;
+  public Func<DateTime?> expiry;
+  public void Save()
+  {
+   try{
+    owner.remote.Require(new ApiRequest{Op="user-save-timed",UserId=target==null?null:target.Id,Name=name.Text.Trim(),Role=type.Text,Password=password.Text,Active=active.Checked,SetAccessExpiry=true,AccessUntilUtc=expiry()});
+    dialog.Close();
+    // Saving your own account signs you out, so that changes to your role, password or expiry take
+    // effect.
+    if(target!=null&&target.Name==owner.remote.Name){owner.LogoutRemote();return;}
+    owner.UsersPage();
+   }catch(Exception ex){MessageBox.Show(ex.Message);}
+  }
+ }
+ private sealed class AuditExport
+ {
+  public DataGridView g;
+  public App owner;
+  public void Export(){owner.ExportGrid(g,"islem-gunlugu");}
+ }
+ private sealed partial class ne
+ {
+  public TextBox password;
+  public App owner;
+  public void ExportBackup()
+  {
+   using(var d=new SaveFileDialog{Filter="Şifreli işletme yedeği|*.ytbackup",FileName="SysaNix-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".ytbackup"}){
+    if(d.ShowDialog(owner)==DialogResult.OK)try{
+     var response=owner.remote.Require(new ApiRequest{Op="backup"});
+     var snapshot=response.Snapshot;
+     // Missing delivery numbers or archives are stored as empty objects, so the backup envelope
+     // never holds null for them.
+     BackupCrypto.Write(d.FileName,new BackupEnvelope{Tenant=snapshot.Tenant,Data=snapshot.Data,DeliveryNumbers=response.DeliveryNumbers??new EDocumentNumberState(),DeliveryArchives=response.DeliveryArchives??new List<EDeliveryState>(),CreatedUtc=DateTime.UtcNow},password.Text);
+     MessageBox.Show("Şifreli yedek oluşturuldu.");
+    }catch(Exception ex){MessageBox.Show(ex.Message);}
+   }
+  }
+ }
+}

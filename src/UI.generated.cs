@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Drawing;
+using System.Windows.Forms;
+using System.Security.Cryptography;
+using System.Text;
+using System.Collections.Generic;
+using System.Linq;
+
+partial class App : Form
+{
+ void ServiceStatusEditor(string id){using(var d=Editor("Servis durum / not")){var f=Flow(d,true);
+  var state=Select(f,"Yeni durum",BusinessData.ServiceStates.Where(x=>x!="Teslim edildi").ToArray());
+  state.SelectedItem=data.Services.First(s=>s.Id==id).Status;
+  var note=Field(f,"İşlem açıklaması","");
+  f.Controls.Add(Btn("Durumu kaydet",()=>{if(Commit(()=>data.ChangeServiceStatus(id,state.Text,note.Text,1870)))ServiceDetails(id);},true));
+  f.Controls.Add(Btn("Yalnız not ekle",()=>{if(Commit(()=>data.ChangeServiceStatus(id,null,note.Text,1870)))ServiceDetails(id);},false));
+  d.ShowDialog(this);
+ }}
+ void ServiceQuoteEditor(string id){using(var d=new Form{Text="Servis parça / işçilik teklifi",Size=new Size(1200,800),StartPosition=FormStartPosition.CenterParent,Font=Font,BackColor=bg}){
+  var f=Flow(d,true);var choose=Select(f,"Stoktan parça veya hizmet kartı",data.Items.Select(x=>x.Id+" | "+x.Name).ToArray());
+  var grid=Table(new[]{"Kod","Ürün","Birim","Miktar","Fiyat","İndirim %","KDV %","Dahil?","Matrah","KDV","Toplam"},260);grid.Width=1100;grid.ReadOnly=false;for(int i=0;i<3;i++)grid.Columns[i].ReadOnly=true;for(int i=8;i<11;i++)grid.Columns[i].ReadOnly=true;
+  grid.Columns.RemoveAt(7);grid.Columns.Insert(7,new DataGridViewCheckBoxColumn{Name="Dahil?",HeaderText="Dahil?"});
+  f.Controls.Add(Btn("Parça / hizmet satırı ekle",()=>Row(grid,choose.Text.Split(new[]{" | "},StringSplitOptions.None)[0]),false));
+  f.Controls.Add(Btn("Seçili parçada seri / lot",()=>EditGridTracking(grid),false));
+  f.Controls.Add(grid);var labor=Number(f,"Ayrı işçilik ücreti (0: eklenmez)",0,0,100000000);var vat=Number(f,"İşçilik KDV oranı (%)",0,0,100);CheckBox labInc=new CheckBox{Text="İşçilik ücreti KDV dahil",AutoSize=true};f.Controls.Add(labInc);f.Controls.Add(L("",10));
+  f.Controls.Add(Btn("Yeni teklif sürümü kaydet",()=>{var lines=new List<DocumentLine>();foreach(DataGridViewRow r in grid.Rows){if(!Convert.ToBoolean(r.Cells[7].Value??false))continue;lines.Add(new DocumentLine{Product=Convert.ToString(r.Cells[0].Value),Product_Name=Convert.ToString(r.Cells[1].Value),Unit=Convert.ToString(r.Cells[2].Value),Qty=Dec(Convert.ToString(r.Cells[3].Value)),Price=Dec(Convert.ToString(r.Cells[4].Value)),Discount=Dec(Convert.ToString(r.Cells[5].Value)),Vat=Dec(Convert.ToString(r.Cells[6].Value)),VatIncluded=Convert.ToBoolean(r.Cells[7].Value??false),Tracking=r.Tag as TraceSelection});}Commit(()=>data.AddServiceQuote(id,lines,DeCents(labor.Value),Convert.ToInt32(vat.Value),labInc.Checked,1870));ServiceDetails(id);},true));d.ShowDialog(this);}}
+ void ServiceConsentEditor(string id){using(var d=Editor("Müşteri teklif onayı")){var f=Flow(d,true);var quote=data.ServiceCases.First(s=>s.Id==id).Quotes.LastOrDefault();if(quote==null){MessageBox.Show("Önce teklif oluşturun.");return;}f.Controls.Add(L("Teklif "+quote.Version+" / "+quote.Lines.Sum(x=>x.Total).ToString("N2")+" ₺",18));var customer=Field(f,"Onay veren müşteri adı","");var channel=Select(f,"Onay kanalı",new[]{"Yüz yüze","Telefon görüşmesi","Yazılı mesaj","İmzalı form"});var note=Field(f,"Onay açıklaması / belge referansı","");
+  f.Controls.Add(L("",10));f.Controls.Add(Btn("Alınan onayı kaydet",()=>{if(Commit(()=>data.ConfirmServiceQuote(id,customer.Text,channel.Text,note.Text,DateTime.UtcNow)))ServiceDetails(id);},true));d.ShowDialog(this);}}
+ void ServiceBillEditor(string id){using(var d=Editor("Servis satış belgesi")){var f=Flow(d,true);var n=Field(f,"Belge numarası",PlanNumber("SRV"));var depot=Select(f,"Parça çıkış deposu",DepotOptions());f.Controls.Add(L("",10));f.Controls.Add(Btn("Belgeyi oluştur",()=>{if(Commit(()=>data.CreateServiceBill(id,n.Text,depot.Text,1870)))ServiceDetails(id);},true));d.ShowDialog(this);}}
+ void ServiceDeliveryEditor(string id){using(var d=Editor("Servis teslimi ve garanti")){var f=Flow(d,true);var recipient=Field(f,"Teslim alan adı","");var warranty=Number(f,"Kaydedilen garanti süresi (ay)",0,0,36);CheckBox credit=new CheckBox{Text="Varsa açık borçla teslimi kabul ediyorum",AutoSize=true};f.Controls.Add(credit);
+  f.Controls.Add(Btn("Teslimi kaydet",()=>{if(Commit(()=>data.DeliverService(id,recipient.Text,Convert.ToInt32(warranty.Value),credit.Checked,1870)))ServiceDetails(id);},true));d.ShowDialog(this);}}
+ void ServicePhotoEditor(string id){using(OpenFileDialog open=new OpenFileDialog{Filter="Fotoğraf|*.jpg;*.jpeg;*.png"})if(open.ShowDialog(this)==DialogResult.OK)try{if(new FileInfo(open.FileName).Length>15000000)throw new ArgumentException("Dosya en fazla 15 MB olmalı.");var source=Image.FromFile(open.FileName);byte[] bytes;using(source){double ratio=Math.Min(1.0,1280.0/Math.Max(source.Width,source.Height));using(var small=new Bitmap(Math.Max(1,(int)(source.Width*ratio)),Math.Max(1,(int)(source.Height*ratio)))){using(var g=Graphics.FromImage(small))g.DrawImage(source,0,0,small.Width,small.Height);using(var ms=new MemoryStream()){var encoder=System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders().First(x=>x.MimeType=="image/jpeg");using(var p=new System.Drawing.Imaging.EncoderParameters(1)){p.Param[0]=new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality,65L);small.Save(ms,encoder,p);}bytes=ms.ToArray();}}}if(Commit(()=>data.AddServicePhoto(id,open.FileName,open.SafeFileName,bytes,1870)))ServiceDetails(id);}catch(Exception ex){MessageBox.Show(ex.Message);}}
+ void SessionsPage(){try{var list=remote.Require(new ApiRequest{Op="session-list"}).Sessions;var f=Page("Açık oturumlar");f.Controls.Add(L("",11));var g=Table(new[]{"Oturum kimliği","Kullanıcı","Rol","Giriş zamanı","Bitiş zamanı","Bu oturum"},320);foreach(var s in list)g.Rows.Add(s.Id,s.Name,s.Role,s.StartedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"),s.ExpiresUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"),s.Current?"Evet":"");f.Controls.Add(g);
+ f.Controls.Add(Btn("Yenile",SessionsPage,false));f.Controls.Add(Btn("Seçilen oturumu kapat",()=>{if(g.CurrentRow==null)return;var t=Convert.ToString(g.CurrentRow.Cells[0].Value);remote.Require(new ApiRequest{Op="session-logout",Token=t});if(t==remote.Token){remote=null;data=null;Login();}else SessionsPage();},false));f.Controls.Add(L("",10));}
+ catch(Exception ex){MessageBox.Show(ex.Message,"Oturum listesi açılamadı");}}
+bool TryResumeTicket()
+{
+ string[] args=Environment.GetCommandLineArgs();int i=Array.IndexOf(args,"--resume-ticket");
+ if(i<0||i+1>=args.Length)return false;
+ try{
+  string file=Path.GetFullPath(args[i+1]);if(new FileInfo(file).Length>20000)throw new InvalidDataException("Oturum dosyası geçersiz.");
+  var bytes=ProtectedData.Unprotect(File.ReadAllBytes(file),null,DataProtectionScope.CurrentUser);
+  var ticket=WireJson.Decode<StartupTicket>(Encoding.UTF8.GetString(bytes));
+  if(ticket.ExpiresUtc<DateTime.UtcNow)throw new InvalidOperationException("Başlangıç oturumu zaman aşımına uğradı.");
+  var c=new BusinessClient(ticket.Profile){Token=ticket.Token,Name=ticket.Name,Role=ticket.Role};
+  c.Read();remote=c;data=c.Current.Data;business=data.Business;role="Sunucu bağlantısı";SyncItems();
+  File.Delete(file);Shell();return true;
+ }catch(Exception ex){MessageBox.Show("Başlangıç oturumu açılamadı. Normal giriş kullanabilirsiniz.\n"+ex.Message);return false;}
+}
+
+ Func<TraceSelection> RawTraceFields(FlowLayoutPanel f,string title,TraceSelection value)
+ {
+  f.Controls.Add(L(title,12));var lot=Field(f,"Lot numarası (Seri yönteminde boş bırakın)",value==null?"":(value.Lot??""));lot.MaxLength=100;f.Controls.Add(L("",10));var serials=new TextBox{Multiline=true,ScrollBars=ScrollBars.Vertical,Width=560,Height=100,MaxLength=110000,Text=value==null||value.Serials==null?"":string.Join(Environment.NewLine,value.Serials)};f.Controls.Add(serials);
+  return ()=>new TraceSelection{Lot=lot.Text.Trim(),Serials=serials.Lines.Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray()};
+ }
+ Func<TraceSelection> TraceFields(FlowLayoutPanel f,string item,TraceSelection value)
+ {
+  if(data.TrackingMode(item)=="Yok")return()=>null;
+  return RawTraceFields(f,data.Items.First(x=>x.Id==item).Name+" / "+data.TrackingMode(item)+" seçimi",value);
+ }
+ void EditGridTracking(DataGridView g)
+ {
+  if(g.CurrentRow==null)return;
+  var row=g.CurrentRow;string item=Convert.ToString(row.Cells[0].Value);
+  using(var d=Editor("Belge satırı / seri ve lot")){var f=Flow(d,true);var get=TraceFields(f,item,row.Tag as TraceSelection);f.Controls.Add(L("",10));f.Controls.Add(Btn("Seçimi uygula",()=>{row.Tag=get();},true));d.ShowDialog(this);}
+ }
+ Dictionary<string,Func<TraceSelection>> ProductionTraceFields(FlowLayoutPanel f,string id)
+ {
+  var job=data.ProductionJobs.First(x=>x.Id==id);var recipe=data.Recipes.First(r=>r.Id==job.Recipe);var result=new Dictionary<string,Func<TraceSelection>>();
+  foreach(var req in data.MaterialPlan(id))
+   foreach(var mode in new[]{"Üretim sarfı","Üretim firesi"})
+   {
+    decimal q=mode=="Üretim sarfı"?req.Normal:req.Waste;if(q<=0||data.TrackingMode(req.Item)=="Yok")continue;
+    string key=mode+"|"+req.Item;TraceSelection value=null;if(job.TraceChoices!=null)job.TraceChoices.TryGetValue(key,out value);
+    f.Controls.Add(L(mode+" / miktar "+q.ToString("0.##"),12));result[key]=TraceFields(f,req.Item,value);
+   }
+  if(data.TrackingMode(recipe.Product)!="Yok"){string key="Üretim girişi|"+recipe.Product;TraceSelection value=null;if(job.TraceChoices!=null)job.TraceChoices.TryGetValue(key,out value);f.Controls.Add(L("Mamul girişi / miktar "+job.Qty.ToString("0.##"),12));result[key]=TraceFields(f,recipe.Product,value);}
+  return result;
+ }
+ void TrackingPage(){
+  var f=Page("Seri / lot ve kalite");f.Controls.Add(L("",11));
+  var g=Table(new[]{"Stok kodu","Ürün","Yöntem","Seri / lot","Depo","Miktar","Kalite"},330);
+  foreach(var x in data.TraceStocks().OrderBy(x=>x.Item).ThenBy(x=>x.Key))g.Rows.Add(x.Item,data.Items.First(i=>i.Id==x.Item).Name,x.Mode,x.Key,x.Depot,x.Qty,x.Blocked?"Bloke":"Serbest");
+  f.Controls.Add(g);
+  f.Controls.Add(Btn("Kartın takip yöntemini seç",()=>{using(var d=Editor("Stok takip yöntemi")){var x=Flow(d,true);var item=Select(x,"Açılışsız / hareketsiz kart",data.Items.Where(i=>!i.ServiceOnly&&i.Opening==0&&!data.Entries.Any(e=>e.Item==i.Id)).Select(i=>i.Id+" | "+i.Name).ToArray());var mode=Select(x,"Takip yöntemi",BusinessData.TrackingModes);x.Controls.Add(Btn("Takibi kaydet",()=>{if(Commit(()=>data.SetTrackingMode(item.Text.Split(new[]{" | "},StringSplitOptions.None)[0],mode.Text,1870)))Screen(2);},true));d.ShowDialog(this);}},true));
+  f.Controls.Add(Btn("Satılan / eski kimlik ara",()=>{using(var d=Editor("Seri veya lot geçmişi ara")){var x=Flow(d,true);var item=Select(x,"Takipli stok kartı",data.Items.Where(i=>data.TrackingMode(i.Id)!="Yok").Select(i=>i.Id+" | "+i.Name).ToArray());var key=Field(x,"Seri / lot numarası","");x.Controls.Add(Btn("Geçmişi aç",()=>{if(Commit(()=>data.SearchTraceKey(item.Text.Split(new[]{" | "},StringSplitOptions.None)[0],key.Text,1870)))Screen(2);},true));d.ShowDialog(this);}},false));
+  f.Controls.Add(Btn("Seçili kimliğin geçmişi",()=>{if(g.CurrentRow!=null&&Commit(()=>data.SearchTraceKey(Convert.ToString(g.CurrentRow.Cells[0].Value),Convert.ToString(g.CurrentRow.Cells[3].Value),1870)))Screen(2);},false));
+  f.Controls.Add(Btn("Bloke et / serbest bırak",()=>{if(g.CurrentRow!=null&&Commit(()=>data.SetTraceBlocked(Convert.ToString(g.CurrentRow.Cells[0].Value),Convert.ToString(g.CurrentRow.Cells[3].Value),Convert.ToString(g.CurrentRow.Cells[6].Value)!="Bloke",1870)))Screen(2);},false));
+  f.Controls.Add(Btn("CSV dışa aktar",()=>{using(var d=new SaveFileDialog{Filter="CSV|*.csv",FileName="seri-lot-hareketleri.csv"})if(d.ShowDialog()==DialogResult.OK)Commit(()=>data.ExportCsv(d.FileName,BusinessData.CsvReport("TraceHistory")));},false));
+  f.Controls.Add(L("",10));
+ }
+ bool HasTrace(TraceSelection t,string key){return t!=null&&(t.Lot==key||(t.Serials!=null&&t.Serials.Contains(key)));}
+}

@@ -1,0 +1,287 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Windows.Forms;
+
+partial class App : Form
+{
+    private void InstallSessionTools()
+    {
+        if (remote == null) return;
+        var session = new ToolStripDropDownButton("Oturum / Yönetim"); tools.Items.Add(session);
+        var userItems = new[] { "Kullanıcılar", "İşlem günlüğü", "Yedekleme", "Excel / CSV aktarım", "Lisans", "Parolam", "Çıkış" };
+        var handlers = new Action[] { UsersPage, AuditPage, BackupView, ImportPage, LicensePage, ChangePassword, LogoutRemote };
+        for (int i = 0; i < userItems.Length; i++)
+        { Action handler = handlers[i]; var item = new ToolStripMenuItem(userItems[i]); if (i < 4) item.Enabled = remote.Role == "Yönetici"; item.Click += (s, e) => handler(); session.DropDownItems.Add(item); }
+        var sessions = new ToolStripMenuItem("Açık oturumlar") { Enabled = remote.Role == "Yönetici" };
+        sessions.Click += (s, e) => SessionsPage();
+        session.DropDownItems.Add(sessions);
+        var twoFactor = new ToolStripMenuItem("İki aşamalı doğrulama");
+        twoFactor.Click += (s, e) => MultiFactorPage();
+        session.DropDownItems.Add(twoFactor);
+        Tool("İşlemi doğrula", ResolvePendingUI);
+    }
+
+    private void LoadRemote() { data = remote.Read().Data; business = data.Business; SyncItems(); }
+    private void LogoutRemote()
+    { StopLicenseTimer(); try { remote.Logout(); } catch { } remote = null; data = new BusinessData(); basket.Clear(); retainedDiscount = 0; SecureLogin(); }
+    private void ChangePassword()
+    {
+        using (var d = Editor("Parola değiştir")) { var f = Flow(d, true); var old = Field(f, "Mevcut parola", ""); old.UseSystemPasswordChar = true; var next = Field(f, "Yeni parola (6–128 karakter)", ""); next.UseSystemPasswordChar = true; var again = Field(f, "Yeni parola tekrar", ""); again.UseSystemPasswordChar = true;
+            f.Controls.Add(Btn("Parolayı değiştir", delegate { if (next.Text.Length < 6 || next.Text != again.Text) throw new InvalidOperationException("Yeni parolayı iki kez aynı yazın; en az 6 karakter."); remote.Require(new ApiRequest { Op = "change-password", OldPassword = old.Text, NewPassword = next.Text }); MessageBox.Show("Parola değiştirildi; diğer oturumlar kapatıldı."); d.Close(); }, true)); d.ShowDialog(this); }
+    }
+    private void UsersPage()
+    {
+        try
+        {
+            var users = remote.Require(new ApiRequest { Op = "users" }).Users;
+            var p = Page("Kullanıcılar ve roller");
+            p.Controls.Add(L("", 10));
+            var g = Table(new[] { "Kimlik", "Kullanıcı", "Rol", "Durum", "Erişim bitişi" }, 300);
+            foreach (UserInfo u in users)
+                g.Rows.Add(u.Id, u.Name, u.Role, !u.Active ? "Kapalı" : u.AccessUntilUtc.HasValue && u.AccessUntilUtc.Value <= DateTime.UtcNow ? "Süresi doldu" : "Etkin",
+                    u.AccessUntilUtc.HasValue ? u.AccessUntilUtc.Value.ToLocalTime().ToString("dd.MM.yyyy HH:mm") : "Süresiz");
+            p.Controls.Add(g);
+            p.Controls.Add(Btn("Kullanıcı ekle", delegate { UserEditor(null); }, true));
+            p.Controls.Add(Btn("Kullanıcı / rol / parola düzenle", delegate { var selected = g.CurrentRow == null ? null : users.SingleOrDefault(u => u.Id == LState.Text(g.CurrentRow.Cells[0].Value)); UserEditor(selected); }, false));
+        }
+        catch (Exception ex) { MessageBox.Show(ex.Message); }
+    }
+    private void UserEditor(UserInfo target)
+    {
+        using (var d = Editor("Kullanıcı"))
+        {
+            var f = Flow(d, true); var name = Field(f, "Kullanıcı adı", target == null ? "" : target.Name); var type = Select(f, "Rol", ServerUser.Roles); if (target != null) type.SelectedItem = target.Role;
+            var password = Field(f, target == null ? "Parola (6–128 karakter)" : "Yeni parola (değişmeyecekse boş bırak)", ""); password.UseSystemPasswordChar = true;
+            var active = new CheckBox { Text = "Etkin kullanıcı", Checked = target == null || target.Active, AutoSize = true }; f.Controls.Add(active);
+            var expiry = AccessExpiryFields(f, target);
+            f.Controls.Add(Btn("Kaydet", delegate { remote.Require(new ApiRequest { Op = target == null ? "create-user" : "update-user", Name = name.Text, NewPassword = password.Text, Role = (string)type.SelectedItem, Active = active.Checked, UserId = target == null ? null : target.Id, AccessUntilUtc = AccessExpiry(expiry) }); d.Close(); UsersPage(); }, true));
+            d.ShowDialog(this);
+        }
+    }
+    private void AuditPage()
+    {
+        try
+        {
+            var records = remote.Require(new ApiRequest { Op = "audit" }).Audit;
+            var p = Page("İşlem günlüğü"); p.Controls.Add(L("", 10));
+            var g = Table(new[] { "Zaman", "Kullanıcı kimliği", "İşlem", "Açıklama", "Veri sürümü" }, 460);
+            foreach (var x in records) g.Rows.Add(x.Utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), x.User, x.Action, x.Detail, x.Revision);
+            p.Controls.Add(g);
+            p.Controls.Add(Btn("CSV dışa aktar", ExportAudit, false));
+        }
+        catch (Exception ex) { MessageBox.Show(ex.Message); }
+    }
+    private void StorePending(ApiRequest q)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(pendingFile));
+        string json = WireJson.Encode(new PendingWrite { User = remote.Name, Tenant = remote.Profile.Tenant, Fingerprint = remote.Profile.Fingerprint, Request = q });
+        byte[] cipher = ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, DataProtectionScope.CurrentUser);
+        string temp = pendingFile + ".tmp"; File.WriteAllBytes(temp, cipher);
+        if (File.Exists(pendingFile)) File.Replace(temp, pendingFile, null); else File.Move(temp, pendingFile);
+    }
+    private ApiRequest ReadPending()
+    {
+        var cipher = File.ReadAllBytes(pendingFile);
+        var p = WireJson.Decode<PendingWrite>(Encoding.UTF8.GetString(ProtectedData.Unprotect(cipher, null, DataProtectionScope.CurrentUser)));
+        if (p.User != remote.Name && remote.Role != "Yönetici" || p.Tenant != remote.Profile.Tenant || p.Fingerprint != remote.Profile.Fingerprint) throw new InvalidOperationException("Bekleyen işlem başka kullanıcı/işletmeye ait; o hesapla doğrulayın.");
+        return p.Request;
+    }
+    private bool CommitRemote(Action action)
+    {
+        if (File.Exists(pendingFile)) { ShowOperationProblem("Önce 'İşlemi doğrula' ile bekleyen kaydın sonucunu alın. Yeni işlem gönderilmedi.", "Bekleyen işlem", true); return false; }
+        string snapshot = WireJson.Encode(data);
+        try
+        {
+            action();
+            data.Validate();
+            var q = new ApiRequest { Op = "commit", Data = WireJson.Clone(data), RequestId = Guid.NewGuid().ToString("N"), Revision = remote.Current.Revision };
+            StorePending(q);
+            var response = remote.Call(q);
+            if (!response.Ok)
+            {
+                File.Delete(pendingFile); data = WireJson.Decode<BusinessData>(snapshot);
+                if (response.Code == "CONFLICT") { LoadRemote(); ClearRemoteTabs(); Home(); ShowOperationProblem(response.Error, "Kayıtlar güncellendi", false); return false; }
+                throw new InvalidOperationException(response.Error);
+            }
+            File.Delete(pendingFile);
+            remote.Current = response.Snapshot; data = response.Snapshot.Data; business = data.Business; SyncItems(); return true;
+        }
+        catch (Exception ex)
+        {
+            if (!File.Exists(pendingFile)) data = WireJson.Decode<BusinessData>(snapshot);
+            SyncItems(); ShowOperationProblem(ex.Message, "İşlem sonucu", File.Exists(pendingFile)); return false;
+        }
+    }
+    private void ClearRemoteTabs()
+    { basket.Clear(); retainedDiscount = 0; if (tabs == null) return; while (tabs.TabCount > 0) { var p = tabs.TabPages[0]; tabs.TabPages.Remove(p); p.Dispose(); } }
+    private void ImportLegacy()
+    {
+        if (File.Exists(pendingFile)) { MessageBox.Show("Önce bekleyen işlemi doğrulayın."); return; }
+        using (var picker = new OpenFileDialog { Filter = "0.11 işletme kaydı / yedek|*.json;*.bak" })
+        {
+            if (picker.ShowDialog(this) != DialogResult.OK) return;
+            try
+            {
+                if (new FileInfo(picker.FileName).Length > 10000000) throw new InvalidDataException("Dosya sınırı aşıldı.");
+                var import = BusinessData.Load(picker.FileName); LoadRemote();
+                var review = ConfirmRestore(import, Path.GetFileName(picker.FileName), null); if (review == null) return;
+                var response = SubmitRestore(new ApiRequest { Op = "restore", Revision = review.Revision, Data = review.Candidate });
+                remote.Current = response.Snapshot; data = response.Snapshot.Data; business = data.Business; SyncItems(); ClearRemoteTabs(); Home();
+                MessageBox.Show("Yerel kayıt doğrulanarak sunucuya aktarıldı. Eski dosya değiştirilmedi.");
+            }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
+        }
+    }
+    private void RecoverRestore()
+    { if (File.Exists(pendingFile)) { MessageBox.Show("Önce bekleyen işlemi doğrulayın."); return; } try { LoadRemote(); if (MessageBox.Show("Kayıtlar son geri yükleme öncesi kurtarma kopyasına dönecek. Devam?", "Kurtarma", MessageBoxButtons.YesNo) != DialogResult.Yes) return; var response = SubmitRestore(new ApiRequest { Op = "recover", Revision = remote.Current.Revision }); remote.Current = response.Snapshot; data = response.Snapshot.Data; business = data.Business; SyncItems(); ClearRemoteTabs(); Home(); MessageBox.Show("Geri yükleme öncesi kayıtlar kurtarıldı."); } catch (Exception ex) { MessageBox.Show(ex.Message); } }
+    private void ResolvePendingUI()
+    {
+        try
+        {
+            if (!File.Exists(pendingFile)) { LoadRemote(); MessageBox.Show("Bekleyen işlem yok. Sunucu kayıtları güncellendi."); return; }
+            var q = ReadPending();
+            var r = remote.Require(new ApiRequest { Op = "operation-status", RequestId = q.RequestId });
+            bool committed = r.Code == "APPLIED";
+            if (!committed)
+            {
+                byte[] cipher = File.ReadAllBytes(pendingFile);
+                var saved = WireJson.Decode<PendingWrite>(Encoding.UTF8.GetString(ProtectedData.Unprotect(cipher, null, DataProtectionScope.CurrentUser)));
+                if (saved.User == remote.Name)
+                { r = remote.Call(q); if (!r.Ok && r.Code != "CONFLICT") throw new InvalidOperationException(r.Error); committed = r.Ok; }
+            }
+            LoadRemote(); File.Delete(pendingFile); ClearRemoteTabs(); Home(); MessageBox.Show(committed ? "İşlem sunucuda doğrulandı; yalnızca bir kez kaydedildi." : "İşlem sunucuya kaydedilmemiş. Güncel kayıtlar alındı; işlemi yeniden hazırlayabilirsiniz.");
+        }
+        catch (Exception ex) { ShowOperationProblem("Doğrulama tamamlanmadı. Bekleyen işlem korunuyor.\n" + ex.Message, "İşlem doğrulama", true); }
+    }
+    private ApiResponse SubmitRestore(ApiRequest q)
+    {
+        q.RequestId = Guid.NewGuid().ToString("N"); StorePending(q); var r = remote.Call(q); if (!r.Ok) { File.Delete(pendingFile); throw new InvalidOperationException(r.Error); } File.Delete(pendingFile); return r;
+    }
+    private void ServerBackupPage()
+    {
+        var p = Page("Veri yedekleme");
+        p.Controls.Add(Btn("Format / bilgisayar taşıma tam yedeği", MigrationPage, true));
+        p.Controls.Add(L("", 20));
+        p.Controls.Add(L("", 10));
+        var pass = Field(p, "Yedek parolası (en az 12 karakter)", ""); pass.UseSystemPasswordChar = true;
+        p.Controls.Add(Btn("0.11 yerel kaydını içe aktar", ImportLegacy, false));
+        p.Controls.Add(Btn("Son geri yüklemeyi geri al", RecoverRestore, false));
+        p.Controls.Add(Btn("Şifreli yedek al", delegate { remote.Require(new ApiRequest { Op = "backup-export", BackupPassword = pass.Text }); MessageBox.Show("Sunucudaki yedek paketi oluşturuldu."); }, true));
+        p.Controls.Add(Btn("Şifreli yedeği geri yükle", delegate { using (var picker = new OpenFileDialog { Filter = "Yedek|*.json" }) if (picker.ShowDialog(this) == DialogResult.OK) { remote.Require(new ApiRequest { Op = "backup-import", Path = picker.FileName, BackupPassword = pass.Text }); MessageBox.Show("Yedek sunucuda güvenli şekilde geri yüklendi."); LoadRemote(); Home(); } }, false));
+    }
+    private string CurrentDeliveryDocument(string id)
+    {
+        return ServiceDeliveryDocument.Build(data, id, CurrentTradeRole, DateTime.UtcNow);
+    }
+    private void ShowServiceDeliveryDocument(string id)
+    {
+        try { DocumentWindow(CurrentDeliveryDocument(id), null); }
+        catch (Exception ex) { ShowOperationProblem(ex.Message, "Servis teslim belgesi", false); }
+    }
+    private void SaveServiceDeliveryDocument(string id)
+    {
+        try
+        {
+            string document = CurrentDeliveryDocument(id);
+            using (var save = new SaveFileDialog { Filter = "Teslim belgesi metni|*.txt", FileName = "Servis-Teslim-Belgesi.txt" })
+                if (save.ShowDialog(this) == DialogResult.OK) File.WriteAllText(save.FileName, document, new UTF8Encoding(true));
+        }
+        catch (Exception ex) { ShowOperationProblem(ex.Message, "Teslim belgesi kaydedilemedi", false); }
+    }
+
+    private void ServiceEditor(ServiceCard card)
+    {
+        LegacyServiceEditor(card);
+    }
+    private void Service()
+    {
+        var p = Page("Teknik servis");
+        var search = Input(""); search.Width = 700; p.Controls.Add(search);
+        var g = Table(new[] { "Kayıt", "Tarih", "Müşteri", "Cihaz", "Seri / IMEI", "Teknisyen", "Durum", "Önceki servis" }, 330);
+        Action fill = delegate
+        {
+            g.Rows.Clear(); string q = search.Text.ToLowerInvariant();
+            foreach (ServiceCard c in data.Services.OrderByDescending(x => x.Date))
+            {
+                string name = data.Parties.First(x => x.No == c.PartyNo).Name;
+                ServiceCase previous = string.IsNullOrWhiteSpace(c.PreviousCaseId) ? null : data.ServiceCases.FirstOrDefault(x => x.Id == c.PreviousCaseId);
+                string history = previous == null ? (string.IsNullOrWhiteSpace(c.Serial) ? "" : "Seri/IMEI eşleşmesi yok") : "Bağlı";
+                if (q.Length > 0 && !(c.Id + name + c.Device + c.Serial + c.Technician + c.Status + history).ToLowerInvariant().Contains(q)) continue;
+                g.Rows.Add(c.Id, BusinessData.BusinessDay(c.Date).ToString("dd.MM.yyyy"), name, c.Device, c.Serial, c.Technician, c.Status, history);
+            }
+        };
+        search.TextChanged += delegate { fill(); }; fill(); p.Controls.Add(g);
+        var actions = new FlowLayoutPanel { Width = 1020, Height = 110 };
+        actions.Controls.Add(Btn("Cihaz kabul", delegate { ServiceEditor(null); }, true));
+        actions.Controls.Add(Btn("Kabul bilgilerini düzenle", delegate { if (g.CurrentRow != null) ServiceInfoEditor(LState.Text(g.CurrentRow.Cells[0].Value)); }, false));
+        actions.Controls.Add(Btn("Servis işlemleri / geçmiş", delegate { if (g.CurrentRow != null) OpenServiceCase(LState.Text(g.CurrentRow.Cells[0].Value)); }, false));
+        actions.Controls.Add(Btn("CSV dışa aktar", delegate { ExportServices(); MessageBox.Show("Servis kayıtları aktarıldı."); }, false));
+        if (IsTechnician) foreach (Button b in actions.Controls.OfType<Button>().Where(b => b.Text != "Servis işlemleri / geçmiş" && b.Text != "CSV dışa aktar")) b.Enabled = false;
+        p.Controls.Add(actions); p.Controls.Add(L("", 11));
+    }
+    private void OpenServiceCase(string id)
+    {
+        if (!data.ServiceCases.Any(c => c.Id == id) && !Commit(delegate { data.MigrateServiceCases(); })) return;
+        ServiceDetails(id);
+    }
+    private void ServiceDetails(string id)
+    {
+        ServiceCard card = data.Services.First(x => x.Id == id);
+        ServiceCase serviceCase = data.ServiceCases.First(x => x.Id == id);
+        var p = Page("Servis / " + id);
+        p.Controls.Add(L(card.Device + " / " + card.Status, 18));
+        p.Controls.Add(L("Müşteri: " + data.Parties.First(x => x.No == card.PartyNo).Name + "\nSeri: " + card.Serial + " / " + card.Brand + " " + card.Model + "\nAksesuar: " + card.Accessories + " / Fiziksel durum: " + card.BodyCondition + "\nTeknisyen: " + card.Technician + "\nArıza: " + card.Fault, 11));
+        var actions = new FlowLayoutPanel { Width = 1050, Height = 200 };
+        var portal = Btn("Müşteri takip bağlantısı", delegate { MessageBox.Show(data.PortalUrl(card)); }, false); portal.Enabled = remote != null && remote.Role == "Yönetici"; actions.Controls.Add(portal);
+        actions.Controls.Add(Btn("Cihaz / teknisyen bilgisi", delegate { ServiceInfoEditor(id); }, false));
+        actions.Controls.Add(Btn("Durum değiştir / not ekle", delegate { using (var d = Editor("Durum")) { var f = Flow(d, true); var state = Select(f, "Yeni durum", "Teslim bekliyor", "İnceleniyor", "Müşteri onayı bekliyor", "Onaylandı / tamirde", "Tamamlandı", "Teslim edildi"); var note = Field(f, "Not", ""); f.Controls.Add(Btn("Kaydet", delegate { Commit(delegate { serviceCase.AddEvent("Durum", (string)state.SelectedItem, note.Text); card.Status = (string)state.SelectedItem; }); d.Close(); ServiceDetails(id); }, true)); d.ShowDialog(this); } }, false));
+        actions.Controls.Add(Btn("Parça / işçilik teklifi", delegate { using (var quoteEditor = new QuoteForm(data, false, "Servis")) if (quoteEditor.ShowDialog(this) == DialogResult.OK) Commit(delegate { var quote = quoteEditor.Quote; quote.Version = serviceCase.Quotes.Count + 1; quote.ServiceCaseId = id; serviceCase.Quotes.Add(quote); serviceCase.AddEvent("Teklif", "Teklif hazırlandı", quote.Id); card.Status = "Müşteri onayı bekliyor"; }); ServiceDetails(id); }, true));
+        actions.Controls.Add(Btn("Müşteri onayını kaydet", delegate { if (serviceCase.Quotes.Count == 0) { MessageBox.Show("Önce teklif hazırlayın."); return; } using (var d = Editor("Müşteri onayı")) { var f = Flow(d, true); var quote = Select(f, "Teklif sürümü", serviceCase.Quotes.Select(x => x.Version + " / " + x.Id + " / " + x.CustomerName).ToArray()); quote.SelectedIndex = serviceCase.Quotes.Count - 1; var approved = Flow(f, false); var channel = Select(approved, "Ulaşılan kanal", "Telefon", "Yerel yüz yüze", "E-posta", "WhatsApp / mesaj", "Diğer"); var detail = Field(approved, "Görüşen kişi / kayıt no", ""); var customerName = Field(f, "Onaylayan / reddeden müşteri", data.Parties.First(x => x.No == card.PartyNo).Name); var rejectionReason = Field(f, "Reddedildiyse neden", ""); var accept = Btn("Onaylandı", delegate { Commit(delegate { QuoteApproval(serviceCase, quote, channel, detail, customerName, ""); }); d.Close(); ServiceDetails(id); }, true); approved.Controls.Add(accept); var reject = Btn("Reddedildi", delegate { Commit(delegate { QuoteApproval(serviceCase, quote, channel, detail, customerName, rejectionReason); }); d.Close(); ServiceDetails(id); }, false); f.Controls.Add(reject); d.ShowDialog(this); } }, false));
+        actions.Controls.Add(Btn("Onaylı teklifi belgele", delegate { var latest = serviceCase.Quotes.Where(x => x.Approved == true).OrderByDescending(x => x.Version).FirstOrDefault(); if (latest == null) { MessageBox.Show("Sunucuya onaylı teklif kaydedilmeden taslak yazdırılamaz."); return; } try { DocumentWindow(data.HtmlDocument("Servis Teklifi", latest), null); } catch (Exception ex) { ShowOperationProblem(ex.Message, "Teklif taslağı", false); } }, false));
+        actions.Controls.Add(Btn("Ödeme / avans eşleştirme", SettlementPage, false));
+        actions.Controls.Add(Btn("Fotoğraf ekle", delegate { using (var picker = new OpenFileDialog { Filter = "Görsel|*.jpg;*.jpeg;*.png;*.bmp" }) if (picker.ShowDialog(this) == DialogResult.OK) { long total = serviceCase.Photos.Concat(card.Photos).Sum(x => (long)(x.Base64 ?? "").Length); foreach (string file in picker.FileNames) { long additional = (long)Convert.ToBase64String(File.ReadAllBytes(file)).Length; if (serviceCase.Photos.Count + card.Photos.Count >= 10 || total + additional > 6000000) { MessageBox.Show("Bazı fotoğraflar sınıra aşıldığı için eklenmedi; önceki fotoğraflar korunur."); break; } Commit(delegate { serviceCase.AddPhoto(file); }); total += additional; } ServiceDetails(id); } }, false));
+        actions.Controls.Add(Btn("Teslim / garanti", delegate { using (var d = Editor("Teslim kaydı")) { var f = Flow(d, true); var months = Field(f, "Garanti (ay)", card.Warranty.ToString()); var delivered = Field(f, "Teslim alan", data.Parties.First(x => x.No == card.PartyNo).Name); f.Controls.Add(Btn("Teslim et", delegate { Commit(delegate { serviceCase.AddEvent("Teslim", "Teslim edildi", "Garanti " + number(months.Text) + " ay"); serviceCase.DeliveredTo = delivered.Text; serviceCase.DeliveredUtc = DateTime.UtcNow; serviceCase.WarrantyMonths = (int)number(months.Text); card.Status = "Teslim edildi"; card.Warranty = (int)number(months.Text); data.RefreshServiceCase(id, serviceCase); var html = new ServicePresenter("teslim teslim-modern").Label("Teslim Belgesi") + new ServicePresenter("teslim-kart").Heading(card.Device).Address((card.Brand + " " + card.Model).Trim().Html()) + new ServicePresenter("teslim-alanlar").Field("Servis no", id).DateField("Teslim", serviceCase.DeliveredUtc).Field("Teslim alan", serviceCase.DeliveredTo).Field("Garanti", n(serviceCase.WarrantyMonths) + " ay").Field("Garanti bitişi", serviceCase.WarrantyUntil.HasValue ? serviceCase.WarrantyUntil.Value.ToString("dd.MM.yyyy") : "-") + "</section>" + new ServicePresenter("notlar").Text("Fiziksel durum / aksesuar / onay").Raw(data.ServiceHtml(id, data.ServiceOptions)) + new ServicePresenter("teslim-imzalar").Div + "<label>Teknisyen imzası<b>&nbsp;</b></label></div>" + new ServicePresenter("teslim-imzalar").Div + "<label>Teslim alan<b>&nbsp;</b></label></div></section>" + "</section>"; data.SaveDocument("Servis Teslim Belgesi", "Servis-Teslim", data.Services.OrderByDescending(x => x.Date).ToList(), html); ShowServiceDeliveryDocument(id); }); d.Close(); ServiceDetails(id); }, true)); d.ShowDialog(this); } }, false));
+        var deliveryDocument = Btn("Teslim belgesi / yazdır", delegate { ShowServiceDeliveryDocument(id); }, false); deliveryDocument.Enabled = card.Status == "Teslim edildi"; actions.Controls.Add(deliveryDocument);
+        var saveDeliveryDocument = Btn("Teslim belgesini TXT kaydet", delegate { SaveServiceDeliveryDocument(id); }, false); saveDeliveryDocument.Enabled = card.Status == "Teslim edildi"; actions.Controls.Add(saveDeliveryDocument);
+        actions.Controls.Add(Btn("Tekrar kabul", delegate { Commit(delegate { ServiceCase next = serviceCase.NewArrivalFromThis(); data.ServiceCases.Add(next); card.Status = next.State; data.RefreshServiceCase(next.Id, next); }); ServiceDetails(id); }, false));
+        if (IsTechnician) foreach (Button b in actions.Controls.OfType<Button>().Where(b => b.Text != "Durum değiştir / not ekle")) b.Enabled = false;
+        p.Controls.Add(actions);
+
+        var quotes = Table(new[] { "Sürüm", "Teklif", "Toplam", "Onay", "Müşteri", "Kanal" }, 150);
+        foreach (ServiceQuote q in serviceCase.Quotes) quotes.Rows.Add(q.Version, q.Id, q.Lines.Sum(x => x.Total), q.Approved ? "Onaylı" : "Bekliyor", q.CustomerName, q.Channel);
+        if (!IsTechnician) p.Controls.Add(quotes);
+
+        var documents = Table(new[] { "Belge", "Tarih", "Tutar", "Açık tutar", "Durum" }, 150);
+        foreach (var g in data.Entries.Where(e => e.Service == id).GroupBy(data.DocumentKey))
+            documents.Rows.Add(g.First().DocumentNo, BusinessData.BusinessDay(g.First().Date).ToString("dd.MM.yyyy"), g.Sum(x => x.Amount), g.All(x => x.Cancelled) ? 0 : data.DocumentBalance(g.Key), g.All(x => x.Cancelled) ? "İptal" : "Kayıtlı");
+        if (!IsTechnician) p.Controls.Add(documents);
+
+        var history = Table(new[] { "Tarih", "İşlem", "Durum", "Not", "Kullanıcı" }, 250);
+        foreach (ServiceEvent e in serviceCase.History) history.Rows.Add(e.Utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm"), e.Kind, e.State, e.Note, e.Actor);
+        p.Controls.Add(history);
+        p.Controls.Add(Btn("Geçmişi CSV aktar", delegate { using (var s = new SaveFileDialog { Filter = "CSV|*.csv", FileName = "Servis-geçmişi-" + id + ".csv" }) if (s.ShowDialog(this) == DialogResult.OK) File.WriteAllText(s.FileName, data.ServiceHistoryCsv(id), new UTF8Encoding(true)); }, false));
+        if (serviceCase.Photos.Count > 0)
+        {
+            var gallery = new FlowLayoutPanel { Width = 1040, Height = 180, AutoScroll = true, WrapContents = false };
+            foreach (ServicePhoto photo in serviceCase.Photos)
+            {
+                var image = Image.FromStream(new MemoryStream(Convert.FromBase64String(photo.Base64)));
+                var box = new PictureBox { Image = image, SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(180, 150), Margin = new Padding(6) };
+                box.Disposed += delegate { image.Dispose(); };
+                gallery.Controls.Add(box);
+            }
+            p.Controls.Add(gallery);
+        }
+        if (card.Status == "Teslim edildi") p.Controls.Add(L("Teslim alan: " + serviceCase.DeliveredTo + " / " + serviceCase.DeliveredUtc.ToLocalTime() + " / " + serviceCase.WarrantyMonths + " ay garanti kaydı", 11));
+    }
+    private void ServiceInfoEditor(string id)
+    {
+        ServiceCard item = data.Services.First(x => x.Id == id);
+        using (var d = Editor("Servis cihaz ve görev bilgisi")) { var f = Flow(d, true); var brand = Field(f, "Marka", item.Brand); var model = Field(f, "Model", item.Model); var accessories = Field(f, "Teslim alınan aksesuar", item.Accessories); var condition = Field(f, "Fiziksel durum / hasar", item.BodyCondition); var tech = Field(f, "Atanan teknisyen / dış servis", item.Technician); f.Controls.Add(Btn("Kaydet", delegate { Commit(delegate { ServiceCard current = data.Services.First(x => x.Id == id); current.Brand = brand.Text; current.Model = model.Text; current.Accessories = accessories.Text; current.BodyCondition = condition.Text; current.Technician = tech.Text; }); d.Close(); ServiceDetails(id); }, true)); d.ShowDialog(this); }
+    }
+}
