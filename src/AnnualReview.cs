@@ -4,34 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 
-public sealed class AnnualStock
-{
-    public string Item, Name; public decimal Quantity, UnitPrice; public bool Include;
-}
-
-public sealed class ZakatOptions
-{
-    public decimal GoldGramPrice, PersonalAssets, PersonalDebts, EligibleDebts, ExcludedReceivables, RatePercent, OwnershipPercent;
-    public List<AnnualStock> Stocks; public bool Reviewed, LunarYearCompleted;
-}
-
-public sealed class AnnualSummary
-{
-    public string Business; public DateTime GeneratedUtc, Through, ValuationDay; public int Year; public bool Partial;
-    public decimal Sales, Returns, Purchases, PurchaseReturns, Income, Expense, RecordedDifference, Cash, Bank, Pos, Receivables, TradeDebts;
-    public decimal AdditionalCost, MoneyIn, MoneyOut;
-    public decimal? ProfitEstimate; public bool CostsReviewed;
-    public List<AnnualStock> Stocks = new List<AnnualStock>();
-    public List<string> Warnings = new List<string>();
-}
-
-public sealed class ZakatEstimate
-{
-    public decimal StockValue, Assets, Debts, Nisab, Base, OwnedBase, PersonalAssets, PersonalDebts, ExcludedReceivables, OwnershipPercent, GoldGramPrice;
-    public decimal RatePercent; public decimal? Amount; public string Status;
-    public List<AnnualStock> Stocks;
-}
-
 public static class AnnualReview
 {
     public static void Authorize(string role)

@@ -150,11 +150,6 @@ public partial class BusinessData
         // service may start in another state.
         foreach (var card in next.Services.Where(x => x.ParentService == null)) { var existing = old.Services.FirstOrDefault(x => x.Id == card.Id); if (existing == null && card.Status != "Kabul edildi") throw new ArgumentException("Yeni servis kabul edildi durumunda açılmalı."); }
     }
-    public List<Settlement> Settlements
-    {
-        get { return baq; }
-        set { baq = value; }
-    }
 
     public static DateTime BusinessDay(DateTime date)
     {
@@ -164,9 +159,9 @@ public partial class BusinessData
     }
     public List<Entry> DocumentEntries(string key)
     {
-        // The document key is the group when one is set, otherwise the entry id. Only entries that
-        // are not cancelled count.
-        var result = Entries.Where(e => !e.Cancelled && (string.IsNullOrEmpty(e.Group) ? e.Id : e.Group) == key).ToList();
+        // The document key is the group when one is set, otherwise the entry id. Only sale and
+        // purchase lines that are not cancelled count; payments of the same group are not lines.
+        var result = Entries.Where(e => !e.Cancelled && (e.Type == "Satış" || e.Type == "Alış") && (string.IsNullOrEmpty(e.Group) ? e.Id : e.Group) == key).ToList();
         if (result.Count == 0 || result.Select(e => e.Type).Distinct().Count() != 1 || result.Select(e => e.Party).Distinct().Count() != 1) throw new ArgumentException("Etkin ve tek cari/tür içeren belge bulunamadı.");
         return result;
     }
@@ -186,13 +181,13 @@ public partial class BusinessData
     {
         var rows = DocumentEntries(key);
         var ids = new HashSet<string>(rows.Select(x => x.Id));
-        var returned = Entries.Where(x => !x.Cancelled && x.Refund != null && ids.Contains(x.Refund.SourceEntryId)).ToList();
+        var returned = Entries.Where(x => !x.Cancelled && ((x.Type == "Satış iadesi" && ids.Contains(x.ReturnOf ?? "")) || (x.Type == "Alış iadesi" && ids.Contains(x.Production ?? "")))).ToList();
         var returnIds = new HashSet<string>(returned.Select(x => x.Id));
         // A refund of a return that was not paid out in cash adds back to the balance.
-        decimal unpaidRefund = Entries.Where(x => !x.Cancelled && x.Refund != null && returnIds.Contains(x.Refund.SourceEntryId) && ResolveRefundCustody(x) != RefundCustodyCash).Sum(x => x.Amount);
+        decimal unpaidRefund = Entries.Where(x => !x.Cancelled && x.Type == "İade ödemesi" && returnIds.Contains(x.Production ?? "") && !FinanceCards.Any(c => c.Id == x.Credit && c.Kind == "Kasa")).Sum(x => x.Amount);
         // Balance is document total minus returns minus active settlements on either side of the
         // document, plus unpaid refunds. For example 1000 − 200 − 500 + 0 = 300.
-        return rows.Sum(x => x.Amount) - returned.Sum(x => x.Amount) - Settlements.Where(s => !s.Cancelled && (ids.Contains(s.Payment) || ids.Contains(s.Document))).Sum(s => s.Amount) + unpaidRefund;
+        return rows.Sum(x => x.Amount) - returned.Sum(x => x.Amount) - Settlements.Where(s => !s.Cancelled && (ids.Contains(s.Payment) || ids.Contains(s.Document) || s.Document == key)).Sum(s => s.Amount) + unpaidRefund;
     }
 
     void ValidateSettlement(Settlement s)
@@ -204,7 +199,7 @@ public partial class BusinessData
         if (pay == null) throw new InvalidDataException("Mahsubun ödeme kaydı bulunamadı.");
         // Unlike DocumentEntries, cancelled entries are kept here, so the check just below can
         // reject active settlements on cancelled documents.
-        List<Entry> doc = Entries.Where(x => (string.IsNullOrEmpty(x.Group) ? x.Id : x.Group) == s.Document).ToList();
+        List<Entry> doc = Entries.Where(x => (x.Type == "Satış" || x.Type == "Alış") && (string.IsNullOrEmpty(x.Group) ? x.Id : x.Group) == s.Document).ToList();
         if (doc.Count == 0 || doc.Select(x => x.Type).Distinct().Count() != 1 || doc.Select(x => x.Party).Distinct().Count() != 1 || doc[0].Party != pay.Party || BusinessDay(s.Date) < BusinessDay(pay.Date) || doc.Any(x => BusinessDay(s.Date) < BusinessDay(x.Date))) throw new InvalidDataException("Ödeme, belge, cari veya tarih ilişkisi geçersiz.");
         // Sales take collections and customer advance offsets. Anything else takes payments and
         // supplier advance offsets.

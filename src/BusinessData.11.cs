@@ -69,17 +69,17 @@ public partial class BusinessData
                 // Old and new movements are both checked, so a change of account in the same save
                 // is still caught. Cancelling or restoring any entry that touches the shift's cash
                 // account blocks the closing.
-                if (after != null && after.Cancelled != prior.Cancelled && old.Movements(prior).Concat(next.Movements(after)).Any(x => x.Account == shift.Account)) throw new ArgumentException("Kasa hareketi iptali ile vardiya kapanışını ayrı işlemlerle kaydedin; önce iptali kontrol edip kaydedin, ardından güncel sayımla kapatın.");
+                if (after != null && after.Cancelled != prior.Cancelled && old.Movements(prior).Concat(next.Movements(after)).Any(x => x.Account == shift.CashAccount)) throw new ArgumentException("Kasa hareketi iptali ile vardiya kapanışını ayrı işlemlerle kaydedin; önce iptali kontrol edip kaydedin, ardından güncel sayımla kapatın.");
             }
             foreach (var prior in old.Journals)
             {
                 var after = next.Journals.FirstOrDefault(x => x.Id == prior.Id);
-                if (after != null && after.Cancelled != prior.Cancelled && prior.Lines.Concat(after.Lines).Any(x => x.Account == shift.Account)) throw new ArgumentException("Kasa fişi iptali ile vardiya kapanışı ayrı kaydedilmeli; kapanış öncesi kayıtları kontrol edin.");
+                if (after != null && after.Cancelled != prior.Cancelled && prior.Lines.Concat(after.Lines).Any(x => x.Account == shift.CashAccount)) throw new ArgumentException("Kasa fişi iptali ile vardiya kapanışı ayrı kaydedilmeli; kapanış öncesi kayıtları kontrol edin.");
             }
         }
     }
 
-    public List<StockQualityEvent> QualityEvents { get { return bas; } set { bas = value; } }
+    public List<StockQualityEvent> QualityEvents { get { return stockQualityEvents; } set { stockQualityEvents = value; } }
 
     public string TrackingMode(string item) { return Items.First(x => x.Id == item).TrackingMode ?? "Yok"; }
 
@@ -214,10 +214,10 @@ public partial class BusinessData
     }
 
     public IEnumerable<AccountMovement> Movements(Entry e) {
-        // Index -1 yields the extra cost movement (debit e.Cost, zero credit); indexes 0..Count-1
-        // map to e.Lines. Line Debit/Credit are percentages of e.Amount, so Amount 200 with Debit
-        // 18 gives 36; a null side gives 0.
-        for (int i = -1; i < e.Lines.Count; i++) { var l = i < 0 ? (JournalLine)null : e.Lines[i]; yield return new AccountMovement { Id = i < 0 ? e.Id + ":maliyet" : e.Id + ":" + i, Account = i < 0 ? (e.Type == "Satış" ? "621 Satılan Ticari Mallar Maliyeti" : "641 Giden Masraf/Ücret Maliyeti") : l.Account, Label = i < 0 ? "Satış mali maliyeti" : l.Label, Description = e.Description, Module = "Stok", Date = e.Date, Debit = i < 0 ? e.Cost : (l.Debit == null ? 0 : e.Amount * l.Debit.Value / 100), Credit = i < 0 ? 0 : (l.Credit == null ? 0 : e.Amount * l.Credit.Value / 100), Cancelled = e.Cancelled, Source = e }; }
+        // An entry posts its amount to its debit account and the same amount to its credit
+        // account; stock-only entries have no accounts and post nothing.
+        if (!string.IsNullOrEmpty(e.Debit)) yield return new AccountMovement { Account = e.Debit, Debit = e.Amount };
+        if (!string.IsNullOrEmpty(e.Credit)) yield return new AccountMovement { Account = e.Credit, Credit = e.Amount };
     }
     public decimal DebitTotal(string account) { return AllMovements().Where(x => x.Account.StartsWith(account + " ")).Sum(x => x.Debit); }
     public decimal CreditTotal(string account) { return AllMovements().Where(x => x.Account.StartsWith(account + " ")).Sum(x => x.Credit); }

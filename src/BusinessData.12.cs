@@ -6,7 +6,7 @@ using System.Linq;
 
 public partial class BusinessData
 {
-    public List<TradePlan> Plans { get { return bat; } set { bat = value; } }
+    public List<TradePlan> Plans { get { return tradePlans; } set { tradePlans = value; } }
     public TradePlan CreatePlan(string number, string kind, string stage, string party, DateTime date, string note, List<TradePlanLine> lines)
     {
         var p = new TradePlan { Id = Guid.NewGuid().ToString("N"), Number = number, Kind = kind, Stage = stage, Party = party, Date = date, Note = note, CreatedUtc = DateTime.UtcNow, Lines = WireJson.Clone(lines) };
@@ -144,8 +144,8 @@ public partial class BusinessData
             if (p.Cancelled || p.Approved) { var c = WireJson.Clone(n); c.Cancelled = p.Cancelled; if (WireJson.Encode(c) != WireJson.Encode(p) || (p.Cancelled && !n.Cancelled)) throw new ArgumentException("Onaylı veya iptal edilmiş plan değiştirilemez."); }
         }
     }
-    public List<VatCategoryDefault> VatCategoryDefaults { get { return bau; } set { bau = value; } }
-    public List<VatChangeEvent> VatChanges { get { return bav; } set { bav = value; } }
+    public List<VatCategoryDefault> VatCategoryDefaults { get { return vatDefaults; } set { vatDefaults = value; } }
+    public List<VatChangeEvent> VatChanges { get { return vatChangeEvents; } set { vatChangeEvents = value; } }
     /// <summary>
     /// Turkish culture upper-casing maps "i" to "İ", so "kitap" and "KİTAP" share a key while
     /// "KITAP" does not.
@@ -186,7 +186,7 @@ public partial class BusinessData
         // Called with next already carrying the client's state, so every item whose category, VAT
         // rate or tax-included flag differs from old gets one event; a new item is logged against
         // "(Yeni ürün)" as its before state.
-        next.ValidateVatSettings(); Action<string, string, string, string> add = (t, target, before, after) => next.VatChanges.Add(new VatChangeEvent { Id = Guid.NewGuid().ToString("N"), Utc = DateTime.UtcNow, Actor = actor, Target = target, Before = before, After = after, Reason = "Takas doğrulamasında fiyat/KDV eklendi" });
+        next.ValidateVatSettings(); Action<string, string, string, string> add = (t, target, before, after) => next.VatChanges.Add(new VatChangeEvent { Id = Guid.NewGuid().ToString("N"), Utc = DateTime.UtcNow, Actor = actor, Target = target, Before = before, After = after, Kind = t });
         foreach (var item in next.Items)
         {
             var o = old.Items.FirstOrDefault(x => x.Id == item.Id); if (VatItemState(o) != VatItemState(item)) add("Ürün KDV", item.Id + " / " + item.Name, VatItemState(o), VatItemState(item));

@@ -128,15 +128,15 @@ public partial class BusinessData
             if (candidate == null || WireJson.Encode(entry) != WireJson.Encode(candidate)) throw new System.ArgumentException("Kapanan vardiyanın hareketi değiştirilemez/iptal edilemez.");
         }
     }
-    public System.Collections.Generic.List<BranchCard> Branches { get => azw; set => azw = value; }
-    public System.Collections.Generic.List<WarehouseCard> Warehouses { get => azx; set => azx = value; }
-    public System.Collections.Generic.List<FinanceCard> FinanceCards { get => azy; set => azy = value; }
-    public string DefaultCash { get => azz; set => azz = value; }
-    public string DefaultBank { get => baa; set => baa = value; }
-    public string DefaultPos { get => bab; set => bab = value; }
-    public string Address { get => bac; set => bac = value; }
-    public string TaxOffice { get => bad; set => bad = value; }
-    public string TaxNumber { get => bae; set => bae = value; }
+    public System.Collections.Generic.List<BranchCard> Branches { get => branches; set => branches = value; }
+    public System.Collections.Generic.List<WarehouseCard> Warehouses { get => warehouses; set => warehouses = value; }
+    public System.Collections.Generic.List<FinanceCard> FinanceCards { get => finances; set => finances = value; }
+    public string DefaultCash { get => defaultCash; set => defaultCash = value; }
+    public string DefaultBank { get => defaultBank; set => defaultBank = value; }
+    public string DefaultPos { get => defaultPos; set => defaultPos = value; }
+    public string Address { get => profileAddress; set => profileAddress = value; }
+    public string TaxOffice { get => profileAuthority; set => profileAuthority = value; }
+    public string TaxNumber { get => profileTaxNo; set => profileTaxNo = value; }
     private void InitDefinitions()
     {
         Branches = new System.Collections.Generic.List<BranchCard>()
@@ -220,7 +220,7 @@ public partial class BusinessData
     {
         // A finance id may not clash with an existing card, a chart code or a fixed account, so
         // movements on it stay unambiguous.
-        if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(name) || System.Linq.Enumerable.Any<FinanceCard>(FinanceCards, (FinanceCard x) => x.Id == id) || System.Linq.Enumerable.Any<LedgerAccount>(Chart, (LedgerAccount x) => x.Code == id) || !System.Linq.Enumerable.Contains<string>(new string[] { "Kasa", "Banka", "POS" }, kind) || System.Linq.Enumerable.Contains<string>(BusinessData.Accounts, id)) throw new System.ArgumentException("Benzersiz hesap kodu, ad ve tür gerekli.");
+        if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(name) || System.Linq.Enumerable.Any<FinanceCard>(FinanceCards, (FinanceCard x) => x.Id == id) || System.Linq.Enumerable.Any<LedgerAccount>(Chart, (LedgerAccount x) => x.Id == id) || !System.Linq.Enumerable.Contains<string>(new string[] { "Kasa", "Banka", "POS" }, kind) || System.Linq.Enumerable.Contains<string>(BusinessData.Accounts, id)) throw new System.ArgumentException("Benzersiz hesap kodu, ad ve tür gerekli.");
         FinanceCards.Add(new FinanceCard() { Id = id, Name = name, Kind = kind, Detail = detail });
     }
     public System.Collections.Generic.List<Entry> PostDocument(string type, string number, string party, System.DateTime date, string depot, string note, System.Collections.Generic.List<DocumentLine> lines)
@@ -295,7 +295,7 @@ public partial class BusinessData
                 if (string.IsNullOrEmpty(current.ReturnOf)) break;
                 current = System.Linq.Enumerable.FirstOrDefault<Entry>(Entries, (Entry x) => x.Id == current.ReturnOf);
             }
-            foreach (Settlement s in System.Linq.Enumerable.Where<Settlement>(Settlements, (Settlement x) => x.Entry == entry.Id)) keys.Add(s.Document);
+            foreach (Settlement s in System.Linq.Enumerable.Where<Settlement>(Settlements, (Settlement x) => x.Payment == entry.Id)) keys.Add(s.Document);
             foreach (Entry settlement in System.Linq.Enumerable.Where<Entry>(Entries, (Entry x) => x.SettledEntry == entry.Id && !string.IsNullOrEmpty(x.SettlementDocument))) keys.Add(settlement.SettlementDocument);
             if (!string.IsNullOrEmpty(entry.SettlementDocument)) keys.Add(entry.SettlementDocument);
         }

@@ -16,12 +16,12 @@ public partial class BusinessData
   // All lines of one document must share one type and one party, because lines[0] stands for the
   // whole document below.
   if (lines.Select(x => x.Type).Distinct().Count() != 1 || lines.Select(x => x.Party).Distinct().Count() != 1) throw new ArgumentException("Belge türü/cari bağlantısı tutarsız.");
-  var ids = new HashSet<string>(lines.Select(x => x.Id)); var returns = Entries.Where(x => (x.Type == "Alış iadesi" && x.DocumentNo == key) || x.IncomingSatisId == key).ToList();
+  var ids = new HashSet<string>(lines.Select(x => x.Id)); var returns = Entries.Where(x => (x.Type == "Alış iadesi" && x.DocumentNo == key) || (x.ReturnOf != null && ids.Contains(x.ReturnOf))).ToList();
   // Refunds are only cash or card payments flagged as service advances that point at this document
   // or at one of its returns.
   var returnIds = new HashSet<string>(returns.Select(x => x.Id)); var refunds = Entries.Where(x => x.Type == "Ödeme" && (x.Target == "Nakit" || x.Target == "Kart") && x.IsServisAvans && (x.AdvanceOf == key || (!string.IsNullOrEmpty(x.AdvanceOf) && returnIds.Contains(x.AdvanceOf)))).ToList();
-  var settlements = Settlements.Where(x => ids.Contains(x.Document)).ToList();
-  var result = new DocumentHistoryResult{Key = key, Number = lines[0].DocumentNo ?? key, Kind = lines[0].Type, Date = lines.Min(x => x.Date), Party = lines[0].Party, PartyName = Parties.First(p => p.Id == lines[0].Party).Name,
+  var settlements = Settlements.Where(x => ids.Contains(x.Document) || lines.Any(l => DocumentKey(l) == x.Document)).ToList();
+  var result = new DocumentHistoryResult{Key = key, Number = lines[0].DocumentNo ?? key, Kind = lines[0].Type, Date = lines.Min(x => x.Date), Party = lines[0].Party, PartyName = Parties.First(p => p.Id == lines[0].Party || p.Name == lines[0].Party).Name,
    OriginalGross = lines.Sum(x => x.Amount), ActiveGross = lines.Where(x => !x.Cancelled).Sum(x => x.Amount), Returned = returns.Where(x => !x.Cancelled).Sum(x => x.Amount), Refunded = refunds.Where(x => !x.Cancelled).Sum(x => x.Amount), Allocated = settlements.Where(x => !x.Cancelled).Sum(x => x.Amount), Cancelled = lines.All(x => x.Cancelled)};
   // Worked example: active 1000, returned 200, allocated 500, refunded 50, so open is 1000 - 200 -
   // 500 + 50 = 350.
@@ -35,7 +35,7 @@ public partial class BusinessData
   foreach (var row in returns) add(row, row.Type, 0m);
   foreach (var row in refunds) add(row, row.Type, 0m);
   var payments = new HashSet<string>(settlements.Select(x => x.Payment));
-  foreach (var row in Entries.Where(x => x.Party == lines[0].Party && x.Type == "Ödeme" && (x.IncomingSatisId == key || (!string.IsNullOrEmpty(x.AdvanceOf) && (ids.Contains(x.AdvanceOf) || returnIds.Contains(x.AdvanceOf)))))) payments.Add(row.Id);
+  foreach (var row in Entries.Where(x => x.Party == lines[0].Party && x.Type == "Ödeme" && (x.Document == key || (!string.IsNullOrEmpty(x.AdvanceOf) && (ids.Contains(x.AdvanceOf) || returnIds.Contains(x.AdvanceOf)))))) payments.Add(row.Id);
   // A payment's amount is only what its settlements put on this document, so a partly allocated
   // payment shows the allocated part.
   foreach (var pid in payments) { var p = Entries.First(x => x.Id == pid); var amount = settlements.Where(x => x.Payment == pid).Sum(x => x.Amount); add(p, p.Type + " / kaynak ödeme", amount);
@@ -47,7 +47,7 @@ public partial class BusinessData
   while (planQueue.Count > 0) { var planId = planQueue.Dequeue(); var plan = Plans.FirstOrDefault(p => p.Id == planId); if (plan == null) continue; result.Events.Add(new DocumentHistoryEvent{Id = "PLAN-" + plan.Id, Source = plan.Id, Kind = plan.Stage + " / " + plan.Kind, Date = plan.CreatedUtc == default ? plan.Date : plan.CreatedUtc, Cancelled = plan.Cancelled, Actor = plan.CreatedBy, Amount = plan.Lines.Sum(x => x.Document(x.Qty).Total), Detail = plan.Number + " / Belge tarihi " + BusinessDay(plan.Date).ToString("dd.MM.yyyy") + " / " + plan.Note});
    if (plan.Approved) result.Events.Add(new DocumentHistoryEvent{Id = "APPROVAL-" + plan.Id, Source = plan.Id, Kind = plan.Stage + " onayı", Date = plan.ApprovedUtc, Cancelled = plan.Cancelled, Actor = plan.ApprovedBy, Detail = plan.Number});
    if (!string.IsNullOrEmpty(plan.Parent) && planIds.Add(plan.Parent)) planQueue.Enqueue(plan.Parent); }
-  foreach (var service in lines.Where(x => !string.IsNullOrEmpty(x.ServiceId)).Select(x => x.ServiceId).Distinct()) { var summary = ServiceCases.FirstOrDefault(s => s.Id == service); if (summary == null) continue; foreach (var item in summary.History) result.Events.Add(new DocumentHistoryEvent{Id = "SERVICE-" + item.Id, Source = service, Kind = "Servis / " + item.Kind, Date = item.Utc, Actor = item.Actor, Detail = item.State + " / " + item.Note}); }
+  foreach (var service in lines.Where(x => !string.IsNullOrEmpty(x.ServiceId)).Select(x => x.ServiceId).Distinct()) { var summary = ServiceCases.FirstOrDefault(s => s.Card == service); if (summary == null) continue; foreach (var item in summary.History) result.Events.Add(new DocumentHistoryEvent{Id = "SERVICE-" + item.Id, Source = service, Kind = "Servis / " + item.Kind, Date = item.Utc, Actor = item.Actor, Detail = item.State + " / " + item.Note}); }
   // Ordering by local time and then by ordinal id gives a stable order when timestamps are equal.
   result.Events = result.Events.OrderBy(x => DocumentHistoryResult.Local(x.Date)).ThenBy(x => x.Id, StringComparer.Ordinal).ToList(); return result;
  }

@@ -39,7 +39,7 @@ public partial class BusinessData
           .ToString();
     }
 
-    public List<FixedAssetCard> Assets { get { return baf; } set { baf = value; } }
+    public List<FixedAssetCard> Assets { get { return assets; } set { assets = value; } }
     public decimal DepreciationAmount(FixedAssetCard a, int period)
     {
         if (period < 0 || period >= a.Months) throw new ArgumentException("Amortisman dönemi geçersiz.");
@@ -150,9 +150,9 @@ public partial class BusinessData
         // cancelled.
         if (next.Assets.Any(x => x.Cancelled && !old.Assets.Any(y => y.Id == x.Id))) throw new ArgumentException("Yeni demirbaş iptal durumunda olamaz.");
     }
-    public List<LedgerAccount> Chart { get { return bag; } set { bag = value; } }
-    public List<JournalVoucher> Journals { get { return bah; } set { bah = value; } }
-    public List<string> CostCenters { get { return bai; } set { bai = value; } }
+    public List<LedgerAccount> Chart { get { return ledgerAccounts; } set { ledgerAccounts = value; } }
+    public List<JournalVoucher> Journals { get { return vouchers; } set { vouchers = value; } }
+    public List<string> CostCenters { get { return costCenters; } set { costCenters = value; } }
     private void InitLedger()
     {
         // Account class comes from the leading digit of the code: 3 liability, 5 equity, 6 income,
@@ -213,12 +213,16 @@ public partial class BusinessData
             if (Journals == null || Chart == null || FinanceCards == null) yield break;
             // The running balance restarts at zero for each account and is debit minus credit in
             // TL; accounts missing from the chart show their id as name.
-            LedgerAccount a = Chart.FirstOrDefault(x => x.Id == id); r = 0; List<Entry> entries =
-                Journals.Where(j => !j.Cancelled).SelectMany(j => j.Lines.Where(l => l.Account == id).Select(l => new Entry { Date = j.Date, Document = j.Number, Account = id, Cost = l.Center, Qty = 1, Unit = "adet", Debit = l.TryDebit, Credit = l.TryCredit, Detail = j.Note, Party = l.Party })).OrderBy(e => e.Date).ThenBy(e => e.Document).ToList();
-            foreach (Entry e in entries)
+            // Journal lines and the movements of live entries on the account, in date order, with
+            // the running balance of debit minus credit in TL.
+            r = 0; List<BookRow> rows =
+                Journals.Where(j => !j.Cancelled).SelectMany(j => j.Lines.Where(l => l.Account == id).Select(l => new BookRow { Source = j.Id, Number = j.Number, Account = id, Party = l.Party, Center = l.Center, Currency = l.Currency, Rate = l.Rate, Note = j.Note, Date = j.Date, Debit = l.TryDebit, Credit = l.TryCredit, NativeDebit = l.Debit, NativeCredit = l.Credit }))
+                .Concat(Entries.Where(e => !e.Cancelled).SelectMany(e => Movements(e).Where(m => m.Account == id).Select(m => new BookRow { Source = e.Id, Number = e.DocumentNo ?? e.Id, Account = id, Party = e.Party, Currency = "TRY", Rate = 1, Note = e.Type + " / " + e.Note, Date = e.Date, Debit = m.Debit, Credit = m.Credit, NativeDebit = m.Debit, NativeCredit = m.Credit })))
+                .OrderBy(e => e.Date).ThenBy(e => e.Number).ToList();
+            foreach (BookRow e in rows)
             {
                 r += e.Debit - e.Credit;
-                yield return new BookRow { Account = id, AccountName = a == null ? id : a.Name, Date = e.Date, Document = e.Document, Detail = e.Detail, Cost = e.Cost, Debit = e.Debit, Credit = e.Credit, Balance = r };
+                yield return e;
             }
         }
     }
@@ -228,8 +232,12 @@ public partial class BusinessData
     }
     public IEnumerable<Entry> PartyActivity(string id)
     {
+        // The party's live entries, then its journal lines as accounting links whose delta is the
+        // TL debit minus credit. Entries name the party by name or id.
+        PartyCard card = Parties.FirstOrDefault(x => x.Id == id || x.Name == id); if (card == null) yield break;
+        foreach (Entry e in Entries.Where(x => !x.Cancelled && (x.Party == card.Name || x.Party == card.Id))) yield return e;
         foreach (JournalVoucher j in Journals.Where(x => !x.Cancelled).OrderBy(x => x.Date).ThenBy(x => x.Number))
-            foreach (JournalLine l in j.Lines.Where(x => x.Party == id))
-                yield return new Entry { Date = j.Date, Document = j.Number, Account = l.Account, Cost = l.Center, Qty = 1, Unit = "adet", Debit = l.TryDebit, Credit = l.TryCredit, Detail = j.Note, Party = l.Party };
+            foreach (JournalLine l in j.Lines.Where(x => x.Party == card.Id))
+                yield return new Entry { Id = j.Id, Type = "Muhasebe bağlantısı", Date = j.Date, DocumentNo = j.Number, Party = l.Party, Note = j.Note, JournalDelta = l.TryDebit - l.TryCredit };
     }
 }

@@ -55,7 +55,7 @@ public partial class BusinessData
     throw new ArgumentException("Kayıtlı fiş değiştirilemez veya yeniden açılmaz.");
    // Cancelling needs an admin, and the journal's shift must not be closed. A journal with no
    // shift passes when the caller is an admin.
-   if(v.Cancelled!=j.Cancelled&&(!admin||old.CashShifts.Any(x=>x.Id==v.CashShift&&x.Closed!=null)))
+   if(v.Cancelled!=j.Cancelled&&(!admin||old.CashShifts.Any(x=>x.Id==v.CashShift&&x.Closed)))
     throw new UnauthorizedAccessException("Fiş iptali için açık vardiya ve yönetici gerekli.");
   }
   DateTime? locked=old.LockedThrough();
@@ -71,10 +71,14 @@ public partial class BusinessData
   }
  }
 
+ // A finance card posts to the ledger code it is named by.
+ static string FinanceGlAccount(FinanceCard card){return card.Id??"";}
+ static string ComparisonText(string text){return (text??"").Trim().ToUpperInvariant();}
+ static bool Same(JournalVoucher a,JournalVoucher b){return a!=null&&WireJson.Encode(a)==WireJson.Encode(b);}
  // Selected cashier is the accounting identity. Never trust a journal's cashier text.
  public static void StampJournalShifts(BusinessData old, BusinessData next, ServerUser u)
  {
-  var open=next.CashShifts.FirstOrDefault(x=>x.Cashier==u.Username&&x.Closed==null);
+  var open=next.CashShifts.FirstOrDefault(x=>x.Owner==u.Id&&!x.Closed);
   // Only new or changed journals are stamped. Unchanged journals keep their stored shift.
   foreach(var j in next.Journals.Where(x=>!Same(old.Journals.FirstOrDefault(o=>o.Id==x.Id),x)))
   {
@@ -85,11 +89,11 @@ public partial class BusinessData
    j.CashShift=open==null?null:open.Id;
    foreach(var line in j.Lines)
    {
-    if(next.CashShifts.Any(x=>x.Account==line.Account&&x.Closed==null&&x.Cashier!=u.Username))
+    if(next.CashShifts.Any(x=>x.CashAccount==line.Account&&!x.Closed&&x.Owner!=u.Id))
      throw new UnauthorizedAccessException("Kasa başka kasiyerin açık vardiyasında.");
     // A line on a cash account that has a closed shift is rejected, so the voucher and the shift
     // closing go through separate saves.
-    if(next.CashShifts.Any(x=>x.Account==line.Account&&x.Closed!=null))
+    if(next.CashShifts.Any(x=>x.CashAccount==line.Account&&x.Closed))
      throw new ArgumentException("Kasa fişi ve vardiya kapanışı ayrı kaydedilmeli.");
    }
   }
@@ -106,7 +110,7 @@ public partial class BusinessData
   ValidateJournalChanges(old,next,false,true);
  }
 
- public List<CartDraft>Drafts{get{return baj;}set{baj=value;}}
+ public List<CartDraft>Drafts{get{return cartDrafts;}set{cartDrafts=value;}}
  public void ValidateDraft(CartDraft draft,bool checkStock)
  {
   if(draft==null||String.IsNullOrWhiteSpace(draft.Id)||draft.Discount<0||draft.Discount>100||

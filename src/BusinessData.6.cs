@@ -11,7 +11,7 @@ public partial class BusinessData
         if (string.IsNullOrWhiteSpace(id) || id.Length > 100) throw new ArgumentException("Geçerli iş emri kimliği gerekli.");
         var job = ProductionJobs.FirstOrDefault(x => x.Id == id);
         if (job == null || job.Cancelled || !string.IsNullOrEmpty(job.Group) || !string.IsNullOrEmpty(job.OutsideOrder)) throw new ArgumentException("Çok seviyeli plan için tamamlanmamış, etkin bağımsız iş emri seçin.");
-        var root = Recipes.First(x => x.Product == job.Recipe && x.Version == job.Version);
+        var root = Recipes.First(x => x.Id == job.Recipe);
         // Every product except the root uses its newest published version; the root is then forced
         // to the exact version frozen on the job, even if that version is unpublished or older.
         var selected = Recipes.Where(x => x.Published).GroupBy(x => x.Product).ToDictionary(g => g.Key, g => g.OrderByDescending(x => x.Version).First());
@@ -29,9 +29,9 @@ public partial class BusinessData
         var reserved = new Dictionary<string, decimal>();
         // Only other active jobs that both take from and stock into this job's warehouse count as
         // reservations against it.
-        foreach (var other in ProductionJobs.Where(x => !x.Id.Equals(job.Id, StringComparison.OrdinalIgnoreCase) && x.From.Equals(job.From, StringComparison.OrdinalIgnoreCase) && x.From.Equals(x.Stock, StringComparison.OrdinalIgnoreCase) && !x.Cancelled))
+        foreach (var other in ProductionJobs.Where(x => !x.Id.Equals(job.Id, StringComparison.OrdinalIgnoreCase) && x.From.Equals(job.From, StringComparison.OrdinalIgnoreCase) && x.From.Equals(x.To, StringComparison.OrdinalIgnoreCase) && !x.Cancelled))
         {
-            var recipe = Recipes.First(x => x.Product == other.Recipe && x.Version == other.Version);
+            var recipe = Recipes.First(x => x.Id == other.Recipe);
             foreach (var input in recipe.Lines)
             {
                 // Each reservation is rounded on its own and waste is rounded from the rounded
@@ -51,7 +51,7 @@ public partial class BusinessData
             row.Required = row.Normal + row.Waste;
             if (row.Required > 1000000) throw new ArgumentException("Bir malzemede ihtiyaç 1.000.000 sınırını aşıyor; iş emrini bölün.");
             row.OnHand = Math.Max(0, Stock(item, job.From));
-            row.Blocked = allTraceStocks.Where(x => x.Item.Equals(item, StringComparison.OrdinalIgnoreCase) && x.Warehouse.Equals(job.From, StringComparison.OrdinalIgnoreCase) && x.Shortage).Sum(x => x.Qty);
+            row.Blocked = allTraceStocks.Where(x => x.Item.Equals(item, StringComparison.OrdinalIgnoreCase) && x.Depot.Equals(job.From, StringComparison.OrdinalIgnoreCase) && x.Blocked).Sum(x => x.Qty);
             decimal otherNeeds;
             reserved.TryGetValue(item, out otherNeeds);
             row.OtherReserved = otherNeeds;
@@ -124,7 +124,7 @@ public partial class BusinessData
         // The caller has to send back the fingerprint of the plan it showed, so a request is never
         // drafted from stale figures.
         if (string.IsNullOrEmpty(fingerprint) || fingerprint != plan.Fingerprint) throw new ArgumentException("Malzeme planı değişti. Güncel ihtiyacı yeniden inceleyin.");
-        if (!Parties.Any(x => (x.Kind == "Tedarikçi" || x.Kind == "Hizmet sağlayıcı") && x.Name.Equals(supplier, StringComparison.OrdinalIgnoreCase))) throw new ArgumentException("Tedarikçi hesabı seçin.");
+        if (!Parties.Any(x => (x.Type == "Tedarikçi" || x.Type == "Hizmet sağlayıcı") && x.Name.Equals(supplier, StringComparison.OrdinalIgnoreCase))) throw new ArgumentException("Tedarikçi hesabı seçin.");
         // The job id is followed by a newline in the marker, so one id cannot match another id
         // that begins with it.
         var marker = MaterialRequestPrefix + jobId + "\n";
@@ -183,17 +183,17 @@ public partial class BusinessData
             var materialPlan = next.MultiLevelPlan(source);
             var needs = materialPlan.Rows.Where(x => x.Purchase > 0).ToList();
             var note = MaterialRequestPrefix + source + "\n" + MaterialRequestDescription + materialPlan.Fingerprint;
-            if (plan.Cancelled || plan.Approved || plan.Parent != null || plan.Note != note || needs.Count == 0 || plan.Lines.Count != needs.Count || plan.Lines.Select(x => x.Item).Distinct().Count() != needs.Count || plan.Lines.Any(x => x.Price != 0 || x.Tax.Percent != 0 || x.SupplyDate.HasValue || !needs.Any(n => n.Item == x.Item && n.Purchase == x.Qty)) || !next.Parties.Any(x => (x.Kind == "Tedarikçi" || x.Kind == "Hizmet sağlayıcı") && x.Name.Equals(plan.Owner))) throw new ArgumentException("Yeni MRP talebi güncel eksik malzemelerden, sıfır fiyatlı onaysız taslak olarak hazırlanmalı.");
+            if (plan.Cancelled || plan.Approved || plan.Parent != null || plan.Note != note || needs.Count == 0 || plan.Lines.Count != needs.Count || plan.Lines.Select(x => x.Item).Distinct().Count() != needs.Count || plan.Lines.Any(x => x.Price != 0 || x.VatRate != 0 || !needs.Any(n => n.Item == x.Item && n.Purchase == x.Qty)) || !next.Parties.Any(x => (x.Type == "Tedarikçi" || x.Type == "Hizmet sağlayıcı") && x.Name.Equals(plan.Party))) throw new ArgumentException("Yeni MRP talebi güncel eksik malzemelerden, sıfır fiyatlı onaysız taslak olarak hazırlanmalı.");
         }
     }
 
-    public List<OutsideOrder> OutsideOrders { get { return bak; } set { bak = value; } }
+    public List<OutsideOrder> OutsideOrders { get { return outsideOrders; } set { outsideOrders = value; } }
     public OutsideOrder CreateOutsideOrder(string number, string supplier, string recipe, decimal qty, string from, string to, string expense, string center, decimal agreed, string salesOrder, string note)
     {
         var r = Recipes.FirstOrDefault(x => x.Product == recipe && x.Version == 0 && x.Published);
         // A warehouse already used as some contract's work depot cannot serve as a source or
         // target.
-        if (r == null || string.IsNullOrWhiteSpace(number) || number.Length > 60 || OutsideOrders.Any(x => x.Number == number.Trim()) || !Parties.Any(x => x.Kind == "Hizmet sağlayıcı" && x.Name == supplier) || qty <= 0 || qty > 1000000 || qty != Units(qty) || Warehouses.All(x => x.Id != from) || Warehouses.All(x => x.Id != to) || OutsideOrders.Any(x => x.WorkDepot == from || x.WorkDepot == to) || Chart.All(x => x.Code != expense && x.Name != expense) || agreed < 0 || agreed > 1000000000 || agreed != Units(agreed) || (!string.IsNullOrEmpty(center) && !CostCenters.Contains(center)) || (!string.IsNullOrEmpty(salesOrder) && Plans.All(x => x.Kind != "Satış" || x.Id != salesOrder)) || (note != null && note.Length > 1000)) throw new ArgumentException("Fason sözleşmesi: benzersiz no, tedarikçi, yayınlı reçete, miktar, ana depolar ve gider hesabı gerekli.");
+        if (r == null || string.IsNullOrWhiteSpace(number) || number.Length > 60 || OutsideOrders.Any(x => x.Number == number.Trim()) || !Parties.Any(x => x.Type == "Hizmet sağlayıcı" && x.Name == supplier) || qty <= 0 || qty > 1000000 || qty != Units(qty) || Warehouses.All(x => x.Id != from) || Warehouses.All(x => x.Id != to) || OutsideOrders.Any(x => x.WorkDepot == from || x.WorkDepot == to) || Chart.All(x => x.Id != expense && x.Name != expense) || agreed < 0 || agreed > 1000000000 || agreed != Units(agreed) || (!string.IsNullOrEmpty(center) && !CostCenters.Contains(center)) || (!string.IsNullOrEmpty(salesOrder) && Plans.All(x => x.Kind != "Satış" || x.Id != salesOrder)) || (note != null && note.Length > 1000)) throw new ArgumentException("Fason sözleşmesi: benzersiz no, tedarikçi, yayınlı reçete, miktar, ana depolar ve gider hesabı gerekli.");
         // Each contract gets its own work depot, so stock held at the subcontractor can be tracked
         // separately.
         var order = new OutsideOrder { Id = Guid.NewGuid().ToString("N"), Number = number, Supplier = supplier, Recipe = recipe, Qty = qty, SourceDepot = from, TargetDepot = to, ExpenseAccount = expense, Center = center, AgreedFee = agreed, SalesOrder = salesOrder, Note = note, CreatedUtc = DateTime.UtcNow, WorkDepot = "FSN-" + Guid.NewGuid().ToString("N").Substring(0, 12) };
@@ -204,17 +204,17 @@ public partial class BusinessData
     public decimal OutsideFees(string id) { return ProductionJobs.Where(x => x.OutsideOrder == id && !x.Cancelled).Sum(x => x.LaborCost); }
     public List<OutsideMaterial> OutsideMaterials(string id)
     {
-        var order = OutsideOrders.First(x => x.Id == id); var recipe = Recipes.First(x => x.Product == order.Recipe && x.Version == 0);
-        // Here Required rounds the normal and waste amounts together, unlike MultiLevelPlan, which
+        var order = OutsideOrders.First(x => x.Id == id); var recipe = Recipes.First(x => x.Id == order.Recipe);
+        // Here Planned rounds the normal and waste amounts together, unlike MultiLevelPlan, which
         // rounds each one separately.
-        return recipe.Lines.Select(x => new OutsideMaterial { Item = x.Item, Required = Math.Round(x.Qty * order.Qty / recipe.BaseQty * (1 + x.WastePercent / 100), 2), Sent = Entries.Where(e => !e.Cancelled && e.OutsideOrder == id && e.Item == x.Item && e.To == order.WorkDepot && e.OutsideKind == "Sevk").Sum(e => e.Qty), Returned = Entries.Where(e => !e.Cancelled && e.OutsideOrder == id && e.Item == x.Item && e.From == order.WorkDepot && e.OutsideKind == "Malzeme dönüşü").Sum(e => e.Qty), WorkStock = Stock(x.Item, order.WorkDepot), Complete = Stock(x.Item, order.WorkDepot) <= 0 && Entries.Where(e => !e.Cancelled && e.OutsideOrder == id && e.Item == x.Item && e.To == order.WorkDepot && e.OutsideKind == "Sevk").Sum(e => e.Qty) > 0 }).ToList();
+        return recipe.Lines.Select(x => new OutsideMaterial { Item = x.Item, Planned = Math.Round(x.Qty * order.Qty / recipe.BaseQty * (1 + x.WastePercent / 100), 2), Sent = Entries.Where(e => !e.Cancelled && e.OutsideOrder == id && e.Item == x.Item && e.To == order.WorkDepot && e.OutsideKind == "Sevk").Sum(e => e.Qty), Returned = Entries.Where(e => !e.Cancelled && e.OutsideOrder == id && e.Item == x.Item && e.From == order.WorkDepot && e.OutsideKind == "Malzeme dönüşü").Sum(e => e.Qty), AtVendor = Stock(x.Item, order.WorkDepot) }).ToList();
     }
     public Entry SendOutsideMaterial(string id, string item, decimal qty, DateTime date, TraceSelection trace, bool returning)
     {
         var order = OutsideOrders.First(x => x.Id == id);
         // Materials can still be returned after all output has been received, but no further
         // shipments are allowed.
-        if (order.Cancelled || (!returning && OutsideReceived(id) >= order.Qty) || Recipes.First(x => x.Product == order.Recipe && x.Version == 0).Lines.All(x => x.Item != item)) throw new ArgumentException("Etkin fason ve reçetedeki hammadde gerekli.");
+        if (order.Cancelled || (!returning && OutsideReceived(id) >= order.Qty) || Recipes.First(x => x.Id == order.Recipe).Lines.All(x => x.Item != item)) throw new ArgumentException("Etkin fason ve reçetedeki hammadde gerekli.");
         var e = new Entry { Id = Guid.NewGuid().ToString("N"), Group = Guid.NewGuid().ToString("N"), Type = "Depo transferi", Date = date, Item = item, Qty = qty, From = returning ? order.WorkDepot : order.SourceDepot, To = returning ? order.SourceDepot : order.WorkDepot, Tracking = WireJson.Clone(trace), OutsideOrder = id, OutsideKind = returning ? "Malzeme dönüşü" : "Sevk", Note = "Fason " + order.Number }; Post(e); return e;
     }
     public ProductionJob ReceiveOutside(string id, decimal qty, DateTime date, decimal fee, string supplierReference, Dictionary<string, TraceSelection> choices)

@@ -14,7 +14,7 @@ public partial class BusinessData
             throw new InvalidDataException("Fason kimlik/depo kayıtları geçersiz.");
         foreach (var o in OutsideOrders)
         {
-            var r = Recipes.FirstOrDefault(x => x.Code == o.Recipe);
+            var r = Recipes.FirstOrDefault(x => x.Id == o.Recipe);
             // The number of a non-cancelled order must not appear on any other order. Qty and fee
             // must already equal their Units() rounding.
             if (string.IsNullOrWhiteSpace(o.Id) || string.IsNullOrWhiteSpace(o.Number) || o.Number.Length > 60 ||
@@ -24,10 +24,10 @@ public partial class BusinessData
                   !Warehouses.Any(x => x.Name == o.WorkDepot && x.Kind == "Fason" && x.TradeEnabled) ||
                   !Warehouses.Any(x => x.Name == o.TargetDepot && x.Kind == "Normal" && x.TradeEnabled) ||
                   OutsideOrders.Any(x => x != o && x.WorkDepot == o.WorkDepot) ||
-                  !Chart.Any(x => x.Code == o.ExpenseAccount) ||
+                  !Chart.Any(x => x.Id == o.ExpenseAccount) ||
                   (!string.IsNullOrEmpty(o.Center) && !CostCenters.Contains(o.Center)) ||
                   (o.Note != null && o.Note.Length > 1000) ||
-                  (!string.IsNullOrEmpty(o.SalesOrder) && !Plans.Any(x => x.Id == o.SalesOrder && x.Type == "Satış siparişi" && x.Status == "Açık" && x.Party == o.Supplier))))
+                  (!string.IsNullOrEmpty(o.SalesOrder) && !Plans.Any(x => x.Id == o.SalesOrder && x.Kind == "Satış" && x.Stage == "Sipariş" && x.Approved && !x.Cancelled && x.Party == o.Supplier))))
                 throw new InvalidDataException("Fason sözleşmesi başlık/hesap/reçete ilişkisi geçersiz.");
             // An AgreedFee of zero means fees are not capped; the received quantity is always
             // capped by Qty.
@@ -50,11 +50,11 @@ public partial class BusinessData
             if (o == null || string.IsNullOrEmpty(e.Group) || siblings.Any(x => x.Cancelled)) throw new InvalidDataException("Fason hareket kaynağı/grubu geçersiz.");
             if (e.OutsideKind == "Üretim")
             {
-                if (!ProductionTypes.Contains(e.Type) || !ProductionJobs.Any(j => j.Number == e.OutsideBatch)) throw new InvalidDataException("Fason üretimi iş emrine bağlı olmalı.");
+                if (!ProductionTypes.Contains(e.Type) || !ProductionJobs.Any(j => j.Id == e.OutsideBatch)) throw new InvalidDataException("Fason üretimi iş emrine bağlı olmalı.");
                 continue;
             }
             // First() is used because the header check above already guaranteed the recipe exists.
-            var lines = Recipes.First(x => x.Code == o.Recipe).Lines;
+            var lines = Recipes.First(x => x.Id == o.Recipe).Lines;
             // Only recipe items move, outward from source to work depot (Sevk) and back the same
             // way reversed (Malzeme dönüşü).
             if (e.Type != "Depo transferi" || !lines.Any(x => x.Item == e.Item) ||
@@ -76,7 +76,7 @@ public partial class BusinessData
                 if (o == null || job.Recipe != o.Recipe || job.From != o.WorkDepot || job.To != o.TargetDepot ||
                     job.Order != o.SalesOrder || string.IsNullOrEmpty(job.Group) || job.OverheadCost != 0 || !(job.Cancelled == Entries.Where(x => x.Group == job.Group).All(x => x.Cancelled)))
                     throw new InvalidDataException("Fason mamul dönüşünün iş emri tutarsız.");
-                var vouchers = Journals.Where(j => j.ProductionJob == job.Number).ToList();
+                var vouchers = Journals.Where(j => j.OutsideBatch == job.Id).ToList();
                 // A zero labor cost means no voucher; a positive cost means exactly one voucher.
                 if ((job.LaborCost == 0 && vouchers.Count != 0) || (job.LaborCost > 0 && vouchers.Count != 1)) throw new InvalidDataException("Fason dış işçilik bedeli tek bağlı fişle kaydedilmeli.");
                 foreach (var v in vouchers)
@@ -95,7 +95,7 @@ public partial class BusinessData
         // A voucher carrying any outside field must point to an existing job number.
         foreach (var v in Journals)
             if ((!string.IsNullOrEmpty(v.OutsideOrder) || !string.IsNullOrEmpty(v.OutsideBatch) || !string.IsNullOrEmpty(v.SupplierReference)) &&
-                !ProductionJobs.Any(j => j.Number == v.OutsideBatch))
+                !ProductionJobs.Any(j => j.Id == v.OutsideBatch))
                 throw new InvalidDataException("Fason bedel fişinin kaynağı eksik.");
     }
 
@@ -157,8 +157,8 @@ public partial class BusinessData
     }
     public List<PeriodLockEvent> PeriodLocks
     {
-        get { return bal; }
-        set { bal = value; }
+        get { return periodLockEvents; }
+        set { periodLockEvents = value; }
     }
 
     public DateTime? LockedThrough()
@@ -194,7 +194,7 @@ public partial class BusinessData
             throw new ArgumentException("Geçerli kapanış tarihi ve gerekçe gerekli.");
         // AddDays(1) makes any open shift that started at any time on the closing day count. For a
         // close through Mar 31, this blocks every open shift with Start before Apr 1 00:00.
-        if (CashShifts.Any(s => s.End == null && s.Start < through.AddDays(1)))
+        if (CashShifts.Any(s => !s.Closed && BusinessDay(s.OpenUtc) <= through))
             throw new ArgumentException("Önce kapanış tarihine dahil açık kasa vardiyalarını kapatın.");
         PeriodLocks.Add(new PeriodLockEvent { Id = Guid.NewGuid().ToString("N"), Action = "Kapat", Through = through, Reason = reason, Utc = DateTime.UtcNow });
     }
@@ -244,7 +244,7 @@ public partial class BusinessData
         }
         // While any lock exists, a positive opening stock is rejected; stock must come from dated
         // entries.
-        if (next.Items.Any(x => x.Stock > 0)) throw new ArgumentException("Kilitli dönemden sonra yeni açılış stoğu eklenemez; tarihli alış/giriş kullanın.");
+        if (next.Items.Any(x => x.Opening > 0)) throw new ArgumentException("Kilitli dönemden sonra yeni açılış stoğu eklenemez; tarihli alış/giriş kullanın.");
         foreach (var card in old.FinanceCards)
         {
             var current = next.FinanceCards.FirstOrDefault(x => x.Code == card.Code); if (current == null || current.Kind != card.Kind) throw new ArgumentException("Kilitli dönem varken geçmiş hesabın türü değiştirilemez.");

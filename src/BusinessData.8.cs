@@ -49,7 +49,7 @@ public partial class BusinessData
             {
                 // A 0-minute override closes that day for the centre. Any other value replaces
                 // DailyMinutes for that day only.
-                capacity = dates.Select(d => { Dictionary<string, decimal> days; decimal minutes = request.DailyMinutes; if (overrides.TryGetValue(center, out days) && days.TryGetValue(CapacityCalendar.Day(d), out decimal custom)) minutes = custom; return new CapacityDay { Center = center, Day = CapacityCalendar.Day(d), Minutes = minutes }; }).ToList();
+                capacity = dates.Select(d => { Dictionary<string, decimal> days; decimal minutes = request.DailyMinutes; if (overrides.TryGetValue(center, out days) && days.TryGetValue(CapacityCalendar.Day(d), out decimal custom)) minutes = custom; return new CapacityDay { Center = center, Day = CapacityCalendar.Day(d), Capacity = minutes }; }).ToList();
                 // The 8000 limit counts capacity days and slices together. It is checked before a
                 // new centre's days are added, and again before each slice.
                 if (report.Days.Count + report.Slices.Count + capacity.Count > 8000) throw new ArgumentException("Kapasite planı 8000 sonuç satırını aşıyor; daha az emir veya daha kısa tarih aralığı seçin.");
@@ -89,8 +89,8 @@ public partial class BusinessData
         report.Fingerprint = WireJson.Hash(WireJson.Encode(new { Start = start, End = end, request.DailyMinutes, request.Saturday, request.Sunday, report.Jobs, report.Slices, report.Days }));
         return report;
     }
-    public List<ProductRecipe> Recipes { get { return bam; } set { bam = value; } }
-    public List<ProductionJob> ProductionJobs { get { return ban; } set { ban = value; } }
+    public List<ProductRecipe> Recipes { get { return recipes; } set { recipes = value; } }
+    public List<ProductionJob> ProductionJobs { get { return productionJobs; } set { productionJobs = value; } }
     static decimal Units(decimal value) { return Math.Round(value, 2, MidpointRounding.AwayFromZero); }
 
     public ProductRecipe CreateRecipe(string name, string product, decimal basis, List<RecipeLine> lines)
@@ -105,9 +105,9 @@ public partial class BusinessData
     }
     void CheckRecipe(ProductRecipe r)
     {
-        if (r == null || string.IsNullOrWhiteSpace(r.Id) || string.IsNullOrWhiteSpace(r.Name) || r.Name.Length > 200 || !Items.Any(i => i.Name == r.Product) || r.Version < 1 || r.BaseQty <= 0 || r.BaseQty > 1000000 ||
+        if (r == null || string.IsNullOrWhiteSpace(r.Id) || string.IsNullOrWhiteSpace(r.Name) || r.Name.Length > 200 || !Items.Any(i => i.Id == r.Product) || r.Version < 1 || r.BaseQty <= 0 || r.BaseQty > 1000000 ||
             r.BaseQty != Units(r.BaseQty) || r.Lines == null || r.Lines.Count == 0 || r.Lines.Count > 100 ||
-            r.Lines.Any(x => x.Item == r.Product || !Items.Any(i => i.Name == x.Item) || x.Qty <= 0 || x.Qty > 1000000000 || x.Qty != Units(x.Qty) || x.Loss < 0 || x.Loss > 100 || x.UnitCost < 0 || x.UnitCost > 1000000) || r.Lines.Select(x => x.Item).Distinct().Count() != r.Lines.Count)
+            r.Lines.Any(x => x.Item == r.Product || !Items.Any(i => i.Id == x.Item) || x.Qty <= 0 || x.Qty > 1000000000 || x.Qty != Units(x.Qty) || x.WastePercent < 0 || x.WastePercent > 100 || x.UnitCost < 0 || x.UnitCost > 1000000) || r.Lines.Select(x => x.Item).Distinct().Count() != r.Lines.Count)
             throw new ArgumentException("Reçete: farklı mamul/hammaddeler, pozitif iki ondalıklı miktar ve geçerli fire/maliyet gerekli.");
     }
     public void PublishRecipe(string id)
@@ -126,7 +126,7 @@ public partial class BusinessData
         if (r == null || qty <= 0 || qty > 1000000 || qty != Units(qty) || !Warehouses.Any(w => w.Name == from) || !Warehouses.Any(w => w.Name == to) || due == default(DateTime))
             throw new ArgumentException("Yayınlanmış reçete, pozitif miktar, depolar ve hedef tarih gerekli.");
         // A linked order must be an approved sales plan that contains the recipe's product.
-        if (!string.IsNullOrEmpty(order) && !(Plans.FirstOrDefault(x => x.Id == order && x.Kind == TradePlan.Sales && x.Approved)?.Lines.Any(x => x.Item == r.Product) ?? false))
+        if (!string.IsNullOrEmpty(order) && !(Plans.FirstOrDefault(x => x.Id == order && x.Kind == "Satış" && x.Approved)?.Lines.Any(x => x.Item == r.Product) ?? false))
             throw new ArgumentException("Mamulün onaylı satış siparişini seçin.");
         var job = new ProductionJob
         {
@@ -144,20 +144,19 @@ public partial class BusinessData
             // Stock and reservations are recomputed for every recipe line. Reserved covers every
             // other open, unposted job drawing from the same warehouse, scaled to its quantity and
             // including loss.
-            var source = Stocks(new HashSet<string> { job.From }, null).ToDictionary(x => x.Item);
             // Reserved quantities round the loss-inclusive total once. The job's own need rounds
             // normal and waste separately, so the two can differ by a cent.
             var reserved = ProductionJobs.Where(j => j.Id != job.Id && !j.Cancelled && string.IsNullOrEmpty(j.Group) && j.From == job.From)
-                .SelectMany(j => { var other = Recipes.First(r => r.Id == j.Recipe); return other.Lines.Select(x => new { x.Item, Qty = Units(x.Qty * j.Qty / other.BaseQty * (1 + x.Loss / 100)) }); })
+                .SelectMany(j => { var other = Recipes.First(r => r.Id == j.Recipe); return other.Lines.Select(x => new { x.Item, Qty = Units(x.Qty * j.Qty / other.BaseQty * (1 + x.WastePercent / 100)) }); })
                 .GroupBy(x => x.Item).ToDictionary(g => g.Key, g => g.Sum(x => x.Qty));
-            decimal have = source.ContainsKey(l.Item) ? source[l.Item].Qty : 0;
+            decimal have = Stock(l.Item, job.From);
             decimal used = reserved.ContainsKey(l.Item) ? reserved[l.Item] : 0;
             decimal normal = Units(l.Qty * job.Qty / recipe.BaseQty);
-            decimal waste = Units(normal * (l.Loss / 100));
+            decimal waste = Units(normal * (l.WastePercent / 100));
             return new MaterialRequirement
             {
-                Item = l.Item, HaveTotal = have, Reserved = used, Available = Units(have - used),
-                Normal = normal, Waste = waste, Shortage = Units(Math.Max(0, normal + waste - have + used))
+                Item = l.Item, OnHand = have, OtherReserved = used, Available = Units(have - used),
+                Normal = normal, Waste = waste, Value = Units((normal + waste) * l.UnitCost), Shortage = Units(Math.Max(0, normal + waste - have + used))
             };
         }).ToList();
     }

@@ -57,7 +57,7 @@ public partial class BusinessData
         if (lines == null || lines.Count == 0 || lines.Any(x=>x==null)) throw new ArgumentException("Sepet boş veya eksik ürün satırı içeriyor.");
         foreach (decimal amount in new[] { cash, card, tender }) if (amount < 0 || amount > 1000000000m || amount != Math.Round(amount, 2)) throw new ArgumentException("Nakit, kart ve alınan nakit tutarları 0–1 milyar TL ve en fazla iki ondalıklı olmalı.");
         if (lines.Any(x => x.Qty <= 0 || x.Qty > 1000000 || x.Qty != Math.Round(x.Qty,2) || x.Price < 0 || x.Price > 100000000)) throw new ArgumentException("Sepette geçerli miktar ve birim fiyat kullanın.");
-        decimal total = lines.Sum(x => x.Qty * x.Price);
+        decimal total = lines.Sum(x => TaxMath.Calculate(x.Price * x.Qty, discount, x.VatRate, x.TaxIncluded).Gross);
         if (total <= 0 || total > 1000000000m) throw new ArgumentException("Satış toplamı 0’dan büyük ve en fazla 1 milyar TL olmalı.");
         // Cash plus card may be less than the total only when credit is allowed, and never more
         // than the total. Tender is the cash handed over and can exceed cash because of change.

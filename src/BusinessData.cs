@@ -74,11 +74,8 @@ public partial class BusinessData
         // twice against the live data.
         Entries.Add(settlement); Settlements.Add(record); return settlement;
     }
-    public List<ItemCard> Items { get => azq; set => azq = value; }
-    public List<PartyCard> Parties { get => azr; set => azr = value; }
-    public List<Entry> Entries { get => azs; set => azs = value; }
-    public List<ServiceCard> Services { get => azt; set => azt = value; }
-    public string Business { get => azu; set => azu = value; }
+    public List<PartyCard> Parties { get => parties; set => parties = value; }
+    public string Business { get => profileName; set => profileName = value; }
     public EDocumentSettings EDocumentSettings = new EDocumentSettings();
     public List<EDocumentRecord> EDocuments = new List<EDocumentRecord>();
     public List<EDocumentEvent> EDocumentHistory = new List<EDocumentEvent>();
@@ -217,10 +214,10 @@ public partial class BusinessData
         Validate();
         string json = new JavaScriptSerializer { MaxJsonLength = 10000000 }.Serialize(this);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
-        // Data is written to a temp file and then swapped in, keeping the previous file as .bak,
+        // Data is written to a temp file and then swapped in, keeping the previous file as .outsideOrders,
         // so an interrupted write never truncates the live file.
         string tmp = path + ".tmp"; File.WriteAllText(tmp, json);
-        if (File.Exists(path)) File.Replace(tmp, path, path + ".bak"); else File.Move(tmp, path);
+        if (File.Exists(path)) File.Replace(tmp, path, path + ".outsideOrders"); else File.Move(tmp, path);
     }
     public static BusinessData Load(string path)
     {
@@ -234,5 +231,5 @@ public partial class BusinessData
             if ((e.Type == "Satış" || e.Type == "Alış") && e.VatRate == 0 && e.NetAmount == 0 && e.VatAmount == 0) e.NetAmount = e.Amount;
         d.Validate(); return d;
     }
-    public List<CashShift> CashShifts { get => azv; set => azv = value; }
+    public List<CashShift> CashShifts { get => cashShifts; set => cashShifts = value; }
 }

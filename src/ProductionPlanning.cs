@@ -7,7 +7,7 @@ public class ProductRecipe
     /// <summary>
     /// Version and Published allow several versions of a recipe to coexist.
     /// </summary>
-    public string Id, Name, Product; public int Version;
+    public string Id, Name, Product, ShopRoute; public int Version;
     public decimal BaseQty;
     public bool Published;
     public List<RecipeLine> Lines=new List<RecipeLine>();
@@ -16,4 +16,4 @@ public class ProductRecipe
 /// Shortage is compared against Available, which is what remains of on-hand stock after other
 /// reservations.
 /// </summary>
-public class MaterialRequirement { public string Item; public decimal Normal, Waste, Required, OnHand, OtherReserved, Available, Shortage; }
+public class MaterialRequirement { public string Item; public decimal Normal, Waste, Required, OnHand, OtherReserved, Available, Shortage, Value; }

@@ -22,14 +22,13 @@ public partial class BusinessData
     /// Static readonly arrays can still have their elements changed by any caller; only the
     /// references are fixed.
     /// </summary>
-    public static readonly string[] AdvanceTypes;
-    public static readonly string[] Accounts;
-    public static readonly string[] EDocumentKinds;
-    public static readonly string[] AccountClasses;
-    public static readonly string[] ManualAccounts;
-    public static readonly string[] ProductionTypes;
-    public static readonly string[] ServiceStates;
-    public static readonly string[] TrackingModes;
+    public static readonly string[] AdvanceTypes = { "Müşteri avansı", "Tedarikçi avansı", "Müşteri avans mahsubu", "Tedarikçi avans mahsubu", "Müşteri avans iadesi", "Tedarikçi avans iadesi" };
+    public static readonly string[] Accounts = { "120 Cari", "153 Stok", GivenAdvanceAccount, "320 Tedarikçi", ReceivedAdvanceAccount, "600 Satış", "679 Diğer Gelir", "770 Gider" };
+    public static readonly string[] EDocumentKinds = { "e-Fatura", "e-Arşiv", "e-İrsaliye" };
+    public static readonly string[] AccountClasses = { "Varlık", "Borç", "Özkaynak", "Gelir", "Gider" };
+    public static readonly string[] ManualAccounts = { "120 Cari", "153 Stok", "320 Tedarikçi", "600 Satış", "679 Diğer Gelir", "770 Gider" };
+    public static readonly string[] ProductionTypes = { "Üretim girişi", "Üretim sarfı", "Üretim firesi" };
+    public static readonly string[] TrackingModes = { "Yok", "Lot", "Seri" };
     private List<ItemCard> items;
     private List<PartyCard> parties;
     private List<Entry> entries;
@@ -48,6 +47,8 @@ public partial class BusinessData
     private string profileLogo;
     private string profileAddress;
     private string profileContact;
+    private string defaultCash, defaultBank, defaultPos;
+    private List<string> costCenters;
 
     private List<FixedAssetCard> assets;
     private List<LedgerAccount> ledgerAccounts;

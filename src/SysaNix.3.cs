@@ -89,8 +89,8 @@ public class TradePlanLine { public string Id, Item, SourceLine; public decimal 
 	    var a = source.Stock(item, depot); var b = next.Stock(item, depot); if (a != b) r.Stocks.Add(new ProductionReviewStock { Item = item, Name = card.Name, Unit = card.Unit ?? "Adet", Depot = depot, Before = a, After = b });
 	   }
 	  }
-	  foreach (var party in next.Parties) { var a = source.PartyBalance(party.Id), b = next.PartyBalance(party.Id); if (a != b) r.Parties.Add(new TradeReviewBalance { Id = party.Id, Name = party.Name, Before = a, After = b }); }
-	  foreach (var account in next.FinanceCards) { var a = source.CardBalance(account.Id), b = next.CardBalance(account.Id); if (a != b) r.Accounts.Add(new TradeReviewBalance { Id = account.Id, Name = account.Name, Before = a, After = b }); }
+	  foreach (var party in next.Parties) { decimal a = source.PartyBalance(party.Id), b = next.PartyBalance(party.Id); if (a != b) r.Parties.Add(new TradeReviewBalance { Id = party.Id, Name = party.Name, Before = a, After = b }); }
+	  foreach (var account in next.FinanceCards) { decimal a = source.CardBalance(account.Id), b = next.CardBalance(account.Id); if (a != b) r.Accounts.Add(new TradeReviewBalance { Id = account.Id, Name = account.Name, Before = a, After = b }); }
 	  var documents = new HashSet<string>(settlements.Select(a => a.Document));
 	  foreach (var e in changed) {
 	   // Sales and purchases add their own document; returns and refund payments add every

@@ -145,7 +145,7 @@ public static class MigrationCrypto
         if (schema == 8)
         {
             bool had = !String.IsNullOrEmpty(data.EDocumentSettings.GivenName) || !String.IsNullOrEmpty(data.EDocumentSettings.FamilyName) ||
-                data.EDocuments.Any(d => (d.Ubl != null && d.Ubl.Format != EInvoiceFormat.None) || d.SourceType != "Satış" || !String.IsNullOrEmpty(d.BuyerGivenName) || !String.IsNullOrEmpty(d.BuyerFamilyName));
+                data.EDocuments.Any(d => (d.Ubl != null && d.Ubl.Format != 0) || d.SourceType != "Satış" || !String.IsNullOrEmpty(d.BuyerGivenName) || !String.IsNullOrEmpty(d.BuyerFamilyName));
             if (had) return WireJson.Hash(WireJson.Encode(data));
             var root = WireJson.Decode<Dictionary<string, object>>(WireJson.Encode(data));
             var settings = root["EDocumentSettings"] as Dictionary<string, object>;

@@ -17,6 +17,8 @@ public static class WireJson
     {
         // Limits of 12,000,000 characters and 100 levels of nesting apply to both Encode and
         // Decode; larger or deeper data throws.
+        // Mono's DeserializeObject refuses a bare null, so null is written directly.
+        if (value == null) return "null";
         var serializer = new JavaScriptSerializer { MaxJsonLength = 12000000, RecursionLimit = 100 };
         return serializer.Serialize(Canonical(serializer.DeserializeObject(serializer.Serialize(value))));
     }
@@ -28,12 +30,13 @@ public static class WireJson
         // Array order is kept; only object keys are sorted.
         return a == null ? value : a.Select(Canonical).ToArray();
     }
-    public static T Decode<T>(string value) { return new JavaScriptSerializer { MaxJsonLength = 12000000, RecursionLimit = 100 }.Deserialize<T>(value); }
+    public static T Decode<T>(string value) { if (value == "null") return default(T); return new JavaScriptSerializer { MaxJsonLength = 12000000, RecursionLimit = 100 }.Deserialize<T>(value); }
     /// <summary>
     /// A deep copy through JSON, so [ScriptIgnore] members and anything the serializer skips come
     /// back at their defaults.
     /// </summary>
     public static T Clone<T>(T value) { return Decode<T>(Encode(value)); }
+    public static bool TrackEquals(TraceSelection a, TraceSelection b) { return Encode(a) == Encode(b); }
     public static string Random()
     {
         // 32 random bytes from the crypto generator give a 44-character Base64 string.

@@ -21,10 +21,10 @@ public void ValidateProduction(){
  CheckRecipeCycles();
  // Quantity must already be in whole units as Units defines them and at most one million; a
  // warehouse must exist both by name and for the recipe's shop route step.
- foreach(var job in ProductionJobs){var r=Recipes.FirstOrDefault(x=>x.Id==job.RecipeId);if(r==null||job.Qty<=0||job.Qty!=Units(job.Qty)||job.Qty>1000000m||!Warehouses.Any(w=>w.Name==job.Warehouse)||!Warehouses.Any(w=>w.RouteStep==r.ShopRoute)||job.LaborCost<0||job.OverheadCost<0||job.MaterialCost<0||job.Minutes<0)throw new InvalidDataException("Üretim iş emri geçersiz.");
+ foreach(var job in ProductionJobs){var r=Recipes.FirstOrDefault(x=>x.Id==job.Recipe);if(r==null||job.Qty<=0||job.Qty!=Units(job.Qty)||job.Qty>1000000m||!Warehouses.Any(w=>w.Name==job.From)||!Warehouses.Any(w=>w.RouteStep==r.ShopRoute)||job.LaborCost<0||job.OverheadCost<0||job.MaterialCost<0||job.Minutes<0)throw new InvalidDataException("Üretim iş emri geçersiz.");
   // A linked order must be for the same product with a larger planned quantity, and the job must
   // be planned no later than the order date plus its non-negative lead days.
-  if(!string.IsNullOrEmpty(job.Order)&&!Plans.Any(p=>p.Id==job.Order&&p.Product==r.Product&&Units(p.Qty)>job.Qty&&job.PlannedDate.Date<=p.Date.Date.AddDays(Math.Max(0,p.SchedulingLeadDays))))throw new InvalidDataException("Üretimin satış siparişi bağlantısı geçersiz.");
+  if(!string.IsNullOrEmpty(job.Order)&&!Plans.Any(p=>p.Id==job.Order&&p.Kind=="Satış"&&p.Approved&&p.Lines.Any(l=>l.Item==r.Product)))throw new InvalidDataException("Üretimin satış siparişi bağlantısı geçersiz.");
   var entries=Entries.Where(e=>(e.ProductionJob??"")==job.Id).ToList();
   // Jobs without a group are unfinished and must carry no entries or frozen costs.
   if(string.IsNullOrEmpty(job.Group)){if(entries.Count>0||job.MaterialCost!=0||job.LaborCost!=0||job.OverheadCost!=0)throw new InvalidDataException("Tamamlanmamış üretimin maliyet/hareketi olamaz.");continue;}
@@ -91,7 +91,7 @@ public static void ValidateNewProduction(BusinessData old,BusinessData next){
 public void ValidateProductionTracking(){
  foreach(var job in ProductionJobs){
   if(job.TraceChoices==null)throw new ArgumentException("Üretim kimlik seçimleri eksik.");
-  var recipe=Recipes.First(x=>x.Id==job.RecipeId);
+  var recipe=Recipes.First(x=>x.Id==job.Recipe);
   var allowed=new HashSet<string>(recipe.Lines.SelectMany(x=>new[]{"Üretim sarfı|"+x.Item,"Üretim firesi|"+x.Item}).Concat(new[]{"Üretim girişi|"+recipe.Product}));
   if(job.TraceChoices.Keys.Any(x=>!allowed.Contains(x)))throw new ArgumentException("Üretim kimliği reçetede olmayan harekete bağlanamaz.");
   // A missing choice encodes the same as an entry without tracking, so untracked movements must
@@ -100,7 +100,7 @@ public void ValidateProductionTracking(){
  }
 }
 public decimal RemainingSupplierRefund(string returnId){
- var source=Entries.FirstOrDefault(x=>!x.Cancelled&&x.Type=="Tedarikçi iadesi"&&x.Id==returnId);
+ var source=Entries.FirstOrDefault(x=>!x.Cancelled&&x.Type=="Alış iadesi"&&x.Id==returnId);
  if(source==null)throw new ArgumentException("Etkin alış iadesi seçin.");
  // The result is never negative and is also limited by the supplier's current balance.
  return Math.Max(0,Math.Min(source.Amount-Entries.Where(x=>!x.Cancelled&&x.Type=="Tedarikçi iade tahsilatı"&&x.Production==returnId&&x.Party==source.Party).Sum(x=>x.Amount),PartyBalance(source.Party)));
@@ -111,15 +111,15 @@ public decimal RemainingSupplierRefund(string returnId){
 /// still uncollected on that return and by the supplier's receivable from non-cash activity
 /// excluding this entry.
 /// </summary>
-void PrepareSupplierRefund(Entry e){var r=Entries.FirstOrDefault(x=>!x.Cancelled&&x.Type=="Tedarikçi iadesi"&&x.Id==e.Production);if(r==null||string.IsNullOrEmpty(r.Group))throw new ArgumentException("Tahsilat, grup kimliği olan etkin alış iadesine bağlanmalı.");if(e.Date.Date<r.Date.Date)throw new ArgumentException("Tahsilat iadeden önce olamaz.");if(e.Date<r.Date)e.Date=r.Date;if(e.Amount<=0||e.Amount>RemainingSupplierRefund(r.Id))throw new ArgumentException("Tutar iadenin tahsil edilmemiş kısmını ve tedarikçiden alacağı aşamaz.");if(e.Amount>Math.Max(0,PartyActivity(r.Party).Where(x=>x.Id!=e.Id&&!LiquidAccount(x.Credit)).Sum(x=>PartyDelta(x))))throw new ArgumentException("Tedarikçi iade tahsilatı, işlem tarihinde mevcut alacağı aşamaz; sonraki tarihli ödeme kullanılamaz.");if(!LiquidAccount(e.FinanceAccount))throw new ArgumentException("Geçerli kasa veya banka hesabı seçin.");e.Group=r.Group;e.Party=r.Party;e.Debit=e.FinanceAccount;e.Credit="320 Tedarikçi";e.Item=null;e.Qty=0;e.NetAmount=0;e.VatAmount=0;e.VatRate=0;}
-public decimal RemainingPurchaseReturn(string id){var src=Entries.FirstOrDefault(x=>x.Id==id&&x.Type=="Alış"&&x.TaxIncluded&&x.To!=null&&!x.Cancelled);if(src==null)throw new ArgumentException("Geçerli alış satırı bulunamadı.");return src.Qty-Entries.Where(x=>!x.Cancelled&&x.Type=="Tedarikçi iadesi"&&x.Production==id).Sum(x=>x.Qty);}
+void PrepareSupplierRefund(Entry e){var r=Entries.FirstOrDefault(x=>!x.Cancelled&&x.Type=="Alış iadesi"&&x.Id==e.Production);if(r==null||string.IsNullOrEmpty(r.Group))throw new ArgumentException("Tahsilat, grup kimliği olan etkin alış iadesine bağlanmalı.");if(e.Date.Date<r.Date.Date)throw new ArgumentException("Tahsilat iadeden önce olamaz.");if(e.Date<r.Date)e.Date=r.Date;if(e.Amount<=0||e.Amount>RemainingSupplierRefund(r.Id))throw new ArgumentException("Tutar iadenin tahsil edilmemiş kısmını ve tedarikçiden alacağı aşamaz.");if(e.Amount>Math.Max(0,PartyActivity(r.Party).Where(x=>x.Id!=e.Id&&!LiquidAccount(x.Debit)).Sum(x=>PartyDelta(x))))throw new ArgumentException("Tedarikçi iade tahsilatı, işlem tarihinde mevcut alacağı aşamaz; sonraki tarihli ödeme kullanılamaz.");if(!LiquidAccount(e.FinanceAccount))throw new ArgumentException("Geçerli kasa veya banka hesabı seçin.");e.Group=r.Group;e.Party=r.Party;e.Debit=e.FinanceAccount;e.Credit="320 Tedarikçi";e.Item=null;e.Qty=0;e.NetAmount=0;e.VatAmount=0;e.VatRate=0;}
+public decimal RemainingPurchaseReturn(string id){var src=Entries.FirstOrDefault(x=>x.Id==id&&x.Type=="Alış"&&x.TaxIncluded&&x.To!=null&&!x.Cancelled);if(src==null)throw new ArgumentException("Geçerli alış satırı bulunamadı.");return src.Qty-Entries.Where(x=>!x.Cancelled&&x.Type=="Alış iadesi"&&x.Production==id).Sum(x=>x.Qty);}
 /// <summary>
 /// The last return on a purchase line takes exactly the remaining net and VAT, so repeated partial
 /// returns never leave rounding pennies behind; earlier partial returns are prorated to two
 /// decimals, rounded away from zero and capped at what is left. Example: net 100.00 for qty 3,
 /// returning 1 gives 33.33, then 33.33, then the final 33.34.
 /// </summary>
-void PreparePurchaseReturn(Entry e){var src=Entries.FirstOrDefault(x=>x.Id==e.Production&&x.Type=="Alış"&&x.TaxIncluded&&x.To!=null&&!x.Cancelled);if(src==null)throw new ArgumentException("İade için geçerli alış satırı seçin.");if(e.Date.Date<src.Date.Date)throw new ArgumentException("İade alıştan önce olamaz.");if(e.Date<src.Date)e.Date=src.Date;var remaining=RemainingPurchaseReturn(src.Id);if(e.Qty<=0||e.Qty!=Math.Round(e.Qty,2)||e.Qty>remaining)throw new ArgumentException("İade miktarı pozitif, en fazla iki ondalıklı ve kalan alış miktarı kadar olmalı.");var old=Entries.Where(x=>!x.Cancelled&&x.Type=="Tedarikçi iadesi"&&x.Production==src.Id).ToList();var restNet=src.NetAmount-old.Sum(x=>x.NetAmount);var restVat=src.VatAmount-old.Sum(x=>x.VatAmount);e.NetAmount=e.Qty==remaining?restNet:Math.Min(restNet,Math.Round(src.NetAmount*e.Qty/src.Qty,2,MidpointRounding.AwayFromZero));e.VatAmount=e.Qty==remaining?restVat:Math.Min(restVat,Math.Round(src.VatAmount*e.Qty/src.Qty,2,MidpointRounding.AwayFromZero));e.Amount=e.NetAmount+e.VatAmount;e.Item=src.Item;e.Party=src.Party;e.From=src.To;e.To="";e.Price=src.Price;e.Discount=src.Discount;e.VatRate=src.VatRate;e.TaxIncluded=src.TaxIncluded;e.Debit="320 Tedarikçi";e.Credit="153 Stok";if(Stock(e.Item,e.From)<e.Qty)throw new ArgumentException("Alışın giriş deposunda iade için yeterli stok yok.");}
+void PreparePurchaseReturn(Entry e){var src=Entries.FirstOrDefault(x=>x.Id==e.Production&&x.Type=="Alış"&&x.TaxIncluded&&x.To!=null&&!x.Cancelled);if(src==null)throw new ArgumentException("İade için geçerli alış satırı seçin.");if(e.Date.Date<src.Date.Date)throw new ArgumentException("İade alıştan önce olamaz.");if(e.Date<src.Date)e.Date=src.Date;var remaining=RemainingPurchaseReturn(src.Id);if(e.Qty<=0||e.Qty!=Math.Round(e.Qty,2)||e.Qty>remaining)throw new ArgumentException("İade miktarı pozitif, en fazla iki ondalıklı ve kalan alış miktarı kadar olmalı.");var old=Entries.Where(x=>!x.Cancelled&&x.Type=="Alış iadesi"&&x.Production==src.Id).ToList();var restNet=src.NetAmount-old.Sum(x=>x.NetAmount);var restVat=src.VatAmount-old.Sum(x=>x.VatAmount);e.NetAmount=e.Qty==remaining?restNet:Math.Min(restNet,Math.Round(src.NetAmount*e.Qty/src.Qty,2,MidpointRounding.AwayFromZero));e.VatAmount=e.Qty==remaining?restVat:Math.Min(restVat,Math.Round(src.VatAmount*e.Qty/src.Qty,2,MidpointRounding.AwayFromZero));e.Amount=e.NetAmount+e.VatAmount;e.Item=src.Item;e.Party=src.Party;e.From=src.To;e.To="";e.Price=src.Price;e.Discount=src.Discount;e.VatRate=src.VatRate;e.TaxIncluded=src.TaxIncluded;e.Debit="320 Tedarikçi";e.Credit="153 Stok";if(Stock(e.Item,e.From)<e.Qty)throw new ArgumentException("Alışın giriş deposunda iade için yeterli stok yok.");}
 public void CheckRefundFundingHistory(){
  var parties=Entries.Where(e=>!e.Cancelled&&(e.Type=="İade ödemesi"||e.Type=="Tedarikçi iade tahsilatı")).Select(e=>e.Party).Distinct();
  // Replays each party's history in date order, with accounting link entries first on the same
@@ -144,6 +144,6 @@ void PrepareRefund(Entry e){
 }
 public decimal RemainingReturn(string id){
  var src=Entries.First(x=>x.Id==id);
- return src.Qty-Entries.Where(x=>!x.Cancelled&&x.Type=="Tedarikçi iadesi"&&x.Production==id).Sum(x=>x.Qty);
+ return src.Qty-Entries.Where(x=>!x.Cancelled&&x.Type=="Satış iadesi"&&x.ReturnOf==id).Sum(x=>x.Qty);
 }
 }
