@@ -17,8 +17,8 @@ partial class App : Form
     string role = "Ana bilgisayar", business = "Valvitor İletişim";
     readonly string profileFile = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SysaNix", "Client012", "connection.json");
     Func<string, bool> workspaceCloseConfirmation = null;
-    List<Cari> caris = new List<Cari> {
-     new Cari("CR-0001","Örnek Market","Müşteri","Perakende",18500,6250), new Cari("CR-0002","Örnek Teknoloji","Tedarikçi","Teknoloji",3200,12750), new Cari("CR-0003","Örnek Üretim","Müşteri","Sanayi",45000,15000), new Cari("CR-0004","Örnek Servis","Müşteri","Hizmet",2750,2750) };
+    List<PartyCard> caris = new List<PartyCard> {
+     new PartyCard { Id = "CR-0001", Name = "Örnek Market", Type = "Müşteri", GroupName = "Perakende" }, new PartyCard { Id = "CR-0002", Name = "Örnek Teknoloji", Type = "Tedarikçi", GroupName = "Teknoloji" }, new PartyCard { Id = "CR-0003", Name = "Örnek Üretim", Type = "Müşteri", GroupName = "Sanayi" }, new PartyCard { Id = "CR-0004", Name = "Örnek Servis", Type = "Müşteri", GroupName = "Hizmet" } };
     public App()
     {
       this.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); Text = "SysaNix — Oturum yönetimi 0.42.0"; Size = new System.Drawing.Size(1450, 940); MinimumSize = new System.Drawing.Size(1000, 700); StartPosition = FormStartPosition.CenterScreen; BackColor = bg; Font = new System.Drawing.Font("Segoe UI", 10);

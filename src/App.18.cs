@@ -363,38 +363,6 @@ partial class App : Form
         suggest(false);
     }
 
-    void VatCategoryPage()
-    {
-        var page = Page("Kategori KDV ayarları");
-        page.Controls.Add(L("", 11));
-        var table = Table(new[] { "Kategori", "Önerilen KDV %" }, 320);
-        foreach (var row in data.VatCategoryDefaults.OrderBy(x => x.Category)) table.Rows.Add(row.Category, row.Rate);
-        page.Controls.Add(table);
-        Action<bool> edit = add =>
-        {
-            var dialog = Editor(add ? "Kategori ekle" : "Kategori KDV değiştir");
-            var fields = Flow(dialog);
-            var category = Field(fields, "Kategori", add ? "" : table.CurrentRow?.Cells["Kategori"].Value as string);
-            if (!add) category.ReadOnly = true;
-            var rate = Number(fields, "KDV %", add ? 20 : Convert.ToDecimal(table.CurrentRow?.Cells["Önerilen KDV %"].Value ?? 20));
-            fields.Controls.Add(Btn("Kaydet", () =>
-            {
-                Commit(() => data.SetVatCategoryDefault(category.Text, rate.Value));
-                dialog.Close();
-            }));
-            dialog.ShowDialog(this);
-        };
-        page.Controls.Add(Btn("Kategori ekle", () => edit(true), true));
-        page.Controls.Add(Btn("Seçili oranı düzenle", () => edit(false)));
-        page.Controls.Add(Btn("Seçili varsayılanı kaldır", () =>
-        {
-            if (table.CurrentRow == null || ConfirmProductDelete((string)table.CurrentRow.Cells["Kategori"].Value,
-                "KDV kategori varsayılanı", out _) != DialogResult.Yes) return;
-            Commit(() => data.RemoveVatCategoryDefault((string)table.CurrentRow.Cells["Kategori"].Value));
-        }));
-        page.Controls.Add(Btn("KDV değişiklik geçmişi", VatHistoryPage));
-    }
-
     void VatHistoryPage()
     {
         var page = Page("KDV değişiklik geçmişi");

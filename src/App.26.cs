@@ -10,61 +10,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 partial class App : Form
 {
- internal App()
- {
-  Text="Valvitor Ticarî v0.23"; Width=450;Height=640;StartPosition=FormStartPosition.CenterScreen;MinimumSize=new Size(420,600);
-  var title=new Label{Text="Valvitor Ticarî",Font=new Font("Segoe UI",20F,FontStyle.Bold),Location=new Point(28,18),Size=new Size(370,40)};
-  var sub=new Label{Text="Sunucu / istemci olun; ardından hesabınızla giriş yapın.",Location=new Point(30,64),Size=new Size(378,34)};
-  var server=new Button{Text="Bu bilgisayarda sunucu kur",Bounds=new Rectangle(30,104,378,44),BackColor=Color.FromArgb(37,99,235),ForeColor=Color.White,FlatStyle=FlatStyle.Flat};server.Click+=delegate{Server();};
-  TextBox host=new TextBox{Text=Load("host"),Size=new Size(260,27)},tenant=new TextBox{Text=Load("tenant"),Size=new Size(260,27)},pin=new TextBox{Text=Load("fp"),Size=new Size(260,27)};
-  // A saved port of "" falls back to 22311; any other saved text must parse as an integer within
-  // 1–65535, or the form constructor throws.
-  var port=new NumericUpDown{Minimum=1,Maximum=65535,Value=Convert.ToInt32(Load("port")==""?"22311":Load("port")),Size=new Size(80,27)};
-  var advanced=new FlowLayoutPanel{Bounds=new Rectangle(30,196,378,136),Visible=false};
-  advanced.Controls.AddRange(new Control[]{new Label{Text="Sunucu",Size=new Size(100,24)},host,new Label{Text="Kapı",Size=new Size(100,24)},port,new Label{Text="Kod",Size=new Size(100,24)},tenant,new Label{Text="Doğrulama",Size=new Size(100,24)},pin});
-  var details=new Button{Text="Bağlantı ayrıntıları",Bounds=new Rectangle(30,156,378,34)};details.Click+=delegate{advanced.Visible=!advanced.Visible;};
-  var user=new TextBox{Text=Load("user"),Bounds=new Rectangle(142,340,266,27)};var password=new TextBox{Bounds=new Rectangle(142,375,266,27),PasswordChar='●'};var status=new Label{Bounds=new Rectangle(30,562,378,32),ForeColor=Color.FromArgb(185,28,28)};
-  var mfaToggle=new CheckBox{Text="İki adımlı doğrulama kodu",Bounds=new Rectangle(142,408,266,24)};
-  var mfaLabel=new Label{Text="Kod",Bounds=new Rectangle(30,440,105,24),Visible=false};
-  var mfa=new TextBox{Bounds=new Rectangle(142,436,266,27),Visible=false};
-  mfaToggle.CheckedChanged+=delegate{mfa.Visible=mfaLabel.Visible=mfaToggle.Checked;if(!mfaToggle.Checked)mfa.Clear();};
-  var more=new Button{Text="Onarım bilgisi yükle",Bounds=new Rectangle(30,472,150,34)};
-  var recover=new Button{Text="Parolamı unuttum",Bounds=new Rectangle(202,472,140,34)};
-  more.Click+=delegate{using(var d=new OpenFileDialog{Filter="Bağlantı profili|*.json"}){
-   // Constructing a BusinessClient from the decoded profile is done before any field is filled, so
-   // a profile it rejects throws and leaves the fields untouched.
-   if(d.ShowDialog(this)==DialogResult.OK)try{var p=WireJson.Decode<ConnectionProfile>(File.ReadAllText(d.FileName));new BusinessClient(p);host.Text=p.Host;port.Value=p.Port;tenant.Text=p.Tenant;pin.Text=p.Fingerprint;}catch(Exception ex){MessageBox.Show(ex.Message);}}};
-  recover.Click+=delegate{try{AccountRecoveryDialog(new ConnectionProfile{Host=host.Text.Trim(),Port=(int)port.Value,Tenant=tenant.Text.Trim(),Fingerprint=pin.Text.Trim()},user.Text.Trim());}catch(Exception ex){MessageBox.Show(ex.Message);}};
-  var login=new Button{Text="Giriş",Bounds=new Rectangle(30,512,378,45),BackColor=Color.FromArgb(37,99,235),ForeColor=Color.White,FlatStyle=FlatStyle.Flat};
-  login.Click+=async delegate{
-   // Re-entry guard: a second click while a login is in flight is ignored; the finally block
-   // always clears the flag and re-enables the button.
-   if(networkBusy)return;
-   networkBusy=true;login.Enabled=false;status.Text="Sunucuya bağlanılıyor…";
-   try{
-    var p=new ConnectionProfile{Host=host.Text.Trim(),Port=(int)port.Value,Tenant=tenant.Text.Trim(),Fingerprint=pin.Text.Trim()};
-    // Field values are read on the UI thread before Task.Run, because the background login must
-    // not touch controls.
-    var c=new BusinessClient(p);var username=user.Text.Trim();var secret=password.Text;var second=mfa.Text.Trim();
-    await Task.Run(()=>c.Login(username,secret,second));
-    // The password box is cleared and the profile is written only after Login returns without
-    // throwing, so a failed attempt leaves the saved profile unchanged.
-    password.Clear();Directory.CreateDirectory(Path.GetDirectoryName(profileFile));File.WriteAllText(profileFile,WireJson.Encode(p),Encoding.UTF8);
-    remote=c;role="Sunucu bağlantısı";
-    // A licence that exists but cannot be used stops here, before the business data and shell
-    // load; a null licence is let through.
-    if(c.License!=null&&!c.License.CanUse){LicenseLockedPage(c.License);return;}
-    // The basket and retained discount are reset so nothing from a previous session carries into
-    // this one.
-    data=c.Current.Data;business=data.Business;basket.Clear();retainedDiscount=0;SyncItems();Shell();ArmLicenseTimer();
-    // A leftover pending file means an earlier sale's server outcome is unknown; new records stay
-    // blocked until it is verified.
-    if(File.Exists(pendingFile))MessageBox.Show("Önceki oturumdan doğrulanacak işlem var. 'İşlemi doğrula' ile sunucu sonucunu alın. Yeni kayıt bu doğrulama tamamlanana kadar açılmaz.","İşlem doğrulaması");
-   }catch(Exception ex){status.Text="Bağlantı kurulamadı: "+ex.Message;}
-   finally{networkBusy=false;if(!login.IsDisposed)login.Enabled=true;}
-  };
-  Controls.AddRange(new Control[]{title,sub,server,details,advanced,new Label{Text="Kullanıcı",Location=new Point(30,344),Size=new Size(105,24)},user,new Label{Text="Şifre",Location=new Point(30,379),Size=new Size(105,24)},password,mfaToggle,mfaLabel,mfa,more,recover,login,status});
- }
  // Özel ağ: ilk kurulumu yapan kişi seçilen klasördeki işletme veritabanından Windows hizmeti oluşturur.
  void Server()
  {

@@ -36,24 +36,6 @@ internal partial class App : Form
         page.Layout += delegate { page.AutoScrollMinSize = Size.Empty; };
     }
 
-    void FitElectronicEditor(FlowLayoutPanel panel)
-    {
-        bool fitting = false;
-        Action fit = () =>
-        {
-            if (fitting) return;
-            fitting = true;
-            try
-            {
-                int w = Math.Max(250, panel.ClientSize.Width - panel.Padding.Horizontal - 30);
-                foreach (Label label in panel.Controls.OfType<Label>()) label.MaximumSize = new Size(w, 0);
-                panel.PerformLayout();
-            }
-            finally { fitting = false; }
-        };
-        panel.Resize += delegate { fit(); };
-    }
-
     void EDeliveryServerPage()
     {
         EDeliveryServiceInfo info = Wire();

@@ -118,13 +118,13 @@ internal partial class App : Form {
  }
 
  private sealed class CariListScope { public TextBox search; public ComboBox type; public DataGridView g; public Action refresh; public Action detail; public App app; public void Refresh() { g.Rows.Clear(); var rows = app.caris.Where(x => x.Name.IndexOf(search.Text, StringComparison.CurrentCultureIgnoreCase) >= 0 && (type.SelectedIndex == 0 || x.Type == type.Text)); foreach (var x in rows) g.Rows.Add(x.Code, x.Name, x.Type, x.Group, x.Debt.ToString("N2"), x.Credit.ToString("N2"), (x.Debt - x.Credit).ToString("N2")); } public void SearchChanged(object s, EventArgs e) { refresh(); } public void TypeChanged(object s, EventArgs e) { refresh(); } public void ShowDetail() { if (g.CurrentRow != null) app.CariDetail(app.caris.First(x => x.Code == (string)g.CurrentRow.Cells[0].Value)); } public void Edit() { if (g.CurrentRow != null) app.EditCari(app.caris.First(x => x.Code == (string)g.CurrentRow.Cells[0].Value)); } public void CellDoubleClick(object s, DataGridViewCellEventArgs e) { if (e.RowIndex >= 0) detail(); } }
- private sealed class CariEditScope { public App app; public Cari item; }
+ private sealed class CariEditScope { public App app; public PartyCard item; }
  private sealed class DialogScope { public Form d; }
  private sealed class CariSaveScope { public App.DialogScope dialogScope; public App.CariEditScope editScope; public TextBox name; public ComboBox t; public TextBox group;
  /// <summary>
  /// New codes come from the list count, for example the 12th entry becomes "CR-0012".
  /// </summary>
- public void Save() { if (string.IsNullOrWhiteSpace(name.Text)) MessageBox.Show("Unvan gerekli."); else { if (editScope.item == null) editScope.app.caris.Add(new Cari("CR-" + (editScope.app.caris.Count + 1).ToString("0000"), name.Text.Trim(), t.Text, group.Text.Trim(), 0, 0)); else { editScope.item.Name = name.Text.Trim(); editScope.item.Type = t.Text; editScope.item.Group = group.Text.Trim(); } dialogScope.d.Close(); editScope.app.Customers(); } } }
+ public void Save() { if (string.IsNullOrWhiteSpace(name.Text)) MessageBox.Show("Unvan gerekli."); else { if (editScope.item == null) editScope.app.caris.Add(new PartyCard { Id = "CR-" + (editScope.app.caris.Count + 1).ToString("0000"), Name = name.Text.Trim(), Type = t.Text, GroupName = group.Text.Trim() }); else { editScope.item.Name = name.Text.Trim(); editScope.item.Type = t.Text; editScope.item.Group = group.Text.Trim(); } dialogScope.d.Close(); editScope.app.Customers(); } } }
  /// <summary>
  /// The "ST-" number comes from the product's position in the full list, not in the filtered rows,
  /// so it stays the same while filtering. The name match ignores case, but the code match is

@@ -127,9 +127,6 @@ internal partial class App: Form {
         f.Controls.Add(Btn("Yalnızca notu ekle",delegate{if(ServiceOperation(id,null,note.Text,true)){d.Close();ServiceDetails(id);}},false));
         d.ShowDialog(this);
     }
-    bool ServiceOperation(string id,string state,string note,bool noteOnly) {
-        return Commit(delegate{if(noteOnly)data.AddServiceEvent(id,"İşlem notu",note);else data.SetServiceState(id,state,note);});
-    }
     void ServiceQuoteEditor(string id) {
         Form d=Editor("Fiyat ve parça");FlowLayoutPanel f=Flow(d,true);
         // Labour is limited to 0–1,000,000 and its VAT to 0–100 percent, each with two decimals.
