@@ -309,7 +309,7 @@ public sealed class SecureServerHost:IDisposable
  /// </summary>
  public void Dispose(){running=false;if(backupTimer!=null)backupTimer.Dispose();if(listener!=null)listener.Stop();if(accept!=null)accept.Join(2000);for(int i=0;i<16;i++)slots.WaitOne();if(server!=null)server.Dispose();if(cert!=null)cert.Dispose();rootLock.Dispose();slots.Dispose();}
 }
-public sealed class BusinessClient
+public sealed partial class BusinessClient
 {
  public readonly ConnectionProfile Profile;
  public string Token,Role,Name;

@@ -78,7 +78,7 @@ public class ServerState {
     public List<ServerUser> Users = new List<ServerUser>();
     public List<AuditRecord> Audit = new List<AuditRecord>();
 }
-public class ApiRequest {
+public partial class ApiRequest {
     public string Op;
     public string Token;
     public string Tenant;
@@ -119,7 +119,7 @@ public class ApiRequest {
     public string HistoryKey;
     public OfflineSale OfflineSale;
 }
-public class ApiResponse {
+public partial class ApiResponse {
     public bool Ok;
     public string Error;
     public string Code;
