@@ -131,10 +131,12 @@ public static class UblPreparation
     }
     public static void ValidateOfficialXsd(string xml, string packageRoot, bool despatch)
     {
-        string common=System.IO.Path.Combine(packageRoot,"xsdrt","common");
+        string common=System.IO.Path.Combine(packageRoot,"xsdrt","common"), main=System.IO.Path.Combine(packageRoot,"xsdrt","maindoc",despatch?"UBL-DespatchAdvice-2.1.xsd":"UBL-Invoice-2.1.xsd");
+        // Without the official package the check stops with its own message; no schema is made up.
+        if (!System.IO.Directory.Exists(common) || !System.IO.File.Exists(main)) throw new System.InvalidOperationException("Resmî UBL-TR XSD paketi bulunamadı (" + packageRoot + "). Şema kontrolü yapılamadı; XML kaydedilmedi.");
         // Every common schema is loaded together with the single main schema that matches the
         // document kind.
-        string[] xsd=System.IO.Directory.GetFiles(common,"*.xsd").Concat(new[]{System.IO.Path.Combine(packageRoot,"xsdrt","maindoc",despatch?"UBL-DespatchAdvice-2.1.xsd":"UBL-Invoice-2.1.xsd")}).ToArray();
+        string[] xsd=System.IO.Directory.GetFiles(common,"*.xsd").Concat(new[]{main}).ToArray();
         EDocumentSchemaGate.Validate(xml, xsd);
     }
 }

@@ -167,7 +167,7 @@ internal partial class App : Form {
             weekend.Controls.Add(sunday);
 
             List<CapacityOverride> exceptions = new List<CapacityOverride>();
-            page.Controls.Add(Btn("Tatil / bakım / günlük süre ayarla", () => EditCapacityOverrides(exceptions), false));
+            page.Controls.Add(Btn("Tatil / bakım / günlük süre ayarla", () => EditCapacityOverrides(exceptions, start.Value, end.Value), false));
 
             DataGridView grid = Table(new[] { "Seç", "İş emri", "Mamul", "İş merkezi", "Hedef tarih", "Tahmini TOPLAM dk" }, 330);
             grid.Name = "capacityInputs";

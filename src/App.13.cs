@@ -40,7 +40,7 @@ partial class App : Form
     void AddQuantity(Product p, decimal quantity)
     {
       if (quantity <= 0 || quantity != Math.Round(quantity, 2)) throw new ArgumentException("Pozitif, en çok iki ondalıklı miktar gerekli.");
-      var r = basket.FirstOrDefault(x => x.Product.Barcode == p.Barcode);
+      var r = basket.FirstOrDefault(x => x.Product.Id == p.Id && (p.Id != null || x.Product.Code == p.Code));
       if ((r==null?0:r.Qty) + quantity > p.Stock) { MessageBox.Show("Yeterli stok yok."); return; }
       if (r == null) basket.Add(new BasketRow { Product = p, Qty = quantity }); else r.Qty += quantity;
       RefreshBasket();
@@ -104,8 +104,8 @@ partial class App : Form
       using (var d = Editor("Tedarikçiden iade tahsilatı"))
       {
         var f = Flow(d); f.Controls.Add(L("Tahsil edilebilir: " + remaining.ToString("N2") + " ₺", 20)); f.Controls.Add(L("", 10));
-        var money = Select(f, "Tahsilat hesabı", FinanceOptions("Nakit/banka")); var amount = Number(f, "Alınan tutar", remaining, 0.01M, remaining); var note = Field(f, "Açıklama", "");
-        f.Controls.Add(Btn("Tahsilatı kaydet", () => { var entryId = CorrectSupplierRefund(id, money.Text, amount.Value, note.Text); MessageBox.Show("Tedarikçiden iade tahsilatı kaydedildi: "+entryId); d.Close(); ShowCurrentPage(); }, true));
+        var money = Select(f, "Tahsilat hesabı", FinanceOptions("Kasa").Concat(FinanceOptions("Banka")).ToArray()); var amount = Number(f, "Alınan tutar", remaining, 0.01M, remaining); var note = Field(f, "Açıklama", "");
+        f.Controls.Add(Btn("Tahsilatı kaydet", () => { var entryId = CorrectSupplierRefund(id, money.Text, amount.Value, note.Text); if (entryId == null) return; MessageBox.Show("Tedarikçiden iade tahsilatı kaydedildi: "+entryId); d.Close(); ShowCurrentPage(); }, true));
         d.ShowDialog(this);
       }
     }
@@ -113,15 +113,15 @@ partial class App : Form
     {
       var f = Page("Alış iadeleri"); f.Controls.Add(L("Satın alma iadesi",12));
       var purchases = Table(new[]{"Kimlik","Tarih","Tedarikçi","Ürün","Giriş deposu","Alınan","İade edilebilir","Alış tutarı (₺)"}, 220);
-      foreach (var row in data.Entries.Where(x => !x.Cancelled && x.Type == "Alış")) purchases.Rows.Add(row.Id, row.Date.ToString("dd.MM.yyyy"), data.Parties.First(p => p.Type == "Tedarikçi" && p.Code == row.Account).Name, data.Items.First(i => i.Code == row.Item).Name, data.Warehouses.First(w => w.Code == row.To).Name, row.Qty, data.RemainingPurchaseReturn(row.Id), row.Amount.ToString("N2"));
+      foreach (var row in data.Entries.Where(x => !x.Cancelled && x.Type == "Alış" && x.TaxIncluded && x.To != null)) purchases.Rows.Add(row.Id, row.Date.ToString("dd.MM.yyyy"), data.Parties.First(p => p.Id == row.Party || p.Name == row.Party).Name, data.Items.First(i => i.Id == row.Item).Name, row.To, row.Qty, data.RemainingPurchaseReturn(row.Id), row.Amount.ToString("N2"));
       f.Controls.Add(purchases);
       f.Controls.Add(Btn("İade oluştur", () => { if (purchases.SelectedRows.Count != 1) { MessageBox.Show("Önce tam bir alış satırı seçin."); return; } PurchaseReturnEditor(Convert.ToString(purchases.SelectedRows[0].Cells[0].Value)); }, true));
       f.Controls.Add(Btn("CSV aktar", () => ExportGrid(purchases, "SysaNix Alış iadesi")));
       var returns = Table(new[]{"İade kimliği","Tarih","Asıl alış satırı","Miktar","Tutar (₺)","Durum"}, 200);
-      foreach (var row in data.Entries.Where(x => x.Type == "Alış iadesi").OrderByDescending(x => x.Date)) returns.Rows.Add(row.Id, row.Date.ToString("dd.MM.yyyy"), row.ReturnOf, row.Qty, row.Amount.ToString("N2"), row.Cancelled ? "İptal" : "Kayıtlı");
+      foreach (var row in data.Entries.Where(x => x.Type == "Alış iadesi").OrderByDescending(x => x.Date)) returns.Rows.Add(row.Id, row.Date.ToString("dd.MM.yyyy"), row.Production, row.Qty, row.Amount.ToString("N2"), row.Cancelled ? "İptal" : "Kayıtlı");
       f.Controls.Add(returns);
       f.Controls.Add(Btn("Tedarikçiden para tahsil et", () => { if (returns.SelectedRows.Count != 1) { MessageBox.Show("Önce tam bir iade seçin."); return; } SupplierRefundEditor(Convert.ToString(returns.SelectedRows[0].Cells[0].Value)); }));
-      f.Controls.Add(Btn("İadeyi iptal et", () => { if (returns.SelectedRows.Count != 1) { MessageBox.Show("Önce tam bir iade seçin."); return; } var result = EditPurchaseReturn(Convert.ToString(returns.SelectedRows[0].Cells[0].Value), 0, "İade iptali"); MessageBox.Show(result); ShowCurrentPage(); }));
+      f.Controls.Add(Btn("İadeyi iptal et", () => { if (returns.SelectedRows.Count != 1) { MessageBox.Show("Önce tam bir iade seçin."); return; } var result = EditPurchaseReturn(Convert.ToString(returns.SelectedRows[0].Cells[0].Value), 0, "İade iptali"); if (result == null) return; MessageBox.Show(result); ShowCurrentPage(); }));
       f.Controls.Add(L("", 10));
     }
     void PurchaseReturnEditor(string id)
@@ -131,19 +131,37 @@ partial class App : Form
       using (var dialog = Editor("Alış iadesi"))
       {
         var f = Flow(dialog);
-        f.Controls.Add(L(data.Items.First(x=>x.Code==source.Item).Name,18));
-        f.Controls.Add(L("Depo: "+data.Warehouses.First(x=>x.Code==source.To).Name+" / Mevcut: "+data.Stock(source.Item,source.To).ToString("N2"),11));
+        f.Controls.Add(L(data.Items.First(x=>x.Id==source.Item).Name,18));
+        f.Controls.Add(L("Depo: "+source.To+" / Mevcut: "+data.Stock(source.Item,source.To).ToString("N2"),11));
         var qty=Number(f,"İade miktarı",remaining,0.01M,remaining); var trace=TraceFields(f,source.Item,source.Tracking); var note=Field(f,"İade açıklaması","");
-        f.Controls.Add(Btn("İadeyi kaydet",()=>{ var result=CorrectPurchaseReturn(id,qty.Value,trace(),note.Text); MessageBox.Show("Alış iadesi kaydedildi: "+result); dialog.Close(); ShowCurrentPage(); },true));
+        f.Controls.Add(Btn("İadeyi kaydet",()=>{ var result=CorrectPurchaseReturn(id,qty.Value,trace(),note.Text); if (result==null) return; MessageBox.Show("Alış iadesi kaydedildi: "+result); dialog.Close(); ShowCurrentPage(); },true));
         dialog.ShowDialog(this);
       }
+    }
+    // Alış iadesi ve tedarikçi iade tahsilatı ticari özetle kaydedilir; kaydedilmezse (vazgeçme / hata) null döner.
+    string CorrectPurchaseReturn(string purchase, decimal qty, TraceSelection trace, string note)
+    {
+      string id = Guid.NewGuid().ToString("N");
+      return CommitTrade("Alış iadesi", next => next.Post(new Entry { Id = id, Group = Guid.NewGuid().ToString("N"), Date = DateTime.Now, Type = "Alış iadesi", Production = purchase, Tracking = WireJson.Clone(trace), Qty = qty, Note = note })) ? id : null;
+    }
+    string CorrectSupplierRefund(string returnId, string account, decimal amount, string note)
+    {
+      string id = Guid.NewGuid().ToString("N");
+      return CommitTrade("Tedarikçiden iade tahsilatı", next => next.Post(new Entry { Id = id, Type = "Tedarikçi iade tahsilatı", Date = DateTime.Now, Production = returnId, Amount = amount, FinanceAccount = (account ?? "").Split('|')[0].Trim(), Note = note })) ? id : null;
+    }
+    /// <summary>Alış iadesini bağlı tahsilatlarıyla birlikte iptal eder; sayfa yalnız tam iptal (qty 0) ister.</summary>
+    string EditPurchaseReturn(string returnId, decimal qty, string note)
+    {
+      if (qty != 0) throw new ArgumentException("İade miktarını değiştirmek için iadeyi iptal edip yeniden oluşturun.");
+      return CommitTrade(note, next => next.Cancel(returnId)) ? "Alış iadesi iptal edildi." : null;
     }
     void RecordedDocuments()
     {
       var f = Page("Kayıtlı işlem belgeleri"); f.Controls.Add(L("Geçerli kayıtların ürün, cari ve satır detayları tepkisiz şekilde görüntülenir.",12));
       var g = Table(new[]{"Kayıt","Tarih","Tür","Tutar"}, 330); foreach (var x in data.Entries.Where(e => !e.Cancelled)) g.Rows.Add(x.Id, x.Date.ToString("dd.MM.yyyy"), x.Type, x.Amount.ToString("N2"));
       f.Controls.Add(g);
-      f.Controls.Add(Btn("Seçili kaydı görüntüle", () => { if (g.SelectedRows.Count != 1) { MessageBox.Show("Önce geçerli bir kayıt seçin."); return; } DocumentWindow(data.FormatEntryDocument(Convert.ToString(g.SelectedRows[0].Cells[0].Value))); }, true));
+      var scope = new DocumentScope { g = g, app = this };
+      f.Controls.Add(Btn("Seçili kaydı görüntüle", scope.ShowDocument, true));
     }
     void DocumentWindow(string text, string kind = null)
     {
@@ -162,7 +180,7 @@ partial class App : Form
         BusinessData restored;
         try { if (new System.IO.FileInfo(dialog.FileName).Length > 10000000L) throw new System.IO.InvalidDataException("Yedek dosyası çok büyük."); restored = BusinessData.Load(dialog.FileName); }
         catch (Exception ex) { MessageBox.Show("Yedek doğrulanamadı. Mevcut veriler değiştirilmedi.\n" + ex.Message); return; }
-        string review; try { review = ConfirmRestore(restored, System.IO.Path.GetFileName(dialog.FileName), null); }
+        RestoreReview review; try { review = ConfirmRestore(restored, System.IO.Path.GetFileName(dialog.FileName), null); }
         catch (Exception ex) { ShowOperationProblem(ex.Message, "Yedek kontrolü", false); return; }
         if (review == null) return;
         if (Commit(() => { data = restored; }))

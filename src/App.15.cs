@@ -37,43 +37,45 @@ partial class App : Form
             {
                 decimal mixedDue = Mid(paymentMode) == "Parçalı ödeme" ? cash.Value + card.Value : due;
                 bool cashMode = Mid(paymentMode) != "Kart kaydı", creditActive = Mid(paymentMode) == "Veresiye" || credit.Checked;
-                decimal paper = cashMode ? tender.Value : 0, change = cashMode ? Math.Max(0, paper - mixedDue) : 0,
+                decimal paper = cashMode ? tender.Value : card.Value, change = cashMode ? Math.Max(0, paper - mixedDue) : 0,
                         applied = cashMode ? Math.Min(mixedDue, paper) : 0, credited = creditActive ? Math.Max(0, mixedDue - applied) : 0;
                 summary.Text = "Ödeme şekli: " + Mid(paymentMode) +
                     "\n" + (cashMode ? "Alınan nakit: " : "Kart kaydı: ") + paper.ToString("N2") + " ₺" + "\nDüşülecek tutar: " +
                     applied.ToString("N2") + " ₺" + "\nPara üstü: " + change.ToString("N2") + " ₺" +
                     "\nMüşteriye kalan bakiye: " + credited.ToString("N2") + " ₺";
             };
-            paymentMode.SelectedIndexChanged += delegate { bool mixed = Mid(paymentMode) == "Parçalı ödeme", cashOnly = Mid(paymentMode) == "Nakit", cardOnly = Mid(paymentMode) == "Kart kaydı", credited = Mid(paymentMode) == "Veresiye"; cash.Enabled = cash.Visible = mixed; card.Enabled = card.Visible = mixed || cardOnly; tender.Enabled = tender.Visible = cashOnly; if (credited) credit.Checked = true; else if (cardOnly || mixed) credit.Checked = false; update(); };
-            cash.ValueChanged += delegate { if (Mid(paymentMode) != "Kart kaydı") { card.Value = Math.Max(0, due - cash.Value); tender.Value = Math.Min(tender.Value, tender.Maximum); update(); } };
-            card.ValueChanged += delegate { cash.Value = Math.Max(0, due - card.Value); update(); };
-            tender.ValueChanged += delegate { update(); };
+            paymentMode.SelectedIndexChanged += delegate { bool mixed = Mid(paymentMode) == "Parçalı ödeme", cashOnly = Mid(paymentMode) == "Nakit", cardOnly = Mid(paymentMode) == "Kart kaydı", credited = Mid(paymentMode) == "Veresiye"; cash.Enabled = cash.Visible = mixed; card.Enabled = card.Visible = mixed || cardOnly; tender.Enabled = tender.Visible = cashOnly; if (credited) credit.Checked = true; else if (cardOnly || mixed) credit.Checked = false;
+                // Nakit: hepsi nakit; kart: hepsi kart; veresiye: hepsi cariye. Parçalıda kart payı kalanı tamamlar.
+                if (!mixed) { cash.Value = cashOnly ? due : 0; card.Value = cardOnly ? due : 0; tender.Value = cash.Value; } else { card.Value = Math.Max(0, due - cash.Value); tender.Value = cash.Value; } update(); };
+            cash.ValueChanged += delegate { if (Mid(paymentMode) == "Parçalı ödeme") { card.Value = Math.Max(0, due - cash.Value); tender.Value = cash.Value; update(); } };
+            card.ValueChanged += delegate { if (Mid(paymentMode) == "Parçalı ödeme") cash.Value = Math.Max(0, due - card.Value); update(); };
+            // Nakitte veresiye seçiliyse alınan nakit kadarı ödenir, kalanı cariye kalır.
+            EventHandler cashShare = delegate { if (Mid(paymentMode) == "Nakit") cash.Value = credit.Checked ? Math.Min(due, tender.Value) : due; update(); };
+            tender.ValueChanged += cashShare; credit.CheckedChanged += cashShare;
             paymentMode.SelectedIndex = initialMode; update();
             p.Controls.Add(L("", 10));
             string batch = Guid.NewGuid().ToString("N");
-            if (remote != null) p.Controls.Add(Btn("Bağlantı yok: yerel kuyruğa al", delegate
-            {
-				MessageBox.Show("Satış henüz kasaya yazılmadı."); 	}, false));
-            p.Controls.Add(Btn("Satışı kaydet", async delegate
-            {
-				MessageBox.Show("Kasa işlemi henüz yapılmadı."); }, true));
+            mi save = new mi { dxr = new mi.Owner { dxp = this }, dxq = new mi.Window { d = f }, batch = batch, party = party, cash = cash, card = card, tender = tender, credit = credit };
+            if (remote != null) p.Controls.Add(Btn("Bağlantı yok: yerel kuyruğa al", save.Queue, false));
+            p.Controls.Add(Btn("Satışı kaydet", save.Commit, true));
             f.ShowDialog(this);
         }
 #pragma warning restore 1998
     }
-	void FitSaleNavigation(TabPage page)
+    /// <summary>The state the save and queue buttons of SplitPaymentWithMode work on (App.26 holds their bodies).</summary>
+    private sealed partial class mi
+    {
+        public sealed class Owner { public App dxp; }
+        public sealed class Window { public Form d; }
+        public Owner dxr; public Window dxq; public string batch; public ComboBox party; public NumericUpDown cash, card, tender; public CheckBox credit;
+    }
+	void FitSaleNavigation(Control page)
 	{
-        Action adjust = delegate
-        {
-            var list = page.Controls.Cast<Control>().FirstOrDefault(c => c is FlowLayoutPanel);
-			list.Left = tabs == null ? 18 : tabs.Left + 10;
-			list.Height = page.ClientSize.Height - list.Top - 18;
-			list.Width = Math.Min(checked(Mid(list)), page.ClientSize.Width - list.Left - 18);
-        };
-        EventHandler resized = delegate { adjust(); };
-        SizeChanged += resized; tabs.SelectedIndexChanged += resized;
-        page.Disposed += delegate 	{
-		SizeChanged -= resized; tabs.SelectedIndexChanged -= resized; }; adjust();
+        // Satış sekmesi açıkken dar pencerede menü ikon şeridine iner (App.26 CompactLayout).
+        CompactLayout compact = new CompactLayout { owner = this, page = page as TabPage };
+        compact.adjust = compact.Adjust; compact.resized = compact.OnResized;
+        SizeChanged += compact.resized; tabs.SelectedIndexChanged += compact.resized;
+        page.Disposed += compact.Detach; compact.adjust();
 	}
 	Action InstallFixedSaleTools(FlowLayoutPanel bottom)
 	{
@@ -88,7 +90,8 @@ partial class App : Form
 		foreach (Control child in bottom.Controls.Cast<Control>().ToArray()) bottom.Controls.Remove(child);
 		TableLayoutPanel buttonGrid = new TableLayoutPanel { Name = "saleFrequentButtons",
 			Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = false };
-		Button productList = Btn("Ürün listesi", delegate { bottom.Controls.Find("touchCatalog", true).Single().Visible = !bottom.Controls.Find("touchCatalog", true).Single().Visible; }, false);
+		ToolButtons tools = new ToolButtons { buttons = buttons, catalog = catalog, table = buttonGrid, owner = this, bottom = bottom };
+		Button productList = Btn("Ürün listesi", tools.ShowCatalog, false);
 		buttons.Add(productList);
         foreach (Button button in buttons)
 		{ if (button.Text == "Canlı teraziden miktar al") button.Text = "Canlı teraziden\nmiktar al";
@@ -108,7 +111,8 @@ partial class App : Form
 		bottom.Controls.Add(buttonGrid); bottom.Controls.Add(productFilters);
 		catalog.Visible = false;
 		bottom.Controls.Add(catalog);
-		return delegate { };
+		tools.filters = productFilters;
+		return tools.FitTools;
 	}
     void RefreshSaleTaxBreakdown()
     {
@@ -121,8 +125,45 @@ partial class App : Form
             r.Product.VatRate, r.Product.TaxIncluded).Vat);
         saleTaxBreakdown.Text = "Ürün bedeli (KDV hariç): " + grossProducts.ToString("N2") +
             " ₺\nSepet indirimi (KDV hariç): " + (grossProducts - lineDiscounted).ToString("N2") +
-            " ₺\nKDV tutarı: " + tax.ToString("N2") + " ₺";
+            " ₺\nKDV tutarı: " + tax.ToString("N2") + " ₺" + string.Concat(basket.GroupBy(r => r.Product.VatRate).OrderBy(g => g.Key)
+            .Select(g => "\n   KDV %" + g.Key.ToString("0.##") + ": " + g.Sum(r => TaxMath.Calculate(r.Qty * r.Product.Price, discount.Value,
+            r.Product.VatRate, r.Product.TaxIncluded).Vat).ToString("N2") + " ₺"));
     }
+    /// <summary>Bir satışın fişini gösterir; print ile Windows yazdırma ayarı "Satış fişi" profilini kullanır.</summary>
+    void ReceiptView(string title, string group, bool print)
+    {
+        try { DocumentWindow(title + "\r\n\r\n" + data.SaleReceipt(group), print ? "Satış fişi" : null); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, title); }
+    }
+    /// <summary>F1 / F2: sepet doluysa ödeme penceresini nakit veya kart kaydı seçili açar.</summary>
+    bool SalePayDialog(bool card)
+    {
+        if (basket.Count == 0) return false;
+        SplitPaymentWithMode(card ? 1 : 0); return true;
+    }
+    /// <summary>Stok kartında %0 KDV'nin bilerek seçildiğini gösteren seçim; işaretlenince oran 0 olur.</summary>
+    void InstallZeroVatChoice(TableLayoutPanel prices, NumericUpDown vat)
+    {
+        CheckBox zero = new CheckBox { Name = "zeroVatChoice", Text = "%0 KDV (istisna / muaf ürün)", AutoSize = true, Checked = vat.Value == 0 };
+        Cell(prices, "KDV %0 seçimi", zero);
+        zero.CheckedChanged += delegate { if (zero.Checked) vat.Value = 0; };
+        vat.ValueChanged += delegate { zero.Checked = vat.Value == 0; };
+    }
+    /// <summary>Belge satırı için seri / lot seçimi; vazgeçilirse null döner.</summary>
+    TraceSelection AskTraceSelection(BusinessData source, string item, string kind, decimal qty)
+    {
+        TraceSelection chosen = null;
+        using (Form d = Editor(kind + " satırı / seri ve lot"))
+        {
+            FlowLayoutPanel f = Flow(d, true); f.Controls.Add(L("Miktar: " + qty.ToString("0.##"), 11));
+            Func<TraceSelection> trace = TraceFields(f, item, null);
+            f.Controls.Add(Btn("Seçimi uygula", delegate { chosen = trace(); d.Close(); }, true));
+            d.ShowDialog(this);
+        }
+        return chosen;
+    }
+    /// <summary>"Kimlik | Ad" biçimli depo seçiminin kimliği.</summary>
+    string DepotId(string text) { return (text ?? "").Split('|')[0].Trim(); }
     void ProSale()
     {
         this.MinimumSize = new Size(900, 600); // satış ekranı için asgari pencere boyutu
@@ -146,7 +187,9 @@ partial class App : Form
 			AccessibleName = "Satış barkodu — okuyucu Enter veya Tab", Dock = DockStyle.Fill,
 			Font = new Font("Consolas", 19), Margin = new Padding(0, 2, 12, 2) };
 		layout.Controls.Add(barcode, 0, 1);
-		Action scan = delegate {};
+		// Okunan barkod (terazi barkodu dahil) BusinessData.DecodeBarcode ile çözülür (App.26 SalePage).
+		SalePage sale = new SalePage { owner = this, page = page, layout = layout, barcode = barcode };
+		Action scan = sale.Scan; sale.scan = scan;
 		barcode.ScanCompleted += delegate { scan(); };
 		Button addScan = Btn("Barkodu ekle (Enter / Tab)", delegate { scan(); }, true); addScan.MinimumSize = Size.Empty;
 		addScan.Dock = DockStyle.Fill; layout.Controls.Add(addScan, 1, 1);
@@ -231,17 +274,11 @@ partial class App : Form
 		bottom.Controls.Add(Btn("Yeni ürün", delegate { ItemEditor(null, true); }, false));
 		InstallTouchCatalog(bottom, barcode);
 		layout.Controls.Add(bottom, 0, 3); layout.SetColumnSpan(bottom, 1);
-		foreach (Button b in FindButtons(bottom)) b.Click += delegate(object s, EventArgs e) { scan(); };
-		pay.Click += delegate(object s, EventArgs e) { Pay(); };
+		foreach (Button b in FindButtons(bottom)) b.Click += sale.RefocusBarcode;
+		pay.Click += sale.FocusBarcode;
 		Action fixedToolsFit = null; bool saleLayoutFitting = false;
-		Action saleLayoutFit = delegate
-		{
-			if (fixedToolsFit != null) fixedToolsFit();
-			layout.Dock = DockStyle.None;
-			layout.Left = 8; layout.Top = 8;
-			layout.Width = Math.Max(checked(page.ClientSize.Width - 16), checked(Mid(layout) + 0));
-			layout.Height = Math.Max(checked(page.ClientSize.Height - 16), checked(Mid(layout) + 0));
-		};
+		sale.payment = paymentPanel; sale.actions = actions; sale.cardSale = cardSale; sale.pay = pay; sale.bottom = bottom;
+		Action saleLayoutFit = delegate { sale.fitTools = fixedToolsFit; sale.Fit(); };
 		Action resumeSaleLayout = delegate
 		{
 			if (tabs.SelectedTab != page || saleLayoutFitting) return;
@@ -256,7 +293,7 @@ partial class App : Form
 		FitSaleNavigation(page);
 		RefreshBasket();
 		saleLayoutFit();
-		EventHandler ready = delegate(object s, EventArgs e) { scan(); };
+		EventHandler ready = sale.OnReady;
 		page.Enter += ready;
 		barcode.Disposed += delegate { page.Enter -= ready; };
 		barcode.Focus();
@@ -335,9 +372,31 @@ partial class App : Form
 		mfa.Visible = mfaLabel.Visible = false;
 		mfaToggle.CheckedChanged += new EventHandler(delegate(Object s,EventArgs ev)
 		{
+			mfa.Visible = mfaLabel.Visible = mfaToggle.Checked; if (!mfaToggle.Checked) mfa.Clear();
 		} );
 		Button login = Btn("Giriş yap", delegate { }, true);
-		login.Click += delegate { };
+		login.Click += async delegate
+		{
+			// Girişe ikinci tıklama, süren giriş bitene kadar yok sayılır.
+			if (networkBusy) return;
+			networkBusy = true; login.Enabled = false; status.Text = "Sunucuya bağlanılıyor…";
+			try
+			{
+				ConnectionProfile profile = new ConnectionProfile { Host = host.Text.Trim(), Port = (int)port.Value, Tenant = tenant.Text.Trim(), Fingerprint = pin.Text.Trim() };
+				// Alanlar arka plan işinden önce okunur; giriş denetimlere dokunmaz.
+				BusinessClient c = new BusinessClient(profile); string username = user.Text.Trim(), secret = password.Text, second = mfa.Text.Trim();
+				await System.Threading.Tasks.Task.Run(() => c.Login(username, secret, second));
+				// Profil yalnız başarılı girişten sonra yazılır.
+				password.Clear(); Directory.CreateDirectory(Path.GetDirectoryName(profileFile)); File.WriteAllText(profileFile, WireJson.Encode(profile), System.Text.Encoding.UTF8);
+				remote = c; role = "Sunucu bağlantısı";
+				// Kullanılamayan lisans işletme ekranlarını açmadan kilit sayfasına götürür.
+				if (c.License != null && !c.License.CanUse) { LicenseLockedPage(c.License); return; }
+				data = c.Current.Data; business = data.Business; basket.Clear(); retainedDiscount = 0; SyncItems(); Shell(); ArmLicenseTimer();
+				if (File.Exists(pendingFile)) MessageBox.Show("Önceki oturumdan doğrulanacak işlem var. 'İşlemi doğrula' ile sunucu sonucunu alın. Yeni kayıt bu doğrulama tamamlanana kadar açılmaz.", "İşlem doğrulaması");
+			}
+			catch (Exception ex) { status.Text = "Bağlantı kurulamadı: " + ex.Message; }
+			finally { networkBusy = false; if (!login.IsDisposed) login.Enabled = true; }
+		};
 		p.Controls.Add(login); AcceptButton = login;
 		advanced.Controls.Add(Btn("Bağlantı profilini içe aktar", delegate
 		{
@@ -348,7 +407,11 @@ partial class App : Form
 					tenant.Text = profile.Tenant; pin.Text = profile.Fingerprint; MessageBox.Show("Bağlantı profili alındı.");
 				} catch (Exception) { MessageBox.Show("Profil okunamadı veya güvenlik değeri geçersiz."); }
 		}, false));
-		p.Controls.Add(Btn("Parolamı unuttum / yetkili kurtarma", delegate { }, false));
+		p.Controls.Add(Btn("Parolamı unuttum / yetkili kurtarma", delegate
+		{
+			try { AccountRecoveryDialog(new ConnectionProfile { Host = host.Text.Trim(), Port = (int)port.Value, Tenant = tenant.Text.Trim(), Fingerprint = pin.Text.Trim() }, user.Text.Trim()); }
+			catch (Exception ex) { MessageBox.Show(ex.Message); }
+		}, false));
 		advanced.Controls.Add(Btn("Taşıma yedeğini incele", InspectMigrationBackup, false));
 		advanced.Controls.Add(Btn("İlk ana bilgisayar kurulumu", FirstServerSetup, false));
 		advanced.Controls.Add(L(
@@ -358,6 +421,7 @@ partial class App : Form
 		// operasyonundan kapalıdır.
 		p.Controls.Add(Btn("Bağlantı ayarları", delegate
 		{
+			advanced.Visible = !advanced.Visible;
 		}, false));
 		p.Controls.Add(advanced);
 		p.Controls.Add(Btn("Adım adım rehber", GuidedHelp, false));
@@ -376,14 +440,39 @@ partial class App : Form
 			TextBox root = Field(p, "Sunucu veri klasörü", InstalledServerRoot());
 			// Windows hizmeti çalışırken hizmetin kök klasörü kilitlenir;
 			// değiştirilirse sunucu yanlış veri dizininden devam eder.
-			if (ServiceController.GetServices().Any(x => x.ServiceName == "SysaNix")) root.ReadOnly = true;
+			if (SysaNixServiceInstalled()) root.ReadOnly = true;
 			NumericUpDown prt = Number(p, "Bağlantı noktası", 47120, 1024, 65535); prt.DecimalPlaces = 0;
 			CheckBox lan = new CheckBox { Text = "Bu ana bilgisayara yerel ağdan da bağlanılacak", AutoSize = true, Checked = true };
 			p.Controls.Add(lan); p.Controls.Add(L("", 10));
 			Label info = L("", 10); p.Controls.Add(info);
 			Button create = Btn("Kurulumu oluştur", delegate { }, true);
-			create.Click += delegate { };
+			create.Click += async delegate
+			{
+				// Parola tekrarı uyuşmazsa düğme açık kalır; alanlar düzeltilip yeniden denenir.
+				if (sp.Text != sp2.Text) { info.Text = "Parola tekrarı eşleşmiyor."; return; }
+				create.Enabled = false;
+				try
+				{
+					string folder = Path.GetFullPath(root.Text), t = sk.Text.Trim(), b = sn.Text.Trim(), u = su.Text.Trim(), pw = sp.Text; int n = (int)prt.Value; bool network = lan.Checked;
+					ConnectionProfile profile = await System.Threading.Tasks.Task.Run(() => ServiceProvision.Create(folder, t, b, u, pw, n, network));
+					Directory.CreateDirectory(Path.GetDirectoryName(profileFile)); File.WriteAllText(profileFile, WireJson.Encode(profile), System.Text.Encoding.UTF8);
+					// Kurulu "SysaNix" hizmeti yoksa sunucu bu oturum için arka planda başlatılır;
+					// hizmet ile ikinci bir sunucu birlikte çalıştırılmaz.
+					if (!SysaNixServiceInstalled()) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SysaNix-Sunucu.exe"), "--root \"" + folder + "\"") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden });
+					sp.Text = ""; sp2.Text = "";
+					MessageBox.Show("Kurulum oluşturuldu. Belirlediğiniz kullanıcıyla giriş yapın.\n\nWindows hizmeti kuruluysa sunucu otomatik başlar; kurulu değilse bu oturum için arka planda başlatılır.\n\nDiğer bilgisayarlara verilecek profil: " + Path.Combine(folder, "connection.json"));
+					f.Close(); SecureLogin();
+				}
+				catch (Exception ex) { info.Text = ex.Message; }
+				finally { if (!create.IsDisposed) create.Enabled = true; }
+			};
 			p.Controls.Add(create); f.ShowDialog(this);
 		}
+	}
+	// Mono'da ServiceController.GetServices() desteklenmez: orada kurulu hizmet yok sayılır.
+	static bool SysaNixServiceInstalled()
+	{
+		try { return ServiceController.GetServices().Any(x => x.ServiceName == "SysaNix"); }
+		catch (NotImplementedException) { return false; }
 	}
 }

@@ -129,10 +129,16 @@ partial class App : Form
         panel.Controls.Add(L("", 10)); panel.Controls.Add(fieldDate);
         var number = Field(panel, "Belge numarası", remote == null ? "TST" + fieldDate.Value.Year + "000000001" : "");
         number.ReadOnly = remote != null;
-        var reserve = Btn("Sunucuda seri/sıra ayır", () => { }); reserve.Enabled = remote != null;
+        // The server hands out the next number of the series for this draft's year (edoc-number); a
+        // repeated request for the same draft returns the number already reserved.
+        var reserve = Btn("Sunucuda seri/sıra ayır", () =>
+        {
+            try { number.Text = remote.Require(new ApiRequest { Op = "edoc-number", EDDocument = doc.Id, EDSeries = serie.Text.Trim().ToUpperInvariant(), EDYear = fieldDate.Value.Year }).Code; }
+            catch (Exception ex) { ShowOperationProblem(ex.Message, "Belge numarası", false); }
+        }); reserve.Enabled = remote != null;
         panel.Controls.Add(reserve);
         panel.Controls.Add(L("", 10));
-        var type = Select(panel, "Fatura türü — uygunluğunu doğrulayın", "SATIS", "ISTISNA", "IADE"); type.SelectedItem = groupOptions.InvoiceType; type.Enabled = false;
+        var type = Select(panel, "Fatura türü — uygunluğunu doğrulayın", new[] { "SATIS", "ISTISNA", "IADE" }); type.SelectedItem = groupOptions.InvoiceType; type.Enabled = false;
         var profile = Select(panel, "Belge profili", doc.Kind == "e-Fatura" ? new[] { "TEMELFATURA", "TICARIFATURA" } : new[] { doc.Kind == "e-Arşiv" ? "EARSIVFATURA" : "TEMELIRSALIYE" });
         if (profile.Items.Contains(groupOptions.Profile)) profile.SelectedItem = groupOptions.Profile; profile.Enabled = false;
         var reference = Field(panel, "İadede asıl fatura / diğerlerinde irsaliye-sipariş numarası", groupOptions.ReferenceNumber); reference.ReadOnly = true;
@@ -142,78 +148,24 @@ partial class App : Form
         var driverId = Field(panel, "Sürücü kimlik alanı (e-İrsaliye)", groupOptions.DriverIdentity); driverId.ReadOnly = true;
         panel.Controls.Add(Btn("XSD kontrol et ve imzasız XML kaydet", () =>
         {
-            if (remote == null) { MessageBox.Show("Geçici kopya düğümü numara içermez. Bir sorumlu riayetli sunucuyu açsın; düğüm USB anahtarına dokunmaz."); return; }
-            if (TradePending()) return;
-            int before = data.EDocuments.Count;
-            DateTime date = fieldDate.Value;
-            bool batchCreate = doc.Id.EndsWith("-ISTEK", StringComparison.Ordinal);
-            string batchDocId = batchCreate ? doc.Id.Substring(0, doc.Id.Length - 6) : doc.Id;
-            string docKind = doc.Kind, docNumber = number.Text.Trim(), batchSerie = serie.Text.Trim(),
-                refNo = reference.Text.Trim(), refDate = referenceDate.Text.Trim(), first = driverFirst.Text.Trim(),
-                last = driverLast.Text.Trim(), tck = driverId.Text.Trim(), chosenProfile = (string)profile.SelectedItem,
-                chosenType = docKind == "e-Fatura" ? (string)type.SelectedItem : "SATIS";
-            EDocumentRecord originalBeforePreview = batchCreate ? null : doc;
-            void restore(bool completed)
-            {
-                if (remote != null && !completed) data.UnreserveInvoiceNumber(batchSerie + date.ToString("yyyy") + docNumber);
-                if (!completed && !batchCreate)
-                {
-                    data.Revert(before);
-                    doc.Prepared = originalBeforePreview.Prepared;
-                    doc.PreparedAt = originalBeforePreview.PreparedAt;
-                    doc.PreparedBy = originalBeforePreview.PreparedBy;
-                    doc.UblKind = originalBeforePreview.UblKind;
-                    doc.UblPath = originalBeforePreview.UblPath;
-                    doc.UblInvoiceType = originalBeforePreview.UblInvoiceType;
-                    doc.UblProfile = originalBeforePreview.UblProfile;
-                    doc.UblIssueDate = originalBeforePreview.UblIssueDate;
-                    doc.UblReferenceNumber = originalBeforePreview.UblReferenceNumber;
-                    doc.UblReferenceDate = originalBeforePreview.UblReferenceDate;
-                    doc.UblDriverFirstName = originalBeforePreview.UblDriverFirstName;
-                    doc.UblDriverLastName = originalBeforePreview.UblDriverLastName;
-                    doc.UblDriverIdentity = originalBeforePreview.UblDriverIdentity;
-                }
-            }
             try
             {
-                if (string.IsNullOrWhiteSpace(docNumber) || docNumber.Length != 13 || !long.TryParse(docNumber, out _))
-                    throw new InvalidOperationException("Fatura/irsaliye numarası 3 karakter seri + yıl + 9 haneli aynı sıra olmalıdır.");
-                if (batchSerie != "TST" && (batchSerie.Length != 3 || !batchSerie.All(c => c >= 'A' && c <= 'Z')))
-                    throw new InvalidOperationException("Üretim seri öneki 3 büyük İngiliz harfi olmalıdır.");
-                if (!UblDraftFields.Valid(docKind, chosenProfile, out string reason, chosenType,
-                    out DateTime parsedRef, out DateTime parsedReferenceDate, refNo, refDate, first, last))
-                    throw new InvalidOperationException(reason + " Sorumlu ile belge profilini ayrıca teyit edin; gerekirse kaydı İptal edip doğru bilgiyle yeniden hazırlayın.");
-                data.ArchivedTax(date.Year);
-                if (make == null || !make.Validate(docKind == "e-Fatura" ? "Invoice" : "DespatchAdvice")) throw new InvalidOperationException("Seçili sürüme ait SHA-256 şema paketi doğrulanmadı.");
-                if (batchCreate) doc.Id = doc.SaleId + "-" + docKind + "-" + docNumber;
-                if (data.InvoiceNumbers.Contains(docNumber)) throw new InvalidOperationException("Bu fatura/irsaliye numarası daha önce ayrılmış veya kayda geçmiş. Farklı numara kullanın.");
-                string actor = remote.Name, tenant = remote.Profile.BusinessTaxId + "-" + remote.Profile.DepotId, device = remote.Profile.Fingerprint, dataVersion = data.Version, nonce = remote.CurrentSession?.Id ?? Guid.NewGuid().ToString("N");
-                string batchDoc = batchDocId, batchTenant = tenant;
-                var outcome = ReserveInvoiceNumber(batchStateDir, tenant, device, actor, date, serie.Text.Trim(),
-                    batchCreate ? new[] { doc } : batchGroup.ToArray(),
-                    batchCreate ? 1 : batchGroup.Count, remote.Name, nonce, dataVersion,
-                    BatchReservationEntryInfo(), batchCreate ? doc.SaleId : batchDoc,
-                    batchCreate ? docKind : doc.Kind, number.Text.Trim(), date.Year);
-                if (outcome.Message == "LOCAL") { remote.CurrentSession?.Authenticate(true); data.ReserveInvoiceNumber(serie.Text.Trim()+date.Year+number.Text.Trim()); }
-                else if (outcome.Message == "REMOTE") { remote.MarkBatchReserved(batchDoc, batchTenant, date.Year); remote.CurrentSession?.Authenticate(true); DataJson = (string)outcome.Data1; AfterMutation(); return; }
-                else throw new InvalidOperationException((string)outcome.Data1);
-                if (batchCreate) data.EDocuments.Add(doc); data.Log("E-belge üretimi", doc.SaleId + "/" + docKind +
-                        "/örüntü:seri-" + (docKind == "e-Fatura" ? "asilFatura-iade" : "irsaliyeFaturaSiparis-gerekirse") +
-                        "/" + adapter.Rules.MinimumSerie + "-" + number.Text.Trim() +
-                        "/fatura:" + type.SelectedItem + "/profil:" + profile.SelectedItem + '/' + adapter.Rules.SchemaManifestSha256 + "/tarih:" + date.ToString("yyyy-MM-dd") +
-                        '/' + (batchCreate ? batchDocId + "-" + adapter.Rules.MinimumSerie + "-" + number.Text.Trim() : batchDocId) + '/' + chosenType + '/' + chosenProfile + '/' + refNo + '/' + refDate + '/' + first + '/' + last + '/' + tck + "/imzasız XML|500 MB/süresiz/e-posta yok");
-                string file = Path.Combine(remote.Profile.LayoutDirectory, "SatisEBelgeleri", adapter.Rules.SchemaVersion + "-" + (batchCreate ? batchDocId : doc.Id) + ".xml");
-                remote.SaveUsb(() => File.WriteAllText(file, make.Xml(doc.Kind == "e-Fatura" ? "Invoice" : "DespatchAdvice", remote.Profile.BusinessTaxId, doc, data, date, date.Year + doc.Id, adapter.Rules.SchemaVersion, type.SelectedItem as string, profile.SelectedItem as string,
-                    refNo, refDate, first, last, tck), System.Text.Encoding.UTF8));
-                if (doc.Kind == "e-Fatura") data.Group(data.SaleDocuments(doc.SaleId)).ForEach(d => d.MarkExported(doc.Kind + " için sunucu tarafından atanan seri/sıra ile imzasız UBL/XML hazırlandı; imza, API ve gönderim yapılmadı", date.ToString("yyyyMMdd") + doc.Id));
-                else doc.MarkExported(doc.Kind + " için sunucu tarafından atanan seri/sıra ile imzasız UBL/XML hazırlandı; imza, API ve gönderim yapılmadı", date.ToString("yyyyMMdd") + doc.Id);
-                if (!remote.CommitWithSnapshot(() => remote.Save(data), () => restore(true))) { restore(false); if (batchCreate) data.EDocuments.Remove(doc); throw new InvalidOperationException("XML yazıldı fakat sunucudaki ayrılmış numara hareketi/durumu doğrulanamadı; otomatik tarama sürüyor, aynı numarayla yeniden denemeyin."); }
-                DataJson = data.Export();
-                AfterMutation();
+                // The recorded draft fields are frozen once ready, so the options are the recorded
+                // ones with the reserved (or, in the demo, the local TST) number.
+                var options = UblDraftFields.Options(doc, number.Text.Trim());
+                string xml = UblPreparation.BuildUnsigned(doc, options);
+                // The schema check runs before the save dialog, so a file that fails it (or finds no
+                // official package) is never written.
+                UblPreparation.ValidateOfficialXsd(xml, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GIB-PACKAGES", "UBLTR", "UBLTR_1.2.1_Paketi"), doc.Kind == "e-İrsaliye");
+                using (var save = new SaveFileDialog { FileName = "IMZASIZ-GONDERILMEDI-" + options.Number + ".xml", Filter = "İmzasız UBL XML|*.xml" })
+                    if (save.ShowDialog(this) == DialogResult.OK)
+                    {
+                        File.WriteAllText(save.FileName, xml, Encoding.UTF8);
+                        MessageBox.Show("Resmî XSD kontrolü geçti. Dosya imzasız hazırlıktır; imza, gönderim veya resmî kabul yapılmadı.");
+                    }
             }
             catch (Exception exception)
             {
-                restore(false);
                 ShowOperationProblem(exception.Message, "Fatura hazırlığı tamamlanmadı");
             }
         }, true));
@@ -287,11 +239,11 @@ partial class App : Form
         var timer = new System.Windows.Forms.Timer { Interval = 300 }; object pending = null; bool applying = false;
         grid.AllowUserToOrderColumns = true;
         Action capture = () => store.Set(key, new GridPreference { Columns = columns.Select(name =>
-        { var column = grid.Columns[name]; return new GridColumnState { Name = name, Visible = column.Visible, DisplayIndex = column.DisplayIndex, Width = column.Width }; }).ToArray() });
+        { var column = grid.Columns[name]; return new ColumnPreference { Name = name, Visible = column.Visible, Index = column.DisplayIndex, Weight = column.FillWeight }; }).ToList() });
         Action restore = () =>
         {
             var saved = store.Get<GridPreference>(key);
-            if (saved == null || saved.Columns == null || saved.Columns.Length != columns.Length) return;
+            if (saved == null || saved.Columns == null || saved.Columns.Count != columns.Length) return;
             if (!saved.Columns.Select(x => x.Name).OrderBy(x => x).SequenceEqual(columns.OrderBy(x => x))) return;
             applying = true; try
             {
@@ -299,8 +251,8 @@ partial class App : Form
                 var order = saved.Columns.Select((x, i) => new { x.Name, i }).ToDictionary(x => x.Name, x => x.i);
                 foreach (var column in grid.Columns.Cast<DataGridViewColumn>().OrderBy(c => order[c.Name]))
                 { if (column.Visible && visible == 1) continue; column.Visible = saved.Columns.First(x => x.Name == column.Name).Visible; if (column.Visible) visible--; }
-                foreach (var state in saved.Columns.OrderBy(x => x.DisplayIndex))
-                { var column = grid.Columns[state.Name]; if (state.Width >= 40) column.Width = state.Width; column.DisplayIndex = Math.Min(state.DisplayIndex, grid.Columns.Count - 1); }
+                foreach (var state in saved.Columns.OrderBy(x => x.Index))
+                { var column = grid.Columns[state.Name]; if (state.Weight > 0) column.FillWeight = state.Weight; column.DisplayIndex = Math.Min(state.Index, grid.Columns.Count - 1); }
             }
             catch { }
             finally { applying = false; }
@@ -340,9 +292,9 @@ partial class App : Form
         category.AutoCompleteSource = AutoCompleteSource.CustomSource;
         category.AutoCompleteCustomSource.AddRange(data.VatCategoryDefaults.Select(x => x.Category)
             .Concat(data.Items.Select(x => x.Category)).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct().ToArray());
-        bool manual = false, applying = false;
+        bool manual = existing, applying = false;
         var status = new Label { Name = "categoryVatStatus", AutoSize = true, MaximumSize = new(400, 0) };
-        var apply = Btn("Kategori önerisini uygula", () => { });
+        var apply = Btn("Kategori önerisini uygula", () => { manual = false; });
         apply.Name = "applyCategoryVat"; apply.MinimumSize = Size.Empty; apply.Height = 30; apply.AutoSize = false;
         Cell(prices, "Kategori KDV önerisi", status);
         Cell(prices, "Elle seçilen oranı değiştirme", apply);
@@ -350,11 +302,11 @@ partial class App : Form
         {
             if (changed) apply.Visible = false;
             string selected = (category.Text ?? "").Trim();
-            var match = data.SuggestedVatRate(selected);
+            var match = data.SuggestedVat(selected);
             status.Text = manual && changed ? "Elle seçilen oran korunuyor."
                 : match == null ? "Yerleşik kategori eşleşmedi." : "Güvenilir önerilen oran: %" + match.Value.ToString("0.##") + ".";
-            apply.Visible = false;
-            if (!changed && match != null && rate.Value != match.Value) { applying = true; try { rate.Value = match.Value; } finally { applying = false; } }
+            apply.Visible = manual && match != null && rate.Value != match.Value;
+            if (!changed && !manual && match != null && rate.Value != match.Value) { applying = true; try { rate.Value = match.Value; } finally { applying = false; } }
         };
         rate.ValueChanged += (_, _) => { if (!applying) manual = true; suggest(true); };
         category.Leave += (_, _) => suggest(false);
@@ -370,7 +322,6 @@ partial class App : Form
         var table = Table(new[] { "Zaman", "Kullanıcı", "Tür", "Ürün / kategori", "Önce", "Sonra" }, 450);
         foreach (var value in data.VatChanges.OrderByDescending(x => x.Utc)) table.Rows.Add(value.Utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), value.Actor, value.Kind, value.Target, value.Before, value.After);
         page.Controls.Add(table);
-        page.Controls.Add(Btn("CSV dışa aktar", () => Export(D(data.VatChanges, value => table.Rows.Add(value.Utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), value.Actor, value.Kind, value.Target, value.Before, value.After)),
-            "Kategori KDV değişiklik geçmişi", $"Demo-{data.Version}-{data.DataId}-vat-changes.csv")));
+        page.Controls.Add(Btn("CSV dışa aktar", () => ExportGrid(table, "kdv-degisiklik-gecmisi")));
     }
 }

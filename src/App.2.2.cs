@@ -5,7 +5,10 @@ using System.Windows.Forms;
 
 internal partial class App : Form
 {
-    void BeginRecovery()
+  private sealed class AccountRecoveryScope
+  {
+    public ConnectionProfile profile; public TextBox user, next, again; public Label info; public Form dialog;
+    public void BeginRecovery()
     {
         if (next.Text != again.Text) { info.Text = "Yeni parolalar eşleşmiyor."; return; }
         try
@@ -29,7 +32,7 @@ internal partial class App : Form
     /// The dialog closes only after the server accepts the permit; any failure leaves it open with
     /// the message shown.
     /// </summary>
-    void CompleteRecovery()
+    public void CompleteRecovery()
     {
         using (var open = new OpenFileDialog { Filter = "İmzalı kurtarma izni|*.ytreset" })
         {
@@ -49,4 +52,5 @@ internal partial class App : Form
             catch (Exception ex) { info.Text = ex.Message; }
         }
     }
+  }
 }

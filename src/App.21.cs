@@ -12,6 +12,8 @@ using System.Xml.Linq;
 
 internal partial class App : Form {
     private sealed partial class eg {
+        public DataGridView vouchers;
+        public App cyc;
         /// <summary>
         /// Opens a read-only view of the selected voucher's lines with native and TL amounts, which
         /// can be exported to CSV.
@@ -459,83 +461,19 @@ internal partial class App : Form {
         }
     }
 
-    private sealed class fe {
-        public Form d;
-
-        public LiveScaleSettings cfg;
-
-        public ComboBox transport;
-
-        public ComboBox ports;
-
-        public Action refresh;
-
-        public TextBox ip;
-
-        public NumericUpDown tcp;
-
-        public ComboBox baud;
-
-        public ComboBox bits;
-
-        public ComboBox parity;
-
-        public ComboBox stops;
-
-        public ComboBox profile;
-
-        public CheckBox auto;
-
-        public Label weight;
-
-        public Label status;
-
-        public Label raw;
-
+    /// <summary>The live scale dialog's own state (its other fields stand in Program.cs).</summary>
+    sealed partial class LiveScaleSession {
         public LiveScaleConnection connection;
 
         public LiveScaleReading last;
 
-        public string message;
-
-        public bool scanning;
-
         public string[] candidates;
-
-        public int scanIndex;
-
-        public DateTime scanStarted;
-
-        public System.Windows.Forms.Timer poll;
-
-        public System.Windows.Forms.Timer discover;
-
-        public Func<LiveScaleSettings> read;
-
-        public Action stop;
-
-        public Action<LiveScaleSettings> start;
-
-        public App dbl;
-
-        public Action<decimal> apply;
-
-        public string unit;
-
-        private static Func<string, string> dbm;
-
-        private static Func<string, string> dbn;
-
-        private static Func<string, string> dbo;
-
-        public fe() {
-        }
 
         /// <summary>
         /// Repopulates the port list while keeping the user's choice if the port still exists.
         /// Otherwise it falls back to the saved port, then to the first port.
         /// </summary>
-        public void dbp() {
+        public void RefreshPorts() {
             var current = ports.Text;
             var names = System.IO.Ports.SerialPort.GetPortNames().OrderBy(x => x).ToArray();
             ports.Items.Clear();
@@ -549,7 +487,7 @@ internal partial class App : Form {
         /// Building the settings throws when a number field does not parse or Validate rejects the
         /// values. Callers catch this and show the message.
         /// </summary>
-        public LiveScaleSettings dbq() {
+        public LiveScaleSettings ReadSettings() {
             var next = new LiveScaleSettings {
                 Transport = transport.Text,
                 Port = ports.Text,
@@ -570,7 +508,7 @@ internal partial class App : Form {
         /// Clearing the last reading together with the connection keeps a stale weight from being
         /// shown or applied after a disconnect.
         /// </summary>
-        public void dbr() {
+        public void Stop() {
             scanning = false;
             if (connection != null) { connection.Dispose(); connection = null; }
             last = null;
@@ -583,7 +521,7 @@ internal partial class App : Form {
         /// arrive late from a disposed connection therefore cannot overwrite the message or the
         /// last reading of the new one.
         /// </summary>
-        public void dbs(LiveScaleSettings c) {
+        public void Start(LiveScaleSettings c) {
             if (connection != null) connection.Dispose();
             // The last reading is cleared so nothing measured on the previous connection survives
             // a reconnect.
@@ -596,7 +534,7 @@ internal partial class App : Form {
             message = "Bağlanıyor: " + (c.Transport == "COM" ? c.Port : c.Address + ":" + c.TcpPort);
         }
 
-        public void dbt() {
+        public void Connect() {
             try { scanning = false; start(read()); }
             catch (Exception ex) { stop(); message = ex.Message; }
         }
@@ -605,10 +543,10 @@ internal partial class App : Form {
         /// Settings are stored per terminal and user. A failed save is reported through the
         /// preferences' last error.
         /// </summary>
-        public void dbu() {
+        public void SaveSettings() {
             try {
                 var c = read();
-                if (!dbl.Preferences.Set("live-scale:v1", c)) throw new Exception(dbl.Preferences.LastError);
+                if (!owner.Preferences.Set("live-scale:v1", c)) throw new Exception(owner.Preferences.LastError);
                 message = "Bu terminal / kullanıcı için kaydedildi.";
             } catch (Exception ex) { message = ex.Message; }
         }
@@ -617,11 +555,11 @@ internal partial class App : Form {
         /// Passive discovery only opens COM ports one after another, using the selected baud and
         /// profile. Ethernet is refused because no network scan is made.
         /// </summary>
-        public void dbv() {
+        public void FindComScale() {
             try {
                 var c = read();
                 if (c.Transport != "COM") throw new ArgumentException("Ethernet’te IP/portu girip Bağlan seçin; ağ taraması yapılmaz.");
-                if (MessageBox.Show(d, "COM portları seçili baud ve profille sırayla yalnız okunacak. Diğer cihazlar portu kullanıyor olabilir; kullanılan cihazı kapatmayın. Devam?", "Pasif terazi bulma", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+                if (MessageBox.Show(dialog, "COM portları seçili baud ve profille sırayla yalnız okunacak. Diğer cihazlar portu kullanıyor olabilir; kullanılan cihazı kapatmayın. Devam?", "Pasif terazi bulma", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
                 // The port list is sorted, and at most 32 ports are tried.
                 candidates = System.IO.Ports.SerialPort.GetPortNames().OrderBy(x => x).Take(32).ToArray();
                 if (candidates.Length == 0) throw new Exception("COM portu yok. USB sanal COM sürücüsünü kontrol edin.");
@@ -634,17 +572,17 @@ internal partial class App : Form {
         /// dialog matches the one shown in it. A load change while the dialog is open aborts the
         /// apply instead of writing a weight the user never saw.
         /// </summary>
-        public void dbw() {
+        public void ApplyStableWeight() {
             try {
                 // A weight found during a port scan cannot be applied until scanning has ended and
                 // the connection is the chosen one.
                 if (scanning || connection == null) throw new Exception("Önce bağlantı ve kararlı tartımı doğrulayın.");
                 var v = connection.Current();
                 var q = v.Quantity(unit);
-                if (MessageBox.Show(d, q.ToString("0.##") + " " + unit + " seçili satış satırına uygulanacak. Terazi ekranıyla karşılaştırdınız mı?", "Ağırlığı onayla", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+                if (MessageBox.Show(dialog, q.ToString("0.##") + " " + unit + " seçili satış satırına uygulanacak. Terazi ekranıyla karşılaştırdınız mı?", "Ağırlığı onayla", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
                 var current = connection.Current();
                 if (current.Value != v.Value || current.Unit != v.Unit) throw new Exception("Ağırlık değişti; tekrar onaylayın.");
-                apply(q); d.Close();
+                apply(q); dialog.Close();
             } catch (Exception ex) { message = ex.Message; }
         }
 
@@ -652,7 +590,7 @@ internal partial class App : Form {
         /// Timer tick that mirrors the connection state into the labels. When Current throws, the
         /// catch shows the latest unstable reading, or states that there is no stable reading.
         /// </summary>
-        public void dbx(object s, EventArgs e) {
+        public void OnPoll(object s, EventArgs e) {
             status.Text = message;
             var r = last;
             raw.Text = r == null ? "" : "Ham veri: " + r.Raw;
@@ -681,7 +619,7 @@ internal partial class App : Form {
         /// The list is refreshed only when the set of ports has actually changed, so the selection
         /// is not reset on every tick.
         /// </summary>
-        public void dby(object s, EventArgs e) {
+        public void OnDiscover(object s, EventArgs e) {
             var names = System.IO.Ports.SerialPort.GetPortNames().OrderBy(x => x).ToArray();
             if (!names.SequenceEqual(ports.Items.Cast<string>())) refresh();
         }
@@ -690,7 +628,7 @@ internal partial class App : Form {
         /// Timers start with the form. An auto-connect failure is shown as a message rather than
         /// closing the dialog.
         /// </summary>
-        public void dbz(object s, EventArgs e) {
+        public void OnShown(object s, EventArgs e) {
             poll.Start(); discover.Start();
             if (cfg.AutoConnect) { try { start(read()); } catch (Exception ex) { message = ex.Message; } }
         }
@@ -699,24 +637,18 @@ internal partial class App : Form {
         /// Timers are stopped before the connection is closed and the timers disposed, so no tick
         /// runs against a stopped connection.
         /// </summary>
-        public void dca(object s, FormClosedEventArgs e) {
+        public void OnClosed(object s, FormClosedEventArgs e) {
             poll.Stop(); discover.Stop(); stop(); poll.Dispose(); discover.Dispose();
         }
     }
 
-    private sealed class fg {
-        public BasketRow line;
-
-        public App dch;
-
-        public fg() {
-        }
-
-        public bool dci(ItemCard x) {
+    /// <summary>The basket line a live scale weight goes to (its fields stand in Program.cs).</summary>
+    sealed partial class ScaleBasketState {
+        public bool IsLineItem(ItemCard x) {
             return x.Id == line.Product.Id;
         }
 
-        public void dcj(decimal q) { dch.ApplyScaleQuantity(line, q); }
+        public void Apply(decimal q) { owner.ApplyScaleQuantity(line, q); }
     }
 
     private sealed partial class fh {

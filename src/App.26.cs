@@ -10,44 +10,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 partial class App : Form
 {
- // Özel ağ: ilk kurulumu yapan kişi seçilen klasördeki işletme veritabanından Windows hizmeti oluşturur.
- void Server()
- {
-  using(var d=new Form{Text="İşletme sunucusunu kur",Width=620,Height=555,StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,BackColor=Color.FromArgb(248,250,252)}){
-   var name=T(216,20,350,27);var tenant=T(216,58,350,27);var user=T(216,96,350,27);var pass=T(216,134,350,28,'●');var again=T(216,172,350,28,'●');var root=T(216,210,350,27,Path.Combine(Application.StartupPath,AppName+" verisi"));
-   // The setup dialog allows only ports 1024–65535, narrower than the sign-in form's 1–65535.
-   var port=new NumericUpDown{Minimum=1024,Maximum=65535,Value=Convert.ToInt32(Load("port")=="" ? "22311" : Load("port")),Bounds=new Rectangle(216,248,80,27)};
-   var lan=new CheckBox{Text="Özel ağda paylaş (ayrıca Windows Güvenlik Duvarı izni gerekir)",Bounds=new Rectangle(216,285,350,25)};
-   var info=new Label{Bounds=new Rectangle(216,311,350,34),ForeColor=Color.FromArgb(71,85,105)};
-   var create=new Button{Text="Kurulumu oluştur ve başlat",Bounds=new Rectangle(216,357,350,38),BackColor=Color.FromArgb(37,99,235),ForeColor=Color.White,FlatStyle=FlatStyle.Flat};
-   create.Click+=async delegate{
-    // The mismatch check runs before the button is disabled, so the user can correct the fields
-    // and retry.
-    if(pass.Text!=again.Text){info.Text="Parola tekrarı eşleşmiyor.";return;}create.Enabled=false;
-    // All inputs are copied to locals before Task.Run so the provisioning work never reads
-    // controls off the UI thread.
-    try{var folder=Path.GetFullPath(root.Text);var t=tenant.Text.Trim();var b=name.Text.Trim();var u=user.Text.Trim();var p=pass.Text;var n=(int)port.Value;var network=lan.Checked;var profile=await Task.Run(()=>ServiceProvision.Create(folder,t,b,u,p,n,network));
-     Directory.CreateDirectory(Path.GetDirectoryName(profileFile));File.WriteAllText(profileFile,WireJson.Encode(profile),Encoding.UTF8);
-     var start=new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"SysaNix-Sunucu.exe"),"--root \""+folder+"\""){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden};
-     // The process is started only when no service named "SysaNix" is installed, so an installed
-     // service and a second server are never both launched.
-     bool installed=System.ServiceProcess.ServiceController.GetServices().Any(delegate(System.ServiceProcess.ServiceController x){return x.ServiceName=="SysaNix";});
-     if(!installed)Process.Start(start);
-     pass.Text="";again.Text="";MessageBox.Show("Kurulum oluşturuldu. Belirlediğiniz kullanıcıyla giriş yapın.\n\nWindows hizmeti kuruluysa sunucu otomatik başlar; kurulu değilse bu oturum için arka planda başlatılır.\n\nDiğer bilgisayarlara verilecek profil: "+Path.Combine(folder,"connection.json"));
-     // The dialog is closed before SecureLogin is called.
-     d.Close();SecureLogin();
-    }catch(Exception ex){info.Text=ex.Message;}finally{if(!create.IsDisposed)create.Enabled=true;}
-   };
-   var browse=new Button{Text="Konum seç",Bounds=new Rectangle(575,209,26,28),Font=new Font("Segoe UI",8.5F)};
-   d.Controls.AddRange(new Control[]{
-    new Label{Text="Özel ağ sunucusu", Font=new Font("Segoe UI",17,FontStyle.Bold),Bounds=new Rectangle(28,16,350,38)},
-    new Label{Text="İlk kurulum doğrudan Windows hizmeti olarak oluşturulur. Sonraki girişler ayrı bilgisayarlardan olur.",Bounds=new Rectangle(28,55,350,48),ForeColor=Color.FromArgb(71,85,105)},
-    Row("Firma / defter",20),name,Row("Sunucu kodu",58),tenant,Row("İlk kullanıcı",96),user,Row("İlk parola",134),pass,Row("Tekrar",172),again,Row("Veri klasörü",210),root,
-    browse,Row("Kapı",248),port,new Label{Text="8080/TCP",Bounds=new Rectangle(308,250,80,24)},lan,info,create
-   });
-   browse.Click+=delegate{var f=new FolderBrowserDialog{SelectedPath=root.Text,Description="Valvitor Ticarî sunucu verileri için klasör seçin"};if(f.ShowDialog(d)==DialogResult.OK)root.Text=f.SelectedPath;};d.ShowDialog(this);
-  }
- }
  private sealed partial class mi
  {
   public void Queue()
@@ -72,7 +34,7 @@ partial class App : Form
    decimal change=tender.Value-cash.Value;
    dxr.dxp.basket.Clear();dxr.dxp.retainedDiscount=0;dxr.dxp.discount.Value=0;dxr.dxp.RefreshBasket();
    dxq.d.Close();
-   MessageBox.Show("Satış kaydedildi. Para üstü: "+change.ToString("N2")+" ₺");
+   dxr.dxp.ReceiptView("Satış kaydedildi. Para üstü: "+change.ToString("N2")+" ₺",batch,true);
   }
  }
  private sealed class CompactLayout

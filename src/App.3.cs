@@ -15,8 +15,8 @@ internal partial class App : Form
         var dt=new TurkishDateTimePicker{Format=DateTimePickerFormat.Custom,CustomFormat="dd.MM.yyyy",MaxDate=DateTime.Today,Value=DateTime.Today,Width=300};p.Controls.Add(dt);
         var acc=Select(p,"Ödemenin yapıldığı hesap",FinanceOptions("Nakit/banka"));
         var amt=Number(p,"Tutar (₺)",0,0,1000000000);var n=Field(p,"Açıklama *","");
-        p.Controls.Add(Btn("Kaydet",()=>{ try{ if(!n.Text.Trim().Any(char.IsLetterOrDigit)) throw new Exception(kind+" açıklaması zorunludur."); var a=(FinanceCard)acc.SelectedItem; if(amt.Value<=0) throw new Exception("Tutar sıfırdan büyük olmalı.");
-        data.FinanceLines.Add(new FinanceLine{Kind="Tahsilat",Description=kind+": "+n.Text.Trim(),CashFlow=kind.StartsWith("Alacak")?"Alacak tahsili":"Giriş",Account=a.Name,Amount=amt.Value,When=dt.Value}); Save();d.Close(); }catch(Exception ex) {Block(ex);} },true)); d.ShowDialog(this); } }
+        p.Controls.Add(Btn("Kaydet",()=>{ try{ if(!n.Text.Trim().Any(char.IsLetterOrDigit)) throw new Exception(kind+" açıklaması zorunludur."); if(amt.Value<=0) throw new Exception("Tutar sıfırdan büyük olmalı.");
+        var x=new Entry{Id=Guid.NewGuid().ToString("N"),Type=kind,Amount=amt.Value,Note=n.Text.Trim(),Date=dt.Value.Date}; if(kind=="Gelir")x.Debit=Key(acc);else x.Credit=Key(acc); if(!Commit(()=>data.Post(x)))return; d.Close(); IncomeExpense(); }catch(Exception ex) {Block(ex);} },true)); d.ShowDialog(this); } }
     void ScreenHelp(string name)
     {
         var text = name=="Stok ve ürünler"
@@ -48,19 +48,19 @@ internal partial class App : Form
             var gridControl = Table(new[] { "İş merkezi", "Tarih", "Kullanılabilir dakika" }, 260);
             gridControl.Width = 740;
             p.Controls.Add(gridControl);
-            Action refresh = () => { gridControl.Rows.Clear(); foreach (var x in rows.OrderBy(v => v.Date).ThenBy(v => v.Center)) gridControl.Rows.Add(x.Center, x.Date.ToString("dd.MM.yyyy"), x.Minutes.ToString("N2", TurkishCulture)); };
+            Action refresh = () => { gridControl.Rows.Clear(); foreach (var x in rows.OrderBy(v => v.Day, StringComparer.Ordinal).ThenBy(v => v.Center)) gridControl.Rows[gridControl.Rows.Add(x.Center, CapacityCalendar.Display(x.Day), x.Minutes.ToString("N2", CultureInfo.GetCultureInfo("tr-TR")))].Tag = x; };
             refresh();
             var status = new Label { Width = 740, Height = 45 };
             p.Controls.Add(status);
             var add = new Button { Text = "Günü ekle / güncelle", Width = 220, Height = 35 };
             p.Controls.Add(add);
-            add.Click += (_, e) => { try { if (center.SelectedItem == null) throw new InvalidDataException("İş merkezi seçin."); rows.RemoveAll(v => string.Equals(v.Center, center.SelectedItem.ToString(), StringComparison.OrdinalIgnoreCase) && v.Date == date.Value.Date); rows.Add(new CapacityOverride { Center = center.SelectedItem.ToString(), Date = date.Value.Date, Minutes = minutes.Value }); refresh(); status.Text = "Gün isteğe bağlı senaryoya eklendi. Kaydetmeden önce doğrulanır."; } catch (Exception x) { Block(x); } };
+            add.Click += (_, e) => { try { if (center.SelectedItem == null) throw new InvalidDataException("İş merkezi seçin."); rows.RemoveAll(v => string.Equals(v.Center, center.SelectedItem.ToString(), StringComparison.OrdinalIgnoreCase) && v.Day == CapacityCalendar.Day(date.Value)); rows.Add(new CapacityOverride { Center = center.SelectedItem.ToString(), Day = CapacityCalendar.Day(date.Value), Minutes = minutes.Value }); refresh(); status.Text = "Gün isteğe bağlı senaryoya eklendi. Kaydetmeden önce doğrulanır."; } catch (Exception x) { Block(x); } };
             var remove = new Button { Text = "Seçilen günü kaldır", Width = 220, Height = 35 };
             p.Controls.Add(remove);
             remove.Click += (_, e) => { if (gridControl.SelectedRows.Count == 0 || gridControl.SelectedRows[0].Tag == null) return; rows.Remove((CapacityOverride)gridControl.SelectedRows[0].Tag); refresh(); };
             var ok = new Button { Text = "Bu senaryoya uygula", Width = 220, Height = 35 };
             p.Controls.Add(ok);
-            ok.Click += (_, e) => { target.Clear(); target.AddRange(rows.Where(v => v.Minutes > 0)); dialog.DialogResult = DialogResult.OK; dialog.Close(); };
+            ok.Click += (_, e) => { target.Clear(); target.AddRange(rows); dialog.DialogResult = DialogResult.OK; dialog.Close(); };
             dialog.ShowDialog(this);
         }
     }
@@ -148,13 +148,12 @@ internal partial class App : Form
                 try{
                     var n=name.Text.Trim().TrimStart('+'); if(string.IsNullOrWhiteSpace(n)) throw new Exception("Cari unvanı veya ad soyad zorunludur.");
                     var t=type.SelectedItem.ToString();
-                    PartyCard target=p;
-                    if(target==null){ target=new PartyCard{Id=data.NextId("C")}; data.Parties.Add(target); }
-                    else if(target.Name!=n && remote!=null) throw new Exception("Proje truth katmanında cari unvan değişimi kimlikli güncelleme onayıyla yapılır. Aynı unvanla yeni cari açılmadı.");
+                    PartyCard target=p==null?new PartyCard{Id="CR-"+Guid.NewGuid().ToString("N").Substring(0,8)}:WireJson.Clone(p);
+                    if(p!=null && target.Name!=n && remote!=null) throw new Exception("Proje truth katmanında cari unvan değişimi kimlikli güncelleme onayıyla yapılır. Aynı unvanla yeni cari açılmadı.");
                     var phoneDigits=new string(phone.Text.Where(char.IsDigit).ToArray());
                     if(!string.IsNullOrWhiteSpace(phoneDigits) && phoneDigits.Length<10) throw new Exception("Telefon numarası eksik görünüyor; en az 10 rakam veya boş bırakılmalı.");
                     target.Name=n; target.Type=t; target.GroupName=group.Text.Trim(); target.Contact=contact.Text.Trim(); target.Phone=phoneDigits; target.Email=email.Text.Trim(); target.City=city.Text.Trim(); target.District=district.Text.Trim(); target.Address=address.Text.Trim(); target.TaxOffice=office.Text.Trim(); target.TaxNumber=new string(tax.Text.Where(char.IsLetterOrDigit).ToArray()); target.CreditLimit=limit.Value; target.Notes=notes.Text.Trim();
-                    Save();
+                    if(!Commit(()=>{ if(p==null) data.Parties.Add(target); else data.Parties[data.Parties.FindIndex(x=>x.Id==p.Id)]=target; })) return;
                     if(p!=null||!stay)d.Close();else{name.Text="";phone.Text="";email.Text="";tax.Text="";name.Focus();}
                 }catch(Exception ex){Block(ex);} },true));
             d.ShowDialog(this);
@@ -190,14 +189,14 @@ internal partial class App : Form
             var shelf=CardText(stock,"Raf / konum",p==null?"":p.Shelf);
             var notes=MemoTab(tabs,"Notlar",p==null?"":p.Notes);
             actions.Controls.Add(Btn("Vazgeç",()=>d.Close(),false));
-            actions.Controls.Add(Btn("Kaydet",()=>{try{var n=name.Text.Trim(); if(n.Length==0)throw new Exception("Ürün adı zorunludur."); var b=barcode.Text.Trim().Length>0?barcode.Text.Trim():data.NextBarcode("SKU"); ItemCard target=p; if(target==null){target=new ItemCard{Id=data.NextId("S")};data.Items.Add(target);}else if(target.Name!=n && remote!=null) throw new Exception("Proje truth katmanında ürün adı değişimi ekranlara göre yönetilmiş bir işlem olmadan yapılmaz. Aynı adla yeni ürün açılmadı."); data.ValidateStockOpening(target,opening.Value); target.Name=n;target.Brand=brand.Text.Trim();target.Model=model.Text.Trim();target.Barcode=b;target.Unit=unit.SelectedItem.ToString();target.Category=category.Text.Trim();target.Shelf=shelf.Text.Trim();target.Condition=condition.SelectedItem.ToString();target.Opening=opening.Value;target.Price=sale.Value;target.NewPrice=zero.Value;target.PurchasePrice=buy.Value;target.UsedPrice=used.Value;target.RenewedPrice=renewed.Value;target.FaultyPrice=faulty.Value;target.MinimumStock=min.Value;target.VatRate=vat.Value;target.TaxIncluded=included.Checked;target.Notes=notes.Text.Trim();if(target.NewPrice==0 && target.Condition=="Sıfır")target.NewPrice=target.Price;if(target.UsedPrice==0 && target.Condition=="İkinci el")target.UsedPrice=target.Price;if(target.RenewedPrice==0 && target.Condition=="Yenilenmiş")target.RenewedPrice=target.Price;if(target.FaultyPrice==0 && target.Condition=="Arızalı")target.FaultyPrice=target.Price; if(remote!=null && p==null) opening.Value=0;
-                Save();
+            actions.Controls.Add(Btn("Kaydet",()=>{try{var n=name.Text.Trim(); if(n.Length==0)throw new Exception("Ürün adı zorunludur."); var b=barcode.Text.Trim().Length>0?barcode.Text.Trim():data.NextBarcode("SKU"); ItemCard target=p==null?new ItemCard{Id="ST-"+Guid.NewGuid().ToString("N").Substring(0,8)}:WireJson.Clone(p); if(p!=null && target.Name!=n && remote!=null) throw new Exception("Proje truth katmanında ürün adı değişimi ekranlara göre yönetilmiş bir işlem olmadan yapılmaz. Aynı adla yeni ürün açılmadı."); data.ValidateStockOpening(target,opening.Value); target.Name=n;target.Brand=brand.Text.Trim();target.Model=model.Text.Trim();target.Barcode=b;target.Unit=unit.SelectedItem.ToString();target.Category=category.Text.Trim();target.Shelf=shelf.Text.Trim();target.Condition=condition.SelectedItem.ToString();target.Opening=opening.Value;target.Price=sale.Value;target.NewPrice=zero.Value;target.PurchasePrice=buy.Value;target.UsedPrice=used.Value;target.RenewedPrice=renewed.Value;target.FaultyPrice=faulty.Value;target.MinimumStock=min.Value;target.VatRate=vat.Value;target.TaxIncluded=included.Checked;target.Notes=notes.Text.Trim();if(target.NewPrice==0 && target.Condition=="Sıfır")target.NewPrice=target.Price;if(target.UsedPrice==0 && target.Condition=="İkinci el")target.UsedPrice=target.Price;if(target.RenewedPrice==0 && target.Condition=="Yenilenmiş")target.RenewedPrice=target.Price;if(target.FaultyPrice==0 && target.Condition=="Arızalı")target.FaultyPrice=target.Price; if(remote!=null && p==null) opening.Value=0;
+                if(!Commit(()=>{ if(p==null) data.Items.Add(target); else data.Items[data.Items.FindIndex(x=>x.Id==p.Id)]=target; })) return;
                 if(p!=null||!stay){d.Close();return;}
                 name.Text="";barcode.Text="";name.Focus();}catch(Exception ex){Block(ex);} },true));
             d.ShowDialog(this);
         }
     }
-    void InstallCashierShortcuts(TabPage page, TextBox barcode, Button cash, Button card, Button other, FlowLayoutPanel bottom)
+    void InstallCashierShortcuts(Control page, TextBox barcode, Button cash, Button card, Button other, FlowLayoutPanel bottom)
     {
         cashierShortcutPage=page;
         cashierShortcuts.Clear();
@@ -239,5 +238,5 @@ internal partial class App : Form
 
     void ShiftPage(){
         var p=Page("Kasa vardiyası ve sayım");p.Controls.Add(L("",11));
-        var g=Table(new[]{"Kimlik","Kasiyer","Kasa","Açılış","Beklenen","Sayılan","Fark","Durum"},330);foreach(var s in data.CashShifts)g.Rows.Add(s.Id,s.Name,data.FinanceCards.First(c=>c.Id==s.Cash).Name,s.Opening,s.Closed?s.Expected:data.ShiftExpected(s.Id),s.Closed?s.Counted:0,s.Closed?s.Counted-s.Expected:0,s.Closed?"Kapandı":"Açık");
-                        p.Controls.Add(g);p.Controls.Add(Btn("Vardiya aç",()=>{using(var d=Editor("Kasa vardiyası aç")){var c=Flow(d,true);var cash=Select(c,"Kasa",FinanceOptions("Kasa"));var o=Number(c,"Kasadaki açılış nakdi",0,0,1000000000);c.Controls.Add(Btn("Vardiyayı aç",()=>{try{var x=(FinanceCard)cash.SelectedItem;if(data.CashShifts.Any(z=>!z.Closed&&z.User==LoginName(remote,Environment.UserName)&&z.Cash==x.Id))throw new Exception("Bu kasada aynı kullanıcıda zaten açık vardiya var. Sistem kasiyeri olarak otomatik Yönetici kullanılmaz.");data.CashShifts.Add(new CashShift{Id=data.NextId("V"),User=LoginName(remote,Environment.UserName),Cash=x.Id,Opening=o.Value,Begun=DateTime.Now});Save();d.Close();Navigate("Kasa ve vardiya");}catch(Exception x){Block(x);}},true));d.ShowDialog(this);}},true)); p.Controls.Add(Btn("Sayım ve kapanış",() => { var s = data.CashShifts.FirstOrDefault(x=>!x.Closed); if(s==null){MessageBox.Show("Açık vardiya yok");return;} using(var d=Editor("Sayım ve vardiya kapatma")){ var c=Flow(d,true); var b=Number(c,"Sayılan toplam nakit",0,0,1000000000); var n=Field(c,"Sayım notu *","Günlük kapanış"); c.Controls.Add(Btn("Kasayı kapat",()=>{ if(n.Text.Trim().Length==0){MessageBox.Show("Sayım notu boş bırakılamaz.");return;} s.Counted=b.Value; s.Notes=n.Text.Trim(); s.Closed=true; s.Ended=DateTime.Now; Save(); d.Close(); Navigate("Kasa ve vardiya"); },true)); d.ShowDialog(this);} },false)); p.Controls.Add(Btn("CSV dışa aktar",() => { using(var d=new SaveFileDialog{Filter="CSV|*.csv",FileName="Vardiya.csv"}) if(d.ShowDialog(this)==DialogResult.OK){ var csv="Kimlik;Kasiyer;Açılış;Beklenen;Sayılan;Fark\r\n"+string.Join("\r\n",data.CashShifts.Select(x=>x.Id+";"+x.Name+";"+x.Opening.ToString("N2")+";"+(x.Closed?x.Expected:data.ShiftExpected(x.Id)).ToString("N2")+";"+x.Counted.ToString("N2")+";"+(x.Counted-x.Expected).ToString("N2"))); File.WriteAllText(d.FileName,csv,TurkishTextBytes()); MessageBox.Show("Aktarıldı"); } },false)); }}
+        var g=Table(new[]{"Kimlik","Kasiyer","Kasa","Açılış","Beklenen","Sayılan","Fark","Durum"},330);foreach(var s in data.CashShifts)g.Rows.Add(s.Id,s.Name,data.FinanceCards.First(c=>c.Id==s.CashAccount).Name,s.Opening,s.Closed?s.Expected:data.ShiftExpected(s.Id),s.Closed?s.Counted:0,s.Closed?s.Counted-s.Expected:0,s.Closed?"Kapandı":"Açık");
+                        p.Controls.Add(g);var st=new ShiftListState{grid=g,app=this};p.Controls.Add(Btn("Vardiya aç",()=>{var o=new OpenShiftDialog{d=Editor("Kasa vardiyası aç")};try{var c=Flow(o.d,true);var x=new OpenShiftForm{dialog=o,app=this,cash=Select(c,"Kasa",FinanceOptions("Kasa")),amount=Number(c,"Kasadaki açılış nakdi",0,0,1000000000)};c.Controls.Add(Btn("Vardiyayı aç",x.Save,true));o.d.ShowDialog(this);}finally{o.d.Dispose();}},true)); p.Controls.Add(Btn("Sayım ve kapanış",st.CountAndClose,false)); p.Controls.Add(Btn("CSV dışa aktar",st.Export,false)); }}

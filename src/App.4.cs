@@ -42,42 +42,16 @@ internal partial class App : Form {
                 Label message=L("",10);f.Controls.Add(message);
                 TextBox link=Field(f,"Oluşturulan bağlantı","");link.ReadOnly=true;
                 TextBox pin=Field(f,"Müşteri kodu (yalnız oluşturulurken gösterilir)","");pin.ReadOnly=true;
-                bool working=false;string lastError="";
-                Action<string> run=null;
-                run=operation=>{
-                    if(working)return;
-                    working=true;
-                    message.Text="İşlem gönderiliyor ve sunucu yanıtı bekleniyor. Bu işlem birkaç saniye sürebilir.";
-                    System.Threading.ThreadPool.QueueUserWorkItem(_=>{
-                        try{
-                            if(operation=="create"){
-                                PortalCreateRequest request=new PortalCreateRequest();
-                                request.Service=service;request.Note=note.Text;request.Hours=(int)hours.Value;
-                                PortalCreateResult created=remote.Create(request);
-                                Invoke(new Action(()=>{link.Text=created.Url;pin.Text=created.Pin;message.Text="Bağlantı ve müşteri kodu oluşturuldu. Müşteri kodunu bağlantıyla birlikte göndermeyin; ayrı bir kanalda iletin. Servis özeti yüklendi.";}));
-                            } else if(operation=="share"){
-                                remote.ShareCurrentPortal(new PortalUpdateRequest{Service=service,Note=note.Text});
-                                Invoke(new Action(()=>message.Text="Mevcut servis özeti sunucuda güncellendi. Müşteri halen iki parçalı bağlantı ve ayrı müşteri koduyla giriş yapmalıdır."));
-                            } else if(operation=="cancel"){
-                                remote.CancelCurrentPortal();
-                                Invoke(new Action(()=>{link.Text="";pin.Text="";message.Text="Aktif bağlantı ve müşteri kodu sunucuda geçersiz kılındı. Eski bağlantılar artık erişim sağlamaz.";}));
-                            } else if(operation=="help"){
-                                remote.ShareServiceGuide(new PortalUpdateRequest{Note=note.Text});
-                                Invoke(new Action(()=>message.Text="Takip adımları müşteri portalına eklendi; süresi dolmuş bağlantılarla iletilmez."));
-                            }
-                            lastError="";
-                        }catch(Exception ex){lastError=ex.Message;}
-                        Invoke(new Action(()=>{working=false;if(message.Text=="İşlem gönderiliyor ve sunucu yanıtı bekleniyor. Bu işlem birkaç saniye sürebilir.") message.Text=lastError.Length==0?"İşlem tamamlandı.":"İşlem tamamlanmadı: "+lastError;}));
-                    });
-                };
+                PortalForm form=new PortalForm{window=new PortalDialog{dialog=dialog},context=new PortalContext{app=this,service=service},note=note,hours=hours,password=password,mfa=mfa,status=message,link=link,pin=pin,lastError=""};
+                form.run=form.Run;
                 FlowLayoutPanel actions=new FlowLayoutPanel{Width=640,Height=100};
                 f.Controls.Add(actions);
-                actions.Controls.Add(Btn("Yeni bağlantı oluştur",()=>run("create"),true));
-                actions.Controls.Add(Btn("Güncel durumu paylaş",()=>run("share"),false));
-                actions.Controls.Add(Btn("Takip bağlantısını iptal et",()=>run("cancel"),false));
-                actions.Controls.Add(Btn("Takip işlemi için yardım",()=>run("help"),false));
-                actions.Controls.Add(Btn("Bağlantıyı kopyala",()=>{if(link.Text.Length>0)Clipboard.SetText(link.Text);},false));
-                actions.Controls.Add(Btn("Müşteri kodunu kopyala",()=>{if(pin.Text.Length>0)Clipboard.SetText(pin.Text);},false));
+                actions.Controls.Add(Btn("Yeni bağlantı oluştur",form.Create,true));
+                actions.Controls.Add(Btn("Güncel durumu paylaş",form.Update,false));
+                actions.Controls.Add(Btn("Takip bağlantısını iptal et",form.Revoke,false));
+                actions.Controls.Add(Btn("Takip işlemi için yardım",form.Help,false));
+                actions.Controls.Add(Btn("Bağlantıyı kopyala",form.CopyLink,false));
+                actions.Controls.Add(Btn("Müşteri kodunu kopyala",form.CopyPin,false));
                 f.Controls.SetChildIndex(actions,f.Controls.GetChildIndex(link)-1);
                 dialog.ShowDialog(this);
             }
@@ -92,15 +66,12 @@ internal partial class App : Form {
             key.UseSystemPasswordChar=true;key.MaxLength=128;
             TextBox pass=Field(f,"Kendi yönetici parolanız","");pass.UseSystemPasswordChar=true;
             TextBox mfa=Field(f,"Varsa güncel MFA / kurtarma kodu","");mfa.UseSystemPasswordChar=true;
-            f.Controls.Add(Btn("Ayarı kaydet",()=>{
-                if(Uri.TryCreate(url.Text.Trim(),UriKind.Absolute,out Uri uri) && uri.Scheme==Uri.UriSchemeHttps) url.Text=uri.AbsoluteUri;
-                if(remote.Save(()=>{Config.PortalUrl=url.Text.Trim().Replace("\r"," ").Replace("\n"," ");
-                        Config.PortalKey=key.Text.Trim().Length==0?"":Config.SealValue(key.Text.Trim());
-                        Config.Save();}, pass.Text,mfa.Text,null,true)){d.DialogResult=DialogResult.OK;d.Close();}
-            },true));
+            PortalSetupForm form=new PortalSetupForm{dialog=new PortalSetupDialog{d=d},url=url,key=key,password=pass,mfa=mfa,app=this};
+            f.Controls.Add(Btn("Ayarı kaydet",form.Save,true));
             d.ShowDialog(this);
         }
     }
+    Action ahb;
     event Action DailySummaryChanged{add{ahb+=value;}remove{ahb-=value;}}
     void NotifyDailySummaryChanged(){Action handler=ahb;if(handler!=null)foreach(Action item in handler.GetInvocationList())try{item();}catch{}}
     void InstallDailyHomeSummary(FlowLayoutPanel host){
@@ -115,17 +86,11 @@ internal partial class App : Form {
         header.Controls.Add(eye);panel.Controls.Add(header);var label=new Label{Name="dailyHomeValues",Width=940,Height=34,Font=new Font("Segoe UI",11),ForeColor=ink,Margin=new Padding(4,5,4,4)};panel.Controls.Add(label);
         Button open=Btn("Günlük nakit / kart / veresiye raporu",()=>DailyOverviewPage(DateTime.Today),false);
         open.Height=34; panel.Controls.Add(open);
-        Action size=()=>{ int width=Math.Max(760,panel.Width-panel.Padding.Horizontal); panel.Height=142+WarehouseBulkTally.RowsNeeded(open.PreferredSize.Width,width);if(panel.Parent!=null)panel.Parent.Height=panel.Height;};
-        Action fill=()=>{ var value=data.Daily(DateTime.Today);
-            string visible=dailySummaryVisible?DailySummaryPrivacy.MoneyLine(value):DailySummaryPrivacy.Hidden;
-            label.Text="Gelir "+visible+"    Gider "+visible+"    Nakit bakiye "+visible+"    Kart beklemede "+visible+"    Veresiye "+visible;
-            eye.Image=DailyEyeImage(dailySummaryVisible);
-            eye.Text=DailySummaryPrivacy.ButtonText(dailySummaryVisible);
-            open.Text=DailySummaryPrivacy.ActionText(dailySummaryVisible);
-            size(); };
+        var card=new DailySummaryCard{panel=panel,header=header,eye=eye,label=label,open=open,app=this,host=host,timer=new Timer{Interval=60000}};
+        card.size=card.FitSize;card.fill=card.Fill;card.resized=card.HostResized;
         eye.Click+=(s,e)=>{dailySummaryVisible=!dailySummaryVisible;NotifyDailySummaryChanged();};
-        EventHandler resized=(s,e)=>size();host.SizeChanged+=resized;DailySummaryChanged+=fill;
-        Timer time=new Timer{Interval=60000};time.Tick+=(s,e)=>fill();time.Start();panel.Disposed+=(s,e)=>time.Dispose();fill();
+        host.SizeChanged+=card.resized;DailySummaryChanged+=card.fill;
+        card.timer.Tick+=card.SummaryChanged;card.timer.Start();panel.Disposed+=card.Disposed;card.fill();
     }
     static Bitmap DailyEyeImage(bool visible){
         var image=new Bitmap(24,20);
@@ -138,6 +103,7 @@ internal partial class App : Form {
         }
         return image;
     }
+    sealed class DailyPageReference{public DateTime Day;}
     void DailyOverviewPage(DateTime day){
         if(!DailyOverview.Allowed(CurrentTradeRole)){var panel=Page("Günlük işletme özeti");panel.Controls.Add(L("",14));return;}
         FlowLayoutPanel f=Page("Günlük işletme özeti"); TabPage dailyTab=tabs.SelectedTab;
@@ -148,24 +114,25 @@ internal partial class App : Form {
         f.Controls.Add(text);
         var grid=Table(new[]{"Kasa","Devir","Giriş","Çıkış","Kayıtlı bakiye","Vardiya","Beklenen nakit","Sayılan","Fark"},230);
         grid.Name="dailyCashAccounts";f.Controls.Add(grid);
-        Button print=Btn("Günlük raporu yazdır / PDF",()=>SheetPrint.Show("Günlük işletme özeti", DailySummaryPrivacy.QuoteSheetText(text.Text)),false), save=Btn("Günlük raporu kaydet",()=>SaveDailySummary(date.Value),false);
+        var view=new bv{f=f,dailyTab=dailyTab,date=date,status=status,text=text,grid=grid,app=this};
+        Button print=Btn("Günlük raporu yazdır / PDF",view.Print,false), save=Btn("Günlük raporu kaydet",view.Save,false);
+        view.print=print;view.save=save;
         f.Controls.Add(print);f.Controls.Add(save);
         Action render=null;
         render=()=>{
-            string note=data.ReceivableBalances().Rows<=0?"Gerçek müşteri bulunamadı; perakende alacak satışlarında kayıt için müşteri kartı eklenmelidir.":"Müşteri başına borç ve ödeme farkları pozitif bir bakiyeyle sıfırlanmıştır.";
-            var summary=DailyOverview.Create((date.Value.Date==DateTime.Today&&dailySummaryVisible)?data:data.PreviewForDate(date.Value.Date),date.Value,note);
-            var previous=data.PreviousOpenShift();
-            bool dayVisible=dailySummaryVisible&&data.CompletedShifts.Any(x=>x.ClosingDay==summary.ReportDay);
-            string shiftInfo=dayVisible?(data.CurrentShift==null?" · Son devir "+data.CompletedShifts.Where(x=>x.ClosingDay==summary.ReportDay).Last().ShiftName:""):previous==null?"":" · Devir: "+previous.ShiftName;
-            status.Text=DailySummaryPrivacy.Title(dailySummaryVisible)+": "+summary.ReportDay.ToString("dd.MM.yyyy")+shiftInfo;
-            string content=DailySummaryPrivacy.ReportBody(dailySummaryVisible,summary.Text);
-            int selection=Math.Min(text.SelectionStart,content.Length);
-            text.Text=content;text.SelectionStart=selection;text.SelectionLength=0;
-            grid.Rows.Clear();
-            string[] columns={"Kasa","Devir","Giriş","Çıkış","Kayıtlı bakiye","Vardiya","Beklenen nakit","Sayılan","Fark"};
-            foreach(string[] row in summary.CashAccounts){ string[] visible=Enumerable.Range(0,columns.Length).Select(index=>DailySummaryPrivacy.Field(columns[index],row[index])).ToArray();grid.Rows.Add(visible);}
+            if(f.IsDisposed)return;
+            text.Clear();grid.Rows.Clear();print.Enabled=save.Enabled=false;
+            try{
+                var report=DailyOverview.Build(data,date.Value,CurrentTradeRole,DateTime.Today);
+                text.Text=DailyOverview.Text(report);
+                foreach(var account in report.CashAccounts)grid.Rows.Add(account.Name,account.Opening,account.In,account.Out,account.Balance,account.ShiftExpected.HasValue?(account.ShiftClosed?"Son kapanan":"Açık"):"Vardiya yok",account.ShiftExpected,account.Counted,account.Difference);
+                status.Text="İşletme: "+report.Business+" · Yerel hesaplama: "+DateTime.Now.ToString("HH:mm:ss")+" · "+(remote==null?"Ayrı deneme verisi":"Sunucu veri sürümü "+remote.Current.Revision)+" · Diğer terminallerdeki son işlemler için sunucudan yenileyin.";
+                if(dailyTab!=null)dailyTab.Tag=new DailyPageReference{Day=date.Value.Date};
+                print.Enabled=save.Enabled=true;
+            }catch(Exception ex){status.Text=ex.Message;}
         };
-        f.Controls.Add(Btn("Sunucudan / kayıtlardan yenile",()=>{data=data.DateChanged();render();},false));
+        view.render=render;
+        f.Controls.Add(Btn("Sunucudan / kayıtlardan yenile",()=>{try{if(remote!=null)LoadRemote();render();}catch(Exception ex){text.Clear();grid.Rows.Clear();print.Enabled=save.Enabled=false;status.Text="Yenilenemedi; son veri güncel kabul edilmedi: "+ex.Message;}},false));
         if(CurrentTradeRole=="Yönetici"||CurrentTradeRole=="Muhasebe")f.Controls.Add(Btn("Yıl sonu ve zekât",()=>AnnualReviewPage(),false));
         date.ValueChanged+=(s,e)=>{if(date.Value.Date<=DateTime.Today)render();};
         DailySummaryChanged+=render;
@@ -180,48 +147,48 @@ internal partial class App : Form {
         var mapping=new FlowLayoutPanel{Width=1000,Height=270,AutoScroll=true,FlowDirection=FlowDirection.TopDown,WrapContents=false};
         var preview=Table(new[]{"Satır","İlk alan","İkinci alan","Üçüncü alan"},210);
         var info=L("",10);f.Controls.Add(info);
-        DataTable loaded=null;
+        ImportTable loaded=null;
         Dictionary<string,ComboBox> selectors=new Dictionary<string, ComboBox>();
-        Action build=null;
-        build=()=>{
-            List<string> fields=kind.SelectedIndex==0?new List<string>(new[]{"Ürün kartı türü","Ürün kodu","Ürün adı","Birim","KDV oranı %","Alış fiyatı","Satış fiyatı (KDV dahil)","Tahsilat","Stok"}):new List<string>(new[]{ "Cari kartı türü","Cari kodu","Ünvan","Telefon","E-posta","Adres","Fiyat düzeyi","Borç limiti"});
+        Action build=()=>{
             mapping.SuspendLayout(); mapping.Controls.Clear(); selectors.Clear();
-            mapping.Controls.Add(L("Dosyadaki sütunları SysaNix alanlarıyla eşleştirin. Eşleştirme dosya başlıklarına bağlıdır.",10));
-            foreach(string field in fields)mapping.Controls.Add(CreateMappingRow(field==kind.Items[0].ToString()?ProductImportFields.Standard:CustomerImportFields.Standard,field,false,ref selectors,", "));
+            if(loaded!=null){
+                mapping.Controls.Add(L("Dosyadaki sütunları SysaNix alanlarıyla eşleştirin. Eşleştirme dosya başlıklarına bağlıdır.",10));
+                foreach(string field in kind.SelectedIndex==0?ProductImportFields.Standard:CustomerImportFields.Standard){
+                    var row=new FlowLayoutPanel{Width=900,Height=37};row.Controls.Add(new Label{Text=field,Width=150,AutoSize=false,Height=30});
+                    var column=new ComboBox{Width=400,DropDownStyle=ComboBoxStyle.DropDownList};column.Items.Add("(Aktarılmayacak)");column.Items.AddRange(loaded.Headers);column.SelectedIndex=0;
+                    for(int i=0;i<loaded.Headers.Length;i++)if(loaded.Headers[i].Trim().Equals(field,StringComparison.OrdinalIgnoreCase))column.SelectedIndex=i+1;
+                    row.Controls.Add(column);mapping.Controls.Add(row);selectors[field]=column;
+                }
+            }
             mapping.ResumeLayout(false);
         };
+        Action clear=()=>{loaded=null;selectors.Clear();mapping.Controls.Clear();preview.Rows.Clear();};
         Action choose=()=>{
             using(var d=new OpenFileDialog{Filter="Excel / CSV dosyaları|*.csv;*.txt;*.xlsx",CheckFileExists=true}){
                 if(d.ShowDialog(this)!=DialogResult.OK)return;
                 try{
-                    loaded=OpenImport(d.FileName,separator.Text[0]);
-                    preview.Rows.Clear();foreach(DataRow row in loaded.Rows.Cast<DataRow>().Take(20))preview.Rows.Add(loaded.Rows.IndexOf(row)+2,Convert.ToString(row[0]),Convert.ToString(row[1]),Convert.ToString(row[2]));
-                    build();info.Text="Dosya okundu. Alanları doğru eşleştirdikten sonra ön izlemeyi doğrulayın.";
-                }catch(Exception ex){MessageBox.Show("İçe aktarma okunamadı: "+ex.Message);}
+                    loaded=ImportReader.Read(d.FileName,separator.SelectedIndex==0?';':separator.SelectedIndex==1?',':'\t');
+                    preview.Rows.Clear();for(int i=1;i<loaded.Rows.Count&&i<=100;i++)preview.Rows.Add(i+1,loaded.Rows[i].ElementAtOrDefault(0),loaded.Rows[i].ElementAtOrDefault(1),loaded.Rows[i].ElementAtOrDefault(2));
+                    if(Path.GetExtension(d.FileName).Equals(".xlsx",StringComparison.OrdinalIgnoreCase))culture.SelectedIndex=1;
+                    build();info.Text=(loaded.Rows.Count-1)+" kart satırı bulundu; ilk 100 satır gösteriliyor. Alanları doğru eşleştirdikten sonra ön izlemeyi doğrulayın.";
+                }catch(Exception ex){clear();MessageBox.Show("İçe aktarma okunamadı: "+ex.Message);}
             }
         };
         f.Controls.Add(Btn("Excel / CSV dosyası seç",choose,true));
-        f.Controls.Add(Btn("Seçili tür için boş CSV şablonu kaydet",()=>{
-            using(var d=new SaveFileDialog{Filter="CSV|*.csv",FileName=kind.SelectedIndex==0?"urun-sablonu.csv":"cari-sablonu.csv"}){
-                if(d.ShowDialog(this)!=DialogResult.OK)return;
-                List<string> fields=kind.SelectedIndex==0?new List<string>(new[]{"Ürün kartı türü","Ürün kodu","Ürün adı","Birim","KDV oranı %","Alış fiyatı","Satış fiyatı (KDV dahil)","Tahsilat","Stok"}):new List<string>(new[]{ "Cari kartı türü","Cari kodu","Ünvan","Telefon","E-posta","Adres","Fiyat düzeyi","Borç limiti"});
-                File.WriteAllText(d.FileName,string.Join(";",fields),Encoding.UTF8);MessageBox.Show("Boş şablon kaydedildi.");
-            }
-        },false));
+        f.Controls.Add(Btn("Seçili tür için boş CSV şablonu kaydet",()=>SaveImportTemplate(kind.SelectedIndex==0),false));
         f.Controls.Add(preview);f.Controls.Add(mapping);
         kind.SelectedIndexChanged+=(s,e)=>build();f.Controls.Add(Btn("Doğrula ve kartları ekle",()=>{
             if(loaded==null){MessageBox.Show("Önce Excel / CSV dosyası seçin.");return;}
-            string fieldsText=kind.SelectedIndex==0?"urun": "cari";
-            string[] fields=kind.SelectedIndex==0?new[]{"Ürün kartı türü","Ürün kodu","Ürün adı","Birim","KDV oranı %","Alış fiyatı","Satış fiyatı (KDV dahil)","Tahsilat","Stok"}:new[]{ "Cari kartı türü","Cari kodu","Ünvan","Telefon","E-posta","Adres","Fiyat düzeyi","Borç limiti"};
-            if(selectors.Values.Any(x=>x.SelectedItem.ToString().StartsWith("İLK - ")))loaded=new DataView(loaded,"",loaded.Columns[0].ColumnName,DataViewRowState.CurrentRows).ToTable();
-            var map=new Dictionary<string,string>();foreach(string field in fields)map[field]=selectors[field].SelectedItem.ToString().Split('-')[0].Trim();
-            remote.Require(new ApiRequest{Op="import-save",Arg=new Dictionary<string,string>{ ["translated"]=data.TranslateImport(loaded,fieldsText,map,separator.Text).CsvBase64(), ["kind"]=fieldsText}});
-            data=remote.Snapshot;Sync();MessageBox.Show("Ön izlemedeki geçerli satırlar işletme kartlarına eklendi.");tabs.SelectedIndex=0;
+            try{
+                var review=ConfirmImport(loaded,selectors.ToDictionary(x=>x.Key,x=>x.Value.SelectedIndex-1),kind.SelectedIndex==0,System.Globalization.CultureInfo.GetCultureInfo(culture.SelectedIndex==0?"tr-TR":"en-US"));
+                if(review==null)return;
+                if(Commit(()=>data=WireJson.Clone(review.Candidate))){clear();info.Text="Aktarım kaydedildi. Kaynak dosya değiştirilmedi.";}
+            }catch(Exception ex){MessageBox.Show(ex.Message);}
         },true));
     }
     void LiveSetup(){ DefinitionsPage(); }
     string[] DepotOptions(){ return data.Warehouses.Select(x=>x.Id+" | "+x.Name).ToArray(); }
-    string[] FinanceOptions(string kind){ return data.FinanceCards.Where(x=>x.Kind==kind).Select(x=>x.Id+" | "+x.Name).ToArray(); }
+    string[] FinanceOptions(string kind){ return data.FinanceCards.Where(x=>x.Kind==kind||kind=="Nakit/banka"&&(x.Kind=="Kasa"||x.Kind=="Banka")).Select(x=>x.Id+" | "+x.Name).ToArray(); }
     void ChooseKey(ComboBox box,string id){ foreach(string item in box.Items) if(item.StartsWith(id+" | ")){box.SelectedItem=item;break;} }
     void DefinitionsPage(){
         var f=Page("İşletme ve hesap tanımları"); f.Controls.Add(L("",11));
@@ -230,7 +197,7 @@ internal partial class App : Form {
         var cash=CardChoice(card,"Varsayılan satış kasası",FinanceOptions("Kasa"),null);ChooseKey(cash,data.DefaultCash);
         var bank=CardChoice(card,"Varsayılan banka",FinanceOptions("Banka"),null);ChooseKey(bank,data.DefaultBank);
         var pos=CardChoice(card,"Varsayılan kart tahsilat hesabı",FinanceOptions("POS"),null);ChooseKey(pos,data.DefaultPos);
-        Cell(card,"İşletme ayarları", Btn("Ayarları kaydet",()=>{ remote.Update(d=>{d.Business=name.Text.Trim();d.Address=address.Text.Trim();d.TaxOffice=office.Text.Trim();d.TaxNumber=tax.Text.Trim();d.DefaultCash=cash.SelectedItem.ToString().Split('|')[0].Trim();d.DefaultBank=bank.SelectedItem.ToString().Split('|')[0].Trim();d.DefaultPos=pos.SelectedItem.ToString().Split('|')[0].Trim();},"İşletme bilgileri güncellendi");Sync(); },true), false);
+        Cell(card,"İşletme ayarları", Btn("Ayarları kaydet",()=>{ if(string.IsNullOrWhiteSpace(name.Text)){MessageBox.Show("İşletme adı gerekli.");return;} if(Commit(()=>{data.Business=name.Text.Trim();data.Address=address.Text.Trim();data.TaxOffice=office.Text.Trim();data.TaxNumber=tax.Text.Trim();data.DefaultCash=Key(cash);data.DefaultBank=Key(bank);data.DefaultPos=Key(pos);})){business=data.Business;MessageBox.Show("Ayarlar kaydedildi. Önceki hareketlerin hesapları değişmedi.");} },true), false);
 
         DefinitionTable(kind,"Şubeler",new[]{"Kod","Şube adı"},data.Branches.Select(x=>new object[]{x.Id,x.Name}).ToArray(),()=>BranchEditor(null),id=>BranchEditor(id));
         DefinitionTable(kind,"Depolar",new[]{"Kod","Depo adı","Şube"},data.Warehouses.Select(x=>new object[]{x.Id,x.Name,data.Branches.First(y=>y.Id==x.Branch).Name }).ToArray(),()=>WarehouseEditor(null),id=>WarehouseEditor(id));
@@ -249,7 +216,7 @@ internal partial class App : Form {
         using(var d=Editor("Şube tanımı")){
             FlowLayoutPanel f=Flow(d,true);var original=data.Branches.FirstOrDefault(x=>x.Id==id);
             TextBox code=Field(f,"Şube kodu",original==null?"BR-"+Guid.NewGuid().ToString("N").Substring(0,6):original.Id),name=Field(f,"Şube adı *",original==null?"":original.Name);code.ReadOnly=true;
-            f.Controls.Add(Btn("Kaydet",()=>{Mutate("şube tanımı kaydedildi",x=>{x.Branches.RemoveAll(y=>y.Id==code.Text);x.Branches.Add(new BranchCard{Id=code.Text,Name=name.Text.Trim()});});d.Close();},true));
+            f.Controls.Add(Btn("Kaydet",()=>{if(Commit(()=>{if(original==null)data.AddBranch(code.Text,name.Text.Trim());else{if(string.IsNullOrWhiteSpace(name.Text))throw new ArgumentException("Şube adı gerekli.");data.Branches.First(x=>x.Id==id).Name=name.Text.Trim();}})){d.Close();DefinitionsPage();}},true));
             d.ShowDialog(this);
         }
     }
@@ -259,7 +226,7 @@ internal partial class App : Form {
             TextBox code=Field(f,"Depo kodu",original==null?"DP-"+Guid.NewGuid().ToString("N").Substring(0,6):original.Id),name=Field(f,"Depo adı *",original==null?"":original.Name);code.ReadOnly=true;
             ComboBox branch=Select(f,"Şube",data.Branches.Select(x=>x.Id+" | "+x.Name).ToArray());
             if(original!=null){ChooseKey(branch,original.Branch);branch.Enabled=false;}
-            f.Controls.Add(Btn("Kaydet",()=>{Mutate("depo tanımı kaydedildi",x=>{x.Warehouses.RemoveAll(y=>y.Id==code.Text);x.Warehouses.Add(new WarehouseCard{Id=code.Text,Name=name.Text.Trim(),Branch=branch.SelectedItem.ToString().Split('|')[0].Trim()});});d.Close();},true));
+            f.Controls.Add(Btn("Kaydet",()=>{if(Commit(()=>{if(original==null)data.AddWarehouse(code.Text,name.Text.Trim(),Key(branch));else{if(string.IsNullOrWhiteSpace(name.Text))throw new ArgumentException("Depo adı gerekli.");data.Warehouses.First(x=>x.Id==id).Name=name.Text.Trim();}})){d.Close();DefinitionsPage();}},true));
             d.ShowDialog(this);
         }
     }
@@ -270,7 +237,7 @@ internal partial class App : Form {
             ComboBox kind=Select(f,"Hesap türü",new[]{"Kasa","Banka","POS"});if(original!=null){kind.SelectedItem=original.Kind;kind.Enabled=false;}
             TextBox detail=Field(f,"Hesap bilgisi / not (isteğe bağlı)",original==null?"":original.Detail);
             f.Controls.Add(L("",10));
-            f.Controls.Add(Btn("Kaydet",()=>{Mutate("finans hesabı kaydedildi",x=>{x.FinanceCards.RemoveAll(y=>y.Id==code.Text);x.FinanceCards.Add(new FinanceCard{Id=code.Text,Name=name.Text.Trim(),Kind=kind.SelectedItem.ToString(),Detail=detail.Text.Trim()});});d.Close();},true));
+            f.Controls.Add(Btn("Kaydet",()=>{if(Commit(()=>{if(original==null)data.AddFinance(code.Text,name.Text.Trim(),kind.Text,detail.Text.Trim());else{if(string.IsNullOrWhiteSpace(name.Text))throw new ArgumentException("Hesap adı gerekli.");var card=data.FinanceCards.First(x=>x.Id==id);card.Name=name.Text.Trim();card.Detail=detail.Text.Trim();}})){d.Close();DefinitionsPage();}},true));
             d.ShowDialog(this);
         }
     }

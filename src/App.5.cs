@@ -18,28 +18,28 @@ partial class App : Form
     void WarehouseInventory()
     {
         var wrap=Page("Depolara göre stok");
-        var depot=Select(wrap,"Depo",DepotOptions());
+        var depot=Select(wrap,"Depo",new[]{"Tüm depolar"}.Concat(DepotOptions()).ToArray());
         var grid=Table(new[]{"Ürün kodu","Ürün","Birim","Miktar"},340);
-        Action fill=()=>{ grid.Rows.Clear(); foreach(var x in data.WarehouseStock(depot.SelectedIndex==0?"":DepotId(depot.Text))) grid.Rows.Add(x.ItemId,x.ItemName,x.Unit,x.Qty); };
+        Action fill=()=>{ grid.Rows.Clear(); foreach(var x in data.Items) grid.Rows.Add(x.Id,x.Name,x.Unit??"Adet",depot.SelectedIndex==0?data.Warehouses.Sum(w=>data.Stock(x.Id,w.Id)):data.Stock(x.Id,Key(depot))); };
         depot.SelectedIndexChanged+=delegate{fill();}; fill();
         wrap.Controls.Add(grid);
-        wrap.Controls.Add(Btn("CSV dışa aktar",delegate{ Export(data.WarehouseStock(depot.SelectedIndex==0?"":DepotId(depot.Text)).Select(s=>new ReportRow{Date=DateTime.Now,Kind="Stok",Number=s.ItemId,Party="Stok",Item=s.ItemName,Quantity=s.Qty,Unit=s.Unit,Price=0,Total=0,Status="Depo"}),"yardimci-depo-stok.csv"); }));
+        wrap.Controls.Add(Btn("CSV dışa aktar",delegate{ ExportGrid(grid,"depo-stok"); }));
     }
     void FinanceLedger()
     {
         var wrap=Page("Kasa / banka hesap hareketleri");
         var account=Select(wrap,"Hesap",data.FinanceCards.Select(x=>x.Id+" | "+x.Name).ToArray());
         var grid=Table(new[]{"Tarih","İşlem","Borç / giriş","Alacak / çıkış","Açıklama"},340);
-        var balance=L("",18.0F); Action fill=delegate{ grid.Rows.Clear(); decimal bal=0; foreach(var x in data.FinanceLedger(account.Text.Split(' ')[0])) { bal+=x.Gelen-x.Giden; grid.Rows.Add(x.Date.ToString("dd.MM.yyyy"),x.Kind,x.Gelen,x.Giden,x.Note); } balance.Text="Bakiyeniz: "+bal.ToString("N2")+" ₺"; };
+        var balance=L("",18.0F); Action fill=delegate{ grid.Rows.Clear(); decimal bal=0; foreach(var x in data.BookRows().Where(r=>r.Account==Key(account))) { bal+=x.Debit-x.Credit; grid.Rows.Add(x.Date.ToString("dd.MM.yyyy"),x.Number,x.Debit,x.Credit,x.Note); } balance.Text="Bakiyeniz: "+bal.ToString("N2")+" ₺"; };
         account.SelectedIndexChanged+=delegate{fill();}; fill();
         wrap.Controls.Add(grid); wrap.Controls.Add(balance);
-        wrap.Controls.Add(Btn("CSV dışa aktar",delegate{ Export(data.FinanceLedger(account.Text.Split(' ')[0]).Select(x=>new ReportRow{Date=x.Date,Kind=x.Kind,Number=x.Number,Party=x.Party,Item=x.Note,Quantity=0,Unit="",Price=0,Total=x.Gelen,Status="Gelen"}),"kasa-hesap-hareketleri.csv"); }));
+        wrap.Controls.Add(Btn("CSV dışa aktar",delegate{ Export(data.BookRows().Where(r=>r.Account==Key(account)).Select(x=>new ReportRow{Date=x.Date,Kind=x.Number,Number=x.Number,Party=x.Party,Item=x.Note,Quantity=0,Unit="",Price=0,Total=x.Debit-x.Credit,Status=x.Debit>0?"Gelen":"Giden"}),"kasa-hesap-hareketleri.csv"); }));
     }
     void AddScannedDocumentRow(DataGridView grid,string type,string barcode)
     {
         if(!grid.EndEdit()) throw new ArgumentException("Önce hatalı satırı düzeltin.");
         var decoded=data.DecodeBarcode(barcode);
-        var item=data.Items.Single(x=>x.Id==decoded.ItemId);
+        var item=data.Items.Single(x=>x.Id==decoded.Item);
         if(type=="Alış"&&item.ServiceOnly) throw new ArgumentException("Hizmet kartına mal kabulü yapılamaz.");
         var price=type=="Satış"?item.Price:item.PurchasePrice;
         DataGridViewRow match=null;
@@ -62,7 +62,7 @@ partial class App : Form
         Action scan=delegate
         {
             try{
-                AddScannedDocumentRow(grid,type,input.BarcodeText);
+                AddScannedDocumentRow(grid,type,input.Text);
                 totals();
                 message.Text="Satır eklendi — sıradaki barkodu okutun.";
                 message.ForeColor=Color.FromArgb(0,92,92);
@@ -70,7 +70,7 @@ partial class App : Form
             }catch(Exception ex){
                 message.Text="Okutma reddedildi: "+ex.Message;
                 message.ForeColor=Color.FromArgb(180,70,50);
-                input.SelectBarcodeText();
+                input.SelectAll();
             }
         };
         input.ScanCompleted+=delegate{scan();};
@@ -78,7 +78,7 @@ partial class App : Form
         row.Controls.Add(Btn("Okut ve satıra ekle",scan,false));
         row.Controls.Add(message);
         frame.Controls.Add(row,0,2);
-        dialog.Shown+=delegate{input.FocusBarcode();};
+        dialog.Shown+=delegate{input.Focus();};
     }
     decimal ReadDecimal(object value,string label)
     {
@@ -123,18 +123,17 @@ partial class App : Form
             grid.DataError+=delegate(object s,DataGridViewDataErrorEventArgs e){e.ThrowException=false;MessageBox.Show("Sayısal alanlara geçerli değer girin.");};
             
             var bottom=new Panel{Dock=DockStyle.Fill};frame.Controls.Add(bottom,0,5);var summary=new Label{Dock=DockStyle.Top,Height=55,TextAlign=ContentAlignment.MiddleRight,Font=new Font("Segoe UI Semibold",13F),ForeColor=teal};bottom.Controls.Add(summary);var note2=new Label{Text="Matrah ve KDV hesaplanır. Resmî fatura/e-belge değildir. Kaydetmeden stok ve cari değişmez.",Location=new Point(8,60),AutoSize=true,ForeColor=ink,Font=new Font("Segoe UI",9F)};bottom.Controls.Add(note2);var foot=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=58,FlowDirection=FlowDirection.RightToLeft};bottom.Controls.Add(foot);
-            bool updating=false;Action totals=delegate{decimal net=0,vat=0,gross=0;foreach(DataGridViewRow r in grid.Rows){var q=ReadDecimal(r.Cells[3].Value,"Miktar");var p=ReadDecimal(r.Cells[4].Value,"Birim fiyat");var disc=ReadDecimal(r.Cells[5].Value,"İndirim");var rate=ReadDecimal(r.Cells[6].Value,"KDV oranı");var included=Convert.ToBoolean(r.Cells[7].Value);var tax=TaxCalculator.Compute(q,p,disc,rate,included);net+=tax.Net;vat+=tax.Vat;gross+=tax.Gross;}summary.Text="Matrah: "+net.ToString("N2")+" ₺     KDV: "+vat.ToString("N2")+" ₺     Genel toplam: "+gross.ToString("N2")+" ₺";};
-            grid.CellValueChanged+=delegate(object s,DataGridViewCellEventArgs ev){if(updating||ev.RowIndex<0||ev.ColumnIndex<0)return;
+            bool updating=false;Action totals=delegate{decimal net=0,vat=0,gross=0;foreach(DataGridViewRow r in grid.Rows){var q=ReadDecimal(r.Cells[3].Value,"Miktar");var p=ReadDecimal(r.Cells[4].Value,"Birim fiyat");var disc=ReadDecimal(r.Cells[5].Value,"İndirim");var rate=ReadDecimal(r.Cells[6].Value,"KDV oranı");var included=Convert.ToBoolean(r.Cells[7].Value);var tax=TaxMath.Calculate(q*p,disc,rate,included);net+=tax.Net;vat+=tax.Vat;gross+=tax.Gross;}summary.Text="Matrah: "+net.ToString("N2")+" ₺     KDV: "+vat.ToString("N2")+" ₺     Genel toplam: "+gross.ToString("N2")+" ₺";};
+            grid.CellValueChanged+=delegate(object s,DataGridViewCellEventArgs ev){if(updating||ev.RowIndex<0||ev.ColumnIndex<0||grid.Rows[ev.RowIndex].Cells[grid.ColumnCount-1].Value==null)return;
                 if(ev.ColumnIndex==3||ev.ColumnIndex==4||ev.ColumnIndex==5||ev.ColumnIndex==6||ev.ColumnIndex==7){if(MessageBox.Show("Parametreyi değiştirmek ilgili ID satırını günceller. Onaylıyor musunuz?",Name,MessageBoxButtons.YesNo)!=DialogResult.Yes){updating=true;try{grid.CurrentCell=grid.Rows[ev.RowIndex].Cells[3];totals();}finally{updating=false;}return;}}
-                updating=true;try{var r=grid.Rows[ev.RowIndex];var q=ReadDecimal(r.Cells[3].Value,"Miktar");var p=ReadDecimal(r.Cells[4].Value,"Birim fiyat");var disc=ReadDecimal(r.Cells[5].Value,"İndirim");var rate=ReadDecimal(r.Cells[6].Value,"KDV oranı");var included=Convert.ToBoolean(r.Cells[7].Value);var tax=TaxCalculator.Compute(q,p,disc,rate,included);r.Cells[8].Value=tax.Net;r.Cells[9].Value=tax.Vat;r.Cells[10].Value=tax.Total;totals();}finally{updating=false;}};
+                updating=true;try{var r=grid.Rows[ev.RowIndex];var q=ReadDecimal(r.Cells[3].Value,"Miktar");var p=ReadDecimal(r.Cells[4].Value,"Birim fiyat");var disc=ReadDecimal(r.Cells[5].Value,"İndirim");var rate=ReadDecimal(r.Cells[6].Value,"KDV oranı");var included=Convert.ToBoolean(r.Cells[7].Value);var tax=TaxMath.Calculate(q*p,disc,rate,included);r.Cells[8].Value=tax.Net;r.Cells[9].Value=tax.Vat;r.Cells[10].Value=tax.Gross;totals();}finally{updating=false;}};
             grid.CellEndEdit+=delegate{updating=true;try{grid.Sort(grid.Columns[1],ListSortDirection.Ascending);totals();}finally{updating=false;}};
             products.Controls.Add(Btn("＋ Ürün satırı",delegate{ if(selector.SelectedIndex<0)return; ItemCard item=data.Items.First(x=>x.Id==selector.Text.Split(' ')[0]);if(type=="Alış"&&item.ServiceOnly){MessageBox.Show("Hizmet kartı mal kabul satırına eklenemez.");return;}int added=grid.Rows.Add(item.Id,item.Name,item.Unit??"Adet",1,type=="Satış"?item.Price:item.PurchasePrice,0,item.VatRate,item.TaxIncluded,0,0,0); grid.CurrentCell=grid.Rows[added].Cells[3];totals(); },true));
             products.Controls.Add(Btn("Seri / lot seç",delegate{ if(grid.CurrentRow==null){MessageBox.Show("Önce bir ürün satırı seçin.");return;}ItemCard item=data.Items.First(x=>x.Id==Convert.ToString(grid.CurrentRow.Cells[0].Value));if(item.ServiceOnly){MessageBox.Show("Hizmet kartı için seri/lot seçilemez.");return;}decimal qty;try{qty=ReadDecimal(grid.CurrentRow.Cells[3].Value,"Miktar");}catch(Exception ex){MessageBox.Show(ex.Message);return;}if(qty<=0||(item.TrackingMode=="Lot"&&qty!=Math.Floor(qty))){MessageBox.Show("Lot/seri miktarı pozitif ve uyumlu olmalı.");return;}var selection=AskTraceSelection(data,item.Id,type=="Satış"?"Satış":"Alış",qty);if(selection!=null)grid.CurrentRow.Tag=selection;totals(); },false));
             products.Controls.Add(Btn("Satırı kaldır",delegate{ if(grid.CurrentRow!=null&&grid.CurrentRow.IsNewRow==false)grid.Rows.Remove(grid.CurrentRow);totals(); },false));
             foot.Controls.Add(Btn("Vazgeç",delegate{d.Close();},false));var save=Btn("Belgeyi kaydet",delegate{ try{if(number.Text.Trim().Length==0||depot.SelectedIndex<0)throw new ArgumentException("Belge numarası ve depo zorunludur.");if(party.SelectedIndex<0)throw new ArgumentException("Bir cari seçin.");totals();
-                if(MessageBox.Show("Belge doğrulandı. Kaydedilsin mi?",Name,MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
-                var input=new DocumentInput{Number=number.Text.Trim(),Party=party.Text.Split(' ')[0],Depot=DepotId(depot.Text),Note=note.Text,Lines=ReadDocumentLines(grid)};
-                var saved=type=="Satış"?data.SaveSale(input):data.SavePurchase(input); MessageBox.Show("Belge ve ilgili hareketler kaydedildi.");d.Close(); }catch(Exception ex){MessageBox.Show(ex.Message);} },true);
+                var lines=ReadDocumentLines(grid);
+                if(!CommitTrade("Alış / satış belgesi",next=>next.PostDocument(type,number.Text.Trim(),Key(party),date.Value.Date,Key(depot),note.Text,lines)))return; MessageBox.Show("Belge ve ilgili hareketler kaydedildi.");d.Close();Register(menu); }catch(Exception ex){MessageBox.Show(ex.Message);} },true);
                 save.MinimumSize=new Size(175,42);foot.Controls.Add(save);
             InstallDocumentBarcode(d,frame,grid,type,totals);
             totals();d.ShowDialog(this);
@@ -159,11 +158,13 @@ partial class App : Form
         filters.Controls.Add(from);filters.Controls.Add(to);filters.Controls.Add(cancelled);wrap.Controls.Add(filters);
         var grid=Table(new[]{"Belge kimliği","Tarih","Tür","Belge no","Cari","İlk tutar","Etkin tutar","Açık tutar","Durum"},350);grid.Name="documentHistoryList";wrap.Controls.Add(grid);
         var info=L("",10F);wrap.Controls.Add(info);
-        Action fill=delegate{try{var rows=data.DocumentHistoryList(search.Text,from.Value.Date,to.Value.Date,cancelled.Checked);grid.Rows.Clear();foreach(var r in rows)grid.Rows.Add(r.Key,r.Date.ToString("dd.MM.yyyy"),r.Type,r.Number,r.PartyName,r.OriginalGross,r.ActiveGross,r.Open,r.Cancelled?"İptal / ters kayıt":"Kayıtlı");info.Text=rows.Count+" belge listeleniyor. Çift tık: işlem geçmişi.";}catch(Exception ex){MessageBox.Show(ex.Message);}};
+        Action fill=delegate{try{grid.Rows.Clear();if(from.Value.Date>to.Value.Date){info.Text="Başlangıç tarihi bitişten sonra olamaz.";return;}
+            var rows=data.Entries.Where(x=>x.Type=="Satış"||x.Type=="Alış").GroupBy(x=>data.DocumentKey(x)).Where(x=>{var first=x.First();var party=data.Parties.FirstOrDefault(y=>y.Id==first.Party||y.Name==first.Party);return (cancelled.Checked||x.Any(e=>!e.Cancelled))&&BusinessData.BusinessDay(first.Date)>=from.Value.Date&&BusinessData.BusinessDay(first.Date)<=to.Value.Date&&(x.Key+" "+first.DocumentNo+" "+(party==null?"":party.Name)+" "+first.Party).IndexOf(search.Text.Trim(),StringComparison.CurrentCultureIgnoreCase)>=0;}).OrderByDescending(x=>x.Min(e=>e.Date)).ToList();
+            foreach(var r in rows.Take(200).Select(x=>data.GetDocumentHistory(x.Key)))grid.Rows.Add(r.Key,BusinessData.BusinessDay(r.Date).ToString("dd.MM.yyyy"),r.Kind,r.Number,r.PartyName,r.OriginalGross,r.ActiveGross,r.Open,r.Cancelled?"İptal / ters kayıt":"Kayıtlı");info.Text=rows.Count+" belge bulundu; ilk 200 listeleniyor. Çift tık: işlem geçmişi.";}catch(Exception ex){MessageBox.Show(ex.Message);}};
         search.TextChanged+=delegate{fill();};from.ValueChanged+=delegate{fill();};to.ValueChanged+=delegate{fill();};cancelled.CheckedChanged+=delegate{fill();};fill();
         RememberText("document-history",search);
-        wrap.Controls.Add(Btn("Seçili belgenin işlem geçmişi",delegate{if(grid.CurrentRow!=null)ShowDocumentHistory(Convert.ToString(grid.CurrentRow.Cells[0].Value));},true));
-        wrap.Controls.Add(Btn("CSV belge listesi",delegate{Export(grid.Rows.Cast<DataGridViewRow>().Select(r=>new ReportRow{Date=DateTime.Parse(Convert.ToString(r.Cells[1].Value),CultureInfo.GetCultureInfo("tr-TR")),Kind=Convert.ToString(r.Cells[2].Value)+" / "+Convert.ToString(r.Cells[8].Value),Number=Convert.ToString(r.Cells[3].Value),Party=Convert.ToString(r.Cells[4].Value),Item="Etkin / açık tutar: "+Convert.ToString(r.Cells[6].Value)+" / "+Convert.ToString(r.Cells[7].Value)+" TL",Quantity=1,Unit="Belge",Price=0,Total=ReadDecimal(r.Cells[6].Value,"Tutar"),Status=Convert.ToString(r.Cells[1].Value)+" geçmiş listesi"}),"belge-gecmisi.csv");},false));
+        wrap.Controls.Add(Btn("Seçili belgenin işlem geçmişi",delegate{if(grid.CurrentRow!=null)ShowDocumentHistory(Convert.ToString(grid.CurrentRow.Cells[0].Value));},true));grid.CellDoubleClick+=delegate(object s,DataGridViewCellEventArgs e){if(e.RowIndex>=0)ShowDocumentHistory(Convert.ToString(grid.Rows[e.RowIndex].Cells[0].Value));};
+        wrap.Controls.Add(Btn("CSV belge listesi",delegate{ExportGrid(grid,"belge-gecmisi");},false));
     }
     void OpenDocumentHistory(string reference)
     {
@@ -190,6 +191,16 @@ partial class App : Form
             fail.Controls.Add(Btn("Yeniden dene",delegate{ShowDocumentHistory(key);},true));
             fail.Controls.Add(Btn("Belge listesine dön",DocumentHistoryList,false));}
     }
+    sealed class HistoryPageReference { public string Key; }
+    /// <summary>Belge geçmişinin özetini ve olaylarını yazdırılabilir metin olarak açar.</summary>
+    void OpenHistoryReport(DocumentHistoryResult h)
+    {
+        var text=new System.Text.StringBuilder();
+        text.AppendLine(h.Kind+" belgesi / "+h.Number).AppendLine("Cari: "+h.PartyName).AppendLine("Tarih: "+BusinessData.BusinessDay(h.Date).ToString("dd.MM.yyyy")+" · Durum: "+(h.Cancelled?"İptal":"Kayıtlı"));
+        text.AppendLine("İlk belge: "+h.OriginalGross.ToString("N2")+" TL · Etkin: "+h.ActiveGross.ToString("N2")+" · İade: "+h.Returned.ToString("N2")+" · Mahsup: "+h.Allocated.ToString("N2")+" · Geri ödeme: "+h.Refunded.ToString("N2")+" · Açık: "+h.Open.ToString("N2")+" TL").AppendLine();
+        foreach(var e in h.Events)text.AppendLine(DocumentHistoryResult.Local(e.Date).ToString("dd.MM.yyyy HH:mm")+"  "+e.Kind+"  "+e.Amount.ToString("N2")+(e.Cancelled?"  (iptal)":"")+"  "+e.Detail);
+        DocumentWindow(text.ToString(),h.Kind=="Satış"?"Satış fişi":"Sevk / paket listesi");
+    }
     void RenderDocumentHistory(DocumentHistoryResult h)
     {
         if(!HistoryAccess()) return;
@@ -203,8 +214,9 @@ partial class App : Form
         page.Controls.Add(grid);
         page.Controls.Add(L("Yazdırma/iptal özeti bu kayıtlardan türetilir; halihazırda yazdırılmış varsayımsal PDF değiştirilmez.",10F));
         page.Controls.Add(Btn("Geçmişi önizle / yazdır",delegate{OpenHistoryReport(h);},false));
-        page.Controls.Add(Btn("CSV işlem geçmişi",delegate{Export(h.Events.Select(e=>new ReportRow{Date=DocumentHistoryResult.Local(e.Date),Kind=h.Number,Number=e.Source,Party=h.PartyName,Item=e.Detail,Quantity=e.Id,Unit="Olay",Price=0,Total=e.Amount,Status=e.Kind+" / "+(e.Cancelled?"İptal":"Kayıtlı")}),"belge-islem-gecmisi.csv");},false));
-        page.Controls.Add(Btn("Cari hesap ekstresi",delegate{Report("Cari",h.PartyStatementCode);},false));
+        Action export,statement;DocumentHistoryActions(grid,h,out export,out statement);
+        page.Controls.Add(Btn("CSV işlem geçmişi",export,false));
+        page.Controls.Add(Btn("Cari hesap ekstresi",statement,false));
         page.Controls.Add(Btn("Belge listesine dön",DocumentHistoryList,false));
     }
 }

@@ -26,7 +26,10 @@ partial class App
                 if(!st.HasCredential)st.SetCredential(WireJson.Random());EDeliveryCoordinator co=new EDeliveryCoordinator(st,"__LOCAL_DEMO_ONLY__",p,false);
                 EDocumentRecord d=new EDocumentRecord{Id="LOCAL-DEMO-"+Guid.NewGuid().ToString("N"),Kind="e-Fatura",State="Hazır"};
                 EDeliveryRecord r=co.Prepare(d,"<LOCAL-DEMO-NOT-OFFICIAL/>"),s=co.Send(r.Id),q=co.Query(r.Id),a=co.Archive(r.Id);
-                MessageBox.Show("YEREL TEST — GİB'E GÖNDERİLMEDİ\n\nKuyruk: "+r.State+"\nGönderim simülasyonu: "+s.State+"\nSonuç simülasyonu: "+q.State+"\nÖrnek arşiv SHA-256: "+a.OriginalHash+
+                // A second draft goes the same way to acceptance and is then cancelled.
+                EDocumentRecord other=new EDocumentRecord{Id="LOCAL-DEMO-"+Guid.NewGuid().ToString("N"),Kind="e-Fatura",State="Hazır"};
+                EDeliveryRecord o=co.Prepare(other,"<LOCAL-DEMO-NOT-OFFICIAL/>");co.Send(o.Id);co.Query(o.Id);EDeliveryRecord c=co.Cancel(o.Id,"Yerel deneme iptali");
+                MessageBox.Show("YEREL TEST — GİB'E GÖNDERİLMEDİ\n\nKuyruk: "+DeliveryLabel(r.State)+"\nGönderim simülasyonu: "+DeliveryLabel(s.State)+"\nSonuç simülasyonu: "+DeliveryLabel(q.State)+"\nÖrnek arşiv SHA-256: "+a.OriginalHash+"\nİkinci belge iptal talebi: "+DeliveryLabel(c.CancelState)+
                     "\n\nBu işlem işletmenizin satış/stok verisini değiştirmedi. Dosyalar yalnız ayrı deneme klasöründe.","Yerel altyapı testi");
             }catch(Exception){MessageBox.Show("Yerel test tamamlanamadı. Windows kullanıcı şifreleme profiline erişim ve deneme klasörü yazma iznini kontrol edin. Gerçek gönderim yapılmadı.");}},false);
         demo.Enabled=sandbox;page.Controls.Add(demo);
@@ -46,7 +49,7 @@ partial class App
     {
         if(!EDocumentAdmin())return;var rows=data.Entries.Where(x=>!x.Cancelled&&(x.Type=="Satış"||x.Type=="Alış iadesi")).Select(x=>new {x.Type,Key=string.IsNullOrEmpty(x.Group)?x.Id:x.Group}).Distinct().ToArray();
         string[] names=rows.Select(x=>x.Type+" / "+x.Key).ToArray();if(names.Length==0){MessageBox.Show("Önce kayıtlı bir satış gerekli.");return;}
-        Form d=Editor("E-belge taslağı");try{FlowLayoutPanel p=Flow(d,true);var source=Select(p,"Kaynak satış / alış iadesi",names);var kind=Select(p,"Belge türü",BusinessData.EDocumentKinds);p.Controls.Add(L("",10));p.Controls.Add(Btn("Taslağı oluştur",delegate{try{string key=rows[source.SelectedIndex].Key;if(remote!=null)remote.Require(new ApiRequest{Op="edoc-new",EDocumentKind=kind.Text,EntryGroup=key,Now=Stamp()});else data.AddEDocument(kind.Text,key);SaveData();d.Close();EDocumentPage();}catch(Exception x){MessageBox.Show(x.Message);}},true));
+        Form d=Editor("E-belge taslağı");try{FlowLayoutPanel p=Flow(d,true);var source=Select(p,"Kaynak satış / alış iadesi",names);var kind=Select(p,"Belge türü",BusinessData.EDocumentKinds);p.Controls.Add(L("",10));p.Controls.Add(Btn("Taslağı oluştur",delegate{var row=rows[source.SelectedIndex];if(Commit(delegate{data.CreateEDocument(row.Key,kind.Text,row.Type);})){d.Close();EDocumentPage();}},true));
         FitElectronicEditor(p);d.ShowDialog(this);}finally{if(d!=null)d.Dispose();}
     }
     void FitElectronicEditor(FlowLayoutPanel panel)
@@ -63,9 +66,10 @@ partial class App
         foreach(FixedAssetCard a in data.Assets){decimal acc=data.AccumulatedDepreciation(a.Id);grid.Rows.Add(a.Id,a.Name,BusinessData.BusinessDay(a.Acquired).ToString("dd.MM.yyyy"),BusinessData.BusinessDay(a.StartMonth).ToString("MM.yyyy"),a.Months,a.Cost,acc,a.Cancelled?0:a.Cost-acc,a.Cancelled?"İptal":"Aktif");}
         f.Controls.Add(grid);
         f.Controls.Add(Btn("Demirbaş edinimi kaydet",FixedAssetEditor,true));
-        f.Controls.Add(Btn("Sıradaki tamamlanmış aya amortisman ayır",delegate{try{data.CreateDueDepreciation(Stamp(),operatorName);SaveData();FixedAssetsPage();}catch(Exception x){MessageBox.Show(x.Message);}},false));
-        f.Controls.Add(Btn("Son amortismanı iptal et",delegate{int row=grid.SelectedRows.Count>0?grid.SelectedRows[0].Index:-1;if(row>=0&&InputText("Amortisman iptal","Gerekçe:")!=null)try{if(remote!=null)remote.Require(new ApiRequest{Op="asset-nonzero",Id=Text(grid.Rows[row],0),Reason="Amortisman iptal",Now=Stamp()});else data.CancelLastDepreciation(Text(grid.Rows[row],0),Stamp(),operatorName);SaveData();FixedAssetsPage();}catch(Exception x){MessageBox.Show(x.Message);}},false));
-        f.Controls.Add(Btn("Edinimi iptal et",delegate{int row=grid.SelectedRows.Count>0?grid.SelectedRows[0].Index:-1;if(row>=0&&InputText("Edinim iptali","Gerekçe:")!=null&&Info("Sadece amortismansız ve talepsiz edinim iptal edilir. Devam edilsin mi?")==DialogResult.Yes)try{data.CancelAssetAcquisition(Text(grid.Rows[row],0),Stamp(),operatorName);SaveData();FixedAssetsPage();}catch(Exception x){MessageBox.Show(x.Message);}},false));
-        f.Controls.Add(Btn("CSV dışa aktar",delegate{ExportCsv();},false));Button vouchers=Btn("Muhasebe fişleri",AccountingPage,false);f.Controls.Add(vouchers);f.Controls.Add(L("",10));
+        Action depreciate,cancelDepreciation,cancelAsset,export;FixedAssetActions(grid,out depreciate,out cancelDepreciation,out cancelAsset,out export);
+        f.Controls.Add(Btn("Sıradaki tamamlanmış aya amortisman ayır",depreciate,false));
+        f.Controls.Add(Btn("Son amortismanı iptal et",cancelDepreciation,false));
+        f.Controls.Add(Btn("Edinimi iptal et",cancelAsset,false));
+        f.Controls.Add(Btn("CSV dışa aktar",export,false));Button vouchers=Btn("Muhasebe fişleri",AccountingPage,false);f.Controls.Add(vouchers);f.Controls.Add(L("",10));
     }
 }

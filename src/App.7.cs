@@ -9,7 +9,7 @@ partial class App : Form
 {
     void FixedAssetEditor()
     {
-        Form d = Editor("Demirbaş edinimi"); try { FlowLayoutPanel p = Flow(d, true); TextBox name = Field(p, "Demirbaş adı", ""); NumericUpDown cost = Number(p, "Aktifleştirilen bedel / TL", 0, .01M, 1000000000M); p.Controls.Add(L("", 10)); TurkishDateTimePicker acquired = new TurkishDateTimePicker { Width = 250, Value = DateTime.Today, MaxDate = DateTime.Today }; p.Controls.Add(acquired); p.Controls.Add(L("", 10)); TurkishDateTimePicker start = new TurkishDateTimePicker { Width = 250, Value = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1) }; p.Controls.Add(start); NumericUpDown months = Number(p, "Faydalı ömür / ay (uzmanınızın belirlediği)", 60, 1, 600); string[] assets = data.Chart.Where(x => x.Class == "Varlık" && !data.FinanceCards.Any(f => f.Id == x.Id) && x.Id != "120 Cari").Select(x => x.Id).ToArray(); ComboBox asset = Select(p, "Demirbaş hesabı", assets); asset.SelectedItem = "253 Tesis makine"; ComboBox accumulated = Select(p, "Birikmiş amortisman hesabı", assets); accumulated.SelectedItem = "257 Birikmiş amortisman"; ComboBox expense = Select(p, "Amortisman gider hesabı", data.Chart.Where(x => x.Class == "Gider").Select(x => x.Id).ToArray()); ComboBox offset = Select(p, "Ödeme veya tedarikçi hesabı", data.FinanceCards.Where(x => x.Kind == "Kasa" || x.Kind == "Banka").Select(x => x.Id).Concat(new[] { "320 Tedarikçi" }).ToArray()); ComboBox party = Select(p, "320 seçildiyse tedarikçi", new[] { " | Yok" }.Concat(data.Parties.Select(x => x.Id + " | " + x.Name)).ToArray()); ComboBox center = Select(p, "Masraf merkezi", new[] { " | Yok" }.Concat(data.CostCenters.Select(x => x + " | " + x)).ToArray()); p.Controls.Add(L("", 10)); p.Controls.Add(Btn("Edinimi ve dengeli fişi kaydet", () => { if (DateFmt.DateEnd(acquired.Value) > start.Value.Date) throw new ArgumentException("Aktifleştirme, amortisman başlangıcından önceki bir muhasebe gününde yapılamaz."); int m = (int)months.Value; DateTime b = new DateTime(start.Value.AddMonths(m - 1).Year, start.Value.AddMonths(m - 1).Month, 1); Commit(() => data.RecordFixedAsset(FreshId("ASSET"), name.Text, cost.Value, acquired.Value.Date, start.Value.Date, b, m, asset.Text, accumulated.Text, expense.Text, offset.Text, offset.Text == "320 Tedarikçi" ? text(party.Text) : "", text(center.Text))); d.Close(); GuidedMessage("Demirbaş ve otomatik amortisman fişi", "Edinim fişi kaydedildi. İformun dönem sonunda aynı tutarda amortisman fişi üretmesi için tablo oluşturuldu."); }, true)); d.ShowDialog(this); } finally { d.Dispose(); } }
+        Form d = Editor("Demirbaş edinimi"); try { FlowLayoutPanel p = Flow(d, true); TextBox name = Field(p, "Demirbaş adı", ""); NumericUpDown cost = Number(p, "Aktifleştirilen bedel / TL", 0, .01M, 1000000000M); p.Controls.Add(L("", 10)); TurkishDateTimePicker acquired = new TurkishDateTimePicker { Width = 250, Value = DateTime.Today, MaxDate = DateTime.Today }; p.Controls.Add(acquired); p.Controls.Add(L("", 10)); TurkishDateTimePicker start = new TurkishDateTimePicker { Width = 250, Value = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1) }; p.Controls.Add(start); NumericUpDown months = Number(p, "Faydalı ömür / ay (uzmanınızın belirlediği)", 60, 1, 600); string[] assets = data.Chart.Where(x => x.Class == "Varlık" && !data.FinanceCards.Any(f => f.Id == x.Id) && x.Id != "120 Cari").Select(x => x.Id).ToArray(); ComboBox asset = Select(p, "Demirbaş hesabı", assets); asset.SelectedItem = "253 Tesis makine"; ComboBox accumulated = Select(p, "Birikmiş amortisman hesabı", assets); accumulated.SelectedItem = "257 Birikmiş amortisman"; ComboBox expense = Select(p, "Amortisman gider hesabı", data.Chart.Where(x => x.Class == "Gider").Select(x => x.Id).ToArray()); ComboBox offset = Select(p, "Ödeme veya tedarikçi hesabı", data.FinanceCards.Where(x => x.Kind == "Kasa" || x.Kind == "Banka").Select(x => x.Id).Concat(new[] { "320 Tedarikçi" }).ToArray()); ComboBox party = Select(p, "320 seçildiyse tedarikçi", new[] { " | Yok" }.Concat(data.Parties.Select(x => x.Id + " | " + x.Name)).ToArray()); ComboBox center = Select(p, "Masraf merkezi", new[] { " | Yok" }.Concat(data.CostCenters.Select(x => x + " | " + x)).ToArray()); p.Controls.Add(L("", 10)); p.Controls.Add(Btn("Edinimi ve dengeli fişi kaydet", FixedAssetAcquireSave(d, name, cost, acquired, start, months, asset, accumulated, expense, offset, party, center), true)); d.ShowDialog(this); } finally { d.Dispose(); } }
 
     void AccountingPage()
     {
@@ -22,7 +22,7 @@ partial class App : Form
         st.Controls.Add(Btn("Hesap ekle", LedgerAccountEditor));
         st.Controls.Add(Btn("Masraf merkezi ekle", () => {
             Form d = Editor("Masraf merkezi"); try { FlowLayoutPanel f = Flow(d, true); TextBox t = Field(f, "Masraf merkezi ad\u0131", "");
-                f.Controls.Add(Btn("Kaydet", () => { string n = t.Text.Trim(); if (n.Length == 0) throw new ArgumentException("Masraf merkezi ad\u0131 gerekli."); if (data.CostCenters.Contains(n)) throw new ArgumentException("Bu masraf merkezi kay\u0131tl\u0131."); data.RecordAudit("Masraf merkezi kayd\u0131", "", n); Save(); d.Close(); GuidedMessage("Masraf merkezi eklendi", "Merkez tavsiye, giri\u015f fi\u015fi ve mizan raporlar\u0131nda se\u00e7ilebilir."); }, true)); d.ShowDialog(this);} finally { d.Dispose(); }
+                f.Controls.Add(Btn("Kaydet", () => { string n = t.Text.Trim(); if (n.Length == 0) throw new ArgumentException("Masraf merkezi ad\u0131 gerekli."); if (data.CostCenters.Contains(n)) throw new ArgumentException("Bu masraf merkezi kay\u0131tl\u0131."); if (!Commit(() => data.AddCostCenter(n))) return; d.Close(); AccountingPage(); GuidedMessage("Masraf merkezi eklendi", "Merkez tavsiye, giri\u015f fi\u015fi ve mizan raporlar\u0131nda se\u00e7ilebilir."); }, true)); d.ShowDialog(this);} finally { d.Dispose(); }
         }));
         st.Controls.Add(Btn("Yeni muhasebe fişi", JournalEditor, true));
         st.Controls.Add(Btn("Muavin / defter hareketleri", BookView));
@@ -37,14 +37,14 @@ partial class App : Form
             if (g.SelectedRows.Count == 0) throw new ArgumentException("Önce incelenecek muhasebe fişini seçin."); JournalVoucher v = data.Journals.First(x => Value(g.SelectedRows[0], 0) == x.Id);
             GuidedMessage("Fiş " + v.Number, string.Join(Environment.NewLine, v.Lines.Select(x => x.Account + " | " + x.Party + " | borç " + Money(x.TryDebit) + " | alacak " + Money(x.TryCredit))));
         }));
-        p.Controls.Add(Btn("Seçili fişi iptal et", () => { if (g.SelectedRows.Count == 0) throw new ArgumentException("Önce iptal edilecek muhasebe fişini seçin."); JournalVoucher v = data.Journals.First(x => Value(g.SelectedRows[0], 0) == x.Id); if (v.Cancelled) throw new ArgumentException("İptal edilmiş kayıt değiştirilemez."); JournalVoucher r = data.ReverseJournal(FreshId("JRV"), PlanNumber("GTF"), v.Id, BusinessData.StartOfDay(DateTime.Today)); if (!Commit(() => data.Journals.Add(r))) return; GuidedMessage("Fiş iptal edildi", "Seçili fiş ters kayıt ile kapatıldı."); }));
+        p.Controls.Add(Btn("Seçili fişi iptal et", () => { if (g.SelectedRows.Count == 0) throw new ArgumentException("Önce iptal edilecek muhasebe fişini seçin."); JournalVoucher v = data.Journals.First(x => Value(g.SelectedRows[0], 0) == x.Id); if (v.Cancelled) throw new ArgumentException("İptal edilmiş kayıt değiştirilemez."); if (!Commit(() => data.CancelJournal(v.Id))) return; AccountingPage(); GuidedMessage("Fiş iptal edildi", "Seçili fişin defter, cari ve kasa etkisi geri alındı; geçmişi korunur."); }));
         p.Controls.Add(L("Fiş no ve fiş kimliği ayrıdır. Fiş seçili iken düzenlenirse proof،lu iptal ters kaydı düzenlenmiş aktif kayıttan üretilir. Ödeme/tahsilatla direkt dengelenen hesaplar değişiklik yerine ters kayıt ister.", 10));
     }
 
     void LedgerAccountEditor()
     {
         Form d = Editor("Hesap planına hesap ekle"); try { FlowLayoutPanel p = Flow(d, true); TextBox code = Field(p, "Benzersiz hesap kodu", ""); TextBox name = Field(p, "Hesap adı", ""); ComboBox kind = Select(p, "Hesap sınıfı", BusinessData.AccountClasses);
-            p.Controls.Add(Btn("Hesabı kaydet", () => { string c = code.Text.Trim(), n = name.Text.Trim(); if (kind.Text.Trim().Length == 0) throw new ArgumentException("Hesap sınıfı seçin."); if (c.Length == 0 || n.Length == 0) throw new ArgumentException("Hesap kodu ve adı gerekli."); if (data.LedgerAccountIds().Any(id => id == c || BusinessData.LedgerNumber(id) == c)) throw new ArgumentException("Bu hesap kodu kullanımda."); AccountCard a = new AccountCard { Code = c, Name = n, Class = kind.Text }; data.ValidateAccountPlan(new[] { a }.OrderBy(x => x.Code.Length)); if (!Commit(() => data.Accounts.Add(a))) return; d.Close(); GuidedMessage("Hesap eklendi", "Yeni hesap fiş, muavin, mizan ve ticari akışlarda kullanılabilir."); }, true)); d.ShowDialog(this);} finally { d.Dispose(); }
+            p.Controls.Add(Btn("Hesabı kaydet", () => { string c = code.Text.Trim(), n = name.Text.Trim(); if (kind.Text.Trim().Length == 0) throw new ArgumentException("Hesap sınıfı seçin."); if (c.Length == 0 || n.Length == 0) throw new ArgumentException("Hesap kodu ve adı gerekli."); if (data.LedgerAccountIds().Contains(c)) throw new ArgumentException("Bu hesap kodu kullanımda."); if (!Commit(() => data.AddLedgerAccount(c, n, kind.Text))) return; d.Close(); AccountingPage(); GuidedMessage("Hesap eklendi", "Yeni hesap fiş, muavin, mizan ve ticari akışlarda kullanılabilir."); }, true)); d.ShowDialog(this);} finally { d.Dispose(); }
     }
 
     void JournalEditor()
@@ -64,19 +64,14 @@ partial class App : Form
             Action update = () => { try { List<JournalLine> rows = ReadJournalRows(g); decimal borç = rows.Sum(x => x.TryDebit), alacak = rows.Sum(x => x.TryCredit); total.Text = "TL borç: " + Money(borç) + "    TL alacak: " + Money(alacak) + "    Fark: " + Money(Math.Abs(borç - alacak)); total.ForeColor = borç == alacak && borç > 0 ? Color.DarkGreen : Color.DarkRed; } catch (Exception ex) { total.Text = ex.Message; total.ForeColor = Color.DarkRed; } };
             bool updating = false;
             g.CellValueChanged += (_, e) => {
-                if (updating || e.ColumnIndex != 0) return;
-                try
-                {
-                    string n = data.AccountNumber(Convert.ToString(g.Rows[e.RowIndex].Cells[0].Value)), n120 = BusinessData.LedgerNumber(BusinessData.Receivable), n320 = BusinessData.LedgerNumber(BusinessData.Payable); if (n == n120) n = BusinessData.LedgerNumber(BusinessData.CustomerAdvance); else if (n == n320) n = BusinessData.LedgerNumber(BusinessData.SupplierAdvance);
-                    CenterRule rule = data.AutoCenterFor(n, g.Rows[e.RowIndex].Cells[2].Value == null ? "" : Convert.ToString(g.Rows[e.RowIndex].Cells[2].Value));
-                    if (rule != null) { updating = true; try { g.Rows[e.RowIndex].Cells[2].Value = rule.Center; } finally { updating = false; } }
-                } catch { }
+                if (updating || e.ColumnIndex < 3 || e.ColumnIndex > 6) return;
+                updating = true; try { update(); } finally { updating = false; }
             };
-            p.Controls.Add(Btn("Hesap satırı ekle", () => g.Rows.Add()));
+            p.Controls.Add(Btn("Hesap satırı ekle", () => { string label = account.Text; g.Rows.Add(label, label == "120 Cari" || label == "320 Tedarikçi" ? Key(party) : null, Key(center), "TRY", 1m, 0m, 0m, 0m, 0m); update(); }));
             p.Controls.Add(g); p.Controls.Add(total); TextBox note = Field(p, "Fiş açıklaması", "");
             FlowLayoutPanel s = new FlowLayoutPanel { Width = 1100, Height = 60 };
             s.Controls.Add(Btn("Satırı kaldır", () => { if (g.SelectedRows.Count>0 && !g.SelectedRows[0].IsNewRow) g.Rows.RemoveAt(g.SelectedRows[0].Index); }));
-            s.Controls.Add(Btn("Fişi kaydet", () => { List<JournalLine> r = ReadJournalRows(g); data.ValidateJournal(number.Text, date.Value, r, note.Text); if (!Commit(() => data.Journals.Add(data.PostJournal(FreshId("JRN"), number.Text, date.Value, r, note.Text)))) return; d.Close(); GuidedMessage("Fiş kaydedildi", "İlgili faaliyet hesapları tek kayıtta postalandı."); }, true));
+            s.Controls.Add(Btn("Fişi kaydet", () => { g.EndEdit(); List<JournalLine> r = ReadJournalRows(g); if (!Commit(() => data.PostJournal(number.Text.Trim(), date.Value.Date, note.Text, r))) return; d.Close(); AccountingPage(); GuidedMessage("Fiş kaydedildi", "İlgili faaliyet hesapları tek kayıtta postalandı."); }, true));
             p.Controls.Add(s); p.Controls.Add(L("Ortak deftere bir hesaptan her TL hesabı için bir satır gönderilir. Borç ve alacak eşit değilse fiş kaydedilmez.", 10));
             d.ShowDialog(this);
         } finally { d.Dispose(); }
@@ -103,28 +98,30 @@ partial class App : Form
         p.Controls.Add(g); Label total = L("", 12); p.Controls.Add(total);
         Action fill_book = null;
         fill_book = () => {
-            g.Rows.Clear(); string sel = account.Text.Trim(); int sc = sel.Length > 0 ? data.AccountIdByNumber(sel.Split('|')[0].Trim()) : 0; string mc = center.Text.Split('|')[0].Trim();
+            g.Rows.Clear(); string sc = Key(account); string mc = center.Text.Split('|')[0].Trim();
             decimal td = 0, tc = 0;
             foreach (BookRow r in data.BookRows())
             {
-                if (r.Date < DateFmt.DateStart(from.Value)) continue;
-                if (r.Date > DateFmt.DateEnd(to.Value)) continue;
-                if (sc > 0 && r.LineId != sc && r.AccountId != sc) continue; if (mc.Length > 0 && r.Center != mc) continue;
-                td += r.TryDebit; tc += r.TryCredit; g.Rows.Add(r.Date.ToString("dd.MM.yyyy"), r.Ref, r.Account, r.Party, r.Center, r.Currency, r.Rate, r.Debit, r.Credit, r.TryDebit, r.TryCredit);
+                if (BusinessData.BusinessDay(r.Date) < from.Value.Date) continue;
+                if (BusinessData.BusinessDay(r.Date) > to.Value.Date) continue;
+                if (sc.Length > 0 && r.Account != sc) continue; if (mc.Length > 0 && r.Center != mc) continue;
+                td += r.Debit; tc += r.Credit; g.Rows.Add(r.Date.ToString("dd.MM.yyyy"), r.Number, r.Account, r.Party, r.Center, r.Currency, r.Rate, r.NativeDebit, r.NativeCredit, r.Debit, r.Credit);
             }
             total.Text = "Seçili hareket toplamı; TL borç " + Money(td) + ", TL alacak " + Money(tc) + "."; };
         EventHandler refresh = delegate { fill_book(); };
         account.SelectedIndexChanged += refresh; center.SelectedIndexChanged += refresh; from.ValueChanged += refresh; to.ValueChanged += refresh; fill_book();
         RememberChoice("book-account", account); RememberChoice("book-center", center); RememberRange("book", from, to);
-        p.Controls.Add(Btn("CSV dışa aktar", () => Csv("muavin.csv", new[] { "Tarih", "Fiş", "Hesap", "Cari", "Merkez", "Döviz", "Kur", "Borç", "Alacak", "TL borç", "TL alacak" }, data.BookRows().Select(r => new[] { r.Date.ToString("yyyy-MM-dd"), r.Ref, r.Account, r.Party, r.Center ?? "", r.Currency, r.Rate.ToString("0.000000"), r.Debit.ToString("0.00"), r.Credit.ToString("0.00"), r.TryDebit.ToString("0.00"), r.TryCredit.ToString("0.00") }))));
+        p.Controls.Add(Btn("CSV dışa aktar", () => Csv("muavin.csv", new[] { "Tarih", "Fiş", "Hesap", "Cari", "Merkez", "Döviz", "Kur", "Borç", "Alacak", "TL borç", "TL alacak" }, data.BookRows().Select(r => new[] { r.Date.ToString("yyyy-MM-dd"), r.Number, r.Account, r.Party, r.Center ?? "", r.Currency, r.Rate.ToString("0.000000"), r.NativeDebit.ToString("0.00"), r.NativeCredit.ToString("0.00"), r.Debit.ToString("0.00"), r.Credit.ToString("0.00") }))));
     }
 
     void FinancialClassView()
     {
         FlowLayoutPanel p = Page("Hesap sınıfı özeti"); List<BookRow> rows = data.BookRows().ToList(); DataGridView g = Table(new[] { "Sınıf", "Borç", "Alacak", "Borç - alacak" }, 260);
-        foreach (string kind in BusinessData.AccountClasses) { var mine = rows.Where(r => { int n = data.AccountByNumber(r.Account)?.Class == kind ? data.AccountIdByNumber(r.Account) : data.AccountIdByNumber(r.Line.ToString()); return data.LedgerAccounts.First(x => x.Id == n).Class == kind; }).ToList(); g.Rows.Add(kind, mine.Sum(x => x.Debit), mine.Sum(x => x.Credit), mine.Sum(x => x.Debit - x.Credit)); }
+        foreach (string kind in BusinessData.AccountClasses) { var mine = rows.Where(r => data.FinanceCards.Any(x => x.Id == r.Account) ? kind == "Varlık" : data.Chart.Any(x => x.Id == r.Account && x.Class == kind)).ToList(); g.Rows.Add(kind, mine.Sum(x => x.Debit), mine.Sum(x => x.Credit), mine.Sum(x => x.Debit - x.Credit)); }
         p.Controls.Add(g); p.Controls.Add(L("Mali tabloda hesaplar kendi sınıfı altında gösterilir; satır borç ve alacak aynı hesap kaydında muhafaza edilir.", 11)); p.Controls.Add(Btn("CSV dışa aktar", () => Csv("hesap_sinifi_ozeti.csv", new[] { "Sınıf", "Borç", "Alacak", "Borç - alacak" }, g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells.Cast<DataGridViewCell>().Select(c => Convert.ToString(c.Value))))));
     }
+
+    void GuidedMessage(string title, string text) { MessageBox.Show(this, text, title, MessageBoxButtons.OK, MessageBoxIcon.Information); }
 
     void AccountantWorkspace()
     {

@@ -18,37 +18,21 @@ internal partial class App : Form {
         var start = new TurkishDateTimePicker{ Value=DateTime.Today.AddMonths(-1), Width=200}; var end=new TurkishDateTimePicker{ Value=DateTime.Today, Width=200};
         var range=new FlowLayoutPanel{Width=1000,Height=55}; range.Controls.Add(start);range.Controls.Add(end);p.Controls.Add(range);
         var g=Table(new[]{"Tarih","Tür","Miktar","Tutar (₺)","Not"},330);
-        Action fill=()=>{g.Rows.Clear();var rows=data.Ledger(start.Value.Date,end.Value.Date).ToList();foreach(var t in rows.Skip(Math.Max(0,rows.Count-250)))g.Rows.Add(t.Day,t.Type,t.Stock==0?"":t.Stock+" "+t.Unit,t.Total,t.Note);};
+        Action fill=()=>{g.Rows.Clear();var rows=data.Entries.Where(x=>!x.Cancelled&&BusinessData.BusinessDay(x.Date)>=start.Value.Date&&BusinessData.BusinessDay(x.Date)<=end.Value.Date).OrderBy(x=>x.Date).ToList();foreach(var t in rows.Skip(Math.Max(0,rows.Count-250)))g.Rows.Add(t.Date.ToString("dd.MM.yyyy"),t.Type,t.Qty==0?"":t.Qty+" "+(data.Items.FirstOrDefault(x=>x.Id==t.Item)?.Unit??""),t.Amount,t.Note);};
         start.ValueChanged+=(s,e)=>fill(); end.ValueChanged+=(s,e)=>fill(); fill(); p.Controls.Add(g);
-        p.Controls.Add(Btn("CSV dışa aktar",()=>{try{File.WriteAllText(Path.Combine(Path.GetDirectoryName(dataFile),"SysaNix-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".csv"),data.Csv(start.Value.Date,end.Value.Date),new UTF8Encoding(true));MessageBox.Show("CSV oluşturuldu.");}catch(Exception ex){MessageBox.Show(ex.Message);}},false));
+        p.Controls.Add(Btn("CSV dışa aktar",()=>{try{File.WriteAllText(Path.Combine(Path.GetDirectoryName(dataFile),"SysaNix-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".csv"),GridCsv(g),new UTF8Encoding(true));MessageBox.Show("CSV oluşturuldu.");}catch(Exception ex){MessageBox.Show(ex.Message);}},false));
         p.Controls.Add(Btn("Hesap hareket özeti",LedgerView,false)); p.Controls.Add(Btn("Yedekleme",BackupView,false));
     }
     private void BackupView(){
         if(remote!=null){ServerBackupPage();return;}
         var p=Page("Veri yedekleme"); p.Controls.Add(L("",18));p.Controls.Add(L(dataFile,10));p.Controls.Add(L("",11));
         p.Controls.Add(Btn("Yedek dışa aktar",()=>{using(var d=new SaveFileDialog{Filter="JSON yedek|*.json",FileName="SysaNix-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".json"})if(d.ShowDialog(this)==DialogResult.OK){
-                try{data.Save(dataFile);File.Copy(dataFile,d.FileName,false);MessageBox.Show("Yedek oluşturuldu.");}catch(Exception ex){MessageBox.Show(ex.Message);}}},false));
+                try{data.Save(dataFile);File.Copy(dataFile,d.FileName,true);MessageBox.Show("Yedek oluşturuldu.");}catch(Exception ex){MessageBox.Show(ex.Message);}}},false));
         p.Controls.Add(Btn("Doğrulanmış yedeği geri yükle",RestoreBackup,false));
     }
     void LiveSale(){SyncItems();ProSale();}
-    void LegacyLivePay08(){
-        if(basket.Count==0) { MessageBox.Show("Sepet boş."); return; }
-        decimal due=Due(); if(due<=0||due>1000000000m) { MessageBox.Show("Toplam 0 ile 1 milyar TL arasında olmalı."); return; }
-        using(var d=Editor("Nakit satış / yerel deneme")){
-            var p=Flow(d,true);p.Controls.Add(L("Ödenecek: "+due.ToString("N2")+" ₺",22));
-            var party=Select(p,"Müşteri",data.Parties.Select(x=>x.Id+" | "+x.Name).ToArray());
-            var paid=Number(p,"Alınan nakit",due,0,1000000000); p.Controls.Add(L("",11));
-            p.Controls.Add(Btn("Satışı ve tahsilatı kaydet",()=>{
-                try{
-                    var lines=String.Join("\n",basket.Select(b=>b.Barcode+" "+b.Qty));
-                    var h=data.Sale(lines,(int)NumberValue(party),party.Text,paid,"Satış ekranından",1,new List<DocumentTax>{new DocumentTax{Name="KDV",Rate=20},new DocumentTax{Name="ÖTV",Rate=0}},false);
-                    data.Save(dataFile);basket.Clear();RenderBasket();RemoteChanged();d.Close();ReceiptView("Satış belgesi",h,true);
-                }catch(Exception ex){MessageBox.Show(ex.Message);}
-        },true));
-            d.ShowDialog(this);}
-    }
     private void LiveNavigate(string n){
-        switch(n){case "E-belge hazırlık merkezi":EDocumentPage();break;case "Etiket ve barkod yazdırma":ProductLabelsPage();break;case "Belge işlem geçmişi":DocumentHistoryList();break;case "Çevrimdışı satış kuyruğu":OfflineQueuePage();break;case "Fason ve dış işçilik":OutsidePage();break;case "Seri / lot ve kalite":TrackingPage();break;case "Terazi barkod ayarları":ScaleBarcodePage();break;case "Hesap planı ve muhasebe fişleri":AccountingPage();break;case "İki aşamalı doğrulama":MultiFactorPage();break;case "Otomatik yedek":AutomaticBackupPage();break;case "Dönem kilidi":PeriodPage();break;case "Kasa vardiyası ve sayım":ShiftPage();break;case "Reçeteler ve iş emirleri":ProductionPage();break;case "Avanslar":AdvancePage();break;case "Belge ödeme eşleştirme":SettlementPage();break;case "Talep, teklif ve sipariş":PlanList();break;case "Çalışma masası":Home();break;case "Başlangıç":Home();break;case "Stok fiyat listesi":PriceList();break;case "Gelir / gider":IncomeExpense();break;case "Barkodlu satış":Sale();break;case "Cari hesaplar":Customers();break;case "Stok ve ürünler":ProStock();break;case "Teknik servis":Service();break;case "Raporlar":LiveReports();break;case "Satış iadeleri":ReturnList();break;case "Alış iadeleri":PurchaseReturnList();break;case "KDV hesaplama":TaxCalculator();break;case "İşletme kurulumu":DefinitionsPage();break;case "İşletme ve hesap tanımları":DefinitionsPage();break;case "Depolara göre stok":WarehouseInventory();break;case "Kasa / banka hesap hareketleri":FinanceLedger();break;case "Cihaz ayarları":Devices();break;case "Hakkımızda":About();break;default:Register(n);break;}
+        switch(n){case "E-belge hazırlık merkezi":EDocumentPage();break;case "Etiket ve barkod yazdırma":ProductLabelsPage();break;case "Belge işlem geçmişi":DocumentHistoryList();break;case "Çevrimdışı satış kuyruğu":OfflineQueuePage();break;case "Fason ve dış işçilik":OutsidePage();break;case "Seri / lot ve kalite":TrackingPage();break;case "Terazi barkod ayarları":ScaleBarcodePage();break;case "Hesap planı ve muhasebe fişleri":AccountingPage();break;case "İki aşamalı doğrulama":MultiFactorPage();break;case "Otomatik yedek":AutomaticBackupPage();break;case "Dönem kilidi":PeriodPage();break;case "Kasa vardiyası ve sayım":ShiftPage();break;case "Reçeteler ve iş emirleri":ProductionPage();break;case "Avanslar":AdvancePage();break;case "Belge ödeme eşleştirme":SettlementPage();break;case "Talep, teklif ve sipariş":PlanList();break;case "Çalışma masası":Home();break;case "Başlangıç":Home();break;case "Stok fiyat listesi":PriceList();break;case "Gelir / gider":IncomeExpense();break;case "Barkodlu satış":Sale();break;case "Cari hesaplar":Customers();break;case "Stok ve ürünler":ProStock();break;case "Teknik servis":Service();break;case "Raporlar":LiveReports();break;case "Satış iadeleri":ReturnList();break;case "Alış iadeleri":PurchaseReturnList();break;case "KDV hesaplama":TaxCalculator();break;case "İşletme kurulumu":DefinitionsPage();break;case "İşletme ve hesap tanımları":DefinitionsPage();break;case "Depolara göre stok":WarehouseInventory();break;case "Kasa / banka hesap hareketleri":FinanceLedger();break;case "Cihaz ayarları":Devices();break;case "Hakkımızda":About();break;case "Üretim kapasitesi ve takvim":CapacityPage();break;case "Muavin / defter hareketleri":BookView();break;case "Hesap sınıfı özeti":FinancialClassView();break;case "Demirbaş ve aylık amortisman":FixedAssetsPage();break;case "KDV değişiklik geçmişi":VatHistoryPage();break;case "Yıl sonu ve zekât":AnnualReviewPage();break;case "Veri yedekleme":BackupView();break;case "Kayıtlı işlem belgeleri":RecordedDocuments();break;case "Hesap hareket özeti":LedgerView();break;case "Yazıcı ve belge ayarları":Devices();break;case "E-belge gönderim altyapısı":EDeliveryInfrastructurePage();break;case "Excel / CSV aktarım":ImportPage();break;case "Lisans ve modüller":LicensePage();break;case "Kullanıcılar ve roller":UsersPage();break;case "İşlem günlüğü":AuditPage();break;case "Açık oturumlar":SessionsPage();break;case "Format ve bilgisayar taşıma yedeği":MigrationPage();break;case "Kasa ve vardiya":ShiftPage();break;case "Resmî e-belge kuyruğu":EDocumentPage();break;default:Register(n);break;}
     }
     private void LegacyLiveSetup09(){
         var p=Page("İşletme ayarları");var name=Field(p,"İşletme adı",data.Business);
@@ -106,10 +90,12 @@ internal partial class App : Form {
         try{var info=remote.Require(new ApiRequest{Op="mfa-info"});var p=Page("İki aşamalı doğrulama");
             p.Controls.Add(L(info.MfaEnabled?"Doğrulama açık":"Doğrulama kapalı",18));
             var password=Field(p,"Mevcut parolanız","");password.UseSystemPasswordChar=true;
-            if(!info.MfaEnabled)p.Controls.Add(Btn("Kurulumu başlat",()=>{try{var setup=remote.Require(new ApiRequest{Op="mfa-setup",Password=password.Text});using(var d=Editor("Doğrulayıcı kurulumu")){var f=Flow(d,true);var code=Field(f,"Doğrulayıcıdaki altı haneli kod","");f.Controls.Add(L("Secret: "+setup.MfaSecret,10));f.Controls.Add(L("Kurtarma kodları: "+String.Join("  ",setup.RecoveryCodes.ToArray()),10));f.Controls.Add(Btn("Açmayı onayla",()=>{try{remote.Require(new ApiRequest{Op="mfa-enable",Code=code.Text});MessageBox.Show("İki aşamalı doğrulama açıldı.");d.Close();MultiFactorPage();}catch(Exception ex){MessageBox.Show(ex.Message);}},true));d.ShowDialog(this);}}catch(Exception ex){MessageBox.Show(ex.Message);}},true));
-            else{var code=Field(p,"Güncel doğrulama veya kurtarma kodu","");p.Controls.Add(Btn("Doğrulayarak kapat",()=>{try{remote.Require(new ApiRequest{Op="mfa-disable",Password=password.Text,Code=code.Text});MessageBox.Show("İki aşamalı doğrulama kapatıldı.");MultiFactorPage();}catch(Exception ex){MessageBox.Show(ex.Message);}},false));}
+            if(!info.MfaEnabled)p.Controls.Add(Btn("Kurulumu başlat",()=>{try{var setup=remote.Require(new ApiRequest{Op="mfa-begin",Password=password.Text});using(var d=Editor("Doğrulayıcı kurulumu")){var f=Flow(d,true);var secret=Field(f,"Kurulum anahtarı (doğrulama uygulamasına girin)",setup.MfaSetupSecret);secret.ReadOnly=true;var code=Field(f,"Doğrulayıcıdaki altı haneli kod","");f.Controls.Add(Btn("Açmayı onayla",()=>{try{var done=remote.Require(new ApiRequest{Op="mfa-enable",MfaCode=code.Text.Trim()});using(var r=Editor("Tek kullanımlık kurtarma kodları")){var list=Flow(r,true);list.Controls.Add(L("Kurtarma kodları: her biri bir kez kullanılır; güvenli yerde saklayın.",10));list.Controls.Add(new TextBox{Multiline=true,ReadOnly=true,Width=560,Height=240,Text=String.Join(Environment.NewLine,done.RecoveryCodes)});list.Controls.Add(Btn("Kaydettim / kapat",r.Close,true));r.ShowDialog(d);}MessageBox.Show("İki aşamalı doğrulama açıldı. Oturumlar kapatıldı; kodla yeniden giriş yapın.");d.Close();StopLicenseTimer();remote=null;SecureLogin();}catch(Exception ex){MessageBox.Show(ex.Message);}},true));d.ShowDialog(this);}}catch(Exception ex){MessageBox.Show(ex.Message);}},true));
+            else{var code=Field(p,"Güncel doğrulama veya kurtarma kodu","");code.UseSystemPasswordChar=true;var off=new gq{dgv=new MfaPageScope{dgm=this,password=password},code=code};p.Controls.Add(Btn("Doğrulayarak kapat",off.DisableMfa,false));}
 p.Controls.Add(L("",10));}catch(Exception ex){ShowOperationProblem(ex.Message,"Doğrulama için yardım",false);}
     }
+    private sealed partial class gq{public MfaPageScope dgv;public TextBox code;}
+    private sealed class MfaPageScope{public App dgm;public TextBox password;}
     bool CanReadMaterialPlanning{get{return remote==null||new[]{"Yönetici","İşlem görevlisi","Salt okunur","Muhasebe"}.Contains(remote.Role);}}
     bool MaterialPlanningAccess(){
         if(CanReadMaterialPlanning) return true;
@@ -134,7 +120,7 @@ p.Controls.Add(L("",10));}catch(Exception ex){ShowOperationProblem(ex.Message,"D
                 stock.Columns[1].FillWeight=190;p.Controls.Add(stock);
                 p.Controls.Add(L("",10));var actions=new FlowLayoutPanel{Width=1000,Height=110};
                 actions.Controls.Add(Btn("Güncel planı hesapla",()=>ShowMultiLevelPlan(report.Job),true));
-                actions.Controls.Add(Btn("CSV ihtiyaç önerileri",()=>ExportRows("malzeme ihtiyaç planı",needs),false));actions.Controls.Add(Btn("CSV stok ve rezervler",()=>ExportRows("malzeme stok rezervi",stock),false));
+                actions.Controls.Add(Btn("CSV ihtiyaç önerileri",()=>ExportGrid(needs,"cok-seviyeli-malzeme"),false));actions.Controls.Add(Btn("CSV stok ve rezervler",()=>ExportGrid(stock,"malzeme-stok-rezerv"),false));
                 if((remote==null||remote.Role=="Yönetici")&&report.Rows.Any(x=>x.Purchase>0))actions.Controls.Add(Btn("Eksiklerden alış talebi hazırla",()=>MaterialPurchaseEditor(report),false));
                 actions.Controls.Add(Btn("İş emirlerine dön",ProductionPage,false));p.Controls.Add(actions);
     }
@@ -145,16 +131,10 @@ p.Controls.Add(L("",10));}catch(Exception ex){ShowOperationProblem(ex.Message,"D
             using(var d=Editor("Eksik hammaddelerden satın alma talebi")){
                 var p=Flow(d,true);
                 var number=Field(p,"Talep numarası",PlanNumber("MRP"));
-                var supplier=Select(p,"Bu talebin tedarikçisi",data.Parties.Where(x=>x.Type=="Tedarikçi"||x.Type=="Müşteri ve tedarikçi").Select(x=>x.Id+" | "+x.Name).ToArray());
+                var supplier=Select(p,"Bu talebin tedarikçisi",data.Parties.Where(x=>x.Type=="Tedarikçi"||x.Type=="Hizmet sağlayıcı").Select(x=>x.Id+" | "+x.Name).ToArray());
                 var lines=Table(new[]{"Ürün kodu","Ürün","Birim","Talep miktarı"},260);foreach(var row in current.Rows.Where(x=>x.Purchase>0))lines.Rows.Add(row.Item,row.Name,row.Unit??"Adet",row.Purchase);p.Controls.Add(lines);p.Controls.Add(L("",11));
-                p.Controls.Add(Btn("Taslak alış talebini kaydet",()=>{
-                    try{
-                        var mapped=current.Rows.Where(x=>x.Purchase>0).Select((x,i)=>{var found=Convert.ToInt32(lines.Rows[i].Cells[3].Value,CultureInfo.InvariantCulture);if(found<=0)throw new InvalidOperationException("Ürün "+x.Item+" talep miktarı sıfırdan büyük olmalı.");return new{x.Item,x.Name,Qty=found};}).ToArray();
-                        var body=String.Join("\n",mapped.Select((x,i)=>String.Join("|",new[]{(i+1).ToString(CultureInfo.InvariantCulture),Clean(x.Item),Clean(x.Name),"Adet","1","0",Clean(shown.Job),"Yönetici"}.Select(Uri.EscapeDataString))+" "+x.Qty.ToString(CultureInfo.InvariantCulture)));
-                        PlanningSave("PurchaseRequest",p,body,number.Text,"Çok seviyeli malzeme planından oluşturuldu.","Hammaddelerden alış talebi");
-                        d.Close();PlanList(true);ShowPlanDetail("Alış talebi "+number.Text,lines);
-                    }catch(Exception ex){MessageBox.Show(ex.Message);}
-                },true));d.ShowDialog(this);}
+                var save=new PurchaseSaveAction{dialogHolder=new PurchaseDialog{dialog=d},planState=new PurchasePlanState{current=current},context=new PurchaseEditorContext{owner=this,shown=shown},number=number,supplier=supplier};
+                p.Controls.Add(Btn("Taslak alış talebini kaydet",save.Save,true));d.ShowDialog(this);}
         }catch(Exception ex){MessageBox.Show(ex.Message,"Malzeme satın alma talebi");}
     }
     void GuidedHelp()
@@ -177,13 +157,13 @@ p.Controls.Add(L("",10));}catch(Exception ex){ShowOperationProblem(ex.Message,"D
             var search=new System.Windows.Forms.TextBox{Dock=DockStyle.Fill};layout.Controls.Add(search,0,1);
             var topics=new System.Windows.Forms.ListBox{Dock=DockStyle.Fill,DisplayMember="Title"};layout.Controls.Add(topics,0,2);
             var details=new System.Windows.Forms.TextBox{Dock=DockStyle.Fill,Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Vertical,BackColor=Color.White};layout.Controls.Add(details,0,3);
-            var manual=new System.Windows.Forms.Button{Text="Ayrıntılı kullanım kılavuzunu aç",AutoSize=true};manual.Click+=(s,e)=>OpenBundledManual();layout.Controls.Add(manual,0,4);
+            var manual=new System.Windows.Forms.Button{Text="Ayrıntılı kullanım kılavuzunu aç",AutoSize=true};manual.Click+=(s,e)=>OpenCustomerGuide("");layout.Controls.Add(manual,0,4);
             Action refresh=()=>{
                 var query=(search.Text??"").Trim();topics.Items.Clear();
-                foreach(var item in GuidedHelpCatalog.Search(query))topics.Items.Add(item);
+                foreach(var item in OfflineGuidance.Search(query))topics.Items.Add(item);
                 if(topics.Items.Count>0)topics.SelectedIndex=0;else details.Text="Aranan konu yok. Geçerli bir işlem, belge, barkod, hesap planı, raporlama, sunucu, mobil veya güvenlik sözcüğü deneyin.";
             };
-            topics.SelectedIndexChanged+=(s,e)=>{var item=topics.SelectedItem as GuidedHelpTopic;details.Text=item==null?"":item.Body+Environment.NewLine+Environment.NewLine+"Rehber kodu: "+item.Code+Environment.NewLine+"Destek eki: Ticari cihaz kayıtsızlığından bağımsız çalışır.";};
+            topics.SelectedIndexChanged+=(s,e)=>{var item=topics.SelectedItem as GuidanceTopic;details.Text=item==null?"":OfflineGuidance.Explain(item)+Environment.NewLine+Environment.NewLine+"Rehber kodu: "+item.Id+Environment.NewLine+"Destek eki: Ticari cihaz kayıtsızlığından bağımsız çalışır.";};
             search.TextChanged+=(s,e)=>refresh();refresh();search.Text=initialSearch??"";
             f.ShowDialog(this);
         }

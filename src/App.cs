@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 internal partial class App : Form
 {
-    private TabPage cashierShortcutPage;
+    private Control cashierShortcutPage;
     private bool dailySummaryVisible;
     private Action pendingAction;
     private Timer licenseTimer;
@@ -128,53 +128,27 @@ internal partial class App : Form
         p.Controls.Add(reviewed);
         TextBox output = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Width = 980, Height = 400 };
         output.Name = "annualResult";
-        Button print = Btn("Raporu yazdır / PDF", null, false), save = Btn("Metin olarak kaydet", null, false);
+        Button print = Btn("Raporu yazdır / PDF", () => DocumentWindow(output.Text, null), false), save = Btn("Metin olarak kaydet", () => { using (SaveFileDialog f = new SaveFileDialog { Filter = "Metin|*.txt", FileName = "Yil-Sonu-" + (int)year.Value + ".txt" }) if (f.ShowDialog(this) == DialogResult.OK) System.IO.File.WriteAllText(f.FileName, output.Text, new System.Text.UTF8Encoding(true)); }, false);
+        AnnualSummary summary = null;
         print.Enabled = save.Enabled = false;
         Action invalidate = delegate { output.Text = ""; print.Enabled = save.Enabled = false; };
         Action load = delegate
         {
             try
             {
-                AnnualReview review = AnnualReview.Load(remote, date.Value.ToString("yyyy-MM-dd"));
-                AnnualReview.DataValidity validity = AnnualReview.Analyze(review, false);
-                checked
-                {
-                    foreach (AnnualReview.SalesPeriod period in review.Periods)
-                    {
-                        decimal contracts = period.NetCost + period.Value + period.Tax + period.OutputTax + period.Commission + period.Installment;
-                        if (Math.Abs(contracts - period.Profit - period.TaxableBase) > 0.01m)
-                            throw new InvalidOperationException("Kâr/maliyet/vergi ve işlem kalemleri toplam satışlarla aynı değil.");
-                    }
-                }
-                int persistedRows = 16;
-                if (remote != null)
-                {
-                    JavaScriptSerializer decoder = new JavaScriptSerializer();
-                    decoder.MaxJsonLength = int.MaxValue;
-                    persistedRows = ((Dictionary<string, object>)decoder.DeserializeObject(remote.Call("SaveAnnualStockReview", new Dictionary<string, object> { { "review", AnnualReview.EncodeInventory(review.Stocks) } }))).Count;
-                }
+                summary = null;
+                AnnualSummary review = AnnualReview.Build(data, (int)year.Value, date.Value, CurrentTradeRole, DateTime.Today);
                 stock.SuspendLayout();
                 stock.DataSource = null;
                 stock.Rows.Clear(); stock.Columns.Clear();
                 stock.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "Dahil", Name = "includeStock" });
                 foreach (string header in new[] { "Ürün kimliği", "Ürün", "Miktar", "Birim satış değeri TL" }) stock.Columns.Add(header, header);
-                foreach (AnnualReview.StockItem s in review.Stocks) stock.Rows.Add(s.Include, s.ProductId, s.Name, s.Quantity, s.UnitValue);
+                foreach (AnnualStock s in review.Stocks) stock.Rows.Add(s.Include, s.Item, s.Name, s.Quantity, s.UnitPrice);
                 stock.ReadOnly = false;
                 foreach (DataGridViewColumn column in stock.Columns) column.ReadOnly = column.Index != 0 && column.Index != 4;
                 stock.ResumeLayout(false);
-                year.ValueChanged += delegate
-                {
-                    int selected = checked((int)year.Value);
-                    if (date.Value.Year == selected) return;
-                    DateTime anchor = selected == DateTime.Today.Year ? DateTime.Today : new DateTime(selected, 12, 31);
-                    date.Value = anchor; date.MaxDate = anchor; recorded.Text = "Değerleme günü değişti.";
-                };
-                string validityText = (validity.Valid
-                    && validity.OpenCustomers.Count == 0 && validity.OpenMedia.Count == 0 && validity.SuspiciousMoves.Count == 0
-                        ? "Benzersiz tamamlanmış açılışlar hazır; kayıtlı alacak/cari hareket satırı kullanılmadı. Bilgileri yine de kontrol edin." : "Aday/açık/düzeltilmiş kayıtlar sayfayı durdurmaz; danışılmadan otomatik düşülmediği ve zekâta tabi sayılmadığı gösterilir.")
-                    + (validity.SuspiciousMoves.Count == 0 ? "" : " Şüpheli cari/alacak hareketi var: " + validity.SuspiciousMoves.Count + ". Hakedilmiş gelir kayıtlı alacak/hasılatı kabul etmez; gerçek kasa tahsilatı POS dışı alacaktan ayrılır ve otomatik düşülmez.");
-                string loadResult = "Gerçek deftere dayanan mal satışı yok; ticari işlem satışı ve cari ticari satış kârı gösterilmez. Gerçek maliyet ve gider ayrıca doğrulanmadan kâr ilan edilmez." + (persistedRows > 0 ? " Önceki stok tutanağı korunur; bu toplam " + persistedRows + " kazanca dahildir." : "") + " " + validityText;
-                recorded.Text = loadResult;
+                summary = review;
+                recorded.Text = string.Join(" ", review.Warnings);
             }
             catch (Exception ex)
             {
@@ -192,12 +166,12 @@ internal partial class App : Form
         {
             try
             {
-                List<AnnualReview.StockItem> rows = new List<AnnualReview.StockItem>();
+                if (summary == null) throw new InvalidOperationException(recorded.Text);
+                List<AnnualStock> rows = new List<AnnualStock>();
                 foreach (DataGridViewRow r in stock.Rows)
-                    if (!r.IsNewRow) rows.Add(new AnnualReview.StockItem((bool)(r.Cells[0].Value ?? false), Convert.ToString(r.Cells[1].Value).Trim(), Convert.ToString(r.Cells[2].Value).Trim(), Convert.ToDecimal(r.Cells[3].Value), Convert.ToDecimal(r.Cells[4].Value)));
-                string tutanak = rows.Count + " ürün stoku hazırlandığı şekilde kazanca dahil edilecek; tutanak olarak kaydedilmelidir.";
-                AnnualReviewControls.Show(this, date.Value, (int)year.Value, (int)extraCost.Value, gold.Value, rate.Value, ownership.Value, excluded.Value, debt.Value, personal.Value, personalDebt.Value, lunar.Checked, costsReviewed.Checked, reviewed.Checked, rows, tutanak);
-                output.Text = AnnualReviewControls.Summary;
+                    if (!r.IsNewRow) rows.Add(new AnnualStock { Include = (bool)(r.Cells[0].Value ?? false), Item = Convert.ToString(r.Cells[1].Value).Trim(), Name = Convert.ToString(r.Cells[2].Value).Trim(), Quantity = Convert.ToDecimal(r.Cells[3].Value), UnitPrice = Convert.ToDecimal(r.Cells[4].Value) });
+                AnnualReview.CompleteCosts(summary, extraCost.Value, costsReviewed.Checked);
+                output.Text = AnnualReview.Text(summary, AnnualReview.Calculate(summary, new ZakatOptions { GoldGramPrice = gold.Value, RatePercent = rate.Value, OwnershipPercent = ownership.Value, ExcludedReceivables = excluded.Value, EligibleDebts = debt.Value, PersonalAssets = personal.Value, PersonalDebts = personalDebt.Value, LunarYearCompleted = lunar.Checked, Reviewed = reviewed.Checked, Stocks = rows }));
             }
             catch (Exception ex) { output.Text = ""; MessageBox.Show(ex.Message); }
             print.Enabled = save.Enabled = output.Text.Length > 0;
@@ -211,7 +185,7 @@ internal partial class App : Form
         NumericUpDown[] nums = { gold, rate, ownership, excluded, debt, personal, personalDebt };
         foreach (NumericUpDown n in nums) n.ValueChanged += delegate { invalidate(); };
         extraCost.ValueChanged += delegate { invalidate(); };
-        year.ValueChanged += delegate { invalidate(); };
+        year.ValueChanged += delegate { load(); };
         foreach (CheckBox box in new[] { costsReviewed, lunar, reviewed })
             box.CheckedChanged += delegate { invalidate(); };
         stock.CellValueChanged += delegate { invalidate(); };
@@ -220,7 +194,7 @@ internal partial class App : Form
             if (stock.IsCurrentCellDirty && stock.CurrentCell != null && stock.CurrentCell.ColumnIndex == 0)
                 stock.CommitEdit(DataGridViewDataErrorContexts.Commit);
         };
-        date.ValueChanged += delegate { invalidate(); };
+        date.ValueChanged += delegate { load(); };
         year.ValueChanged += delegate
         {
             int selectedYear = checked((int)year.Value);

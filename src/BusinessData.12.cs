@@ -74,7 +74,7 @@ public partial class BusinessData
         // The note is cut to 1000 characters to stay within the note length limit that
         // ValidatePlan also applies.
         var note = "Sipariş " + p.Number + " / " + p.Note; if (note.Length > 1000) note = note.Substring(0, 1000);
-        var r = PostDocument(p.Kind, document, p.Party, date, depot, note, lines.Select(l => l.Document(quantities[l.Id])).ToList());
+        var r = PostDocument(p.Kind, document, p.Party, date, depot, note, lines.Select(l => { var x = l.Document(quantities[l.Id]); TraceSelection t; if (tracking != null && tracking.TryGetValue(l.Id, out t)) x.Tracking = t; return x; }).ToList());
         // PostDocument's results are assumed to come back in the same order and count as the lines
         // passed, so entry i is tied to lines[i].
         for (int i = 0; i < r.Count; i++) { r[i].OrderId = id; r[i].OrderLineId = lines[i].Id; }

@@ -12,7 +12,7 @@ public partial class BusinessData
   // the documents it touches, and exactly one must come back.
   var candidates = Entries.Any(e => e.Id == reference) ? new List<string>{reference} : HistoryDocumentKeys(reference);
   if (candidates.Count != 1) throw new ArgumentException(candidates.Count == 0 ? "Bu kayda bağlı alış/satış belgesi bulunamadı." : "Bu ödeme birden fazla belgeye bağlı. İncelenecek belgeyi seçin.");
-  var key = candidates[0]; var lines = Entries.Where(x => x.Id == key || x.DocumentNo == key).ToList();
+  var key = candidates[0]; var lines = Entries.Where(x => x.Id == key || x.DocumentNo == key || (TradeEntry(x) && x.Group == key)).ToList();
   // All lines of one document must share one type and one party, because lines[0] stands for the
   // whole document below.
   if (lines.Select(x => x.Type).Distinct().Count() != 1 || lines.Select(x => x.Party).Distinct().Count() != 1) throw new ArgumentException("Belge türü/cari bağlantısı tutarsız.");
@@ -68,7 +68,7 @@ public partial class BusinessData
   // Only one non-cancelled draft may exist per source and type; a cancelled one does not block a
   // new draft.
   if (EDocuments.Any(x => x.Source == source && x.SourceType == sourceType && x.State != "Vazgeçildi")) throw new ArgumentException("Bu satış için etkin taslak zaten var; mevcut taslağı açın.");
-  var draft = EInvoiceDraft.FromRecorded(this, source, sourceType); var row = Entries.First(x => x.Id == source && x.Type == sourceType); var party = Parties.Single(p => p.Id == row.Party);
+  var draft = EInvoiceDraft.FromRecorded(this, source, sourceType); var row = Entries.First(x => (x.Group == source || (string.IsNullOrEmpty(x.Group) && x.Id == source)) && x.Type == sourceType); var party = Parties.Single(p => p.Id == row.Party);
   // Party and settings are copied into snapshots at creation, so later edits to the party or
   // settings do not change this draft.
   var doc = new EDocumentRecord{Ubl = new UblDraftMetadata{Format=1, IssueDate=DateTime.Today, Profile=kind=="e-İrsaliye"?"TEMELIRSALIYE":(kind=="e-Arşiv"?"EARSIVFATURA":"TEMELFATURA"), InvoiceType=sourceType=="Alış iadesi"?"IADE":"SATIS"}, SourceType=sourceType, Id=Guid.NewGuid().ToString("D"),Kind=kind,Source=source,CreatedUtc=DateTime.UtcNow,Snapshot=WireJson.Encode(draft),PartySnapshot=WireJson.Encode(new EDocumentParty{Name=party.Name,TaxNumber=party.TaxNumber,TaxOffice=party.TaxOffice,Address=party.Address,City=party.City,District=party.District}),SettingsSnapshot=WireJson.Encode(EDocumentSettings)};

@@ -170,6 +170,7 @@ public partial class BusinessData
     {
         // Lines are cloned so later edits to the caller's list do not alter the posted voucher.
         JournalVoucher v = new JournalVoucher { Id = Guid.NewGuid().ToString("N"), Number = number, Date = date, Note = note, CreatedUtc = DateTime.UtcNow, Lines = WireJson.Clone(lines) };
+        DateTime? lock0 = LockedThrough(); if (lock0.HasValue && BusinessDay(date) <= lock0.Value) throw new ArgumentException("Fiş tarihi kilitli döneme ait.");
         // The number is checked against every voucher, cancelled ones included, so a cancelled
         // number cannot be reused.
         CheckJournal(v); if (Journals.Any(x => x.Number == number)) throw new ArgumentException("Fiş numarası zaten var."); Journals.Add(v); return v;

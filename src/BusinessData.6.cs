@@ -23,7 +23,7 @@ public partial class BusinessData
         // After reversal a parent always comes before its children, so by the time an item's row
         // is processed every parent has already added its normal and waste quantity.
         order.Reverse();
-        var rows = order.ToDictionary(x => x, x => new MultiLevelMaterialRow { Item = x });
+        var rows = order.ToDictionary(x => x, x => new MultiLevelMaterialRow { Item = x, Name = Items.First(i => i.Id == x).Name, Unit = Items.First(i => i.Id == x).Unit, Recipe = selected.ContainsKey(x) ? selected[x].Id : null, RecipeVersion = selected.ContainsKey(x) ? selected[x].Version : 0 });
         rows[root.Product].Normal = job.Qty;
         rows[root.Product].Root = true;
         var reserved = new Dictionary<string, decimal>();
@@ -124,7 +124,7 @@ public partial class BusinessData
         // The caller has to send back the fingerprint of the plan it showed, so a request is never
         // drafted from stale figures.
         if (string.IsNullOrEmpty(fingerprint) || fingerprint != plan.Fingerprint) throw new ArgumentException("Malzeme planı değişti. Güncel ihtiyacı yeniden inceleyin.");
-        if (!Parties.Any(x => (x.Type == "Tedarikçi" || x.Type == "Hizmet sağlayıcı") && x.Name.Equals(supplier, StringComparison.OrdinalIgnoreCase))) throw new ArgumentException("Tedarikçi hesabı seçin.");
+        if (!Parties.Any(x => (x.Type == "Tedarikçi" || x.Type == "Hizmet sağlayıcı") && x.Id == supplier)) throw new ArgumentException("Tedarikçi hesabı seçin.");
         // The job id is followed by a newline in the marker, so one id cannot match another id
         // that begins with it.
         var marker = MaterialRequestPrefix + jobId + "\n";
@@ -183,21 +183,21 @@ public partial class BusinessData
             var materialPlan = next.MultiLevelPlan(source);
             var needs = materialPlan.Rows.Where(x => x.Purchase > 0).ToList();
             var note = MaterialRequestPrefix + source + "\n" + MaterialRequestDescription + materialPlan.Fingerprint;
-            if (plan.Cancelled || plan.Approved || plan.Parent != null || plan.Note != note || needs.Count == 0 || plan.Lines.Count != needs.Count || plan.Lines.Select(x => x.Item).Distinct().Count() != needs.Count || plan.Lines.Any(x => x.Price != 0 || x.VatRate != 0 || !needs.Any(n => n.Item == x.Item && n.Purchase == x.Qty)) || !next.Parties.Any(x => (x.Type == "Tedarikçi" || x.Type == "Hizmet sağlayıcı") && x.Name.Equals(plan.Party))) throw new ArgumentException("Yeni MRP talebi güncel eksik malzemelerden, sıfır fiyatlı onaysız taslak olarak hazırlanmalı.");
+            if (plan.Cancelled || plan.Approved || plan.Parent != null || plan.Note != note || needs.Count == 0 || plan.Lines.Count != needs.Count || plan.Lines.Select(x => x.Item).Distinct().Count() != needs.Count || plan.Lines.Any(x => x.Price != 0 || x.VatRate != 0 || !needs.Any(n => n.Item == x.Item && n.Purchase == x.Qty)) || !next.Parties.Any(x => (x.Type == "Tedarikçi" || x.Type == "Hizmet sağlayıcı") && x.Id == plan.Party)) throw new ArgumentException("Yeni MRP talebi güncel eksik malzemelerden, sıfır fiyatlı onaysız taslak olarak hazırlanmalı.");
         }
     }
 
     public List<OutsideOrder> OutsideOrders { get { return outsideOrders; } set { outsideOrders = value; } }
     public OutsideOrder CreateOutsideOrder(string number, string supplier, string recipe, decimal qty, string from, string to, string expense, string center, decimal agreed, string salesOrder, string note)
     {
-        var r = Recipes.FirstOrDefault(x => x.Product == recipe && x.Version == 0 && x.Published);
+        var r = Recipes.FirstOrDefault(x => x.Id == recipe && x.Published);
         // A warehouse already used as some contract's work depot cannot serve as a source or
         // target.
-        if (r == null || string.IsNullOrWhiteSpace(number) || number.Length > 60 || OutsideOrders.Any(x => x.Number == number.Trim()) || !Parties.Any(x => x.Type == "Hizmet sağlayıcı" && x.Name == supplier) || qty <= 0 || qty > 1000000 || qty != Units(qty) || Warehouses.All(x => x.Id != from) || Warehouses.All(x => x.Id != to) || OutsideOrders.Any(x => x.WorkDepot == from || x.WorkDepot == to) || Chart.All(x => x.Id != expense && x.Name != expense) || agreed < 0 || agreed > 1000000000 || agreed != Units(agreed) || (!string.IsNullOrEmpty(center) && !CostCenters.Contains(center)) || (!string.IsNullOrEmpty(salesOrder) && Plans.All(x => x.Kind != "Satış" || x.Id != salesOrder)) || (note != null && note.Length > 1000)) throw new ArgumentException("Fason sözleşmesi: benzersiz no, tedarikçi, yayınlı reçete, miktar, ana depolar ve gider hesabı gerekli.");
+        if (r == null || string.IsNullOrWhiteSpace(number) || number.Length > 60 || OutsideOrders.Any(x => x.Number == number.Trim()) || !Parties.Any(x => (x.Type == "Tedarikçi" || x.Type == "Hizmet sağlayıcı") && x.Id == supplier) || qty <= 0 || qty > 1000000 || qty != Units(qty) || Warehouses.All(x => x.Id != from) || Warehouses.All(x => x.Id != to) || OutsideOrders.Any(x => x.WorkDepot == from || x.WorkDepot == to) || Chart.All(x => x.Id != expense && x.Name != expense) || agreed < 0 || agreed > 1000000000 || agreed != Units(agreed) || (!string.IsNullOrEmpty(center) && !CostCenters.Contains(center)) || (!string.IsNullOrEmpty(salesOrder) && Plans.All(x => x.Kind != "Satış" || x.Id != salesOrder)) || (note != null && note.Length > 1000)) throw new ArgumentException("Fason sözleşmesi: benzersiz no, tedarikçi, yayınlı reçete, miktar, ana depolar ve gider hesabı gerekli.");
         // Each contract gets its own work depot, so stock held at the subcontractor can be tracked
         // separately.
         var order = new OutsideOrder { Id = Guid.NewGuid().ToString("N"), Number = number, Supplier = supplier, Recipe = recipe, Qty = qty, SourceDepot = from, TargetDepot = to, ExpenseAccount = expense, Center = center, AgreedFee = agreed, SalesOrder = salesOrder, Note = note, CreatedUtc = DateTime.UtcNow, WorkDepot = "FSN-" + Guid.NewGuid().ToString("N").Substring(0, 12) };
-        Warehouses.Add(new WarehouseCard { Id = order.WorkDepot, Name = "Fason / " + number, Branch = Warehouses.First(x => x.Id == from).Branch });
+        Warehouses.Add(new WarehouseCard { Id = order.WorkDepot, Name = order.WorkDepot, Kind = "Fason", Branch = Warehouses.First(x => x.Id == from).Branch });
         OutsideOrders.Add(order); return order;
     }
     public decimal OutsideReceived(string id) { return ProductionJobs.Where(x => x.OutsideOrder == id && !x.Cancelled).Sum(x => x.Qty); }
@@ -230,7 +230,7 @@ public partial class BusinessData
     {
         var job = ProductionJobs.First(x => x.Id == jobId); if (string.IsNullOrEmpty(job.OutsideOrder) || job.Cancelled) throw new ArgumentException("Etkin fason mamul dönüşünü seçin."); var c = WireJson.Clone(this); var source = c.ProductionJobs.First(x => x.Id == jobId);
         foreach (var j in c.Journals.Where(x => x.OutsideBatch == jobId && !x.Cancelled)) { c.CheckJournalCancellation(j); j.Cancelled = true; }
-        var e = c.Entries.First(x => x.Type == "Mamul teslim" && x.Group == jobId && x.OutsideOrder == job.OutsideOrder); c.Cancel(e.Id); source.Cancelled = true; c.Validate(); Entries = c.Entries; ProductionJobs = c.ProductionJobs; Journals = c.Journals;
+        var e = c.Entries.First(x => x.Type == "Üretim girişi" && x.ProductionJob == jobId && x.OutsideOrder == job.OutsideOrder); c.Cancel(e.Id); source.Cancelled = true; c.Validate(); Entries = c.Entries; ProductionJobs = c.ProductionJobs; Journals = c.Journals;
     }
     public void CancelOutsideOrder(string id)
     {

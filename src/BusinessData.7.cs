@@ -18,7 +18,7 @@ public partial class BusinessData
             // The number of a non-cancelled order must not appear on any other order. Qty and fee
             // must already equal their Units() rounding.
             if (string.IsNullOrWhiteSpace(o.Id) || string.IsNullOrWhiteSpace(o.Number) || o.Number.Length > 60 ||
-                ((!o.Cancelled && OutsideOrders.Count(x => x.Number == o.Number) != 1) || r == null || !Parties.Any(x => x.Name == o.Supplier) || o.Qty <= 0 ||
+                ((!o.Cancelled && OutsideOrders.Count(x => x.Number == o.Number) != 1) || r == null || !Parties.Any(x => x.Id == o.Supplier) || o.Qty <= 0 ||
                   o.Qty > 1000000 || o.Qty != Units(o.Qty) || o.AgreedFee < 0 || o.AgreedFee > 1000000000 || o.AgreedFee != Units(o.AgreedFee) || o.CreatedUtc == default ||
                   !Warehouses.Any(x => x.Name == o.SourceDepot && x.Kind == "Normal" && x.TradeEnabled) ||
                   !Warehouses.Any(x => x.Name == o.WorkDepot && x.Kind == "Fason" && x.TradeEnabled) ||
@@ -50,7 +50,7 @@ public partial class BusinessData
             if (o == null || string.IsNullOrEmpty(e.Group) || siblings.Any(x => x.Cancelled)) throw new InvalidDataException("Fason hareket kaynağı/grubu geçersiz.");
             if (e.OutsideKind == "Üretim")
             {
-                if (!ProductionTypes.Contains(e.Type) || !ProductionJobs.Any(j => j.Id == e.OutsideBatch)) throw new InvalidDataException("Fason üretimi iş emrine bağlı olmalı.");
+                if (!ProductionTypes.Contains(e.Type) || !ProductionJobs.Any(j => j.Id == e.ProductionJob)) throw new InvalidDataException("Fason üretimi iş emrine bağlı olmalı.");
                 continue;
             }
             // First() is used because the header check above already guaranteed the recipe exists.
@@ -72,7 +72,7 @@ public partial class BusinessData
             if (string.IsNullOrEmpty(job.OutsideOrder)) { if (OutsideOrders.Any(o => o.WorkDepot == job.To)) throw new InvalidDataException("Fason deposunda bağımsız üretim planlanamaz."); }
             else
             {
-                var o = OutsideOrders.FirstOrDefault(x => x.Number == job.Order);
+                var o = OutsideOrders.FirstOrDefault(x => x.Id == job.OutsideOrder);
                 if (o == null || job.Recipe != o.Recipe || job.From != o.WorkDepot || job.To != o.TargetDepot ||
                     job.Order != o.SalesOrder || string.IsNullOrEmpty(job.Group) || job.OverheadCost != 0 || !(job.Cancelled == Entries.Where(x => x.Group == job.Group).All(x => x.Cancelled)))
                     throw new InvalidDataException("Fason mamul dönüşünün iş emri tutarsız.");

@@ -57,7 +57,7 @@ public partial class BusinessData
                 report.Days.AddRange(capacity);
             }
             var recipe = Recipes.Single(r => r.Id == job.Recipe);
-            ItemCard product = Items.Single(i => i.Name == recipe.Product);
+            ItemCard product = Items.Single(i => i.Id == recipe.Product);
             var view = new CapacityJob { Job = job.Id, Product = product.Name, Center = capacity[0].Center, DueDay = CapacityCalendar.Day(BusinessDay(job.Due)), Estimated = request.JobMinutes[job.Id] };
             decimal left = view.Estimated;
             // Each job is filled greedily, day by day in date order, into whatever minutes earlier
@@ -156,7 +156,7 @@ public partial class BusinessData
             return new MaterialRequirement
             {
                 Item = l.Item, OnHand = have, OtherReserved = used, Available = Units(have - used),
-                Normal = normal, Waste = waste, Value = Units((normal + waste) * l.UnitCost), Shortage = Units(Math.Max(0, normal + waste - have + used))
+                Normal = normal, Waste = waste, Required = normal + waste, Value = Units((normal + waste) * l.UnitCost), Shortage = Units(Math.Max(0, normal + waste - have + used))
             };
         }).ToList();
     }
@@ -218,7 +218,7 @@ public partial class BusinessData
     }
     public void PrepareProductionEntry(Entry e)
     {
-        if (!Items.Any(i => i.Name == e.Item) || e.Qty <= 0 || e.Qty > 1000000 || e.Qty != Units(e.Qty) || string.IsNullOrWhiteSpace(e.ProductionJob) || string.IsNullOrWhiteSpace(e.Group) || !Warehouses.Any(w => w.Name == e.From || w.Name == e.To))
+        if (!Items.Any(i => i.Id == e.Item) || e.Qty <= 0 || e.Qty > 1000000 || e.Qty != Units(e.Qty) || string.IsNullOrWhiteSpace(e.ProductionJob) || string.IsNullOrWhiteSpace(e.Group) || !Warehouses.Any(w => w.Name == e.From || w.Name == e.To))
             throw new ArgumentException("Üretim hareketi ürün, miktar, iş emri ve depoya bağlı olmalı.");
         // Production movements carry no money or accounts. Prices and VAT are cleared so that only
         // quantities move.

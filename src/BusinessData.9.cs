@@ -209,7 +209,7 @@ public partial class BusinessData
         var card = Services.First(x=>x.Id==id); var c = ServiceCaseFor(id); var q = c.Quotes.LastOrDefault();
         if (q == null || !q.Approved || Entries.Any(x=>x.ServiceId==id) || new[] { "Teslim edildi", "İptal" }.Contains(card.Status)) throw new ArgumentException("Onaylı teklif seçin; servis daha önce belgelenmemiş olmalı.");
         var result = PostDocument("Satış", number, card.Party, date, depot, "Servis " + id, q.Lines);
-        foreach (var row in result) { row.ServiceId = id; row.ServiceQuoteId = q.Id; }
+        foreach (var row in result) { row.ServiceId = id; row.ServiceQuoteId = q.Id; row.Group = q.Id; }
         AddServiceEvent(id, "Belgeleme", number); return result;
     }
     public void DeliverService(string id, string recipient, int warrantyMonths, bool allowCredit)

@@ -47,7 +47,7 @@ public partial class BusinessData
         // raised to the source date if earlier. The amount must be positive and within what the
         // source still has unused.
         if (applied || refund) { var source = Entries.FirstOrDefault(x => x.Id == e.AdvanceOf); if (source == null || BusinessDay(e.Date) < BusinessDay(source.Date) || e.Amount <= 0 || e.Amount > AdvanceRemaining(source.Id)) throw new ArgumentException("Avans kaynağı, tarih veya kalan tutar geçersiz."); e.Party = source.Party; if (e.Date < source.Date) e.Date = source.Date; }
-        if (!Parties.Any(x => x.Name == e.Party)) throw new ArgumentException("Avans için cari seçin.");
+        if (!Parties.Any(x => x.Id == e.Party || x.Name == e.Party)) throw new ArgumentException("Avans için cari seçin.");
         if (!applied && !LiquidAccount(e.FinanceAccount)) throw new ArgumentException("Avans için kasa veya banka hesabı seçin.");
         // A settlement must match a non-cancelled sale (customer) or purchase (supplier) of the
         // same party. Its date is moved to the latest document date so it never precedes the
@@ -105,7 +105,7 @@ public partial class BusinessData
     }
     public decimal Stock(string item, string depot)
     {
-        if (!Warehouses.Any(x => x.Name == depot)) throw new ArgumentException("Depo bulunamadı.");
+        if (!Warehouses.Any(x => x.Id == depot)) throw new ArgumentException("Depo bulunamadı.");
         ItemCard ic = null; decimal value = 0;
         // Opening quantities count only in the "Merkez" depot.
         if (depot == "Merkez") { ic = Items.First(x => x.Id == item); value = ic.Opening; }
@@ -155,9 +155,9 @@ public partial class BusinessData
             // discount gives a gross of 300 before VAT handling.
             if (e.Type == "Satış" || e.Type == "Alış") { var t = TaxMath.Calculate(e.Price * e.Qty, e.Discount, e.VatRate, e.TaxIncluded); e.Amount = t.Gross; e.NetAmount = t.Net; e.VatAmount = t.Vat; }
         }
-        if (new[] { "Satış", "Alış", "Tahsilat", "Ödeme", "İade ödemesi", "Kart tahsilatı" }.Contains(e.Type) && !Parties.Any(x => x.Name == e.Party)) throw new ArgumentException("Cari hesap seçin.");
-        if (e.Type == "Satış" || e.Type == "Depo transferi" || e.Type == "Üretim") { if (!Warehouses.Any(x => x.Name == e.From)) throw new ArgumentException("Kaynak depo geçersiz."); }
-        if (e.Type == "Alış" || e.Type == "Depo transferi" || e.Type == "Üretim") { if (!Warehouses.Any(x => x.Name == e.To)) throw new ArgumentException("Hedef depo geçersiz."); }
+        if (new[] { "Satış", "Alış", "Tahsilat", "Ödeme", "İade ödemesi", "Kart tahsilatı" }.Contains(e.Type) && !Parties.Any(x => x.Id == e.Party || x.Name == e.Party)) throw new ArgumentException("Cari hesap seçin.");
+        if (e.Type == "Satış" || e.Type == "Depo transferi" || e.Type == "Üretim") { if (!Warehouses.Any(x => x.Id == e.From)) throw new ArgumentException("Kaynak depo geçersiz."); }
+        if (e.Type == "Alış" || e.Type == "Depo transferi" || e.Type == "Üretim") { if (!Warehouses.Any(x => x.Id == e.To)) throw new ArgumentException("Hedef depo geçersiz."); }
         // Service-only items skip the stock check because Stock always reports zero for them.
         if ((e.Type == "Satış" || e.Type == "Depo transferi" || e.Type == "Alış iadesi") && !Items.Any(x => x.Id == e.Item && x.ServiceOnly) && Stock(e.Item, e.From) < e.Qty) throw new ArgumentException("Kaynak depoda yeterli stok yok.");
         if (e.Type == "Depo transferi" && e.From == e.To) throw new ArgumentException("Kaynak ve hedef farklı olmalı.");

@@ -903,6 +903,9 @@ public sealed class BusinessServer : IDisposable {
         } catch (UnauthorizedAccessException x) { return new ApiResponse { Error = x.Message, Code = "AUTH" }; }
         catch (ArgumentException x) { return new ApiResponse { Error = x.Message, Code = "INVALID" }; }
         catch (InvalidDataException x) { return new ApiResponse { Error = x.Message, Code = "INVALID" }; }
+        // Licence refusals (LicensePolicy) are definite refusals with their own text, as in the
+        // e-delivery and portal handlers.
+        catch (InvalidOperationException x) { return new ApiResponse { Error = x.Message, Code = "INVALID" }; }
         catch (Exception) { return new ApiResponse { Error = "Sunucu işlemi tamamlanamadı. Sunucu durumunu kontrol edin.", Code = "SERVER" }; }
     }
 

@@ -129,9 +129,11 @@ public sealed class OfflineQueueStore
     public OfflineQueueRecord Cancel(string id)
     {
         // Takes the send lock so a cancel cannot race a send of the same record.
-        using (SendLease()) return CancelCore(id);
+        using (SendLease()) return CancelCore(id, null);
     }
-    OfflineQueueRecord CancelCore(string id)
+    /// <summary>Cancel, naming in the record the user who dropped it.</summary>
+    public OfflineQueueRecord Abandon(string id, string actor) { using (SendLease()) return CancelCore(id, actor); }
+    OfflineQueueRecord CancelCore(string id, string actor)
     {
         return Locked(delegate(OfflineQueueFile file)
         {
@@ -139,7 +141,7 @@ public sealed class OfflineQueueStore
             // A record whose outcome is uncertain may already exist on the server, so only pending
             // or review records can be abandoned.
             if (r.State != "Bekliyor" && r.State != "İnceleme gerekli") throw new System.InvalidOperationException("Belirsiz veya eşitlenmiş kayıt kuyruktan iptal edilemez. Önce aynı kimlikle sonucu doğrulayın.");
-            r.State = "Vazgeçildi"; r.Error = "Yerel kuyruktan vazgeçildi; sunucu mali iptali yapılmadı."; r.UpdatedUtc = System.DateTime.UtcNow;
+            r.State = "Vazgeçildi"; r.Error = "Yerel kuyruktan vazgeçildi" + (string.IsNullOrEmpty(actor) ? "" : " (" + actor + ")") + "; sunucu mali iptali yapılmadı."; r.UpdatedUtc = System.DateTime.UtcNow;
             return r;
         }, true);
     }
@@ -179,5 +181,21 @@ public sealed class OfflineQueueStore
         // Server-side failures may have been recorded, so they stay uncertain; other rejections
         // need manual review.
         return Update(id, response.Code == "SERVER" ? "Sonuç belirsiz" : "İnceleme gerekli", response.Error, 0L);
+    }
+}
+public static class OfflineSaleText
+{
+    /// <summary>The queued basket as text: one line per item with its name from the given data, then the total.</summary>
+    public static string LinesText(this OfflineSale sale, BusinessData data)
+    {
+        var b = new StringBuilder();
+        foreach (CartLine line in sale.Lines)
+        {
+            ItemCard card = data.Items.FirstOrDefault(delegate(ItemCard x) { return x.Id == line.Item; });
+            b.AppendLine((card == null ? line.Item : card.Name) + ": " + line.Qty.ToString("0.##") + " x " + line.Price.ToString("N2") + " TL, KDV %" + line.VatRate.ToString("0.##") + (line.TaxIncluded ? " dahil" : " hariç"));
+        }
+        if (sale.Discount != 0) b.AppendLine("Sepet indirimi: %" + sale.Discount.ToString("0.##"));
+        b.AppendLine("Toplam: " + sale.Total.ToString("N2") + " TL · Nakit: " + sale.Cash.ToString("N2") + " TL" + (sale.AllowCredit ? " · Veresiye: " + (sale.Total - sale.Cash).ToString("N2") + " TL" : ""));
+        return b.ToString();
     }
 }

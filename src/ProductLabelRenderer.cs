@@ -17,13 +17,18 @@ public static class ProductLabelRenderer
         // The DPI is read before PageUnit changes, so one module is a single device pixel. At 300
         // dpi that is 25.4 / 300 ≈ 0.085 mm.
         float dpi = g.DpiX;
-        g.PageUnit = GraphicsUnit.Millimeter;
+        // Millimetres come from a scale on the world transform, and the fonts are sized in world
+        // units (1 pt = 25.4/72 mm): libgdiplus (Mono) does not apply PageUnit to text. The scale
+        // is appended, so a translation the caller set in millimetres still holds.
+        var state = g.Save();
+        g.PageUnit = GraphicsUnit.Pixel;
+        g.ScaleTransform(dpi / 25.4f, g.DpiY / 25.4f, System.Drawing.Drawing2D.MatrixOrder.Append);
         g.Clear(Color.White);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
         float margin = (float)t.Margin, w = (float)(t.Width - (decimal)2 * t.Margin), y = margin, bottom = (float)(t.Height - t.Margin);
-        using (var letter = new Font("Arial", (float)t.FontSize))
-        using (var strong = new Font("Arial", (float)t.FontSize, FontStyle.Bold))
+        using (var letter = new Font("Arial", (float)t.FontSize * 25.4f / 72f, GraphicsUnit.World))
+        using (var strong = new Font("Arial", (float)t.FontSize * 25.4f / 72f, FontStyle.Bold, GraphicsUnit.World))
         using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter })
         {
             Action<string, Font, float> line = (text, font, height) =>
@@ -31,7 +36,10 @@ public static class ProductLabelRenderer
                 // The .01 mm slack lets float rounding at the exact bottom edge still count as a
                 // fit.
                 if (y + height > bottom + .01f) throw new ArgumentException("Seçilen alanlar etiket boyuna sığmıyor. Boyu artırın, yazıyı küçültün veya alanları kapatın.");
-                g.DrawString(text ?? "", font, Brushes.Black, new RectangleF(margin, y, w, height), sf); y += height;
+                // The text is filled as a path, which the world transform scales alike on a bitmap
+                // and on a printer page; Mono's printer Graphics misplaces DrawString text there.
+                using (var path = new System.Drawing.Drawing2D.GraphicsPath()) { path.AddString(text ?? "", font.FontFamily, (int)font.Style, font.Size, new RectangleF(margin, y, w, height), sf); g.FillPath(Brushes.Black, path); }
+                y += height;
             };
             // Line height is 1.25 times the font size in millimetres (1 pt = 25.4/72 mm). A 10 pt
             // font gives about 4.41 mm.
@@ -63,6 +71,7 @@ public static class ProductLabelRenderer
             }
             if (t.ShowCode) line(item.Barcode, letter, codeHeight);
         }
+        g.Restore(state);
     }
 
     public static System.Drawing.Bitmap Preview(ProductLabelTemplate t, ProductLabelContent item)
@@ -91,6 +100,9 @@ public static class ProductLabelRenderer
         try
         {
             doc.DocumentName = plan.ProductCount == 1 ? "SysaNix ürün etiketi" : "SysaNix toplu etiket";
+            // Mono throws NullReferenceException for a printer that is not installed, so the name is
+            // checked against the installed printers first.
+            if (!PrinterSettings.InstalledPrinters.Cast<string>().Contains(t.Printer ?? "")) throw new ArgumentException("Windows yazıcısı bulunamadı. Sürücüyü kurup yazıcıları yenileyin.");
             doc.PrinterSettings.PrinterName = t.Printer;
             if (!doc.PrinterSettings.IsValid) throw new ArgumentException("Windows yazıcısı bulunamadı. Sürücüyü kurup yazıcıları yenileyin.");
             // A driver paper size counts as a match when both sides are within 0.6 mm of the
@@ -102,8 +114,16 @@ public static class ProductLabelRenderer
             // Copies are expanded by the batch cursor, one page per label, so the driver copy
             // count stays at 1.
             doc.PrinterSettings.Copies = 1;
-            using (var measurement = doc.PrinterSettings.CreateMeasurementGraphics())
-                plan.ValidateRenderable(t, measurement.DpiX, measurement.DpiY);
+            // Mono has no measurement graphics for a printer (NotImplementedException); there the
+            // labels are measured on a bitmap's Graphics at the printer's resolution, or 300 dpi.
+            float dpiX, dpiY;
+            try { using (var measurement = doc.PrinterSettings.CreateMeasurementGraphics()) { dpiX = measurement.DpiX; dpiY = measurement.DpiY; } }
+            catch (NotImplementedException)
+            {
+                var resolution = doc.DefaultPageSettings.PrinterResolution;
+                dpiX = resolution != null && resolution.X > 0 ? resolution.X : 300; dpiY = resolution != null && resolution.Y > 0 ? resolution.Y : dpiX;
+            }
+            plan.ValidateRenderable(t, dpiX, dpiY);
             var cursor = new ProductLabelBatchCursor(plan);
             // The cursor is reset at each print start, so the same document can be printed again
             // or previewed and then printed.

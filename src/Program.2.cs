@@ -27,16 +27,14 @@ partial class App : Form
         Action refresh = () =>
         {
             g.Rows.Clear();
-            decimal balance = data.PartyBalanceBefore(p.Id, BusinessData.StartOf(from.Value));
-            decimal debit = 0, credit = 0;
-            foreach (var e in data.PartyActivity(p.Id).Where(x => BusinessData.BusinessDay(x.Date) >= BusinessData.StartOf(from.Value) && BusinessData.BusinessDay(x.Date) <= BusinessData.EndOf(to.Value)).OrderBy(x => x.Date).ThenBy(x => x.CreatedUtc))
+            PartyLedgerResult ledger;
+            try { ledger = data.PartyLedger(p.Id, from.Value, to.Value); } catch (Exception ex) { MessageBox.Show(ex.Message, "Cari ekstresi"); return; }
+            foreach (var row in ledger.Rows)
             {
-                debit += Math.Max(0, e.PartyMovement);
-                credit += Math.Max(0, -e.PartyMovement);
-                balance += e.PartyMovement;
-                g.Rows.Add(BusinessData.BusinessDay(e.Date).ToString("dd.MM.yyyy"), e.DocumentNo ?? e.Type + " / " + e.Id.Substring(0, 8), e.Type + (e.Cancelled ? " (iptal)" : ""), Math.Max(0, e.PartyMovement).ToString("N2"), Math.Max(0, -e.PartyMovement).ToString("N2"), balance.ToString("N2"), e.Description);
+                var e = row.Entry;
+                g.Rows.Add(BusinessData.BusinessDay(e.Date).ToString("dd.MM.yyyy"), e.DocumentNo ?? e.Type + " / " + e.Id.Substring(0, Math.Min(8, e.Id.Length)), e.Type, row.Debit.ToString("N2"), row.Credit.ToString("N2"), row.Balance.ToString("N2"), e.Note);
             }
-            summary.Text = "Borç: " + debit.ToString("N2") + " ₺ • Alacak: " + credit.ToString("N2") + " ₺ • Net bakiye: " + balance.ToString("N2") + " ₺";
+            summary.Text = "Devreden: " + ledger.Opening.ToString("N2") + " ₺ • Borç: " + ledger.Debit.ToString("N2") + " ₺ • Alacak: " + ledger.Credit.ToString("N2") + " ₺ • Net bakiye: " + ledger.Closing.ToString("N2") + " ₺";
         };
         Action csv = () => { if (g.Rows.Count == 0) return; var file = new SaveFileDialog { FileName = "cari_ekstresi_" + p.Id + ".csv", Filter = "CSV dosyası|*.csv" }; if (file.ShowDialog(this) != DialogResult.OK) return; var sb = new StringBuilder(); sb.AppendLine("Tarih;Belge;Tür;Borç;Alacak;Bakiye;Açıklama"); foreach (DataGridViewRow r in g.Rows) sb.AppendLine(string.Join(";", r.Cells.Cast<DataGridViewCell>().Select(c => '"' + (c.Value ?? "").ToString().Replace("\"", "\"\"") + '"'))); File.WriteAllText(file.FileName, sb.ToString(), new UTF8Encoding(true)); MessageBox.Show("Ekstre CSV olarak kaydedildi."); };
         toolbar.Controls.Add(Btn("Listele", refresh));
@@ -46,7 +44,7 @@ partial class App : Form
     private string DocumentLabel(string key)
     {
         var entries = data.DocumentEntries(key);
-        return (entries[0].DocumentNo ?? entries[0].Type + " / " + key.Substring(0, Math.Min(8, key.Length))) + " | " + data.Parties.First(x => x.Id == entries[0].PartyId).Name;
+        return (entries[0].DocumentNo ?? entries[0].Type + " / " + key.Substring(0, Math.Min(8, key.Length))) + " | " + data.Parties.First(x => x.Id == entries[0].Party || x.Name == entries[0].Party).Name;
     }
     private string[] DocumentOptions()
     {
@@ -64,14 +62,14 @@ partial class App : Form
         }
         page.Controls.Add(docs);
         page.Controls.Add(Btn("Ödemeyi belgeye eşleştir", AllocateEditor, true));
-        page.Controls.Add(Btn("Seçili belgenin işlem geçmişi", () => { if (docs.SelectedRows.Count > 0) DocumentDetailDialog(docs.SelectedRows[0].Cells[0].Value.ToString()); }));
+        page.Controls.Add(Btn("Seçili belgenin işlem geçmişi", () => { if (docs.SelectedRows.Count > 0) ShowDocumentHistory(docs.SelectedRows[0].Cells[0].Value.ToString()); }));
         page.Controls.Add(L("Mevcut eşleştirmeler", 15));
         var history = Table("Kimlik,Tarih,Ödeme,Belge,Tutar,Durum".Split(','), 220);
         foreach (var s in data.Settlements.OrderByDescending(x => x.CreatedUtc)) history.Rows.Add(s.Id, BusinessData.BusinessDay(s.Date).ToString("dd.MM.yyyy"), s.Payment, s.Document, s.Amount, s.Cancelled ? "İptal" : "Etkin");
         page.Controls.Add(history);
-        page.Controls.Add(Btn("Eşleştirmeyi iptal et", () => { if (history.SelectedRows.Count > 0 && DecisionDialog("Belge eşleştirmesi", "İptal gerekçesi") != null) { Execute(() => data.VoidSettlement(history.SelectedRows[0].Cells[0].Value.ToString(), "", Stamp()), "Eşleştirme iptal edildi."); } }));
+        page.Controls.Add(Btn("Eşleştirmeyi iptal et", () => { if (history.SelectedRows.Count > 0 && DecisionDialog("Belge eşleştirmesi", "İptal gerekçesi") != null) { Execute(() => data.CancelSettlement(history.SelectedRows[0].Cells[0].Value.ToString()), "Eşleştirme iptal edildi."); } }));
         page.Controls.Add(L("", 10));
-        page.Controls.Add(Btn("CSV aktar", () => History("cari_belge_eslestirmeleri")));
+        page.Controls.Add(Btn("CSV aktar", () => ExportGrid(history, "cari_belge_eslestirmeleri")));
     }
     private void AllocateEditor()
     {
@@ -80,20 +78,20 @@ partial class App : Form
             var layout = Flow(dialog, true);
             var payments = data.Entries.Where(x => !x.Cancelled && new[] { "Tahsilat", "Kart tahsilatı", "Ödeme" }.Contains(x.Type) && data.Unallocated(x.Id) > 0).ToList();
             if (payments.Count == 0) { MessageBox.Show("Eşleştirilmemiş tahsilat/ödeme yok."); return; }
-            var payment = Select(layout, "Tahsilat / ödeme", payments.Select(x => x.Id + " | " + x.Type + " / " + data.Parties.First(p => p.Id == x.PartyId).Name + " / kalan " + data.Unallocated(x.Id).ToString("N2")).ToArray());
+            var payment = Select(layout, "Tahsilat / ödeme", payments.Select(x => x.Id + " | " + x.Type + " / " + data.Parties.First(p => p.Id == x.Party || p.Name == x.Party).Name + " / kalan " + data.Unallocated(x.Id).ToString("N2")).ToArray());
             var document = Select(layout, "Belge", DocumentOptions());
             var amount = Number(layout, "Eşleştirilecek tutar", 0, 0, 1000000000);
             var info = L("", 11); layout.Controls.Add(info);
             Action update = () =>
             {
-                var doc = data.DocumentKey(document.SelectedItem.ToString()); decimal open = Math.Abs(data.DocumentBalance(doc));
-                decimal docAmount = decimal.Parse(data.DocumentEntries(doc)[0].Amount, System.Globalization.CultureInfo.InvariantCulture);
-                decimal pay = decimal.Parse(data.Entry(payment.SelectedItem.ToString().Split(' ')[0]).Amount, System.Globalization.CultureInfo.InvariantCulture);
+                var doc = Key(document); decimal open = Math.Abs(data.DocumentBalance(doc));
+                decimal docAmount = data.DocumentEntries(doc).Sum(x => x.Amount);
+                decimal pay = data.Entries.First(x => x.Id == payment.SelectedItem.ToString().Split(' ')[0]).Amount;
                 amount.Maximum = Math.Min(Math.Min(open, data.Unallocated(payment.SelectedItem.ToString().Split(' ')[0])), pay);
                 info.Text = "Belge tutarı: " + docAmount.ToString("N2") + " ₺ • Kalan: " + open.ToString("N2") + " ₺ • Ödeme fazlası eşleştirilemez.";
             };
             payment.SelectedIndexChanged += (_, __) => update(); document.SelectedIndexChanged += (_, __) => update(); update();
-            layout.Controls.Add(Btn("Eşleştirmeyi kaydet", () => Execute(() => data.Allocate(payment.SelectedItem.ToString().Split(' ')[0], data.DocumentKey(document.SelectedItem.ToString()), amount.Value, "", Stamp()), "Eşleştirme kaydedildi.", dialog), true));
+            layout.Controls.Add(Btn("Eşleştirmeyi kaydet", () => Execute(() => data.Allocate(payment.SelectedItem.ToString().Split(' ')[0], Key(document), amount.Value, DateTime.Now), "Eşleştirme kaydedildi.", dialog), true));
             dialog.ShowDialog(this);
         }
     }
@@ -104,19 +102,19 @@ partial class App : Form
         page.Controls.Add(L("", 10));
         var g = Table("Kimlik,Tarih,Tür,Cari,Tutar,Kullanılmayan,Durum".Split(','), 280);
         foreach (var e in data.Entries.Where(x => x.Type == "Müşteri avansı" || x.Type == "Tedarikçi avansı"))
-            g.Rows.Add(e.Id, BusinessData.BusinessDay(e.Date).ToString("dd.MM.yyyy"), e.Type, data.Parties.First(x => x.Id == e.PartyId).Name, e.Amount, e.Cancelled ? "—" : data.AdvanceRemaining(e.Id).ToString("N2"), e.Cancelled ? "İptal" : "Etkin");
+            g.Rows.Add(e.Id, BusinessData.BusinessDay(e.Date).ToString("dd.MM.yyyy"), e.Type, data.Parties.First(x => x.Id == e.Party || x.Name == e.Party).Name, e.Amount, e.Cancelled ? "—" : data.AdvanceRemaining(e.Id).ToString("N2"), e.Cancelled ? "İptal" : "Etkin");
         page.Controls.Add(g);
         var actions = new FlowLayoutPanel { Width = 1000, Height = 105, WrapContents = true };
         actions.Controls.Add(Btn("Müşteri avansı al", () => AdvanceEditor(true), true));
         actions.Controls.Add(Btn("Tedarikçiye avans ver", () => AdvanceEditor(false)));
         actions.Controls.Add(Btn("Belgeye mahsup et", () => { if (g.SelectedRows.Count > 0 && ValueDialog("Avans ID", g.SelectedRows[0].Cells[0].Value) == null) ApplyAdvanceEditor(g.SelectedRows[0].Cells[0].Value.ToString()); }));
         actions.Controls.Add(Btn("Kalan avansı iade et/al", () => { if (g.SelectedRows.Count > 0 && ValueDialog("Avans ID", g.SelectedRows[0].Cells[0].Value) == null) RefundAdvanceEditor(g.SelectedRows[0].Cells[0].Value.ToString()); }));
-        actions.Controls.Add(Btn("Avansı iptal et", () => { if (g.SelectedRows.Count > 0 && DecisionDialog("Avans iptali", "İptal gerekçesi") != null) Execute(() => data.VoidCashEntryChecked(g.SelectedRows[0].Cells[0].Value.ToString(), "", Stamp()), "Avans iptal edildi."); }));
+        actions.Controls.Add(Btn("Avansı iptal et", () => { if (g.SelectedRows.Count > 0 && DecisionDialog("Avans iptali", "İptal gerekçesi") != null) Execute(() => data.Cancel(g.SelectedRows[0].Cells[0].Value.ToString()), "Avans iptal edildi."); }));
         page.Controls.Add(actions);
         var history = Table("Kimlik,Tarih,Tür,Kaynak avans,Belge,Tutar,Durum".Split(','), 200);
         foreach (var e in data.Entries.Where(x => !string.IsNullOrEmpty(x.AdvanceOf))) history.Rows.Add(e.Id, BusinessData.BusinessDay(e.Date).ToString("dd.MM.yyyy"), e.Type, e.AdvanceOf, e.SettlementDocument, e.Amount, e.Cancelled ? "İptal" : "Etkin");
         page.Controls.Add(history);
-        page.Controls.Add(Btn("Seçili avans kullanımını iptal et", () => { if (history.SelectedRows.Count > 0 && DecisionDialog("Avans kullanım iptali", "İptal gerekçesi") != null) Execute(() => data.VoidCashEntryChecked(history.SelectedRows[0].Cells[0].Value.ToString(), "", Stamp()), "Avans kullanımı iptal edildi."); }));
+        page.Controls.Add(Btn("Seçili avans kullanımını iptal et", () => { if (history.SelectedRows.Count > 0 && DecisionDialog("Avans kullanım iptali", "İptal gerekçesi") != null) Execute(() => data.Cancel(history.SelectedRows[0].Cells[0].Value.ToString()), "Avans kullanımı iptal edildi."); }));
     }
     private void AdvanceEditor(bool customer)
     {
@@ -127,7 +125,7 @@ partial class App : Form
             var party = Select(form, "Cari", data.Parties.Select(x => x.Id + " | " + x.Name).ToArray());
             var cash = Select(form, customer ? "Paranın girdiği hesap" : "Paranın çıktığı hesap", FinanceOptions("Nakit/banka"));
             var amount = Number(form, "Avans tutarı", 0, 0, 1000000000); var note = Field(form, "Açıklama", "");
-            form.Controls.Add(Btn("Avansı kaydet", () => Execute(() => data.SubmitCashEntry(new Dictionary<string, string> { { "entryType", customer ? "Müşteri avansı" : "Tedarikçi avansı" }, { "schemaVersion", "1" }, { "date", ApiDate(DateTime.Today) }, { "partyId", party.SelectedItem.ToString().Split(' ')[0] }, { "financeAccountId", cash.SelectedItem.ToString().Split(' ')[0] }, { "amount", amount.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) }, { "description", note.Text.Trim() }, { "initiatedUtc", Stamp() } }), "Avans kaydedildi.", dialog), true));
+            form.Controls.Add(Btn("Avansı kaydet", () => Execute(() => data.Post(new Entry { Id = Guid.NewGuid().ToString("N"), Type = customer ? "Müşteri avansı" : "Tedarikçi avansı", Date = DateTime.Now, Party = Key(party), FinanceAccount = Key(cash), Amount = amount.Value, Note = note.Text.Trim() }), "Avans kaydedildi.", dialog), true));
             dialog.ShowDialog(this);
         }
     }
@@ -141,7 +139,7 @@ partial class App : Form
             var document = Select(form, "Belge", DocumentOptions());
             var amount = Number(form, "Mahsup tutarı", remaining, 0, remaining);
             form.Controls.Add(L("Kalan avans: " + remaining.ToString("N2") + " ₺. Belgenin açık tutarı da sunucuda kontrol edilir.", 10));
-            form.Controls.Add(Btn("Mahsubu kaydet", () => Execute(() => data.ApplyAdvance(id, data.DocumentKey(document.SelectedItem.ToString()), amount.Value, "", Stamp()), "Avans belgeye mahsup edildi.", dialog), true));
+            form.Controls.Add(Btn("Mahsubu kaydet", () => Execute(() => data.ApplyAdvance(id, Key(document), amount.Value, DateTime.Now), "Avans belgeye mahsup edildi.", dialog), true));
             dialog.ShowDialog(this);
         }
     }
@@ -155,7 +153,7 @@ partial class App : Form
             var source = data.Entries.First(x => x.Id == id);
             var finance = Select(form, "İade hesabı", FinanceOptions("Nakit/banka"));
             var amount = Number(form, "İade tutarı", remaining, 0, remaining);
-            form.Controls.Add(Btn("İadeyi kaydet", () => Execute(() => data.RefundAdvance(id, finance.SelectedItem.ToString().Split(' ')[0], amount.Value, "", Stamp()), "Avans iadesi kaydedildi.", dialog), true));
+            form.Controls.Add(Btn("İadeyi kaydet", () => Execute(() => data.Post(new Entry { Id = Guid.NewGuid().ToString("N"), Type = source.Type == "Müşteri avansı" ? "Müşteri avans iadesi" : "Tedarikçi avans iadesi", AdvanceOf = id, Date = DateTime.Now, FinanceAccount = Key(finance), Amount = amount.Value, Note = "Kullanılmayan avans iadesi" }), "Avans iadesi kaydedildi.", dialog), true));
             dialog.ShowDialog(this);
         }
     }
@@ -171,7 +169,7 @@ partial class App : Form
         page.Controls.Add(L("", 10)); page.Controls.Add(date);
         var reason = Field(page, "Kapatma / yeniden açma gerekçesi", "");
         page.Controls.Add(Btn("Dönemi kilitle", () => Execute(() => data.LockPeriod(date.Value, reason.Text.Trim() + " [" + Stamp() + "]"), "Dönem kilitlendi."), true));
-        page.Controls.Add(Btn("Son kilidi gerekçeyle aç", () => { if (DecisionDialog("Dönem kilidi", "Yeniden açma gerekçesi") != null) Execute(() => data.UnlockPeriod(), "Dönem kilidi kaldırıldı."); }));
+        page.Controls.Add(Btn("Son kilidi gerekçeyle aç", () => { string why = DecisionDialog("Dönem kilidi", "Yeniden açma gerekçesi"); if (why != null) Execute(() => data.ReopenPeriod(why), "Dönem kilidi kaldırıldı."); }));
         page.Controls.Add(L("", 10));
     }
     private void ProPlan(string name)

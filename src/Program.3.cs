@@ -15,7 +15,7 @@ internal partial class App : Form
             try
             {
                 if (remote != null) LoadRemote();
-                PartyCard party = data.Parties.FirstOrDefault(x => x.Id == h.Party);
+                PartyCard party = data.Parties.FirstOrDefault(x => x.Id == h.Party || x.Name == h.Party);
                 if (party == null) throw new InvalidOperationException("İlgili cari güncel kayıtlarda bulunamadı.");
                 PartyStatement(party);
             }
@@ -38,9 +38,14 @@ internal partial class App : Form
 
     void EDeliveryServerPage()
     {
-        EDeliveryServiceInfo info = Wire();
-        FlowLayoutPanel f = Flow(this, false);
-        ComboBox provider = Select(f, "Sağlayıcı", info.Records.Select(x => x.ProviderId).Where(x => x != null).Distinct().ToArray());
+        if (!EDocumentAdmin()) return;
+        // Without a server the queue runs locally in the demo (EDeliveryInfrastructurePage).
+        if (remote == null) { EDeliveryInfrastructurePage(); return; }
+        EDeliveryServiceInfo info;
+        try { info = remote.Require(new ApiRequest { Op = "edoc-info" }).DeliveryInfo; }
+        catch (Exception ex) { ShowOperationProblem(ex.Message, "E-belge kuyruğu", false); return; }
+        FlowLayoutPanel f = Page("E-belge gönderim kuyruğu");
+        ComboBox provider = Select(f, "Sağlayıcı", (info.Providers ?? new string[0]).Concat(info.Records.Select(x => x.ProviderId)).Where(x => x != null).Distinct().ToArray());
         TextBox series = Field(f, "Seri", "");
         NumericUpDown year = new NumericUpDown { Minimum = 2000, Maximum = 2099, Value = DateTime.Today.Year };
         f.Controls.Add(year);
@@ -138,7 +143,6 @@ internal partial class App : Form
         Button queue = Btn("Hazır belgeyi kuyruğa al", prepare, false); queue.Dock = DockStyle.None; bar.Controls.Add(queue);
         foreach (string[] action in new[]
         {
-            new[] { "edoc-download", "Orijinal XML/arşivi al" },
             new[] { "edoc-send", "Resmî göndermeyi planla" },
             new[] { "edoc-query", "Sonucu resmî servisten sorgula" },
             new[] { "edoc-withdraw", "Kabul öncesi resmî iptali dene" },
@@ -184,23 +188,24 @@ internal partial class App : Form
 
     void EDocumentPage()
     {
-        FlowLayoutPanel f = Flow(this, false);
-        Header("Resmî e-belge kuyruğu", "Oluştur, eksik/kilitli belgeyi düzelt, taslak doğrula, XML önizle, kuyruğa al");
+        if (!EDocumentAdmin()) return;
+        FlowLayoutPanel f = Page("Resmî e-belge kuyruğu"); f.Controls.Add(L("Oluştur, eksik/kilitli belgeyi düzelt, taslak doğrula, XML önizle, kuyruğa al", 10));
         FlowLayoutPanel top = new FlowLayoutPanel { AutoSize = true }; f.Controls.Add(top);
         Button settings = Btn("E-belge hazırlık verisi", EDocumentSettingsEditor, false); settings.Dock = DockStyle.None; top.Controls.Add(settings);
         Button create = Btn("Satış belgesinden taslak oluştur", EDocumentDraftEditor, false); create.Dock = DockStyle.None; top.Controls.Add(create);
         Button send = Btn("Kuyruğa al/yeniden dene", EDeliveryServerPage, false); send.Dock = DockStyle.None; top.Controls.Add(send);
+        Button local = Btn("Yerel gönderim altyapısı", EDeliveryInfrastructurePage, false); local.Dock = DockStyle.None; top.Controls.Add(local);
         DataGridView grid = Grid(new[] { "Kimlik", "Tür", "Kaynak", "Durum" }, w => w.EDocuments.Select(x => new object[] { x.Id, x.Kind, x.Source, x.State }));
         f.Controls.Add(grid);
         Func<EDocumentRecord> selected = () => grid.CurrentRow == null ? null : data.EDocuments.FirstOrDefault(x => x.Id == Convert.ToString(grid.CurrentRow.Cells[0].Value));
-        DataGridView history = Grid(new[] { "Zaman", "İşlem", "Önceki", "Sonraki", "Bilgi" }, w => w.EDocumentEvents.OrderByDescending(x => x.When).Select(x => new object[] { FormatDate(x.When), x.Action, x.Before, x.After, x.Description }));
+        DataGridView history = Grid(new[] { "Zaman", "İşlem", "Belge", "Kullanıcı" }, w => w.EDocumentHistory.OrderByDescending(x => x.Utc).Select(x => new object[] { x.Utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm"), x.Action, x.Document, x.Actor }));
         f.Controls.Add(history);
         Button preview = Btn("Belge ön kontrol", delegate
         {
             EDocumentRecord r = selected(); if (r == null) return;
             MessageBox.Show(BusinessData.EDocumentPreview(r), "E-belge ön kontrol");
         }, false); top.Controls.Add(preview);
-        Button payment = Btn("Ödeme / iade nedenini düzenle", delegate
+        Button payment = Btn("İmzasız UBL XML hazırla", delegate
         {
             EDocumentRecord r = selected();
             if (r != null) UblPreparationEditor(r);
@@ -239,7 +244,7 @@ internal partial class App : Form
 
     void EDocumentSettingsEditor()
     {
-        Form d; FlowLayoutPanel p = DialogShell("E-belge hazırlık verisi", out d);
+        Form d = Editor("E-belge hazırlık verisi"); FlowLayoutPanel p = Flow(d, true);
         TextBox name = Field(p, "Şirket/soyadı unvanı", data.EDocumentSettings.LegalName); TextBox tax = Field(p, "Vergi/TCKN", data.EDocumentSettings.TaxNumber); TextBox office = Field(p, "Vergi dairesi", data.EDocumentSettings.TaxOffice); TextBox address = Field(p, "Adres", data.EDocumentSettings.Address); TextBox city = Field(p, "İl", data.EDocumentSettings.City); TextBox district = Field(p, "İlçe", data.EDocumentSettings.District); TextBox given = Field(p, "Adı", data.EDocumentSettings.GivenName); TextBox family = Field(p, "Soyadı", data.EDocumentSettings.FamilyName); TextBox provider = Field(p, "Entegratör", data.EDocumentSettings.ProviderName);
         p.Controls.Add(Btn("Kaydet", delegate
         {
@@ -251,36 +256,28 @@ internal partial class App : Form
 
     void EDocumentDraftEditor()
     {
-        var sources = data.Sources.Where(x => x.CanSell && x.Quote != null && x.Quote.Valid).OrderByDescending(x => x.Quote.CreatedAt).Take(30).Select(x => new { x.Key, x.Type }).ToArray();
-        if (sources.Length == 0) { MessageBox.Show("Geçerli hazır takip numaralı satış bulunamadı."); return; }
-        Form d; FlowLayoutPanel p = DialogShell("Belge seç ve taslak oluştur", out d);
-        ComboBox source = Select(p, "Satış", sources.Select(x => x.Type + " / " + x.Key).ToArray()); ComboBox kind = Select(p, "Tür", new[] { "Fatura", "İrsaliye" });
-        p.Controls.Add(Btn("Taslak oluştur", delegate
-        {
-            if (!Commit(delegate { data.CreateEDocument(sources[source.SelectedIndex].Key, kind.Text, sources[source.SelectedIndex].Type); })) return;
-            d.Close(); EDocumentPage();
-        }, false));
-        d.ShowDialog(this);
+        EDocumentNew();
     }
 
     void EDocumentShipmentEditor(string id)
     {
         EDocumentRecord src = data.EDocuments.Single(x => x.Id == id);
-        Form d; FlowLayoutPanel p = DialogShell("Sevk şartı oluştur / düzelt", out d);
+        Form d = Editor("Sevk şartı oluştur / düzelt"); FlowLayoutPanel p = Flow(d, true);
         Label warning = L("Kuyruk, resmî gönderim veya resmî iptal sonuçlanmış belgerde EONAYFAT/EONAYSEKLI şartı gerektiğinden bu düzenleme yapılmaz; yeni taslak kullanın.", 9); warning.ForeColor = Color.Firebrick; p.Controls.Add(warning);
         TextBox address = Field(p, "Sevk adresi", src.ShipmentAddress);
         TextBox vehicle = Field(p, "Araç plakası", src.Vehicle);
         TextBox driver = Field(p, "Sürücü adı soyadı", src.Driver);
         TextBox given = Field(p, "Alıcı adı soyadı", src.BuyerGivenName);
         TextBox family = Field(p, "Alıcı soyadı", src.BuyerFamilyName);
-        ComboBox profile = Select(p, "Profil", Enum.GetNames(typeof(InvoiceProfile)));
-        ComboBox invoiceType = Select(p, "Tür", Enum.GetNames(typeof(InvoiceTypeCode)));
-        DateTimePicker issued = DatePick(p, "Düzenlenme tarihi", DateTime.Today);
-        TextBox reference = Field(p, "Sevk talebi/sipariş no", "");
-        TextBox referenceDate = Field(p, "Sipariş tarihi", "");
-        TextBox driverFirst = Field(p, "Sürücü adı", "");
-        TextBox driverLast = Field(p, "Sürücü soyadı", "");
-        TextBox driverId = Field(p, "Sürücü kimlik no", "");
+        UblDraftMetadata ubl = src.Ubl ?? new UblDraftMetadata();
+        ComboBox profile = Select(p, "Profil", src.Kind == "e-Fatura" ? new[] { "TEMELFATURA", "TICARIFATURA" } : new[] { src.Kind == "e-Arşiv" ? "EARSIVFATURA" : "TEMELIRSALIYE" }); if (profile.Items.Contains(ubl.Profile)) profile.SelectedItem = ubl.Profile;
+        ComboBox invoiceType = Select(p, "Tür", new[] { "SATIS", "ISTISNA", "IADE" }); invoiceType.SelectedItem = string.IsNullOrEmpty(ubl.InvoiceType) ? (src.SourceType == "Alış iadesi" ? "IADE" : "SATIS") : ubl.InvoiceType;
+        DateTimePicker issued = DatePick(p, "Düzenlenme tarihi", ubl.IssueDate == default(DateTime) ? DateTime.Today : ubl.IssueDate);
+        TextBox reference = Field(p, "Sevk talebi/sipariş no (iadede asıl fatura no)", ubl.ReferenceNumber);
+        TextBox referenceDate = Field(p, "Sipariş / asıl fatura tarihi (yyyy-MM-dd)", ubl.ReferenceDate);
+        TextBox driverFirst = Field(p, "Sürücü adı", ubl.DriverFirstName);
+        TextBox driverLast = Field(p, "Sürücü soyadı", ubl.DriverLastName);
+        TextBox driverId = Field(p, "Sürücü kimlik no", ubl.DriverIdentity);
         TextBox note = Field(p, "Belge notu", src.Note);
         TextBox zeroCode = Field(p, "141 / 152 kod", src.ZeroTaxCode);
         TextBox zeroReason = Field(p, "141 / 152 açıklama", src.ZeroTaxReason);

@@ -12,6 +12,7 @@ internal partial class App : Form
     sealed partial class ImportReviewState
     {
         internal Button back;
+        internal void OnShown(object sender, EventArgs e) { back.Focus(); }
     }
 
     sealed partial class LockedBackupState
@@ -19,6 +20,25 @@ internal partial class App : Form
         internal App owner;
         internal Form dialog;
         internal TextBox password;
+
+        // The snapshot comes from the server's backup operation (open while the licence is
+        // locked) and is encrypted here with the backup password.
+        internal void Create()
+        {
+            if (password.Text.Length < 12) { MessageBox.Show("Yedek parolası en az 12 karakter olmalı."); return; }
+            using (var save = new SaveFileDialog { Filter = "Şifreli işletme yedeği|*.ytbackup", FileName = "SysaNix-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".ytbackup" })
+            {
+                if (save.ShowDialog(dialog) != DialogResult.OK) return;
+                try
+                {
+                    var snapshot = owner.remote.Require(new ApiRequest { Op = "backup" }).Snapshot;
+                    BackupCrypto.Write(save.FileName, new BackupEnvelope { Tenant = snapshot.Tenant, Data = snapshot.Data, CreatedUtc = DateTime.UtcNow }, password.Text);
+                    MessageBox.Show("Şifreli yedek oluşturuldu.");
+                    dialog.Close();
+                }
+                catch (Exception ex) { MessageBox.Show(ex.Message); }
+            }
+        }
     }
 
     sealed partial class LockedMigrationState
@@ -26,6 +46,27 @@ internal partial class App : Form
         internal App owner;
         internal Form dialog;
         internal TextBox current, password, again, mfa;
+
+        // The blob is opened once with the archive password before it is written, so a file the
+        // password cannot open never reaches the disk.
+        internal void Create()
+        {
+            if (password.Text.Length < 16 || password.Text != again.Text) { MessageBox.Show("Taşıma yedeği parolası en az 16 karakter olmalı ve tekrarı eşleşmeli."); return; }
+            using (var save = new SaveFileDialog { Filter = "Şifreli tam taşıma yedeği|*.ytmove", FileName = "SysaNix-Tam-Tasima-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".ytmove" })
+            {
+                if (save.ShowDialog(dialog) != DialogResult.OK) return;
+                try
+                {
+                    var response = owner.remote.Require(new ApiRequest { Op = "migration-export", Password = current.Text, ArchivePassword = password.Text, MfaCode = mfa.Text.Trim() });
+                    var blob = Convert.FromBase64String(response.MigrationBlob);
+                    MigrationCrypto.Read(blob, password.Text);
+                    ArchiveCrypto.AtomicWrite(save.FileName, blob);
+                    MessageBox.Show("Tam taşıma yedeği oluşturulup doğrulandı.");
+                    dialog.Close();
+                }
+                catch (Exception ex) { MessageBox.Show(ex.Message); }
+            }
+        }
     }
 
     sealed partial class LiveScaleSession
@@ -174,6 +215,21 @@ internal partial class App : Form
         licenseTimer.Start();
     }
 
+    // Every tick re-reads the licence; a licence that can no longer be used locks the shell.
+    // A failed read (network, ended session) leaves the screen as it is until the next tick.
+    private void LicenseTimerTick(object sender, EventArgs e)
+    {
+        if (remote == null) { StopLicenseTimer(); return; }
+        if (networkBusy) return;
+        try
+        {
+            LicenseInfo info = remote.Require(new ApiRequest { Op = "license-info" }).License;
+            remote.License = info;
+            if (info != null && !info.CanUse) LicenseLockedPage(info);
+        }
+        catch { }
+    }
+
     private void StopLicenseTimer()
     {
         if (licenseTimer != null) licenseTimer.Stop();
@@ -252,9 +308,9 @@ internal partial class App : Form
             FlowLayoutPanel panel = Flow(state.dialog, true);
             state.current = Field(panel, "Yönetici parolası (doğrulama için)", "");
             state.current.UseSystemPasswordChar = true;
-            state.password = Field(panel, "Yedek parolası (en az 12 karakter)", "");
+            state.password = Field(panel, "Yedek parolası (en az 16 karakter)", "");
             state.password.UseSystemPasswordChar = true;
-            state.again = Field(panel, "Yedek parolası tekrar", " ");
+            state.again = Field(panel, "Yedek parolası tekrar", "");
             state.again.UseSystemPasswordChar = true;
             state.mfa = Field(panel, "İki aşamalı kod (etkinse)", "");
             Button create = Btn("Tam taşıma yedeği oluştur", state.Create, true);

@@ -101,7 +101,8 @@ public class TradePlanLine { public string Id, Item, SourceLine; public decimal 
 	  }
 	  foreach (var key in documents.OrderBy(x => x, StringComparer.Ordinal)) {
 	   // A document that exists only as cancelled entries shows a zero balance on that side.
-	   var doc = next.Entries.First(e => (e.Type == "Satış" || e.Type == "Alış") && next.DocumentKey(e) == key); var before = source.Entries.Any(e => !e.Cancelled && (e.Type == "Satış" || e.Type == "Alış") && source.DocumentKey(e) == key); var after = next.Entries.Any(e => !e.Cancelled && (e.Type == "Satış" || e.Type == "Alış") && next.DocumentKey(e) == key);
+	   // A key of a return's own group has no sale or purchase line; only trade documents are listed.
+	   var doc = next.Entries.FirstOrDefault(e => (e.Type == "Satış" || e.Type == "Alış") && next.DocumentKey(e) == key); if (doc == null) continue; var before = source.Entries.Any(e => !e.Cancelled && (e.Type == "Satış" || e.Type == "Alış") && source.DocumentKey(e) == key); var after = next.Entries.Any(e => !e.Cancelled && (e.Type == "Satış" || e.Type == "Alış") && next.DocumentKey(e) == key);
 	   r.Documents.Add(new TradeReviewBalance { Id = key, Name = doc.DocumentNo ?? key, Before = before ? source.DocumentBalance(key) : 0, After = after ? next.DocumentBalance(key) : 0 });
 	  }
 	  // Advances are not documents: only their dedicated record/allocation history is shown.
@@ -126,6 +127,8 @@ public class TradePlanLine { public string Id, Item, SourceLine; public decimal 
 	 /// Prepare makes both hashes disagree.
 	 /// </summary>
 	 public bool Matches(BusinessData current) { return current != null && Candidate != null && SourceHash == WireJson.Hash(WireJson.Encode(current)) && CandidateHash == WireJson.Hash(WireJson.Encode(Candidate)); }
+	 /// <summary>The reviewed candidate as the data to keep; refused when the data or the candidate moved since the review.</summary>
+	 public BusinessData Commit(BusinessData current) { if (!Matches(current)) throw new InvalidOperationException("Ticari önizleme sonrasında kayıtlar değişti. Güncel verilerle özeti yeniden hazırlayın."); return WireJson.Clone(Candidate); }
 	}
 internal class TurkishDateTimePicker : DateTimePicker {
  [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr handle, int message, IntPtr w, IntPtr l);

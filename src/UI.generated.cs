@@ -10,7 +10,8 @@ using System.Linq;
 partial class App : Form
 {
  void SessionsPage(){try{var list=remote.Require(new ApiRequest{Op="session-list"}).Sessions;var f=Page("Açık oturumlar");f.Controls.Add(L("",11));var g=Table(new[]{"Oturum kimliği","Kullanıcı","Rol","Giriş zamanı","Bitiş zamanı","Bu oturum"},320);foreach(var s in list)g.Rows.Add(s.Id,s.Name,s.Role,s.StartedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"),s.ExpiresUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"),s.Current?"Evet":"");f.Controls.Add(g);
- f.Controls.Add(Btn("Yenile",SessionsPage,false));f.Controls.Add(Btn("Seçilen oturumu kapat",()=>{if(g.CurrentRow==null)return;var t=Convert.ToString(g.CurrentRow.Cells[0].Value);remote.Require(new ApiRequest{Op="session-logout",Token=t});if(t==remote.Token){remote=null;data=null;Login();}else SessionsPage();},false));f.Controls.Add(L("",10));}
+ var pw=Field(f,"Yönetici parolanız (başka oturumu kapatmak için)","");pw.UseSystemPasswordChar=true;var code=Field(f,"Doğrulama / kurtarma kodu (etkinse)","");code.UseSystemPasswordChar=true;
+ f.Controls.Add(Btn("Yenile",SessionsPage,false));f.Controls.Add(Btn("Seçilen oturumu kapat",()=>{if(g.CurrentRow==null)return;var t=Convert.ToString(g.CurrentRow.Cells[0].Value);if(Convert.ToString(g.CurrentRow.Cells[5].Value)=="Evet"){LogoutRemote();return;}try{remote.Require(new ApiRequest{Op="session-revoke",SessionId=t,Password=pw.Text,MfaCode=code.Text.Trim()});SessionsPage();}catch(Exception ex){MessageBox.Show(ex.Message,"Oturum kapatılamadı");}},false));f.Controls.Add(L("",10));}
  catch(Exception ex){MessageBox.Show(ex.Message,"Oturum listesi açılamadı");}}
 bool TryResumeTicket()
 {
@@ -23,14 +24,14 @@ bool TryResumeTicket()
   if(ticket.ExpiresUtc<DateTime.UtcNow)throw new InvalidOperationException("Başlangıç oturumu zaman aşımına uğradı.");
   var c=new BusinessClient(ticket.Profile){Token=ticket.Token,Name=ticket.Name,Role=ticket.Role};
   c.Read();remote=c;data=c.Current.Data;business=data.Business;role="Sunucu bağlantısı";SyncItems();
-  File.Delete(file);Shell();return true;
+  File.Delete(file);Shell();ArmLicenseTimer();return true;
  }catch(Exception ex){MessageBox.Show("Başlangıç oturumu açılamadı. Normal giriş kullanabilirsiniz.\n"+ex.Message);return false;}
 }
 
  Func<TraceSelection> RawTraceFields(FlowLayoutPanel f,string title,TraceSelection value)
  {
   f.Controls.Add(L(title,12));var lot=Field(f,"Lot numarası (Seri yönteminde boş bırakın)",value==null?"":(value.Lot??""));lot.MaxLength=100;f.Controls.Add(L("",10));var serials=new TextBox{Multiline=true,ScrollBars=ScrollBars.Vertical,Width=560,Height=100,MaxLength=110000,Text=value==null||value.Serials==null?"":string.Join(Environment.NewLine,value.Serials)};f.Controls.Add(serials);
-  return ()=>new TraceSelection{Lot=lot.Text.Trim(),Serials=serials.Lines.Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray()};
+  return ()=>new TraceSelection{Lot=lot.Text.Trim(),Serials=serials.Lines.Select(x=>x.Trim()).Where(x=>x.Length>0).ToList()};
  }
  Func<TraceSelection> TraceFields(FlowLayoutPanel f,string item,TraceSelection value)
  {
@@ -61,11 +62,11 @@ bool TryResumeTicket()
   var g=Table(new[]{"Stok kodu","Ürün","Yöntem","Seri / lot","Depo","Miktar","Kalite"},330);
   foreach(var x in data.TraceStocks().OrderBy(x=>x.Item).ThenBy(x=>x.Key))g.Rows.Add(x.Item,data.Items.First(i=>i.Id==x.Item).Name,x.Mode,x.Key,x.Depot,x.Qty,x.Blocked?"Bloke":"Serbest");
   f.Controls.Add(g);
-  f.Controls.Add(Btn("Kartın takip yöntemini seç",()=>{using(var d=Editor("Stok takip yöntemi")){var x=Flow(d,true);var item=Select(x,"Açılışsız / hareketsiz kart",data.Items.Where(i=>!i.ServiceOnly&&i.Opening==0&&!data.Entries.Any(e=>e.Item==i.Id)).Select(i=>i.Id+" | "+i.Name).ToArray());var mode=Select(x,"Takip yöntemi",BusinessData.TrackingModes);x.Controls.Add(Btn("Takibi kaydet",()=>{if(Commit(()=>data.SetTrackingMode(item.Text.Split(new[]{" | "},StringSplitOptions.None)[0],mode.Text,1870)))Screen(2);},true));d.ShowDialog(this);}},true));
-  f.Controls.Add(Btn("Satılan / eski kimlik ara",()=>{using(var d=Editor("Seri veya lot geçmişi ara")){var x=Flow(d,true);var item=Select(x,"Takipli stok kartı",data.Items.Where(i=>data.TrackingMode(i.Id)!="Yok").Select(i=>i.Id+" | "+i.Name).ToArray());var key=Field(x,"Seri / lot numarası","");x.Controls.Add(Btn("Geçmişi aç",()=>{if(Commit(()=>data.SearchTraceKey(item.Text.Split(new[]{" | "},StringSplitOptions.None)[0],key.Text,1870)))Screen(2);},true));d.ShowDialog(this);}},false));
-  f.Controls.Add(Btn("Seçili kimliğin geçmişi",()=>{if(g.CurrentRow!=null&&Commit(()=>data.SearchTraceKey(Convert.ToString(g.CurrentRow.Cells[0].Value),Convert.ToString(g.CurrentRow.Cells[3].Value),1870)))Screen(2);},false));
-  f.Controls.Add(Btn("Bloke et / serbest bırak",()=>{if(g.CurrentRow!=null&&Commit(()=>data.SetTraceBlocked(Convert.ToString(g.CurrentRow.Cells[0].Value),Convert.ToString(g.CurrentRow.Cells[3].Value),Convert.ToString(g.CurrentRow.Cells[6].Value)!="Bloke",1870)))Screen(2);},false));
-  f.Controls.Add(Btn("CSV dışa aktar",()=>{using(var d=new SaveFileDialog{Filter="CSV|*.csv",FileName="seri-lot-hareketleri.csv"})if(d.ShowDialog()==DialogResult.OK)Commit(()=>data.ExportCsv(d.FileName,BusinessData.CsvReport("TraceHistory")));},false));
+  f.Controls.Add(Btn("Kartın takip yöntemini seç",()=>{using(var d=Editor("Stok takip yöntemi")){var x=Flow(d,true);var item=Select(x,"Açılışsız / hareketsiz kart",data.Items.Where(i=>!i.ServiceOnly&&i.Opening==0&&!data.Entries.Any(e=>e.Item==i.Id)).Select(i=>i.Id+" | "+i.Name).ToArray());var mode=Select(x,"Takip yöntemi",BusinessData.TrackingModes);x.Controls.Add(Btn("Takibi kaydet",()=>{if(Commit(()=>data.SetTracking(item.Text.Split(new[]{" | "},StringSplitOptions.None)[0],mode.Text))){d.Close();TrackingPage();}},true));d.ShowDialog(this);}},true));
+  f.Controls.Add(Btn("Satılan / eski kimlik ara",()=>{using(var d=Editor("Seri veya lot geçmişi ara")){var x=Flow(d,true);var item=Select(x,"Takipli stok kartı",data.Items.Where(i=>data.TrackingMode(i.Id)!="Yok").Select(i=>i.Id+" | "+i.Name).ToArray());var key=Field(x,"Seri / lot numarası","");x.Controls.Add(Btn("Geçmişi aç",()=>{if(item.SelectedItem==null||key.Text.Trim().Length==0){MessageBox.Show("Takipli kart ve seri / lot numarası girin.");return;}d.Close();TraceHistory(item.Text.Split(new[]{" | "},StringSplitOptions.None)[0],key.Text.Trim());},true));d.ShowDialog(this);}},false));
+  f.Controls.Add(Btn("Seçili kimliğin geçmişi",()=>{if(g.CurrentRow!=null)TraceHistory(Convert.ToString(g.CurrentRow.Cells[0].Value),Convert.ToString(g.CurrentRow.Cells[3].Value));},false));
+  f.Controls.Add(Btn("Bloke et / serbest bırak",()=>{if(g.CurrentRow==null)return;string card=Convert.ToString(g.CurrentRow.Cells[0].Value),key=Convert.ToString(g.CurrentRow.Cells[3].Value);bool block=Convert.ToString(g.CurrentRow.Cells[6].Value)!="Bloke";string reason=DecisionDialog(block?"Bloke et":"Serbest bırak","Kalite durumu gerekçesi (en az beş karakter)");if(reason!=null&&Commit(()=>data.SetQuality(card,key,block,reason)))TrackingPage();},false));
+  f.Controls.Add(Btn("CSV dışa aktar",()=>ExportGrid(g,"seri-lot-stoklari"),false));
   f.Controls.Add(L("",10));
  }
  bool HasTrace(TraceSelection t,string key){return t!=null&&(t.Lot==key||(t.Serials!=null&&t.Serials.Contains(key)));}

@@ -199,11 +199,14 @@ public static class ServiceProvision
   if(File.Exists(issuerPath)){if(new FileInfo(issuerPath).Length>20000)throw new InvalidDataException("Yayıncı anahtarı geçersiz.");issuerXml=LicensePolicy.NormalizePublicKey(File.ReadAllText(issuerPath,System.Text.Encoding.UTF8));}
   // Inheritance from the parent is cut and no inherited rules are kept, so only the current user,
   // LocalSystem and Administrators get full control of everything created below the root.
-  if(File.Exists(trialPath)){if(issuerXml==null || new FileInfo(trialPath).Length>80000)throw new InvalidDataException("Deneme lisansı veya yayıncı anahtarı eksik/geçersiz.");trial=WireJson.Decode<SignedLicense>(File.ReadAllText(trialPath,System.Text.Encoding.UTF8));new LicensePolicy(null,issuerXml,true).Verify(trial,tenant);}var acl=new System.Security.AccessControl.DirectorySecurity();acl.SetAccessRuleProtection(true,false);foreach(var sid in new[]{System.Security.Principal.WindowsIdentity.GetCurrent().User,new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid,null),new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid,null)})acl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid,System.Security.AccessControl.FileSystemRights.FullControl,System.Security.AccessControl.InheritanceFlags.ContainerInherit|System.Security.AccessControl.InheritanceFlags.ObjectInherit,System.Security.AccessControl.PropagationFlags.None,System.Security.AccessControl.AccessControlType.Allow));
+  if(File.Exists(trialPath)){if(issuerXml==null || new FileInfo(trialPath).Length>80000)throw new InvalidDataException("Deneme lisansı veya yayıncı anahtarı eksik/geçersiz.");trial=WireJson.Decode<SignedLicense>(File.ReadAllText(trialPath,System.Text.Encoding.UTF8));new LicensePolicy(null,issuerXml,true).Verify(trial,tenant);}
+  // Windows ACLs only: Mono has no current-user SID nor Directory.SetAccessControl, and there the
+  // folder keeps the file-system permissions it was created with.
+  if(Environment.OSVersion.Platform==PlatformID.Win32NT){var acl=new System.Security.AccessControl.DirectorySecurity();acl.SetAccessRuleProtection(true,false);foreach(var sid in new[]{System.Security.Principal.WindowsIdentity.GetCurrent().User,new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid,null),new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid,null)})acl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid,System.Security.AccessControl.FileSystemRights.FullControl,System.Security.AccessControl.InheritanceFlags.ContainerInherit|System.Security.AccessControl.InheritanceFlags.ObjectInherit,System.Security.AccessControl.PropagationFlags.None,System.Security.AccessControl.AccessControlType.Allow));
   // LocalService can read, write and delete data but gets neither ChangePermissions nor
   // TakeOwnership, so a host running under that account cannot widen the folder's access.
   acl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalServiceSid,null),System.Security.AccessControl.FileSystemRights.ReadData|System.Security.AccessControl.FileSystemRights.WriteData|System.Security.AccessControl.FileSystemRights.AppendData|System.Security.AccessControl.FileSystemRights.ReadExtendedAttributes|System.Security.AccessControl.FileSystemRights.WriteExtendedAttributes|System.Security.AccessControl.FileSystemRights.ExecuteFile|System.Security.AccessControl.FileSystemRights.ReadAttributes|System.Security.AccessControl.FileSystemRights.WriteAttributes|System.Security.AccessControl.FileSystemRights.Delete|System.Security.AccessControl.FileSystemRights.ReadPermissions|System.Security.AccessControl.FileSystemRights.Synchronize,System.Security.AccessControl.InheritanceFlags.ContainerInherit|System.Security.AccessControl.InheritanceFlags.ObjectInherit,System.Security.AccessControl.PropagationFlags.None,System.Security.AccessControl.AccessControlType.Allow));
-  Directory.SetAccessControl(root,acl);
+  Directory.SetAccessControl(root,acl);}
   // The exclusive provision lock serialises concurrent setups; the second server.db check inside
   // it catches a setup that finished between the first check and taking the lock.
   using(var setupLock=new FileStream(Path.Combine(root,"provision.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))
@@ -213,14 +216,20 @@ public static class ServiceProvision
    // key.bin, so only this computer can turn it back into the password.
    string pass=WireJson.Random();using(var rsaPair=new System.Security.Cryptography.RSACryptoServiceProvider(3072))
    {
-    var req=new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=SysaNix Local Service",rsaPair,System.Security.Cryptography.HashAlgorithmName.SHA256,System.Security.Cryptography.RSASignaturePadding.Pkcs1);
-    req.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509BasicConstraintsExtension(false,false,0,true));
-    req.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509KeyUsageExtension(System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.KeyEncipherment|System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DigitalSignature,true));var eku=new System.Security.Cryptography.OidCollection();eku.Add(new System.Security.Cryptography.Oid("1.3.6.1.5.5.7.3.1"));req.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509EnhancedKeyUsageExtension(eku,true));
+    // BouncyCastle builds the self-signed certificate and its PFX, because Mono has no
+    // CertificateRequest: SHA256withRSA, the same critical extensions (no CA; key encipherment
+    // and digital signature; server authentication).
+    var keys=Org.BouncyCastle.Security.DotNetUtilities.GetRsaKeyPair(rsaPair);var name=new Org.BouncyCastle.Asn1.X509.X509Name("CN=SysaNix Local Service");var gen=new Org.BouncyCastle.X509.X509V3CertificateGenerator();
+    gen.SetSerialNumber(new Org.BouncyCastle.Math.BigInteger(1,Guid.NewGuid().ToByteArray()));gen.SetIssuerDN(name);gen.SetSubjectDN(name);gen.SetPublicKey(keys.Public);gen.AddExtension(Org.BouncyCastle.Asn1.X509.X509Extensions.BasicConstraints,true,new Org.BouncyCastle.Asn1.X509.BasicConstraints(false));
+    gen.AddExtension(Org.BouncyCastle.Asn1.X509.X509Extensions.KeyUsage,true,new Org.BouncyCastle.Asn1.X509.KeyUsage(Org.BouncyCastle.Asn1.X509.KeyUsage.KeyEncipherment|Org.BouncyCastle.Asn1.X509.KeyUsage.DigitalSignature));gen.AddExtension(Org.BouncyCastle.Asn1.X509.X509Extensions.ExtendedKeyUsage,true,new Org.BouncyCastle.Asn1.X509.ExtendedKeyUsage(Org.BouncyCastle.Asn1.X509.KeyPurposeID.id_kp_serverAuth));
     // The validity window starts five minutes in the past so a client clock slightly behind the
     // server still passes the NotBefore check in BusinessClient.
-    using(var cert=req.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5),DateTimeOffset.UtcNow.AddYears(2)))
+    gen.SetNotBefore(DateTime.UtcNow.AddMinutes(-5));gen.SetNotAfter(DateTime.UtcNow.AddYears(2));
+    var pkcs12=new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();pkcs12.SetKeyEntry("SysaNix",new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(keys.Private),new[]{new Org.BouncyCastle.Pkcs.X509CertificateEntry(gen.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WITHRSA",keys.Private)))});
+    var pfx=new MemoryStream();pkcs12.Save(pfx,pass.ToCharArray(),new Org.BouncyCastle.Security.SecureRandom());
+    using(var cert=new System.Security.Cryptography.X509Certificates.X509Certificate2(pfx.ToArray(),pass))
     {
-     File.WriteAllBytes(Path.Combine(root,"server.pfx"),cert.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx,pass));
+     File.WriteAllBytes(Path.Combine(root,"server.pfx"),pfx.ToArray());
      File.WriteAllBytes(Path.Combine(root,"key.bin"),System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(pass),null,System.Security.Cryptography.DataProtectionScope.LocalMachine));
      // The fingerprint written into the profile is the only thing a client uses to trust this
      // certificate; a new certificate needs a new connection.json for every client.
@@ -279,7 +288,10 @@ public sealed class SecureServerHost:IDisposable
   // running.lock is held exclusively for the host's lifetime, so a second host on the same root
   // fails here; setup also allows this file to be present.
   rootLock=new FileStream(Path.Combine(root,"running.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
-  try{cert=ServiceProvision.Certificate(root);var config=WireJson.Decode<ServerConfiguration>(File.ReadAllText(Path.Combine(root,"server.json")));server=new BusinessServer(Path.Combine(root,"server.db"),!allowUnlicensedDevelopment,allowUnlicensedDevelopment);listener=new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse(config.Address),config.Port);}
+  // Mono checks FileShare only inside one process, so a byte-range lock also stops a host in
+  // another process. The sandbox e-delivery provider is the only adapter compiled in; a live
+  // integrator would need RegisterEDeliveryProvider with production approval.
+  try{rootLock.Lock(0,1);cert=ServiceProvision.Certificate(root);var config=WireJson.Decode<ServerConfiguration>(File.ReadAllText(Path.Combine(root,"server.json")));server=new BusinessServer(Path.Combine(root,"server.db"),!allowUnlicensedDevelopment,allowUnlicensedDevelopment);server.RegisterEDeliveryProvider(new EDeliveryLocalDemo());listener=new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse(config.Address),config.Port);}
   catch{rootLock.Dispose();throw;}
  }
  public void Start()

@@ -28,9 +28,8 @@ internal partial class App : System.Windows.Forms.Form
                     if (remote != null && remote.Role != "Yönetici") throw new System.UnauthorizedAccessException("Reçete hazırlama yönetici yetkisi gerektirir.");
                     var lines = new System.Collections.Generic.List<RecipeLine>();
                     foreach (System.Windows.Forms.DataGridViewRow r in grid.Rows) lines.Add(new RecipeLine { Item = r.Cells[0].Value + "", Qty = Dec(r.Cells[2].Value), WastePercent = Dec(r.Cells[3].Value), UnitCost = Dec(r.Cells[4].Value) });
-                    var recipe = new ProductRecipe { Name = name.Text.Trim(), Product = product.SelectedItem.ToString().Split('|')[0].Trim(), BaseQty = basis.Value, Lines = lines, Published = false };
-                    var key = previous == null ? data.AddRecipe(recipe) : data.CreateRecipeRevision(previous, recipe);
-                    if (!Save()) return;
+                    string key = null;
+                    if (!Commit(() => key = data.CreateRecipe(name.Text.Trim(), product.SelectedItem.ToString().Split('|')[0].Trim(), basis.Value, lines).Id)) return;
                     editor.Close();
                     ProductionPage();
                     System.Windows.Forms.MessageBox.Show("Reçete taslağı kaydedildi. Ayrı incelemeden sonra yayınlayın: " + key);
@@ -56,7 +55,7 @@ internal partial class App : System.Windows.Forms.Form
             left.Controls.Add(due);
             var center = Field(left, "İş merkezi / makine", "");
             var order = Select(left, "Satış siparişi (isteğe bağlı)", new[] { " | Bağımsız üretim" }.Concat(data.Plans.Where(x => x.Stage == "Sipariş" && x.Kind == "Satış" && x.Approved && !x.Cancelled).Select(x => x.Id + " | " + x.Number)).ToArray());
-            left.Controls.Add(Btn("İş emrini kaydet", () => { Post("/action/add-job", new System.Collections.Generic.Dictionary<string, string> { { "order", order.SelectedItem.ToString().Split('|')[0].Trim() }, { "recipe", recipe.SelectedItem.ToString().Split('|')[0].Trim() }, { "qty", qty.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) }, { "from_depot", from.SelectedItem.ToString() }, { "to_depot", to.SelectedItem.ToString() }, { "due", due.Value.ToString("yyyy-MM-dd") }, { "center", center.Text.Trim() }, { "note", "Masaüstü üretim emri" } }); w.Close(); ProductionPage(); }, true));
+            left.Controls.Add(Btn("İş emrini kaydet", () => { if (Commit(() => data.PlanProduction(Key(recipe), qty.Value, Key(from), Key(to), due.Value.Date, center.Text.Trim(), Key(order)))) { w.Close(); ProductionPage(); } }, true));
             w.ShowDialog(this);
         }
     }
@@ -69,7 +68,7 @@ internal partial class App : System.Windows.Forms.Form
         left.Controls.Add(grid);
         left.Controls.Add(L("", 11));
         left.Controls.Add(Btn("CSV dışa aktar", () => ExportCsv("Malzeme-İhtiyaç-Listesi", grid), false));
-        left.Controls.Add(Btn("Çok seviyeli ihtiyaç / satın alma", () => ScreenHelp("Netleştirmeden Satın Alma"), true));
+        left.Controls.Add(Btn("Çok seviyeli ihtiyaç / satın alma", () => ShowMultiLevelPlan(id), true));
     }
 
     void ProductionCompleteEditor(string id)
@@ -88,11 +87,7 @@ internal partial class App : System.Windows.Forms.Form
                 try
                 {
                     if (remote != null && remote.Role != "Yönetici") throw new System.UnauthorizedAccessException("Üretim maliyeti kaydı yönetici yetkisi gerektirir.");
-                    var p = new ProductionReview(data, id, -1, 0, 0, 0);
-                    var t = data.TraceForDepot(p.Material, p.FromDepot, traceChoices);
-                    var reviewedTrace = t == null ? "" : t.Id;
-                    var review = new ProductionReview(data, id, p.Qty, labor.Value, overhead.Value, minutes.Value, reviewedTrace);
-                    if (!ReviewProduction(review)) return;
+                    var review = ProductionReview.Complete(data, id, System.DateTime.Now, labor.Value, overhead.Value, minutes.Value, traceChoices.ToDictionary(x => x.Key, x => x.Value()));
                     if (!CommitProductionReview(review)) return;
                     w.Close(); ProductionPage();
                 }
@@ -207,7 +202,7 @@ internal partial class App : System.Windows.Forms.Form
         }
         return Commit(delegate {
             if (review.Cancellation) data.CancelProduction(review.Job);
-            else data.CompleteProduction(review.Job, review.Qty, review.Labor, review.Overhead, review.Minutes, review.TraceItem, review.TraceDepot);
+            else { data.ProductionJobs.First(x => x.Id == review.Job).TraceChoices = WireJson.Clone(review.Candidate.ProductionJobs.First(x => x.Id == review.Job).TraceChoices); data.CompleteProduction(review.Job, review.Date, review.Labor, review.Overhead, review.Minutes); }
         });
     }
 
@@ -237,22 +232,23 @@ internal partial class App : System.Windows.Forms.Form
         Action fillItems = delegate { var q = search.Text.Trim(); idx.Items.Clear(); foreach (var x in data.Items.Where(x => q.Length == 0 || x.Name.ToLowerInvariant().Contains(q.ToLowerInvariant()) || (x.Barcode + "").Contains(q)).Take(100)) idx.Items.Add(x.Name + " | Kod " + x.Id + " | " + (string.IsNullOrWhiteSpace(x.Barcode) ? "Barkodsuz" : x.Barcode)); if (idx.Items.Count > 0) idx.SelectedIndex = 0; };
         search.TextChanged += delegate { fillItems(); };
         fillItems();
+        if (selectedItem != null) foreach (string entry in idx.Items) if (entry.Contains(" | Kod " + selectedItem + " | ")) { idx.SelectedItem = entry; break; }
         var printers = Select(left, "Windows'a kurulu etiket / termal yazıcı", new string[0]); printers.Width = 600;
-        var status = L("", 10); Action refreshPrinters = delegate { var old = printers.SelectedItem; printers.Items.Clear(); foreach (System.Drawing.Printing.PrinterSettings p in ReceiptPrinter.Printers) printers.Items.Add(p.PrinterName); status.ForeColor = System.Drawing.Color.FromArgb(94, 98, 102); status.Text = printers.Items.Count == 0 ? "Basmak için önce Windows yazıcı ayarından yazıcıyı kurun." : printers.Items.Count + " yazıcı bulundu."; if (old != null && printers.Items.Contains(old)) printers.SelectedItem = old; else if (printers.Items.Count > 0) printers.SelectedIndex = 0; };
+        var status = L("", 10); Action refreshPrinters = delegate { var old = printers.SelectedItem; printers.Items.Clear(); foreach (string p in System.Drawing.Printing.PrinterSettings.InstalledPrinters) printers.Items.Add(p); status.ForeColor = System.Drawing.Color.FromArgb(94, 98, 102); status.Text = printers.Items.Count == 0 ? "Basmak için önce Windows yazıcı ayarından yazıcıyı kurun." : printers.Items.Count + " yazıcı bulundu."; if (old != null && printers.Items.Contains(old)) printers.SelectedItem = old; else if (printers.Items.Count > 0) printers.SelectedIndex = 0; };
         var width = Number(left, "Etiket eni (mm)", 50, 20, 200); var height = Number(left, "Etiket boyu (mm)", 30, 15, 200); var margin = Number(left, "Kenar boşluğu (mm)", 2, 0, 10); var font = Number(left, "Yazı boyutu (punto)", 9, 6, 24); var copies = Number(left, "Basılacak etiket adedi", 1, 1, 1000); copies.DecimalPlaces = 0;
         var kind = Select(left, "Barkod biçimi", new[] { "Otomatik", "EAN-13", "EAN-8", "Code 128" });
         var options = new System.Windows.Forms.FlowLayoutPanel { Width = 980, Height = 40 };
         var businessName = new System.Windows.Forms.CheckBox { Text = "İşletme adı", AutoSize = true }; var showName = new System.Windows.Forms.CheckBox { Text = "Ürün adı", AutoSize = true, Checked = true }; var showPrice = new System.Windows.Forms.CheckBox { Text = "Fiyat / birim", AutoSize = true, Checked = true }; var showBarcode = new System.Windows.Forms.CheckBox { Text = "Barkod çizgileri", AutoSize = true, Checked = true }; var showCode = new System.Windows.Forms.CheckBox { Text = "Barkod numarası", AutoSize = true, Checked = true };
         options.Controls.AddRange(new System.Windows.Forms.Control[] { businessName, showName, showPrice, showBarcode, showCode }); left.Controls.Add(options);
         var picture = new System.Windows.Forms.PictureBox { Width = 700, Height = 300, BackColor = System.Drawing.Color.White, BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle, SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom, Name = "product-label-preview" }; left.Controls.Add(picture); left.Controls.Add(status);
-        Func<ProductLabelTemplate> read = delegate { return new ProductLabelTemplate { Name = templateName.Text.Trim(), Width = width.Value, Height = height.Value, Margin = margin.Value, FontPoints = font.Value, ShowBusinessName = businessName.Checked, ShowName = showName.Checked, ShowPrice = showPrice.Checked, ShowBarcode = showBarcode.Checked, ShowCode = showCode.Checked, BarcodeKind = kind.SelectedItem + "" }; };
-        Func<ProductLabelContent> item = delegate { var p = data.Items.FirstOrDefault(x => (idx.SelectedItem + "").Contains(" | Kod " + x.Id + " | ")) ?? data.Items[System.Math.Max(0, idx.SelectedIndex)]; return new ProductLabelContent { Business = data.Business.Name, Product = (p.Name + (string.IsNullOrWhiteSpace(p.Size) ? "" : " " + p.Size + (string.IsNullOrWhiteSpace(p.Unit) ? "" : " " + p.Unit))), Barcode = p.Barcode, Price = (decimal)p.SalePrice, Unit = p.Unit + "" }; };
+        Func<ProductLabelTemplate> read = delegate { return new ProductLabelTemplate { Name = templateName.Text.Trim(), Width = width.Value, Height = height.Value, Margin = margin.Value, FontSize = font.Value, ShowBusiness = businessName.Checked, ShowName = showName.Checked, ShowPrice = showPrice.Checked, ShowBarcode = showBarcode.Checked, ShowCode = showCode.Checked, BarcodeType = kind.SelectedItem + "", Printer = printers.SelectedItem + "" }; };
+        Func<ProductLabelContent> item = delegate { var p = data.Items.FirstOrDefault(x => (idx.SelectedItem + "").Contains(" | Kod " + x.Id + " | ")) ?? data.Items[System.Math.Max(0, idx.SelectedIndex)]; return new ProductLabelContent { Business = data.Business, Name = p.Name, Barcode = p.Barcode, Price = TaxMath.Calculate(p.Price, 0, p.VatRate, p.TaxIncluded).Gross, Unit = p.Unit ?? "Adet" }; };
         Action clear = delegate { picture.Image = null; status.ForeColor = System.Drawing.Color.FromArgb(153, 74, 0); status.Text = "Şablonu, yazıcıyı ve ürünü seçin. Ardından 'Önizlemeyi güncelle' düğmesine basın."; };
         Action preview = delegate {
             var old = picture.Image;
             try
             {
-                var image = ProductLabelRenderer.Render(item(), read());
+                var image = ProductLabelRenderer.Preview(read(), item());
                 picture.Image = image;
                 if (old != null) old.Dispose();
                 status.ForeColor = System.Drawing.Color.FromArgb(94, 98, 102);
@@ -261,19 +257,19 @@ internal partial class App : System.Windows.Forms.Form
             catch (System.Exception exception) { picture.Image = null; if (old != null) old.Dispose(); status.ForeColor = System.Drawing.Color.FromArgb(186, 26, 26); status.Text = "Önizleme oluşturulamadı: " + exception.Message; }
         };
         var commands = new System.Windows.Forms.FlowLayoutPanel { Width = 1000, Height = 140 }; commands.Controls.Add(Btn("Yazıcıları yenile", refreshPrinters, false)); commands.Controls.Add(Btn("Önizlemeyi güncelle", preview, true));
-        var openBatch = Btn("Toplu etiket listesi", delegate { var selected = data.Items.FirstOrDefault(x => (idx.SelectedItem + "").Contains(" | Kod " + x.Id + " | ")); ProductLabelsPage(selected == null ? null : selected.Id); }, false);
+        var openBatch = Btn("Toplu etiket listesi", delegate { try { ShowBatchLabels(read()); } catch (System.Exception exception) { status.ForeColor = System.Drawing.Color.FromArgb(186, 26, 26); status.Text = exception.Message; } }, false);
         openBatch.Name = "open-batch-labels";
         commands.Controls.Add(openBatch);
         commands.Controls.Add(Btn("Şablonu kaydet", delegate { try { var read0 = read(); if (string.IsNullOrWhiteSpace(read0.Name)) throw new System.Exception("Şablon adı gerekli."); var current = Preferences.Get<System.Collections.Generic.List<ProductLabelTemplate>>("product-label-templates:v1") ?? new System.Collections.Generic.List<ProductLabelTemplate>(); current = current.Where(t => t != null && t.Name != read0.Name).ToList(); current.Add(read0); if (!Preferences.Set("product-label-templates:v1", current)) System.Windows.Forms.MessageBox.Show("Şablon bu bilgisayarda saklanamadı."); else { status.ForeColor = System.Drawing.Color.FromArgb(94, 98, 102); status.Text = "Şablon kaydedildi."; } } catch (System.Exception exception) { System.Windows.Forms.MessageBox.Show(exception.Message); } }, false));
-        commands.Controls.Add(Btn("Etiketi yazdır", delegate { try { var read0 = read(); if ((int)copies.Value > 1 && !Confirm("Aynı etiket " + ((int)copies.Value) + " kez basılacak. Devam edilsin mi?")) return; var before = ReceiptPrinter.Snapshot(); var job = ReceiptPrinter.PrintProductLabels(printers.SelectedItem + "", item(), read0, (int)copies.Value, 60000, false); var result = ReceiptPrinter.WaitForPrintJob(printers.SelectedItem + "", job, before, 60000); status.ForeColor = System.Drawing.Color.FromArgb(6, 95, 70); status.Text = result.Available ? ("Yazıcı işi alındı, kağıt çıktı ve seçilen işleme gitti. " + ReceiptPrinter.AmbiguousJobMessage(result)) : "Yazıcı kuyruğunda geçici iş görünmedi. Fiziksel çıktıyı kontrol edin; gerekirse aynı ayarlarla yalnız tek etiket basın."; } catch (System.Exception exception) { status.ForeColor = System.Drawing.Color.FromArgb(186, 26, 26); status.Text = exception.Message; } }, false));
-        commands.Controls.Add(Btn("PNG görsel kaydet", delegate { try { ProductLabelRenderer.Render(item(), read()).Save(GetSaveFile("PNG|*.png", "Etiket kaydet", ".png", true)); status.ForeColor = System.Drawing.Color.FromArgb(94, 98, 102); status.Text = "PNG etiket görseli kaydedildi."; } catch (System.Exception exception) { System.Windows.Forms.MessageBox.Show(exception.Message); } }, false));
-        commands.Controls.Add(Btn("Etiket verisini CSV aktar", delegate { try { var read0 = read(); var c = item(); System.IO.File.WriteAllLines(GetSaveFile("Excel CSV|*.csv", "Etiket verisini kaydet", ".csv", true), new[] { "Kategori,Veri", "İşletme," + c.Business, "Ürün," + c.Product, "Barkod," + c.Barcode, "Fiyat," + c.Price.ToString(System.Globalization.CultureInfo.InvariantCulture), "Barkod biçimi," + read0.BarcodeKind, "Etiket," + read0.Width + " x " + read0.Height + " mm" }, System.Text.UTF8Encoding.UTF8); status.ForeColor = System.Drawing.Color.FromArgb(94, 98, 102); status.Text = "Etiket verisi kaydedildi."; } catch (System.Exception exception) { System.Windows.Forms.MessageBox.Show(exception.Message); } }, false));
+        commands.Controls.Add(Btn("Etiketi yazdır", delegate { try { var read0 = read(); if ((int)copies.Value > 1 && !Confirm("Aynı etiket " + ((int)copies.Value) + " kez basılacak. Devam edilsin mi?")) return; using (var doc = ProductLabelRenderer.Document(read0, item(), (int)copies.Value)) doc.Print(); status.ForeColor = System.Drawing.Color.FromArgb(6, 95, 70); status.Text = "İş Windows yazdırma kuyruğuna gönderildi. Fiziksel baskıyı ve barkodu kontrol edin."; } catch (System.Exception exception) { status.ForeColor = System.Drawing.Color.FromArgb(186, 26, 26); status.Text = exception.Message; } }, false));
+        commands.Controls.Add(Btn("PNG görsel kaydet", delegate { try { using (var image = ProductLabelRenderer.Preview(read(), item())) image.Save(GetSaveFile("PNG|*.png", "Etiket kaydet", ".png", true)); status.ForeColor = System.Drawing.Color.FromArgb(94, 98, 102); status.Text = "PNG etiket görseli kaydedildi."; } catch (System.Exception exception) { System.Windows.Forms.MessageBox.Show(exception.Message); } }, false));
+        commands.Controls.Add(Btn("Etiket verisini CSV aktar", delegate { try { var read0 = read(); var c = item(); System.IO.File.WriteAllLines(GetSaveFile("Excel CSV|*.csv", "Etiket verisini kaydet", ".csv", true), new[] { "Kategori,Veri", "İşletme," + c.Business, "Ürün," + c.Name, "Barkod," + c.Barcode, "Fiyat," + c.Price.ToString(System.Globalization.CultureInfo.InvariantCulture), "Barkod biçimi," + read0.BarcodeType, "Etiket," + read0.Width + " x " + read0.Height + " mm" }, System.Text.UTF8Encoding.UTF8); status.ForeColor = System.Drawing.Color.FromArgb(94, 98, 102); status.Text = "Etiket verisi kaydedildi."; } catch (System.Exception exception) { System.Windows.Forms.MessageBox.Show(exception.Message); } }, false));
         left.Controls.Add(commands); left.Controls.Add(L("", 10));
         Action load = delegate {
             int i = templateBox.SelectedIndex; if (i < 0 || i >= templates.Count) return;
-            var t = templates[i]; templateName.Text = t.Name; width.Value = t.Width; height.Value = t.Height; margin.Value = t.Margin; font.Value = t.FontPoints;
-            businessName.Checked = t.ShowBusinessName; showName.Checked = t.ShowName; showPrice.Checked = t.ShowPrice; showBarcode.Checked = t.ShowBarcode; showCode.Checked = t.ShowCode;
-            kind.SelectedItem = t.BarcodeKind; clear();
+            var t = templates[i]; templateName.Text = t.Name; width.Value = t.Width; height.Value = t.Height; margin.Value = t.Margin; font.Value = t.FontSize;
+            businessName.Checked = t.ShowBusiness; showName.Checked = t.ShowName; showPrice.Checked = t.ShowPrice; showBarcode.Checked = t.ShowBarcode; showCode.Checked = t.ShowCode;
+            kind.SelectedItem = t.BarcodeType; if (printers.Items.Contains(t.Printer)) printers.SelectedItem = t.Printer; clear();
         };
         templateBox.SelectedIndexChanged += delegate { load(); };
         picture.Disposed += delegate { if (picture.Image != null) picture.Image.Dispose(); };

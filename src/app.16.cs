@@ -32,7 +32,7 @@ partial class App : Form
     private void ChangePassword()
     {
         using (var d = Editor("Parola değiştir")) { var f = Flow(d, true); var old = Field(f, "Mevcut parola", ""); old.UseSystemPasswordChar = true; var next = Field(f, "Yeni parola (6–128 karakter)", ""); next.UseSystemPasswordChar = true; var again = Field(f, "Yeni parola tekrar", ""); again.UseSystemPasswordChar = true;
-            f.Controls.Add(Btn("Parolayı değiştir", delegate { if (next.Text.Length < 6 || next.Text != again.Text) throw new InvalidOperationException("Yeni parolayı iki kez aynı yazın; en az 6 karakter."); remote.Require(new ApiRequest { Op = "change-password", OldPassword = old.Text, NewPassword = next.Text }); MessageBox.Show("Parola değiştirildi; diğer oturumlar kapatıldı."); d.Close(); }, true)); d.ShowDialog(this); }
+            f.Controls.Add(Btn("Parolayı değiştir", delegate { try { if (next.Text.Length < 6 || next.Text != again.Text) throw new InvalidOperationException("Yeni parolayı iki kez aynı yazın; en az 6 karakter."); remote.Require(new ApiRequest { Op = "password", Name = old.Text, Password = next.Text }); MessageBox.Show("Parola değiştirildi; tüm oturumlar kapatıldı. Yeni parolanızla giriş yapın."); d.Close(); LogoutRemote(); } catch (Exception ex) { MessageBox.Show(ex.Message); } }, true)); d.ShowDialog(this); }
     }
     private void UsersPage()
     {
@@ -47,7 +47,7 @@ partial class App : Form
                     u.AccessUntilUtc.HasValue ? u.AccessUntilUtc.Value.ToLocalTime().ToString("dd.MM.yyyy HH:mm") : "Süresiz");
             p.Controls.Add(g);
             p.Controls.Add(Btn("Kullanıcı ekle", delegate { UserEditor(null); }, true));
-            p.Controls.Add(Btn("Kullanıcı / rol / parola düzenle", delegate { var selected = g.CurrentRow == null ? null : users.SingleOrDefault(u => u.Id == LState.Text(g.CurrentRow.Cells[0].Value)); UserEditor(selected); }, false));
+            p.Controls.Add(Btn("Kullanıcı / rol / parola düzenle", delegate { var selected = g.CurrentRow == null ? null : users.SingleOrDefault(u => u.Id == Convert.ToString(g.CurrentRow.Cells[0].Value)); UserEditor(selected); }, false));
         }
         catch (Exception ex) { MessageBox.Show(ex.Message); }
     }
@@ -59,7 +59,7 @@ partial class App : Form
             var password = Field(f, target == null ? "Parola (6–128 karakter)" : "Yeni parola (değişmeyecekse boş bırak)", ""); password.UseSystemPasswordChar = true;
             var active = new CheckBox { Text = "Etkin kullanıcı", Checked = target == null || target.Active, AutoSize = true }; f.Controls.Add(active);
             var expiry = AccessExpiryFields(f, target);
-            f.Controls.Add(Btn("Kaydet", delegate { remote.Require(new ApiRequest { Op = target == null ? "create-user" : "update-user", Name = name.Text, NewPassword = password.Text, Role = (string)type.SelectedItem, Active = active.Checked, UserId = target == null ? null : target.Id, AccessUntilUtc = AccessExpiry(expiry) }); d.Close(); UsersPage(); }, true));
+            f.Controls.Add(Btn("Kaydet", delegate { try { remote.Require(new ApiRequest { Op = "user-save", Name = name.Text.Trim(), Password = password.Text, Role = (string)type.SelectedItem, Active = active.Checked, UserId = target == null ? null : target.Id, SetAccessExpiry = true, AccessUntilUtc = expiry() }); d.Close(); UsersPage(); } catch (Exception ex) { MessageBox.Show(ex.Message); } }, true));
             d.ShowDialog(this);
         }
     }
@@ -72,7 +72,7 @@ partial class App : Form
             var g = Table(new[] { "Zaman", "Kullanıcı kimliği", "İşlem", "Açıklama", "Veri sürümü" }, 460);
             foreach (var x in records) g.Rows.Add(x.Utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), x.User, x.Action, x.Detail, x.Revision);
             p.Controls.Add(g);
-            p.Controls.Add(Btn("CSV dışa aktar", ExportAudit, false));
+            p.Controls.Add(Btn("CSV dışa aktar", () => ExportGrid(g, "islem-gunlugu"), false));
         }
         catch (Exception ex) { MessageBox.Show(ex.Message); }
     }
@@ -171,8 +171,8 @@ partial class App : Form
         var pass = Field(p, "Yedek parolası (en az 12 karakter)", ""); pass.UseSystemPasswordChar = true;
         p.Controls.Add(Btn("0.11 yerel kaydını içe aktar", ImportLegacy, false));
         p.Controls.Add(Btn("Son geri yüklemeyi geri al", RecoverRestore, false));
-        p.Controls.Add(Btn("Şifreli yedek al", delegate { remote.Require(new ApiRequest { Op = "backup-export", BackupPassword = pass.Text }); MessageBox.Show("Sunucudaki yedek paketi oluşturuldu."); }, true));
-        p.Controls.Add(Btn("Şifreli yedeği geri yükle", delegate { using (var picker = new OpenFileDialog { Filter = "Yedek|*.json" }) if (picker.ShowDialog(this) == DialogResult.OK) { remote.Require(new ApiRequest { Op = "backup-import", Path = picker.FileName, BackupPassword = pass.Text }); MessageBox.Show("Yedek sunucuda güvenli şekilde geri yüklendi."); LoadRemote(); Home(); } }, false));
+        p.Controls.Add(Btn("Şifreli yedek al", delegate { if (pass.Text.Length < 12) { MessageBox.Show("Yedek parolası en az 12 karakter olmalı."); return; } using (var save = new SaveFileDialog { Filter = "Şifreli işletme yedeği|*.ytbackup", FileName = "SysaNix-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".ytbackup" }) if (save.ShowDialog(this) == DialogResult.OK) try { var r = remote.Require(new ApiRequest { Op = "backup" }); BackupCrypto.Write(save.FileName, new BackupEnvelope { Tenant = r.Snapshot.Tenant, Data = r.Snapshot.Data, DeliveryArchives = r.DeliveryArchives, DeliveryNumbers = r.DeliveryNumbers, CreatedUtc = DateTime.UtcNow }, pass.Text); MessageBox.Show("Şifreli yedek oluşturuldu."); } catch (Exception ex) { MessageBox.Show(ex.Message); } }, true));
+        p.Controls.Add(Btn("Şifreli yedeği geri yükle", delegate { if (File.Exists(pendingFile)) { MessageBox.Show("Önce bekleyen işlemi doğrulayın."); return; } using (var picker = new OpenFileDialog { Filter = "Şifreli işletme yedeği|*.ytbackup" }) if (picker.ShowDialog(this) == DialogResult.OK) try { var backup = BackupCrypto.Read(picker.FileName, pass.Text); LoadRemote(); var review = ConfirmRestore(backup.Data, Path.GetFileName(picker.FileName), backup.CreatedUtc); if (review == null) return; var response = SubmitRestore(new ApiRequest { Op = "restore", Revision = review.Revision, Data = review.Candidate, DeliveryArchives = backup.DeliveryArchives, DeliveryNumbers = backup.DeliveryNumbers }); remote.Current = response.Snapshot; data = response.Snapshot.Data; business = data.Business; SyncItems(); ClearRemoteTabs(); Home(); MessageBox.Show("Yedek sunucuda güvenli şekilde geri yüklendi."); } catch (Exception ex) { MessageBox.Show(ex.Message); } }, false));
     }
     private string CurrentDeliveryDocument(string id)
     {
@@ -208,9 +208,9 @@ partial class App : Form
             g.Rows.Clear(); string q = search.Text.ToLowerInvariant();
             foreach (ServiceCard c in data.Services.OrderByDescending(x => x.Date))
             {
-                string name = data.Parties.First(x => x.No == c.PartyNo).Name;
-                ServiceCase previous = string.IsNullOrWhiteSpace(c.PreviousCaseId) ? null : data.ServiceCases.FirstOrDefault(x => x.Id == c.PreviousCaseId);
-                string history = previous == null ? (string.IsNullOrWhiteSpace(c.Serial) ? "" : "Seri/IMEI eşleşmesi yok") : "Bağlı";
+                string name = data.Parties.First(x => x.Id == c.Party).Name;
+                ServiceCard previous = string.IsNullOrWhiteSpace(c.ParentService) ? null : data.Services.FirstOrDefault(x => x.Id == c.ParentService);
+                string history = previous == null ? (string.IsNullOrWhiteSpace(c.Serial) ? "" : "Seri/IMEI eşleşmesi yok") : "Bağlı: " + previous.Id;
                 if (q.Length > 0 && !(c.Id + name + c.Device + c.Serial + c.Technician + c.Status + history).ToLowerInvariant().Contains(q)) continue;
                 g.Rows.Add(c.Id, BusinessData.BusinessDay(c.Date).ToString("dd.MM.yyyy"), name, c.Device, c.Serial, c.Technician, c.Status, history);
             }
@@ -218,9 +218,9 @@ partial class App : Form
         search.TextChanged += delegate { fill(); }; fill(); p.Controls.Add(g);
         var actions = new FlowLayoutPanel { Width = 1020, Height = 110 };
         actions.Controls.Add(Btn("Cihaz kabul", delegate { ServiceEditor(null); }, true));
-        actions.Controls.Add(Btn("Kabul bilgilerini düzenle", delegate { if (g.CurrentRow != null) ServiceInfoEditor(LState.Text(g.CurrentRow.Cells[0].Value)); }, false));
-        actions.Controls.Add(Btn("Servis işlemleri / geçmiş", delegate { if (g.CurrentRow != null) OpenServiceCase(LState.Text(g.CurrentRow.Cells[0].Value)); }, false));
-        actions.Controls.Add(Btn("CSV dışa aktar", delegate { ExportServices(); MessageBox.Show("Servis kayıtları aktarıldı."); }, false));
+        actions.Controls.Add(Btn("Kabul bilgilerini düzenle", delegate { if (g.CurrentRow != null) ServiceInfoEditor(Convert.ToString(g.CurrentRow.Cells[0].Value)); }, false));
+        actions.Controls.Add(Btn("Servis işlemleri / geçmiş", delegate { if (g.CurrentRow != null) OpenServiceCase(Convert.ToString(g.CurrentRow.Cells[0].Value)); }, false));
+        actions.Controls.Add(Btn("CSV dışa aktar", delegate { ExportGrid(g, "servisler"); }, false));
         if (IsTechnician) foreach (Button b in actions.Controls.OfType<Button>().Where(b => b.Text != "Servis işlemleri / geçmiş" && b.Text != "CSV dışa aktar")) b.Enabled = false;
         p.Controls.Add(actions); p.Controls.Add(L("", 11));
     }

@@ -1,14 +1,6 @@
 using System; using System.Drawing; using System.Drawing.Imaging; using System.Windows.Forms; using System.Collections.Generic; using System.IO; using System.Linq; using System.Xml.Linq; using System.Diagnostics; using System.Diagnostics.CodeAnalysis; using System.Text.RegularExpressions; using System.Web.Script.Serialization;
 
 internal partial class App : Form {
- private sealed partial class jq {
-  /// <summary>
-  /// Both widths have a 200 pixel floor, so labels and actions never collapse on a narrow footer; a
-  /// zero MaximumSize height lets labels grow vertically.
-  /// </summary>
-  public void ResizeFooter(object s, System.EventArgs e) { foreach (System.Windows.Forms.Label a in footer.Controls.OfType<System.Windows.Forms.Label>()) a.MaximumSize = new System.Drawing.Size(Math.Max(200, footer.ClientSize.Width - 10), 0); actions.Width = Math.Max(200, footer.ClientSize.Width - 10); }
-  public void FocusBack(object s, System.EventArgs e) { back.Focus(); }
- }
  private sealed class ProductionReviewScope {
   public App app;
   public ProductionReview review;
@@ -117,14 +109,14 @@ internal partial class App : Form {
   public void Go() { app.Navigate(n); }
  }
 
- private sealed class CariListScope { public TextBox search; public ComboBox type; public DataGridView g; public Action refresh; public Action detail; public App app; public void Refresh() { g.Rows.Clear(); var rows = app.caris.Where(x => x.Name.IndexOf(search.Text, StringComparison.CurrentCultureIgnoreCase) >= 0 && (type.SelectedIndex == 0 || x.Type == type.Text)); foreach (var x in rows) g.Rows.Add(x.Code, x.Name, x.Type, x.Group, x.Debt.ToString("N2"), x.Credit.ToString("N2"), (x.Debt - x.Credit).ToString("N2")); } public void SearchChanged(object s, EventArgs e) { refresh(); } public void TypeChanged(object s, EventArgs e) { refresh(); } public void ShowDetail() { if (g.CurrentRow != null) app.CariDetail(app.caris.First(x => x.Code == (string)g.CurrentRow.Cells[0].Value)); } public void Edit() { if (g.CurrentRow != null) app.EditCari(app.caris.First(x => x.Code == (string)g.CurrentRow.Cells[0].Value)); } public void CellDoubleClick(object s, DataGridViewCellEventArgs e) { if (e.RowIndex >= 0) detail(); } }
+ private sealed class CariListScope { public TextBox search; public ComboBox type; public DataGridView g; public Action refresh; public Action detail; public App app; public void Refresh() { g.Rows.Clear(); var rows = app.caris.Where(x => x.Name.IndexOf(search.Text, StringComparison.CurrentCultureIgnoreCase) >= 0 && (type.SelectedIndex == 0 || x.Type == type.Text)); foreach (var x in rows) { decimal b = app.data.PartyBalance(x.Id); g.Rows.Add(x.Id, x.Name, x.Type, x.GroupName, Math.Max(0, b).ToString("N2"), Math.Max(0, -b).ToString("N2"), b.ToString("N2")); } } public void SearchChanged(object s, EventArgs e) { refresh(); } public void TypeChanged(object s, EventArgs e) { refresh(); } public void ShowDetail() { if (g.CurrentRow != null) app.PartyStatement(app.caris.First(x => x.Id == (string)g.CurrentRow.Cells[0].Value)); } public void Edit() { if (g.CurrentRow != null) app.PartyEditor(app.caris.First(x => x.Id == (string)g.CurrentRow.Cells[0].Value)); } public void CellDoubleClick(object s, DataGridViewCellEventArgs e) { if (e.RowIndex >= 0) detail(); } }
  private sealed class CariEditScope { public App app; public PartyCard item; }
  private sealed class DialogScope { public Form d; }
  private sealed class CariSaveScope { public App.DialogScope dialogScope; public App.CariEditScope editScope; public TextBox name; public ComboBox t; public TextBox group;
  /// <summary>
  /// New codes come from the list count, for example the 12th entry becomes "CR-0012".
  /// </summary>
- public void Save() { if (string.IsNullOrWhiteSpace(name.Text)) MessageBox.Show("Unvan gerekli."); else { if (editScope.item == null) editScope.app.caris.Add(new PartyCard { Id = "CR-" + (editScope.app.caris.Count + 1).ToString("0000"), Name = name.Text.Trim(), Type = t.Text, GroupName = group.Text.Trim() }); else { editScope.item.Name = name.Text.Trim(); editScope.item.Type = t.Text; editScope.item.Group = group.Text.Trim(); } dialogScope.d.Close(); editScope.app.Customers(); } } }
+ public void Save() { if (string.IsNullOrWhiteSpace(name.Text)) MessageBox.Show("Unvan gerekli."); else { if (editScope.item == null) editScope.app.caris.Add(new PartyCard { Id = "CR-" + (editScope.app.caris.Count + 1).ToString("0000"), Name = name.Text.Trim(), Type = t.Text, GroupName = group.Text.Trim() }); else { editScope.item.Name = name.Text.Trim(); editScope.item.Type = t.Text; editScope.item.GroupName = group.Text.Trim(); } dialogScope.d.Close(); editScope.app.Customers(); } } }
  /// <summary>
  /// The "ST-" number comes from the product's position in the full list, not in the filtered rows,
  /// so it stays the same while filtering. The name match ignores case, but the code match is

@@ -75,13 +75,13 @@ public static void ValidateNewProduction(BusinessData old,BusinessData next){
  if(posted.Count==0)return;
  var probe=WireJson.Clone(next);
  var groups=new HashSet<string>(posted.Select(x=>x.Group));
- probe.Entries.RemoveAll(x=>!string.IsNullOrEmpty(x.Production)&&groups.Contains(x.Production));
+ probe.Entries.RemoveAll(x=>!string.IsNullOrEmpty(x.Group)&&groups.Contains(x.Group));
  // The probe copy drops the new jobs' entries and clears their completion data, so
  // CompleteProduction regenerates them from the recipe; a mismatch with what was posted then
  // surfaces through the later checks.
  foreach(var reset in probe.ProductionJobs.Where(x=>groups.Contains(x.Group??""))){reset.Group=null;reset.MaterialCost=reset.LaborCost=reset.OverheadCost=reset.Minutes=0;}
  foreach(var job in posted){
-  var entries=next.Entries.Where(e=>(e.ProductionJob??"")==job.Id&&e.Production==job.Group).ToList();
+  var entries=next.Entries.Where(e=>(e.ProductionJob??"")==job.Id&&e.Group==job.Group).ToList();
   if(job.Cancelled||entries.Any(x=>x.Cancelled))throw new ArgumentException("Yeni üretim iptal durumunda kaydedilemez.");
   // The earliest entry date is used as the completion date; entries is never empty here because
   // the job has a group and earlier validation requires entries for grouped jobs.

@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Xunit;
+
+// E-documents: settings, a draft from a sale, the check and readiness, the unsigned UBL XML with a
+// reserved number and its schema check, and the local delivery queue, through the classes the
+// e-document pages call.
+public class EDocumentTests
+{
+    static readonly XNamespace cbc = "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2";
+
+    static void Sell(BusinessData d, string group)
+    {
+        d.RetailSale(group, "CR-001", new List<CartLine> { new CartLine { Item = "ST-001", Qty = 2, Price = 150, VatRate = 20, TaxIncluded = true } }, 0, 300, 0, 300, false);
+    }
+
+    static void Complete(BusinessData d)
+    {
+        d.EDocumentSettings = new EDocumentSettings { LegalName = "Deneme Ticaret Ltd.", TaxNumber = "9876543210", TaxOffice = "Kadıköy", Address = "Moda Cad. 1", City = "İstanbul", District = "Kadıköy" };
+        var p = d.Parties.Single(x => x.Id == "CR-001");
+        p.TaxNumber = "1234567890"; p.TaxOffice = "Üsküdar"; p.Address = "Çarşı Sok. 5"; p.City = "İstanbul"; p.District = "Üsküdar";
+    }
+
+    static EDocumentRecord ReadyDraft(BusinessData d)
+    {
+        Complete(d); Sell(d, "G1");
+        var doc = d.CreateEDocument("G1", "e-Fatura", "Satış");
+        d.SetEDocumentState(doc.Id, "Hazır");
+        return doc;
+    }
+
+    static string TempFolder()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "sysanix-edoc-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir); return dir;
+    }
+
+    [Fact]
+    public void SettingsAreSavedByAnAdministratorOnly()
+    {
+        var old = BusinessData.Seed();
+        var next = WireJson.Clone(old);
+        Complete(next);
+        BusinessData.ValidateEDocumentChange(old, next, "Yönetici");
+        next.Validate();
+        Assert.Equal("9876543210", next.EDocumentSettings.TaxNumber);
+        Assert.Throws<UnauthorizedAccessException>(() => BusinessData.ValidateEDocumentChange(old, next, "İşlem görevlisi"));
+    }
+
+    [Fact]
+    public void ADraftIsMadeFromARecordedSaleOnce()
+    {
+        var d = BusinessData.Seed();
+        Sell(d, "G1");
+        var doc = d.CreateEDocument("G1", "e-Fatura", "Satış");
+        Assert.Equal("Taslak", doc.State);
+        Assert.Equal("G1", doc.Source);
+        var draft = WireJson.Decode<EInvoiceDraft>(doc.Snapshot);
+        Assert.Equal(300m, draft.Gross);
+        Assert.Equal(50m, draft.Vat);
+        Assert.Throws<ArgumentException>(() => d.CreateEDocument("G1", "e-Arşiv", "Satış"));
+        Assert.Throws<ArgumentException>(() => d.CreateEDocument("G1", "Fatura", "Satış"));
+        Assert.Throws<ArgumentException>(() => d.CreateEDocument("YOK", "e-Fatura", "Satış"));
+        d.Validate();
+    }
+
+    [Fact]
+    public void TheCheckListsAnEmptyTaxNumberAndReadinessWaitsForIt()
+    {
+        var d = BusinessData.Seed();
+        Sell(d, "G1");
+        var doc = d.CreateEDocument("G1", "e-Fatura", "Satış");
+        var issues = BusinessData.EDocumentIssues(doc);
+        Assert.Contains("Müşteri VKN/TCKN 10 veya 11 rakam olmalı; resmî doğrulama bağlantıda yapılır.", issues);
+        Assert.Contains("İşletme unvanı eksik.", issues);
+        Assert.Contains("Müşteri VKN/TCKN", BusinessData.EDocumentPreview(doc));
+        var error = Assert.Throws<ArgumentException>(() => d.SetEDocumentState(doc.Id, "Hazır"));
+        Assert.Contains("Müşteri VKN/TCKN 10 veya 11 rakam olmalı", error.Message);
+        Assert.Equal("Taslak", doc.State);
+        // The snapshots are taken at creation: the draft is closed and a new one made once the
+        // identity and the customer are complete.
+        d.SetEDocumentState(doc.Id, "Vazgeçildi");
+        Complete(d);
+        var fresh = d.CreateEDocument("G1", "e-Fatura", "Satış");
+        Assert.Empty(BusinessData.EDocumentIssues(fresh));
+        d.SetEDocumentState(fresh.Id, "Hazır");
+        Assert.Equal("Hazır", fresh.State);
+        Assert.Throws<ArgumentException>(() => d.SetEDocumentState(doc.Id, "Hazır"));
+        d.Validate();
+    }
+
+    [Fact]
+    public void UnsignedUblIsPreparedWithAReservedNumber()
+    {
+        var d = BusinessData.Seed();
+        var doc = ReadyDraft(d);
+        int year = doc.Ubl.IssueDate.Year;
+        var numbers = new EDocumentNumberState();
+        string number = numbers.Reserve(doc.Id, "YTF", year);
+        Assert.Equal("YTF" + year + "000000001", number);
+        Assert.Equal(number, numbers.Reserve(doc.Id, "YTF", year));
+        Assert.Equal("YTF" + year + "000000002", numbers.Reserve(Guid.NewGuid().ToString("D"), "YTF", year));
+        string xml = UblPreparation.BuildUnsigned(doc, UblDraftFields.Options(doc, number));
+        var root = XDocument.Parse(xml).Root;
+        Assert.Equal("Invoice", root.Name.LocalName);
+        Assert.Equal(number, root.Element(cbc + "ID").Value);
+        Assert.Equal("TEMELFATURA", root.Element(cbc + "ProfileID").Value);
+        Assert.Equal("SATIS", root.Element(cbc + "InvoiceTypeCode").Value);
+        Assert.Contains("NOT_SIGNED_NOT_SENT", xml);
+        Assert.Equal("300.00", root.Descendants(cbc + "PayableAmount").Single().Value);
+        Assert.Throws<ArgumentException>(() => UblPreparation.BuildUnsigned(doc, UblDraftFields.Options(doc, "YTF" + (year + 1) + "000000001")));
+        var draft = d.EDocuments.Single(x => x.State == "Hazır");
+        draft.State = "Taslak";
+        Assert.Throws<ArgumentException>(() => UblPreparation.BuildUnsigned(draft, UblDraftFields.Options(draft, number)));
+    }
+
+    [Fact]
+    public void TheSchemaCheckReportsAMissingPackageAndUsesAGivenOne()
+    {
+        var d = BusinessData.Seed();
+        var doc = ReadyDraft(d);
+        string xml = UblPreparation.BuildUnsigned(doc, UblDraftFields.Options(doc, "TST" + doc.Ubl.IssueDate.Year + "000000001"));
+        string root = TempFolder();
+        try
+        {
+            var missing = Assert.Throws<InvalidOperationException>(() => UblPreparation.ValidateOfficialXsd(xml, root, false));
+            Assert.StartsWith("Resmî UBL-TR XSD paketi bulunamadı", missing.Message);
+            Directory.CreateDirectory(Path.Combine(root, "xsdrt", "common")); Directory.CreateDirectory(Path.Combine(root, "xsdrt", "maindoc"));
+            File.WriteAllText(Path.Combine(root, "xsdrt", "common", "Test-Common.xsd"), "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" targetNamespace=\"urn:test:common\"/>");
+            File.WriteAllText(Path.Combine(root, "xsdrt", "maindoc", "UBL-Invoice-2.1.xsd"),
+                "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" targetNamespace=\"urn:oasis:names:specification:ubl:schema:xsd:Invoice-2\" elementFormDefault=\"qualified\">" +
+                "<xs:element name=\"Invoice\"><xs:complexType><xs:sequence><xs:any namespace=\"##any\" processContents=\"skip\" minOccurs=\"0\" maxOccurs=\"unbounded\"/></xs:sequence></xs:complexType></xs:element></xs:schema>");
+            UblPreparation.ValidateOfficialXsd(xml, root, false);
+            Assert.Throws<InvalidOperationException>(() => UblPreparation.ValidateOfficialXsd(xml, root, true));
+            File.WriteAllText(Path.Combine(root, "xsdrt", "maindoc", "UBL-Invoice-2.1.xsd"),
+                "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" targetNamespace=\"urn:oasis:names:specification:ubl:schema:xsd:Invoice-2\" elementFormDefault=\"qualified\">" +
+                "<xs:element name=\"Invoice\"><xs:complexType><xs:sequence><xs:element name=\"Only\" type=\"xs:string\"/></xs:sequence></xs:complexType></xs:element></xs:schema>");
+            Assert.Throws<InvalidDataException>(() => UblPreparation.ValidateOfficialXsd(xml, root, false));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public void TheLocalDeliveryQueueQueuesSendsQueriesAndCancels()
+    {
+        string folder = TempFolder();
+        try
+        {
+            var provider = new EDeliveryLocalDemo();
+            var store = new EDeliveryStore(folder, "T1", provider.Id, true);
+            var coordinator = new EDeliveryCoordinator(store, "T1", provider, false);
+            var first = new EDocumentRecord { Id = Guid.NewGuid().ToString("D"), Kind = "e-Fatura", State = "Hazır" };
+            Assert.Throws<InvalidOperationException>(() => coordinator.PrepareDocument(first));
+            store.SetCredential(WireJson.Random());
+            Assert.Throws<ArgumentException>(() => coordinator.PrepareDocument(new EDocumentRecord { Id = "X", Kind = "e-Fatura", State = "Taslak" }));
+
+            var queued = coordinator.PrepareDocument(first);
+            Assert.Equal("Queued", queued.State);
+            Assert.Equal(queued.Id, coordinator.PrepareDocument(first).Id);
+            Assert.Throws<InvalidOperationException>(() => coordinator.Cancel(queued.Id, "Erken iptal"));
+            Assert.Equal("Pending", coordinator.Send(queued.Id).State);
+            var accepted = coordinator.Query(queued.Id);
+            Assert.Equal("Accepted", accepted.State);
+            Assert.Equal("LOCAL-DEMO-" + queued.Id, accepted.RemoteId);
+            Assert.NotNull(coordinator.Archive(queued.Id).OriginalBase64);
+
+            var second = coordinator.PrepareDocument(new EDocumentRecord { Id = Guid.NewGuid().ToString("D"), Kind = "e-Fatura", State = "Hazır" });
+            coordinator.Send(second.Id); coordinator.Query(second.Id);
+            Assert.Throws<ArgumentException>(() => coordinator.Cancel(second.Id, ""));
+            var cancelled = coordinator.Cancel(second.Id, "Müşteri iade etti");
+            Assert.Equal("Cancelled", cancelled.CancelState);
+            Assert.Equal("Müşteri iade etti", cancelled.CancelReason);
+
+            var third = coordinator.PrepareDocument(new EDocumentRecord { Id = Guid.NewGuid().ToString("D"), Kind = "e-Arşiv", State = "Hazır" });
+            Assert.Equal("Withdrawn", coordinator.Withdraw(third.Id).State);
+            Assert.Throws<InvalidOperationException>(() => coordinator.Send(third.Id));
+
+            // The queue is kept in the store's file: a new coordinator over the same folder reads it.
+            var again = new EDeliveryCoordinator(new EDeliveryStore(folder, "T1", provider.Id, true), "T1", provider, false).List();
+            Assert.Equal(new[] { "Accepted", "Accepted", "Withdrawn" }, again.Select(x => x.State).ToArray());
+            Assert.Equal("Cancelled", again.Single(x => x.Id == second.Id).CancelState);
+            Assert.Throws<InvalidOperationException>(() => new EDeliveryCoordinator(new EDeliveryStore(folder, "T2", provider.Id, true), "T1", provider, false));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+}
