@@ -2,7 +2,7 @@
 # Builds the programs into out/ and runs the tests under Mono.
 set -euo pipefail
 cd "$(dirname "$0")"
-for p in build/server/SysaNix-Sunucu.csproj build/owner/SysaNix-LisansSahibi.csproj build/setup/SysaNix-Kurulum.csproj; do
+for p in build/client/SysaNix-0.23.csproj build/server/SysaNix-Sunucu.csproj build/owner/SysaNix-LisansSahibi.csproj build/setup/SysaNix-Kurulum.csproj; do
   dotnet build "$p" -c Release -nologo -v q
 done
 dotnet build tests/SysaNix.Tests.csproj -c Release -nologo -v q

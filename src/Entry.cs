@@ -65,3 +65,5 @@ public class DailyOverviewReport
 }
 /// <summary>A sheet read for import: the header row and the data rows as text.</summary>
 public class ImportTable { public string[] Headers = new string[0]; public List<string[]> Rows = new List<string[]>(); }
+/// <summary>One row of a CSV report export.</summary>
+public class ReportRow { public DateTime Date; public string Kind, Number, Party, Item, Unit, Status; public decimal Quantity, Price, Total; }
