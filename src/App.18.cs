@@ -238,8 +238,8 @@ partial class App : Form
         string key = "grid:" + HashPreference(page + "|" + string.Join("|", columns));
         var timer = new System.Windows.Forms.Timer { Interval = 300 }; object pending = null; bool applying = false;
         grid.AllowUserToOrderColumns = true;
-        Action capture = () => store.Set(key, new GridPreference { Columns = columns.Select(name =>
-        { var column = grid.Columns[name]; return new ColumnPreference { Name = name, Visible = column.Visible, Index = column.DisplayIndex, Weight = column.FillWeight }; }).ToList() });
+        Action capture = () => { if (columns.Any(name => !grid.Columns.Contains(name))) return; store.Set(key, new GridPreference { Columns = columns.Select(name =>
+        { var column = grid.Columns[name]; return new ColumnPreference { Name = name, Visible = column.Visible, Index = column.DisplayIndex, Weight = column.FillWeight }; }).ToList() }); };
         Action restore = () =>
         {
             var saved = store.Get<GridPreference>(key);

@@ -13,7 +13,7 @@ partial class App : Form
     public sealed class PrintProfile { public string Printer, Paper, Direction; public decimal Width, Height; }
 
     /// <summary>Dosya seçme pencerelerinin ortak süzgeçleri.</summary>
-    static class Resources { public const string CsvFilter = "Excel uyumlu CSV|*.csv", MigrationFilter = "Taşıma yedeği|*.ytmove"; }
+    static class Resources { public const string CsvFilter = "Excel uyumlu CSV|*.csv"; }
     /// <summary>Noktalı virgülle ayrılan CSV hücresi: ayırıcı, tırnak veya satır sonu içeren değer tırnağa alınır.</summary>
     static class CsvFormat { public static string Cell(string value) { value = value ?? ""; return value.IndexOfAny(new[] { ';', '"', '\r', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\""; } }
 
@@ -76,12 +76,6 @@ partial class App : Form
     DateTimePicker DatePick(FlowLayoutPanel f, string label, DateTime value) { f.Controls.Add(L(label, 10)); var d = new TurkishDateTimePicker { Width = 300, Format = DateTimePickerFormat.Custom, CustomFormat = "dd.MM.yyyy HH:mm", Value = value }; f.Controls.Add(d); return d; }
     DataGridView Grid(string[] columns, Func<BusinessData, IEnumerable<object[]>> rows) { var g = Table(columns); foreach (var r in rows(data)) g.Rows.Add(r); return g; }
     Func<TraceSelection> TraceFields(FlowLayoutPanel f, string item) { return TraceFields(f, item, null); }
-    /// <summary>Belirli bir miktar için seri / lot seçimi; takipsiz üründe null döner.</summary>
-    Func<TraceSelection> TraceFields(BusinessData source, FlowLayoutPanel f, decimal available, string item, TraceSelection value, int width, int height, bool required, decimal need, decimal min, decimal max, string title)
-    {
-        if (source.TrackingMode(item) == "Yok") return null;
-        return RawTraceFields(f, title + " / " + source.TrackingMode(item) + " — gereken " + need.ToString("0.##") + ", depoda " + available.ToString("0.##"), value);
-    }
     void Tool(string text, Action action) { var b = new ToolStripButton(text) { Margin = new Padding(3, 2, 3, 2) }; b.Click += (s, e) => ExecuteWhenIdle(action); tools.Items.Add(b); }
     /// <summary>Modül ağacına bir başlık ve altındaki sayfaları ekler.</summary>
     TreeNode Node(string title, params string[] pages) { var n = tree.Nodes.Add(title); foreach (var p in pages) n.Nodes.Add(p); return n; }
