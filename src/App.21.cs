@@ -441,8 +441,8 @@ internal partial class App : Form {
         /// A blob that the password cannot open is therefore never saved to disk.
         /// </summary>
         public void dbk() {
-            if (password.Text.Length < 12 || password.Text != again.Text) {
-                MessageBox.Show("Yedek parolası en az 12 karakter olmalı ve tekrarı eşleşmeli.");
+            if (password.Text.Length < 16 || password.Text != again.Text) {
+                MessageBox.Show("Taşıma yedeği parolası en az 16 karakter olmalı ve tekrarı eşleşmeli.");
                 return;
             }
             using (var save = new SaveFileDialog { Filter = "Şifreli tam taşıma yedeği|*.ytmove", FileName = "SysaNix-Tam-Tasima-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".ytmove" }) {

@@ -21,24 +21,8 @@ internal partial class App : Form
         internal Form dialog;
         internal TextBox password;
 
-        // The snapshot comes from the server's backup operation (open while the licence is
-        // locked) and is encrypted here with the backup password.
-        internal void Create()
-        {
-            if (password.Text.Length < 12) { MessageBox.Show("Yedek parolası en az 12 karakter olmalı."); return; }
-            using (var save = new SaveFileDialog { Filter = "Şifreli işletme yedeği|*.ytbackup", FileName = "SysaNix-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".ytbackup" })
-            {
-                if (save.ShowDialog(dialog) != DialogResult.OK) return;
-                try
-                {
-                    var snapshot = owner.remote.Require(new ApiRequest { Op = "backup" }).Snapshot;
-                    BackupCrypto.Write(save.FileName, new BackupEnvelope { Tenant = snapshot.Tenant, Data = snapshot.Data, CreatedUtc = DateTime.UtcNow }, password.Text);
-                    MessageBox.Show("Şifreli yedek oluşturuldu.");
-                    dialog.Close();
-                }
-                catch (Exception ex) { MessageBox.Show(ex.Message); }
-            }
-        }
+        // The body is the closure App.fb.
+        internal void Create() { new fb { dbf = new fa { dialog = dialog }, password = password, dbg = owner }.dbh(); }
     }
 
     sealed partial class LockedMigrationState
@@ -47,26 +31,8 @@ internal partial class App : Form
         internal Form dialog;
         internal TextBox current, password, again, mfa;
 
-        // The blob is opened once with the archive password before it is written, so a file the
-        // password cannot open never reaches the disk.
-        internal void Create()
-        {
-            if (password.Text.Length < 16 || password.Text != again.Text) { MessageBox.Show("Taşıma yedeği parolası en az 16 karakter olmalı ve tekrarı eşleşmeli."); return; }
-            using (var save = new SaveFileDialog { Filter = "Şifreli tam taşıma yedeği|*.ytmove", FileName = "SysaNix-Tam-Tasima-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".ytmove" })
-            {
-                if (save.ShowDialog(dialog) != DialogResult.OK) return;
-                try
-                {
-                    var response = owner.remote.Require(new ApiRequest { Op = "migration-export", Password = current.Text, ArchivePassword = password.Text, MfaCode = mfa.Text.Trim() });
-                    var blob = Convert.FromBase64String(response.MigrationBlob);
-                    MigrationCrypto.Read(blob, password.Text);
-                    ArchiveCrypto.AtomicWrite(save.FileName, blob);
-                    MessageBox.Show("Tam taşıma yedeği oluşturulup doğrulandı.");
-                    dialog.Close();
-                }
-                catch (Exception ex) { MessageBox.Show(ex.Message); }
-            }
-        }
+        // The body is the closure App.fd.
+        internal void Create() { new fd { dbi = new fc { dialog = dialog }, current = current, password = password, again = again, mfa = mfa, dbj = owner }.dbk(); }
     }
 
     sealed partial class LiveScaleSession
