@@ -163,7 +163,7 @@ public static class BackupStorage {
     public static bool OwnFile(string name) { return name != null && Name.IsMatch(name); }
     public static string ValidateRoot(string path, string serverRoot) {
         if (string.IsNullOrWhiteSpace(path)) return null;
-        if (path.Length > 220 || !Regex.IsMatch(path, @"^[A-Za-z]:[\\/]") || path.StartsWith(@"\\")) throw new ArgumentException("Ana bilgisayara bağlı yerel/harici diskte tam klasör yolu girin. Ağ paylaşımı bu sürümde desteklenmez.");
+        if (path.Length > 220 || !(Regex.IsMatch(path, @"^[A-Za-z]:[\\/]") || (Path.DirectorySeparatorChar == '/' && path.StartsWith("/"))) || path.StartsWith(@"\\")) throw new ArgumentException("Ana bilgisayara bağlı yerel/harici diskte tam klasör yolu girin. Ağ paylaşımı bu sürümde desteklenmez.");
         string full = Path.GetFullPath(path.Trim());
         string serverFull = Path.GetFullPath(serverRoot).TrimEnd(Path.DirectorySeparatorChar);
         string fullSlash = full.TrimEnd(Path.DirectorySeparatorChar);

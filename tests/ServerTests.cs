@@ -356,8 +356,13 @@ public class ServerTests
         var on = f.Admin.Require(new ApiRequest { Op = "auto-backup-enable", Password = Password });
         Assert.True(on.BackupInfo.Enabled);
         Assert.False(String.IsNullOrEmpty(on.BackupRecoveryKey));
+        string second = Path.Combine(Path.GetTempPath(), "sysanix-ikinci-" + Guid.NewGuid().ToString("N"));
+        Assert.ThrowsAny<Exception>(() => f.Admin.Require(new ApiRequest { Op = "auto-backup-storage", Password = Password, BackupStorage = new BackupStorageSettings { ExternalRoot = "yedek", KeepCount = 7 } }));
+        f.Admin.Require(new ApiRequest { Op = "auto-backup-storage", Password = Password, BackupStorage = new BackupStorageSettings { ExternalRoot = second, KeepCount = 7 } });
         var now = f.Admin.Require(new ApiRequest { Op = "auto-backup-now" }).BackupInfo;
         Assert.Null(now.LastError);
+        Assert.Null(now.LastMirrorError);
+        Assert.True(Directory.GetFiles(second, "*", SearchOption.AllDirectories).Length > 0);
         Assert.True(BackupStorage.OwnFile(now.LastFile));
         Assert.True(File.Exists(Path.Combine(BusinessServer.BackupTenantFolder(f.Root, "isletme"), now.LastFile)));
         Assert.Equal(now.LastFile, f.Admin.Require(new ApiRequest { Op = "auto-backup-info" }).BackupInfo.LastFile);
