@@ -108,6 +108,8 @@ public class WorkspaceTabs : TabControl
         if (BeforeClose != null && !BeforeClose(page)) return false;
         var selected = SelectedTab;
         var index = TabPages.IndexOf(page);
+        // Under Mono, removing the page that holds the focus throws in SelectedTab; the focus moves out first.
+        if (page.ContainsFocus) Focus();
         TabPages.Remove(page);
         // The page is disposed before AfterClose runs, so handlers get a disposed page and may
         // only use it for identity or bookkeeping, not for its controls.
