@@ -337,7 +337,9 @@ partial class App : Form
 	void SecureLogin()
 	{
         dailySummaryVisible = false;
-        Controls.Clear(); tabs = null; AcceptButton = null;
+        // The old screen is disposed once the click that replaced it has returned; a control left
+        // undisposed breaks Mono's finalizer at exit.
+        var old = Controls.Cast<Control>().ToArray(); Controls.Clear(); tabs = null; AcceptButton = null; if (IsHandleCreated) BeginInvoke((Action)(() => { foreach (var c in old) c.Dispose(); })); else foreach (var c in old) c.Dispose();
         FlowLayoutPanel p = Flow(this, true); p.Padding = new Padding(60, 30, 25, 20);
         p.Controls.Add(L("SysaNix - Güvenli Sunucu Girişi", 29));
         p.Controls.Add(L("Bu sürüm gerçek hesap ve oturum doğrulaması kullanır.", 18));

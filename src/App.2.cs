@@ -209,8 +209,8 @@ partial class App : Form {
   if(!words.All(w=>text.Contains(w)))continue;
   g.Rows.Add(i.Id,i.Name,st,Format(unit.Net),i.VatRate.ToString("0.##"),i.TaxIncluded?"Dahil":"Hariç",Format(unit.Gross),Format(stock.FirstOrDefault(x=>x.Condition=="Sıfır")==null?0:stock.First(x=>x.Condition=="Sıfır").Quantity),Format(stock.FirstOrDefault(x=>x.Condition=="İkinci el")==null?0:stock.First(x=>x.Condition=="İkinci el").Quantity),Format(stock.FirstOrDefault(x=>x.Condition=="Yenilenmiş")==null?0:stock.First(x=>x.Condition=="Yenilenmiş").Quantity),Format(stock.FirstOrDefault(x=>x.Condition=="Arızalı")==null?0:stock.First(x=>x.Condition=="Arızalı").Quantity));}};
  search.TextChanged+=(a,b)=>fill();fill();p.Controls.Add(g);
- p.Controls.Add(Btn("Seçili ürünün fiyatlarını düzenle",()=>{var row=g.CurrentRow;if(row!=null){var code=Convert.ToString(row.Cells[0].Value);var item=data.Items.FirstOrDefault(x=>x.Id==code);if(item!=null)ItemEditor(item,false);}},true));
- p.Controls.Add(Btn("Yeni ürün ekle",()=>ItemEditor(null,false),false));
+ p.Controls.Add(Btn("Seçili ürünün fiyatlarını düzenle",()=>{var row=g.CurrentRow;if(row!=null){var code=Convert.ToString(row.Cells[0].Value);var item=data.Items.FirstOrDefault(x=>x.Id==code);if(item!=null){ItemEditor(item,false);fill();}}},true));
+ p.Controls.Add(Btn("Yeni ürün ekle",()=>{ItemEditor(null,false);fill();},false));
  p.Controls.Add(Btn("CSV dışa aktar",()=>ExportGrid(g,"fiyat-listesi"),false));
  }
  void IncomeExpense() {var p=Page("Gelir / gider");

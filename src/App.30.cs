@@ -100,7 +100,7 @@ partial class App : Form
     /// <summary>Ana pencere: araç çubuğu, modül ağacı / simge şeridi ve sekmeli çalışma alanı; teknisyen ve muhasebe rolleri kendi dar çalışma alanını görür.</summary>
     void ProShell()
     {
-        SuspendLayout(); Controls.Clear(); AcceptButton = null; Text = "SysaNix — " + business;
+        var old = Controls.Cast<Control>().ToArray(); SuspendLayout(); Controls.Clear(); AcceptButton = null; Text = "SysaNix — " + business; if (IsHandleCreated) BeginInvoke((Action)(() => { foreach (var c in old) c.Dispose(); })); else foreach (var c in old) c.Dispose();
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 3, BackColor = bg, Margin = Padding.Empty };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, navOpen ? 224 : 0)); layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 48)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 40)); layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));

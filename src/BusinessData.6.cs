@@ -207,7 +207,7 @@ public partial class BusinessData
         var order = OutsideOrders.First(x => x.Id == id); var recipe = Recipes.First(x => x.Id == order.Recipe);
         // Here Planned rounds the normal and waste amounts together, unlike MultiLevelPlan, which
         // rounds each one separately.
-        return recipe.Lines.Select(x => new OutsideMaterial { Item = x.Item, Planned = Math.Round(x.Qty * order.Qty / recipe.BaseQty * (1 + x.WastePercent / 100), 2), Sent = Entries.Where(e => !e.Cancelled && e.OutsideOrder == id && e.Item == x.Item && e.To == order.WorkDepot && e.OutsideKind == "Sevk").Sum(e => e.Qty), Returned = Entries.Where(e => !e.Cancelled && e.OutsideOrder == id && e.Item == x.Item && e.From == order.WorkDepot && e.OutsideKind == "Malzeme dönüşü").Sum(e => e.Qty), AtVendor = Stock(x.Item, order.WorkDepot) }).ToList();
+        return recipe.Lines.Select(x => new OutsideMaterial { Item = x.Item, Planned = Math.Round(x.Qty * order.Qty / recipe.BaseQty * (1 + x.WastePercent / 100), 2), Sent = Entries.Where(e => !e.Cancelled && e.OutsideOrder == id && e.Item == x.Item && e.To == order.WorkDepot && e.OutsideKind == "Sevk").Sum(e => e.Qty), Returned = Entries.Where(e => !e.Cancelled && e.OutsideOrder == id && e.Item == x.Item && e.From == order.WorkDepot && e.OutsideKind == "Malzeme dönüşü").Sum(e => e.Qty), AtVendor = Stock(x.Item, order.WorkDepot) }).Select(m => { m.Used = m.Sent - m.Returned - m.AtVendor; m.Suggested = Math.Max(0, m.Planned - m.Sent + m.Returned); return m; }).ToList();
     }
     public Entry SendOutsideMaterial(string id, string item, decimal qty, DateTime date, TraceSelection trace, bool returning)
     {

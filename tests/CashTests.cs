@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 // Cash, accounting, period lock, daily overview and year-end jobs, through BusinessData as the
@@ -195,5 +196,188 @@ public class CashTests
         Assert.Equal(-600m, d.CardBalance("100 Kasa"));
         Assert.ThrowsAny<Exception>(() => d.AcquireAsset("Hatalı", 0, DateTime.Today, next, 6, "253 Tesis makine", "257 Birikmiş amortisman", "770 Gider", "100 Kasa", null, null));
         d.Validate();
+    }
+}
+
+// Issue 9 through the client's own pages in --demo: the shift page, the income/expense editor, the
+// journal editor, the ledger and trial balance pages, the period lock, the daily overview and the
+// year-end summary, as the module tree opens them.
+[Collection("client")]
+public class CashPageTests
+{
+    static DataGridView Grid(Control page, int index = 0) { return Client.All(page).OfType<DataGridView>().ElementAt(index); }
+    static object Cell(DataGridViewRow row, string column) { return row.Cells[row.DataGridView.Columns.Cast<DataGridViewColumn>().Single(x => x.HeaderText == column).Index].Value; }
+    // The text a user reads in the window: the error box of the "İşlem kaydedilmedi" window, else the message.
+    static string Shown(Form f) { var box = Client.All(f).OfType<TextBox>().FirstOrDefault(x => x.Name == "originalError"); return box != null ? box.Text : Client.TextOf(f); }
+    static Action<Form> Read(List<string> into) { return f => { into.Add(f.Text + ": " + Shown(f)); Client.Close(f, DialogResult.OK); }; }
+    static void Nav(Client c, string page) { c.Invoke("LiveNavigate", page); }
+    static void Step(Client c, Action body) { try { c.Do(body); } catch (Exception ex) { throw new Exception(ex.Message + " | pencereler: " + string.Join(" / ", c.Dialogs), ex); } }
+
+    [Fact]
+    public void AShiftWithASaleAndAnExpenseClosesWithTheCountDifferenceShown()
+    {
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            c.Answer(d => { Assert.Equal("100 Kasa | Ana kasa", ((ComboBox)Client.Input(d, "Kasa")).Text); Client.Fill(d, "Kasadaki açılış nakdi", 200); Client.Click(d, "Vardiyayı aç"); });
+            c.Do(() => { Nav(c, "Kasa vardiyası ve sayım"); Client.Click(c.Page, "Vardiya aç"); });
+            var shift = c.Data.CashShifts.Single();
+            Assert.Equal("100 Kasa", shift.CashAccount); Assert.Equal(200m, shift.Opening); Assert.False(shift.Closed);
+            // A cash sale at the till and an expense paid from the till.
+            c.Answer(d => Client.Click(d, "Satışı kaydet")).Answer(DialogResult.OK).Answer(DialogResult.OK);
+            Step(c, () =>
+            {
+                Nav(c, "Barkodlu satış");
+                Client.All(c.Page).OfType<BarcodeInput>().Single().Text = "8690000000011";
+                Client.Click(c.Page, "Barkodu ekle (Enter / Tab)"); Client.All(c.Page).OfType<Button>().Single(x => x.Name == "cashSaleButton").PerformClick();
+            });
+            c.Answer(d => { Client.Fill(d, "Tutar (₺)", 50); Client.Fill(d, "Açıklama *", "Temizlik malzemesi"); Client.Click(d, "Kaydet"); });
+            c.Do(() => { Nav(c, "Gelir / gider"); Client.Click(c.Page, "Gider ekle"); });
+            var data = c.Data;
+            Assert.Equal(150m, data.Entries.Single(x => x.Type == "Satış" && !x.Cancelled).Amount);
+            var expense = data.Entries.Single(x => x.Type == "Gider");
+            Assert.Equal(50m, expense.Amount); Assert.Equal("100 Kasa", expense.Credit); Assert.Equal("Temizlik malzemesi", expense.Note);
+            Assert.Contains("Gider: 50,00", c.Do(() => Client.All(c.Page).OfType<Label>().Select(x => x.Text).Single(x => x.StartsWith("Gelir: "))));
+            // The count differs from the expected cash by 10 less; the count window shows the expected cash and the list the difference.
+            decimal expected = data.ShiftExpected(shift.Id); string countText = null;
+            c.Answer(d => { countText = Client.TextOf(d); Client.Fill(d, "Fiziksel sayılan nakit", expected - 10); Client.Click(d, "Sayımı kaydet ve vardiyayı kapat"); });
+            var row = c.Do(() => { Nav(c, "Kasa vardiyası ve sayım"); var g = Grid(c.Page); g.CurrentCell = g.Rows[0].Cells[0]; Client.Click(c.Page, "Sayım ve kapanış"); return Grid(c.Page).Rows[0]; });
+            Assert.Contains("Beklenen nakit: " + expected.ToString("N2", new System.Globalization.CultureInfo("tr-TR")) + " ₺", countText);
+            c.Do(() => { Assert.Equal("Kapandı", Cell(row, "Durum")); Assert.Equal(-10m, Convert.ToDecimal(Cell(row, "Fark"))); Assert.Equal(expected, Convert.ToDecimal(Cell(row, "Beklenen"))); });
+            shift = c.Data.CashShifts.Single();
+            Assert.True(shift.Closed); Assert.Equal(expected - 10, shift.Counted); Assert.Equal(-10m, shift.Counted - shift.Expected);
+            Assert.True(BusinessData.Load(c.DataFile).CashShifts.Single().Closed);
+        }
+    }
+
+    [Fact]
+    public void AnExpenseWithoutADescriptionIsRefusedByTheEditor()
+    {
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            var shown = new List<string>();
+            c.Answer(d => { Client.Fill(d, "Tutar (₺)", 50); Client.Click(d, "Kaydet"); }).Answer(Read(shown)).Answer(DialogResult.Cancel);
+            c.Do(() => { Nav(c, "Gelir / gider"); Client.Click(c.Page, "Gider ekle"); });
+            Assert.Equal(new[] { "İşlem yapılmadı: Gider açıklaması zorunludur." }, shown);
+            Assert.DoesNotContain(c.Data.Entries, x => x.Type == "Gider");
+        }
+    }
+    // Adds a row for the account in the open journal editor and writes its debit or credit.
+    static void Line(Form d, string account, decimal debit, decimal credit)
+    {
+        Client.Fill(d, "Hesap", account); Client.Click(d, "Hesap satırı ekle");
+        var g = Grid(d); var row = g.Rows[g.Rows.Count - 1]; row.Cells[5].Value = debit; row.Cells[6].Value = credit;
+    }
+
+    [Fact]
+    public void AJournalOfTwoLinesIsPostedAfterTheUnbalancedOneIsRefusedAndShowsInTheLedgerAndTrialBalance()
+    {
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            var shown = new List<string>(); string number = null;
+            c.Answer(d =>
+            {
+                number = ((TextBox)Client.Input(d, "Fiş numarası")).Text;
+                Line(d, "770 Gider", 100, 0); Line(d, "100 Kasa", 0, 90); Client.Fill(d, "Fiş açıklaması", "Kira");
+                Client.Click(d, "Fişi kaydet");
+                Grid(d).Rows[1].Cells[6].Value = 100m; Client.Click(d, "Fişi kaydet");
+            }).Answer(Read(shown)).Answer(Read(shown));
+            c.Do(() => { Nav(c, "Hesap planı ve muhasebe fişleri"); Client.Click(c.Page, "Yeni muhasebe fişi"); });
+            Assert.Equal(2, shown.Count);
+            Assert.Equal("İşlem kaydedilmedi: Fişin TL borç ve alacak toplamı eşit ve pozitif olmalı.", shown[0]);
+            Assert.StartsWith("Fiş kaydedildi: ", shown[1]);
+            var v = c.Data.Journals.Single();
+            Assert.Equal(number, v.Number); Assert.Equal("Kira", v.Note); Assert.Equal(DateTime.Today, v.Date.Date);
+            Assert.Equal(new[] { "770 Gider:100:0", "100 Kasa:0:100" }, v.Lines.Select(x => x.Account + ":" + x.TryDebit.ToString("0") + ":" + x.TryCredit.ToString("0")).ToArray());
+            Assert.Single(BusinessData.Load(c.DataFile).Journals);
+            c.Do(() =>
+            {
+                var list = Grid(c.Page, 1).Rows[0]; Assert.Equal(number, Cell(list, "Fiş no")); Assert.Equal("Kayıtlı", Cell(list, "Durum"));
+                // The trial balance (Mizan) and the ledger (muavin) of the expense account.
+                Client.Click(c.Page, "Mizan");
+                var trial = Grid(c.Page).Rows.Cast<DataGridViewRow>().ToDictionary(r => Convert.ToString(r.Cells[0].Value), r => Convert.ToString(Cell(r, "Net")));
+                Assert.Equal("100,00", trial["770 Gider"]); Assert.Equal("-100,00", trial["100 Kasa"]);
+                Nav(c, "Muavin / defter hareketleri"); Client.Fill(c.Page, "Hesap", "770 Gider");
+                var ledger = Grid(c.Page).Rows.Cast<DataGridViewRow>().Single();
+                Assert.Equal(number, Cell(ledger, "Belge / fiş")); Assert.Equal(100m, Convert.ToDecimal(Cell(ledger, "TL borç")));
+                Assert.Contains("TL borç 100", Client.All(c.Page).OfType<Label>().Single(x => x.Text.StartsWith("Seçili hareket toplamı")).Text);
+            });
+        }
+    }
+
+    [Fact]
+    public void ALockedPeriodRefusesAJournalDatedBeforeTheLock()
+    {
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            var shown = new List<string>();
+            c.Answer(Read(shown));
+            c.Do(() =>
+            {
+                Nav(c, "Dönem kilidi");
+                Client.All(c.Page).OfType<DateTimePicker>().Single().Value = DateTime.Today.AddDays(-1);
+                Client.Fill(c.Page, "Kapatma / yeniden açma gerekçesi", "Ay sonu"); Client.Click(c.Page, "Dönemi kilitle");
+            });
+            Assert.Equal(DateTime.Today.AddDays(-1), c.Data.LockedThrough());
+            c.Do(() => Assert.Contains(Client.All(c.Page).OfType<Label>(), x => x.Text == "Kilitli tarih: " + DateTime.Today.AddDays(-1).ToString("dd.MM.yyyy") + " ve öncesi"));
+            c.Answer(d =>
+            {
+                Client.All(d).OfType<DateTimePicker>().Single().Value = DateTime.Today.AddDays(-2);
+                Line(d, "770 Gider", 20, 0); Line(d, "100 Kasa", 0, 20); Client.Click(d, "Fişi kaydet");
+                Client.Close(d, DialogResult.Cancel);
+            }).Answer(Read(shown));
+            c.Do(() => { Nav(c, "Hesap planı ve muhasebe fişleri"); Client.Click(c.Page, "Yeni muhasebe fişi"); });
+            Assert.Equal(2, shown.Count); Assert.EndsWith(": Dönem kilitlendi.", shown[0]);
+            Assert.Equal("İşlem kaydedilmedi: Fiş tarihi kilitli döneme ait.", shown[1]);
+            Assert.Empty(c.Data.Journals);
+            Assert.Equal(DateTime.Today.AddDays(-1), BusinessData.Load(c.DataFile).LockedThrough());
+        }
+    }
+
+    [Fact]
+    public void TheDailyOverviewOfTodayShowsTheIncomeAndTheTill()
+    {
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            c.Answer(d => { Client.Fill(d, "Tutar (₺)", 100); Client.Fill(d, "Açıklama *", "Hurda satışı"); Client.Click(d, "Kaydet"); });
+            c.Do(() => { Nav(c, "Gelir / gider"); Client.Click(c.Page, "Gelir ekle"); });
+            c.Do(() =>
+            {
+                Nav(c, "Raporlar"); Client.Click(c.Page, "Günlük nakit / kart / veresiye");
+                Assert.Equal(DateTime.Today, ((DateTimePicker)Client.All(c.Page).Single(x => x.Name == "dailyReportDay")).Value.Date);
+                var text = Client.All(c.Page).Single(x => x.Name == "dailyReportText").Text;
+                Assert.Contains("Doğrudan diğer gelir: 100,00 TL", text);
+                var till = ((DataGridView)Client.All(c.Page).Single(x => x.Name == "dailyCashAccounts")).Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "Ana kasa");
+                Assert.Equal(100m, Convert.ToDecimal(Cell(till, "Giriş"))); Assert.Equal(100m, Convert.ToDecimal(Cell(till, "Kayıtlı bakiye"))); Assert.Equal("Vardiya yok", Cell(till, "Vardiya"));
+                Assert.Contains(Client.All(c.Page).OfType<Button>(), x => x.Text == "Günlük raporu kaydet" && x.Enabled);
+            });
+        }
+    }
+
+    [Fact]
+    public void TheYearEndSummaryWithAGoldPriceAndRateGivesTheZakatAndRefusesAnUnpricedStock()
+    {
+        var data = BusinessData.Seed();
+        data.RetailSale(Guid.NewGuid().ToString("N"), "Örnek müşteri", new List<CartLine> { new CartLine { Item = "ST-001", Qty = 2, Price = 150, VatRate = 20, TaxIncluded = true } }, 0, 300, 0, 300, false);
+        using (var c = new Client(data))
+        {
+            var shown = new List<string>();
+            c.Answer(Read(shown));
+            c.Do(() =>
+            {
+                Nav(c, "Yıl sonu ve zekât"); var p = c.Page;
+                Func<string, Control> named = n => Client.All(p).Single(x => x.Name == n);
+                ((NumericUpDown)named("zakatGold")).Value = 100; Assert.Equal(2.5m, ((NumericUpDown)named("zakatRate")).Value);
+                foreach (var n in new[] { "annualCostsReviewed", "zakatLunar", "zakatReviewed" }) ((CheckBox)named(n)).Checked = true;
+                var stocks = (DataGridView)named("annualStocks");
+                Assert.Equal(new[] { "ST-001", "ST-002", "ST-003" }, stocks.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => Convert.ToString(r.Cells[1].Value)).ToArray());
+                Client.Click(p, "Tek dokunuşla hesapla");
+                Assert.Contains("Zekât tahmini: 461,25 TL", named("annualResult").Text);
+                Assert.True(Client.All(p).OfType<Button>().Single(x => x.Text == "Metin olarak kaydet").Enabled);
+                // An included stock row without a unit value is refused and the result is cleared.
+                stocks.Rows[0].Cells[4].Value = 0m; Client.Click(p, "Tek dokunuşla hesapla");
+                Assert.Equal("", named("annualResult").Text);
+            });
+            Assert.Equal(new[] { ": Dahil edilen stok için pozitif güncel satış birim değeri girin." }, shown);
+        }
     }
 }

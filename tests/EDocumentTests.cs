@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using Xunit;
 
@@ -185,5 +186,114 @@ public class EDocumentTests
             Assert.Throws<InvalidOperationException>(() => new EDeliveryCoordinator(new EDeliveryStore(folder, "T2", provider.Id, true), "T1", provider, false));
         }
         finally { Directory.Delete(folder, true); }
+    }
+}
+
+// The e-document jobs through the client's own pages in --demo: the "E-belge hazırlık merkezi"
+// page and its editors, the customer card, and the local delivery queue page.
+[Collection("client")]
+public class EDocumentPageTests
+{
+    static void Choose(Control root, string label, string prefix)
+    {
+        var box = (ComboBox)Client.Input(root, label);
+        box.SelectedItem = box.Items.Cast<object>().First(x => Convert.ToString(x).StartsWith(prefix));
+    }
+    static string Problem(Form f) { string text = Client.All(f).OfType<TextBox>().First(x => x.Name == "originalError").Text; Client.Close(f, DialogResult.Cancel); return text; }
+    // The customer card puts each input in a panel with its label.
+    static void Card(Control root, string label, string value) { var l = Client.All(root).OfType<Label>().First(x => x.Text == label); l.Parent.Controls.Cast<Control>().First(x => x != l).Text = value; }
+    static DataGridView Documents(Control page) { return Client.All(page).OfType<DataGridView>().First(x => x.Columns.Count == 4 && x.Columns[0].HeaderText == "Kimlik"); }
+    static void Select(Control page, string id) { var g = Documents(page); g.CurrentCell = g.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[0].Value) == id).Cells[0]; }
+
+    [Fact]
+    public void SettingsADraftFromASaleItsCheckAndTheUnsignedUblWithoutTheSchemaPackage()
+    {
+        var d = BusinessData.Seed();
+        d.RetailSale("G1", "CR-001", new List<CartLine> { new CartLine { Item = "ST-001", Qty = 2, Price = 150, VatRate = 20, TaxIncluded = true } }, 0, 300, 0, 300, false);
+        using (var c = new Client(d))
+        {
+            c.Answer(f =>
+            {
+                Client.Fill(f, "Şirket/soyadı unvanı", "Deneme Ticaret Ltd."); Client.Fill(f, "Vergi/TCKN", "9876543210"); Client.Fill(f, "Vergi dairesi", "Kadıköy");
+                Client.Fill(f, "Adres", "Moda Cad. 1"); Client.Fill(f, "İl", "İstanbul"); Client.Fill(f, "İlçe", "Kadıköy"); Client.Click(f, "Kaydet");
+            });
+            c.Do(() => { c.Invoke("LiveNavigate", "E-belge hazırlık merkezi"); Client.Click(c.Page, "E-belge hazırlık verisi"); });
+            Assert.Equal("9876543210", c.Data.EDocumentSettings.TaxNumber);
+            Assert.Equal("Deneme Ticaret Ltd.", BusinessData.Load(c.DataFile).EDocumentSettings.LegalName);
+
+            c.Answer(f => { Client.Fill(f, "Kaynak satış / alış iadesi", "Satış / G1"); Client.Fill(f, "Belge türü", "e-Fatura"); Client.Click(f, "Taslağı oluştur"); });
+            c.Do(() => Client.Click(c.Page, "Satış belgesinden taslak oluştur"));
+            var draft = c.Data.EDocuments.Single();
+            Assert.Equal("Taslak", draft.State); Assert.Equal("G1", draft.Source);
+            c.Do(() => Assert.Equal("Taslak", Documents(c.Page).Rows[0].Cells[3].Value));
+
+            // The customer's tax number is empty: the check lists it and readiness is refused with it.
+            c.Answer(DialogResult.OK);
+            c.Do(() => { Select(c.Page, draft.Id); Client.Click(c.Page, "Belge ön kontrol"); });
+            Assert.Contains("Müşteri VKN/TCKN 10 veya 11 rakam olmalı", c.Dialogs.Last());
+            string refused = null;
+            c.Answer(f => refused = Problem(f));
+            c.Do(() => { Select(c.Page, draft.Id); Client.Click(c.Page, "Hazır/Bekliyor"); });
+            Assert.Contains("Müşteri VKN/TCKN 10 veya 11 rakam olmalı", refused);
+            Assert.Equal("Taslak", c.Data.EDocuments.Single().State);
+            c.Answer(DialogResult.OK);
+            c.Do(() => { Select(c.Page, draft.Id); Client.Click(c.Page, "İmzasız UBL XML hazırla"); });
+            Assert.EndsWith(": Önce temel kontrolleri tamamlayıp taslağı Hazır yapın.", c.Dialogs.Last());
+
+            // Completing it: the draft is closed, the customer card filled, a new draft made and marked ready.
+            c.Answer(DialogResult.Yes);
+            c.Do(() => { Select(c.Page, draft.Id); Client.Click(c.Page, "Taslağı iptal et"); });
+            Assert.Equal("Vazgeçildi", c.Data.EDocuments.Single().State);
+            c.Answer(f =>
+            {
+                Card(f, "Vergi / kimlik no (bilgi alanı)", "1234567890"); Card(f, "Vergi dairesi (bilgi alanı)", "Üsküdar");
+                Card(f, "Adres", "Çarşı Sok. 5"); Card(f, "İl", "İstanbul"); Card(f, "İlçe", "Üsküdar"); Client.Click(f, "Kaydet");
+            });
+            c.Do(() =>
+            {
+                c.Invoke("LiveNavigate", "Cari hesaplar");
+                var g = Client.All(c.Page).OfType<DataGridView>().First(x => x.Columns[0].HeaderText == "Kod");
+                var row = g.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[0].Value) == "CR-001"); g.ClearSelection(); row.Selected = true;
+                Client.Click(c.Page, "Düzenle");
+            });
+            Assert.Equal("1234567890", c.Data.Parties.Single(x => x.Id == "CR-001").TaxNumber);
+            c.Answer(f => { Client.Fill(f, "Kaynak satış / alış iadesi", "Satış / G1"); Client.Fill(f, "Belge türü", "e-Fatura"); Client.Click(f, "Taslağı oluştur"); });
+            c.Do(() => { c.Invoke("LiveNavigate", "E-belge hazırlık merkezi"); Client.Click(c.Page, "Satış belgesinden taslak oluştur"); });
+            var fresh = c.Data.EDocuments.Single(x => x.Id != draft.Id);
+            Assert.Empty(BusinessData.EDocumentIssues(fresh));
+            c.Answer(f => { Client.Fill(f, "Sevk adresi", "Depo kapısı 2"); Client.Fill(f, "Belge notu", "Hafta içi teslim"); Client.Click(f, "Sevk bilgisini kaydet"); });
+            c.Do(() => { Select(c.Page, fresh.Id); Client.Click(c.Page, "Sevk / adres / zaman düzenle"); });
+            fresh = c.Data.EDocuments.Single(x => x.Id == fresh.Id);
+            Assert.Equal("Depo kapısı 2", fresh.ShipmentAddress); Assert.Equal("Hafta içi teslim", fresh.Note); Assert.Equal("TEMELFATURA", fresh.Ubl.Profile);
+            c.Do(() => { Select(c.Page, fresh.Id); Client.Click(c.Page, "Hazır/Bekliyor"); });
+            Assert.Equal("Hazır", c.Data.EDocuments.Single(x => x.Id == fresh.Id).State);
+
+            // The unsigned UBL XML is built and its schema check reports that the official package is absent; no file is saved.
+            string schema = null;
+            c.Answer(f => { Assert.StartsWith("TST", Client.Input(f, "Belge numarası").Text); Client.Click(f, "XSD kontrol et ve imzasız XML kaydet"); Client.Close(f, DialogResult.Cancel); })
+             .Answer(f => schema = Problem(f));
+            c.Do(() => { Select(c.Page, fresh.Id); Client.Click(c.Page, "İmzasız UBL XML hazırla"); });
+            Assert.StartsWith("Resmî UBL-TR XSD paketi bulunamadı", schema);
+            Assert.StartsWith("Fatura hazırlığı tamamlanmadı: ", c.Dialogs.Last());
+        }
+    }
+
+    [Fact]
+    public void TheLocalDeliveryQueueQueuesSendsQueriesToAcceptedAndCancelsAnother()
+    {
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            var before = WireJson.Encode(c.Data);
+            c.Answer(DialogResult.OK);
+            c.Do(() => { c.Invoke("LiveNavigate", "E-belge gönderim altyapısı"); Client.Click(c.Page, "Yerel akışı dene — resmî işlem yapmaz"); });
+            string shown = c.Dialogs.Single();
+            Assert.StartsWith("Yerel altyapı testi: YEREL TEST — GİB'E GÖNDERİLMEDİ", shown);
+            Assert.Contains("Kuyruk: Kuyrukta", shown);
+            Assert.Contains("Gönderim simülasyonu: Yanıt bekliyor", shown);
+            Assert.Contains("Sonuç simülasyonu: Kabul edildi", shown);
+            Assert.Contains("İkinci belge iptal talebi: İptal onaylı", shown);
+            Assert.Equal(before, WireJson.Encode(c.Data));
+            Assert.True(Directory.Exists(Path.Combine(c.Folder, "EDeliverySimulation")));
+        }
     }
 }

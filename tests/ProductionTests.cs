@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 // Production through BusinessData as the production pages call it: recipes, work orders, material
@@ -218,5 +219,237 @@ public class ProductionTests
         Assert.True(d.OutsideOrders.Single(x => x.Id == unused.Id).Cancelled);
         Assert.Throws<ArgumentException>(() => d.CancelOutsideOrder(unused.Id));
         Assert.Throws<ArgumentException>(() => d.SendOutsideMaterial(unused.Id, "ST-001", 1, DateTime.Now, null, false));
+    }
+}
+
+// Issue 10 through the client's own pages in --demo: "Reçeteler ve iş emirleri" with its recipe,
+// work-order, needs and completion windows, the capacity page and "Fason ve dış işçilik".
+[Collection("client")]
+public class ProductionPageTests
+{
+    static DataGridView Grid(Control page, int index = 0) { return Client.All(page).OfType<DataGridView>().ElementAt(index); }
+    static DataGridView Named(Control page, string name) { return Client.All(page).OfType<DataGridView>().Single(x => x.Name == name); }
+    static object Cell(DataGridViewRow row, string column) { return row.Cells[row.DataGridView.Columns.Cast<DataGridViewColumn>().Single(x => x.HeaderText == column).Index].Value; }
+    static DataGridViewRow Row(DataGridView g, string first) { return g.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == first); }
+    static void Choose(DataGridView g, string first) { g.CurrentCell = Row(g, first).Cells[0]; }
+    // The text a user reads in the window: the error box of the "İşlem kaydedilmedi" window, else the message.
+    static string Shown(Form f) { var box = Client.All(f).OfType<TextBox>().FirstOrDefault(x => x.Name == "originalError"); return box != null ? box.Text : Client.TextOf(f); }
+    static Action<Form> Read(List<string> into) { return f => { into.Add(f.Text + ": " + Shown(f)); Client.Close(f, DialogResult.OK); }; }
+    static void Nav(Client c, string page) { c.Invoke("LiveNavigate", page); }
+
+    static BusinessData Table()
+    {
+        var d = BusinessData.Seed();
+        d.Items.Add(new ItemCard { Id = "ST-010", Name = "Masa (örnek)", Barcode = "8690000000103", Price = 1000, Unit = "Adet" });
+        return d;
+    }
+    // The table of two materials (2 cables, 10 sheets with 10 % waste), published, and work orders for the given quantities.
+    static BusinessData Shop(params decimal[] orders)
+    {
+        var d = Table();
+        var recipe = d.CreateRecipe("Masa", "ST-010", 1, new List<RecipeLine> {
+            new RecipeLine { Item = "ST-001", Qty = 2, UnitCost = 10 },
+            new RecipeLine { Item = "ST-003", Qty = 10, WastePercent = 10, UnitCost = 5 } });
+        d.PublishRecipe(recipe.Id);
+        foreach (var qty in orders) d.PlanProduction(recipe.Id, qty, "Merkez", "Merkez", new DateTime(2030, 1, 11), "Montaj", null);
+        d.Validate();
+        return d;
+    }
+
+    static void Component(Form d, string item, decimal qty, decimal waste, decimal cost)
+    {
+        Client.Fill(d, "Bileşen / hammadde", item); Client.Click(d, "Bileşen ekle");
+        var row = Grid(d).Rows[Grid(d).Rows.Count - 1]; row.Cells[2].Value = qty; row.Cells[3].Value = waste; row.Cells[4].Value = cost;
+    }
+
+    [Fact]
+    public void ARecipeOfTwoMaterialsIsSavedAndPublishedAndAWorkOrderForFiveIsPlanned()
+    {
+        using (var c = new Client(Table()))
+        {
+            var shown = new List<string>();
+            // Without a name the draft is refused and the editor stays open; with it the draft is saved.
+            c.Answer(d =>
+            {
+                Client.Fill(d, "Üretilecek mamul", "ST-010 | Masa (örnek)");
+                Component(d, "ST-001 | USB-C kablo (örnek)", 2, 0, 10); Component(d, "ST-003 | A4 kağıt (örnek)", 10, 10, 5);
+                Client.Click(d, "Taslak reçeteyi kaydet");
+                Client.Fill(d, "Reçete adı", "Masa"); Client.Click(d, "Taslak reçeteyi kaydet");
+            }).Answer(Read(shown)).Answer(Read(shown));
+            c.Do(() => { Nav(c, "Reçeteler ve iş emirleri"); Client.Click(c.Page, "Yeni reçete"); });
+            Assert.Equal(2, shown.Count);
+            Assert.StartsWith("İşlem kaydedilmedi: Reçete: farklı mamul/hammaddeler", shown[0]);
+            var recipe = c.Data.Recipes.Single();
+            Assert.StartsWith(": Reçete taslağı kaydedildi. Ayrı incelemeden sonra yayınlayın: " + recipe.Id, shown[1]);
+            Assert.Equal("Masa", recipe.Name); Assert.Equal("ST-010", recipe.Product); Assert.False(recipe.Published);
+            Assert.Equal(new[] { "ST-001:2:0:10", "ST-003:10:10:5" }, recipe.Lines.Select(x => x.Item + ":" + x.Qty.ToString("0.##") + ":" + x.WastePercent.ToString("0.##") + ":" + x.UnitCost.ToString("0.##")).ToArray());
+            c.Do(() =>
+            {
+                var recipes = Grid(c.Page); Assert.Equal("Taslak", Cell(Row(recipes, recipe.Id), "Durum"));
+                Choose(recipes, recipe.Id); Client.Click(c.Page, "Yayınla");
+                Assert.Equal("Yayınlandı", Cell(Row(Grid(c.Page), recipe.Id), "Durum"));
+            });
+            c.Answer(d => { Client.Fill(d, "Üretilecek mamul miktarı", 5); Client.Fill(d, "İş merkezi / makine", "Montaj"); Client.Click(d, "İş emrini kaydet"); });
+            c.Do(() => Client.Click(c.Page, "İş emri planla"));
+            var job = c.Data.ProductionJobs.Single();
+            Assert.Equal(5m, job.Qty); Assert.Equal(recipe.Id, job.Recipe); Assert.Equal("Montaj", job.Center); Assert.Equal("Merkez", job.From);
+            c.Do(() => { var row = Row(Grid(c.Page, 1), job.Id); Assert.Equal("Planlandı", Cell(row, "Durum")); Assert.Equal("Masa (örnek)", Cell(row, "Mamul")); });
+            Assert.True(BusinessData.Load(c.DataFile).Recipes.Single().Published);
+        }
+    }
+
+    [Fact]
+    public void TheNeedsOfTheOrderShowTheShortMaterialAndMakeAPurchaseDraft()
+    {
+        var data = Shop(5); var job = data.ProductionJobs.Single().Id;
+        using (var c = new Client(data))
+        {
+            c.Do(() =>
+            {
+                Nav(c, "Reçeteler ve iş emirleri"); Choose(Grid(c.Page, 1), job); Client.Click(c.Page, "Malzeme ihtiyacı / rezervasyon");
+                var needs = Grid(c.Page);
+                Assert.Equal(0m, Convert.ToDecimal(Cell(Row(needs, "USB-C kablo (örnek)"), "Eksik miktar")));
+                var paper = Row(needs, "A4 kağıt (örnek)");
+                Assert.Equal(55m, Convert.ToDecimal(Cell(paper, "Toplam ihtiyaç"))); Assert.Equal(30m, Convert.ToDecimal(Cell(paper, "Depo stoğu"))); Assert.Equal(25m, Convert.ToDecimal(Cell(paper, "Eksik miktar")));
+                Client.Click(c.Page, "Çok seviyeli ihtiyaç / satın alma");
+                var plan = Named(c.Page, "multiLevelNeeds");
+                Assert.Equal(25m, Convert.ToDecimal(Cell(plan.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(Cell(r, "Ürün kodu")) == "ST-003"), "Satın alma önerisi")));
+            });
+            string number = null; List<string> lines = null;
+            c.Answer(d =>
+            {
+                number = ((TextBox)Client.Input(d, "Talep numarası")).Text;
+                lines = Grid(d).Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value + ":" + Convert.ToDecimal(r.Cells[3].Value).ToString("0.##")).ToList();
+                Client.Fill(d, "Bu talebin tedarikçisi", "CR-002 | Örnek tedarikçi"); Client.Click(d, "Taslak alış talebini kaydet");
+            });
+            c.Do(() => Client.Click(c.Page, "Eksiklerden alış talebi hazırla"));
+            Assert.Equal(new[] { "ST-003:25" }, lines);
+            var draft = c.Data.Plans.Single();
+            Assert.Equal(number, draft.Number); Assert.Equal("Alış", draft.Kind); Assert.Equal("Talep", draft.Stage); Assert.False(draft.Approved); Assert.Equal("CR-002", draft.Party);
+            Assert.Equal(25m, draft.Lines.Single(x => x.Item == "ST-003").Qty);
+            Assert.Single(BusinessData.Load(c.DataFile).Plans);
+        }
+    }
+
+    [Fact]
+    public void TheCapacityPlanOfAWeekLeavesTheExceptionDayEmpty()
+    {
+        // Monday 7 January 2030 to Friday 11 January; on Tuesday the Montaj centre is closed for maintenance.
+        var data = Shop(5); var job = data.ProductionJobs.Single().Id;
+        using (var c = new Client(data))
+        {
+            var status = new List<string>();
+            c.Answer(d =>
+            {
+                Assert.Equal("Montaj", ((ComboBox)Client.Input(d, "İş merkezi")).Text);
+                var day = Client.All(d).OfType<DateTimePicker>().Single(); Client.Fill(d, "O gün kullanılabilir dakika", 0);
+                day.Value = new DateTime(2030, 1, 12); Client.Click(d, "Günü ekle / güncelle");
+                status.Add(Client.All(d).OfType<Label>().Last().Text); Assert.Equal(0, Grid(d).Rows.Count);
+                day.Value = new DateTime(2030, 1, 8); Client.Click(d, "Günü ekle / güncelle");
+                Assert.Equal(1, Grid(d).Rows.Count); Client.Click(d, "Bu senaryoya uygula");
+            });
+            c.Do(() =>
+            {
+                Nav(c, "Reçeteler ve iş emirleri"); Client.Click(c.Page, "Kapasite ve takvim");
+                var pickers = Client.All(c.Page).OfType<DateTimePicker>().ToList();
+                pickers[1].Value = new DateTime(2030, 1, 11); pickers[0].Value = new DateTime(2030, 1, 7);
+                var row = Row(Named(c.Page, "capacityInputs"), "False"); Assert.Equal(job, row.Cells[1].Value);
+                row.Cells[0].Value = true; row.Cells[5].Value = 1500m;
+                Client.Click(c.Page, "Tatil / bakım / günlük süre ayarla");
+                Client.Click(c.Page, "Seçilenlerle kapasiteyi hesapla");
+                var days = Named(c.Page, "capacityDays").Rows.Cast<DataGridViewRow>().ToDictionary(r => Convert.ToString(r.Cells[0].Value), r => Convert.ToDecimal(Cell(r, "Kapasite dk")));
+                Assert.Equal(new[] { "07.01.2030", "08.01.2030", "09.01.2030", "10.01.2030", "11.01.2030" }, days.Keys.ToArray());
+                Assert.Equal(0m, days["08.01.2030"]); Assert.Equal(480m, days["07.01.2030"]);
+                Assert.Equal(new[] { "07.01.2030", "09.01.2030", "10.01.2030", "11.01.2030" }, Named(c.Page, "capacitySlices").Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[0].Value)).ToArray());
+                var planned = Row(Named(c.Page, "capacityJobs"), job);
+                Assert.Equal(1500m, Convert.ToDecimal(Cell(planned, "Yerleşen dk"))); Assert.Equal("Hedef içinde", Cell(planned, "Hedef riski"));
+            });
+            Assert.Equal(new[] { "Planın başlangıç ve bitiş tarihleri arasında bir gün seçin." }, status);
+        }
+    }
+
+    [Fact]
+    public void AnOrderIsCancelledAndAnotherCompletedAfterTheirReviews()
+    {
+        var data = Shop(5, 1); var five = data.ProductionJobs[0].Id; var one = data.ProductionJobs[1].Id;
+        using (var c = new Client(data))
+        {
+            var shown = new List<string>(); var changes = new List<string>(); string kind = null;
+            // The order for 5 needs 55 sheets where 30 are in stock: refused before any review, then cancelled after its review.
+            c.Answer(d => { Client.Click(d, "Üretimi ve maliyeti kaydet"); Client.Close(d, DialogResult.Cancel); }).Answer(Read(shown))
+             .Answer(d => { kind = Client.All(d).OfType<Label>().Single(x => x.Name == "reviewIdentity").Text; Client.Click(d, "Onayla ve kaydet"); });
+            c.Do(() =>
+            {
+                Nav(c, "Reçeteler ve iş emirleri"); Choose(Grid(c.Page, 1), five); Client.Click(c.Page, "Üretimi tamamla");
+                Choose(Grid(c.Page, 1), five); Client.Click(c.Page, "İş emrini iptal et");
+                Assert.Equal("İptal", Cell(Row(Grid(c.Page, 1), five), "Durum"));
+            });
+            Assert.Equal(1, shown.Count); Assert.StartsWith("Üretim tamamlama: İş emri için ayrılmış yeterli malzeme yok", shown[0]);
+            Assert.Contains("İş emri: " + five, kind);
+            Assert.True(c.Data.ProductionJobs.Single(x => x.Id == five).Cancelled);
+            // The order for 1 with its labour and overhead: the review shows the stock changes, then it is saved.
+            c.Answer(d => { Client.Fill(d, "Toplam işçilik maliyeti", 100); Client.Fill(d, "Toplam genel gider payı", 50); Client.Fill(d, "Gerçekleşen çalışma süresi (dakika)", 90); Client.Click(d, "Üretimi ve maliyeti kaydet"); })
+             .Answer(d => { changes.AddRange(Named(d, "reviewStocks").Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value + ":" + Convert.ToDecimal(r.Cells[6].Value).ToString("0.##"))); Client.Click(d, "Onayla ve kaydet"); });
+            c.Do(() =>
+            {
+                Choose(Grid(c.Page, 1), one); Client.Click(c.Page, "Üretimi tamamla");
+                Assert.Equal("Tamamlandı", Cell(Row(Grid(c.Page, 1), one), "Durum"));
+            });
+            Assert.Equal(new[] { "ST-001:-2", "ST-003:-11", "ST-010:1" }, changes.OrderBy(x => x).ToArray());
+            var d0 = c.Data;
+            Assert.Equal(1m, d0.Stock("ST-010", "Merkez")); Assert.Equal(40m, d0.Stock("ST-001", "Merkez")); Assert.Equal(19m, d0.Stock("ST-003", "Merkez"));
+            var done = d0.ProductionJobs.Single(x => x.Id == one);
+            Assert.Equal(100m, done.LaborCost); Assert.Equal(50m, done.OverheadCost); Assert.Equal(75m, done.MaterialCost);
+            Assert.Equal(1m, BusinessData.Load(c.DataFile).Stock("ST-010", "Merkez"));
+        }
+    }
+
+    [Fact]
+    public void ASubcontractOrderIsSentAndReceivedWithItsFee()
+    {
+        using (var c = new Client(Shop()))
+        {
+            var shown = new List<string>(); string number = null;
+            c.Answer(d =>
+            {
+                number = ((TextBox)Client.Input(d, "Fason no")).Text;
+                Client.Fill(d, "Tedarikçi", "CR-002 | Örnek tedarikçi"); Client.Fill(d, "Toplam mamul miktarı", 2); Client.Fill(d, "Dış işçilik gider hesabı", "770 Gider");
+                Client.Fill(d, "Toplam dış işçilik bedel sınırı (0: girilmedi)", 500); Client.Fill(d, "Sözleşme notu", "Masa fasonu"); Client.Click(d, "Sözleşmeyi kaydet");
+            });
+            c.Do(() => { Nav(c, "Fason ve dış işçilik"); Client.Click(c.Page, "Yeni fason sözleşmesi"); });
+            var order = c.Data.OutsideOrders.Single();
+            Assert.Equal(number, order.Number); Assert.Equal("CR-002", order.Supplier); Assert.Equal(2m, order.Qty); Assert.Equal(500m, order.AgreedFee);
+            // The planned materials go out: 4 cables and 22 sheets (2 tables, 10 % waste on the sheets).
+            c.Do(() => Assert.Equal(new[] { "ST-001:4", "ST-003:22" }, Grid(c.Page).Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value + ":" + Convert.ToDecimal(Cell(r, "Plan ihtiyaç")).ToString("0.##")).ToArray()));
+            foreach (var send in new[] { Tuple.Create("ST-001", 4m), Tuple.Create("ST-003", 22m) })
+            {
+                c.Answer(d => { Client.Fill(d, "Miktar", send.Item2); Client.Click(d, "Depo hareketini kaydet"); });
+                c.Do(() => { Choose(Grid(c.Page), send.Item1); Client.Click(c.Page, "Seçili malzemeyi sevk et"); });
+            }
+            c.Do(() => Assert.Equal(22m, Convert.ToDecimal(Cell(Row(Grid(c.Page), "ST-003"), "Firmada kalan"))));
+            Assert.Equal(38m, c.Data.Stock("ST-001", "Merkez")); Assert.Equal(8m, c.Data.Stock("ST-003", "Merkez"));
+            // The product comes back with its fee; a fee above the agreed limit is refused first.
+            c.Answer(d =>
+            {
+                Assert.Equal(2m, ((NumericUpDown)Client.Input(d, "Dönen mamul miktarı")).Value);
+                Client.Fill(d, "Bu partinin dış işçilik bedeli / TL", 600); Client.Fill(d, "Tedarikçi belge / açıklama referansı", "İrsaliye 7");
+                Client.Click(d, "Mamul ve bedeli birlikte kaydet");
+                Client.Fill(d, "Bu partinin dış işçilik bedeli / TL", 300); Client.Click(d, "Mamul ve bedeli birlikte kaydet");
+            }).Answer(Read(shown));
+            c.Do(() =>
+            {
+                Client.Click(c.Page, "Kısmi / tam mamul dönüşü");
+                Assert.Contains(Client.All(c.Page).OfType<Label>(), x => x.Text.StartsWith("Mamul: 2 / 2 · dış işçilik: 300,00 TL"));
+            });
+            Assert.Equal(new[] { "İşlem kaydedilmedi: Mamul dönüşü kalan miktarı veya girilmiş sözleşme bedelini aşamaz." }, shown);
+            var data = c.Data;
+            Assert.Equal(2m, data.Stock("ST-010", "Merkez")); Assert.Equal(2m, data.OutsideReceived(order.Id)); Assert.Equal(300m, data.OutsideFees(order.Id));
+            var job = data.ProductionJobs.Single(x => x.OutsideOrder == order.Id);
+            Assert.Equal(300m, job.LaborCost);
+            var fee = data.Journals.Single(x => x.OutsideBatch == job.Id);
+            Assert.Equal("770 Gider", fee.Lines[0].Account); Assert.Equal(300m, fee.Lines[0].TryDebit);
+            Assert.Equal(300m, BusinessData.Load(c.DataFile).OutsideFees(order.Id));
+            c.Do(() => { Nav(c, "Fason ve dış işçilik"); Assert.Equal("Mamul tamamlandı", Cell(Row(Grid(c.Page), order.Id), "Durum")); });
+        }
     }
 }

@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // The till: a sale reviewed and committed as the payment window does (TradeReview), returns,
@@ -171,5 +175,341 @@ public class SaleTests
         Assert.Contains("kasiyer", store.List().First(x => x.Sale.Id == dropped.Id).Error);
         Assert.Throws<InvalidOperationException>(() => store.Abandon(sale.Id, "kasiyer"));
         Directory.Delete(dir, true);
+    }
+}
+
+// Issue 7 through the client's own pages, with the windows they open answered: in --demo the till
+// ("Barkodlu satış"), returns ("Satış iadeleri"), purchase returns ("Alış iadeleri") and parked carts;
+// signed in to a server in this process, the offline sale queue ("Çevrimdışı satış kuyruğu").
+[Collection("client")]
+public class SalePageTests
+{
+    const string Role = "Yönetici";
+
+    // The sample data with the two items of the till test's VAT rates.
+    static BusinessData Shop()
+    {
+        var d = BusinessData.Seed();
+        var cable = d.Items.First(x => x.Id == "ST-001"); cable.VatRate = 20; cable.TaxIncluded = true;
+        d.Items.First(x => x.Id == "ST-002").VatRate = 10;
+        return d;
+    }
+
+    static void Scan(Control page, string code)
+    {
+        Client.All(page).OfType<BarcodeInput>().Single().Text = code;
+        Client.Click(page, "Barkodu ekle (Enter / Tab)");
+    }
+
+    static DataGridView Grid(Control root, string column)
+    {
+        return Client.All(root).OfType<DataGridView>().Single(g => g.Columns.Contains(column));
+    }
+
+    static void Pick(DataGridView g, Func<DataGridViewRow, bool> row)
+    {
+        var r = g.Rows.Cast<DataGridViewRow>().Single(row);
+        g.ClearSelection(); g.CurrentCell = r.Cells[0]; r.Selected = true;
+    }
+
+    static void Choose(Control root, string label, string prefix)
+    {
+        var box = (ComboBox)Client.Input(root, label);
+        box.SelectedItem = box.Items.Cast<object>().Single(x => Convert.ToString(x).StartsWith(prefix));
+    }
+
+    // A till button, whose text the cashier shortcuts end with " · F<n>" or a line "F<n>".
+    static void Press(Control page, string text)
+    {
+        Client.All(page).OfType<Button>().Single(b => b.Text.Trim() == text || b.Text.StartsWith(text + " · ") || b.Text.StartsWith(text + "\n")).PerformClick();
+    }
+
+    static readonly Action<Form> Confirm = f => Client.Click(f, "Onayla ve kaydet");
+
+    [Fact]
+    public void TwoItemsSoldByBarcodeWithADiscountPaidSplitShowTheReceiptAndLowerTheStock()
+    {
+        using (var c = new Client(Shop()))
+        {
+            string receipt = null;
+            c.Answer(f => { Client.Fill(f, "Ödeme şekli", "Parçalı ödeme"); Client.Fill(f, "Nakit ödeme payı", 300); Client.Click(f, "Satışı kaydet"); })
+             .Answer(Confirm)
+             .Answer(f => { receipt = Client.All(f).OfType<TextBox>().First().Text; Client.Close(f, DialogResult.OK); });
+            c.Do(() =>
+            {
+                c.Invoke("LiveNavigate", "Barkodlu satış");
+                var page = c.Page;
+                Scan(page, "8690000000011"); Scan(page, "8690000000011"); Scan(page, "8690000000028");
+                c.Get<NumericUpDown>("discount").Value = 10;
+                // 2 x 150 incl. 20% less 10% = 270; 325 excl. 10% less 10% = 292.50 + 29.25.
+                Assert.Equal("Ödenecek toplam   591,75 ₺", c.Get<Label>("sum").Text);
+                var vat = c.Get<Label>("saleTaxBreakdown").Text;
+                Assert.Contains("KDV %10: 29,25 ₺", vat); Assert.Contains("KDV %20: 45,00 ₺", vat);
+                Press(page, "Diğer ödeme / veresiye");
+                Assert.Equal(0, c.Get<DataGridView>("grid").Rows.Count);
+            });
+            Assert.Equal(3, c.Dialogs.Count);
+            Assert.StartsWith("Satışı tamamla / ödeme dağılımı: ", c.Dialogs[0]);
+            Assert.StartsWith("Ticari işlemi kontrol edin: ", c.Dialogs[1]);
+            Assert.StartsWith("Satış kaydedildi. Para üstü: 0,00 ₺", receipt);
+            Assert.Contains("KDV %10: matrah 292,50 / KDV 29,25 TL", receipt);
+            Assert.Contains("KDV %20: matrah 225,00 / KDV 45,00 TL", receipt);
+            Assert.Contains("Nakit: 300,00 TL", receipt); Assert.Contains("Kart kaydı (POS çekimi değildir): 291,75 TL", receipt);
+            foreach (var d in new[] { c.Data, BusinessData.Load(c.DataFile) })
+            {
+                Assert.Equal(40m, d.Stock("ST-001", "Merkez")); Assert.Equal(17m, d.Stock("ST-002", "Merkez"));
+                Assert.Equal(591.75m, d.Entries.Where(x => x.Type == "Satış").Sum(x => x.Amount));
+                Assert.Equal(300m, d.CardBalance("100 Kasa")); Assert.Equal(291.75m, d.CardBalance("108 POS Alacağı"));
+                Assert.Equal(0m, d.PartyBalance("CR-001"));
+            }
+        }
+    }
+
+    [Fact]
+    public void AQuantityAboveStockIsRefusedAtTheTill()
+    {
+        var data = Shop(); data.Items.First(x => x.Id == "ST-002").Opening = 1;
+        using (var c = new Client(data))
+        {
+            c.Answer(DialogResult.OK).Answer(DialogResult.OK);
+            c.Do(() =>
+            {
+                c.Invoke("LiveNavigate", "Barkodlu satış");
+                var page = c.Page;
+                Scan(page, "8690000000028"); Scan(page, "8690000000028");
+                var grid = c.Get<DataGridView>("grid"); grid.CurrentCell = grid.Rows[0].Cells[0];
+                Press(page, "Adet +");
+                Assert.Equal(1, grid.Rows.Count); Assert.Equal(1m, Convert.ToDecimal(grid.Rows[0].Cells[1].Value));
+            });
+            Assert.Equal(new[] { ": Yeterli stok yok.", ": Stok sınırı aşılamaz." }, c.Dialogs.Select(x => x.Substring(x.IndexOf(": "))).ToArray());
+            Assert.Empty(c.Data.Entries);
+        }
+    }
+
+    [Fact]
+    public void OneItemOfTheSaleIsReturnedWithACashRefund()
+    {
+        var d = Shop(); string batch = Guid.NewGuid().ToString("N");
+        var lines = d.Items.Where(x => x.Id != "ST-003").Select(x => new CartLine { Item = x.Id, Qty = x.Id == "ST-001" ? 2 : 1, Price = x.Price, VatRate = x.VatRate, TaxIncluded = x.TaxIncluded }).ToList();
+        d = TradeReview.Sale(d, Role, batch, "CR-001", lines, 0, 657.5m, 0, 657.5m, false).Commit(d);
+        string cable = d.Entries.Single(x => x.Group == batch && x.Item == "ST-001").Id, mouse = d.Entries.Single(x => x.Group == batch && x.Item == "ST-002").Id;
+        // The mouse came back in full before.
+        d = TradeReview.Prepare(d, Role, "Satış iadesi", next => next.AddReturn(mouse, 1, null, "", false)).Commit(d);
+        using (var c = new Client(d))
+        {
+            c.Answer(f =>
+            {
+                Client.Fill(f, "İade miktarı", 1); Client.Fill(f, "İade şekli", "Cari alacağı kadar nakit geri ödeme yapıldı");
+                Client.Fill(f, "İade açıklaması", "Kutusu açılmamış"); Client.Click(f, "İadeyi kaydet");
+            }).Answer(Confirm).Answer(DialogResult.OK).Answer(DialogResult.OK);
+            c.Do(() =>
+            {
+                c.Invoke("LiveNavigate", "Satış iadeleri");
+                var g = Grid(c.Page, "İade edilebilir");
+                Assert.Equal(2m, Convert.ToDecimal(g.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == cable).Cells[4].Value));
+                Pick(g, r => (string)r.Cells[0].Value == cable);
+                Client.Click(c.Page, "Seçili satıştan iade oluştur");
+                // The page is shown anew: one cable left to return; the mouse has none left.
+                g = Grid(c.Page, "İade edilebilir");
+                Assert.Equal(1m, Convert.ToDecimal(g.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == cable).Cells[4].Value));
+                Pick(g, r => (string)r.Cells[0].Value == mouse);
+                Client.Click(c.Page, "Seçili satıştan iade oluştur");
+            });
+            Assert.Equal(4, c.Dialogs.Count);
+            Assert.StartsWith("Satış iadesi: ", c.Dialogs[0]); Assert.StartsWith("Ticari işlemi kontrol edin: ", c.Dialogs[1]);
+            Assert.EndsWith(": İade kaydedildi.", c.Dialogs[2]); Assert.EndsWith(": Bu satışın tamamı iade edilmiş.", c.Dialogs[3]);
+            var after = BusinessData.Load(c.DataFile);
+            var back = after.Entries.Single(x => x.Type == "Satış iadesi" && x.ReturnOf == cable);
+            Assert.Equal(150m, back.Amount); Assert.Equal("Kutusu açılmamış", back.Note);
+            Assert.Equal(41m, after.Stock("ST-001", "Merkez")); Assert.Equal(1m, after.RemainingReturn(cable));
+            Assert.Equal(150m, after.Entries.Single(x => x.Type == "İade ödemesi").Amount);
+            Assert.Equal(507.5m, after.CardBalance("100 Kasa"));
+        }
+    }
+
+    [Fact]
+    public void APurchaseReturnAndTheSupplierRefundAreRecordedFromTheirPage()
+    {
+        var d = Shop();
+        var buy = new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Alış", Date = DateTime.Now, Party = "Örnek tedarikçi", Item = "ST-003", Qty = 4, Price = 120, VatRate = 20, TaxIncluded = true, To = "Merkez" };
+        var pay = new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Ödeme", Date = DateTime.Now, Party = "Örnek tedarikçi", Amount = 480, FinanceAccount = "100 Kasa" };
+        d = TradeReview.Prepare(d, Role, "Alış", next => { next.Post(buy); next.Post(pay); }).Commit(d);
+        using (var c = new Client(d))
+        {
+            c.Answer(f => { Client.Fill(f, "İade miktarı", 1); Client.Fill(f, "İade açıklaması", "Kusurlu"); Client.Click(f, "İadeyi kaydet"); })
+             .Answer(Confirm).Answer(DialogResult.OK)
+             .Answer(f => { Choose(f, "Tahsilat hesabı", "102 Banka"); Client.Fill(f, "Alınan tutar", 120); Client.Click(f, "Tahsilatı kaydet"); })
+             .Answer(Confirm).Answer(DialogResult.OK).Answer(DialogResult.OK);
+            string returnId = null;
+            c.Do(() =>
+            {
+                c.Invoke("LiveNavigate", "Alış iadeleri");
+                var purchases = Grid(c.Page, "Tedarikçi");
+                Pick(purchases, r => (string)r.Cells[0].Value == buy.Id);
+                Client.Click(c.Page, "İade oluştur");
+                var returns = Grid(c.Page, "İade kimliği");
+                Assert.Equal(3m, Convert.ToDecimal(Grid(c.Page, "Tedarikçi").Rows[0].Cells[6].Value));
+                returnId = (string)returns.Rows.Cast<DataGridViewRow>().Single().Cells[0].Value;
+                Assert.Equal("Kayıtlı", returns.Rows[0].Cells[5].Value);
+                Pick(returns, r => true);
+                Client.Click(c.Page, "Tedarikçiden para tahsil et");
+                // Nothing is left to collect.
+                Pick(Grid(c.Page, "İade kimliği"), r => true);
+                Client.Click(c.Page, "Tedarikçiden para tahsil et");
+            });
+            Assert.Equal(7, c.Dialogs.Count);
+            Assert.StartsWith("Alış iadesi: ", c.Dialogs[0]); Assert.Contains(": Alış iadesi kaydedildi: " + returnId, c.Dialogs[2]);
+            Assert.StartsWith("Tedarikçiden iade tahsilatı: ", c.Dialogs[3]); Assert.Contains("Tahsil edilebilir: 120,00 ₺", c.Dialogs[3]);
+            Assert.Contains(": Tedarikçiden iade tahsilatı kaydedildi: ", c.Dialogs[5]);
+            Assert.EndsWith(": Bu iade için tahsil edilebilir tedarikçi alacağı yok.", c.Dialogs[6]);
+            var after = BusinessData.Load(c.DataFile);
+            Assert.Equal(33m, after.Stock("ST-003", "Merkez"));
+            Assert.Equal(3m, after.RemainingPurchaseReturn(buy.Id)); Assert.Equal(0m, after.RemainingSupplierRefund(returnId));
+            Assert.Equal("Kusurlu", after.Entries.Single(x => x.Id == returnId).Note);
+            Assert.Equal(120m, after.CardBalance("102 Banka")); Assert.Equal(0m, after.PartyBalance("CR-002"));
+        }
+    }
+
+    [Fact]
+    public void ACartIsParkedAndResumed()
+    {
+        using (var c = new Client(Shop()))
+        {
+            c.Answer(DialogResult.OK);
+            c.Do(() =>
+            {
+                c.Invoke("LiveNavigate", "Barkodlu satış");
+                Press(c.Page, "Beklet");
+                Scan(c.Page, "8690000000011"); Scan(c.Page, "8690000000011"); c.Get<NumericUpDown>("discount").Value = 5;
+                Press(c.Page, "Beklet");
+                Assert.Equal(0, c.Get<DataGridView>("grid").Rows.Count); Assert.Equal(0m, c.Get<NumericUpDown>("discount").Value);
+            });
+            Assert.EndsWith(": Bekletecek ürün yok.", c.Dialogs.Single());
+            var parked = BusinessData.Load(c.DataFile).Drafts.Single();
+            Assert.Equal(5m, parked.Discount); Assert.Equal(2m, parked.Lines.Single(x => x.Item == "ST-001").Qty);
+            c.Answer(f =>
+            {
+                var g = Client.All(f).OfType<DataGridView>().Single();
+                Assert.Equal(parked.Id, g.Rows[0].Cells[0].Value);
+                Pick(g, r => true); Client.Click(f, "Seçili sepete devam et");
+            });
+            c.Do(() =>
+            {
+                Press(c.Page, "Bekleyenler");
+                var grid = c.Get<DataGridView>("grid");
+                Assert.Equal(1, grid.Rows.Count); Assert.Equal(2m, Convert.ToDecimal(grid.Rows[0].Cells[1].Value));
+                Assert.Equal(5m, c.Get<NumericUpDown>("discount").Value);
+                Assert.Equal("Ödenecek toplam   285,00 ₺", c.Get<Label>("sum").Text);
+            });
+            Assert.StartsWith("Bekleyen satışlar: ", c.Dialogs.Last());
+            Assert.Empty(BusinessData.Load(c.DataFile).Drafts);
+        }
+    }
+
+    // Mono's WindowsFormsSynchronizationContext posts through a control of the first thread that
+    // made one: after an earlier client of this process, an await in a handler of this client would
+    // never come back. The handlers that await are clicked with the client's own window as context.
+    sealed class WindowContext : SynchronizationContext
+    {
+        readonly Control window;
+        public WindowContext(Control window) { this.window = window; }
+        public override void Post(SendOrPostCallback d, object state) { window.BeginInvoke(d, state); }
+        public override void Send(SendOrPostCallback d, object state) { window.Invoke(d, state); }
+        public override SynchronizationContext CreateCopy() { return new WindowContext(window); }
+    }
+
+    static void ClickAwaiting(Client c, string text)
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowContext(c.App));
+        Client.Click(c.App, text);
+    }
+
+    // Polls the client (on its thread) until done holds; fails with the windows seen on time-out.
+    static void Until(Client c, Func<bool> done, string what)
+    {
+        var end = DateTime.UtcNow + Client.Timeout;
+        while (!c.Do(done))
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException(what + ": " + string.Join(" / ", c.Dialogs) + " / " + c.Do(() => string.Join(" | ", Client.All(c.App).OfType<Label>().Select(x => x.Text))));
+            Thread.Sleep(50);
+        }
+    }
+
+    [Fact]
+    public void ASaleQueuedWhileTheServerIsStoppedIsSyncedFromTheQueuePageLater()
+    {
+        const string Password = "Yonetici.2026";
+        string root = Path.Combine(Path.GetTempPath(), "sysanix-kuyruk-" + Guid.NewGuid().ToString("N"));
+        var free = new TcpListener(IPAddress.Loopback, 0); free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+        var profile = ServiceProvision.Create(root, "isletme", "Deneme İşletmesi", "yonetici", Password, port, false);
+        using (var setup = new BusinessServer(Path.Combine(root, "server.db"), true)) setup.StartTrialLocal("isletme");
+        var host = new SecureServerHost(root, false); host.Start();
+        try
+        {
+            // The shop's card and customer, recorded on the server.
+            var admin = new BusinessClient(profile); admin.Login("yonetici", Password);
+            var d = admin.Current.Data;
+            d.Items.Add(new ItemCard { Id = "ST-001", Name = "Çay bardağı", Barcode = "8690000000011", Price = 20, VatRate = 20, TaxIncluded = true, Opening = 10 });
+            d.Parties.Add(new PartyCard { Id = "CR-001", Name = "Perakende müşteri", Type = "Müşteri", Phone = "" });
+            var saved = admin.Commit(d, Guid.NewGuid().ToString("N"), admin.Current.Revision); Assert.True(saved.Ok, saved.Error);
+            using (var c = new Client(demo: false))
+            {
+                Action signIn = () =>
+                {
+                    var before = c.Do(() => c.App.Controls.Cast<Control>().ToList());
+                    c.Do(() =>
+                    {
+                        Client.Fill(c.App, "Ana bilgisayar adı / IP", "127.0.0.1"); Client.Fill(c.App, "Bağlantı noktası", port);
+                        Client.Fill(c.App, "İşletme kodu", "isletme"); Client.Fill(c.App, "Sunucu kimliği (bağlantı profilinden)", profile.Fingerprint);
+                        Client.Fill(c.App, "Kullanıcı adı", "yonetici"); Client.Fill(c.App, "Parola", Password);
+                        ClickAwaiting(c, "Giriş yap");
+                    });
+                    Until(c, () => c.Get("tabs") != null, "Giriş");
+                    // The shell (ProShell) and the sign-in page (SecureLogin) take the screen before
+                    // them off the window with Controls.Clear() and leave it undisposed; under Mono
+                    // the finalizers of those controls fail when the test process unloads.
+                    c.Do(() => { foreach (var x in before) if (x.Parent == null && !x.IsDisposed) x.Dispose(); });
+                };
+                signIn();
+                // The server stops; the cashier queues the basket on this computer.
+                host.Dispose(); host = null;
+                c.Answer(f => Client.Click(f, "Bağlantı yok: yerel kuyruğa al")).Answer(f => Client.Click(f, "Onayla ve yerel kuyruğa al")).Answer(DialogResult.OK);
+                c.Do(() =>
+                {
+                    c.Invoke("LiveNavigate", "Barkodlu satış");
+                    Scan(c.Page, "8690000000011"); Scan(c.Page, "8690000000011"); Scan(c.Page, "8690000000011");
+                    Press(c.Page, "Peşin sat");
+                    Assert.Equal(0, c.Get<DataGridView>("grid").Rows.Count);
+                });
+                Assert.StartsWith("Yerel kuyruk işlemini kontrol edin: ", c.Dialogs[1]);
+                Assert.StartsWith("Bekleyen yerel kayıt: Sepet bu bilgisayardaki şifreli kuyruğa alındı.", c.Dialogs[2]);
+                Assert.Equal(10m, c.Data.Stock("ST-001", "Merkez"));
+                // Sent while the server is still stopped: the record stays, its result unknown.
+                Action sync = () => c.Do(() =>
+                {
+                    c.Invoke("LiveNavigate", "Çevrimdışı satış kuyruğu");
+                    var g = Grid(c.Page, "Durum"); Pick(g, r => true);
+                    ClickAwaiting(c, "Seçili kaydı eşitle / sonucu doğrula");
+                });
+                c.Answer(DialogResult.OK); sync();
+                Until(c, () => c.Dialogs.Count == 4, "İlk eşitleme");
+                Assert.StartsWith("Kuyruk sonucu: 0 kayıt eşitlendi. Sonuç belirsiz: ", c.Dialogs[3]);
+                c.Do(() => Assert.Equal("Sonuç belirsiz", Grid(c.Page, "Durum").Rows[0].Cells[6].Value));
+                // The server is back (its sessions are not): the cashier signs in again and the same
+                // record is sent once; the page shows it synced.
+                host = new SecureServerHost(root, false); host.Start();
+                var shell = c.Do(() => c.App.Controls.Cast<Control>().ToList());
+                c.Invoke("LogoutRemote"); c.Do(() => shell.ForEach(x => x.Dispose()));
+                signIn();
+                c.Answer(DialogResult.OK); sync();
+                Until(c, () => c.Dialogs.Count == 5, "Eşitleme");
+                Assert.Equal("Kuyruk sonucu: 1 kayıt eşitlendi; tekrar gönderim ikinci satış oluşturmaz.", c.Dialogs[4]);
+                c.Do(() => Assert.Equal("Eşitlendi", Grid(c.Page, "Durum").Rows[0].Cells[6].Value));
+                // The page reloaded the server's data after the sync.
+                Assert.Equal(7m, c.Data.Stock("ST-001", "Merkez"));
+                Assert.Equal(60m, c.Data.Entries.Where(x => x.Type == "Satış").Sum(x => x.Amount));
+            }
+        }
+        finally { if (host != null) host.Dispose(); try { Directory.Delete(root, true); } catch { } }
     }
 }

@@ -7,7 +7,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 using Xunit;
 
 // Technical service: intake, state moves, quote, consent, bill, delivery with warranty and the
@@ -296,6 +298,156 @@ public class ServiceTests
                 Assert.False(s.Call(new ApiRequest { Op = "portal-revoke", Token = s.Admin, ServiceId = id, Password = "Yonetici-Parola-1" }).Ok);
             }
             finally { portal.Kill(); portal.WaitForExit(); portal.Dispose(); }
+        }
+    }
+}
+
+// The service jobs through the client's own pages in --demo: "Teknik servis", the case page and
+// its editors, as a user fills and clicks them.
+[Collection("client")]
+public class ServicePageTests
+{
+    static void Choose(Control root, string label, string prefix)
+    {
+        var box = (ComboBox)Client.Input(root, label);
+        box.SelectedItem = box.Items.Cast<object>().First(x => Convert.ToString(x).StartsWith(prefix));
+    }
+    // The message of ShowOperationProblem's window, which is then closed.
+    static string Problem(Form f) { string text = Client.All(f).OfType<TextBox>().First(x => x.Name == "originalError").Text; Client.Close(f, DialogResult.Cancel); return text; }
+    static bool Shows(Control page, string text) { return Client.All(page).OfType<Label>().Any(x => x.Text.Contains(text)); }
+    // Mono's open-file dialog: its file name box and Open button belong to the FileDialog that owns the form.
+    static void PickFile(Form f, string path)
+    {
+        FieldInfo ownerField = null;
+        for (var t = f.GetType(); ownerField == null && t != null; t = t.BaseType) ownerField = t.GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic);
+        var dialog = (FileDialog)ownerField.GetValue(f);
+        ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).Text = path;
+        ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).PerformClick();
+    }
+    static void OpenCase(Client c, string id)
+    {
+        c.Do(() =>
+        {
+            c.Invoke("LiveNavigate", "Teknik servis");
+            var g = Client.All(c.Page).OfType<DataGridView>().First(x => x.Columns.Count > 0 && x.Columns[0].HeaderText == "Kayıt");
+            var row = g.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[0].Value) == id); g.CurrentCell = row.Cells[0];
+            Client.Click(c.Page, "Servis işlemleri / geçmiş");
+            Assert.True(Shows(c.Page, "Servis / " + id));
+        });
+    }
+    static void SetState(Client c, string state, string note)
+    {
+        c.Answer(f => { Client.Fill(f, "İşlem durumu", state); Client.Fill(f, "İşlem notu", note); Client.Click(f, "Kaydet"); });
+        c.Do(() => Client.Click(c.Page, "İşlem durumu"));
+    }
+
+    [Fact]
+    public void APhoneIsTakenInQuotedApprovedBilledAndDeliveredWithSixMonthsWarranty()
+    {
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            // Intake: saved without a device the page shows the intake rule and keeps the window; with it the card is taken in.
+            string missing = null;
+            c.Answer(f =>
+            {
+                Choose(f, "Müşteri", "CR-001 |"); Client.Fill(f, "Seri / IMEI", "356938035643809"); Client.Fill(f, "Bildirilen arıza *", "Ekran açılmıyor");
+                Client.Click(f, "Kaydet");
+                Client.Fill(f, "Cihaz *", "Telefon"); Client.Click(f, "Kaydet");
+            }).Answer(f => missing = Problem(f));
+            c.Do(() => { c.Invoke("LiveNavigate", "Teknik servis"); Client.Click(c.Page, "Cihaz kabul"); });
+            Assert.Equal("Müşteri, cihaz (en çok 200) ve arıza (en çok 1000 karakter) gerekli.", missing);
+            var card = c.Data.Services.Single();
+            Assert.Equal("Telefon", card.Device); Assert.Equal("356938035643809", card.Serial); Assert.Equal("Kabul edildi", card.Status);
+            OpenCase(c, card.Id);
+
+            SetState(c, "İncelemede", "Arıza incelemeye alındı");
+            Assert.Equal("İncelemede", c.Data.Services.Single().Status);
+            c.Do(() => Assert.True(Shows(c.Page, "Durum: İncelemede")));
+
+            // A quote of a part and labour.
+            c.Answer(f =>
+            {
+                Client.Fill(f, "Parçalar hariç işçilik ücreti", 500m); Client.Fill(f, "İşçilik parçalar hariç KDV %", 20m);
+                Choose(f, "Stok kartı / parça", "ST-001 |"); Client.Click(f, "Seçili parçayı listeye ekle");
+                Client.Click(f, "Fiyat onayına gönder");
+            });
+            c.Do(() => Client.Click(c.Page, "Fiyat / parça"));
+            var quote = c.Data.ServiceCases.Single().Quotes.Single();
+            Assert.Equal(2, quote.Lines.Count); Assert.Equal("ST-001", quote.Lines[0].Item);
+            var labour = c.Data.Items.Single(x => x.Id == quote.Lines[1].Item);
+            Assert.True(labour.ServiceOnly); Assert.Equal(500m, labour.Price);
+            c.Do(() => Assert.True(Shows(c.Page, "Teklif 1 // " + quote.Lines.Sum(x => x.Total).ToString("N2") + " ₺ // Onay bekliyor")));
+
+            // Work before the customer's consent is refused with the page's message.
+            string early = null;
+            c.Answer(f => { Client.Fill(f, "İşlem durumu", "İşlemde"); Client.Fill(f, "İşlem notu", "Onaysız"); Client.Click(f, "Kaydet"); Client.Close(f, DialogResult.Cancel); })
+             .Answer(f => early = Problem(f));
+            c.Do(() => Client.Click(c.Page, "İşlem durumu"));
+            Assert.Equal("İşlem öncesi müşteri teklif onayını kaydedin.", early);
+
+            c.Answer(f => { Client.Fill(f, "Onay veren müşteri/yetkili", "Ayşe Yılmaz"); Client.Fill(f, "Onay kanalı", "Tel"); Client.Fill(f, "Onay notu", "Telefonda onaylandı"); Client.Click(f, "Onayı kaydet"); });
+            c.Do(() => Client.Click(c.Page, "Fiyat onayı"));
+            Assert.True(c.Data.ServiceCases.Single().Quotes.Single().Approved);
+
+            decimal stock = c.Data.Stock("ST-001", "Merkez");
+            c.Answer(f => { Client.Fill(f, "E-Fatura / fiş numarası", "SRV-F-0001"); Choose(f, "Stok çıkacak depo", "Merkez |"); Client.Click(f, "Bu kart için fatura oluştur"); });
+            c.Do(() => Client.Click(c.Page, "Faturaya dönüştür"));
+            Assert.Equal(stock - 1, c.Data.Stock("ST-001", "Merkez"));
+            Assert.Equal(quote.Lines.Sum(x => x.Total), c.Data.Entries.Where(x => x.ServiceId == card.Id).Sum(x => x.Amount));
+            c.Do(() => Assert.Contains(Client.All(c.Page).OfType<DataGridView>(), g => g.Columns[0].HeaderText == "No" && g.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells[0].Value) == "SRV-F-0001")));
+
+            SetState(c, "İşlemde", "Parça değişiyor");
+            SetState(c, "Teslime hazır", "Test edildi");
+
+            // Delivery: the open debt is refused until open-account delivery is ticked.
+            string debt = null;
+            c.Answer(f =>
+            {
+                Client.Fill(f, "Teslim alan", "Ayşe Yılmaz"); Client.Fill(f, "Garanti (ay)", 6m); Client.Click(f, "Teslimatı tamamla");
+                Client.All(f).OfType<CheckBox>().Single(x => x.Text.StartsWith("Varsa açık borçla")).Checked = true; Client.Click(f, "Teslimatı tamamla");
+            }).Answer(f => debt = Problem(f));
+            c.Do(() => Client.Click(c.Page, "Teslimat"));
+            Assert.StartsWith("Açık servis borcu var", debt);
+            var delivered = c.Data.ServiceCases.Single();
+            Assert.Equal("Teslim edildi", c.Data.Services.Single().Status);
+            Assert.Equal(6, delivered.WarrantyMonths); Assert.Equal("Ayşe Yılmaz", delivered.DeliveredTo);
+            c.Do(() => Assert.True(Shows(c.Page, "Teslim: Ayşe Yılmaz") && Shows(c.Page, "Garanti 6 ay")));
+            // The saved data file holds the same.
+            Assert.Equal("Teslim edildi", BusinessData.Load(c.DataFile).Services.Single().Status);
+
+            string slip = null;
+            c.Answer(f => { slip = Client.All(f).OfType<TextBox>().Single().Text; Client.Close(f, DialogResult.Cancel); });
+            c.Do(() => Client.Click(c.Page, "Teslimat tutanağı"));
+            Assert.StartsWith("SERVİS TESLİM BELGESİ", slip);
+            Assert.Contains("Seri / IMEI: 356938035643809", slip);
+            Assert.Contains("Belge: SRV-F-0001", slip);
+            Assert.Contains("Kaydedilen garanti süresi: 6 ay.", slip);
+        }
+    }
+
+    [Fact]
+    public void APhotoIsShrunkToAJpegAndANonPictureIsRefused()
+    {
+        var d = BusinessData.Seed();
+        var card = d.AddService("CR-001", "Telefon", "356938035643809", "Ekran açılmıyor", "Kabul edildi", "");
+        using (var c = new Client(d))
+        {
+            string large = Path.Combine(c.Folder, "buyuk.png"), text = Path.Combine(c.Folder, "not.png");
+            using (var b = new Bitmap(3000, 2000)) { using (var g = Graphics.FromImage(b)) g.Clear(Color.SteelBlue); b.Save(large, ImageFormat.Png); }
+            File.WriteAllText(text, "bu bir fotoğraf değil");
+            OpenCase(c, card.Id);
+            c.Answer(f => PickFile(f, large));
+            c.Do(() => Client.Click(c.Page, "Fotoğraf ekle"));
+            var photo = c.Data.ServiceCases.Single().Photos.Single();
+            Assert.Equal("buyuk.jpg", photo.Name);
+            using (var ms = new MemoryStream(Convert.FromBase64String(photo.Base64))) using (var img = Image.FromStream(ms))
+            { Assert.Equal(ImageFormat.Jpeg.Guid, img.RawFormat.Guid); Assert.Equal(1280, img.Width); }
+            c.Do(() => Assert.Single(Client.All(c.Page).OfType<PictureBox>()));
+
+            c.Answer(f => PickFile(f, text)).Answer(DialogResult.OK);
+            c.Do(() => Client.Click(c.Page, "Fotoğraf ekle"));
+            Assert.EndsWith(": Seçilen dosya fotoğraf olarak okunamadı; JPEG veya PNG seçin.", c.Dialogs.Last());
+            Assert.Single(c.Data.ServiceCases.Single().Photos);
         }
     }
 }

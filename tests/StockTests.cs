@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 // Stock and item cards, parties, documents, plans and definitions, through BusinessData as the
@@ -220,5 +221,292 @@ public class StockTests
         Assert.Contains("Durum: İptal", d.AuditText(e.Id));
         Assert.Equal("Cari hesap seçin.", Assert.Throws<ArgumentException>(() => d.AddEntry("Tahsilat", "", "", 75, 0, "", 0, DateTime.Today, "100 Kasa", "")).Message);
         Assert.Equal("Kayıt bulunamadı.", Assert.Throws<ArgumentException>(() => d.AuditText("yok")).Message);
+    }
+}
+
+// Issue 8 through the client's own pages in --demo: the stock, party, document, import, plan and
+// definition pages, filled and clicked as a user would, with the dialogs they open answered.
+[Collection("client")]
+public class StockPageTests
+{
+    /// <summary>The input of a card cell (CardText, CardNumber, CardChoice put the input before its label).</summary>
+    static Control Card(Control root, string label)
+    {
+        var l = Client.All(root).OfType<Label>().First(x => x.Text == label);
+        return l.Parent.Controls.Cast<Control>().First(x => x != l);
+    }
+    static DataGridView Grid(Control root, int index = 0) { return Client.All(root).OfType<DataGridView>().ElementAt(index); }
+    static List<string> Column(DataGridView g, int column) { return g.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => Convert.ToString(r.Cells[column].FormattedValue)).ToList(); }
+    /// <summary>Selects the grid row whose cell in column has this text, as a click on it would.</summary>
+    static void Pick(DataGridView g, int column, string text)
+    {
+        var row = g.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[column].Value) == text);
+        g.CurrentCell = row.Cells.Cast<DataGridViewCell>().First(c => c.Visible);
+        g.ClearSelection(); row.Selected = true;
+    }
+
+    [Fact]
+    public void ItemAndCustomerAreAddedThroughTheirCards()
+    {
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            // Stock card: an empty name is refused with the card's message, then the filled card is saved.
+            c.Answer(d =>
+            {
+                Client.Click(d, "Kaydet");
+                Card(d, "Ürün adı *").Text = "Defter"; ((NumericUpDown)Card(d, "Satış fiyatı (₺)")).Value = 45;
+                ((NumericUpDown)Card(d, "KDV oranı (%) — uygun oranı girin")).Value = 20;
+                ((NumericUpDown)Card(d, "Merkez açılış miktarı")).Value = 12;
+                Client.Click(d, "Kaydet");
+            }).Answer(DialogResult.OK);
+            c.Do(() => { c.Invoke("LiveNavigate", "Stok ve ürünler"); Client.Click(c.Page, "Yeni ürün"); });
+            Assert.Equal("İşlem yapılmadı: Ürün adı zorunludur.", c.Dialogs[1]);
+            var item = c.Data.Items.Single(x => x.Name == "Defter");
+            Assert.Equal(45m, item.Price); Assert.Equal(20m, item.VatRate); Assert.Equal("SKU000004", item.Barcode);
+            Assert.Equal(12m, c.Data.Stock(item.Id, "Merkez"));
+            c.Do(() => Assert.Contains("Defter", Column(Grid(c.Page), 2)));
+            Assert.Contains(BusinessData.Load(c.DataFile).Items, x => x.Name == "Defter");
+
+            c.Answer(d =>
+            {
+                Client.Click(d, "Kaydet");
+                Card(d, "Unvan / ad soyad *").Text = "Yeni müşteri"; Card(d, "Telefon").Text = "0555 111 22 33";
+                Client.Click(d, "Kaydet");
+            }).Answer(DialogResult.OK);
+            c.Do(() => { c.Invoke("LiveNavigate", "Cari hesaplar"); Client.Click(c.Page, "Yeni cari"); });
+            Assert.Equal("İşlem yapılmadı: Cari unvanı veya ad soyad zorunludur.", c.Dialogs[3]);
+            var party = c.Data.Parties.Single(x => x.Name == "Yeni müşteri");
+            Assert.Equal("Müşteri", party.Type); Assert.Equal("05551112233", party.Phone);
+            c.Do(() => Assert.Contains("Yeni müşteri", Column(Grid(c.Page), 1)));
+            Assert.Equal(4, c.Dialogs.Count);
+        }
+    }
+
+    [Fact]
+    public void PurchaseDocumentOfTwoLinesIsEnteredReviewedAndSaved()
+    {
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            string problem = null, reviewed = null;
+            c.Answer(d =>
+            {
+                var combos = Client.All(d).OfType<ComboBox>().ToList();
+                combos.First(x => x.Items.Contains("CR-002 | Örnek tedarikçi")).SelectedItem = "CR-002 | Örnek tedarikçi";
+                Assert.Equal("Merkez | Merkez", combos.First(x => x.Items.Contains("Şube | Şube")).Text);
+                // No line yet: the trade check shows the data's own message.
+                Client.Click(d, "Belgeyi kaydet");
+                var selector = combos.First(x => x.Items.Contains("ST-001 | USB-C kablo (örnek)"));
+                selector.SelectedItem = "ST-001 | USB-C kablo (örnek)"; Client.Click(d, "＋ Ürün satırı");
+                selector.SelectedItem = "ST-002 | Kablosuz mouse (örnek)"; Client.Click(d, "＋ Ürün satırı");
+                var g = Grid(d);
+                Assert.Equal(2, g.Rows.Count);
+                // Each changed figure asks before it updates the line.
+                g.Rows[0].Cells[3].Value = 10m; g.Rows[0].Cells[4].Value = 100m; g.Rows[0].Cells[6].Value = 20m;
+                g.Rows[1].Cells[3].Value = 4m; g.Rows[1].Cells[4].Value = 250m;
+                Assert.Equal(1200m, Convert.ToDecimal(g.Rows[0].Cells[10].Value));
+                Assert.Contains("Genel toplam: 2.200,00 ₺", Client.All(d).OfType<Label>().Select(x => x.Text).First(x => x.StartsWith("Matrah:")));
+                Client.Click(d, "Belgeyi kaydet");
+            }).Answer(f => { problem = ((TextBox)Client.All(f).First(x => x.Name == "originalError")).Text; Client.Close(f, DialogResult.OK); });
+            for (int i = 0; i < 5; i++) c.Answer(DialogResult.Yes);
+            c.Answer(f =>
+            {
+                var stocks = (DataGridView)Client.All(f).First(x => x.Name == "tradeReviewStocks");
+                reviewed = string.Join(" / ", stocks.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value + " " + r.Cells[4].Value + "→" + r.Cells[5].Value));
+                Client.Click(f, "Onayla ve kaydet");
+            }).Answer(DialogResult.OK);
+            c.Do(() => { c.Invoke("LiveNavigate", "Satın alma belgeleri"); Client.Click(c.Page, "Yeni işlem"); });
+            Assert.Equal("En az bir ürün satırı ekleyin.", problem);
+            Assert.Equal("ST-001 42→52 / ST-002 18→22", reviewed);
+            Assert.EndsWith(": Belge ve ilgili hareketler kaydedildi.", c.Dialogs.Last());
+            var d2 = c.Data;
+            var lines = d2.Entries.Where(x => x.Type == "Alış").ToList();
+            Assert.Equal(2, lines.Count); Assert.Single(lines.Select(x => x.Group).Distinct());
+            Assert.Equal(52m, d2.Stock("ST-001", "Merkez")); Assert.Equal(22m, d2.Stock("ST-002", "Merkez"));
+            Assert.Equal(-2200m, d2.PartyBalance("CR-002"));
+            c.Do(() => { Assert.Equal("Satın alma belgeleri", c.Page.Text); Assert.Equal(2, Grid(c.Page).Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow)); });
+        }
+    }
+
+    [Fact]
+    public void StockByWarehouseAndThePriceListShowTheCards()
+    {
+        var data = BusinessData.Seed();
+        data.PostDocument("Alış", "ALI-1", "CR-002", DateTime.Now, "Şube", "", new List<DocumentLine> { new DocumentLine { Item = "ST-003", Qty = 7, Price = 100 } });
+        var card = data.Items.First(x => x.Id == "ST-001"); card.Price = 120; card.VatRate = 20; card.TaxIncluded = true;
+        using (var c = new Client(data))
+        {
+            c.Do(() =>
+            {
+                c.Invoke("LiveNavigate", "Depolara göre stok");
+                var g = Grid(c.Page); Func<string> paper = () => Convert.ToDecimal(g.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "ST-003").Cells[3].Value).ToString("0.##");
+                Assert.Equal("Tüm depolar", Client.Input(c.Page, "Depo").Text); Assert.Equal("37", paper());
+                Client.Fill(c.Page, "Depo", "Şube | Şube"); Assert.Equal("7", paper());
+                Client.Fill(c.Page, "Depo", "Merkez | Merkez"); Assert.Equal("30", paper());
+                Assert.Equal(3, g.Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
+
+                c.Invoke("LiveNavigate", "Stok fiyat listesi");
+                var list = Grid(c.Page); var row = list.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "ST-001");
+                Assert.Equal(new[] { "100,00", "20", "Dahil", "120,00", "42,00" }, new[] { 3, 4, 5, 6, 7 }.Select(i => Convert.ToString(row.Cells[i].Value)));
+                var search = Client.All(c.Page).OfType<TextBox>().First();
+                search.Text = "kablo"; Assert.Equal(new[] { "ST-001", "ST-002" }, Column(list, 0));
+                search.Text = "usb"; Assert.Equal(new[] { "ST-001" }, Column(list, 0));
+                // The list's own button edits the selected card's price; the list shows the new one.
+                Pick(list, 0, "ST-001");
+                c.Answer(d => { ((NumericUpDown)Card(d, "Satış fiyatı (₺)")).Value = 150; Client.Click(d, "Kaydet"); });
+                Client.Click(c.Page, "Seçili ürünün fiyatlarını düzenle");
+                Assert.Equal(150m, c.Data.Items.First(x => x.Id == "ST-001").Price);
+                Assert.Equal("150,00", Convert.ToString(list.Rows[0].Cells[6].Value));
+            });
+        }
+    }
+
+    /// <summary>Answers Mono's open-file window as a user would: types the path into "File name:" and clicks Open.</summary>
+    static void OpenFile(Form f, string path)
+    {
+        Client.All(f).OfType<ComboBox>().First(x => x.GetType() == typeof(ComboBox) && x.DropDownStyle != ComboBoxStyle.DropDownList).Text = path;
+        Client.Click(f, "Open");
+    }
+
+    [Fact]
+    public void SmallCsvOfTwoItemsIsImportedThroughItsReview()
+    {
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            string path = Path.Combine(c.Folder, "urunler.csv");
+            File.WriteAllText(path, ImportTemplates.Csv(true) + "Kalem;8690000000998;12,50;10;20;Evet;Adet;Kırtasiye\r\nSilgi;8690000000999;5;;;Hayır;;\r\n", new System.Text.UTF8Encoding(true));
+            List<string> reviewed = null;
+            c.Answer(DialogResult.OK).Answer(f => OpenFile(f, path))
+             .Answer(f => { reviewed = Column(Grid(f), 0).Zip(Column(Grid(f), 2), (a, b) => a + " " + b).ToList(); Client.Click(f, "Onayla ve kartları ekle"); });
+            c.Do(() =>
+            {
+                c.Invoke("LiveNavigate", "Excel / CSV aktarım"); var page = c.Page;
+                Client.Click(page, "Doğrula ve kartları ekle");
+                Assert.EndsWith(": Önce Excel / CSV dosyası seçin.", c.Dialogs[0]);
+                Client.Click(page, "Excel / CSV dosyası seç");
+                Assert.Equal(new[] { "Kalem", "Silgi" }, Column(Grid(page), 1));
+                Assert.Contains(Client.All(page).OfType<Label>(), l => l.Text.StartsWith("2 kart satırı bulundu"));
+                Assert.Equal("Açılış stok", Client.All(page).OfType<Label>().First(l => l.Text == "Açılış stok").Parent.Controls.OfType<ComboBox>().Single().Text);
+                Assert.Equal(3, c.Data.Items.Count);
+                Client.Click(page, "Doğrula ve kartları ekle");
+                Assert.Contains(Client.All(page).OfType<Label>(), l => l.Text == "Aktarım kaydedildi. Kaynak dosya değiştirilmedi.");
+            });
+            Assert.Equal(new[] { "Kalem 12,50", "Silgi 5,00" }, reviewed);
+            var d = c.Data; Assert.Equal(5, d.Items.Count);
+            var pen = d.Items.Single(x => x.Barcode == "8690000000998");
+            Assert.Equal("Kalem", pen.Name); Assert.Equal(12.5m, pen.Price); Assert.Equal(20m, pen.VatRate); Assert.True(pen.TaxIncluded);
+            Assert.Equal(10m, d.Stock(pen.Id, "Merkez"));
+            Assert.Equal(5, BusinessData.Load(c.DataFile).Items.Count);
+        }
+    }
+
+    [Fact]
+    public void CustomerStatementOpensFromTheCustomerList()
+    {
+        var data = BusinessData.Seed();
+        data.PostDocument("Satış", "SAT-1", "CR-001", DateTime.Now, "Merkez", "", new List<DocumentLine> { new DocumentLine { Item = "ST-001", Qty = 2, Price = 150 } });
+        data.Post(new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Tahsilat", Party = "CR-001", Amount = 120, FinanceAccount = "100 Kasa", Date = DateTime.Now });
+        using (var c = new Client(data))
+        {
+            c.Answer(DialogResult.OK);
+            c.Do(() =>
+            {
+                c.Invoke("LiveNavigate", "Cari hesaplar");
+                var list = Grid(c.Page); Assert.Equal("180,00", Convert.ToString(list.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "CR-001").Cells[4].Value));
+                Pick(list, 0, "CR-001"); Client.Click(c.Page, "Hesap ekstresi");
+                var page = c.Page; Assert.Equal("Ekstre / CR-001", page.Text);
+                Assert.Contains(Client.All(page).OfType<Label>(), l => l.Text == "Örnek müşteri / Müşteri");
+                Assert.Contains(Client.All(page).OfType<Label>(), l => l.Text == "Devreden: 0,00 ₺ • Borç: 300,00 ₺ • Alacak: 120,00 ₺ • Net bakiye: 180,00 ₺");
+                var g = Grid(page);
+                Assert.Equal(new[] { "Satış", "Tahsilat" }, Column(g, 2)); Assert.Equal(new[] { "300,00", "180,00" }, Column(g, 5));
+                Assert.Equal("SAT-1", Column(g, 1)[0]);
+                // A start after the end is refused with the ledger's message; the rows stay cleared.
+                Client.All(page).OfType<DateTimePicker>().First(x => x.Name == "EkstreBaslangic").Value = DateTime.Today.AddDays(1);
+                Client.Click(page, "Listele");
+                Assert.Equal("Cari ekstresi: Başlangıç tarihi bitişten sonra olamaz.", c.Dialogs.Last());
+                Assert.Empty(Column(g, 0));
+            });
+        }
+    }
+
+    [Fact]
+    public void QuoteIsConvertedToAnOrderAndDeliveredThroughThePlanPages()
+    {
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            Func<DataGridView> plans = () => { Assert.Equal("Talep, teklif ve sipariş", c.Page.Text); return Grid(c.Page); };
+            // The draft editor: saving without a line is refused, then a quote of five cables is saved.
+            c.Answer(d =>
+            {
+                Client.Fill(d, "Belge no", "TEK-1"); Assert.Equal("Teklif", Client.Input(d, "Aşama").Text);
+                Client.Fill(d, "Cari", "CR-001 | Örnek müşteri"); Client.Fill(d, "Ürün", "ST-001 | USB-C kablo (örnek)");
+                Client.Click(d, "Taslağı kaydet");
+                Client.Click(d, "Ürün satırı ekle");
+                var g = Grid(d); g.Rows[0].Cells[3].Value = 5m; g.Rows[0].Cells[4].Value = 150m;
+                Assert.Equal("750,00", g.Rows[0].Cells[10].Value);
+                Client.Click(d, "Taslağı kaydet");
+            }).Answer(DialogResult.OK);
+            c.Do(() => { c.Invoke("LiveNavigate", "Talep, teklif ve sipariş"); Client.Click(c.Page, "Yeni taslak"); });
+            Assert.EndsWith(": Belge en az bir ürün içermelidir.", c.Dialogs[1]);
+            c.Do(() =>
+            {
+                Assert.Equal(new[] { "TEK-1" }, Column(plans(), 1)); Assert.Equal("750,00", Column(plans(), 7)[0]);
+                // A quote not yet approved cannot be carried on.
+                c.Answer(DialogResult.OK); Pick(plans(), 1, "TEK-1"); Client.Click(c.Page, "Devam belgesi oluştur");
+                Assert.EndsWith(": Onaylı talep veya teklif seçin.", c.Dialogs.Last());
+                Pick(plans(), 1, "TEK-1"); Client.Click(c.Page, "Onayla");
+                c.Answer(d => { Client.Fill(d, "Yeni belge no", "SIP-1"); Client.Click(d, "Taslak oluştur"); });
+                Pick(plans(), 1, "TEK-1"); Client.Click(c.Page, "Devam belgesi oluştur");
+                Assert.Equal(new[] { "Sipariş" }, Column(plans(), 1).Zip(Column(plans(), 3), (n, s) => n == "SIP-1" ? s : null).Where(x => x != null));
+                Pick(plans(), 1, "SIP-1"); Client.Click(c.Page, "Onayla");
+                c.Answer(d =>
+                {
+                    Client.Fill(d, "Teslim / belge no", "SAT-9"); Assert.Equal(5m, ((NumericUpDown)Client.Input(d, "USB-C kablo (örnek) / kalan 5,00")).Value);
+                    Client.Click(d, "Teslimatı ve belgeyi kaydet");
+                }).Answer(f => Client.Click(f, "Onayla ve kaydet"));
+                Pick(plans(), 1, "SIP-1"); Client.Click(c.Page, "Teslim / mal kabul");
+                Assert.Equal("Plan / SIP-1", c.Page.Text);
+                Assert.Contains(Client.All(c.Page).OfType<Label>(), l => l.Text == "Satış / Sipariş / Tamamlandı");
+            });
+            var data = c.Data; var order = data.Plans.Single(x => x.Number == "SIP-1");
+            Assert.Equal("Tamamlandı", data.PlanStatus(order)); Assert.True(data.Plans.Single(x => x.Number == "TEK-1").Approved);
+            Assert.Equal(37m, data.Stock("ST-001", "Merkez")); Assert.Equal(750m, data.PartyBalance("CR-001"));
+            Assert.Equal("SAT-9", data.Entries.Single(x => x.OrderId == order.Id).DocumentNo);
+        }
+    }
+
+    [Fact]
+    public void BranchAndWarehouseAreAddedOnTheDefinitionsPage()
+    {
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            string problem = null, branch = null, depot = null;
+            Func<string, TabPage> tab = name => { var t = Client.All(c.Page).OfType<TabPage>().Single(x => x.Text == name); ((TabControl)t.Parent).SelectedTab = t; return t; };
+            c.Answer(d =>
+            {
+                branch = Client.Input(d, "Şube kodu").Text;
+                Client.Click(d, "Kaydet");
+                Client.Fill(d, "Şube adı *", "Üçüncü şube"); Client.Click(d, "Kaydet");
+            }).Answer(f => { problem = f.Text + ": " + ((TextBox)Client.All(f).First(x => x.Name == "originalError")).Text; Client.Close(f, DialogResult.OK); });
+            c.Do(() => { c.Invoke("LiveNavigate", "İşletme ve hesap tanımları"); Client.Click(tab("Şubeler"), "Yeni tanım"); });
+            Assert.Equal("İşlem kaydedilmedi: Benzersiz şube kodu ve ad gerekli.", problem);
+            Assert.Equal("Üçüncü şube", c.Data.Branches.Single(x => x.Id == branch).Name);
+            c.Answer(d =>
+            {
+                depot = Client.Input(d, "Depo kodu").Text;
+                Client.Fill(d, "Depo adı *", "Arka depo"); Client.Fill(d, "Şube", branch + " | Üçüncü şube"); Client.Click(d, "Kaydet");
+            });
+            c.Do(() =>
+            {
+                Assert.Contains(branch, Column(Grid(tab("Şubeler")), 0));
+                Client.Click(tab("Depolar"), "Yeni tanım");
+                var row = Grid(tab("Depolar")).Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == depot);
+                Assert.Equal(new[] { "Arka depo", "Üçüncü şube" }, new[] { row.Cells[1].Value, row.Cells[2].Value });
+                // The new warehouse is a choice of the stock pages.
+                c.Invoke("LiveNavigate", "Depolara göre stok"); Client.Fill(c.Page, "Depo", depot + " | Arka depo");
+                Assert.Equal(new[] { "0" }, Grid(c.Page).Rows.Cast<DataGridViewRow>().Select(r => Convert.ToDecimal(r.Cells[3].Value).ToString("0")).Distinct());
+            });
+            Assert.Equal(branch, c.Data.Warehouses.Single(x => x.Id == depot).Branch);
+            Assert.Contains(BusinessData.Load(c.DataFile).Warehouses, x => x.Id == depot && x.Name == "Arka depo");
+        }
     }
 }
