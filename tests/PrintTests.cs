@@ -147,28 +147,34 @@ public class PrintTests
         Assert.Throws<ArgumentException>(() => new LiveScaleSettings { Transport = "TCP", Address = "terazi" }.Validate());
     }
 
-    [Fact]
-    public void LiveScaleConnectionOverTcpGivesTheStableWeight()
+    /// <summary>A scale on TCP: four settling lines, then the stable 1.250 kg, one line every 100 ms.</summary>
+    internal static TcpListener Scale(int count, string settling, out int port)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var device = new Thread(() =>
+        port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        new Thread(() =>
         {
             try
             {
                 using (var client = listener.AcceptTcpClient())
                 using (var stream = client.GetStream())
-                    for (int i = 0; i < 40; i++)
+                    for (int i = 0; i < count; i++)
                     {
-                        var line = Encoding.ASCII.GetBytes((i < 4 ? "US,GS,+  0.9" + i + "0kg" : "ST,GS,+  1.250kg") + "\r\n");
+                        var line = Encoding.ASCII.GetBytes((i < 4 ? "US,GS,+  " + settling + i + "0kg" : "ST,GS,+  1.250kg") + "\r\n");
                         stream.Write(line, 0, line.Length);
                         Thread.Sleep(100);
                     }
             }
             catch (Exception) { }
-        }) { IsBackground = true };
-        device.Start();
+        }) { IsBackground = true }.Start();
+        return listener;
+    }
+
+    [Fact]
+    public void LiveScaleConnectionOverTcpGivesTheStableWeight()
+    {
+        var listener = Scale(40, "0.9", out int port);
         using (var connection = new LiveScaleConnection())
         {
             var settings = new LiveScaleSettings { Transport = "TCP", Address = "127.0.0.1", TcpPort = port, Profile = "ST" };
@@ -445,25 +451,7 @@ public class PrintPageTests
         string barcode = ScaleBarcode("869000000010");
         data.Items.Add(new ItemCard { Id = "ST-010", Name = "Beyaz peynir", Barcode = barcode, Price = 300, Unit = "kg", Opening = 10 });
         // The scale: a load settling (unstable lines), then the stable 1.250 kg until the dialog disconnects.
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var device = new Thread(() =>
-        {
-            try
-            {
-                using (var client = listener.AcceptTcpClient())
-                using (var stream = client.GetStream())
-                    for (int i = 0; i < 300; i++)
-                    {
-                        var line = Encoding.ASCII.GetBytes((i < 4 ? "US,GS,+  1.1" + i + "0kg" : "ST,GS,+  1.250kg") + "\r\n");
-                        stream.Write(line, 0, line.Length);
-                        Thread.Sleep(100);
-                    }
-            }
-            catch (Exception) { }
-        }) { IsBackground = true };
-        device.Start();
+        var listener = PrintTests.Scale(300, "1.1", out int port);
         try
         {
             using (var c = new Client(data))
