@@ -204,26 +204,6 @@ public class AccountClientTests : IClassFixture<AccountServer>
     readonly AccountServer server;
     public AccountClientTests(AccountServer fixture) { server = fixture; }
 
-    // Polls the client thread until done holds.
-    static void Until(Client c, Func<bool> done, string what)
-    {
-        var end = DateTime.UtcNow + Client.Timeout;
-        while (!c.Do(done)) { if (DateTime.UtcNow > end) throw new TimeoutException(what + "; pencereler: " + string.Join(" / ", c.Dialogs)); System.Threading.Thread.Sleep(50); }
-    }
-
-    // Mono's WindowsFormsSynchronizationContext posts every await continuation through one static
-    // control, made on the first UI thread of the process; once that client has ended, continuations
-    // of a later client's async handlers (sign-in, first setup) are lost. Each client here gets its own.
-    static Client Open(BusinessData data = null, bool demo = true)
-    {
-        var c = new Client(data, demo);
-        c.Do(() =>
-        {
-            var control = new Control(); control.CreateControl();
-            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, control);
-        });
-        return c;
-    }
 
     static Label LabelStarting(Control root, string text) { return Client.All(root).OfType<Label>().FirstOrDefault(l => l.Text.StartsWith(text)); }
 
@@ -238,13 +218,13 @@ public class AccountClientTests : IClassFixture<AccountServer>
             if (code != null) { Client.All(c.App).OfType<CheckBox>().Single(x => x.Name == "loginMfaToggle").Checked = true; Client.Fill(c.App, "Doğrulama / kurtarma kodu (etkinse)", code); }
             Client.Click(c.App, "Giriş yap");
         });
-        try { Until(c, () => !c.Get<bool>("networkBusy"), "Giriş bitmedi"); }
+        try { c.Until(() => !c.Get<bool>("networkBusy"), "Giriş bitmedi"); }
         catch (TimeoutException) { throw new TimeoutException("Giriş bitmedi: " + c.Do(() => string.Join(" | ", Client.All(c.App).OfType<Label>().Select(l => l.Text)))); }
     }
 
     Client SignedIn(string user)
     {
-        var c = Open(demo: false);
+        var c = new Client(demo: false);
         try { SignIn(c, server.Profile, "isletme", user, Password); Assert.NotNull(c.Get("tabs")); return c; }
         catch { c.Dispose(); throw; }
     }
@@ -278,7 +258,7 @@ public class AccountClientTests : IClassFixture<AccountServer>
     [Fact]
     public void SignInShowsAWrongPasswordThenOpensTheShellAndSignsOut()
     {
-        using (var c = Open(demo: false))
+        using (var c = new Client(demo: false))
         {
             SignIn(c, server.Profile, "isletme", "yonetici", "yanlis-parola");
             c.Do(() =>
@@ -304,7 +284,7 @@ public class AccountClientTests : IClassFixture<AccountServer>
     [Fact]
     public void WithoutLicenceOrTrialTheLockedPageOffersRenewalBackupAndMigration()
     {
-        using (var c = Open(demo: false))
+        using (var c = new Client(demo: false))
         {
             SignIn(c, server.Profile, "lisanssiz", "yonetici", Password);
             c.Do(() =>
@@ -450,7 +430,7 @@ public class AccountClientTests : IClassFixture<AccountServer>
     [Fact]
     public void DemoLocalBackupIsRestoredAfterAChangeWithTheReviewCounts()
     {
-        using (var c = Open(BusinessData.Seed()))
+        using (var c = new Client(BusinessData.Seed()))
         {
             string backup = Path.Combine(c.Folder, "yedek.json"), broken = Path.Combine(c.Folder, "bozuk.json");
             File.WriteAllText(broken, "{ bu bir yedek değil");
@@ -501,7 +481,7 @@ public class AccountClientTests : IClassFixture<AccountServer>
         var timeout = Client.Timeout; Client.Timeout = TimeSpan.FromSeconds(120);
         try
         {
-            using (var c = Open(demo: false))
+            using (var c = new Client(demo: false))
             {
                 string mismatch = null;
                 c.Answer(f =>

@@ -56,7 +56,15 @@ public sealed class Client : IDisposable
         thread = new Thread(() =>
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 }; timer.Tick += (s, e) => AnswerWindow(); timer.Start();
-            try { App = (Form)Activator.CreateInstance(AppType, true); App.Show(); }
+            try
+            {
+                App = (Form)Activator.CreateInstance(AppType, true); App.Show();
+                // Mono's WindowsFormsSynchronizationContext posts every await continuation through one
+                // static control made on the first UI thread of the process; once that client has
+                // ended, a later client's async handlers would never come back. Each client gets its own.
+                var invoke = new Control(); invoke.CreateControl();
+                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, invoke);
+            }
             catch (Exception ex) { error = ex; } finally { ready.Set(); }
             if (error == null) Application.Run(App);
             timer.Dispose();
@@ -67,6 +75,13 @@ public sealed class Client : IDisposable
         if (!ready.Wait(Timeout)) throw new TimeoutException("İstemci açılmadı: " + string.Join(" / ", Dialogs));
         if (error != null) { Dispose(); Rethrow(error); }
         try { Check(); } catch { Dispose(); throw; }
+    }
+
+    /// <summary>Polls the client thread until done holds; fails with the windows seen on time-out.</summary>
+    public void Until(Func<bool> done, string what)
+    {
+        var end = DateTime.UtcNow + Timeout;
+        while (!Do(done)) { if (DateTime.UtcNow > end) throw new TimeoutException(what + ": " + string.Join(" / ", Dialogs)); Thread.Sleep(50); }
     }
 
     /// <summary>Closes the next window that opens with this result.</summary>

@@ -406,34 +406,6 @@ public class SalePageTests
         }
     }
 
-    // Mono's WindowsFormsSynchronizationContext posts through a control of the first thread that
-    // made one: after an earlier client of this process, an await in a handler of this client would
-    // never come back. The handlers that await are clicked with the client's own window as context.
-    sealed class WindowContext : SynchronizationContext
-    {
-        readonly Control window;
-        public WindowContext(Control window) { this.window = window; }
-        public override void Post(SendOrPostCallback d, object state) { window.BeginInvoke(d, state); }
-        public override void Send(SendOrPostCallback d, object state) { window.Invoke(d, state); }
-        public override SynchronizationContext CreateCopy() { return new WindowContext(window); }
-    }
-
-    static void ClickAwaiting(Client c, string text)
-    {
-        SynchronizationContext.SetSynchronizationContext(new WindowContext(c.App));
-        Client.Click(c.App, text);
-    }
-
-    // Polls the client (on its thread) until done holds; fails with the windows seen on time-out.
-    static void Until(Client c, Func<bool> done, string what)
-    {
-        var end = DateTime.UtcNow + Client.Timeout;
-        while (!c.Do(done))
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException(what + ": " + string.Join(" / ", c.Dialogs) + " / " + c.Do(() => string.Join(" | ", Client.All(c.App).OfType<Label>().Select(x => x.Text))));
-            Thread.Sleep(50);
-        }
-    }
 
     [Fact]
     public void ASaleQueuedWhileTheServerIsStoppedIsSyncedFromTheQueuePageLater()
@@ -462,9 +434,9 @@ public class SalePageTests
                         Client.Fill(c.App, "Ana bilgisayar adı / IP", "127.0.0.1"); Client.Fill(c.App, "Bağlantı noktası", port);
                         Client.Fill(c.App, "İşletme kodu", "isletme"); Client.Fill(c.App, "Sunucu kimliği (bağlantı profilinden)", profile.Fingerprint);
                         Client.Fill(c.App, "Kullanıcı adı", "yonetici"); Client.Fill(c.App, "Parola", Password);
-                        ClickAwaiting(c, "Giriş yap");
+                        Client.Click(c.App, "Giriş yap");
                     });
-                    Until(c, () => c.Get("tabs") != null, "Giriş");
+                    c.Until(() => c.Get("tabs") != null, "Giriş");
                     // The shell (ProShell) and the sign-in page (SecureLogin) take the screen before
                     // them off the window with Controls.Clear() and leave it undisposed; under Mono
                     // the finalizers of those controls fail when the test process unloads.
@@ -489,10 +461,10 @@ public class SalePageTests
                 {
                     c.Invoke("LiveNavigate", "Çevrimdışı satış kuyruğu");
                     var g = Grid(c.Page, "Durum"); Pick(g, r => true);
-                    ClickAwaiting(c, "Seçili kaydı eşitle / sonucu doğrula");
+                    Client.Click(c.App, "Seçili kaydı eşitle / sonucu doğrula");
                 });
                 c.Answer(DialogResult.OK); sync();
-                Until(c, () => c.Dialogs.Count == 4, "İlk eşitleme");
+                c.Until(() => c.Dialogs.Count == 4, "İlk eşitleme");
                 Assert.StartsWith("Kuyruk sonucu: 0 kayıt eşitlendi. Sonuç belirsiz: ", c.Dialogs[3]);
                 c.Do(() => Assert.Equal("Sonuç belirsiz", Grid(c.Page, "Durum").Rows[0].Cells[6].Value));
                 // The server is back (its sessions are not): the cashier signs in again and the same
@@ -502,7 +474,7 @@ public class SalePageTests
                 c.Invoke("LogoutRemote"); c.Do(() => shell.ForEach(x => x.Dispose()));
                 signIn();
                 c.Answer(DialogResult.OK); sync();
-                Until(c, () => c.Dialogs.Count == 5, "Eşitleme");
+                c.Until(() => c.Dialogs.Count == 5, "Eşitleme");
                 Assert.Equal("Kuyruk sonucu: 1 kayıt eşitlendi; tekrar gönderim ikinci satış oluşturmaz.", c.Dialogs[4]);
                 c.Do(() => Assert.Equal("Eşitlendi", Grid(c.Page, "Durum").Rows[0].Cells[6].Value));
                 // The page reloaded the server's data after the sync.
