@@ -243,7 +243,7 @@ public partial class BusinessData
         System.Web.Script.Serialization.JavaScriptSerializer js = new System.Web.Script.Serialization.JavaScriptSerializer() { MaxJsonLength = 10000000 };
         // The JSON round trip gives a separate copy. Each line is posted there first, so a failing
         // line throws before anything reaches Entries, and the real data is left unchanged.
-        shadow = js.Deserialize<BusinessData>(new System.Web.Script.Serialization.JavaScriptSerializer() { MaxJsonLength = 10000000 }.Serialize(this));
+        shadow = js.Deserialize<BusinessData>(WireJson.UnsetDates(new System.Web.Script.Serialization.JavaScriptSerializer() { MaxJsonLength = 10000000 }.Serialize(this)));
         foreach (DocumentLine line in lines)
         {
             e = new Entry()

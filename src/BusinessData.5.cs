@@ -201,7 +201,7 @@ public partial class BusinessData
    // without touching the stored entry. Totals and debit/credit are captured before posting, and
    // any change after re-posting means the stored figures no longer match the current posting
    // rules.
-   Entry e=slz.Deserialize<Entry>(slz.Serialize(source)); decimal t=e.Amount,n=e.NetAmount,v=e.VatAmount;
+   Entry e=slz.Deserialize<Entry>(WireJson.UnsetDates(slz.Serialize(source))); decimal t=e.Amount,n=e.NetAmount,v=e.VatAmount;
    string d=e.Debit,c=e.Credit;
    empty.Post(e);
    if(e.NetAmount!=n||e.VatAmount!=v||e.Amount!=t||e.Debit!=d||e.Credit!=c||

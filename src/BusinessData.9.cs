@@ -68,7 +68,7 @@ public partial class BusinessData
         // Works on a serialized copy so a failure inside Post or Allocate leaves this object
         // untouched; only the new entries and settlements from the copy are appended at the end,
         // so the live lists change all at once or not at all.
-        var candidate = serializer.Deserialize<BusinessData>(serializer.Serialize(this));
+        var candidate = serializer.Deserialize<BusinessData>(WireJson.UnsetDates(serializer.Serialize(this)));
         // Entries that were already there are skipped by index, so anything from this position on
         // was added by this sale.
         int entriesBefore = candidate.Entries.Count;

@@ -212,7 +212,7 @@ public partial class BusinessData
     {
         // Data that fails validation is never written.
         Validate();
-        string json = new JavaScriptSerializer { MaxJsonLength = 10000000 }.Serialize(this);
+        string json = WireJson.UnsetDates(new JavaScriptSerializer { MaxJsonLength = 10000000 }.Serialize(this));
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         // Data is written to a temp file and then swapped in, keeping the previous file as .outsideOrders,
         // so an interrupted write never truncates the live file.
@@ -223,7 +223,7 @@ public partial class BusinessData
     {
         // A missing file starts from sample data rather than an empty store.
         if (!File.Exists(path)) return Seed();
-        BusinessData d = new JavaScriptSerializer { MaxJsonLength = 10000000 }.Deserialize<BusinessData>(File.ReadAllText(path));
+        BusinessData d = new JavaScriptSerializer { MaxJsonLength = 10000000 }.Deserialize<BusinessData>(WireJson.UnsetDates(File.ReadAllText(path)));
         if (d == null || d.Items == null || d.Parties == null || d.Entries == null || d.Services == null) throw new InvalidDataException("Veri dosyası geçersiz.");
         // Older sales and purchases with no tax split are read as fully net, so that validation
         // accepts them; Seed applies the same step.

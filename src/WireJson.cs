@@ -20,8 +20,13 @@ public static class WireJson
         // Mono's DeserializeObject refuses a bare null, so null is written directly.
         if (value == null) return "null";
         var serializer = new JavaScriptSerializer { MaxJsonLength = 12000000, RecursionLimit = 100 };
-        return serializer.Serialize(Canonical(serializer.DeserializeObject(serializer.Serialize(value))));
+        return UnsetDates(serializer.Serialize(Canonical(serializer.DeserializeObject(serializer.Serialize(value)))));
     }
+    /// <summary>
+    /// Mono's serializer writes any date before the year 100, the unset DateTime among them, as
+    /// 1 January 100; the unset date is put back as .NET writes it, so it reads back as unset.
+    /// </summary>
+    public static string UnsetDates(string json) { return json.Replace("\\/Date(-59011459200000)\\/", "\\/Date(-62135596800000)\\/"); }
     static object Canonical(object value)
     {
         var o = value as Dictionary<string, object>;
@@ -30,7 +35,7 @@ public static class WireJson
         // Array order is kept; only object keys are sorted.
         return a == null ? value : a.Select(Canonical).ToArray();
     }
-    public static T Decode<T>(string value) { if (value == "null") return default(T); return new JavaScriptSerializer { MaxJsonLength = 12000000, RecursionLimit = 100 }.Deserialize<T>(value); }
+    public static T Decode<T>(string value) { if (value == "null") return default(T); return new JavaScriptSerializer { MaxJsonLength = 12000000, RecursionLimit = 100 }.Deserialize<T>(UnsetDates(value)); }
     /// <summary>
     /// A deep copy through JSON, so [ScriptIgnore] members and anything the serializer skips come
     /// back at their defaults.

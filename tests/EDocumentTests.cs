@@ -94,6 +94,26 @@ public class EDocumentTests
     }
 
     [Fact]
+    public void AnUnsetDespatchTimeStaysUnsetThroughSaveLoadAndCloneAndReadinessMissesIt()
+    {
+        // Issue 19: under Mono an unset date came back as 1 January 100, so the despatch check passed.
+        var d = BusinessData.Seed(); Complete(d); Sell(d, "G1");
+        var doc = d.CreateEDocument("G1", "e-İrsaliye", "Satış");
+        string folder = TempFolder(), file = Path.Combine(folder, "isletme.json");
+        try
+        {
+            d.Save(file);
+            foreach (var copy in new[] { BusinessData.Load(file), WireJson.Clone(d), WireJson.Decode<BusinessData>(WireJson.Encode(BusinessData.Load(file))) })
+            {
+                var again = copy.EDocuments.Single();
+                Assert.Equal(default(DateTime), again.ShipmentUtc);
+                Assert.Contains("Sevk tarihi ve saati eksik.", BusinessData.EDocumentIssues(again));
+            }
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
     public void UnsignedUblIsPreparedWithAReservedNumber()
     {
         var d = BusinessData.Seed();
@@ -236,6 +256,9 @@ public class EDocumentPageTests
             c.Do(() => { Select(c.Page, draft.Id); Client.Click(c.Page, "Hazır/Bekliyor"); });
             Assert.Contains("Müşteri VKN/TCKN 10 veya 11 rakam olmalı", refused);
             Assert.Equal("Taslak", c.Data.EDocuments.Single().State);
+            // The refused commit put the data back from its copy: the shipment editor still opens (issue 19).
+            c.Answer(f => { Assert.False(((DateTimePicker)Client.Input(f, "Sevk / irsaliye zamanı")).Checked); Client.Close(f, DialogResult.Cancel); });
+            c.Do(() => { Select(c.Page, draft.Id); Client.Click(c.Page, "Sevk / adres / zaman düzenle"); });
             c.Answer(DialogResult.OK);
             c.Do(() => { Select(c.Page, draft.Id); Client.Click(c.Page, "İmzasız UBL XML hazırla"); });
             Assert.EndsWith(": Önce temel kontrolleri tamamlayıp taslağı Hazır yapın.", c.Dialogs.Last());
