@@ -33,8 +33,8 @@ public partial class BusinessData
             // capped by Qty.
             if (OutsideReceived(o.Id) > o.Qty || (o.AgreedFee > 0 && OutsideFees(o.Id) > o.AgreedFee))
                 throw new InvalidDataException("Fason miktarı veya girilmiş bedel sınırı aşıldı.");
-            // An order can be cancelled only when no entry, job or voucher refers to it at all.
-            if (o.Cancelled && (Entries.Any(x => x.OutsideOrder == o.Id) || ProductionJobs.Any(x => x.OutsideOrder == o.Id) || Journals.Any(x => x.OutsideOrder == o.Id)))
+            // An order can be cancelled only when no live entry, job or voucher refers to it.
+            if (o.Cancelled && (Entries.Any(x => x.OutsideOrder == o.Id && !x.Cancelled) || ProductionJobs.Any(x => x.OutsideOrder == o.Id && !x.Cancelled) || Journals.Any(x => x.OutsideOrder == o.Id && !x.Cancelled)))
                 throw new InvalidDataException("Etkin bağlı hareket varken fason iptal edilemez.");
         }
         foreach (var e in Entries)
@@ -47,7 +47,7 @@ public partial class BusinessData
                 if (!string.IsNullOrEmpty(e.OutsideKind) || siblings.Count > 0) throw new InvalidDataException("Fason deposu yalnız bağlı fason hareketinde kullanılır.");
                 continue;
             }
-            if (o == null || string.IsNullOrEmpty(e.Group) || siblings.Any(x => x.Cancelled)) throw new InvalidDataException("Fason hareket kaynağı/grubu geçersiz.");
+            if (o == null || string.IsNullOrEmpty(e.Group) || (!e.Cancelled && siblings.Any(x => x.Cancelled))) throw new InvalidDataException("Fason hareket kaynağı/grubu geçersiz.");
             if (e.OutsideKind == "Üretim")
             {
                 if (!ProductionTypes.Contains(e.Type) || !ProductionJobs.Any(j => j.Id == e.ProductionJob)) throw new InvalidDataException("Fason üretimi iş emrine bağlı olmalı.");

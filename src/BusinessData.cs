@@ -12,10 +12,10 @@ public partial class BusinessData
     {
         var ids = new HashSet<string>(affected.Select(x => x.Id));
         var docs = new HashSet<string>(affected.Where(x => x.Type == "Satış" || x.Type == "Alış").Select(DocumentKey));
-        // An entry outside the cancelled set that still depends on it blocks cancellation. This
+        // A live entry outside the cancelled set that still depends on it blocks cancellation. This
         // covers an advance use pointing at a cancelled id, or a settlement pointing at a
         // cancelled sale or purchase document.
-        if (Entries.Any(x => !ids.Contains(x.Id) && ((!string.IsNullOrEmpty(x.AdvanceOf) && ids.Contains(x.AdvanceOf)) || ((x.Type == "Müşteri avans mahsubu" || x.Type == "Tedarikçi avans mahsubu") && docs.Contains(x.SettlementDocument))))) throw new ArgumentException("Önce bağlı avans mahsubunu veya avans iadesini iptal edin.");
+        if (Entries.Any(x => !x.Cancelled && !ids.Contains(x.Id) && ((!string.IsNullOrEmpty(x.AdvanceOf) && ids.Contains(x.AdvanceOf)) || ((x.Type == "Müşteri avans mahsubu" || x.Type == "Tedarikçi avans mahsubu") && docs.Contains(x.SettlementDocument))))) throw new ArgumentException("Önce bağlı avans mahsubunu veya avans iadesini iptal edin.");
     }
     public void ValidateAdvances()
     {
@@ -199,7 +199,7 @@ public partial class BusinessData
         // Linked entries outside the cancelled group must be cancelled first: group members,
         // advance uses or refunds of this id, and supplier or customer refunds tied to an affected
         // document.
-        if (Entries.Any(x => !affected.Contains(x) && ((!string.IsNullOrEmpty(x.Group) && affected.Any(y => x.Group == y.Group)) || (x.AdvanceOf == id && x.Type.EndsWith("iadesi", StringComparison.Ordinal)) || ((!string.IsNullOrEmpty(x.AdvanceOf) && affected.Any(y => x.AdvanceOf == y.Id))) || ((x.Type == "Tedarikçi iade tahsilatı" || x.Type == "Müşteri iade ödemesi") && affected.Any(y => x.Document == y.Id))))) throw new ArgumentException("Önce bu belgenin bağlı iadesini iptal edin.");
+        if (Entries.Any(x => !x.Cancelled && !affected.Contains(x) && ((!string.IsNullOrEmpty(x.Group) && affected.Any(y => x.Group == y.Group)) || (x.AdvanceOf == id && x.Type.EndsWith("iadesi", StringComparison.Ordinal)) || ((!string.IsNullOrEmpty(x.AdvanceOf) && affected.Any(y => x.AdvanceOf == y.Id))) || ((x.Type == "Tedarikçi iade tahsilatı" || x.Type == "Müşteri iade ödemesi") && affected.Any(y => x.Document == y.Id))))) throw new ArgumentException("Önce bu belgenin bağlı iadesini iptal edin.");
         CheckAdvanceCancellation(affected); foreach (Entry x in affected) x.Cancelled = true;
         // Flags are set before the history checks so those checks see the post-cancel ledger; on
         // any failure every affected entry is restored before rethrowing, leaving no partial

@@ -168,7 +168,7 @@ partial class App : Form
         var date = new TurkishDateTimePicker { Width = 300, MaxDate = DateTime.Today, Value = DateTime.Today };
         page.Controls.Add(L("", 10)); page.Controls.Add(date);
         var reason = Field(page, "Kapatma / yeniden açma gerekçesi", "");
-        page.Controls.Add(Btn("Dönemi kilitle", () => Execute(() => data.LockPeriod(date.Value, reason.Text.Trim() + " [" + Stamp() + "]"), "Dönem kilitlendi."), true));
+        page.Controls.Add(Btn("Dönemi kilitle", () => Execute(() => data.LockPeriod(date.Value, string.IsNullOrWhiteSpace(reason.Text) ? reason.Text : reason.Text.Trim() + " [" + Stamp() + "]"), "Dönem kilitlendi."), true));
         page.Controls.Add(Btn("Son kilidi gerekçeyle aç", () => { string why = DecisionDialog("Dönem kilidi", "Yeniden açma gerekçesi"); if (why != null) Execute(() => data.ReopenPeriod(why), "Dönem kilidi kaldırıldı."); }));
         page.Controls.Add(L("", 10));
     }

@@ -311,10 +311,14 @@ public class CashPageTests
         {
             var shown = new List<string>();
             c.Answer(Read(shown));
+            c.Answer(Read(shown));
             c.Do(() =>
             {
                 Nav(c, "Dönem kilidi");
                 Client.All(c.Page).OfType<DateTimePicker>().Single().Value = DateTime.Today.AddDays(-1);
+                // Issue 20: an empty reason is refused, not saved as the time stamp alone.
+                Client.Fill(c.Page, "Kapatma / yeniden açma gerekçesi", " "); Client.Click(c.Page, "Dönemi kilitle");
+                Assert.Null(c.Data.LockedThrough());
                 Client.Fill(c.Page, "Kapatma / yeniden açma gerekçesi", "Ay sonu"); Client.Click(c.Page, "Dönemi kilitle");
             });
             Assert.Equal(DateTime.Today.AddDays(-1), c.Data.LockedThrough());
@@ -326,8 +330,8 @@ public class CashPageTests
                 Client.Close(d, DialogResult.Cancel);
             }).Answer(Read(shown));
             c.Do(() => { Nav(c, "Hesap planı ve muhasebe fişleri"); Client.Click(c.Page, "Yeni muhasebe fişi"); });
-            Assert.Equal(2, shown.Count); Assert.EndsWith(": Dönem kilitlendi.", shown[0]);
-            Assert.Equal("İşlem kaydedilmedi: Fiş tarihi kilitli döneme ait.", shown[1]);
+            Assert.Equal(3, shown.Count); Assert.EndsWith("Geçerli kapanış tarihi ve gerekçe gerekli.", shown[0]); Assert.EndsWith(": Dönem kilitlendi.", shown[1]);
+            Assert.Equal("İşlem kaydedilmedi: Fiş tarihi kilitli döneme ait.", shown[2]);
             Assert.Empty(c.Data.Journals);
             Assert.Equal(DateTime.Today.AddDays(-1), BusinessData.Load(c.DataFile).LockedThrough());
         }

@@ -220,6 +220,22 @@ public class ProductionTests
         Assert.Throws<ArgumentException>(() => d.CancelOutsideOrder(unused.Id));
         Assert.Throws<ArgumentException>(() => d.SendOutsideMaterial(unused.Id, "ST-001", 1, DateTime.Now, null, false));
     }
+
+    [Fact]
+    public void AnOrderWithSentMaterialAndAReceiptCancelsAndItsStockComesBack()
+    {
+        // Issue 20: the movements it cancels first no longer block the order's own cancellation.
+        ProductRecipe recipe; var d = Shop(out recipe);
+        var order = d.CreateOutsideOrder("FSN-4", "CR-002", recipe.Id, 1, "Merkez", "Merkez", "770 Gider", null, 0, null, null);
+        d.SendOutsideMaterial(order.Id, "ST-001", 2, DateTime.Now, null, false);
+        d.SendOutsideMaterial(order.Id, "ST-003", 11, DateTime.Now, null, false);
+        d.ReceiveOutside(order.Id, 1, DateTime.Now, 150, null, null);
+        d.CancelOutsideOrder(order.Id);
+        d.Validate();
+        Assert.True(d.OutsideOrders.Single(x => x.Id == order.Id).Cancelled);
+        Assert.Equal(new[] { 42m, 30m, 0m, 0m }, new[] { d.Stock("ST-001", "Merkez"), d.Stock("ST-003", "Merkez"), d.Stock("ST-010", "Merkez"), d.OutsideFees(order.Id) });
+        Assert.Throws<ArgumentException>(() => d.CancelOutsideOrder(order.Id));
+    }
 }
 
 // Issue 10 through the client's own pages in --demo: "Reçeteler ve iş emirleri" with its recipe,

@@ -191,6 +191,12 @@ public class StockTests
         Assert.Equal("Avans mahsubu belgenin açık tutarını aşamaz.", Assert.Throws<ArgumentException>(() => d.ApplyAdvance(advance.Id, doc, 50, DateTime.Now)).Message);
         var refund = new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Müşteri avans iadesi", AdvanceOf = advance.Id, FinanceAccount = "100 Kasa", Amount = 250, Date = DateTime.Now };
         Assert.Equal("Avans kaynağı, tarih veya kalan tutar geçersiz.", Assert.Throws<ArgumentException>(() => d.Post(refund)).Message);
+        // Issue 20: the advance is refused while its use is live, and cancels once the use is cancelled.
+        Assert.Throws<ArgumentException>(() => d.Cancel(advance.Id));
+        d.Cancel(d.Entries.Single(x => x.AdvanceOf == advance.Id).Id);
+        d.Cancel(advance.Id);
+        d.Validate();
+        Assert.True(advance.Cancelled);
     }
 
     [Fact]
