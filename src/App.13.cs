@@ -51,7 +51,7 @@ partial class App : Form
       var r = basket[grid.CurrentRow.Index];
       if (r.Qty + step <= 0) return;
       if (r.Qty + step > r.Product.Stock) { MessageBox.Show("Stok sınırı aşılamaz."); return; }
-      r.Qty += step; RefreshBasket();
+      r.Qty += step; RefreshBasket(); grid.CurrentCell = grid.Rows[basket.IndexOf(r)].Cells[0];
     }
     decimal Due() { return basket.Sum(x => TaxMath.Calculate(x.Product.Price * x.Qty, discount.Value, x.Product.VatRate, x.Product.TaxIncluded).Gross); }
     void RefreshBasket()

@@ -258,8 +258,10 @@ partial class App : Form
             finally { applying = false; }
         };
         grid.HandleCreated += (_, _) => restore();
-        grid.ParentChanged += (_, _) => { if (grid.Parent != null) restore(); };
-        void report() { if (applying) return; if (grid.Columns.GetColumnCount(DataGridViewElementStates.Visible) == 0) { applying = true; foreach (var restoreColumn in grid.Columns.Cast<DataGridViewColumn>()) restoreColumn.Visible = true; applying = false; } pending = new object(); timer.Stop(); timer.Start(); }
+        // Restored once the grid is in place: inside Controls.Add, Mono's fill layout of a hidden column throws.
+        grid.ParentChanged += (_, _) => { if (grid.Parent != null) BeginInvoke(restore); };
+        // Visible columns are counted one by one: Mono's GetColumnCount always gives 0.
+        void report() { if (applying) return; if (grid.Columns.Cast<DataGridViewColumn>().Count(c => c.Visible) == 0) { applying = true; foreach (var restoreColumn in grid.Columns.Cast<DataGridViewColumn>()) restoreColumn.Visible = true; applying = false; } pending = new object(); timer.Stop(); timer.Start(); }
         grid.ColumnDisplayIndexChanged += (_, _) => report(); grid.ColumnWidthChanged += (_, _) => report();
         grid.ColumnStateChanged += (_, _) => report();
         timer.Tick += (_, _) => { timer.Stop(); if (pending != null && !grid.IsDisposed) capture(); };
@@ -267,7 +269,7 @@ partial class App : Form
         menu.Opening += (_, e) =>
         {
             menu.Items.Clear();
-            var visible = grid.Columns.GetColumnCount(DataGridViewElementStates.Visible);
+            var visible = grid.Columns.Cast<DataGridViewColumn>().Count(c => c.Visible);
             foreach (var item in grid.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex))
             {
                 var editable = item;

@@ -528,10 +528,12 @@ internal partial class App : Form {
             last = null;
             var own = new LiveScaleConnection();
             connection = own;
-            own.Status += s => { if (ReferenceEquals(connection, own)) message = s; };
-            own.Reading += r => { if (ReferenceEquals(connection, own)) { last = r; message = "Veri alınıyor; terazi ekranıyla karşılaştırın."; } };
+            // A reading replaces only the connection's own message, not a refusal or confirmation.
+            string shown = null;
+            own.Status += s => { if (ReferenceEquals(connection, own)) message = shown = s; };
+            own.Reading += r => { if (ReferenceEquals(connection, own)) { last = r; if (message == shown) message = shown = "Veri alınıyor; terazi ekranıyla karşılaştırın."; } };
             own.Start(c);
-            message = "Bağlanıyor: " + (c.Transport == "COM" ? c.Port : c.Address + ":" + c.TcpPort);
+            message = shown = "Bağlanıyor: " + (c.Transport == "COM" ? c.Port : c.Address + ":" + c.TcpPort);
         }
 
         public void Connect() {

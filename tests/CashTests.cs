@@ -305,6 +305,19 @@ public class CashPageTests
     }
 
     [Fact]
+    public void TheFixedAssetEditorOpens()
+    {
+        // Issue 21: the cost box started below its minimum, so the editor threw before it opened.
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            decimal cost = 0;
+            c.Answer(d => { cost = ((NumericUpDown)Client.Input(d, "Aktifleştirilen bedel / TL")).Value; Client.Close(d, DialogResult.Cancel); });
+            c.Do(() => { Nav(c, "Demirbaş ve aylık amortisman"); Client.Click(c.Page, "Demirbaş edinimi kaydet"); });
+            Assert.Equal(.01m, cost);
+        }
+    }
+
+    [Fact]
     public void ALockedPeriodRefusesAJournalDatedBeforeTheLock()
     {
         using (var c = new Client(BusinessData.Seed()))

@@ -40,10 +40,12 @@ public sealed class Client : IDisposable
     readonly List<string> unanswered = new List<string>();
     readonly HashSet<Form> seen = new HashSet<Form>(), busy = new HashSet<Form>();
 
-    /// <summary>Starts the client: with demo on local data (data saved to DataFile first when given, else the program's own sample data), without demo at its sign-in page.</summary>
-    public Client(BusinessData data = null, bool demo = true)
+    readonly bool ownFolder;
+    /// <summary>Starts the client: with demo on local data (data saved to DataFile first when given, else the program's own sample data), without demo at its sign-in page; in folder, a restart of an earlier client (the caller deletes it).</summary>
+    public Client(BusinessData data = null, bool demo = true, string folder = null)
     {
-        Folder = Path.Combine(Path.GetTempPath(), "sysanix-client-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(Folder);
+        ownFolder = folder == null;
+        Folder = folder ?? Path.Combine(Path.GetTempPath(), "sysanix-client-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(Folder);
         DataFile = Path.Combine(Folder, "isletme.json");
         if (data != null) data.Save(DataFile);
         // Mono reads LocalApplicationData and ApplicationData from these on every call; HOME it reads once.
@@ -193,6 +195,6 @@ public sealed class Client : IDisposable
         thread.Join(TimeSpan.FromSeconds(10));
         mono_runtime_set_main_args(processArgs.Length, processArgs);
         for (int i = 0; i < profileVariables.Length; i++) Environment.SetEnvironmentVariable(profileVariables[i], profile[i]);
-        try { Directory.Delete(Folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        if (ownFolder) try { Directory.Delete(Folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 }

@@ -456,16 +456,21 @@ public class PrintPageTests
         {
             using (var c = new Client(data))
             {
-                string refused = null, shown = null, confirm = null;
+                string refused = null, shown = null, confirm = null, kept = null;
                 Func<Form, Label> weight = f => Client.All(f).OfType<Label>().Single(x => x.Name == "liveWeight");
                 // A scale address that is no IP address is refused with the settings' message; then the scale's own address connects.
                 c.Answer(d => { Client.Fill(d, "Bağlantı", "TCP"); Client.Fill(d, "Terazi IP adresi", "terazi"); Client.Fill(d, "TCP portu (üretici ayarı)", port); Client.Fill(d, "Veri profili (terazinin çıkışıyla aynı)", "ST"); Client.Click(d, "Bağlan / yeniden bağlan"); })
                  .Answer(When(c, f => After(weight(f)).Text.Length > 0, f => { refused = After(weight(f)).Text; Client.Fill(f, "Terazi IP adresi", "127.0.0.1"); Client.Click(f, "Bağlan / yeniden bağlan"); }, "Adres uyarısı"))
                  .Answer(When(c, f => weight(f).Text.EndsWith(" · KARARLI"), f =>
                  {
-                     shown = weight(f).Text;
-                     c.Answer(d => { confirm = Client.TextOf(d); Client.Close(d, DialogResult.Yes); });
-                     Client.Click(f, "Kararlı ağırlığı satıra uygula");
+                     shown = weight(f).Text; Client.Click(f, "Ayarları kaydet"); var saved = DateTime.UtcNow;
+                     // Issue 21: the readings that follow leave the confirmation of the save in place.
+                     c.Answer(When(c, g => DateTime.UtcNow > saved.AddSeconds(1), g =>
+                     {
+                         kept = After(weight(g)).Text;
+                         c.Answer(d => { confirm = Client.TextOf(d); Client.Close(d, DialogResult.Yes); });
+                         Client.Click(g, "Kararlı ağırlığı satıra uygula");
+                     }, "Kayıt mesajı"));
                  }, "Kararlı ağırlık"));
                 c.Do(() =>
                 {
@@ -477,7 +482,7 @@ public class PrintPageTests
                     Assert.Equal(1.25m, Convert.ToDecimal(grid.Rows[0].Cells[1].Value));
                 });
                 Assert.Equal("Terazinin IP adresini girin (ör. 192.168.1.50).", refused);
-                Assert.Equal("1,25 kg · KARARLI", shown);
+                Assert.Equal("1,25 kg · KARARLI", shown); Assert.Equal("Bu terminal / kullanıcı için kaydedildi.", kept);
                 Assert.Equal("1,25 kg seçili satış satırına uygulanacak. Terazi ekranıyla karşılaştırdınız mı?", confirm);
                 Assert.Equal(new[] { "Canlı terazi — USB/COM ve Ethernet", "Ağırlığı onayla" }, c.Dialogs.Select(x => x.Substring(0, x.IndexOf(": "))).Distinct().ToArray());
                 c.Answer(d => Client.Click(d, "Satışı kaydet")).Answer(d => Client.Click(d, "Onayla ve kaydet")).Answer(DialogResult.OK);

@@ -371,6 +371,21 @@ public class SalePageTests
     }
 
     [Fact]
+    public void TheQuantityButtonsChangeTheSelectedLine()
+    {
+        // Issue 21: the basket's refresh made the first line current, so a second press raised it.
+        using (var c = new Client(Shop()))
+            c.Do(() =>
+            {
+                c.Invoke("LiveNavigate", "Barkodlu satış");
+                Scan(c.Page, "8690000000011"); Scan(c.Page, "8690000000028");
+                var grid = c.Get<DataGridView>("grid"); grid.CurrentCell = grid.Rows[1].Cells[0];
+                Press(c.Page, "Adet +"); Press(c.Page, "Adet +");
+                Assert.Equal(new[] { 1m, 3m }, grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToDecimal(r.Cells[1].Value)));
+            });
+    }
+
+    [Fact]
     public void ACartIsParkedAndResumed()
     {
         using (var c = new Client(Shop()))

@@ -251,6 +251,13 @@ public class StockPageTests
         g.ClearSelection(); row.Selected = true;
     }
 
+    /// <summary>Types text into a document line's cell as a user does (the editor re-sorts its lines after each edit).</summary>
+    static void Edit(DataGridView g, string item, int column, string text)
+    {
+        g.CurrentCell = g.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[0].Value) == item).Cells[column];
+        g.BeginEdit(true); g.EditingControl.Text = text; g.EndEdit();
+    }
+
     [Fact]
     public void ItemAndCustomerAreAddedThroughTheirCards()
     {
@@ -307,9 +314,9 @@ public class StockPageTests
                 var g = Grid(d);
                 Assert.Equal(2, g.Rows.Count);
                 // Each changed figure asks before it updates the line.
-                g.Rows[0].Cells[3].Value = 10m; g.Rows[0].Cells[4].Value = 100m; g.Rows[0].Cells[6].Value = 20m;
-                g.Rows[1].Cells[3].Value = 4m; g.Rows[1].Cells[4].Value = 250m;
-                Assert.Equal(1200m, Convert.ToDecimal(g.Rows[0].Cells[10].Value));
+                Edit(g, "ST-001", 3, "10"); Edit(g, "ST-001", 4, "100"); Edit(g, "ST-001", 6, "20");
+                Edit(g, "ST-002", 3, "4"); Edit(g, "ST-002", 4, "250");
+                Assert.Equal(1200m, Convert.ToDecimal(g.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "ST-001").Cells[10].Value));
                 Assert.Contains("Genel toplam: 2.200,00 ₺", Client.All(d).OfType<Label>().Select(x => x.Text).First(x => x.StartsWith("Matrah:")));
                 Client.Click(d, "Belgeyi kaydet");
             }).Answer(f => { problem = ((TextBox)Client.All(f).First(x => x.Name == "originalError")).Text; Client.Close(f, DialogResult.OK); });
@@ -331,6 +338,82 @@ public class StockPageTests
             Assert.Equal(-2200m, d2.PartyBalance("CR-002"));
             c.Do(() => { Assert.Equal("Satın alma belgeleri", c.Page.Text); Assert.Equal(2, Grid(c.Page).Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow)); });
         }
+    }
+
+    [Fact]
+    public void ALineKeepsItsQuantityWhenTheChangeIsRefusedAndTheScannerDoesNotAsk()
+    {
+        // Issue 21: "No" puts the typed quantity back; the scanner's own write of the quantity asks nothing.
+        using (var c = new Client(BusinessData.Seed()))
+        {
+            string total = null;
+            c.Answer(d =>
+            {
+                Client.Click(d, "＋ Ürün satırı");
+                var g = Grid(d);
+                c.Answer(DialogResult.No); Edit(g, "ST-001", 3, "5");
+                Assert.Equal(1m, Convert.ToDecimal(g.Rows[0].Cells[3].Value));
+                var scanner = Client.All(d).OfType<BarcodeInput>().Single();
+                scanner.Text = "8690000000011"; Client.Click(d, "Okut ve satıra ekle");
+                scanner.Text = "8690000000011"; Client.Click(d, "Okut ve satıra ekle");
+                Assert.Equal(3m, Convert.ToDecimal(g.Rows[0].Cells[3].Value));
+                total = Client.All(d).OfType<Label>().Select(x => x.Text).First(x => x.StartsWith("Matrah:"));
+                Client.Close(d, DialogResult.Cancel);
+            });
+            c.Do(() => { c.Invoke("LiveNavigate", "Satış belgeleri"); Client.Click(c.Page, "Yeni işlem"); });
+            Assert.EndsWith("Genel toplam: 450,00 ₺", total);
+            Assert.Single(c.Dialogs, x => x.Contains("Parametreyi değiştirmek"));
+        }
+    }
+
+    [Fact]
+    public void TheHistoryOfASerialListsOnlyItsOwnMovements()
+    {
+        // Issue 21: the history of IMEI-A2 showed the sale of IMEI-A1 too.
+        var data = BusinessData.Seed();
+        data.Items.Add(new ItemCard { Id = "ST-020", Name = "Telefon", Barcode = "8690000000202", Price = 200, Unit = "Adet" });
+        data.SetTracking("ST-020", "Seri");
+        data.PostDocument("Alış", "ALI-1", "CR-002", DateTime.Now, "Merkez", "", new List<DocumentLine> { new DocumentLine { Item = "ST-020", Qty = 2, Price = 100, Tracking = new TraceSelection { Serials = new List<string> { "IMEI-A1", "IMEI-A2" } } } });
+        data.PostDocument("Satış", "SAT-1", "CR-001", DateTime.Now, "Merkez", "", new List<DocumentLine> { new DocumentLine { Item = "ST-020", Qty = 1, Price = 200, Tracking = new TraceSelection { Serials = new List<string> { "IMEI-A1" } } } });
+        using (var c = new Client(data))
+            c.Do(() =>
+            {
+                c.Invoke("LiveNavigate", "Seri / lot ve kalite");
+                Pick(Grid(c.Page), 3, "IMEI-A2"); Client.Click(c.Page, "Seçili kimliğin geçmişi");
+                Assert.Equal("Kimlik geçmişi / IMEI-A2", c.Page.Text);
+                Assert.Equal(new[] { "Alış" }, Column(Grid(c.Page), 2));
+                c.Invoke("TraceHistory", "ST-020", "IMEI-A1");
+                Assert.Equal(new[] { "Alış", "Satış" }, Column(Grid(c.Page), 2));
+            });
+    }
+
+    [Fact]
+    public void AHiddenColumnStaysHiddenAfterARestart()
+    {
+        // Issue 21: restoring inside Controls.Add threw in Mono's fill layout, and Mono's
+        // GetColumnCount (always 0) showed every column again at the first paint.
+        string folder = Path.Combine(Path.GetTempPath(), "sysanix-restart-" + Guid.NewGuid().ToString("N"));
+        Func<Client, DataGridView> parties = c => { c.Invoke("LiveNavigate", "Cari hesaplar"); return Grid(c.Page); };
+        try
+        {
+            using (var c = new Client(BusinessData.Seed(), folder: folder))
+                c.Do(() =>
+                {
+                    var g = parties(c); g.ContextMenuStrip.Show(g, 10, 10);
+                    g.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(x => x.Text == "Tür").PerformClick(); g.ContextMenuStrip.Close();
+                });
+            using (var c = new Client(folder: folder))
+            {
+                var g = c.Do(() => parties(c));
+                c.Do(() => g.Refresh());
+                c.Do(() =>
+                {
+                    Assert.Equal(new[] { "Tür" }, g.Columns.Cast<DataGridViewColumn>().Where(x => !x.Visible).Select(x => x.HeaderText));
+                    Client.All(c.Page).OfType<Button>().Single(x => x.Text == "Hesap ekstresi");
+                });
+            }
+        }
+        finally { Directory.Delete(folder, true); }
     }
 
     [Fact]
