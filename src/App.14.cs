@@ -21,6 +21,7 @@ internal partial class App : Form {
         else if(page=="Hesap hareket özeti")LedgerView();
         else if(page=="Format ve bilgisayar taşıma yedeği")MigrationPage();
         else if(page=="Veri yedekleme")BackupView();
+        else if(page=="E-belge gönderim kuyruğu")EDeliveryServerPage();
         else if(page=="Kayıtlı işlem belgeleri")RecordedDocuments();
         else if(page=="Yazıcı ve belge ayarları")Devices();
         else if(page=="İşletme ayarları")LiveSetup();

@@ -51,7 +51,8 @@ internal partial class App : Form
         f.Controls.Add(year);
         DataGridView grid = Grid(new[] { "Kimlik", "Belge", "Giden", "İptal", "Orijinal" }, w => Enumerable.Empty<object[]>());
         f.Controls.Add(grid);
-        Func<EDeliveryRecord> selected = () => grid.CurrentRow == null ? null : info.Records.Single(x => x.Id == Convert.ToString(grid.CurrentRow.Cells[0].Value));
+        // Under Mono a row being added is current before its cells hold values: no match gives null.
+        Func<EDeliveryRecord> selected = () => grid.CurrentRow == null ? null : info.Records.SingleOrDefault(x => x.Id == Convert.ToString(grid.CurrentRow.Cells[0].Value));
         FlowLayoutPanel bar = new FlowLayoutPanel { AutoSize = true };
         f.Controls.Add(bar);
         Action<string> operation = null;

@@ -208,7 +208,7 @@ public class AccountClientTests : IClassFixture<AccountServer>
     static Label LabelStarting(Control root, string text) { return Client.All(root).OfType<Label>().FirstOrDefault(l => l.Text.StartsWith(text)); }
 
     // The sign-in page's fields, as a user fills them from the connection profile; returns when the sign-in has ended.
-    static void SignIn(Client c, ConnectionProfile profile, string tenant, string user, string password, string code = null)
+    internal static void SignIn(Client c, ConnectionProfile profile, string tenant, string user, string password, string code = null)
     {
         c.Do(() =>
         {

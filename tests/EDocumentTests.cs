@@ -320,3 +320,46 @@ public class EDocumentPageTests
         }
     }
 }
+
+// Issue 22: the server's e-delivery queue page, signed in to a server on its trial with the
+// sandbox provider LOCAL-DEMO-NOT-GIB.
+[Collection("client")]
+public class EDeliveryServerPageTests : IClassFixture<AccountServer>
+{
+    readonly AccountServer server;
+    public EDeliveryServerPageTests(AccountServer fixture) { server = fixture; }
+
+    [Fact]
+    public void TheQueuePageListsAQueuedDocumentAndSendsIt()
+    {
+        // The business's sale and its e-Arşiv draft, made ready; the provider's credential stored.
+        var admin = server.Admin; var d = admin.Read().Data;
+        d.Items.Add(new ItemCard { Id = "ST-001", Name = "USB-C kablo", Barcode = "8690000000011", Price = 150, Opening = 42 });
+        d.Parties.Add(new PartyCard { Id = "CR-001", Name = "Örnek müşteri", Type = "Müşteri", Phone = "", TaxNumber = "1234567890", TaxOffice = "Üsküdar", Address = "Çarşı Sok. 5", City = "İstanbul", District = "Üsküdar" });
+        d.EDocumentSettings = new EDocumentSettings { LegalName = "Deneme Ticaret Ltd.", TaxNumber = "9876543210", TaxOffice = "Kadıköy", Address = "Moda Cad. 1", City = "İstanbul", District = "Kadıköy" };
+        d.RetailSale("G1", "CR-001", new List<CartLine> { new CartLine { Item = "ST-001", Qty = 1, Price = 150, VatRate = 20, TaxIncluded = true } }, 0, 150, 0, 150, false);
+        var draft = d.CreateEDocument("G1", "e-Arşiv", "Satış");
+        Assert.True(admin.Commit(d, Guid.NewGuid().ToString("N"), admin.Current.Revision).Ok);
+        d = admin.Read().Data; d.SetEDocumentState(draft.Id, "Hazır");
+        Assert.True(admin.Commit(d, Guid.NewGuid().ToString("N"), admin.Current.Revision).Ok);
+        admin.Require(new ApiRequest { Op = "edoc-credential", EDProvider = "LOCAL-DEMO-NOT-GIB", Password = AccountServer.Password, EDSecret = WireJson.Random() });
+        Func<EDeliveryRecord> record = () => admin.Require(new ApiRequest { Op = "edoc-info" }).DeliveryInfo.Records.Single();
+        using (var c = new Client(demo: false))
+        {
+            AccountClientTests.SignIn(c, server.Profile, "isletme", "yonetici", AccountServer.Password);
+            c.Answer(f => Client.Click(f, "Kuyruğa al"));
+            c.Do(() => { c.Invoke("LiveNavigate", "E-belge hazırlık merkezi"); Client.Click(c.Page, "Kuyruğa al/yeniden dene"); Client.Click(c.Page, "Hazır belgeyi kuyruğa al"); });
+            Assert.Equal("Queued", record().State);
+            c.Do(() =>
+            {
+                var g = Client.All(c.Page).OfType<DataGridView>().Single();
+                Assert.Equal(new object[] { record().Id, draft.Id, "Kuyrukta" }, g.Rows.Cast<DataGridViewRow>().Single().Cells.Cast<DataGridViewCell>().Take(3).Select(x => x.Value));
+                g.CurrentCell = g.Rows[0].Cells[0];
+                Client.Click(c.Page, "Resmî göndermeyi planla");
+            });
+            c.Until(() => record().State == "Pending", "Gönderim");
+            // "Yenile" reopens the queue page with the scheduled work's result, as the page tells the user.
+            c.Do(() => { c.Invoke("RefreshCurrent"); Assert.Equal("Yanıt bekliyor", Client.All(c.Page).OfType<DataGridView>().Single().Rows[0].Cells[2].Value); });
+        }
+    }
+}
