@@ -7,4 +7,4 @@ for p in build/client/SysaNix-0.23.csproj build/server/SysaNix-Sunucu.csproj bui
 done
 dotnet build tests/SysaNix.Tests.csproj -c Release -nologo -v q
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
-xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/SysaNix.Tests.dll -noshadow
+xvfb-run -a -s "-screen 0 1600x1200x24" mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/SysaNix.Tests.dll -noshadow

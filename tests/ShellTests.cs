@@ -35,6 +35,43 @@ public class ShellTests
             });
     }
 
+    // xdotool (Debian's) on the test's own X display. Mono gives every control an X window named by its
+    // text; its WM_NAME holds the UTF-8 bytes, so a pattern spells only the ASCII letters of a name.
+    static string XdoTool(string arguments)
+    {
+        using (var p = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+        { string output = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return output.Trim(); }
+    }
+    static string Window(string pattern)
+    {
+        for (int i = 0; i < 100; i++) { string found = XdoTool("search --onlyvisible --name \"" + pattern + "\""); if (found.Length > 0) return found.Split('\n')[0]; Thread.Sleep(200); }
+        return null;
+    }
+
+    [Fact]
+    public void ARefusalThrownByAClickShowsItsWarningAndTheProgramGoesOn()
+    {
+        // Issue 23: a real click, whose exception reaches Mono's message loop (the harness would catch it).
+        string home = Path.Combine(Path.GetTempPath(), "sysanix-home-" + Guid.NewGuid().ToString("N")), file = Path.Combine(home, "isletme.json");
+        var data = BusinessData.Seed(); data.Parties.Clear(); data.Save(file);
+        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Out, "SysaNix-0.23.exe") + "\" --demo --data \"" + file + "\"") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+        start.EnvironmentVariables["HOME"] = home; start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, "local"); start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, "config");
+        using (var p = Process.Start(start))
+            try
+            {
+                // "Cari hesaplar" with no card, then "Düzenle": the page's own refusal "Cari kart seçiniz.".
+                foreach (var button in new[] { "^Cari hesaplar$", "^D.*zenle$" })
+                {
+                    string id = Window(button); Assert.True(id != null, button + " yok; program: " + p.HasExited);
+                    XdoTool("mousemove --window " + id + " 10 10 click 1");
+                }
+                // The warning "İşlem yapılmadı" is open over the main window, and the program goes on.
+                Assert.True(Window("^.*lem yap.*lmad.*$") != null, "Uyarı açılmadı; program kapandı: " + p.HasExited);
+                Assert.NotNull(Window("^SysaNix .* Deneme i.*letmesi$")); Assert.False(p.HasExited);
+            }
+            finally { if (!p.HasExited) p.Kill(); p.WaitForExit(5000); try { Directory.Delete(home, true); } catch (IOException) { } }
+    }
+
     [Fact]
     public void TheDemoShellOpensEveryPageOfItsTree()
     {
