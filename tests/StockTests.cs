@@ -251,10 +251,12 @@ public class StockPageTests
         g.ClearSelection(); row.Selected = true;
     }
 
-    /// <summary>Types text into a document line's cell as a user does (the editor re-sorts its lines after each edit).</summary>
+    /// <summary>A document line by its item (the editor re-sorts its lines after each edit).</summary>
+    static DataGridViewRow Line(DataGridView g, string item) { return g.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == item); }
+    /// <summary>Types text into a document line's cell as a user does.</summary>
     static void Edit(DataGridView g, string item, int column, string text)
     {
-        g.CurrentCell = g.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[0].Value) == item).Cells[column];
+        g.CurrentCell = Line(g, item).Cells[column];
         g.BeginEdit(true); g.EditingControl.Text = text; g.EndEdit();
     }
 
@@ -316,7 +318,7 @@ public class StockPageTests
                 // Each changed figure asks before it updates the line.
                 Edit(g, "ST-001", 3, "10"); Edit(g, "ST-001", 4, "100"); Edit(g, "ST-001", 6, "20");
                 Edit(g, "ST-002", 3, "4"); Edit(g, "ST-002", 4, "250");
-                Assert.Equal(1200m, Convert.ToDecimal(g.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "ST-001").Cells[10].Value));
+                Assert.Equal(1200m, Convert.ToDecimal(Line(g, "ST-001").Cells[10].Value));
                 Assert.Contains("Genel toplam: 2.200,00 ₺", Client.All(d).OfType<Label>().Select(x => x.Text).First(x => x.StartsWith("Matrah:")));
                 Client.Click(d, "Belgeyi kaydet");
             }).Answer(f => { problem = ((TextBox)Client.All(f).First(x => x.Name == "originalError")).Text; Client.Close(f, DialogResult.OK); });
