@@ -196,6 +196,11 @@ public class CashTests
         Assert.Equal(-600m, d.CardBalance("100 Kasa"));
         Assert.ThrowsAny<Exception>(() => d.AcquireAsset("Hatalı", 0, DateTime.Today, next, 6, "253 Tesis makine", "257 Birikmiş amortisman", "770 Gider", "100 Kasa", null, null));
         d.Validate();
+        // An accumulated-depreciation account of the user's own counts as well.
+        d.AddLedgerAccount("258 Taşıt amortismanı", "Taşıt birikmiş amortismanı", "Varlık");
+        var van = d.AcquireAsset("Kamyonet", 1200, start, start, 12, "253 Tesis makine", "258 Taşıt amortismanı", "770 Gider", "100 Kasa", null, null);
+        d.DepreciateAsset(van.Id);
+        Assert.Equal(100m, d.AccumulatedDepreciation(van.Id));
     }
 }
 
