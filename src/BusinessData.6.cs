@@ -63,7 +63,7 @@ public partial class BusinessData
             var shortage = row.Required - row.UseStock;
             // An item with no recipe is bought, not made, so its whole shortage goes to Purchase
             // and nothing spreads to its inputs.
-            if (row.Recipe == null)
+            if (!selected.ContainsKey(item))
             {
                 row.Purchase = shortage;
                 continue;
