@@ -98,9 +98,9 @@ public partial class BusinessData
 
     public void AddScaleRule(string prefix, string name, int divisor)
     {
-        // A prefix equal to an item barcode would turn that item into a scale code, because the
-        // 13-character scale check in DecodeBarcode runs before the item lookup.
-        if (prefix == null || prefix.Length != 2 || prefix.Any(c => c < '0' || c > '9') || string.IsNullOrWhiteSpace(name) || name.Length > 100 || Array.IndexOf(new[] { 1, 10, 100 }, divisor) < 0 || ScaleRules.Any(x => x.Prefix == prefix) || Items.Any(x => x.Barcode == prefix)) throw new ArgumentException("İki rakamlı boş bir önek, ad ve 1/10/100 böleni seçin. Önek normal ürün barkoduyla çakışamaz.");
+        // A prefix that starts a 13-character item barcode would turn that item into a scale code,
+        // because the 13-character scale check in DecodeBarcode runs before the item lookup.
+        if (prefix == null || prefix.Length != 2 || prefix.Any(c => c < '0' || c > '9') || string.IsNullOrWhiteSpace(name) || name.Length > 100 || Array.IndexOf(new[] { 1, 10, 100 }, divisor) < 0 || ScaleRules.Any(x => x.Prefix == prefix) || Items.Any(x => x.Barcode == prefix || (x.Barcode != null && x.Barcode.Length == 13 && x.Barcode.StartsWith(prefix, StringComparison.Ordinal)))) throw new ArgumentException("İki rakamlı boş bir önek, ad ve 1/10/100 böleni seçin. Önek normal ürün barkoduyla çakışamaz.");
         ScaleRules.Add(new ScaleBarcodeRule { Prefix = prefix, Name = name, Divisor = divisor });
     }
 

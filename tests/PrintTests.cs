@@ -108,6 +108,8 @@ public class PrintTests
         Assert.Contains("21;Tartılı ürün;100;00123;ST-003;A4 kağıt (örnek)", d.ScaleBarcodeCsv());
         Assert.Throws<ArgumentException>(() => d.AddScaleRule("21", "İkinci", 10));
         Assert.Throws<ArgumentException>(() => d.AddScaleRule("22", "Bölen", 1000));
+        // The seed's item barcodes start with 86, so a rule for 86 would stop them scanning.
+        Assert.Throws<ArgumentException>(() => d.AddScaleRule("86", "Çakışan", 100));
         Assert.Throws<ArgumentException>(() => d.MapScaleProduct("21", "123", "ST-003"));
     }
 
