@@ -139,7 +139,7 @@ void PrepareRefund(Entry e){
  // Compares the refund against the customer credit built from all other activity; a negative sum
  // means the business owes the customer, so the refund may not exceed its magnitude.
  if(e.Amount>Math.Max(0,-PartyActivity(e.Party).Where(x=>x.Id!=e.Id).Sum(x=>PartyDelta(x))))throw new ArgumentException("Nakit iade, işlem tarihinde müşterinin mevcut alacağını aşamaz; sonraki tarihli tahsilat kullanılamaz.");
- decimal paid=Entries.Where(x=>x.Id!=e.Id&&x.Production==returned.Id&&x.Party==e.Party).Sum(x=>x.Amount);
+ decimal paid=Entries.Where(x=>x.Id!=e.Id&&!x.Cancelled&&x.Production==returned.Id&&x.Party==e.Party).Sum(x=>x.Amount);
  if(e.Amount>returned.Amount-paid||e.Amount>Math.Max(0,-PartyBalance(e.Party)))throw new ArgumentException("Nakit iade müşterinin mevcut alacağını aşamaz.");
 }
 public decimal RemainingReturn(string id){
