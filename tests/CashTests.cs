@@ -204,7 +204,7 @@ public class CashTests
     }
 }
 
-// Issue 9 through the client's own pages in --demo: the shift page, the income/expense editor, the
+// Through the client's own pages in --demo: the shift page, the income/expense editor, the
 // journal editor, the ledger and trial balance pages, the period lock, the daily overview and the
 // year-end summary, as the module tree opens them.
 [Collection("client")]
@@ -312,7 +312,7 @@ public class CashPageTests
     [Fact]
     public void TheFixedAssetEditorOpens()
     {
-        // Issue 21: the cost box started below its minimum, so the editor threw before it opened.
+        // The cost box started below its minimum, so the editor threw before it opened.
         using (var c = new Client(BusinessData.Seed()))
         {
             decimal cost = 0;
@@ -334,7 +334,7 @@ public class CashPageTests
             {
                 Nav(c, "Dönem kilidi");
                 Client.All(c.Page).OfType<DateTimePicker>().Single().Value = DateTime.Today.AddDays(-1);
-                // Issue 20: an empty reason is refused, not saved as the time stamp alone.
+                // An empty reason is refused, not saved as the time stamp alone.
                 Client.Fill(c.Page, "Kapatma / yeniden açma gerekçesi", " "); Client.Click(c.Page, "Dönemi kilitle");
                 Assert.Null(c.Data.LockedThrough());
                 Client.Fill(c.Page, "Kapatma / yeniden açma gerekçesi", "Ay sonu"); Client.Click(c.Page, "Dönemi kilitle");

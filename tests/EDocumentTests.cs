@@ -96,7 +96,7 @@ public class EDocumentTests
     [Fact]
     public void AnUnsetDespatchTimeStaysUnsetThroughSaveLoadAndCloneAndReadinessMissesIt()
     {
-        // Issue 19: under Mono an unset date came back as 1 January 100, so the despatch check passed.
+        // Under Mono an unset date came back as 1 January 100, so the despatch check passed.
         var d = BusinessData.Seed(); Complete(d); Sell(d, "G1");
         var doc = d.CreateEDocument("G1", "e-İrsaliye", "Satış");
         string folder = TempFolder(), file = Path.Combine(folder, "isletme.json");
@@ -256,7 +256,7 @@ public class EDocumentPageTests
             c.Do(() => { Select(c.Page, draft.Id); Client.Click(c.Page, "Hazır/Bekliyor"); });
             Assert.Contains("Müşteri VKN/TCKN 10 veya 11 rakam olmalı", refused);
             Assert.Equal("Taslak", c.Data.EDocuments.Single().State);
-            // The refused commit put the data back from its copy: the shipment editor still opens (issue 19).
+            // The refused commit put the data back from its copy: the shipment editor still opens.
             c.Answer(f => { Assert.False(((DateTimePicker)Client.Input(f, "Sevk / irsaliye zamanı")).Checked); Client.Close(f, DialogResult.Cancel); });
             c.Do(() => { Select(c.Page, draft.Id); Client.Click(c.Page, "Sevk / adres / zaman düzenle"); });
             c.Answer(DialogResult.OK);
@@ -321,7 +321,7 @@ public class EDocumentPageTests
     }
 }
 
-// Issue 22: the server's e-delivery queue page, signed in to a server on its trial with the
+// The server's e-delivery queue page, signed in to a server on its trial with the
 // sandbox provider LOCAL-DEMO-NOT-GIB.
 [Collection("client")]
 public class EDeliveryServerPageTests : IClassFixture<AccountServer>

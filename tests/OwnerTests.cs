@@ -116,7 +116,7 @@ public static class OwnerToolDriver
     }
 }
 
-// Issue 15 through the owner tool's own window (LicenseOwnerForm), run by OwnerToolDriver with its
+// Through the owner tool's own window (LicenseOwnerForm), run by OwnerToolDriver with its
 // profile (HOME, so the key folder and the program zip) in a temporary folder; no server is given
 // anything made here.
 public class OwnerToolWindowTests

@@ -240,7 +240,7 @@ public class PrintTests
     }
 }
 
-// Issue 13 through the client's own pages in --demo: the printer page and the receipt printed to the
+// Through the client's own pages in --demo: the printer page and the receipt printed to the
 // CUPS PDF printer, the label page and its batch dialog, the scale barcode page and the till, and
 // the live scale dialog over TCP, as the module tree opens them.
 [Collection("client")]
@@ -466,7 +466,7 @@ public class PrintPageTests
                  .Answer(When(c, f => weight(f).Text.EndsWith(" · KARARLI"), f =>
                  {
                      shown = weight(f).Text; Client.Click(f, "Ayarları kaydet"); var saved = DateTime.UtcNow;
-                     // Issue 21: the readings that follow leave the confirmation of the save in place.
+                     // The readings that follow leave the confirmation of the save in place.
                      c.Answer(When(c, g => DateTime.UtcNow > saved.AddSeconds(1), g =>
                      {
                          kept = After(weight(g)).Text;

@@ -224,7 +224,7 @@ public class ProductionTests
     [Fact]
     public void AnOrderWithSentMaterialAndAReceiptCancelsAndItsStockComesBack()
     {
-        // Issue 20: the movements it cancels first no longer block the order's own cancellation.
+        // The movements it cancels first no longer block the order's own cancellation.
         ProductRecipe recipe; var d = Shop(out recipe);
         var order = d.CreateOutsideOrder("FSN-4", "CR-002", recipe.Id, 1, "Merkez", "Merkez", "770 Gider", null, 0, null, null);
         d.SendOutsideMaterial(order.Id, "ST-001", 2, DateTime.Now, null, false);
@@ -238,7 +238,7 @@ public class ProductionTests
     }
 }
 
-// Issue 10 through the client's own pages in --demo: "Reçeteler ve iş emirleri" with its recipe,
+// Through the client's own pages in --demo: "Reçeteler ve iş emirleri" with its recipe,
 // work-order, needs and completion windows, the capacity page and "Fason ve dış işçilik".
 [Collection("client")]
 public class ProductionPageTests

@@ -178,7 +178,7 @@ public class SaleTests
     }
 }
 
-// Issue 7 through the client's own pages, with the windows they open answered: in --demo the till
+// Through the client's own pages, with the windows they open answered: in --demo the till
 // ("Barkodlu satış"), returns ("Satış iadeleri"), purchase returns ("Alış iadeleri") and parked carts;
 // signed in to a server in this process, the offline sale queue ("Çevrimdışı satış kuyruğu").
 [Collection("client")]
@@ -373,7 +373,7 @@ public class SalePageTests
     [Fact]
     public void TheQuantityButtonsChangeTheSelectedLine()
     {
-        // Issue 21: the basket's refresh made the first line current, so a second press raised it.
+        // The basket's refresh made the first line current, so a second press raised it.
         using (var c = new Client(Shop()))
             c.Do(() =>
             {

@@ -7,7 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-// Issue 5: the client starts. Without --demo it opens the sign-in page, with --demo the shell on
+// The client starts. Without --demo it opens the sign-in page, with --demo the shell on
 // local data, whose module tree lists the pages and opens each of them.
 [Collection("client")]
 public class ShellTests
@@ -51,7 +51,7 @@ public class ShellTests
     [Fact]
     public void ARefusalThrownByAClickShowsItsWarningAndTheProgramGoesOn()
     {
-        // Issue 23: a real click, whose exception reaches Mono's message loop (the harness would catch it).
+        // A real click, whose exception reaches Mono's message loop (the harness would catch it).
         string home = Path.Combine(Path.GetTempPath(), "sysanix-home-" + Guid.NewGuid().ToString("N")), file = Path.Combine(home, "isletme.json");
         var data = BusinessData.Seed(); data.Parties.Clear(); data.Save(file);
         var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Out, "SysaNix-0.23.exe") + "\" --demo --data \"" + file + "\"") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };

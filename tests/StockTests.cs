@@ -191,7 +191,7 @@ public class StockTests
         Assert.Equal("Avans mahsubu belgenin açık tutarını aşamaz.", Assert.Throws<ArgumentException>(() => d.ApplyAdvance(advance.Id, doc, 50, DateTime.Now)).Message);
         var refund = new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Müşteri avans iadesi", AdvanceOf = advance.Id, FinanceAccount = "100 Kasa", Amount = 250, Date = DateTime.Now };
         Assert.Equal("Avans kaynağı, tarih veya kalan tutar geçersiz.", Assert.Throws<ArgumentException>(() => d.Post(refund)).Message);
-        // Issue 20: the advance is refused while its use is live, and cancels once the use is cancelled.
+        // The advance is refused while its use is live, and cancels once the use is cancelled.
         Assert.Throws<ArgumentException>(() => d.Cancel(advance.Id));
         d.Cancel(d.Entries.Single(x => x.AdvanceOf == advance.Id).Id);
         d.Cancel(advance.Id);
@@ -230,7 +230,7 @@ public class StockTests
     }
 }
 
-// Issue 8 through the client's own pages in --demo: the stock, party, document, import, plan and
+// Through the client's own pages in --demo: the stock, party, document, import, plan and
 // definition pages, filled and clicked as a user would, with the dialogs they open answered.
 [Collection("client")]
 public class StockPageTests
@@ -345,7 +345,7 @@ public class StockPageTests
     [Fact]
     public void ALineKeepsItsQuantityWhenTheChangeIsRefusedAndTheScannerDoesNotAsk()
     {
-        // Issue 21: "No" puts the typed quantity back; the scanner's own write of the quantity asks nothing.
+        // "No" puts the typed quantity back; the scanner's own write of the quantity asks nothing.
         using (var c = new Client(BusinessData.Seed()))
         {
             string total = null;
@@ -371,7 +371,7 @@ public class StockPageTests
     [Fact]
     public void TheHistoryOfASerialListsOnlyItsOwnMovements()
     {
-        // Issue 21: the history of IMEI-A2 showed the sale of IMEI-A1 too.
+        // The history of IMEI-A2 showed the sale of IMEI-A1 too.
         var data = BusinessData.Seed();
         data.Items.Add(new ItemCard { Id = "ST-020", Name = "Telefon", Barcode = "8690000000202", Price = 200, Unit = "Adet" });
         data.SetTracking("ST-020", "Seri");
@@ -392,7 +392,7 @@ public class StockPageTests
     [Fact]
     public void AHiddenColumnStaysHiddenAfterARestart()
     {
-        // Issue 21: restoring inside Controls.Add threw in Mono's fill layout, and Mono's
+        // Restoring inside Controls.Add threw in Mono's fill layout, and Mono's
         // GetColumnCount (always 0) showed every column again at the first paint.
         string folder = Path.Combine(Path.GetTempPath(), "sysanix-restart-" + Guid.NewGuid().ToString("N"));
         Func<Client, DataGridView> parties = c => { c.Invoke("LiveNavigate", "Cari hesaplar"); return Grid(c.Page); };
