@@ -59,7 +59,7 @@ internal partial class App : Form {
             Button all = Btn("Bekleyenleri sırayla eşitle", () => { });
             panel.Controls.Add(one); panel.Controls.Add(all);
             one.Enabled = remote.Role != "Teknisyen"; all.Enabled = remote.Role == "Yönetici" || remote.Role == "İşlem görevlisi";
-            // Eşitleme gövdesi App.22 OfflineQueueActions.Sync'tedir.
+            // Eşitleme gövdesi App.SubcontractActions OfflineQueueActions.Sync'tedir.
             OfflineQueueActions actions = new OfflineQueueActions { queue = queue, rows = rows, g = grid, one = one, all = all, owner = this };
             Func<bool, Task> sync = actions.Sync; actions.sync = sync;
             one.Click += async delegate { await sync(false); };

@@ -62,7 +62,7 @@ partial class App : Form
         }
 #pragma warning restore 1998
     }
-    /// <summary>The state the save and queue buttons of SplitPaymentWithMode work on (App.26 holds their bodies).</summary>
+    /// <summary>The state the save and queue buttons of SplitPaymentWithMode work on (App.SalePayment holds their bodies).</summary>
     private sealed partial class mi
     {
         public sealed class Owner { public App dxp; }
@@ -71,7 +71,7 @@ partial class App : Form
     }
 	void FitSaleNavigation(Control page)
 	{
-        // Satış sekmesi açıkken dar pencerede menü ikon şeridine iner (App.26 CompactLayout).
+        // Satış sekmesi açıkken dar pencerede menü ikon şeridine iner (App.SalePayment CompactLayout).
         CompactLayout compact = new CompactLayout { owner = this, page = page as TabPage };
         compact.adjust = compact.Adjust; compact.resized = compact.OnResized;
         SizeChanged += compact.resized; tabs.SelectedIndexChanged += compact.resized;
@@ -187,7 +187,7 @@ partial class App : Form
 			AccessibleName = "Satış barkodu — okuyucu Enter veya Tab", Dock = DockStyle.Fill,
 			Font = new Font("Consolas", 19), Margin = new Padding(0, 2, 12, 2) };
 		layout.Controls.Add(barcode, 0, 1);
-		// Okunan barkod (terazi barkodu dahil) BusinessData.DecodeBarcode ile çözülür (App.26 SalePage).
+		// Okunan barkod (terazi barkodu dahil) BusinessData.DecodeBarcode ile çözülür (App.SalePayment SalePage).
 		SalePage sale = new SalePage { owner = this, page = page, layout = layout, barcode = barcode };
 		Action scan = sale.Scan; sale.scan = scan;
 		barcode.ScanCompleted += delegate { scan(); };
