@@ -8,15 +8,15 @@ using System.Windows.Forms;
 
 partial class App : Form
 {
-    private sealed class aq { public Form dialog; }
-    private sealed class ap { public DateTime start, end; public List<CapacityOverride> target; }
-    private sealed partial class ar { public ComboBox center; public DateTimePicker date; public NumericUpDown minutes; public Label status; public DataGridView grid; public List<CapacityOverride> rows; public Action refresh; public App.aq cmi; public App.ap cmj; }
+    private sealed class OverrideDialog { public Form dialog; }
+    private sealed class OverridePlan { public DateTime start, end; public List<CapacityOverride> target; }
+    private sealed partial class CapacityOverrideEditor { public ComboBox center; public DateTimePicker date; public NumericUpDown minutes; public Label status; public DataGridView grid; public List<CapacityOverride> rows; public Action refresh; public App.OverrideDialog window; public App.OverridePlan plan; }
 
     /// <summary>Holiday, maintenance and day-length exceptions of the capacity scenario; the list is changed only when the dialog is confirmed.</summary>
     void EditCapacityOverrides(List<CapacityOverride> target, DateTime start, DateTime end)
     {
-        var window = new aq();
-        var editor = new ar { cmi = window, cmj = new ap { start = start.Date, end = end.Date, target = target }, rows = WireJson.Clone(target) };
+        var window = new OverrideDialog();
+        var editor = new CapacityOverrideEditor { window = window, plan = new OverridePlan { start = start.Date, end = end.Date, target = target }, rows = WireJson.Clone(target) };
         using (window.dialog = new Form { Text = "Tatil / bakım / günlük süre", Size = new Size(820, 680), StartPosition = FormStartPosition.CenterParent, Font = Font, BackColor = bg })
         {
             var p = Flow(window.dialog, true);

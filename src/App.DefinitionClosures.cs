@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 partial class App
 {
- private sealed partial class bv
+ private sealed partial class DailyReportView
  {
   public void Show()
   {
@@ -22,12 +22,12 @@ partial class App
    {
     // The report is built against today's date as well as the chosen day, so the same chosen day
     // can give a different summary on a later day.
-    var report=DailyOverview.Build(cqc.data,date.Value,cqc.CurrentTradeRole,DateTime.Today);
+    var report=DailyOverview.Build(app.data,date.Value,app.CurrentTradeRole,DateTime.Today);
     text.Text=DailyOverview.Text(report);
     // The shift state column reads "Vardiya yok" when no expected shift amount exists; otherwise
     // ShiftClosed picks between the last closed shift and an open one.
     foreach(var account in report.CashAccounts)grid.Rows.Add(account.Name,account.Opening,account.In,account.Out,account.Balance,account.ShiftExpected.HasValue?(account.ShiftClosed?"Son kapanan":"Açık"):"Vardiya yok",account.ShiftExpected,account.Counted,account.Difference);
-    status.Text="İşletme: "+report.Business+" · Yerel hesaplama: "+DateTime.Now.ToString("HH:mm:ss")+" · "+(cqc.remote==null?"Ayrı deneme verisi":"Sunucu veri sürümü "+cqc.remote.Current.Revision)+" · Diğer terminallerdeki son işlemler için sunucudan yenileyin.";
+    status.Text="İşletme: "+report.Business+" · Yerel hesaplama: "+DateTime.Now.ToString("HH:mm:ss")+" · "+(app.remote==null?"Ayrı deneme verisi":"Sunucu veri sürümü "+app.remote.Current.Revision)+" · Diğer terminallerdeki son işlemler için sunucudan yenileyin.";
     // The tab keeps the shown day so the page can be found again for that date.
     if(dailyTab!=null)dailyTab.Tag=new DailyPageReference{Day=date.Value.Date};
     print.Enabled=save.Enabled=true;
@@ -40,7 +40,7 @@ partial class App
    {
     // Without a remote connection only the local data is redrawn; with one, a failed load falls to
     // the catch, which clears the page so stale figures are not shown as current.
-    if(cqc.remote!=null)cqc.LoadRemote();
+    if(app.remote!=null)app.LoadRemote();
     render();
    }
    catch(Exception ex)
@@ -56,7 +56,7 @@ partial class App
   /// Unsubscribing on dispose stops the data-changed event from keeping this page alive or
   /// redrawing a closed form.
   /// </summary>
-  public void OnDisposed(object s,EventArgs e)=>cqc.DailySummaryChanged-=render;
+  public void OnDisposed(object s,EventArgs e)=>app.DailySummaryChanged-=render;
  }
  private sealed class ImportPage
  {

@@ -114,7 +114,7 @@ internal partial class App : Form {
         f.Controls.Add(text);
         var grid=Table(new[]{"Kasa","Devir","Giriş","Çıkış","Kayıtlı bakiye","Vardiya","Beklenen nakit","Sayılan","Fark"},230);
         grid.Name="dailyCashAccounts";f.Controls.Add(grid);
-        var view=new bv{f=f,dailyTab=dailyTab,date=date,status=status,text=text,grid=grid,app=this};
+        var view=new DailyReportView{f=f,dailyTab=dailyTab,date=date,status=status,text=text,grid=grid,app=this};
         Button print=Btn("Günlük raporu yazdır / PDF",view.Print,false), save=Btn("Günlük raporu kaydet",view.Save,false);
         view.print=print;view.save=save;
         f.Controls.Add(print);f.Controls.Add(save);

@@ -13,8 +13,8 @@ using System.Xml.Linq;
 using System.Text.RegularExpressions;
 
 internal partial class App : Form {
-    private sealed partial class hv {
-        public void Receive() => dkx.dku.data.ReceiveOutside(dkx.id, qty.Value, date.Value, fee.Value, reference.Text, selections.ToDictionary(x => x.Key, x => x.Value()));
+    private sealed partial class ReceiptSaveAction {
+        public void Receive() => context.owner.data.ReceiveOutside(context.id, qty.Value, date.Value, fee.Value, reference.Text, selections.ToDictionary(x => x.Key, x => x.Value()));
     }
 
     private sealed class PartyStatementView {
@@ -527,7 +527,7 @@ internal partial class App : Form {
         }
     }
 
-    private sealed partial class jq {
+    private sealed partial class DialogFooter {
         public FlowLayoutPanel footer;
         public FlowLayoutPanel actions;
         public Button back;

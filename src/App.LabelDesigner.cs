@@ -185,4 +185,4 @@ internal partial class App : Form {
  /// running business.
  /// </summary>
  public void VerifyBackup() { using (OpenFileDialog open = new OpenFileDialog { Filter = "Tam işletme taşıma yedeği|*.ytmove" }) if (open.ShowDialog(dialogScope.dialog) == DialogResult.OK) { try { BusinessMigration b = MigrationCrypto.Read(ArchiveCrypto.ReadFile(open.FileName), password.Text); MessageBox.Show("İşletme: " + b.Tenant.Data.Business + "\nİşletme kodu: " + b.Tenant.Id + "\nKullanıcılar: " + string.Join(", ", b.Users.Select(x => x.Name)) + "\nÜrün: " + b.Tenant.Data.Items.Count + " / cari: " + b.Tenant.Data.Parties.Count + " / hareket: " + b.Tenant.Data.Entries.Count + "\nİçerik özeti: " + b.BusinessHash, "Yedek doğrulandı"); } catch (Exception ex) { MessageBox.Show(ex.Message, "Yedek açılamadı"); } } } }
- private sealed partial class kz { public App app; public TextBox current, mfa, password, repeat; public CheckBox synced; public Label status; public Button save, load; } }
+ private sealed partial class MigrationScope { public App app; public TextBox current, mfa, password, repeat; public CheckBox synced; public Label status; public Button save, load; } }

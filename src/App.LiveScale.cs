@@ -375,53 +375,53 @@ internal partial class App : Form {
         }
     }
 
-    private sealed class fa {
+    private sealed class BackupDialog {
         public Form dialog;
 
-        public fa() {
+        public BackupDialog() {
         }
     }
 
-    private sealed class fb {
-        public fa dbf;
+    private sealed class LockedBackupWork {
+        public BackupDialog window;
 
         public TextBox password;
 
-        public App dbg;
+        public App owner;
 
-        public fb() {
+        public LockedBackupWork() {
         }
 
         /// <summary>
         /// The backup password must be at least 12 characters. The snapshot comes from the remote
         /// service and is encrypted locally with this password.
         /// </summary>
-        public void dbh() {
+        public void Create() {
             if (password.Text.Length < 12) {
                 MessageBox.Show("Yedek parolası en az 12 karakter olmalı.");
                 return;
             }
             using (var save = new SaveFileDialog { Filter = "Şifreli işletme yedeği|*.ytbackup", FileName = "SysaNix-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".ytbackup" }) {
-                if (save.ShowDialog(dbf.dialog) != DialogResult.OK) return;
+                if (save.ShowDialog(window.dialog) != DialogResult.OK) return;
                 try {
-                    var snapshot = dbg.remote.Require(new ApiRequest { Op = "backup" }).Snapshot;
+                    var snapshot = owner.remote.Require(new ApiRequest { Op = "backup" }).Snapshot;
                     BackupCrypto.Write(save.FileName, new BackupEnvelope { Tenant = snapshot.Tenant, Data = snapshot.Data, CreatedUtc = DateTime.UtcNow }, password.Text);
                     MessageBox.Show("Şifreli yedek oluşturuldu.");
-                    dbf.dialog.Close();
+                    window.dialog.Close();
                 } catch (Exception ex) { MessageBox.Show(ex.Message); }
             }
         }
     }
 
-    private sealed class fc {
+    private sealed class MigrationDialog {
         public Form dialog;
 
-        public fc() {
+        public MigrationDialog() {
         }
     }
 
-    private sealed class fd {
-        public fc dbi;
+    private sealed class LockedMigrationWork {
+        public MigrationDialog window;
 
         public TextBox current;
 
@@ -431,31 +431,31 @@ internal partial class App : Form {
 
         public TextBox mfa;
 
-        public App dbj;
+        public App owner;
 
-        public fd() {
+        public LockedMigrationWork() {
         }
 
         /// <summary>
         /// The migration blob is decrypted once with the new archive password before it is written.
         /// A blob that the password cannot open is therefore never saved to disk.
         /// </summary>
-        public void dbk() {
+        public void Create() {
             if (password.Text.Length < 16 || password.Text != again.Text) {
                 MessageBox.Show("Taşıma yedeği parolası en az 16 karakter olmalı ve tekrarı eşleşmeli.");
                 return;
             }
             using (var save = new SaveFileDialog { Filter = "Şifreli tam taşıma yedeği|*.ytmove", FileName = "SysaNix-Tam-Tasima-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".ytmove" }) {
-                if (save.ShowDialog(dbi.dialog) != DialogResult.OK) return;
+                if (save.ShowDialog(window.dialog) != DialogResult.OK) return;
                 try {
-                    var response = dbj.remote.Require(new ApiRequest { Op = "migration-export", Password = current.Text, ArchivePassword = password.Text, MfaCode = mfa.Text.Trim() });
+                    var response = owner.remote.Require(new ApiRequest { Op = "migration-export", Password = current.Text, ArchivePassword = password.Text, MfaCode = mfa.Text.Trim() });
                     var blob = Convert.FromBase64String(response.MigrationBlob);
                     // Read is called only for its check; an exception here skips the write and is
                     // reported to the user.
                     MigrationCrypto.Read(blob, password.Text);
                     ArchiveCrypto.AtomicWrite(save.FileName, blob);
                     MessageBox.Show("Tam taşıma yedeği oluşturulup doğrulandı.");
-                    dbi.dialog.Close();
+                    window.dialog.Close();
                 } catch (Exception ex) { MessageBox.Show(ex.Message); }
             }
         }

@@ -48,7 +48,7 @@ internal partial class App : Form {
         var repeat = Field(p, "Taşıma parolası tekrar", ""); repeat.UseSystemPasswordChar = true;
         var synced = new CheckBox { Text = "Tüm terminallerin çevrimdışı işlemleri eşitlendi; işlem sonuçları doğrulandı.", AutoSize = true }; p.Controls.Add(synced);
         var status = L("", 11); p.Controls.Add(status);
-        var scope = new kz { app = this, current = current, mfa = mfa, password = password, repeat = repeat, synced = synced, status = status };
+        var scope = new MigrationScope { app = this, current = current, mfa = mfa, password = password, repeat = repeat, synced = synced, status = status };
         Button save = Btn("Tam yedeği dosyaya kaydet", delegate { }, true); scope.save = save; save.Click += scope.MigrationExport;
         p.Controls.Add(save);
         Button load = Btn("Yeni boş kurulumda tam yedeği yükle", delegate { }, false); scope.load = load; load.Click += scope.MigrationImport;

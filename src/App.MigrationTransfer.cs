@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 internal partial class App : Form
 {
-  private sealed partial class kz
+  private sealed partial class MigrationScope
   {
     public async void MigrationExport(object s, EventArgs e)
     {

@@ -91,11 +91,11 @@ internal partial class App : Form {
             p.Controls.Add(L(info.MfaEnabled?"Doğrulama açık":"Doğrulama kapalı",18));
             var password=Field(p,"Mevcut parolanız","");password.UseSystemPasswordChar=true;
             if(!info.MfaEnabled)p.Controls.Add(Btn("Kurulumu başlat",()=>{try{var setup=remote.Require(new ApiRequest{Op="mfa-begin",Password=password.Text});using(var d=Editor("Doğrulayıcı kurulumu")){var f=Flow(d,true);var secret=Field(f,"Kurulum anahtarı (doğrulama uygulamasına girin)",setup.MfaSetupSecret);secret.ReadOnly=true;var code=Field(f,"Doğrulayıcıdaki altı haneli kod","");f.Controls.Add(Btn("Açmayı onayla",()=>{try{var done=remote.Require(new ApiRequest{Op="mfa-enable",MfaCode=code.Text.Trim()});using(var r=Editor("Tek kullanımlık kurtarma kodları")){var list=Flow(r,true);list.Controls.Add(L("Kurtarma kodları: her biri bir kez kullanılır; güvenli yerde saklayın.",10));list.Controls.Add(new TextBox{Multiline=true,ReadOnly=true,Width=560,Height=240,Text=String.Join(Environment.NewLine,done.RecoveryCodes)});list.Controls.Add(Btn("Kaydettim / kapat",r.Close,true));r.ShowDialog(d);}MessageBox.Show("İki aşamalı doğrulama açıldı. Oturumlar kapatıldı; kodla yeniden giriş yapın.");d.Close();StopLicenseTimer();remote=null;SecureLogin();}catch(Exception ex){MessageBox.Show(ex.Message);}},true));d.ShowDialog(this);}}catch(Exception ex){MessageBox.Show(ex.Message);}},true));
-            else{var code=Field(p,"Güncel doğrulama veya kurtarma kodu","");code.UseSystemPasswordChar=true;var off=new gq{dgv=new MfaPageScope{dgm=this,password=password},code=code};p.Controls.Add(Btn("Doğrulayarak kapat",off.DisableMfa,false));}
+            else{var code=Field(p,"Güncel doğrulama veya kurtarma kodu","");code.UseSystemPasswordChar=true;var off=new MfaDisableAction{scope=new MfaPageScope{app=this,password=password},code=code};p.Controls.Add(Btn("Doğrulayarak kapat",off.DisableMfa,false));}
 p.Controls.Add(L("",10));}catch(Exception ex){ShowOperationProblem(ex.Message,"Doğrulama için yardım",false);}
     }
-    private sealed partial class gq{public MfaPageScope dgv;public TextBox code;}
-    private sealed class MfaPageScope{public App dgm;public TextBox password;}
+    private sealed partial class MfaDisableAction{public MfaPageScope scope;public TextBox code;}
+    private sealed class MfaPageScope{public App app;public TextBox password;}
     bool CanReadMaterialPlanning{get{return remote==null||new[]{"Yönetici","İşlem görevlisi","Salt okunur","Muhasebe"}.Contains(remote.Role);}}
     bool MaterialPlanningAccess(){
         if(CanReadMaterialPlanning) return true;

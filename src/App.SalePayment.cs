@@ -10,31 +10,31 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 partial class App : Form
 {
- private sealed partial class mi
+ private sealed partial class SplitPaymentSave
  {
   public void Queue()
   {
    try{
     // A false return means the basket was not queued, so the basket is kept as it is.
-    if(!dxr.dxp.QueueRetailBasket(batch,dxr.dxp.Key(party),cash.Value,card.Value,tender.Value,credit.Checked))return;
-    dxr.dxp.basket.Clear();dxr.dxp.retainedDiscount=0;dxr.dxp.discount.Value=0;dxr.dxp.RefreshBasket();
-    dxq.d.Close();
+    if(!owner.app.QueueRetailBasket(batch,owner.app.Key(party),cash.Value,card.Value,tender.Value,credit.Checked))return;
+    owner.app.basket.Clear();owner.app.retainedDiscount=0;owner.app.discount.Value=0;owner.app.RefreshBasket();
+    window.d.Close();
     MessageBox.Show("Sepet bu bilgisayardaki şifreli kuyruğa alındı. Sunucuya satış/tahsilat kaydedilmedi. Bağlantı gelince Çevrimdışı satış kuyruğu bölümünden eşitleyin.","Bekleyen yerel kayıt");
    }catch(Exception ex){MessageBox.Show(ex.Message,"Kuyruğa alınmadı");}
   }
   public void Commit()
   {
    // Tracking is cloned so each cart line holds its own copy, apart from the basket row.
-   var lines=dxr.dxp.basket.Select(r=>new CartLine{Tracking=WireJson.Clone<TraceSelection>(r.Tracking),Item=r.Product.Id,Qty=r.Qty,Price=r.Product.Price,VatRate=r.Product.VatRate,TaxIncluded=r.Product.TaxIncluded}).ToList();
+   var lines=owner.app.basket.Select(r=>new CartLine{Tracking=WireJson.Clone<TraceSelection>(r.Tracking),Item=r.Product.Id,Qty=r.Qty,Price=r.Product.Price,VatRate=r.Product.VatRate,TaxIncluded=r.Product.TaxIncluded}).ToList();
    // The basket is cleared only after a successful commit; a false return leaves it intact for
    // another attempt.
-   if(!dxr.dxp.CommitTradeSale(batch,dxr.dxp.Key(party),lines,dxr.dxp.retainedDiscount,cash.Value,card.Value,tender.Value,credit.Checked))return;
+   if(!owner.app.CommitTradeSale(batch,owner.app.Key(party),lines,owner.app.retainedDiscount,cash.Value,card.Value,tender.Value,credit.Checked))return;
    // Change is the amount tendered minus the cash part; for example 200 tendered against 150 cash
    // gives 50.00.
    decimal change=tender.Value-cash.Value;
-   dxr.dxp.basket.Clear();dxr.dxp.retainedDiscount=0;dxr.dxp.discount.Value=0;dxr.dxp.RefreshBasket();
-   dxq.d.Close();
-   dxr.dxp.ReceiptView("Satış kaydedildi. Para üstü: "+change.ToString("N2")+" ₺",batch,true);
+   owner.app.basket.Clear();owner.app.retainedDiscount=0;owner.app.discount.Value=0;owner.app.RefreshBasket();
+   window.d.Close();
+   owner.app.ReceiptView("Satış kaydedildi. Para üstü: "+change.ToString("N2")+" ₺",batch,true);
   }
  }
  private sealed class CompactLayout
@@ -236,7 +236,7 @@ partial class App : Form
   public App owner;
   public void Export(){owner.ExportGrid(g,"islem-gunlugu");}
  }
- private sealed partial class ne
+ private sealed partial class BackupExport
  {
   public TextBox password;
   public App owner;

@@ -55,7 +55,7 @@ partial class App : Form
             paymentMode.SelectedIndex = initialMode; update();
             p.Controls.Add(L("", 10));
             string batch = Guid.NewGuid().ToString("N");
-            mi save = new mi { dxr = new mi.Owner { dxp = this }, dxq = new mi.Window { d = f }, batch = batch, party = party, cash = cash, card = card, tender = tender, credit = credit };
+            SplitPaymentSave save = new SplitPaymentSave { owner = new SplitPaymentSave.Owner { app = this }, window = new SplitPaymentSave.Window { d = f }, batch = batch, party = party, cash = cash, card = card, tender = tender, credit = credit };
             if (remote != null) p.Controls.Add(Btn("Bağlantı yok: yerel kuyruğa al", save.Queue, false));
             p.Controls.Add(Btn("Satışı kaydet", save.Commit, true));
             f.ShowDialog(this);
@@ -63,11 +63,11 @@ partial class App : Form
 #pragma warning restore 1998
     }
     /// <summary>The state the save and queue buttons of SplitPaymentWithMode work on (App.SalePayment holds their bodies).</summary>
-    private sealed partial class mi
+    private sealed partial class SplitPaymentSave
     {
-        public sealed class Owner { public App dxp; }
+        public sealed class Owner { public App app; }
         public sealed class Window { public Form d; }
-        public Owner dxr; public Window dxq; public string batch; public ComboBox party; public NumericUpDown cash, card, tender; public CheckBox credit;
+        public Owner owner; public Window window; public string batch; public ComboBox party; public NumericUpDown cash, card, tender; public CheckBox credit;
     }
 	void FitSaleNavigation(Control page)
 	{

@@ -19,17 +19,17 @@ using System.IO.Compression;
 
 internal partial class App : Form
 {
-    private sealed partial class ar
+    private sealed partial class CapacityOverrideEditor
     {
         public void AddOverride(object s,EventArgs e)
         {
             CapacityOverride a;
-            App.ar.OverrideMatch c = new App.ar.OverrideMatch();
+            App.CapacityOverrideEditor.OverrideMatch c = new App.CapacityOverrideEditor.OverrideMatch();
             c.owner = this;
-            c.window = cmi;
-            c.plan = cmj;
+            c.window = window;
+            c.plan = plan;
             if(center.SelectedItem==null) status.Text="Önce açık iş emri olan bir iş merkezi seçin.";
-            else if(date.Value.Date<cmj.start.Date || date.Value.Date>cmj.end.Date) status.Text="Planın başlangıç ve bitiş tarihleri arasında bir gün seçin.";
+            else if(date.Value.Date<plan.start.Date || date.Value.Date>plan.end.Date) status.Text="Planın başlangıç ve bitiş tarihleri arasında bir gün seçin.";
             else
             {
                 c.day=CapacityCalendar.Day(date.Value);
@@ -60,16 +60,16 @@ internal partial class App : Form
         }
         public void SaveOverrides(object s,EventArgs e)
         {
-            cmj.target.Clear();
-            cmj.target.AddRange(rows);
-            cmi.dialog.DialogResult=DialogResult.OK;
-            cmi.dialog.Close();
+            plan.target.Clear();
+            plan.target.AddRange(rows);
+            window.dialog.DialogResult=DialogResult.OK;
+            window.dialog.Close();
         }
         internal sealed class OverrideMatch
         {
-            public App.ar owner;
-            public App.aq window;
-            public App.ap plan;
+            public App.CapacityOverrideEditor owner;
+            public App.OverrideDialog window;
+            public App.OverridePlan plan;
             public string day;
             public string name;
             public OverrideMatch()
@@ -515,7 +515,7 @@ internal partial class App : Form
         }
         private static bool IsOpenShift(DailyCashAccount c) => c.ShiftExpected.HasValue && !c.ShiftClosed;
     }
-    private sealed partial class bv
+    private sealed partial class DailyReportView
     {
         public FlowLayoutPanel f;
         public TabPage dailyTab;
@@ -527,7 +527,7 @@ internal partial class App : Form
         public Button save;
         public Action render;
         public App app;
-        public bv()
+        public DailyReportView()
         {
         }
         public void Print()

@@ -12,18 +12,18 @@ using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 
 internal partial class App : Form {
-    private sealed partial class gq {
+    private sealed partial class MfaDisableAction {
         public void DisableMfa() {
             try {
                 // If the server rejects the password or code, Require throws before the client is
                 // cleared, so the current session is kept.
-                this.dgv.dgm.remote.Require(new ApiRequest { Op = "mfa-disable", Password = this.dgv.password.Text, MfaCode = this.code.Text.Trim() });
+                this.scope.app.remote.Require(new ApiRequest { Op = "mfa-disable", Password = this.scope.password.Text, MfaCode = this.code.Text.Trim() });
                 // After MFA is turned off the old client is dropped and the user must sign in
                 // again, so no session created under the old MFA setting stays in use.
-                this.dgv.dgm.remote = null;
-                this.dgv.dgm.SecureLogin();
+                this.scope.app.remote = null;
+                this.scope.app.SecureLogin();
             } catch (Exception ex) {
-                this.dgv.dgm.ShowOperationProblem(ex.Message, "Doğrulama için yardım", false);
+                this.scope.app.ShowOperationProblem(ex.Message, "Doğrulama için yardım", false);
             }
     }
 }
@@ -403,7 +403,7 @@ internal partial class App : Form {
     private sealed class ReceiptDialog {
         public Form d;
 }
-    private sealed partial class hv {
+    private sealed partial class ReceiptSaveAction {
         public App.ReceiptDialog dialogHolder;
         public App.ReceiptEditorContext context;
         public NumericUpDown qty;

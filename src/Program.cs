@@ -21,8 +21,8 @@ internal partial class App : Form
         internal Form dialog;
         internal TextBox password;
 
-        // The body is the closure App.fb.
-        internal void Create() { new fb { dbf = new fa { dialog = dialog }, password = password, dbg = owner }.dbh(); }
+        // The body is the closure App.LockedBackupWork.
+        internal void Create() { new LockedBackupWork { window = new BackupDialog { dialog = dialog }, password = password, owner = owner }.Create(); }
     }
 
     sealed partial class LockedMigrationState
@@ -31,8 +31,8 @@ internal partial class App : Form
         internal Form dialog;
         internal TextBox current, password, again, mfa;
 
-        // The body is the closure App.fd.
-        internal void Create() { new fd { dbi = new fc { dialog = dialog }, current = current, password = password, again = again, mfa = mfa, dbj = owner }.dbk(); }
+        // The body is the closure App.LockedMigrationWork.
+        internal void Create() { new LockedMigrationWork { window = new MigrationDialog { dialog = dialog }, current = current, password = password, again = again, mfa = mfa, owner = owner }.Create(); }
     }
 
     sealed partial class LiveScaleSession
