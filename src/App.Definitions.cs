@@ -71,9 +71,9 @@ internal partial class App : Form {
             d.ShowDialog(this);
         }
     }
-    Action ahb;
-    event Action DailySummaryChanged{add{ahb+=value;}remove{ahb-=value;}}
-    void NotifyDailySummaryChanged(){Action handler=ahb;if(handler!=null)foreach(Action item in handler.GetInvocationList())try{item();}catch{}}
+    Action dailySummaryChanged;
+    event Action DailySummaryChanged{add{dailySummaryChanged+=value;}remove{dailySummaryChanged-=value;}}
+    void NotifyDailySummaryChanged(){Action handler=dailySummaryChanged;if(handler!=null)foreach(Action item in handler.GetInvocationList())try{item();}catch{}}
     void InstallDailyHomeSummary(FlowLayoutPanel host){
         if(!DailyOverview.Allowed(CurrentTradeRole))return;
         FlowLayoutPanel panel=new FlowLayoutPanel{Name="dailyHomeSummary",Width=980,Height=145,FlowDirection=FlowDirection.TopDown,WrapContents=false,BackColor=Color.White,Padding=new Padding(10)};

@@ -435,15 +435,15 @@ partial class App : Form
 		{
 			FlowLayoutPanel p = Flow(f, true);
 			p.Controls.Add(L("İlk kurulum ve veri klasörü", 21));
-			TextBox sn = Field(p, "İşletme adı", ""), sk = Field(p, "İşletme kodu (ör. valvitor)", ""),
-			su = Field(p, "Yönetici kullanıcı adı", ""),
-			sp = Field(p, "Parola (en az 6 karakter)", ""); sp.UseSystemPasswordChar=true;
-			TextBox sp2 = Field(p, "Parola tekrar", ""); sp2.UseSystemPasswordChar=true;
+			TextBox businessName = Field(p, "İşletme adı", ""), businessCode = Field(p, "İşletme kodu (ör. valvitor)", ""),
+			adminUser = Field(p, "Yönetici kullanıcı adı", ""),
+			password = Field(p, "Parola (en az 6 karakter)", ""); password.UseSystemPasswordChar=true;
+			TextBox passwordRepeat = Field(p, "Parola tekrar", ""); passwordRepeat.UseSystemPasswordChar=true;
 			TextBox root = Field(p, "Sunucu veri klasörü", InstalledServerRoot());
 			// Windows hizmeti çalışırken hizmetin kök klasörü kilitlenir;
 			// değiştirilirse sunucu yanlış veri dizininden devam eder.
 			if (SysaNixServiceInstalled()) root.ReadOnly = true;
-			NumericUpDown prt = Number(p, "Bağlantı noktası", 47120, 1024, 65535); prt.DecimalPlaces = 0;
+			NumericUpDown port = Number(p, "Bağlantı noktası", 47120, 1024, 65535); port.DecimalPlaces = 0;
 			CheckBox lan = new CheckBox { Text = "Bu ana bilgisayara yerel ağdan da bağlanılacak", AutoSize = true, Checked = true };
 			p.Controls.Add(lan); p.Controls.Add(L("", 10));
 			Label info = L("", 10); p.Controls.Add(info);
@@ -451,17 +451,17 @@ partial class App : Form
 			create.Click += async delegate
 			{
 				// Parola tekrarı uyuşmazsa düğme açık kalır; alanlar düzeltilip yeniden denenir.
-				if (sp.Text != sp2.Text) { info.Text = "Parola tekrarı eşleşmiyor."; return; }
+				if (password.Text != passwordRepeat.Text) { info.Text = "Parola tekrarı eşleşmiyor."; return; }
 				create.Enabled = false;
 				try
 				{
-					string folder = Path.GetFullPath(root.Text), t = sk.Text.Trim(), b = sn.Text.Trim(), u = su.Text.Trim(), pw = sp.Text; int n = (int)prt.Value; bool network = lan.Checked;
+					string folder = Path.GetFullPath(root.Text), t = businessCode.Text.Trim(), b = businessName.Text.Trim(), u = adminUser.Text.Trim(), pw = password.Text; int n = (int)port.Value; bool network = lan.Checked;
 					ConnectionProfile profile = await System.Threading.Tasks.Task.Run(() => ServiceProvision.Create(folder, t, b, u, pw, n, network));
 					Directory.CreateDirectory(Path.GetDirectoryName(profileFile)); File.WriteAllText(profileFile, WireJson.Encode(profile), System.Text.Encoding.UTF8);
 					// Kurulu "SysaNix" hizmeti yoksa sunucu bu oturum için arka planda başlatılır;
 					// hizmet ile ikinci bir sunucu birlikte çalıştırılmaz.
 					if (!SysaNixServiceInstalled()) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SysaNix-Sunucu.exe"), "--root \"" + folder + "\"") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden });
-					sp.Text = ""; sp2.Text = "";
+					password.Text = ""; passwordRepeat.Text = "";
 					MessageBox.Show("Kurulum oluşturuldu. Belirlediğiniz kullanıcıyla giriş yapın.\n\nWindows hizmeti kuruluysa sunucu otomatik başlar; kurulu değilse bu oturum için arka planda başlatılır.\n\nDiğer bilgisayarlara verilecek profil: " + Path.Combine(folder, "connection.json"));
 					f.Close(); SecureLogin();
 				}

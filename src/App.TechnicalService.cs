@@ -11,7 +11,7 @@ internal partial class App: Form {
     /// pending-operation file exists, so a restore never runs over an unconfirmed local change. The
     /// dialog is disposed in the finally block on every path, including cancel.
     /// </summary>
-    void DoBackup(TextBox password) {
+    void RestoreEncryptedBackup(TextBox password) {
         if(File.Exists(pendingFile)) { MessageBox.Show("Önce bekleyen işlemi doğrulayın."); return; }
         OpenFileDialog d=new OpenFileDialog(){Filter="Şifreli işletme yedeği|*.ytbackup"};
         try { if(d.ShowDialog(this)==DialogResult.OK) try {
