@@ -11,88 +11,88 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 
 internal partial class App : Form {
-    private sealed partial class eg {
+    private sealed partial class VoucherActions {
         public DataGridView vouchers;
-        public App cyc;
+        public App app;
         /// <summary>
         /// Opens a read-only view of the selected voucher's lines with native and TL amounts, which
         /// can be exported to CSV.
         /// </summary>
-        public void cyd() {
+        public void ShowVoucher() {
             if (vouchers.CurrentRow == null) return;
-            var voucher = cyc.data.Journals.First(x => x.Id == (string)vouchers.CurrentRow.Cells[0].Value);
-            var panel = cyc.Page("Fiş / " + voucher.Number);
-            var lines = cyc.Table(new[] { "Hesap", "Cari", "Merkez", "Döviz", "Kur", "Borç", "Alacak", "TL borç", "TL alacak" }, 320);
+            var voucher = app.data.Journals.First(x => x.Id == (string)vouchers.CurrentRow.Cells[0].Value);
+            var panel = app.Page("Fiş / " + voucher.Number);
+            var lines = app.Table(new[] { "Hesap", "Cari", "Merkez", "Döviz", "Kur", "Borç", "Alacak", "TL borç", "TL alacak" }, 320);
             foreach (var x in voucher.Lines) lines.Rows.Add(x.Account, x.Party, x.Center, x.Currency, x.Rate, x.Debit, x.Credit, x.TryDebit, x.TryCredit);
             panel.Controls.Add(lines);
-            panel.Controls.Add(cyc.L(voucher.Note ?? "", 11));
-            panel.Controls.Add(cyc.Btn("CSV dışa aktar", () => cyc.ExportGrid(lines, "muhasebe-fisi"), false));
+            panel.Controls.Add(app.L(voucher.Note ?? "", 11));
+            panel.Controls.Add(app.Btn("CSV dışa aktar", () => app.ExportGrid(lines, "muhasebe-fisi"), false));
         }
 
         /// <summary>
         /// Cancelling reverses the voucher's ledger, party and cash effect but keeps its history.
         /// The accounting page is rebuilt only when the commit succeeds.
         /// </summary>
-        public void cye() {
+        public void CancelVoucher() {
             if (vouchers.CurrentRow == null) return;
             if (MessageBox.Show("Fişin defter/cari/kasa etkisi geri alınacak; geçmiş korunacak. Devam?", "Fiş iptali", MessageBoxButtons.YesNo) == DialogResult.Yes) {
-                if (cyc.Commit(() => cyc.data.CancelJournal((string)vouchers.CurrentRow.Cells[0].Value))) cyc.AccountingPage();
+                if (app.Commit(() => app.data.CancelJournal((string)vouchers.CurrentRow.Cells[0].Value))) app.AccountingPage();
             }
         }
 
-        public void cyf() { cyc.data.CancelJournal((string)vouchers.CurrentRow.Cells[0].Value); }
+        public void CancelSelected() { app.data.CancelJournal((string)vouchers.CurrentRow.Cells[0].Value); }
     }
 
-    private sealed class ei {
+    private sealed class CostCenterDialog {
         public Form d;
 
-        public ei() {
+        public CostCenterDialog() {
         }
     }
 
-    private sealed class ej {
-        public ei cyj;
+    private sealed class CostCenterSave {
+        public CostCenterDialog window;
 
         public TextBox name;
 
-        public App cyk;
+        public App app;
 
-        public ej() {
+        public CostCenterSave() {
         }
 
-        public void cyl() {
-            if (cyk.Commit(() => cyk.data.AddCostCenter(name.Text.Trim()))) {
-                cyj.d.Close();
-                cyk.AccountingPage();
+        public void Save() {
+            if (app.Commit(() => app.data.AddCostCenter(name.Text.Trim()))) {
+                window.d.Close();
+                app.AccountingPage();
             }
         }
 
-        public void cym() { cyk.data.AddCostCenter(name.Text.Trim()); }
+        public void Add() { app.data.AddCostCenter(name.Text.Trim()); }
     }
 
-    private sealed class ek {
+    private sealed class LedgerAccountDialog {
         public Form d;
-        public ek() { }
+        public LedgerAccountDialog() { }
     }
-    private sealed class el {
-        public ek cyn;
+    private sealed class LedgerAccountSave {
+        public LedgerAccountDialog window;
         public TextBox code;
         public TextBox name;
         public ComboBox classification;
-        public App cyo;
-        public el() { }
-        public void cyp() { if (cyo.Commit(() => cyo.data.AddLedgerAccount(code.Text.Trim(), name.Text.Trim(), classification.Text))) { cyn.d.Close(); cyo.AccountingPage(); } }
-        public void cyq() { cyo.data.AddLedgerAccount(code.Text.Trim(), name.Text.Trim(), classification.Text); }
+        public App app;
+        public LedgerAccountSave() { }
+        public void Save() { if (app.Commit(() => app.data.AddLedgerAccount(code.Text.Trim(), name.Text.Trim(), classification.Text))) { window.d.Close(); app.AccountingPage(); } }
+        public void Add() { app.data.AddLedgerAccount(code.Text.Trim(), name.Text.Trim(), classification.Text); }
     }
 
-    private sealed class em {
+    private sealed class JournalDialog {
         public Form d;
-        public em() {
+        public JournalDialog() {
         }
     }
 
-    private sealed class en {
-        public em cyr;
+    private sealed class JournalSave {
+        public JournalDialog window;
 
         public TextBox number;
 
@@ -114,25 +114,25 @@ internal partial class App : Form {
 
         public TextBox note;
 
-        public App cys;
+        public App app;
 
-        private static Func<JournalLine, decimal> cyt;
+        private static Func<JournalLine, decimal> totalDebit;
 
-        private static Func<JournalLine, decimal> cyu;
+        private static Func<JournalLine, decimal> totalCredit;
 
-        private static Func<JournalLine, decimal> cyv;
+        private static Func<JournalLine, decimal> differenceDebit;
 
-        private static Func<JournalLine, decimal> cyw;
+        private static Func<JournalLine, decimal> differenceCredit;
 
-        public en() {
+        public JournalSave() {
         }
 
         /// <summary>
         /// A row that cannot be parsed shows its error text in the total label instead of throwing.
         /// </summary>
-        public void cyx() {
+        public void UpdateTotals() {
             try {
-                var lines = cys.ReadJournalRows(g);
+                var lines = app.ReadJournalRows(g);
                 total.Text = "TL borç: " + lines.Sum(x => x.TryDebit).ToString("N2") + " / TL alacak: " + lines.Sum(x => x.TryCredit).ToString("N2") + " / Fark: " + (lines.Sum(x => x.TryDebit) - lines.Sum(x => x.TryCredit)).ToString("N2");
             } catch (Exception ex) { total.Text = ex.Message; }
         }
@@ -142,7 +142,7 @@ internal partial class App : Form {
         /// changes. The updating flag stops the recalculation from re-entering itself through the
         /// cell-change events it raises.
         /// </summary>
-        public void cyy(object s, DataGridViewCellEventArgs e) {
+        public void CellChanged(object s, DataGridViewCellEventArgs e) {
             if (updating || e.ColumnIndex < 3 || e.ColumnIndex > 6) return;
             updating = true;
             try {
@@ -156,13 +156,13 @@ internal partial class App : Form {
         /// A party key is attached only for the 120 and 320 accounts; other lines carry no party.
         /// New lines start in TRY at rate 1 with zero amounts.
         /// </summary>
-        public void cyz() {
+        public void AddLine() {
             var label = account.Text;
-            g.Rows.Add(label, label == "120 Cari" || label == "320 Tedarikçi" ? cys.Key(party) : null, cys.Key(center), "TRY", 1m, 0m, 0m, 0m, 0m);
+            g.Rows.Add(label, label == "120 Cari" || label == "320 Tedarikçi" ? app.Key(party) : null, app.Key(center), "TRY", 1m, 0m, 0m, 0m, 0m);
             update();
         }
 
-        public void cza() {
+        public void RemoveLine() {
             if (g.CurrentRow != null) g.Rows.Remove(g.CurrentRow);
             update();
         }
@@ -171,35 +171,35 @@ internal partial class App : Form {
         /// EndEdit commits the cell still being edited, so the values typed last are included when
         /// the rows are read and posted.
         /// </summary>
-        public void czb() {
+        public void Save() {
             try {
                 g.EndEdit();
-                var lines = cys.ReadJournalRows(g);
-                if (cys.Commit(() => cys.data.PostJournal(number.Text.Trim(), date.Value.Date, note.Text, lines))) {
-                    cyr.d.Close();
-                    cys.AccountingPage();
+                var lines = app.ReadJournalRows(g);
+                if (app.Commit(() => app.data.PostJournal(number.Text.Trim(), date.Value.Date, note.Text, lines))) {
+                    window.d.Close();
+                    app.AccountingPage();
                 }
             } catch (Exception ex) { MessageBox.Show(ex.Message); }
         }
 
-        private static decimal czc(JournalLine x) {
+        private static decimal TotalDebit(JournalLine x) {
             return x.TryDebit;
         }
 
-        private static decimal czd(JournalLine x) {
+        private static decimal TotalCredit(JournalLine x) {
             return x.TryCredit;
         }
 
-        private static decimal cze(JournalLine x) {
+        private static decimal DifferenceDebit(JournalLine x) {
             return x.TryDebit;
         }
 
-        private static decimal czf(JournalLine x) {
+        private static decimal DifferenceCredit(JournalLine x) {
             return x.TryCredit;
         }
     }
 
-    private sealed class ep {
+    private sealed class SubLedgerView {
         public ComboBox account;
 
         public ComboBox center;
@@ -214,19 +214,19 @@ internal partial class App : Form {
 
         public Action fill;
 
-        public App czj;
+        public App app;
 
-        private static Func<BookRow, decimal> czk;
+        private static Func<BookRow, decimal> openingAmount;
 
-        private static Func<BookRow, DateTime> czl;
+        private static Func<BookRow, DateTime> dateOrder;
 
-        private static Func<BookRow, decimal> czm;
+        private static Func<BookRow, decimal> periodDebit;
 
-        private static Func<BookRow, decimal> czn;
+        private static Func<BookRow, decimal> periodCredit;
 
-        private static Func<BookRow, decimal> czo;
+        private static Func<BookRow, decimal> periodNet;
 
-        public ep() {
+        public SubLedgerView() {
         }
 
         /// <summary>
@@ -236,9 +236,9 @@ internal partial class App : Form {
         /// before the period give a carry-over of 300. Closing is that carry-over plus the period's
         /// net movement.
         /// </summary>
-        public void czp() {
+        public void Fill() {
             g.Rows.Clear();
-            var rows = czj.data.BookRows().Where(x => czj.Key(account) == "" || x.Account == czj.Key(account)).Where(x => czj.Key(center) == "" || x.Center == czj.Key(center)).ToList();
+            var rows = app.data.BookRows().Where(x => app.Key(account) == "" || x.Account == app.Key(account)).Where(x => app.Key(center) == "" || x.Center == app.Key(center)).ToList();
             // Dates are compared through BusinessDay rather than the raw timestamp, so the opening
             // and period windows must use the same mapping or rows would be counted twice or
             // dropped.
@@ -248,129 +248,129 @@ internal partial class App : Form {
             summary.Text = "TL devir: " + opening.ToString("N2") + " / Borç: " + period.Sum(x => x.Debit).ToString("N2") + " / Alacak: " + period.Sum(x => x.Credit).ToString("N2") + " / Kapanış: " + (opening + period.Sum(x => x.Debit - x.Credit)).ToString("N2");
         }
 
-        public void czq(object s, EventArgs e) { fill(); }
+        public void AccountChanged(object s, EventArgs e) { fill(); }
 
-        public void czr(object s, EventArgs e) { fill(); }
+        public void CenterChanged(object s, EventArgs e) { fill(); }
 
-        public void czs(object s, EventArgs e) { fill(); }
+        public void FromChanged(object s, EventArgs e) { fill(); }
 
-        public void czt(object s, EventArgs e) { fill(); }
+        public void ToChanged(object s, EventArgs e) { fill(); }
 
-        public void czu() { czj.ExportGrid(g, "muavin"); }
+        public void Export() { app.ExportGrid(g, "muavin"); }
 
-        public bool czv(BookRow x) { return (czj.Key(account) == "" || x.Account == czj.Key(account)) && (czj.Key(center) == "" || x.Center == czj.Key(center)); }
+        public bool Matches(BookRow x) { return (app.Key(account) == "" || x.Account == app.Key(account)) && (app.Key(center) == "" || x.Center == app.Key(center)); }
     }
 
-    private sealed class eq {
+    private sealed class AccountClassView {
         public DataGridView g;
 
-        public App dad;
+        public App app;
 
-        public eq() {
+        public AccountClassView() {
         }
 
-        public void dae() { dad.ExportGrid(g, "hesap-siniflari"); }
+        public void Export() { app.ExportGrid(g, "hesap-siniflari"); }
     }
 
-    private sealed class er {
-        public eq daf;
+    private sealed class AccountClassFilter {
+        public AccountClassView view;
 
         public string kind;
 
-        public er() {
+        public AccountClassFilter() {
         }
 
         /// <summary>
         /// Finance card accounts always count as assets. Other accounts are matched by their chart
         /// class.
         /// </summary>
-        public bool dag(BookRow row) {
-            return daf.dad.data.FinanceCards.Any(x => x.Id == row.Account) ? kind == "Varlık" : daf.dad.data.Chart.Any(x => x.Id == row.Account && x.Class == kind);
+        public bool Matches(BookRow row) {
+            return view.app.data.FinanceCards.Any(x => x.Id == row.Account) ? kind == "Varlık" : view.app.data.Chart.Any(x => x.Id == row.Account && x.Class == kind);
         }
     }
 
-    private sealed class et {
+    private sealed class DraftSave {
         public CartDraft draft;
 
-        public App dal;
+        public App app;
 
-        public et() {
+        public DraftSave() {
         }
 
         /// <summary>
         /// The draft is validated before it is added, so a rejected draft never enters the list.
         /// </summary>
-        public void dam() {
-            dal.data.ValidateDraft(draft, false);
-            dal.data.Drafts.Add(draft);
+        public void Save() {
+            app.data.ValidateDraft(draft, false);
+            app.data.Drafts.Add(draft);
         }
     }
 
-    private sealed class eu {
-        public App dan;
+    private sealed class DraftRemove {
+        public App app;
 
         public string id;
 
-        public eu() {
+        public DraftRemove() {
         }
 
-        public bool dao(CartDraft x) {
+        public bool Matches(CartDraft x) {
             return x.Id == id;
         }
 
-        public void dap() { dan.data.Drafts.RemoveAll(x => x.Id == id); }
+        public void Remove() { app.data.Drafts.RemoveAll(x => x.Id == id); }
     }
 
-    private sealed class ev {
-        public eu dar;
+    private sealed class DraftLineMatch {
+        public DraftRemove owner;
 
         public CartLine line;
 
-        public ev() {
+        public DraftLineMatch() {
         }
 
-        public bool das(ItemCard x) {
+        public bool Matches(ItemCard x) {
             return x.Id == line.Item;
         }
     }
 
-    private sealed class ew {
+    private sealed class DraftDialog {
         public Form d;
 
-        public ew() {
+        public DraftDialog() {
         }
     }
 
-    private sealed class ex {
-        public ew dat;
+    private sealed class DraftRestore {
+        public DraftDialog window;
 
         public DataGridView g;
 
-        public App dau;
+        public App app;
 
-        public ex() {
+        public DraftRestore() {
         }
 
         /// <summary>
         /// The dialog closes only when the cart is restored; any failure is shown and the dialog
         /// stays open.
         /// </summary>
-        public void dav() {
+        public void Restore() {
             if (g.CurrentRow == null) return;
             try {
-                dau.RestoreCart((string)g.CurrentRow.Cells[0].Value);
-                dat.d.Close();
+                app.RestoreCart((string)g.CurrentRow.Cells[0].Value);
+                window.d.Close();
             } catch (Exception ex) { MessageBox.Show(ex.Message); }
         }
     }
 
-    private sealed class ey {
+    private sealed class BackFocus {
         public Button back;
 
-        public ey() {
+        public BackFocus() {
         }
 
-        public void daw(object s, EventArgs e) {
+        public void FocusBack(object s, EventArgs e) {
             back.Focus();
         }
     }
@@ -653,7 +653,7 @@ internal partial class App : Form {
         public void Apply(decimal q) { owner.ApplyScaleQuantity(line, q); }
     }
 
-    private sealed partial class fh {
+    private sealed partial class PartyPicker {
         public TextBox search;
 
         public DataGridView g;
@@ -662,29 +662,29 @@ internal partial class App : Form {
 
         public Func<PartyCard> selected;
 
-        public App dck;
+        public App app;
 
-        public fh() {
+        public PartyPicker() {
         }
 
         /// <summary>
         /// The search matches name and phone together, case-insensitively in the current culture.
         /// An empty search lists every party.
         /// </summary>
-        public void dcl() {
+        public void Fill() {
             g.Rows.Clear();
-            foreach (var x in dck.data.Parties.Where(x => (x.Name + " " + x.Phone).IndexOf(search.Text, StringComparison.CurrentCultureIgnoreCase) >= 0)) g.Rows.Add(x.Id, x.Name, x.Type, x.Phone, dck.data.PartyBalance(x.Id).ToString("N2"));
+            foreach (var x in app.data.Parties.Where(x => (x.Name + " " + x.Phone).IndexOf(search.Text, StringComparison.CurrentCultureIgnoreCase) >= 0)) g.Rows.Add(x.Id, x.Name, x.Type, x.Phone, app.data.PartyBalance(x.Id).ToString("N2"));
         }
 
-        public void dcm(object s, EventArgs e) { fill(); }
+        public void SearchChanged(object s, EventArgs e) { fill(); }
 
-        public void dcn() { dck.ExportGrid(g, "Tablo"); }
+        public void Export() { app.ExportGrid(g, "Tablo"); }
 
         /// <summary>
         /// Returns null when no row is selected.
         /// </summary>
-        public PartyCard dco() {
-            return g.CurrentRow == null ? null : dck.data.Parties.First(x => x.Id == (string)g.CurrentRow.Cells[0].Value);
+        public PartyCard Selected() {
+            return g.CurrentRow == null ? null : app.data.Parties.First(x => x.Id == (string)g.CurrentRow.Cells[0].Value);
         }
     }
 }
