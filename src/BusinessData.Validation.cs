@@ -61,12 +61,12 @@ public partial class BusinessData
   DateTime? locked=old.LockedThrough();
   foreach(var v in next.Journals)
   {
-   var old2=old.Journals.FirstOrDefault(x=>x.Id==v.Id);
-   if(old2==null&&v.Cancelled)
+   var oldJournal=old.Journals.FirstOrDefault(x=>x.Id==v.Id);
+   if(oldJournal==null&&v.Cancelled)
     throw new ArgumentException("Yeni fiş iptal durumunda olamaz.");
    // Kilitli döneme tarih taşımak da, kilitli dönemde düzenlemek de muhasebi açığı.
    if(locked!=null&&BusinessDay(v.Date)<=locked.Value&&
-      (old2==null||WireJson.Encode(old2)!=WireJson.Encode(v)))
+      (oldJournal==null||WireJson.Encode(oldJournal)!=WireJson.Encode(v)))
     throw new ArgumentException("Fiş tarihi kilitli döneme ait.");
   }
  }
@@ -191,7 +191,7 @@ public partial class BusinessData
    Warehouses=Warehouses,FinanceCards=FinanceCards,DefaultCash=DefaultCash,DefaultBank=DefaultBank,DefaultPos=DefaultPos};
   // Tüm mevcut hareketleri kayıt anındaki satır kuralı ile sonradan değişmiş sazla denetle.
   // Böylece toplamlama/eşleme düzeltmesi geçmiş muhasebeyi sessizce bozmaz.
-  var slz=new JavaScriptSerializer{MaxJsonLength=10000000};
+  var serializer=new JavaScriptSerializer{MaxJsonLength=10000000};
   foreach(var source in Entries.Where(x=>!x.Cancelled).OrderBy(x=>x.Date))
   {
    // Each entry is posted against a fresh empty journal list, so every entry is checked on its own
@@ -201,7 +201,7 @@ public partial class BusinessData
    // without touching the stored entry. Totals and debit/credit are captured before posting, and
    // any change after re-posting means the stored figures no longer match the current posting
    // rules.
-   Entry e=slz.Deserialize<Entry>(WireJson.UnsetDates(slz.Serialize(source))); decimal t=e.Amount,n=e.NetAmount,v=e.VatAmount;
+   Entry e=serializer.Deserialize<Entry>(WireJson.UnsetDates(serializer.Serialize(source))); decimal t=e.Amount,n=e.NetAmount,v=e.VatAmount;
    string d=e.Debit,c=e.Credit;
    empty.Post(e);
    if(e.NetAmount!=n||e.VatAmount!=v||e.Amount!=t||e.Debit!=d||e.Credit!=c||
