@@ -80,7 +80,8 @@ public partial class BusinessData
     {
         // Only vouchers touching the accumulated-depreciation account are counted, and their whole
         // TL debit total is summed, which for a two-line voucher equals the month's amount.
-        return Journals.Where(x => x.Asset == id && x.AssetPeriod >= 0 && !x.Cancelled && x.Lines.Any(l => Assets.Any(a => a.Id == id && a.AccumulatedAccount == l.Account))).Sum(x => x.Lines.Sum(l => l.TryDebit));
+        string account = Assets.Where(a => a.Id == id).Select(a => a.AccumulatedAccount).FirstOrDefault();
+        return Journals.Where(x => x.Asset == id && x.AssetPeriod >= 0 && !x.Cancelled && x.Lines.Any(l => l.Account == account)).Sum(x => x.Lines.Sum(l => l.TryDebit));
     }
     public void CancelAsset(string id)
     {
