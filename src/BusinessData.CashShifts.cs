@@ -15,10 +15,10 @@ public partial class BusinessData
     {
         // First throws InvalidOperationException for an unknown id.
         CashShift s = System.Linq.Enumerable.First<CashShift>(CashShifts, (CashShift x) => x.Id == id);
-        // Expected drawer = opening + net cash-account lines of journals tagged to this shift +
-        // net movements of entries tagged to it. Example: opening 500, sales debit 300, a payout
+        // Expected drawer = opening + net cash-account lines of live journals tagged to this shift +
+        // net movements of live entries tagged to it. Example: opening 500, sales debit 300, a payout
         // credit 120 → 680. Lines for other accounts in the same vouchers are ignored.
-        return System.Linq.Enumerable.Sum<JournalLine>(System.Linq.Enumerable.Where<JournalLine>(System.Linq.Enumerable.SelectMany<JournalVoucher, JournalLine>(System.Linq.Enumerable.Where<JournalVoucher>(Journals, (JournalVoucher x) => x.CashShift == s.Id), (JournalVoucher x) => x.Lines), (JournalLine x) => x.Account == s.CashAccount), (JournalLine x) => x.TryDebit - x.TryCredit) + s.Opening + System.Linq.Enumerable.Sum<AccountMovement>(System.Linq.Enumerable.Where<AccountMovement>(System.Linq.Enumerable.SelectMany<Entry, AccountMovement>(System.Linq.Enumerable.Where<Entry>(Entries, (Entry x) => x.CashShift == s.Id), Movements), (AccountMovement x) => x.Account == s.CashAccount), (AccountMovement x) => x.Debit - x.Credit);
+        return System.Linq.Enumerable.Sum<JournalLine>(System.Linq.Enumerable.Where<JournalLine>(System.Linq.Enumerable.SelectMany<JournalVoucher, JournalLine>(System.Linq.Enumerable.Where<JournalVoucher>(Journals, (JournalVoucher x) => x.CashShift == s.Id && !x.Cancelled), (JournalVoucher x) => x.Lines), (JournalLine x) => x.Account == s.CashAccount), (JournalLine x) => x.TryDebit - x.TryCredit) + s.Opening + System.Linq.Enumerable.Sum<AccountMovement>(System.Linq.Enumerable.Where<AccountMovement>(System.Linq.Enumerable.SelectMany<Entry, AccountMovement>(System.Linq.Enumerable.Where<Entry>(Entries, (Entry x) => x.CashShift == s.Id && !x.Cancelled), Movements), (AccountMovement x) => x.Account == s.CashAccount), (AccountMovement x) => x.Debit - x.Credit);
     }
     public void CloseShift(string id, decimal counted)
     {

@@ -242,12 +242,12 @@ public partial class BusinessData
             if (BusinessDay(s.Date) <= through.Value && (before == null || WireJson.Encode(before) != WireJson.Encode(s)))
                 throw new ArgumentException("Ödeme eşleştirme kaydı kilitli döneme ait; önce gerekçeyle dönemi yeniden açın, sonra ayrı işlem yapın.");
         }
-        // While any lock exists, a positive opening stock is rejected; stock must come from dated
-        // entries.
-        if (next.Items.Any(x => x.Opening > 0)) throw new ArgumentException("Kilitli dönemden sonra yeni açılış stoğu eklenemez; tarihli alış/giriş kullanın.");
+        // While any lock exists, a new item with a positive opening stock is rejected; stock must
+        // come from dated entries.
+        if (next.Items.Any(x => x.Opening > 0 && !old.Items.Any(o => o.Id == x.Id))) throw new ArgumentException("Kilitli dönemden sonra yeni açılış stoğu eklenemez; tarihli alış/giriş kullanın.");
         foreach (var card in old.FinanceCards)
         {
-            var current = next.FinanceCards.FirstOrDefault(x => x.Code == card.Code); if (current == null || current.Kind != card.Kind) throw new ArgumentException("Kilitli dönem varken geçmiş hesabın türü değiştirilemez.");
+            var current = next.FinanceCards.FirstOrDefault(x => x.Id == card.Id); if (current == null || current.Kind != card.Kind) throw new ArgumentException("Kilitli dönem varken geçmiş hesabın türü değiştirilemez.");
         }
     }
 }

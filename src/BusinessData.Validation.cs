@@ -91,9 +91,9 @@ public partial class BusinessData
    {
     if(next.CashShifts.Any(x=>x.CashAccount==line.Account&&!x.Closed&&x.Owner!=u.Id))
      throw new UnauthorizedAccessException("Kasa başka kasiyerin açık vardiyasında.");
-    // A line on a cash account that has a closed shift is rejected, so the voucher and the shift
-    // closing go through separate saves.
-    if(next.CashShifts.Any(x=>x.CashAccount==line.Account&&x.Closed))
+    // A line on a cash account whose shift this save closes is rejected, so the voucher and the
+    // shift closing go through separate saves.
+    if(next.CashShifts.Any(x=>x.CashAccount==line.Account&&x.Closed&&old.CashShifts.Any(o=>o.Id==x.Id&&!o.Closed)))
      throw new ArgumentException("Kasa fişi ve vardiya kapanışı ayrı kaydedilmeli.");
    }
   }

@@ -35,7 +35,7 @@ public partial class BusinessData
     }
     public decimal AdvanceRemaining(string id)
     {
-        var source = Entries.FirstOrDefault(x => x.Id == id) ?? throw new ArgumentException("Etkin avans kaydı bulunamadı.");
+        var source = Entries.FirstOrDefault(x => x.Id == id && !x.Cancelled) ?? throw new ArgumentException("Etkin avans kaydı bulunamadı.");
         // Cancelled uses are excluded, so cancelling an application restores the remaining
         // balance.
         return source.Amount - Entries.Where(x => x.AdvanceOf == id && !x.Cancelled).Sum(x => x.Amount);

@@ -48,7 +48,7 @@ public static class DailyOverview
             var ids = new HashSet<string>(same.Select(e => e.Id));
             var returned = entries.Where(e => e.Type == "Satış iadesi" && ids.Contains(e.ReturnOf)).ToList();
             var returnIds = new HashSet<string>(returned.Select(e => e.Id));
-            var refund = entries.Where(e => e.Type == "İade ödemesi" && returnIds.Contains(e.ReturnOf)).Sum(e => e.Amount);
+            var refund = entries.Where(e => e.Type == "İade ödemesi" && returnIds.Contains(e.Production)).Sum(e => e.Amount);
             var links = settlements.Where(s => s.Document == group.Key).ToList();
             // Open credit for one document is its sales minus its returns minus settlements, plus
             // refunds paid out against those returns. It is floored at zero. Example: sale 100,

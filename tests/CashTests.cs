@@ -43,9 +43,19 @@ public class CashTests
         var expense = Money(d, "Gider", 50, "100 Kasa");
         BusinessData.StampShifts(before, d, Cashier);
         Assert.All(d.Entries.Where(x => x.Type == "Satış" || x.Type == "Gider"), x => Assert.Equal(shift.Id, x.CashShift));
+        // A cancelled collection and a cancelled journal of the shift leave its expected cash.
+        var get = new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Tahsilat", Party = "Örnek müşteri", Amount = 300, FinanceAccount = "100 Kasa", Date = DateTime.Today, CashShift = shift.Id };
+        d.Post(get); d.Cancel(get.Id);
+        var voucher = d.PostJournal("MF-1", DateTime.Today, "Kira", Lines("770 Gider", "100 Kasa", 100)); voucher.CashShift = shift.Id; d.CancelJournal(voucher.Id);
         Assert.Equal(450m, d.ShiftExpected(shift.Id));
+        before = WireJson.Clone(d);
         d.CloseShift(shift.Id, 440);
         Assert.Equal(450m, shift.Expected);
+        // A cash journal is refused in the save that closes the shift, and goes through in a later save.
+        var closed = WireJson.Clone(d);
+        d.PostJournal("MF-2", DateTime.Today, "Kira", Lines("770 Gider", "100 Kasa", 10));
+        Assert.Contains("ayrı kaydedilmeli", Assert.Throws<ArgumentException>(() => BusinessData.StampJournalShifts(before, d, Cashier)).Message);
+        BusinessData.StampJournalShifts(closed, d, Cashier);
         Assert.Equal(-10m, shift.Counted - shift.Expected);
         var cash = DailyOverview.Build(d, DateTime.Today, "Yönetici", DateTime.Today).CashAccounts.Single(x => x.Id == "100 Kasa");
         Assert.True(cash.ShiftClosed);
@@ -113,6 +123,10 @@ public class CashTests
         Assert.Contains("kilitli", Assert.Throws<ArgumentException>(() => d.PostJournal("MF-2", DateTime.Today.AddDays(-2), "Geriye", Lines("770 Gider", "100 Kasa", 5))).Message);
         Assert.Throws<ArgumentException>(() => d.CancelJournal(old.Id));
         Assert.Throws<ArgumentException>(() => d.LockPeriod(DateTime.Today.AddDays(-2), "Geriye kilit"));
+        // After the lock an unchanged save passes the server; only a new item card with an opening stock is refused.
+        BusinessServer.ValidateChange(d, WireJson.Clone(d), "Yönetici");
+        var item = WireJson.Clone(d); item.Items.Add(new ItemCard { Id = "ST-099", Name = "Yeni ürün", Price = 10, Opening = 5 });
+        Assert.Contains("yeni açılış stoğu", Assert.Throws<ArgumentException>(() => BusinessServer.ValidateChange(d, item, "Yönetici")).Message);
         d.PostJournal("MF-3", DateTime.Today, "Bugün", Lines("770 Gider", "100 Kasa", 5));
         var next = WireJson.Clone(d);
         next.Journals.Add(new JournalVoucher { Id = Guid.NewGuid().ToString("N"), Number = "MF-4", Date = DateTime.Today.AddDays(-2), CreatedUtc = DateTime.UtcNow, Lines = Lines("770 Gider", "100 Kasa", 5) });
@@ -144,6 +158,20 @@ public class CashTests
         Assert.Contains("Doğrudan diğer gelir: 100,00 TL", DailyOverview.Text(r));
         Assert.Throws<UnauthorizedAccessException>(() => DailyOverview.Build(d, DateTime.Today, "Kasiyer", DateTime.Today));
         Assert.Throws<ArgumentException>(() => DailyOverview.Build(d, DateTime.Today.AddDays(1), "Yönetici", DateTime.Today));
+    }
+
+    [Fact]
+    public void OpenCreditAddsBackTheCashRefundOfAReturnAndACancelledAdvanceHasNoRemaining()
+    {
+        var d = BusinessData.Seed();
+        d.Post(new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Tahsilat", Party = "Örnek müşteri", Amount = 500, FinanceAccount = "100 Kasa", Date = DateTime.Today.AddDays(-1) });
+        d.RetailSale(Guid.NewGuid().ToString("N"), "Örnek müşteri", new List<CartLine> { new CartLine { Item = "ST-001", Qty = 2, Price = 150, VatRate = 20, TaxIncluded = true } }, 0, 0, 0, 0, true);
+        d.AddReturn(d.Entries.Single(x => x.Type == "Satış").Id, 1, null, "İade", true);
+        Assert.Equal(150m, d.Entries.Single(x => x.Type == "İade ödemesi").Amount);
+        Assert.Equal(300m, DailyOverview.Build(d, DateTime.Today, "Yönetici", DateTime.Today).Credit);
+        var advance = new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Müşteri avansı", Party = "CR-001", FinanceAccount = "100 Kasa", Amount = 1000, Date = DateTime.Now, Note = "Avans" };
+        d.Post(advance); d.Cancel(advance.Id);
+        Assert.Equal("Etkin avans kaydı bulunamadı.", Assert.Throws<ArgumentException>(() => d.AdvanceRemaining(advance.Id)).Message);
     }
 
     [Fact]
