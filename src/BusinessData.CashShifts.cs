@@ -284,7 +284,7 @@ public partial class BusinessData
         Entry entry = System.Linq.Enumerable.FirstOrDefault<Entry>(Entries, (Entry x) => x.Id == reference);
         if (entry != null)
         {
-            foreach (Entry sibling in System.Linq.Enumerable.Where<Entry>(Entries, (Entry x) => x.Group == entry.Group)) keys.Add(DocumentKey(sibling));
+            foreach (Entry sibling in System.Linq.Enumerable.Where<Entry>(Entries, (Entry x) => !string.IsNullOrEmpty(entry.Group) && x.Group == entry.Group)) keys.Add(DocumentKey(sibling));
             Entry current = entry;
             System.Collections.Generic.HashSet<string> seen = new System.Collections.Generic.HashSet<string>();
             // The return chain is followed through ReturnOf. The seen set stops cycles, and a

@@ -16,7 +16,7 @@ public partial class BusinessData
   // All lines of one document must share one type and one party, because lines[0] stands for the
   // whole document below.
   if (lines.Select(x => x.Type).Distinct().Count() != 1 || lines.Select(x => x.Party).Distinct().Count() != 1) throw new ArgumentException("Belge türü/cari bağlantısı tutarsız.");
-  var ids = new HashSet<string>(lines.Select(x => x.Id)); var returns = Entries.Where(x => (x.Type == "Alış iadesi" && x.DocumentNo == key) || (x.ReturnOf != null && ids.Contains(x.ReturnOf))).ToList();
+  var ids = new HashSet<string>(lines.Select(x => x.Id)); var returns = Entries.Where(x => (x.Type == "Alış iadesi" && ids.Contains(x.Production)) || (x.ReturnOf != null && ids.Contains(x.ReturnOf))).ToList();
   // Refunds are only cash or card payments flagged as service advances that point at this document
   // or at one of its returns.
   var returnIds = new HashSet<string>(returns.Select(x => x.Id)); var refunds = Entries.Where(x => x.Type == "Ödeme" && (x.Target == "Nakit" || x.Target == "Kart") && x.IsServisAvans && (x.AdvanceOf == key || (!string.IsNullOrEmpty(x.AdvanceOf) && returnIds.Contains(x.AdvanceOf)))).ToList();
@@ -38,7 +38,7 @@ public partial class BusinessData
   foreach (var row in Entries.Where(x => x.Party == lines[0].Party && x.Type == "Ödeme" && (x.Document == key || (!string.IsNullOrEmpty(x.AdvanceOf) && (ids.Contains(x.AdvanceOf) || returnIds.Contains(x.AdvanceOf)))))) payments.Add(row.Id);
   // A payment's amount is only what its settlements put on this document, so a partly allocated
   // payment shows the allocated part.
-  foreach (var pid in payments) { var p = Entries.First(x => x.Id == pid); var amount = settlements.Where(x => x.Payment == pid).Sum(x => x.Amount); add(p, p.Type + " / kaynak ödeme", amount);
+  foreach (var pid in payments) { var p = Entries.First(x => x.Id == pid); var amount = settlements.Where(x => x.Payment == pid && !x.Cancelled).Sum(x => x.Amount); add(p, p.Type + " / kaynak ödeme", amount);
    // The source advance is added once, unless its row is already among the events.
    if (!string.IsNullOrEmpty(p.AdvanceOf)) { var advance = Entries.First(x => x.Id == p.AdvanceOf); if (!result.Events.Any(x => x.Source == advance.Id)) add(advance, advance.Type + " / kaynak avans", 0m); } }
   foreach (var st in settlements) result.Events.Add(new DocumentHistoryEvent{Id = "ALLOCATION-" + st.Id, Source = st.Id, Kind = "Belgeye ödeme mahsubu", Date = st.Date, Amount = st.Amount, AppliedToDocument = st.Cancelled ? 0m : st.Amount, Cancelled = st.Cancelled, Actor = st.CreatedBy, Detail = "Ödeme: " + st.Payment + " / belge: " + st.Document});

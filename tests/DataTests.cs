@@ -84,6 +84,8 @@ public class DataTests
         var ret = New("Alış iadesi"); ret.Production = buy.Id; ret.Qty = 1; ret.Group = Guid.NewGuid().ToString("N");
         d.Post(ret);
         Assert.Equal(100m, ret.Amount);
+        // The purchase's history counts the return that names its line.
+        Assert.Equal(100m, d.GetDocumentHistory(buy.Id).Returned);
         Assert.Equal(32m, d.Stock("ST-003", "Merkez"));
         Assert.Equal(2m, d.RemainingPurchaseReturn(buy.Id));
         var pay = New("Ödeme"); pay.Party = "Örnek tedarikçi"; pay.Amount = 300; pay.FinanceAccount = "100 Kasa";
@@ -150,6 +152,13 @@ public class DataTests
         Assert.Equal(150m, h.Allocated);
         Assert.Equal(0m, h.Open);
         Assert.Contains(h.Events, x => x.Kind == "Belgeye ödeme mahsubu");
+        // A cancelled settlement puts nothing on the document: the payment shows only the live 100.
+        var s = d.Settlements.Single(); d.CancelSettlement(s.Id); d.Allocate(s.Payment, s.Document, 100, DateTime.Now);
+        Assert.Equal(100m, d.GetDocumentHistory(sale).Events.Single(x => x.Source == s.Payment).AppliedToDocument);
+        // An ungrouped sale's history keys hold only itself, not an unrelated ungrouped collection.
+        var one = New("Satış"); one.Party = "Örnek müşteri"; one.Item = "ST-001"; one.Qty = 1; one.Price = 150; one.From = "Merkez"; d.Post(one);
+        var get = New("Tahsilat"); get.Party = "Örnek müşteri"; get.Amount = 50; get.FinanceAccount = "100 Kasa"; d.Post(get);
+        Assert.Equal(new[] { one.Id }, d.HistoryDocumentKeys(one.Id));
     }
 
     [Fact]
