@@ -101,7 +101,7 @@ public partial class BusinessData
   if(state!="Hazır"&&state!="Vazgeçildi")throw new ArgumentException("Durum geçersiz.");
   if(state=="Hazır"){var issues=EDocumentIssues(doc);if(issues.Count!=0)throw new ArgumentException(string.Join("\n",issues));
    // Readiness is also refused when the source entry has been cancelled since the draft was made.
-   if(Entries.Any(x=>x.Id==doc.Source&&x.Type==doc.SourceType&&x.Cancelled))throw new ArgumentException("Kaynak satış iptal edilmiş.");}
+   if(Entries.Any(x=>DocumentKey(x)==doc.Source&&x.Type==doc.SourceType&&x.Cancelled))throw new ArgumentException("Kaynak satış iptal edilmiş.");}
   doc.State=state;
  }
  public static void ValidateEDocumentChange(BusinessData old,BusinessData next,string role)

@@ -91,6 +91,9 @@ public class EDocumentTests
         Assert.Equal("Hazır", fresh.State);
         Assert.Throws<ArgumentException>(() => d.SetEDocumentState(doc.Id, "Hazır"));
         d.Validate();
+        // A draft whose till sale was cancelled after it was made is not made ready.
+        Sell(d, "G2"); var late = d.CreateEDocument("G2", "e-Fatura", "Satış"); d.Cancel(d.Entries.First(x => x.Group == "G2").Id);
+        Assert.Equal("Kaynak satış iptal edilmiş.", Assert.Throws<ArgumentException>(() => d.SetEDocumentState(late.Id, "Hazır")).Message);
     }
 
     [Fact]
