@@ -101,7 +101,7 @@ public partial class BusinessData
             ValidatePlan(p);
             // A duplicate number is allowed only when the other copies are cancelled; an active
             // plan must be the sole holder of its kind, stage and number.
-            if (!p.Cancelled && Plans.Count(x => x.Kind == p.Kind && x.Stage == p.Stage && x.Number == p.Number) != 1) throw new InvalidDataException("Etkin plan belge numarası yineleniyor.");
+            if (!p.Cancelled && Plans.Count(x => !x.Cancelled && x.Kind == p.Kind && x.Stage == p.Stage && x.Number == p.Number) != 1) throw new InvalidDataException("Etkin plan belge numarası yineleniyor.");
             if (p.Parent != null)
             {
                 var s = Plans.FirstOrDefault(x => x.Id == p.Parent);

@@ -135,8 +135,9 @@ public class StockTests
         var d = BusinessData.Seed();
         var quote = d.CreatePlan("TEK-1", "Satış", "Teklif", "CR-001", DateTime.Today, "Kablo teklifi", new List<TradePlanLine> { new TradePlanLine { Item = "ST-001", Qty = 5, Price = 150, VatRate = 20 } });
         Assert.True(d.Match(quote, "kablo")); Assert.False(d.Match(quote, "yok-böyle"));
-        // A draft can still be rewritten by the editor.
-        var edit = WireJson.Clone(quote); edit.Lines[0].Qty = 4; d.UpdatePlan(edit);
+        // A draft can still be rewritten by the editor, even to a cancelled quote's number.
+        d.CancelPlan(d.CreatePlan("TEK-7", "Satış", "Teklif", "CR-001", DateTime.Today, "", quote.Lines).Id);
+        var edit = WireJson.Clone(quote); edit.Lines[0].Qty = 4; edit.Number = "TEK-7"; d.UpdatePlan(edit); d.ValidatePlans();
         Assert.Equal(4m, d.Plans.Single(x => x.Id == quote.Id).Lines[0].Qty);
         Assert.Equal("Dönüşüm için onaylı talep veya teklif seçin.", Assert.Throws<ArgumentException>(() => d.ConvertPlan(quote.Id, "SIP-1")).Message);
         d.ApprovePlan(quote.Id);
