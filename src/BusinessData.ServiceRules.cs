@@ -230,7 +230,7 @@ public partial class BusinessData
         if (locked.HasValue && BusinessDay(s.Date) <= locked.Value) throw new ArgumentException("Bu ödeme eşleştirmesi kilitli döneme ait; önce gerekçeyle dönemi yeniden açın.");
         // Settlements made by an advance offset entry are undone by cancelling that entry, not
         // here.
-        if (Entries.Any(x => x.SettlementId == s.Id)) throw new ArgumentException("Avans mahsup hareketini iptal edin; bağlı belge eşlemesi birlikte geri alınır.");
+        if (Entries.Any(x => x.Id == s.Payment && x.Type.EndsWith("avans mahsubu", StringComparison.Ordinal))) throw new ArgumentException("Avans mahsup hareketini iptal edin; bağlı belge eşlemesi birlikte geri alınır.");
         s.Cancelled = true;
     }
 }

@@ -190,6 +190,8 @@ public class StockTests
         Assert.Equal(0m, d.PartyBalance("CR-001"));
         d.Validate();
         Assert.Equal("Avans mahsubu belgenin açık tutarını aşamaz.", Assert.Throws<ArgumentException>(() => d.ApplyAdvance(advance.Id, doc, 50, DateTime.Now)).Message);
+        // The offset's own settlement is undone by cancelling the offset entry, not by itself.
+        Assert.Equal("Avans mahsup hareketini iptal edin; bağlı belge eşlemesi birlikte geri alınır.", Assert.Throws<ArgumentException>(() => d.CancelSettlement(d.Settlements.Single(x => x.Document == doc).Id)).Message);
         var refund = new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Müşteri avans iadesi", AdvanceOf = advance.Id, FinanceAccount = "100 Kasa", Amount = 250, Date = DateTime.Now };
         Assert.Equal("Avans kaynağı, tarih veya kalan tutar geçersiz.", Assert.Throws<ArgumentException>(() => d.Post(refund)).Message);
         // The advance is refused while its use is live, and cancels once the use is cancelled.
