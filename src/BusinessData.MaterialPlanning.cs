@@ -27,9 +27,9 @@ public partial class BusinessData
         rows[root.Product].Normal = job.Qty;
         rows[root.Product].Root = true;
         var reserved = new Dictionary<string, decimal>();
-        // Only other active jobs that both take from and stock into this job's warehouse count as
-        // reservations against it.
-        foreach (var other in ProductionJobs.Where(x => !x.Id.Equals(job.Id, StringComparison.OrdinalIgnoreCase) && x.From.Equals(job.From, StringComparison.OrdinalIgnoreCase) && x.From.Equals(x.To, StringComparison.OrdinalIgnoreCase) && !x.Cancelled))
+        // Only other active, unposted jobs that both take from and stock into this job's warehouse
+        // count as reservations against it.
+        foreach (var other in ProductionJobs.Where(x => !x.Id.Equals(job.Id, StringComparison.OrdinalIgnoreCase) && x.From.Equals(job.From, StringComparison.OrdinalIgnoreCase) && x.From.Equals(x.To, StringComparison.OrdinalIgnoreCase) && !x.Cancelled && string.IsNullOrEmpty(x.Group)))
         {
             var recipe = Recipes.First(x => x.Id == other.Recipe);
             foreach (var input in recipe.Lines)

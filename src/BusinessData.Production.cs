@@ -123,7 +123,7 @@ public partial class BusinessData
     public ProductionJob PlanProduction(string recipe, decimal qty, string from, string to, DateTime due, string center, string order)
     {
         ProductRecipe r = Recipes.FirstOrDefault(x => x.Id == recipe && x.Published);
-        if (r == null || qty <= 0 || qty > 1000000 || qty != Units(qty) || !Warehouses.Any(w => w.Name == from) || !Warehouses.Any(w => w.Name == to) || due == default(DateTime))
+        if (r == null || qty <= 0 || qty > 1000000 || qty != Units(qty) || !Warehouses.Any(w => w.Id == from) || !Warehouses.Any(w => w.Id == to) || due == default(DateTime))
             throw new ArgumentException("Yayınlanmış reçete, pozitif miktar, depolar ve hedef tarih gerekli.");
         // A linked order must be an approved sales plan that contains the recipe's product.
         if (!string.IsNullOrEmpty(order) && !(Plans.FirstOrDefault(x => x.Id == order && x.Kind == "Satış" && x.Approved)?.Lines.Any(x => x.Item == r.Product) ?? false))
@@ -218,7 +218,7 @@ public partial class BusinessData
     }
     public void PrepareProductionEntry(Entry e)
     {
-        if (!Items.Any(i => i.Id == e.Item) || e.Qty <= 0 || e.Qty > 1000000 || e.Qty != Units(e.Qty) || string.IsNullOrWhiteSpace(e.ProductionJob) || string.IsNullOrWhiteSpace(e.Group) || !Warehouses.Any(w => w.Name == e.From || w.Name == e.To))
+        if (!Items.Any(i => i.Id == e.Item) || e.Qty <= 0 || e.Qty > 1000000 || e.Qty != Units(e.Qty) || string.IsNullOrWhiteSpace(e.ProductionJob) || string.IsNullOrWhiteSpace(e.Group) || !Warehouses.Any(w => w.Id == e.From || w.Id == e.To))
             throw new ArgumentException("Üretim hareketi ürün, miktar, iş emri ve depoya bağlı olmalı.");
         // Production movements carry no money or accounts. Prices and VAT are cleared so that only
         // quantities move.

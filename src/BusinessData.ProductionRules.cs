@@ -20,8 +20,8 @@ public void ValidateProduction(){
  foreach(var r in Recipes){CheckRecipe(r);if(Recipes.Count(x=>x.Product==r.Product&&x.Version==r.Version)!=1)throw new InvalidDataException("Reçete sürümü yineleniyor.");}
  CheckRecipeCycles();
  // Quantity must already be in whole units as Units defines them and at most one million; a
- // warehouse must exist both by name and for the recipe's shop route step.
- foreach(var job in ProductionJobs){var r=Recipes.FirstOrDefault(x=>x.Id==job.Recipe);if(r==null||job.Qty<=0||job.Qty!=Units(job.Qty)||job.Qty>1000000m||!Warehouses.Any(w=>w.Name==job.From)||!Warehouses.Any(w=>w.RouteStep==r.ShopRoute)||job.LaborCost<0||job.OverheadCost<0||job.MaterialCost<0||job.Minutes<0)throw new InvalidDataException("Üretim iş emri geçersiz.");
+ // warehouse must exist both by id and for the recipe's shop route step.
+ foreach(var job in ProductionJobs){var r=Recipes.FirstOrDefault(x=>x.Id==job.Recipe);if(r==null||job.Qty<=0||job.Qty!=Units(job.Qty)||job.Qty>1000000m||!Warehouses.Any(w=>w.Id==job.From)||!Warehouses.Any(w=>w.RouteStep==r.ShopRoute)||job.LaborCost<0||job.OverheadCost<0||job.MaterialCost<0||job.Minutes<0)throw new InvalidDataException("Üretim iş emri geçersiz.");
   // A linked order must be for the same product with a larger planned quantity, and the job must
   // be planned no later than the order date plus its non-negative lead days.
   if(!string.IsNullOrEmpty(job.Order)&&!Plans.Any(p=>p.Id==job.Order&&p.Kind=="Satış"&&p.Approved&&p.Lines.Any(l=>l.Item==r.Product)))throw new InvalidDataException("Üretimin satış siparişi bağlantısı geçersiz.");
@@ -35,12 +35,12 @@ public void ValidateProduction(){
   // Consumption scales each recipe line by job quantity over base quantity; waste is a percentage
   // of that consumption, and both are costed at the line's unit cost. Example: line qty 2, base
   // 10, job 50 gives 10 consumed; 5% waste adds 0.5.
-  foreach(var line in r.Lines){decimal qty=Units(line.Qty*job.Qty/r.BaseQty),waste=Units(qty*line.WastePercent/100m);expected.Add("Üretim sarfı|"+line.Item+"|"+qty.ToString("0.##",CultureInfo.InvariantCulture));if(waste>0)expected.Add("Üretim firesi|"+line.Item+"|"+waste.ToString("0.##",CultureInfo.InvariantCulture));mat+=(qty+waste)*line.UnitCost;}
+  foreach(var line in r.Lines){decimal qty=Units(line.Qty*job.Qty/r.BaseQty),waste=Units(qty*line.WastePercent/100m);expected.Add("Üretim sarfı|"+line.Item+"|"+qty.ToString("0.##",CultureInfo.InvariantCulture));if(waste>0)expected.Add("Üretim firesi|"+line.Item+"|"+waste.ToString("0.##",CultureInfo.InvariantCulture));mat+=Units((qty+waste)*line.UnitCost);}
   expected.Add("Üretim girişi|"+r.Product+"|"+job.Qty.ToString("0.##",CultureInfo.InvariantCulture));
   // Comparison is done on sorted type|item|qty strings, so entry order does not matter but
   // duplicates must match one for one.
   var actual=entries.Select(e=>e.Type+"|"+e.Item+"|"+e.Qty.ToString("0.##",CultureInfo.InvariantCulture)).OrderBy(x=>x).ToArray();
-  if(!expected.OrderBy(x=>x).SequenceEqual(actual)||Units(mat)!=job.MaterialCost||entries.Any(e=>e.Tracking!=null))throw new InvalidDataException("Üretim sarf/giriş/fire veya dondurulmuş maliyet tutarsız.");}
+  if(!expected.OrderBy(x=>x).SequenceEqual(actual)||Units(mat)!=job.MaterialCost||entries.Any(e=>e.MaterialTracking!=null))throw new InvalidDataException("Üretim sarf/giriş/fire veya dondurulmuş maliyet tutarsız.");}
  // Production-type entries must link to an existing job, and other entry types must not link to
  // any.
  foreach(var e in Entries){bool link=Array.IndexOf(ProductionTypes,e.Type)>=0;if(link!=!string.IsNullOrEmpty(e.ProductionJob)||!string.IsNullOrEmpty(e.ProductionJob)&&!ProductionJobs.Any(x=>x.Id==e.ProductionJob))throw new InvalidDataException("Üretim hareketinin iş emri bağlantısı eksik.");}

@@ -20,9 +20,9 @@ public partial class BusinessData
             if (string.IsNullOrWhiteSpace(o.Id) || string.IsNullOrWhiteSpace(o.Number) || o.Number.Length > 60 ||
                 ((!o.Cancelled && OutsideOrders.Count(x => x.Number == o.Number) != 1) || r == null || !Parties.Any(x => x.Id == o.Supplier) || o.Qty <= 0 ||
                   o.Qty > 1000000 || o.Qty != Units(o.Qty) || o.AgreedFee < 0 || o.AgreedFee > 1000000000 || o.AgreedFee != Units(o.AgreedFee) || o.CreatedUtc == default ||
-                  !Warehouses.Any(x => x.Name == o.SourceDepot && x.Kind == "Normal" && x.TradeEnabled) ||
-                  !Warehouses.Any(x => x.Name == o.WorkDepot && x.Kind == "Fason" && x.TradeEnabled) ||
-                  !Warehouses.Any(x => x.Name == o.TargetDepot && x.Kind == "Normal" && x.TradeEnabled) ||
+                  !Warehouses.Any(x => x.Id == o.SourceDepot && x.Kind == "Normal" && x.TradeEnabled) ||
+                  !Warehouses.Any(x => x.Id == o.WorkDepot && x.Kind == "Fason" && x.TradeEnabled) ||
+                  !Warehouses.Any(x => x.Id == o.TargetDepot && x.Kind == "Normal" && x.TradeEnabled) ||
                   OutsideOrders.Any(x => x != o && x.WorkDepot == o.WorkDepot) ||
                   !Chart.Any(x => x.Id == o.ExpenseAccount) ||
                   (!string.IsNullOrEmpty(o.Center) && !CostCenters.Contains(o.Center)) ||
@@ -43,8 +43,8 @@ public partial class BusinessData
             var siblings = OutsideOrders.Where(x => x.Id == e.OutsideOrder).ToList();
             if (string.IsNullOrEmpty(e.OutsideOrder))
             {
-                // Unlinked entries may carry no outside kind.
-                if (!string.IsNullOrEmpty(e.OutsideKind) || siblings.Count > 0) throw new InvalidDataException("Fason deposu yalnız bağlı fason hareketinde kullanılır.");
+                // Unlinked entries may carry no outside kind and touch no work depot.
+                if (!string.IsNullOrEmpty(e.OutsideKind) || OutsideOrders.Any(x => x.WorkDepot == e.From || x.WorkDepot == e.To)) throw new InvalidDataException("Fason deposu yalnız bağlı fason hareketinde kullanılır.");
                 continue;
             }
             if (o == null || string.IsNullOrEmpty(e.Group) || (!e.Cancelled && siblings.Any(x => x.Cancelled))) throw new InvalidDataException("Fason hareket kaynağı/grubu geçersiz.");

@@ -140,6 +140,26 @@ public class ProductionTests
         Assert.Equal(375m, done.MaterialCost);
         Assert.Equal(105m, d.ProductionUnitCost(done));
         Assert.Throws<ArgumentException>(() => d.CompleteProduction(job.Id, DateTime.Now, 0, 0, 0));
+        // Each line's value is rounded before the sum is frozen: 1.875 twice freezes 3.76.
+        var uneven = d.CreateRecipe("Mouse", "ST-002", 1, new List<RecipeLine> { new RecipeLine { Item = "ST-001", Qty = 1.5m, UnitCost = 1.25m }, new RecipeLine { Item = "ST-003", Qty = 1.5m, UnitCost = 1.25m } });
+        d.PublishRecipe(uneven.Id);
+        var small = d.PlanProduction(uneven.Id, 1, "Merkez", "Merkez", DateTime.Today, "Montaj", null);
+        Commit(d, ProductionReview.Complete(d, small.Id, DateTime.Now, 0, 0, 0, null));
+        Assert.Equal(3.76m, d.ProductionJobs.Single(x => x.Id == small.Id).MaterialCost);
+    }
+
+    [Fact]
+    public void ALotChosenForAMaterialIsKeptOnItsConsumption()
+    {
+        // A lot-tracked material is consumed with the lot chosen for it.
+        ProductRecipe recipe; var d = Shop(out recipe);
+        d.Items.Add(new ItemCard { Id = "ST-020", Name = "Vida", Barcode = "8690000000202", Unit = "Adet" }); d.SetTracking("ST-020", "Lot");
+        d.Post(new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Alış", Date = DateTime.Now, Party = "Örnek tedarikçi", Item = "ST-020", Qty = 2, Price = 5, To = "Merkez", Tracking = new TraceSelection { Lot = "L1" } });
+        var screws = d.CreateRecipe("Mouse", "ST-002", 1, new List<RecipeLine> { new RecipeLine { Item = "ST-020", Qty = 2 } });
+        d.PublishRecipe(screws.Id);
+        var job = d.PlanProduction(screws.Id, 1, "Merkez", "Merkez", DateTime.Today, "Montaj", null);
+        Commit(d, ProductionReview.Complete(d, job.Id, DateTime.Now, 0, 0, 0, new Dictionary<string, TraceSelection> { { "Üretim sarfı|ST-020", new TraceSelection { Lot = "L1" } } }));
+        Assert.Equal("L1", d.Entries.Single(x => x.ProductionJob == job.Id && x.Item == "ST-020").Tracking.Lot);
     }
 
     [Fact]
@@ -157,11 +177,28 @@ public class ProductionTests
         var made = d.PlanProduction(recipe.Id, 1, "Merkez", "Merkez", DateTime.Today, "Montaj", null);
         Commit(d, ProductionReview.Complete(d, made.Id, DateTime.Now, 0, 0, 0, null));
         Assert.Equal(1m, d.Stock("ST-010", "Merkez"));
+        // Neither the cancelled nor the completed order reserves the 19 sheets left for the next one.
+        var paper = d.MultiLevelPlan(d.PlanProduction(recipe.Id, 1, "Merkez", "Merkez", DateTime.Today, "Montaj", null).Id).Rows.Single(x => x.Item == "ST-003");
+        Assert.Equal(new[] { 0m, 0m }, new[] { paper.OtherReserved, paper.Purchase });
         d.CancelProduction(made.Id);
         d.Validate();
         Assert.Equal(0m, d.Stock("ST-010", "Merkez"));
         Assert.Equal(42m, d.Stock("ST-001", "Merkez"));
         Assert.Equal(30m, d.Stock("ST-003", "Merkez"));
+    }
+
+    [Fact]
+    public void ADepotWhoseNameDiffersFromItsCodeIsUsedByItsCode()
+    {
+        // Pages pass a depot by its code; this one, made on the definitions page, has another name.
+        ProductRecipe recipe; var d = Shop(out recipe);
+        d.AddWarehouse("D2", "Ana depo", "BR-MERKEZ");
+        d.PlanProduction(recipe.Id, 1, "D2", "D2", DateTime.Today, "Montaj", null);
+        var job = d.PlanProduction(recipe.Id, 1, "Merkez", "D2", DateTime.Today, "Montaj", null);
+        Commit(d, ProductionReview.Complete(d, job.Id, DateTime.Now, 0, 0, 0, null));
+        Assert.Equal(1m, d.Stock("ST-010", "D2"));
+        d.CreateOutsideOrder("FSN-5", "CR-002", recipe.Id, 1, "D2", "D2", "770 Gider", null, 0, null, null);
+        d.Validate();
     }
 
     [Fact]
@@ -180,6 +217,9 @@ public class ProductionTests
         Assert.Equal(38m, d.Stock("ST-001", "Merkez"));
         Assert.Equal(22m, d.OutsideMaterials(order.Id).Single(x => x.Item == "ST-003").AtVendor);
         Assert.Throws<ArgumentException>(() => d.SendOutsideMaterial(order.Id, "ST-002", 1, DateTime.Now, null, false));
+        // A plain depot transfer into the work depot is refused; only the order's own shipments use it.
+        var loose = WireJson.Clone(d); loose.AddTransfer("ST-003", 5, "Merkez", order.WorkDepot, "Depo transferi", null);
+        Assert.Equal("Fason deposu yalnız bağlı fason hareketinde kullanılır.", Assert.Throws<System.IO.InvalidDataException>(() => loose.Validate()).Message);
         Assert.Throws<ArgumentException>(() => d.ReceiveOutside(order.Id, 2, DateTime.Now, 600, "İrsaliye 7", null));
         var job = d.ReceiveOutside(order.Id, 2, DateTime.Now, 300, "İrsaliye 7", null);
         d.Validate();
