@@ -201,8 +201,8 @@ internal partial class App : Form
             if (date.Value.Year != selectedYear)
             {
                 DateTime anchor = selectedYear == DateTime.Today.Year ? DateTime.Today : new DateTime(selectedYear, 12, 31);
-                date.Value = anchor;
                 date.MaxDate = anchor;
+                date.Value = anchor;
             }
             recorded.Text = "Zekât değerleme günü özet yılından farklı olabilir; ödeme/banka değeri kendi defterinize göre seçin.";
         };

@@ -426,6 +426,9 @@ public class CashPageTests
                 // An included stock row without a unit value is refused and the result is cleared.
                 stocks.Rows[0].Cells[4].Value = 0m; Client.Click(p, "Tek dokunuşla hesapla");
                 Assert.Equal("", named("annualResult").Text);
+                // Going to last year and back to this one puts the valuation day back on today.
+                var year = (NumericUpDown)named("annualYear"); year.Value--; year.Value++;
+                Assert.Equal(DateTime.Today, ((DateTimePicker)named("zakatDate")).Value);
             });
             Assert.Equal(new[] { ": Dahil edilen stok için pozitif güncel satış birim değeri girin." }, shown);
         }
