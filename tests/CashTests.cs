@@ -404,6 +404,28 @@ public class CashPageTests
     }
 
     [Fact]
+    public void IncomeAndExpenseAreListedOnTheirLocalDayWhenReadBackAsUtc()
+    {
+        // In UTC+3 the file gives the days' midnights back as 21:00 UTC of the day before.
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Europe/Istanbul"); TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var data = BusinessData.Seed(); var day = new DateTime(2025, 12, 9);
+            data.Post(new Entry { Id = "E-1", Type = "Gider", Amount = 50, Note = "Gider", Credit = "100 Kasa", Date = day });
+            data.Post(new Entry { Id = "E-2", Type = "Gelir", Amount = 80, Note = "Gelir", Debit = "100 Kasa", Date = day.AddDays(1) });
+            using (var c = new Client(data))
+                c.Do(() =>
+                {
+                    Nav(c, "Gelir / gider"); var range = Client.All(c.Page).OfType<DateTimePicker>().ToArray();
+                    range[0].Value = range[1].Value = day;
+                    Assert.Equal(new[] { "E-1" }, Grid(c.Page).Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[0].Value)).ToArray());
+                });
+        }
+        finally { Environment.SetEnvironmentVariable("TZ", zone); TimeZoneInfo.ClearCachedData(); }
+    }
+
+    [Fact]
     public void TheYearEndSummaryWithAGoldPriceAndRateGivesTheZakatAndRefusesAnUnpricedStock()
     {
         var data = BusinessData.Seed();
