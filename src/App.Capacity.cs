@@ -293,7 +293,7 @@ internal partial class App : Form {
             string state;
             if (job.Cancelled) state = "İptal";
             else if (string.IsNullOrEmpty(job.Group)) state = "Planlandı";
-            else state = data.Entries.Any(x => x.Group == job.Group) ? "Tamamlandı" : "Üretim iptal";
+            else state = data.Entries.Any(x => x.Group == job.Group && !x.Cancelled) ? "Tamamlandı" : "Üretim iptal";
             jobs.Rows.Add(
                 job.Id,
                 data.Items.First(i => i.Id == recipe.Product).Name,

@@ -457,6 +457,12 @@ public class ProductionPageTests
             var done = d0.ProductionJobs.Single(x => x.Id == one);
             Assert.Equal(100m, done.LaborCost); Assert.Equal(50m, done.OverheadCost); Assert.Equal(75m, done.MaterialCost);
             Assert.Equal(1m, BusinessData.Load(c.DataFile).Stock("ST-010", "Merkez"));
+            // Its output entry cancelled, the completed order is listed as a cancelled production.
+            c.Do(() =>
+            {
+                d0.Cancel(d0.Entries.First(x => x.Group == done.Group && x.Type == "Üretim girişi").Id); Nav(c, "Reçeteler ve iş emirleri");
+                Assert.Equal("Üretim iptal", Cell(Row(Grid(c.Page, 1), one), "Durum"));
+            });
         }
     }
 
