@@ -372,6 +372,28 @@ public class StockPageTests
     }
 
     [Fact]
+    public void AFractionalQuantityOfALotItemTakesItsLot()
+    {
+        var data = BusinessData.Seed();
+        data.Items.Add(new ItemCard { Id = "ST-030", Name = "Un", Barcode = "8690000000301", Price = 40, Unit = "Kg" });
+        data.SetTracking("ST-030", "Lot");
+        using (var c = new Client(data))
+        {
+            TraceSelection lot = null;
+            c.Answer(d =>
+            {
+                Client.All(d).OfType<ComboBox>().First(x => x.Items.Contains("ST-030 | Un")).SelectedItem = "ST-030 | Un"; Client.Click(d, "＋ Ürün satırı");
+                var g = Grid(d); Line(g, "ST-030").Cells[3].Value = 2.5m;
+                c.Answer(t => { Client.Fill(t, "Lot numarası (Seri yönteminde boş bırakın)", "L-1"); Client.Click(t, "Seçimi uygula"); });
+                Client.Click(d, "Seri / lot seç"); lot = (TraceSelection)Line(g, "ST-030").Tag;
+                Client.Close(d, DialogResult.Cancel);
+            });
+            c.Do(() => { c.Invoke("LiveNavigate", "Satın alma belgeleri"); Client.Click(c.Page, "Yeni işlem"); });
+            Assert.Equal("L-1", lot.Lot);
+        }
+    }
+
+    [Fact]
     public void TheHistoryOfASerialListsOnlyItsOwnMovements()
     {
         // The history of IMEI-A2 showed the sale of IMEI-A1 too.
