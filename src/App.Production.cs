@@ -229,7 +229,7 @@ internal partial class App : System.Windows.Forms.Form
         var templateName = Field(left, "Şablon adı", templates[0].Name);
         var search = Field(left, "Ürün adı veya barkod ara", "");
         var itemChoice = Select(left, "Etiketi basılacak ürün", new string[0]); itemChoice.Width = 600;
-        Action fillItems = delegate { var q = search.Text.Trim(); itemChoice.Items.Clear(); foreach (var x in data.Items.Where(x => q.Length == 0 || x.Name.ToLowerInvariant().Contains(q.ToLowerInvariant()) || (x.Barcode + "").Contains(q)).Take(100)) itemChoice.Items.Add(x.Name + " | Kod " + x.Id + " | " + (string.IsNullOrWhiteSpace(x.Barcode) ? "Barkodsuz" : x.Barcode)); if (itemChoice.Items.Count > 0) itemChoice.SelectedIndex = 0; };
+        Action fillItems = delegate { var q = search.Text.Trim(); itemChoice.Items.Clear(); foreach (var x in data.Items.Where(x => q.Length == 0 || x.Name.ToLowerInvariant().Contains(q.ToLowerInvariant()) || (x.Barcode + "").Contains(q)).OrderBy(x => x.Id != selectedItem).Take(100)) itemChoice.Items.Add(x.Name + " | Kod " + x.Id + " | " + (string.IsNullOrWhiteSpace(x.Barcode) ? "Barkodsuz" : x.Barcode)); if (itemChoice.Items.Count > 0) itemChoice.SelectedIndex = 0; };
         search.TextChanged += delegate { fillItems(); };
         fillItems();
         if (selectedItem != null) foreach (string entry in itemChoice.Items) if (entry.Contains(" | Kod " + selectedItem + " | ")) { itemChoice.SelectedItem = entry; break; }

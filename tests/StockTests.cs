@@ -394,6 +394,19 @@ public class StockPageTests
     }
 
     [Fact]
+    public void TheLabelPageOpensOnTheChosenItemBeyondTheFirstHundred()
+    {
+        var data = BusinessData.Seed();
+        for (int i = 4; i <= 120; i++) data.Items.Add(new ItemCard { Id = "EK-" + i, Name = "Ek ürün " + i, Barcode = "EK" + i, Price = 10, Unit = "Adet" });
+        using (var c = new Client(data))
+            c.Do(() =>
+            {
+                c.Invoke("LiveNavigate", "Stok ve ürünler"); Pick(Grid(c.Page), 0, "EK-115"); Client.Click(c.Page, "Seçili ürün etiketi");
+                Assert.StartsWith("Ek ürün 115 | Kod EK-115 | ", Client.Input(c.Page, "Etiketi basılacak ürün").Text);
+            });
+    }
+
+    [Fact]
     public void TheHistoryOfASerialListsOnlyItsOwnMovements()
     {
         // The history of IMEI-A2 showed the sale of IMEI-A1 too.
