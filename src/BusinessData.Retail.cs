@@ -34,7 +34,7 @@ public partial class BusinessData
         // The quantity must be more than zero, have at most two decimals, and not exceed what is
         // left unreturned.
         if (e.Qty <= 0 || e.Qty != Math.Round(e.Qty, 2) || e.Qty > remaining) throw new ArgumentException("İade miktarı pozitif, en fazla iki ondalıklı ve kalan satış miktarı kadar olmalı.");
-        var history = Entries.Where(x => x.ReturnOf == sale.Id).ToList();
+        var history = Entries.Where(x => !x.Cancelled && x.ReturnOf == sale.Id).ToList();
         decimal netLeft = sale.NetAmount - history.Sum(x => x.NetAmount);
         decimal vatLeft = sale.VatAmount - history.Sum(x => x.VatAmount);
         // When the last remaining quantity is returned, the leftover net and VAT are taken
@@ -134,7 +134,7 @@ public partial class BusinessData
         // Checks rules loaded from storage with the same limits AddScaleRule applies, and also
         // rejects duplicate prefixes and mappings to items that no longer exist.
         if (ScaleRules == null || ScaleRules.Any(x => x == null) || ScaleRules.Select(x => x.Prefix).Distinct().Count() != ScaleRules.Count) throw new InvalidDataException("Terazi tanımları geçersiz.");
-        foreach (var r in ScaleRules) { if (r.Prefix == null || r.Prefix.Length != 2 || r.Prefix.Any(c => c < '0' || c > '9') || string.IsNullOrWhiteSpace(r.Name) || r.Name.Length > 100 || Array.IndexOf(new[] { 1, 10, 100 }, r.Divisor) < 0 || r.Products == null || Items.Any(x => x.Barcode == r.Prefix) || r.Products.Any(x => x.Key == null || x.Key.Length != 5 || x.Key.Any(c => c < '0' || c > '9') || !Items.Any(c => c.Id == x.Value))) throw new InvalidDataException("Terazi önek/bölen/ürün eşleştirmesi hatalı veya normal barkodla çakışıyor."); }
+        foreach (var r in ScaleRules) { if (r.Prefix == null || r.Prefix.Length != 2 || r.Prefix.Any(c => c < '0' || c > '9') || string.IsNullOrWhiteSpace(r.Name) || r.Name.Length > 100 || Array.IndexOf(new[] { 1, 10, 100 }, r.Divisor) < 0 || r.Products == null || Items.Any(x => x.Barcode == r.Prefix || (x.Barcode != null && x.Barcode.Length == 13 && x.Barcode.StartsWith(r.Prefix, StringComparison.Ordinal))) || r.Products.Any(x => x.Key == null || x.Key.Length != 5 || x.Key.Any(c => c < '0' || c > '9') || !Items.Any(c => c.Id == x.Value))) throw new InvalidDataException("Terazi önek/bölen/ürün eşleştirmesi hatalı veya normal barkodla çakışıyor."); }
     }
 
     public static void ValidateScaleChanges(BusinessData old, BusinessData next, bool admin)

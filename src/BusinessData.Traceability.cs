@@ -147,10 +147,11 @@ public partial class BusinessData
     private void ProcessTrace(string item, decimal qty, TraceSelection trace, string from, string to, Entry e, IEnumerable<Entry> all, Dictionary<Tuple<string, string, string>, decimal> lots, Dictionary<string, TraceStockRow> serials, HashSet<Tuple<string, string>> returned)
     {
         CheckTraceShape(item, qty, trace); string mode = TrackingMode(item); if (mode == "Yok") return;
-        // A return must name its source entry through ReturnOf. Lots must match the source lot.
-        // Each serial must appear on the source line, and the (ReturnOf, serial) pair may be added
-        // to returned only once, so a serial cannot be returned twice against the same source.
-        if ((e.Type == "Satış iadesi" || e.Type == "Alış iadesi") && e.Item == item) { var source = all.FirstOrDefault(x => x.Id == e.ReturnOf); if (source == null || source.Tracking == null || (mode == "Lot" && source.Tracking.Lot != trace.Lot) || (mode == "Seri" && trace.Serials.Any(x => !source.Tracking.Serials.Contains(x) || !returned.Add(Tuple.Create(e.ReturnOf, x))))) throw new ArgumentException("İade kimliği özgün kaynak satırına ait ve henüz iade edilmemiş olmalı."); }
+        // A return must name its source entry: a sales return through ReturnOf, a purchase return
+        // through Production. Lots must match the source lot. Each serial must appear on the source
+        // line, and the (source, serial) pair may be added to returned only once, so a serial
+        // cannot be returned twice against the same source.
+        if ((e.Type == "Satış iadesi" || e.Type == "Alış iadesi") && e.Item == item) { var of = e.Type == "Alış iadesi" ? e.Production : e.ReturnOf; var source = all.FirstOrDefault(x => x.Id == of); if (source == null || source.Tracking == null || (mode == "Lot" && source.Tracking.Lot != trace.Lot) || (mode == "Seri" && trace.Serials.Any(x => !source.Tracking.Serials.Contains(x) || !returned.Add(Tuple.Create(of, x))))) throw new ArgumentException("İade kimliği özgün kaynak satırına ait ve henüz iade edilmemiş olmalı."); }
         if (mode == "Lot")
         {
             if (from != null) { var k = Tuple.Create(item, trace.Lot, from); decimal q; lots.TryGetValue(k, out q); if (q < qty) throw new ArgumentException("Seçilen lot kaynak depoda yetersiz."); lots[k] = q - qty; }

@@ -111,6 +111,9 @@ public class PrintTests
         // The seed's item barcodes start with 86, so a rule for 86 would stop them scanning.
         Assert.Throws<ArgumentException>(() => d.AddScaleRule("86", "Çakışan", 100));
         Assert.Throws<ArgumentException>(() => d.MapScaleProduct("21", "123", "ST-003"));
+        // A later item card whose 13-digit barcode starts with a rule's prefix is refused too.
+        d.Items.Add(new ItemCard { Id = "ST-099", Name = "Çakışan ürün", Barcode = "2112345678906", Price = 10 });
+        Assert.Contains("normal barkodla çakışıyor", Assert.Throws<InvalidDataException>(() => d.Validate()).Message);
     }
 
     [Fact]

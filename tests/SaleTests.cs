@@ -104,6 +104,19 @@ public class SaleTests
     }
 
     [Fact]
+    public void AfterACancelledReturnTheLastReturnTakesTheWholeRemainingAmount()
+    {
+        var d = BusinessData.Seed();
+        d = TradeReview.Sale(d, Role, Guid.NewGuid().ToString("N"), "CR-001", new List<CartLine> { new CartLine { Item = "ST-001", Qty = 3, Price = 3.34m } }, 0, 0, 0, 0, true).Commit(d);
+        string sale = d.Entries.Single(x => x.Type == "Satış").Id;
+        d = Commit(d, "Satış iadesi", next => next.AddReturn(sale, 1, null, "", false));
+        d = Commit(d, "İade iptali", next => next.Cancel(d.Entries.Single(x => x.Type == "Satış iadesi").Id));
+        d = Commit(d, "Satış iadesi", next => next.AddReturn(sale, 3, null, "", false));
+        Assert.Equal(10.02m, d.Entries.Single(x => x.Type == "Satış iadesi" && !x.Cancelled).Amount);
+        Assert.Equal(0m, d.PartyBalance("CR-001"));
+    }
+
+    [Fact]
     public void PurchaseReturnWithTheSupplierRefundAndItsCancellation()
     {
         var d = BusinessData.Seed();

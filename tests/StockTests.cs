@@ -177,6 +177,17 @@ public class StockTests
     }
 
     [Fact]
+    public void ALotItemIsReturnedToItsSupplierWithItsLot()
+    {
+        var d = BusinessData.Seed();
+        d.Items.Add(new ItemCard { Id = "ST-020", Name = "Vida", Barcode = "8690000000202", Unit = "Adet" }); d.SetTracking("ST-020", "Lot");
+        var buy = new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Alış", Date = DateTime.Now, Party = "Örnek tedarikçi", Item = "ST-020", Qty = 10, Price = 5, TaxIncluded = true, To = "Merkez", Tracking = new TraceSelection { Lot = "L1" } };
+        d.Post(buy);
+        d.Post(new Entry { Id = Guid.NewGuid().ToString("N"), Group = Guid.NewGuid().ToString("N"), Type = "Alış iadesi", Date = DateTime.Now, Production = buy.Id, Qty = 1, Tracking = new TraceSelection { Lot = "L1" } });
+        Assert.Equal(9m, d.Stock("ST-020", "Merkez"));
+    }
+
+    [Fact]
     public void AdvanceIsTakenAndAppliedToADocument()
     {
         var d = BusinessData.Seed();
