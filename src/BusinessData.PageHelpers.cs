@@ -57,9 +57,9 @@ public partial class BusinessData
         Post(e); return e;
     }
     /// <summary>Posts a depot transfer between two depot ids.</summary>
-    public Entry AddTransfer(string item, decimal qty, string from, string to, string type, string note)
+    public Entry AddTransfer(string item, decimal qty, string from, string to, string type, string note, DateTime? date = null, TraceSelection tracking = null)
     {
-        var e = new Entry { Id = Guid.NewGuid().ToString("N"), Type = type, Item = item, Qty = qty, From = from, To = to, Note = note, Date = DateTime.Now };
+        var e = new Entry { Id = Guid.NewGuid().ToString("N"), Type = type, Item = item, Qty = qty, From = from, To = to, Note = note, Date = date ?? DateTime.Now, Tracking = tracking };
         Post(e); return e;
     }
     /// <summary>Posts a single-material production: the product enters to, the material leaves from.</summary>

@@ -649,4 +649,29 @@ public class StockPageTests
             Assert.Contains(BusinessData.Load(c.DataFile).Warehouses, x => x.Id == depot && x.Name == "Arka depo");
         }
     }
+
+    [Fact]
+    public void ADepotTransferKeepsItsLotDateAndOwnSearch()
+    {
+        var data = BusinessData.Seed();
+        data.Items.Add(new ItemCard { Id = "ST-020", Name = "Zeytinyağı", Barcode = "8690000000202", Price = 200, Unit = "Adet" });
+        data.SetTracking("ST-020", "Lot");
+        data.PostDocument("Alış", "ALI-1", "CR-002", DateTime.Today.AddDays(-5), "Merkez", "", new List<DocumentLine> { new DocumentLine { Item = "ST-020", Qty = 5, Price = 100, Tracking = new TraceSelection { Lot = "L-1" } } });
+        using (var c = new Client(data))
+        {
+            // The customer list's remembered search does not filter the movement list.
+            c.Do(() => { c.Invoke("LiveNavigate", "Cari hesaplar"); Client.All(c.Page).OfType<TextBox>().First().Text = "Örnek müşteri"; });
+            System.Threading.Thread.Sleep(1000);
+            c.Do(() => { c.Invoke("LiveNavigate", "Depo hareketleri"); Assert.Equal("", Client.All(c.Page).OfType<TextBox>().First().Text); });
+            // The form's lot and date reach the transfer.
+            c.Answer(d =>
+            {
+                Client.Fill(d, "Ürün", "ST-020 | Zeytinyağı"); Client.Fill(d, "Lot numarası (Seri yönteminde boş bırakın)", "L-1");
+                Client.All(d).OfType<DateTimePicker>().First().Value = DateTime.Today.AddDays(-3); Client.Click(d, "İşlemi kaydet");
+            });
+            c.Do(() => Client.Click(c.Page, "Yeni işlem"));
+            var e = c.Data.Entries.Single(x => x.Type == "Depo transferi");
+            Assert.Equal("L-1", e.Tracking.Lot); Assert.Equal(DateTime.Today.AddDays(-3), e.Date);
+        }
+    }
 }
