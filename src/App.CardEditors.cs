@@ -207,7 +207,7 @@ internal partial class App : Form
         cashierShortcuts[Keys.F1]=()=>{ if(!SalePayDialog(false)) cash.PerformClick(); };
         cashierShortcuts[Keys.F2]=()=>{ if(!SalePayDialog(true)) card.PerformClick(); };
         cashierShortcuts[Keys.F3]=()=>{ barcode.Focus(); barcode.SelectAll(); };
-        cashierShortcuts[Keys.F4]=()=>barcode.SelectAll();
+        cashierShortcuts[Keys.F4]=()=>{ var search=(TextBox)bottom.Controls.Find("touchSearch",true)[0]; search.Focus(); search.SelectAll(); };
         cashierShortcuts[Keys.F10]=()=>other.PerformClick();
         var names=new[]{"Adet +","Adet −","Satırı kaldır","Beklet","Bekleyenler"};
         var shortcutKeys=new[]{Keys.F5,Keys.F6,Keys.F7,Keys.F8,Keys.F9};

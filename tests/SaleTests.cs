@@ -399,6 +399,20 @@ public class SalePageTests
     }
 
     [Fact]
+    public void F4GoesToTheProductSearch()
+    {
+        using (var c = new Client(Shop()))
+            c.Do(() =>
+            {
+                c.Invoke("LiveNavigate", "Barkodlu satış");
+                var search = (TextBox)c.Page.Controls.Find("touchSearch", true).Single(); search.Text = "usb";
+                // The key's own action (the window is not active under Xvfb, so ProcessCmdKey passes keys on).
+                c.Get<Dictionary<Keys, Action>>("cashierShortcuts")[Keys.F4]();
+                Assert.True(search.Focused); Assert.Equal(3, search.SelectionLength);
+            });
+    }
+
+    [Fact]
     public void ACartIsParkedAndResumed()
     {
         using (var c = new Client(Shop()))
