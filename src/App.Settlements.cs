@@ -84,7 +84,7 @@ partial class App : Form
             var info = L("", 11); layout.Controls.Add(info);
             Action update = () =>
             {
-                var doc = Key(document); decimal open = Math.Abs(data.DocumentBalance(doc));
+                var doc = Key(document); decimal open = Math.Max(0, data.DocumentBalance(doc));
                 decimal docAmount = data.DocumentEntries(doc).Sum(x => x.Amount);
                 decimal pay = data.Entries.First(x => x.Id == payment.SelectedItem.ToString().Split(' ')[0]).Amount;
                 amount.Maximum = Math.Min(Math.Min(open, data.Unallocated(payment.SelectedItem.ToString().Split(' ')[0])), pay);

@@ -338,6 +338,23 @@ public class CashPageTests
     }
 
     [Fact]
+    public void AnOverpaidDocumentShowsNothingLeftToMatch()
+    {
+        var data = BusinessData.Seed();
+        var sale = data.PostDocument("Satış", "SAT-1", "CR-001", DateTime.Now, "Merkez", "", new List<DocumentLine> { new DocumentLine { Item = "ST-001", Qty = 2, Price = 150 } })[0];
+        var paid = new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Tahsilat", Party = "CR-001", Amount = 300, FinanceAccount = "100 Kasa", Date = DateTime.Now };
+        data.Post(paid); data.Allocate(paid.Id, data.DocumentKey(sale), 300, DateTime.Now); data.AddReturn(sale.Id, 1, null, "", false);
+        data.Post(new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Tahsilat", Party = "CR-001", Amount = 100, FinanceAccount = "100 Kasa", Date = DateTime.Now });
+        using (var c = new Client(data))
+        {
+            string info = null; decimal most = -1;
+            c.Answer(d => { info = Client.TextOf(d); most = Client.All(d).OfType<NumericUpDown>().Single().Maximum; Client.Close(d, DialogResult.Cancel); });
+            c.Do(() => { Nav(c, "Belge ödeme eşleştirme"); Client.Click(c.Page, "Ödemeyi belgeye eşleştir"); });
+            Assert.Contains("Kalan: 0,00 ₺", info); Assert.Equal(0m, most);
+        }
+    }
+
+    [Fact]
     public void TheFixedAssetEditorOpens()
     {
         // The cost box started below its minimum, so the editor threw before it opened.
