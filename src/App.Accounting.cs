@@ -70,7 +70,7 @@ partial class App : Form
             p.Controls.Add(Btn("Hesap satırı ekle", () => { string label = account.Text; g.Rows.Add(label, label == "120 Cari" || label == "320 Tedarikçi" ? Key(party) : null, Key(center), "TRY", 1m, 0m, 0m, 0m, 0m); update(); }));
             p.Controls.Add(g); p.Controls.Add(total); TextBox note = Field(p, "Fiş açıklaması", "");
             FlowLayoutPanel s = new FlowLayoutPanel { Width = 1100, Height = 60 };
-            s.Controls.Add(Btn("Satırı kaldır", () => { if (g.SelectedRows.Count>0 && !g.SelectedRows[0].IsNewRow) g.Rows.RemoveAt(g.SelectedRows[0].Index); }));
+            s.Controls.Add(Btn("Satırı kaldır", () => { if (g.SelectedRows.Count>0 && !g.SelectedRows[0].IsNewRow) g.Rows.RemoveAt(g.SelectedRows[0].Index); update(); }));
             s.Controls.Add(Btn("Fişi kaydet", () => { g.EndEdit(); List<JournalLine> r = ReadJournalRows(g); if (!Commit(() => data.PostJournal(number.Text.Trim(), date.Value.Date, note.Text, r))) return; d.Close(); AccountingPage(); GuidedMessage("Fiş kaydedildi", "İlgili faaliyet hesapları tek kayıtta postalandı."); }, true));
             p.Controls.Add(s); p.Controls.Add(L("Ortak deftere bir hesaptan her TL hesabı için bir satır gönderilir. Borç ve alacak eşit değilse fiş kaydedilmez.", 10));
             d.ShowDialog(this);

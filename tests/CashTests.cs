@@ -306,16 +306,20 @@ public class CashPageTests
     {
         using (var c = new Client(BusinessData.Seed()))
         {
-            var shown = new List<string>(); string number = null;
+            var shown = new List<string>(); string number = null, total = null;
             c.Answer(d =>
             {
                 number = ((TextBox)Client.Input(d, "Fiş numarası")).Text;
                 Line(d, "770 Gider", 100, 0); Line(d, "100 Kasa", 0, 90); Client.Fill(d, "Fiş açıklaması", "Kira");
                 Client.Click(d, "Fişi kaydet");
-                Grid(d).Rows[1].Cells[6].Value = 100m; Client.Click(d, "Fişi kaydet");
+                Grid(d).Rows[1].Cells[6].Value = 100m;
+                // Removing a line refreshes the total line.
+                Line(d, "100 Kasa", 0, 50); Grid(d).ClearSelection(); Grid(d).Rows[2].Selected = true; Client.Click(d, "Satırı kaldır");
+                total = Client.All(d).OfType<Label>().Single(x => x.Text.StartsWith("TL borç: ")).Text;
+                Client.Click(d, "Fişi kaydet");
             }).Answer(Read(shown)).Answer(Read(shown));
             c.Do(() => { Nav(c, "Hesap planı ve muhasebe fişleri"); Client.Click(c.Page, "Yeni muhasebe fişi"); });
-            Assert.Equal(2, shown.Count);
+            Assert.Equal(2, shown.Count); Assert.Equal("TL borç: 100    TL alacak: 100    Fark: 0", total);
             Assert.Equal("İşlem kaydedilmedi: Fişin TL borç ve alacak toplamı eşit ve pozitif olmalı.", shown[0]);
             Assert.StartsWith("Fiş kaydedildi: ", shown[1]);
             var v = c.Data.Journals.Single();
