@@ -390,17 +390,17 @@ public class StockPageTests
         data.SetTracking("ST-030", "Lot");
         using (var c = new Client(data))
         {
-            TraceSelection lot = null;
+            TraceSelection lot = null; object qty = null;
             c.Answer(d =>
             {
                 Client.All(d).OfType<ComboBox>().First(x => x.Items.Contains("ST-030 | Un")).SelectedItem = "ST-030 | Un"; Client.Click(d, "＋ Ürün satırı");
-                var g = Grid(d); Line(g, "ST-030").Cells[3].Value = 2.5m;
+                var g = Grid(d); c.Answer(DialogResult.Yes); Edit(g, "ST-030", 3, "2,5"); qty = Line(g, "ST-030").Cells[3].Value;
                 c.Answer(t => { Client.Fill(t, "Lot numarası (Seri yönteminde boş bırakın)", "L-1"); Client.Click(t, "Seçimi uygula"); });
                 Client.Click(d, "Seri / lot seç"); lot = (TraceSelection)Line(g, "ST-030").Tag;
                 Client.Close(d, DialogResult.Cancel);
             });
             c.Do(() => { c.Invoke("LiveNavigate", "Satın alma belgeleri"); Client.Click(c.Page, "Yeni işlem"); });
-            Assert.Equal("L-1", lot.Lot);
+            Assert.Equal(2.5m, qty); Assert.Equal("L-1", lot.Lot);
         }
     }
 
