@@ -100,8 +100,14 @@ public partial class BusinessData
     {
         // A prefix that starts a 13-character item barcode would turn that item into a scale code,
         // because the 13-character scale check in DecodeBarcode runs before the item lookup.
-        if (prefix == null || prefix.Length != 2 || prefix.Any(c => c < '0' || c > '9') || string.IsNullOrWhiteSpace(name) || name.Length > 100 || Array.IndexOf(new[] { 1, 10, 100 }, divisor) < 0 || ScaleRules.Any(x => x.Prefix == prefix) || Items.Any(x => x.Barcode == prefix || (x.Barcode != null && x.Barcode.Length == 13 && x.Barcode.StartsWith(prefix, StringComparison.Ordinal)))) throw new ArgumentException("İki rakamlı boş bir önek, ad ve 1/10/100 böleni seçin. Önek normal ürün barkoduyla çakışamaz.");
+        if (prefix == null || prefix.Length != 2 || prefix.Any(c => c < '0' || c > '9') || string.IsNullOrWhiteSpace(name) || name.Length > 100 || Array.IndexOf(new[] { 1, 10, 100 }, divisor) < 0 || ScaleRules.Any(x => x.Prefix == prefix) || ClashesWithItemBarcode(prefix)) throw new ArgumentException("İki rakamlı boş bir önek, ad ve 1/10/100 böleni seçin. Önek normal ürün barkoduyla çakışamaz.");
         ScaleRules.Add(new ScaleBarcodeRule { Prefix = prefix, Name = name, Divisor = divisor });
+    }
+
+    // The barcode rule of AddScaleRule, which ValidateScaleRules applies to stored rules too.
+    bool ClashesWithItemBarcode(string prefix)
+    {
+        return Items.Any(x => x.Barcode == prefix || (x.Barcode != null && x.Barcode.Length == 13 && x.Barcode.StartsWith(prefix, StringComparison.Ordinal)));
     }
 
     public void MapScaleProduct(string prefix, string code, string item)
@@ -134,7 +140,7 @@ public partial class BusinessData
         // Checks rules loaded from storage with the same limits AddScaleRule applies, and also
         // rejects duplicate prefixes and mappings to items that no longer exist.
         if (ScaleRules == null || ScaleRules.Any(x => x == null) || ScaleRules.Select(x => x.Prefix).Distinct().Count() != ScaleRules.Count) throw new InvalidDataException("Terazi tanımları geçersiz.");
-        foreach (var r in ScaleRules) { if (r.Prefix == null || r.Prefix.Length != 2 || r.Prefix.Any(c => c < '0' || c > '9') || string.IsNullOrWhiteSpace(r.Name) || r.Name.Length > 100 || Array.IndexOf(new[] { 1, 10, 100 }, r.Divisor) < 0 || r.Products == null || Items.Any(x => x.Barcode == r.Prefix || (x.Barcode != null && x.Barcode.Length == 13 && x.Barcode.StartsWith(r.Prefix, StringComparison.Ordinal))) || r.Products.Any(x => x.Key == null || x.Key.Length != 5 || x.Key.Any(c => c < '0' || c > '9') || !Items.Any(c => c.Id == x.Value))) throw new InvalidDataException("Terazi önek/bölen/ürün eşleştirmesi hatalı veya normal barkodla çakışıyor."); }
+        foreach (var r in ScaleRules) { if (r.Prefix == null || r.Prefix.Length != 2 || r.Prefix.Any(c => c < '0' || c > '9') || string.IsNullOrWhiteSpace(r.Name) || r.Name.Length > 100 || Array.IndexOf(new[] { 1, 10, 100 }, r.Divisor) < 0 || r.Products == null || ClashesWithItemBarcode(r.Prefix) || r.Products.Any(x => x.Key == null || x.Key.Length != 5 || x.Key.Any(c => c < '0' || c > '9') || !Items.Any(c => c.Id == x.Value))) throw new InvalidDataException("Terazi önek/bölen/ürün eşleştirmesi hatalı veya normal barkodla çakışıyor."); }
     }
 
     public static void ValidateScaleChanges(BusinessData old, BusinessData next, bool admin)
