@@ -82,7 +82,8 @@ internal partial class App : Form
                         {
                             req.EDReason = reason.Text.Trim();
                             if (req.EDReason.Length == 0) return;
-                            remote.Require(req); d.Close();
+                            try { remote.Require(req); d.Close(); }
+                            catch (Exception ex) { ShowOperationProblem(ex.Message, "E-belge işlemi", false); }
                         }, false));
                         FitElectronicEditor(p); d.ShowDialog(this);
                     }

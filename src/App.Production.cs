@@ -169,7 +169,7 @@ internal partial class App : System.Windows.Forms.Form
             page.Controls.Add(footer, 0, 6);
             w.CancelButton = cancel;
             w.Shown += delegate {
-                w.MinimumSize = new System.Drawing.Size(System.Math.Max(900, 2 * footer.Width + 104), footer.Bottom + 82);
+                w.MinimumSize = new System.Drawing.Size(System.Math.Max(900, footer.Width + 104), footer.Bottom + 82);
                 if (w.Width < w.MinimumSize.Width) w.Width = w.MinimumSize.Width;
                 if (w.Height < w.MinimumSize.Height) w.Height = w.MinimumSize.Height;
             };

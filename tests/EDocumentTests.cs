@@ -363,6 +363,18 @@ public class EDeliveryServerPageTests : IClassFixture<AccountServer>
             c.Until(() => record().State == "Pending", "Gönderim");
             // "Yenile" reopens the queue page with the scheduled work's result, as the page tells the user.
             c.Do(() => { c.Invoke("RefreshCurrent"); Assert.Equal("Yanıt bekliyor", Client.All(c.Page).OfType<DataGridView>().Single().Rows[0].Cells[2].Value); });
+            // Accepted, then this session is ended by the other administrator: the server refuses the cancel
+            // request, which is told as an operation problem while the request window stays open.
+            c.Until(() => { admin.Require(new ApiRequest { Op = "edoc-query", EDProvider = "LOCAL-DEMO-NOT-GIB", EDJob = record().Id }); return record().State == "Accepted"; }, "Sorgu");
+            c.Do(() => { c.Invoke("RefreshCurrent"); var g = Client.All(c.Page).OfType<DataGridView>().Single(); g.CurrentCell = g.Rows[0].Cells[0]; });
+            admin.Require(new ApiRequest { Op = "session-revoke", SessionId = admin.Require(new ApiRequest { Op = "session-list" }).Sessions.Single(x => !x.Current).Id, Password = AccountServer.Password });
+            string problem = null, still = null;
+            c.Answer(f => { Client.Fill(f, "İptal gerekçesi", "Yanlış alıcı"); Client.Click(f, "Talebi planla"); })
+             .Answer(f => { problem = f.Text + ": " + Client.All(f).OfType<TextBox>().First(x => x.Name == "originalError").Text; Client.Close(f, DialogResult.OK); })
+             .Answer(f => { still = f.Text; Client.Close(f, DialogResult.Cancel); }).Answer(DialogResult.OK);
+            c.Do(() => Client.Click(c.Page, "Kabul sonrası iptal talebi planla"));
+            Assert.StartsWith("E-belge işlemi: Oturum", problem);
+            Assert.Equal("Resmî iptal talebi", still);
         }
     }
 }

@@ -430,10 +430,10 @@ public class ProductionPageTests
         var data = Shop(5, 1); var five = data.ProductionJobs[0].Id; var one = data.ProductionJobs[1].Id;
         using (var c = new Client(data))
         {
-            var shown = new List<string>(); var changes = new List<string>(); string kind = null;
+            var shown = new List<string>(); var changes = new List<string>(); string kind = null; int width = 0;
             // The order for 5 needs 55 sheets where 30 are in stock: refused before any review, then cancelled after its review.
             c.Answer(d => { Client.Click(d, "Üretimi ve maliyeti kaydet"); Client.Close(d, DialogResult.Cancel); }).Answer(Read(shown))
-             .Answer(d => { kind = Client.All(d).OfType<Label>().Single(x => x.Name == "reviewIdentity").Text; Client.Click(d, "Onayla ve kaydet"); });
+             .Answer(d => { kind = Client.All(d).OfType<Label>().Single(x => x.Name == "reviewIdentity").Text; width = d.Width; Client.Click(d, "Onayla ve kaydet"); });
             c.Do(() =>
             {
                 Nav(c, "Reçeteler ve iş emirleri"); Choose(Grid(c.Page, 1), five); Client.Click(c.Page, "Üretimi tamamla");
@@ -442,6 +442,8 @@ public class ProductionPageTests
             });
             Assert.Equal(1, shown.Count); Assert.StartsWith("Üretim tamamlama: İş emri için ayrılmış yeterli malzeme yok", shown[0]);
             Assert.Contains("İş emri: " + five, kind);
+            // Once shown, the review keeps to the screen's width.
+            Assert.InRange(width, 900, Screen.PrimaryScreen.WorkingArea.Width);
             Assert.True(c.Data.ProductionJobs.Single(x => x.Id == five).Cancelled);
             // The order for 1 with its labour and overhead: the review shows the stock changes, then it is saved.
             c.Answer(d => { Client.Fill(d, "Toplam işçilik maliyeti", 100); Client.Fill(d, "Toplam genel gider payı", 50); Client.Fill(d, "Gerçekleşen çalışma süresi (dakika)", 90); Client.Click(d, "Üretimi ve maliyeti kaydet"); })
