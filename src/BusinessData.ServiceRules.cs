@@ -51,9 +51,9 @@ public partial class BusinessData
         {
             var card = Services.FirstOrDefault(x => x.Id == e.ServiceId);
             var q = ServiceCases.FirstOrDefault(x => x.Card == e.ServiceId)?.Quotes.FirstOrDefault(x => x.Id == e.ServiceQuoteId);
-            // Each service-linked sale must match one line of its quote on every priced field,
-            // must name the same party as the card, and must be of type "Satış".
-            if (card == null || q == null || e.Type != "Satış" || e.Party != card.Party || !q.Lines.Any(l => l.Item == e.Item && l.Qty == e.Qty && l.Price == e.Price && l.Discount == e.Discount && l.VatRate == e.VatRate && l.TaxIncluded == e.TaxIncluded && WireJson.TrackEquals(l.Tracking, e.Tracking))) throw new InvalidDataException("Servis belgesinin onaylı teklif bağlantısı geçersiz.");
+            // Each service-linked sale must match one line of its approved quote on every priced
+            // field, must name the same party as the card, and must be of type "Satış".
+            if (card == null || q == null || !q.Approved || e.Type != "Satış" || e.Party != card.Party || !q.Lines.Any(l => l.Item == e.Item && l.Qty == e.Qty && l.Price == e.Price && l.Discount == e.Discount && l.VatRate == e.VatRate && l.TaxIncluded == e.TaxIncluded && WireJson.TrackEquals(l.Tracking, e.Tracking))) throw new InvalidDataException("Servis belgesinin onaylı teklif bağlantısı geçersiz.");
         }
         foreach (var card in Services.Where(x => !string.IsNullOrEmpty(x.ParentService)))
             if (card.ParentService == card.Id || !Services.Any(x => x.Id == card.ParentService)) throw new InvalidDataException("Tekrar gelen servisin kaynak bağlantısı geçersiz.");

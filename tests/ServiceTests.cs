@@ -132,6 +132,9 @@ public class ServiceTests
         Assert.Equal(40m, d.Stock("ST-001", "Merkez"));
         Assert.Throws<ArgumentException>(() => d.BillService(card.Id, "SRV-F-2", "Merkez", DateTime.Now));
         d.Validate();
+        // A saved bill whose quote is not approved is refused by the server's data check.
+        q.Approved = false;
+        Assert.Equal("Servis belgesinin onaylı teklif bağlantısı geçersiz.", Assert.Throws<InvalidDataException>(() => d.Validate()).Message);
     }
 
     [Fact]
