@@ -66,7 +66,7 @@ public partial class BusinessData
         // mixed in.
         foreach (var group in Entries.Where(x => !string.IsNullOrEmpty(x.OutsideOrder)).GroupBy(x => x.Group))
         {
-            if (group.Select(x => x.OutsideOrder).Distinct().Count() != 1 || Entries.Any(x => x != null && x.OutsideOrder == null && x.Group == group.Key)) throw new InvalidDataException("Fason hareket grubu başka kaynakla karıştırılamaz.");
+            if (group.Select(x => x.OutsideOrder).Distinct().Count() != 1 || Entries.Any(x => x != null && string.IsNullOrEmpty(x.OutsideOrder) && x.Group == group.Key)) throw new InvalidDataException("Fason hareket grubu başka kaynakla karıştırılamaz.");
         }
         foreach (var job in ProductionJobs)
             if (string.IsNullOrEmpty(job.OutsideOrder)) { if (OutsideOrders.Any(o => o.WorkDepot == job.To)) throw new InvalidDataException("Fason deposunda bağımsız üretim planlanamaz."); }

@@ -220,6 +220,10 @@ public class ProductionTests
         // A plain depot transfer into the work depot is refused; only the order's own shipments use it.
         var loose = WireJson.Clone(d); loose.AddTransfer("ST-003", 5, "Merkez", order.WorkDepot, "Depo transferi", null);
         Assert.Equal("Fason deposu yalnız bağlı fason hareketinde kullanılır.", Assert.Throws<System.IO.InvalidDataException>(() => loose.Validate()).Message);
+        // An unlinked entry with an empty order link may not join a shipment's group.
+        var mixed = WireJson.Clone(d); var cost = new Entry { Id = Guid.NewGuid().ToString("N"), Type = "Gider", Amount = 1, Credit = "100 Kasa", Date = DateTime.Now }; mixed.Post(cost);
+        cost.Group = mixed.Entries.First(x => x.OutsideKind == "Sevk").Group; cost.OutsideOrder = "";
+        Assert.Equal("Fason hareket grubu başka kaynakla karıştırılamaz.", Assert.Throws<System.IO.InvalidDataException>(() => mixed.Validate()).Message);
         Assert.Throws<ArgumentException>(() => d.ReceiveOutside(order.Id, 2, DateTime.Now, 600, "İrsaliye 7", null));
         var job = d.ReceiveOutside(order.Id, 2, DateTime.Now, 300, "İrsaliye 7", null);
         d.Validate();
