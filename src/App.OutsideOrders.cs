@@ -45,7 +45,7 @@ internal partial class App : Form {
         if (remote == null) panel.Controls.Add(L("", 12));
         else {
             OfflineQueueStore queue; List<OfflineQueueRecord> rows;
-            // Satırlar tablodaki sırayla tutulur; seçili satırın indeksi aynı kaydı gösterir.
+            // Tablo başlıktan yeniden sıralanabilir; seçili kayıt satır indeksiyle değil, ilk sütundaki kimlikle bulunur.
             try { queue = OfflineQueue(); rows = queue.List().OrderByDescending(x => x.Sale.CapturedUtc).ToList(); }
             catch (Exception ex) { panel.Controls.Add(L(ex.Message, 12)); return; }
             panel.Controls.Add(L("Bekleyen / incelenecek: " + rows.Count(x => x.State != "Eşitlendi" && x.State != "Vazgeçildi") + " · Bu Windows kullanıcısı / işletme / hesap için şifreli yerel kuyruk", 12));
@@ -64,10 +64,10 @@ internal partial class App : Form {
             Func<bool, Task> sync = actions.Sync; actions.sync = sync;
             one.Click += async delegate { await sync(false); };
             all.Click += async delegate { await sync(true); };
-            panel.Controls.Add(Btn("Seçili sepet ayrıntısı", () => { if (grid.CurrentRow != null) Info(rows[grid.CurrentRow.Index].Sale.LinesText(data)); }));
+            panel.Controls.Add(Btn("Seçili sepet ayrıntısı", () => { if (grid.CurrentRow != null) Info(rows.First(x => x.Sale.Id == (string)grid.CurrentRow.Cells[0].Value).Sale.LinesText(data)); }));
             panel.Controls.Add(Btn("Yerel kayıttan vazgeç", () => {
                 if (grid.CurrentRow == null) return; if (MessageBox.Show("Bu yerel kayıt kuyruktan silinecek. Bulut işlemi oluşmadıysa kasadaki nakit ve ürünü manuel düzeltin.", Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
-                try { OfflineQueue().Abandon(rows[grid.CurrentRow.Index].Sale.Id, Operator()); OfflineQueuePage(); }
+                try { OfflineQueue().Abandon((string)grid.CurrentRow.Cells[0].Value, Operator()); OfflineQueuePage(); }
                 catch (Exception ex) { ShowOperationProblem(ex.Message, "Çevrimdışı satış kaydı vazgeçilemedi"); }
             }));
             panel.Controls.Add(Btn("Kuyruğu yenile", OfflineQueuePage));

@@ -485,12 +485,13 @@ public class SalePageTests
                     c.Do(() => { foreach (var x in before) if (x.Parent == null && !x.IsDisposed) x.Dispose(); });
                 };
                 signIn();
-                // The server stops; the cashier queues the basket on this computer.
+                // The server stops; the cashier queues a one-glass basket, then the basket on this computer.
                 host.Dispose(); host = null;
-                c.Answer(f => Client.Click(f, "Bağlantı yok: yerel kuyruğa al")).Answer(f => Client.Click(f, "Onayla ve yerel kuyruğa al")).Answer(DialogResult.OK);
+                for (int i = 0; i < 2; i++) c.Answer(f => Client.Click(f, "Bağlantı yok: yerel kuyruğa al")).Answer(f => Client.Click(f, "Onayla ve yerel kuyruğa al")).Answer(DialogResult.OK);
                 c.Do(() =>
                 {
                     c.Invoke("LiveNavigate", "Barkodlu satış");
+                    Scan(c.Page, "8690000000011"); Press(c.Page, "Peşin sat");
                     Scan(c.Page, "8690000000011"); Scan(c.Page, "8690000000011"); Scan(c.Page, "8690000000011");
                     Press(c.Page, "Peşin sat");
                     Assert.Equal(0, c.Get<DataGridView>("grid").Rows.Count);
@@ -502,12 +503,12 @@ public class SalePageTests
                 Action sync = () => c.Do(() =>
                 {
                     c.Invoke("LiveNavigate", "Çevrimdışı satış kuyruğu");
-                    var g = Grid(c.Page, "Durum"); Pick(g, r => true);
+                    var g = Grid(c.Page, "Durum"); Pick(g, r => r.Index == 0);
                     Client.Click(c.App, "Seçili kaydı eşitle / sonucu doğrula");
                 });
                 c.Answer(DialogResult.OK); sync();
-                c.Until(() => c.Dialogs.Count == 4, "İlk eşitleme");
-                Assert.StartsWith("Kuyruk sonucu: 0 kayıt eşitlendi. Sonuç belirsiz: ", c.Dialogs[3]);
+                c.Until(() => c.Dialogs.Count == 7, "İlk eşitleme");
+                Assert.StartsWith("Kuyruk sonucu: 0 kayıt eşitlendi. Sonuç belirsiz: ", c.Dialogs[6]);
                 c.Do(() => Assert.Equal("Sonuç belirsiz", Grid(c.Page, "Durum").Rows[0].Cells[6].Value));
                 // The server is back (its sessions are not): the cashier signs in again and the same
                 // record is sent once; the page shows it synced.
@@ -516,12 +517,20 @@ public class SalePageTests
                 c.Invoke("LogoutRemote"); c.Do(() => shell.ForEach(x => x.Dispose()));
                 signIn();
                 c.Answer(DialogResult.OK); sync();
-                c.Until(() => c.Dialogs.Count == 5, "Eşitleme");
-                Assert.Equal("Kuyruk sonucu: 1 kayıt eşitlendi; tekrar gönderim ikinci satış oluşturmaz.", c.Dialogs[4]);
+                c.Until(() => c.Dialogs.Count == 8, "Eşitleme");
+                Assert.Equal("Kuyruk sonucu: 1 kayıt eşitlendi; tekrar gönderim ikinci satış oluşturmaz.", c.Dialogs[7]);
                 c.Do(() => Assert.Equal("Eşitlendi", Grid(c.Page, "Durum").Rows[0].Cells[6].Value));
                 // The page reloaded the server's data after the sync.
                 Assert.Equal(7m, c.Data.Stock("ST-001", "Merkez"));
                 Assert.Equal(60m, c.Data.Entries.Where(x => x.Type == "Satış").Sum(x => x.Amount));
+                // Sorted by total as a header click does, the first row's details are the one-glass basket's.
+                c.Answer(DialogResult.OK).Do(() =>
+                {
+                    var g = Grid(c.Page, "Durum"); g.Sort(g.Columns["Toplam TL"], System.ComponentModel.ListSortDirection.Ascending);
+                    Pick(g, r => r.Index == 0); Assert.Equal(20m, Convert.ToDecimal(g.Rows[0].Cells[3].Value));
+                    Client.Click(c.App, "Seçili sepet ayrıntısı");
+                });
+                Assert.Contains("Çay bardağı: 1 x 20,00 TL", c.Dialogs[8]);
             }
         }
         finally { if (host != null) host.Dispose(); try { Directory.Delete(root, true); } catch { } }
